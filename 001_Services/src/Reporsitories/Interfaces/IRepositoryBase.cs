@@ -1,0 +1,8 @@
+namespace Services.Reporsitories.Interfaces
+{
+    public interface IRepositoryBase
+    {
+        int GetVersion();
+        bool UpdateVersion(int newVersion);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Services.Reporsitories
+{
+    public enum ScanCleanHistoryItemType
+    {
+        File = 0,
+        Registry = 1,
+        TrackingCookies = 2
+    }
+}

@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using FennoLin.Properties;
+
+namespace FennoLin.Views.ScanRepair
+{
+    /// <summary>
+    /// Interaction logic for ScanOptionsView.xaml
+    /// </summary>
+    public partial class ScanOptionsView : UserControl
+    {
+        public ScanOptionsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

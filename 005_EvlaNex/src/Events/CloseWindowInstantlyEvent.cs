@@ -1,0 +1,8 @@
+using Prism.Events;
+
+namespace EvlaNex.Events
+{
+    public class CloseWindowInstantlyEvent : PubSubEvent
+    {
+    }
+}
