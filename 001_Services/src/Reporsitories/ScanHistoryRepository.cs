@@ -160,7 +160,7 @@ namespace Services.Reporsitories
                     {
                         ID = int.Parse(reader["ID"].ToString()),
                         ScanID = reader["ScanId"].ToString(),
-                        StartTime = DateTime.ParseExact(reader["StartTime"].ToString(), "dd-MM-yyyy hh:mm:ss", CultureInfo.InvariantCulture)
+                        StartTime = DateTime.ParseExact(reader["StartTime"].ToString(), "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture)
                     });
                 }
             });
@@ -199,7 +199,7 @@ namespace Services.Reporsitories
                     scanId = this.ScanId;
                 }
                 cmd.Parameters["@ScanId"].Value = scanId;
-                cmd.Parameters["@StartTime"].Value = DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss");
+                cmd.Parameters["@StartTime"].Value = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss");
                 inserts += cmd.ExecuteNonQuery();
             });
             return inserts;
@@ -220,7 +220,7 @@ namespace Services.Reporsitories
                 cmd.Parameters.AddWithValue("@EndTime", "EndTime");
                 cmd.Parameters.AddWithValue("@IsComplete", "IsComplete");
                 cmd.Parameters.AddWithValue("@ScanId", "ScanId");
-                cmd.Parameters["@EndTime"].Value = DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss");
+                cmd.Parameters["@EndTime"].Value = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss");
                 cmd.Parameters["@IsComplete"].Value = 1;
                 cmd.Parameters["@ScanId"].Value = this.ScanId;
 
@@ -270,8 +270,8 @@ namespace Services.Reporsitories
                     {
                         ID = int.Parse(reader["ID"].ToString()),
                         ScanID = reader["ScanId"].ToString(),
-                        StartTime = DateTime.ParseExact(reader["StartTime"].ToString(), "dd-MM-yyyy hh:mm:ss", CultureInfo.InvariantCulture),
-                        EndTime = !string.IsNullOrEmpty(reader["EndTime"].ToString()) ? DateTime.ParseExact(reader["EndTime"].ToString(), "dd-MM-yyyy hh:mm:ss", CultureInfo.InvariantCulture) : (DateTime?)null,
+                        StartTime = DateTime.ParseExact(reader["StartTime"].ToString(), "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture),
+                        EndTime = !string.IsNullOrEmpty(reader["EndTime"].ToString()) ? DateTime.ParseExact(reader["EndTime"].ToString(), "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) : (DateTime?)null,
                         IsComplete = reader["IsComplete"].ToString() == "1",
                         ScannedObjectCount = uint.Parse(reader["ScannedObjectCount"].ToString())
                     };
