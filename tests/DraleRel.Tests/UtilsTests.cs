@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Services.Utils;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    public class UtilsTests
+    {
+        public UtilsTests() { TestData.Isolate(); }
+
+        // ---- registry repair of uninstall leftovers
+
+        [Fact]
+        public void RegistryRepairDeletesLeftoverValueThenWholeKey()
+        {
+            var testKey = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (var k = Registry.CurrentUser.CreateSubKey(testKey + @"\App\Sub"))
+                    k.SetValue("Left", "x");
+                using (var k = Registry.CurrentUser.CreateSubKey(testKey + @"\App"))
+                    k.SetValue("Keep", 1);
+                var utils = new RegistryRepairUtils(null);
+
+                utils.DeleteRegistryValue(@"HKEY_CURRENT_USER\" + testKey + @"\App\Sub", "Left");
+                using (var k = utils.OpenSubKeyByString(@"HKCU\" + testKey + @"\App\Sub", false))
+                    Assert.Null(k.GetValue("Left"));
+
+                utils.DeleteRegistryKey(@"HKEY_CURRENT_USER\" + testKey + @"\App");
+                Assert.Null(utils.OpenSubKeyByString(@"HKEY_CURRENT_USER\" + testKey + @"\App", false));
+                // already gone: nothing to do, nothing thrown
+                utils.DeleteRegistryKey(@"HKEY_CURRENT_USER\" + testKey + @"\App");
+                utils.DeleteRegistryValue(@"HKEY_CURRENT_USER\" + testKey + @"\App", "Keep");
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(testKey, false); }
+        }
+
+        [Fact]
+        public void RegistryRepairRefusesUnknownHiveAndWholeHive()
+        {
+            var utils = new RegistryRepairUtils(null);
+            Assert.Throws<ArgumentException>(() => utils.DeleteRegistryKey(@"HKEY_NOWHERE\Software\X"));
+            Assert.Equal(RegistryHive.LocalMachine, RegistryRepairUtils.HiveOf("hklm"));
+            utils.DeleteRegistryKey("HKEY_CURRENT_USER");
+            using (var k = utils.OpenSubKeyByString(@"HKEY_CURRENT_USER\Software", false))
+                Assert.NotNull(k);
+        }
+
+        // ---- file helpers
+
+        [Fact]
+        public void FileSizeCountsFolderContentAndMissingGivesMinusOne()
+        {
+            var dir = TestData.NewFolder();
+            File.WriteAllBytes(Path.Combine(dir, "a.bin"), new byte[10]);
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllBytes(Path.Combine(dir, "sub", "b.bin"), new byte[5]);
+
+            Assert.Equal(10, FileUtils.GetFileSize(Path.Combine(dir, "a.bin")));
+            Assert.Equal(15, FileUtils.GetFileSize(dir));
+            Assert.Equal(-1, FileUtils.GetFileSize(Path.Combine(dir, "missing")));
+        }
+
+        [Fact]
+        public void LogsFolderFollowsOverrideAndIsCreated()
+        {
+            var old = FileUtils.LogsFolderOverride;
+            try
+            {
+                var target = Path.Combine(TestData.NewFolder(), "logs");
+                FileUtils.LogsFolderOverride = target;
+                Assert.Equal(target, FileUtils.GetLogsFolder());
+                Assert.True(Directory.Exists(target));
+            }
+            finally { FileUtils.LogsFolderOverride = old; }
+        }
+
+        [Fact]
+        public void RestartRemovalDeletesFreeFilesAndCountsOnlyLockedOnes()
+        {
+            var dir = TestData.NewFolder();
+            var free = Path.Combine(dir, "free.tmp");
+            File.WriteAllText(free, "x");
+            var locked = RebootRemovalUtils.ScheduleForRemovalAtRestart(
+                new List<string> { free, Path.Combine(dir, "gone.tmp"), null }, null);
+            Assert.Empty(locked);
+            Assert.False(File.Exists(free));
+        }
+
+        // ---- folder walk with a time budget
+
+        [Fact]
+        public void FileWalkListsFilesAndMarksTimeoutUnderRuleCategory()
+        {
+            var dir = TestData.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "a.log"), "");
+            Directory.CreateDirectory(Path.Combine(dir, "d"));
+            File.WriteAllText(Path.Combine(dir, "d", "b.log"), "");
+            File.WriteAllText(Path.Combine(dir, "d", "c.txt"), "");
+            var old = FileWalk.RuleCategory;
+            try
+            {
+                FileWalk.ResetTimeouts();
+                FileWalk.RuleCategory = "Test Walk";
+                var found = FileWalk.Files(dir, "*.log", true, TimeSpan.FromMinutes(1)).Select(Path.GetFileName).OrderBy(x => x).ToList();
+                Assert.Equal(new[] { "a.log", "b.log" }, found);
+                Assert.False(FileWalk.IsTimedOut("Test Walk"));
+
+                Assert.Empty(FileWalk.Files(dir, "*", true, TimeSpan.FromTicks(-1)));
+                Assert.True(FileWalk.IsTimedOut("Test Walk"));
+                Assert.Equal(new[] { dir }, FileWalk.TimedOutFolders("Test Walk"));
+                Assert.False(FileWalk.IsTimedOut("Junk Files"));
+
+                FileWalk.ResetTimeouts();
+                Assert.False(FileWalk.IsTimedOut("Test Walk"));
+            }
+            finally { FileWalk.RuleCategory = old; FileWalk.SetCurrent(null); }
+        }
+
+        // ---- path rules
+
+        [Fact]
+        public void PathProbeSkipsSharesOnlyWhenNetworkIsOff()
+        {
+            var old = PathProbe.NoNetwork;
+            try
+            {
+                PathProbe.NoNetwork = false;
+                Assert.False(PathProbe.Skip(@"\\server\share\x.txt"));
+                PathProbe.NoNetwork = true;
+                Assert.True(PathProbe.Skip(@"\\server\share\x.txt"));
+                Assert.True(PathProbe.Skip(@"\\?\UNC\server\share"));
+                Assert.False(PathProbe.Skip(@"\\?\C:\Windows"));
+                Assert.False(PathProbe.Skip(TestData.Root));
+                Assert.False(PathProbe.Exists(@"\\server\share\x.txt"));
+                Assert.True(PathProbe.Exists(TestData.Root));
+            }
+            finally { PathProbe.NoNetwork = old; }
+        }
+    }
+}
