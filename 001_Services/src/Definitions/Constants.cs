@@ -20,6 +20,8 @@ namespace Services.Definitions
         public static readonly String BuyNowUrlFree_New = "https://product.example/results/";
 
         public static readonly String BuyUninstallerPopup = "https://product.example/automate/";
+        public static String BuyUninstallerPopupUrl() { return BuyUninstallerPopup; }
+        public static readonly String MY_ACCOUNT_URL = "https://product.example/my-account/";
 
         public static readonly String BuyNowNoStatsUrl = "https://product.example/activate-fennolin.php";
         public static readonly String RenewSubcriptionWithStatsUrl = "https://product.example/renew-subscription.php";
@@ -70,6 +72,10 @@ namespace Services.Definitions
         //constants
         public static readonly String FennoLinAppFileName = "DraleRel.exe";
         public static readonly String FennoLinAppName = "DraleRel";
+        public static String AppVersion
+        {
+            get { return (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Constants).Assembly).GetName().Version.ToString(); }
+        }
         public static readonly String EvlaNexAppFileName = "DraleRelUpdater.exe";
         public static readonly String EvlaNexAppName = "DraleRelUpdater";
         public static readonly String FennoLinGotToWebsiteForKey = "Please go to www.vendor.example to get your activation key";

@@ -11,6 +11,7 @@ namespace Services.Interfaces
 		void Error(String message);
 		void Error(String message, Exception exception, params object[] args);
 		void Warn(String message);
+		void Warning(String message, Exception exception = null);
 		void Info(String message);
 		void Debug(String message);
 		void Trace(String message);
