@@ -201,12 +201,12 @@ namespace FennoLin.ViewModels
             // table below offers only the overwrite levels.
             _fileDeleteOptions = new Dictionary<ShredType, string>();
             _fileDeleteOptions.Add(ShredType.SimpleDeletion, "Simple Deletion (Fastest)");
-            _fileDeleteOptions.Add(ShredType.NSA3Shred, "3 Overwrites");
-            _fileDeleteOptions.Add(ShredType.USArmy7Shred, "7 Overwrites");
+            _fileDeleteOptions.Add(ShredType.Overwrite3, "3 Overwrites");
+            _fileDeleteOptions.Add(ShredType.Overwrite7, "7 Overwrites");
 
             _driveShredOptions = new Dictionary<ShredType, string>();
-            _driveShredOptions.Add(ShredType.NSA3Shred, "3 Overwrites");
-            _driveShredOptions.Add(ShredType.USArmy7Shred, "7 Overwrites");
+            _driveShredOptions.Add(ShredType.Overwrite3, "3 Overwrites");
+            _driveShredOptions.Add(ShredType.Overwrite7, "7 Overwrites");
 
             // Assigned through the property setter, which raises a change but does not mark the
             // model dirty.

@@ -53,11 +53,11 @@ namespace FennoLin.ViewModels.FileShred
 			};
 
 			this._fileDeleteOptions = new Dictionary<ShredType, string>();
-			this._fileDeleteOptions.Add(ShredType.ThreePass, "3 Overwrites");
-			this._fileDeleteOptions.Add(ShredType.SevenPass, "7 Overwrites");
-			this._fileDeleteOptions.Add(ShredType.ThirtyFivePass, "35 Overwrites");
+			this._fileDeleteOptions.Add(ShredType.Overwrite3, "3 Overwrites");
+			this._fileDeleteOptions.Add(ShredType.Overwrite7, "7 Overwrites");
+			this._fileDeleteOptions.Add(ShredType.Overwrite35, "35 Overwrites");
 
-			this.FileDeleteOption = ShredType.ThreePass;
+			this.FileDeleteOption = ShredType.Overwrite3;
 
 			if (fileShredderViewModel as FileShredderViewModel != null)
 			{

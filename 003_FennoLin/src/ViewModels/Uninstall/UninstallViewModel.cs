@@ -1166,7 +1166,7 @@ namespace FennoLin.ViewModels.Uninstall
 
             shellVM.IsScanTabSelected = true;
             shellVM.ScanRepairVM.IsScanningCompleted = true;
-            shellVM.ScanRepairVM.SetScanResults(UninstallLeftovers.ToList(), true, ShredType.RemoveOnly, true);
+            shellVM.ScanRepairVM.SetScanResults(UninstallLeftovers.ToList(), true, ShredType.SimpleDeletion, true);
 
             DoneUninstallCommand.Execute();
         }
