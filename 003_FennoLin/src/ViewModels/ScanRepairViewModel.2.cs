@@ -179,7 +179,7 @@ namespace FennoLin.ViewModels
             // flattens their items, and regroups them by each item's own category; every group
             // starts marked ShouldFix.
             return new ObservableCollection<ErrorGroup>(
-                errors.Where(e => e.FixType == FixTypes.eFile && e.Category.ToLower().Contains("tracking"))
+                errors.Where(e => e.FixType == FixTypes.File && e.Category.ToLower().Contains("tracking"))
                     .SelectMany(e => e.Items)
                     .ToList()
                     .GroupBy(e => e.Category)
