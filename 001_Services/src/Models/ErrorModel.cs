@@ -36,8 +36,7 @@ namespace Services.Models
             { ErrorTypes.Spyware, "Spyware" }, { ErrorTypes.FileSpyware, "Spyware" },
             { ErrorTypes.ApplicationJunkFiles, "Application Junk Files" }, { ErrorTypes.ApplicationRecentFiles, "Application Recent Files" },
             { ErrorTypes.CustomFolders, "Custom Locations" }, { ErrorTypes.LeftoverFile, "Leftover File" },
-            { ErrorTypes.LeftoverFiles, "Leftover Files" }, { ErrorTypes.MissingUninstallerFile, "Missing Uninstallers" },
-            { ErrorTypes.EmptyFolders, "Empty Folders" },
+            { ErrorTypes.MissingUninstallerFile, "Missing Uninstallers" },
         };
 
         public string Category { get; set; }
@@ -62,7 +61,7 @@ namespace Services.Models
             var id = type.ToString();
             switch (type)
             {
-                case ErrorTypes.LeftoverFile: case ErrorTypes.LeftoverFiles: case ErrorTypes.ApplicationJunkFiles:
+                case ErrorTypes.LeftoverFile: case ErrorTypes.ApplicationJunkFiles:
                 case ErrorTypes.ApplicationRecentFiles: case ErrorTypes.MissingUninstallerFile:
                     return "Applications";
                 case ErrorTypes.CustomFolders:

@@ -11,14 +11,14 @@ namespace Services.Utils
 {
     public class FileFix : IFix
     {
-        public FileFix(ErrorTypes errorType, string fileName, string folderName, string category, string description, int filesNumber, ulong fileSize, bool includeSubFolders)
+        public FileFix(ErrorTypes errorType, string fileName, string folderName, string category, string description, uint filesNumber, ulong fileSize, bool includeSubFolders)
         {
             ErrorType = errorType;
             FileName = fileName;
             FolderName = folderName;
             Category = category;
             ErrDescription = description;
-            nFilesNumber = (uint)System.Math.Max(0, filesNumber);
+            nFilesNumber = filesNumber;
             nFileSize = fileSize;
             IncludeSubFolders = includeSubFolders;
             RootCategory = ErrorModel.RootCategoryOf(errorType);
