@@ -141,5 +141,85 @@ namespace DraleRel.Tests
             }
             finally { PathProbe.NoNetwork = old; }
         }
+
+        // ---- elevation at start
+
+        [Fact]
+        public void ElevatedStartDecidesByElevationTaskAndSetting()
+        {
+            var args = new string[0];
+            Assert.Equal(ElevatedStart.Action.Continue, ElevatedStart.Decide(true, true, false, args));
+            Assert.Equal(ElevatedStart.Action.Continue, ElevatedStart.Decide(false, true, true, args));
+            Assert.Equal(ElevatedStart.Action.LaunchAdminTask, ElevatedStart.Decide(false, true, false, args));
+            Assert.Equal(ElevatedStart.Action.Warn, ElevatedStart.Decide(false, false, false, args));
+        }
+
+        // ---- "Pro has ended" rules
+
+        [Fact]
+        public void ProEndedNoticeIsDueOnceAfterProGoesAndRoundTrips()
+        {
+            var s = new ProEndedState();
+            var now = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+            ProEnded.Observe(s, true, true, false, null, new DateTime(2026, 2, 28), now);
+            Assert.False(ProEnded.ShouldShowDialog(s, true));
+
+            ProEnded.Observe(s, false, true, false, null, new DateTime(2026, 2, 28), now);
+            s = ProEnded.Deserialize(ProEnded.Serialize(s));
+            Assert.Equal(ProEndedReason.Ended, s.Reason);
+            Assert.Equal(new DateTime(2026, 2, 28), ProEnded.ParseDate(s.EndedDate));
+            Assert.True(ProEnded.ShouldShowDialog(s, false));
+            Assert.Equal(LicenseBannerKind.Ended, ProEnded.HomeBanner(s, false));
+
+            ProEnded.MarkDialogShown(s);
+            ProEnded.Observe(s, false, true, false, null, null, now.AddDays(1));
+            Assert.False(ProEnded.ShouldShowDialog(s, false));
+            Assert.Equal(now.Ticks, s.EndedSeenUtcTicks);
+            ProEnded.CloseBanner(s, LicenseBannerKind.Ended);
+            Assert.Equal(LicenseBannerKind.None, ProEnded.HomeBanner(s, false));
+        }
+
+        [Fact]
+        public void ProEndedReasonComesFromServerAnswerThenCodeAndSeats()
+        {
+            var now = DateTime.UtcNow;
+            Func<bool, bool, LicenseAnswer, ProEndedReason> reason = (hasCode, seatsFull, answer) =>
+            {
+                var s = new ProEndedState { WasPro = true };
+                ProEnded.Observe(s, false, hasCode, seatsFull, answer, null, now);
+                return s.Reason;
+            };
+            Assert.Equal(ProEndedReason.Refunded, reason(true, false, new LicenseAnswer { Kind = LicenseAnswerKind.Refunded }));
+            Assert.Equal(ProEndedReason.Removed, reason(false, false, null));
+            Assert.Equal(ProEndedReason.Removed, reason(true, true, null));
+            Assert.Equal(ProEndedReason.Unknown, reason(true, false, new LicenseAnswer { Kind = LicenseAnswerKind.Active }));
+
+            var never = new ProEndedState();
+            ProEnded.Observe(never, false, false, false, null, null, now);
+            Assert.False(ProEnded.ShouldShowDialog(never, false));
+        }
+
+        [Fact]
+        public void ProEndedPastDueBannerWhileProAndButtons()
+        {
+            var s = new ProEndedState();
+            ProEnded.Observe(s, true, true, false, new LicenseAnswer { Kind = LicenseAnswerKind.PastDue, Provider = BillingProvider.PayPal, RetryDate = "2026-04-02" }, null, DateTime.UtcNow);
+            Assert.Equal(LicenseBannerKind.PastDue, ProEnded.HomeBanner(s, true));
+            Assert.Equal(BillingProvider.PayPal, s.Provider);
+            Assert.Equal(new DateTime(2026, 4, 2), ProEnded.ParseDate(s.RetryDate));
+            Assert.Null(ProEnded.ParseDate("not a date"));
+
+            Assert.Equal(ProEndedAction.UpdateCard, ProEnded.PrimaryAction(ProEndedReason.PaymentFailed));
+            Assert.Equal(ProEndedAction.ActivateAgain, ProEnded.PrimaryAction(ProEndedReason.Removed));
+            Assert.Equal(ProEndedAction.ContactSupport, ProEnded.SecondaryAction(ProEndedReason.Removed));
+            Assert.Equal(ProEndedAction.Renew, ProEnded.PrimaryAction(ProEndedReason.Unknown));
+            var card = ProEnded.ButtonUrl(ProEndedAction.UpdateCard, BillingProvider.PayPal, true, "A B");
+            Assert.Contains("provider=paypal", card);
+            Assert.Contains("auth=1", card);
+            Assert.EndsWith("code=A%20B", card);
+            Assert.Null(ProEnded.ButtonUrl(ProEndedAction.NotNow, BillingProvider.None, false, null));
+            Assert.False(ProEnded.MayInterruptNow(false, false, true, false));
+            Assert.True(ProEnded.MayInterruptNow(false, false, false, false));
+        }
     }
 }
