@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
 using Services;
+using Services.Cleaning;
+using Services.Rescue;
 using Xunit;
 
 namespace DraleRel.Tests
@@ -58,6 +64,128 @@ namespace DraleRel.Tests
             Assert.Equal(ShredType.Overwrite3, ShredTypes.ForShredderIndex(-1));
             Assert.Equal(2, ShredTypes.SettingsIndexOf(ShredType.Overwrite35));
             Assert.Equal(0, ShredTypes.SettingsIndexOf(ShredType.Bleach));
+        }
+
+        static string Junk(string dir, string name, int bytes, int ageHours = 0)
+        {
+            Directory.CreateDirectory(dir);
+            var f = Path.Combine(dir, name);
+            File.WriteAllBytes(f, new byte[bytes]);
+            File.SetLastWriteTimeUtc(f, DateTime.UtcNow.AddHours(-ageHours));
+            return f;
+        }
+
+        static CleanEnv Env(string root, Func<string, bool> running, CancellationToken token = default(CancellationToken))
+        {
+            var folders = new Dictionary<string, string> { { "TEMP", Path.Combine(root, "temp") }, { "LOCALAPPDATA", Path.Combine(root, "local") }, { "APPDATA", Path.Combine(root, "roaming") } };
+            return new CleanEnv(token, TimeSpan.FromMinutes(1), n => folders.TryGetValue(n, out var f) ? f : null, running);
+        }
+
+        [Fact]
+        public void CleanEngineFindsAndRemovesJunkAndKeepsUndoableFilesAside()
+        {
+            var root = TestData.NewFolder();
+            var oldTemp = Junk(Path.Combine(root, "temp", "setup"), "old.tmp", 100, 48);
+            var newTemp = Junk(Path.Combine(root, "temp"), "new.tmp", 50);
+            var dump = Junk(Path.Combine(root, "local", "CrashDumps"), "app.dmp", 300);
+            var notDump = Junk(Path.Combine(root, "local", "CrashDumps"), "readme.txt", 7);
+            var cacheDir = Path.Combine(root, "local", "Google", "Chrome", "User Data", "Profile 1", "Cache", "Cache_Data");
+            Junk(cacheDir, "f_000001", 1000);
+            Junk(cacheDir, "f_000002", 24);
+
+            var found = CleanEngine.Scan(CleanItems.All, i => true, Env(root, p => false));
+            var byId = found.ToDictionary(t => t.Item.Id);
+            Assert.Equal(new[] { "chrome.cache", "win.crashdumps", "win.usertemp" }, byId.Keys.OrderBy(k => k).ToArray());
+            Assert.Equal(1, byId["win.usertemp"].Count);
+            Assert.Equal(100, byId["win.usertemp"].Bytes);
+            Assert.Equal(300, byId["win.crashdumps"].Bytes);
+            Assert.Equal(2, byId["chrome.cache"].Count);
+            Assert.Equal(TargetKind.Folder, byId["chrome.cache"].Kind);
+
+            // Chrome is open at clean time: its cache is left alone and named.
+            var tx = new RescueTransaction(Path.Combine(root, "rescue"), "Scan & clean", "3 items");
+            var report = CleanEngine.Clean(found, Env(root, p => p == "chrome"), tx, i => "cannot undo " + i.NameKey);
+            Assert.Equal(2, report.Removed);
+            Assert.Equal(400, report.Bytes);
+            Assert.Equal(new[] { "Google Chrome" }, report.SkippedRunning.ToArray());
+            Assert.True(report.Targets.Single(r => r.Target.Item.Id == "chrome.cache").SkippedRunning);
+            Assert.False(File.Exists(oldTemp));
+            Assert.False(File.Exists(dump));
+            Assert.False(Directory.Exists(Path.Combine(root, "temp", "setup")));
+            Assert.True(File.Exists(newTemp) && File.Exists(notDump) && Directory.GetFiles(cacheDir).Length == 2);
+            Assert.Equal(new[] { oldTemp, dump }.OrderBy(x => x), tx.Entry.Steps.Select(s => s.Path).OrderBy(x => x));
+            Assert.All(tx.Entry.Steps, s => Assert.True(File.Exists(s.SavedAs)));
+        }
+
+        [Fact]
+        public void CleanEngineSkipsUntickedTargetsNotesWhatCannotBeUndoneAndStopsWhenCancelled()
+        {
+            var root = TestData.NewFolder();
+            var thumbs = Junk(Path.Combine(root, "local", "Microsoft", "Windows", "Explorer"), "thumbcache_96.db", 10);
+            var temp = Junk(Path.Combine(root, "temp"), "x.tmp", 10, 30);
+            var found = CleanEngine.Scan(CleanItems.All, i => i.Id != "win.crashdumps", Env(root, p => false));
+            found.Single(t => t.Item.Id == "win.usertemp").Checked = false;
+
+            var tx = new RescueTransaction(Path.Combine(root, "rescue"), "Scan & clean", "t");
+            var report = CleanEngine.Clean(found, Env(root, p => false), tx, i => "cannot undo " + i.NameKey);
+            Assert.Equal(1, report.Removed);
+            Assert.True(File.Exists(temp));
+            Assert.False(File.Exists(thumbs));
+            var note = tx.Entry.Steps.Single();
+            Assert.Equal("note", note.Kind);
+            Assert.Equal("cannot undo Clean.Item.Thumbnails", note.Text);
+
+            tx.Discard();
+            Assert.False(Directory.Exists(Path.Combine(root, "rescue", tx.Entry.Id)));
+            // Items switched off are not looked at, and a cancelled run finds nothing.
+            Assert.Empty(CleanEngine.Scan(CleanItems.All, i => false, Env(root, p => false)));
+            Assert.Empty(CleanEngine.Scan(CleanItems.All, i => true, Env(root, p => false, new CancellationToken(true))));
+        }
+
+        [Fact]
+        public void ScanRunsAreStoredNewestFirstAndReadBack()
+        {
+            var file = Path.Combine(TestData.NewFolder(), "runs", "scanruns.json");
+            var store = new ScanRunStore(file);
+            Assert.Empty(store.Load());
+
+            var tally = new CleanTally();
+            tally.Removed("junk", "Temporary files", 12, 4096, @"C:\Temp");
+            tally.Skipped("cookies", "Chrome cookies", 3, CleanSkipReason.BrowserRunning, "Chrome");
+            for (int i = 0; i < ScanRunStore.Keep + 2; i++)
+                store.Add(new ScanRun { Id = "run" + i, WhenUtc = new DateTime(2026, 1, 1).AddHours(i), Removed = tally.RemovedLines, NotRemoved = tally.SkippedLines });
+
+            var runs = new ScanRunStore(file).Load();
+            Assert.Equal(ScanRunStore.Keep, runs.Count);
+            Assert.Equal("run" + (ScanRunStore.Keep + 1), runs[0].Id);
+            var line = runs[0].Removed.Single();
+            Assert.Equal(new object[] { "junk", "Temporary files", 12L, 4096L, @"C:\Temp" }, new object[] { line.Key, line.Name, line.Count, line.Bytes, line.Where });
+            Assert.Equal(CleanSkipReason.BrowserRunning, runs[0].NotRemoved.Single().Reason);
+            Assert.Equal("Chrome", runs[0].NotRemoved.Single().Note);
+        }
+
+        [Fact]
+        public void TallyCountsPerCategoryAndNamesBrowsers()
+        {
+            var t = new CleanTally();
+            Assert.True(t.Nothing);
+            t.Skipped("junk", "Logs", 4, CleanSkipReason.InUse);
+            Assert.True(t.Nothing);
+            t.Removed("spyware", "Adware.A", 1);
+            t.Removed("junk", "Temp", 10, 1000);
+            t.Removed("spyware", "Adware.B", 2);
+            t.Removed("junk", "Cache", 5, 500);
+            Assert.False(t.Nothing);
+            Assert.Equal(new[] { "spyware", "junk" }, t.Cats().ToArray());
+            Assert.Equal(15, t.Count("junk"));
+            Assert.Equal(0, t.Count("registry"));
+            Assert.Equal(1500, t.Bytes(null));
+            Assert.Equal(0, t.Bytes("spyware"));
+            Assert.Equal(new[] { "Adware.A", "Adware.B" }, t.Names("spyware").ToArray());
+
+            Assert.Equal("Chrome", CleanTally.BrowserOf("Google Chrome Cookies"));
+            Assert.Equal("Firefox", CleanTally.BrowserOf("firefox cache"));
+            Assert.Equal("Editor temp files", CleanTally.BrowserOf("Editor temp files"));
         }
     }
 }
