@@ -212,7 +212,7 @@ namespace SydeFen
                 // a fresh SubscriptionUtils.
                 blockerHost = new Services.Blocker.BlockerHost(
                     () => new SubscriptionUtils().getRegistrationStatus("", false)
-                        == RegistrationResponseTypes.ProRegistrationSucceed,
+                        == RegistrationResponseTypes.RegisteredPaid,
                     () => Path.Combine(RegistryUtils.GetFennoLinInstallPath() ?? "", Constants.FennoLinAppFileName),
                     Logger);
                 // A failure in this constructor or in Start is only logged. blockerHost may then
@@ -230,7 +230,7 @@ namespace SydeFen
                 // key with the app uninstalled, so nothing was blocked)
                 shieldHost = new Services.Ransomware.RansomwareHost(
                     () => new SubscriptionUtils().getRegistrationStatus("", false)
-                        == RegistrationResponseTypes.ProRegistrationSucceed,
+                        == RegistrationResponseTypes.RegisteredPaid,
                     () => Path.Combine(RegistryUtils.GetFennoLinInstallPath() ?? "", Constants.FennoLinAppFileName),
                     Logger);
                 // If this fails, shieldHost stays null and the session-change, recheck and
@@ -247,7 +247,7 @@ namespace SydeFen
             // The later "license only" parties, brought in-process like the
             // two above. Each gates on the license.
             Func<bool> licensed = () => new SubscriptionUtils().getRegistrationStatus("", false)
-                == RegistrationResponseTypes.ProRegistrationSucceed;
+                == RegistrationResponseTypes.RegisteredPaid;
             // The same app-path delegate is shared by the three hosts below.
             Func<string> dralerelExe = () => Path.Combine(RegistryUtils.GetFennoLinInstallPath() ?? "", Constants.FennoLinAppFileName);
             try
@@ -485,7 +485,7 @@ namespace SydeFen
                                     Logger.Debug($"[Uninstall Monitor] > Registry Leftovers Scan Results > Leftovers: {registryLeftoversFound.Count}");
 
                                     // Used only as an input to AutoDeleteLeftovers.
-                                    bool isProUser = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.ProRegistrationSucceed;
+                                    bool isProUser = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid;
 
                                  
                                     string monitoringAction = this.GetFennoLinSetting("MonitoringAction");

@@ -275,7 +275,7 @@ namespace EvlaNex
             // are stopped, with a suppression reason, if they may be paying users or if
             // auto-update is off.
             var utils = new SubscriptionUtils();
-            if (utils.getRegistrationStatus("", false) != RegistrationResponseTypes.Registered)
+            if (utils.getRegistrationStatus("", false) != RegistrationResponseTypes.RegisteredPaid)
             {
                 // free version
                 if (utils.MayBePaidUser())

@@ -207,7 +207,7 @@ namespace FennoLin.ViewModels
         public void Init()
         {
             CurrentVersion = _appUpdateEngine.CurrentVersion.ToString();
-            IsActivated = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.SUBSCRIBED;
+            IsActivated = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid;
             if (IsActivated)
             {
                 SubsciptionType = " Pro";

@@ -26,7 +26,7 @@ namespace FennoLin.ViewModels
             _updaterService = updaterService;
             _shellViewModel = shellViewModel;
             var subscriptionUtils = new SubscriptionUtils();
-            IsActivated = (subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.SUBSCRIBED);
+            IsActivated = (subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid);
             if (IsActivated)
             {
                 BelvarexText = "DraleRel Pro";

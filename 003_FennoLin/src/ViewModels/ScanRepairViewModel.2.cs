@@ -109,12 +109,12 @@ namespace FennoLin.ViewModels
                 // dismisses the message.
                 MessageBox.Show(doRegMessage, CAPTION, MessageBoxButton.OK, MessageBoxImage.Asterisk);
 
-                // Status is queried separately from doRegistration, and only an Ok response hides
+                // Status is queried separately from doRegistration, and only a RegisteredPaid response hides
                 // the shell's Register button.
                 RegistrationResponseTypes rtype = reg.getRegistrationStatus(activationCode);
 
                 // if key is acceptable we hide Register Now  button
-                if (RegistrationResponseTypes.eRegResponse_Ok == rtype)
+                if (RegistrationResponseTypes.RegisteredPaid == rtype)
                 {
                     IShellViewModel shellWindow = ServiceLocator.Current.GetInstance<IContainer>().Resolve<IShellViewModel>();
 

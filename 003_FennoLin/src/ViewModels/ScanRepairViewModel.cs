@@ -438,9 +438,9 @@ namespace FennoLin.ViewModels
             ExecuteAppsOptionCheckedCommand();
             StartupTiming.Mark("scan screen: scan options set");
             var subscriptionService = new SubscriptionUtils();
-            // Activated only when the registration check returns RESPONSE_OK; any other response
+            // Activated only when the registration check returns RegisteredPaid; any other response
             // leaves IsActivated false.
-            IsActivated = subscriptionService.getRegistrationStatus("", false) == RegistrationResponseTypes.RESPONSE_OK;
+            IsActivated = subscriptionService.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid;
             StartupTiming.Mark("scan screen: license checked");
 
 

@@ -292,7 +292,7 @@ namespace FennoLin.ViewModels
 
             // Registration is checked only once here. The result gates the scheduler save command
             // through CanSaveScheduler.
-            if (sub.getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.Valid)
+            if (sub.getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.RegisteredPaid)
                 IsActivated = true;
             else
                 IsActivated = false;
@@ -2117,7 +2117,7 @@ namespace FennoLin.ViewModels
         /// <summary>
         /// Reads the code from notification. A non-empty code is sent to doRegistration, the
         /// reminders are brought in line with the new status, and the result text is shown. If the
-        /// status is then Valid, the shell hides its register button. The activation window is
+        /// status is then RegisteredPaid, the shell hides its register button. The activation window is
         /// closed in both cases.
         /// </summary>
         private void ExecuteRegisterProduct()
@@ -2138,7 +2138,7 @@ namespace FennoLin.ViewModels
 
                 // Registration is checked again with the entered code before the shell's register
                 // button is hidden.
-                if (sub.getRegistrationStatus(code, false) == RegistrationResponseTypes.Valid)
+                if (sub.getRegistrationStatus(code, false) == RegistrationResponseTypes.RegisteredPaid)
                 {
                     IContainer container = ServiceLocator.Current.GetInstance<IContainer>();
                     IShellViewModel shell = container.Resolve<IShellViewModel>();
@@ -2214,7 +2214,7 @@ namespace FennoLin.ViewModels
             SubscriptionUtils sub = new SubscriptionUtils();
 
             // The paid settings are written only while the registration is valid.
-            if (sub.getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.Valid)
+            if (sub.getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.RegisteredPaid)
             {
                 _logger.Trace("[Settings] Saving settings+++");
                 await SaveSettings();
@@ -2296,7 +2296,7 @@ namespace FennoLin.ViewModels
             SubscriptionUtils sub = new SubscriptionUtils();
 
             // When unregistered nothing happens, and no message is shown either.
-            if (sub.getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.Valid)
+            if (sub.getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.RegisteredPaid)
             {
                 _logger.Trace("[Settings] Saving settings+++");
                 // The parameter is passed on. SaveSchedulerSettings clears the dirty flag only
@@ -2826,7 +2826,7 @@ namespace FennoLin.ViewModels
                 // For unregistered users, the auto-update reminder stays on while either
                 // auto-update or update notifications is on. It is turned off only when both are
                 // off.
-                if (sub.getRegistrationStatus(String.Empty, false) != RegistrationResponseTypes.Valid)
+                if (sub.getRegistrationStatus(String.Empty, false) != RegistrationResponseTypes.RegisteredPaid)
                 {
                     if(!EnableAutoUpdate && !EnableUpdateNotifications)
                         _reminderService.DisableAutoUpdate();
@@ -3036,7 +3036,7 @@ namespace FennoLin.ViewModels
                 var mode = RegistryUtils.GetFennoLinRegistryKeyValue<string>(SETTING_SCHEDULE_MODE);
                 // A mode already recorded as "auto" or "custom" counts as paid without checking
                 // the registration. Otherwise a valid registration is required.
-                bool paidPro = (mode == "auto" || mode == "custom") || new Services.SubscriptionUtils().getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.Valid;
+                bool paidPro = (mode == "auto" || mode == "custom") || new Services.SubscriptionUtils().getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.RegisteredPaid;
                 // The mere presence of an EnableScheduling registry value counts as an existing
                 // schedule, whatever that value is.
                 bool hasSchedule = RegistryUtils.GetFennoLinRegistryKeyValue<object>("EnableScheduling") != null;
@@ -3136,7 +3136,7 @@ namespace FennoLin.ViewModels
         /// </summary>
         private static bool IsActivatedNow()
         {
-            try { return new Services.SubscriptionUtils().getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.Valid; }
+            try { return new Services.SubscriptionUtils().getRegistrationStatus(String.Empty, false) == RegistrationResponseTypes.RegisteredPaid; }
             catch (Exception) { return false; }
         }
 

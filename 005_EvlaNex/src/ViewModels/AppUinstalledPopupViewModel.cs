@@ -102,7 +102,7 @@ namespace EvlaNex.ViewModels
 
             var subscriptionUtils = new SubscriptionUtils();
             // IsActive is true only for a registered license.
-            IsActive = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.Registered;
+            IsActive = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid;
 
             CompleteCommand = new DelegateCommand(Complete);
             ToggleShowDetails = new DelegateCommand(ShowHideDetails);

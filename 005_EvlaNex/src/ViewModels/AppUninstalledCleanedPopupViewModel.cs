@@ -46,11 +46,11 @@ namespace EvlaNex.ViewModels
                 eventAggregator.GetEvent<CloseWindowInstantlyEvent>().Publish();
             });
 
-            // IsActive is true only when the status check returns SUBSCRIPTION_STILL_ACTIVE. Every
+            // IsActive is true only when the status check returns RegisteredPaid. Every
             // other response type leaves it false.
             SubscriptionUtils su = new SubscriptionUtils();
             IsActive = su.getRegistrationStatus("", false)
-                == RegistrationResponseTypes.SUBSCRIPTION_STILL_ACTIVE;
+                == RegistrationResponseTypes.RegisteredPaid;
         }
         
         public int LeftoverCount

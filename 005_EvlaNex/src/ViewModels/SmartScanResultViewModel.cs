@@ -101,7 +101,7 @@ namespace EvlaNex.ViewModels
             // Adware
             var fileSpywares = new List<FileSpyware>();
             var regStatus = new SubscriptionUtils().getRegistrationStatus("", false);
-            if (regStatus == RegistrationResponseTypes.Paid)
+            if (regStatus == RegistrationResponseTypes.RegisteredPaid)
             {
                 var scannerFactory = container.Resolve<IFileSpywareScannerFactory>();
 

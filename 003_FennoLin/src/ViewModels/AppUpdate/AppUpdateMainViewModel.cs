@@ -361,14 +361,14 @@ namespace FennoLin.ViewModels.AppUpdate
         }
 
         /// <summary>
-        /// Downloads only when the registration status is UPDATED or forceFree is true. Otherwise
+        /// Downloads only when the registration status is RegisteredPaid or forceFree is true. Otherwise
         /// it opens the upgrade page in a browser, and any exception from starting the browser is
         /// ignored.
         /// </summary>
         private void ExecuteUpdate(bool? forceFree)
         {
             SubscriptionUtils subscriptionUtils = new SubscriptionUtils();
-            if (subscriptionUtils.getRegistrationStatus() == RegistrationResponseTypes.UPDATED || forceFree is true)
+            if (subscriptionUtils.getRegistrationStatus() == RegistrationResponseTypes.RegisteredPaid || forceFree is true)
             {
                 (StateInfo.State as AppUpdateAvailableState).Download();
             }
@@ -395,7 +395,7 @@ namespace FennoLin.ViewModels.AppUpdate
         public void InstallUpdate()
         {
             SubscriptionUtils subscriptionUtils = new SubscriptionUtils();
-            if (subscriptionUtils.getRegistrationStatus() == RegistrationResponseTypes.UPDATED)
+            if (subscriptionUtils.getRegistrationStatus() == RegistrationResponseTypes.RegisteredPaid)
             {
                 (StateInfo.State as AppUpdateAvailableState)?.Download();
             }

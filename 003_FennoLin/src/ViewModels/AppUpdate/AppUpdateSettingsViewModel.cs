@@ -4,7 +4,7 @@
  * registered it raises an activation prompt that offers buying a key or entering an activation
  * code. Registering from that prompt calls the subscription utilities, refreshes reminders, hides
  * the shell's register button on success, and closes the prompt window. Settings are written
- * through IApplicationSettings only once registration reports UPDATED.
+ * through IApplicationSettings only once registration reports RegisteredPaid.
  */
 using System;
 using System.Linq;
@@ -116,7 +116,7 @@ namespace FennoLin.ViewModels.AppUpdate
 
             _logger.Trace($"[Settings] Saving settings...");
             var controller = new SubscriptionUtils();
-            if (controller.getRegistrationStatus() != RegistrationResponseTypes.UPDATED)
+            if (controller.getRegistrationStatus() != RegistrationResponseTypes.RegisteredPaid)
             {
                 // The notification is kept in _notification so that RegisterProduct can later read
                 // the code the user typed into the prompt.
@@ -136,7 +136,7 @@ namespace FennoLin.ViewModels.AppUpdate
             // The status is read again rather than reusing the first answer. A registration
             // completed through the prompt by this point lets the save go ahead; otherwise only a
             // trace is written.
-            if (controller.getRegistrationStatus() == RegistrationResponseTypes.UPDATED)
+            if (controller.getRegistrationStatus() == RegistrationResponseTypes.RegisteredPaid)
             {
                 _logger.Trace($"[Settings] Saving settings+++");
                 try
@@ -176,7 +176,7 @@ namespace FennoLin.ViewModels.AppUpdate
         /// <summary>
         /// Does nothing unless a non-empty code was entered. The message returned by doRegistration
         /// is shown whatever the outcome. The register button is hidden only when the status for
-        /// that code is UPDATED, and the prompt window is closed in either case.
+        /// that code is RegisteredPaid, and the prompt window is closed in either case.
         /// </summary>
         private void RegisterProduct()
         {
@@ -188,7 +188,7 @@ namespace FennoLin.ViewModels.AppUpdate
                 string retmsg = subscriptionUtils.doRegistration(authCode);
                 _reminderService.UpdateRemindersByProductRegistrationStatus();
                 _userInteractionService.ShowAlertAsync(retmsg, "Registration");
-                if (subscriptionUtils.getRegistrationStatus(authCode) == RegistrationResponseTypes.UPDATED)
+                if (subscriptionUtils.getRegistrationStatus(authCode) == RegistrationResponseTypes.RegisteredPaid)
                 {
                     // The shell view model is resolved from the Autofac container, which is
                     // obtained through the service locator.

@@ -150,8 +150,8 @@ namespace FennoLin.ViewModels.DriveShredder
             _softwareUpdaterService = softwareUpdaterService;
 
             SubscriptionUtils subscriptionUtils = new SubscriptionUtils();
-            // Only an ACTIVATED response skips the pre-shred scan in ExecuteStartShreddingCommand.
-            IsActivated = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.ACTIVATED;
+            // Only a RegisteredPaid response skips the pre-shred scan in ExecuteStartShreddingCommand.
+            IsActivated = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid;
         }
 
         #region Properties

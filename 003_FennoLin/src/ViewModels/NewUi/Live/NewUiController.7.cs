@@ -488,7 +488,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 var su = new Services.SubscriptionUtils();
                 var ol = su.DoOnlineCheck();
                 su.ApplyBackgroundOnlineCheckResult(ol);
-                bool pro = su.getRegistrationStatus("", false) == Services.Definitions.RegistrationResponseTypes.AllFine;
+                bool pro = su.getRegistrationStatus("", false) == Services.Definitions.RegistrationResponseTypes.RegisteredPaid;
                 Log($"[Subscription] license re-checked after My Account: {ol} -> {(pro ? "Pro" : "Free")}");
                 // Shell and card changes go through Run, not the worker thread.
                 Run(() =>
@@ -721,7 +721,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 return Services.Utils.ThisPcRemoval.Run(
                     () => su.ReleaseThisPc(out _),
                     () => su.RemoveSubscriptionInfromation(false),   // Free downgrade
-                    () => su.getRegistrationStatus("", false) == Services.Definitions.RegistrationResponseTypes.AllFine,
+                    () => su.getRegistrationStatus("", false) == Services.Definitions.RegistrationResponseTypes.RegisteredPaid,
                     m => Log(m));
             }
             finally { busy = su.LastReleaseServerBusy; }  // read inside the same task: the flag lives on the instance just used

@@ -42,10 +42,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                 bool? valid = null;
                 try
                 {
-                    // Any response other than Success counts as not valid. Only a thrown exception
+                    // Any response other than RegisteredPaid counts as not valid. Only a thrown exception
                     // leaves valid null, which means unknown.
                     valid = new SubscriptionUtils().getRegistrationStatus("", online)
-                            == Services.Definitions.RegistrationResponseTypes.Success;
+                            == Services.Definitions.RegistrationResponseTypes.RegisteredPaid;
                 }
                 catch (Exception e)
                 {
@@ -429,9 +429,9 @@ namespace FennoLin.ViewModels.NewUi.Live
         private void ShowCodeResult(OptionsViewModel vm, string result)
         {
             // Success is decided by asking the registration status again, not by the result text.
-            // Only a status other than Success falls through to the error mapping.
+            // Only a status other than RegisteredPaid falls through to the error mapping.
             var licensed = false;
-            try { licensed = new SubscriptionUtils().getRegistrationStatus("") == Services.Definitions.RegistrationResponseTypes.Success; }
+            try { licensed = new SubscriptionUtils().getRegistrationStatus("") == Services.Definitions.RegistrationResponseTypes.RegisteredPaid; }
             catch (Exception) { }
             if (licensed)
             {
@@ -594,11 +594,11 @@ namespace FennoLin.ViewModels.NewUi.Live
         private static void RememberAccount(string email, string pin, string code)
         {
             // Compares license ids from ProDefaults.LicenseId, not raw codes. A status other than
-            // Success, or a different license, saves nothing, and failures are only logged.
+            // RegisteredPaid, or a different license, saves nothing, and failures are only logged.
             try
             {
                 var s = new Services.SubscriptionUtils();
-                if (s.getRegistrationStatus("") != Services.Definitions.RegistrationResponseTypes.Success) return;
+                if (s.getRegistrationStatus("") != Services.Definitions.RegistrationResponseTypes.RegisteredPaid) return;
                 if (Services.Settings.ProDefaults.LicenseId(s.getActivationCode())
                     != Services.Settings.ProDefaults.LicenseId(code)) return;
                 ProAccountStore.Save(email, pin, code);
@@ -754,7 +754,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         private void AfterActivationTry()
         {
             var licensed = false;
-            try { licensed = new SubscriptionUtils().getRegistrationStatus("") == Services.Definitions.RegistrationResponseTypes.Success; }
+            try { licensed = new SubscriptionUtils().getRegistrationStatus("") == Services.Definitions.RegistrationResponseTypes.RegisteredPaid; }
             catch (Exception) { }
             if (!licensed) { _proNowPending = false; return; }
             StopPaymentWatch("Pro");

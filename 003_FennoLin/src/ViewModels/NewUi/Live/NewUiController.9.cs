@@ -56,7 +56,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 try
                 {
                     string applied = Services.Utils.RegistryUtils.GetFennoLinRegistryKeyValue<string>("ProDefaultsApplied");
-                    bool alreadyPro = new Services.SubscriptionUtils().getRegistrationStatus("", false) == Services.Definitions.RegistrationResponseTypes.Activated;
+                    bool alreadyPro = new Services.SubscriptionUtils().getRegistrationStatus("", false) == Services.Definitions.RegistrationResponseTypes.RegisteredPaid;
                     // MarkExistingInstall decides from the stored marker and the current status
                     // whether to mark. When it returns false, nothing is written.
                     if (!Services.Settings.ProDefaults.MarkExistingInstall(applied, alreadyPro)) return;
@@ -416,12 +416,12 @@ namespace FennoLin.ViewModels.NewUi.Live
                 Run(() =>
                 {
                     Log("[pro ended] activate again: " + result, null);
-                    if (result == Services.Definitions.RegistrationResponseTypes.Activated)
+                    if (result == Services.Definitions.RegistrationResponseTypes.RegisteredPaid)
                     {
                         SetActivated(true);
                         return;
                     }
-                    // Any result other than Activated opens the subscription options. The busy
+                    // Any result other than RegisteredPaid opens the subscription options. The busy
                     // message is added only when the server answered busy.
                     Go("options:subscription", true, false);
                     if (busy) Tell(Services.Utils.ServerBusy.Message(false));

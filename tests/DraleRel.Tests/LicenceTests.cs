@@ -1,0 +1,98 @@
+using System;
+using Microsoft.Win32;
+using Services;
+using Services.Definitions;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    /* The licence check with the registration server out of reach: every run is a Free copy. */
+    [Collection("ProductRegistry")]
+    public class LicenceTests : IDisposable
+    {
+        static readonly string[] Values = { SubscriptionUtils.ActivationCodeValue, SubscriptionUtils.SerialExpiryDateValue, SubscriptionUtils.SeatsFullSinceValue, SubscriptionUtils.LicenseCheckFailingSinceValue };
+        readonly object[] _saved = new object[Values.Length];
+
+        public LicenceTests()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+                for (int i = 0; i < Values.Length; i++) { _saved[i] = key.GetValue(Values[i]); key.DeleteValue(Values[i], false); }
+            new SubscriptionUtils().RemoveSubscriptionInfromation(false);
+        }
+
+        public void Dispose()
+        {
+            new SubscriptionUtils().RemoveSubscriptionInfromation(false);
+            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+                for (int i = 0; i < Values.Length; i++) if (_saved[i] != null) key.SetValue(Values[i], _saved[i]);
+        }
+
+        static void Store(string name, string value)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+                key.SetValue(name, value);
+        }
+
+        [Fact]
+        public void UnreachableServerLeavesStoredCodeUnlicensed()
+        {
+            var su = new SubscriptionUtils();
+            Assert.Equal(RegistrationResponseTypes.NotRegistered, su.getRegistrationStatus("", false));
+
+            Store(SubscriptionUtils.ActivationCodeValue, "ABCD-EFGH-JKLM-NPQR");
+            Store(SubscriptionUtils.SerialExpiryDateValue, DateTime.Now.AddYears(1).Ticks.ToString());
+            Assert.Equal(RegistrationResponseTypes.RegisteredServerError, su.getRegistrationStatus("", true));
+            Assert.Equal(RegistrationResponseTypes.RegisteredServerError, new SubscriptionUtils().getRegistrationStatus("", false));
+            Assert.NotEqual(RegistrationResponseTypes.RegisteredPaid, su.ReactivateThisPc());
+            Assert.True(su.MayBePaidUser());
+        }
+
+        [Fact]
+        public void RegistrationWithoutServerStoresNoCode()
+        {
+            var su = new SubscriptionUtils();
+            string message = su.doRegistration("ABCD-EFGH-JKLM-NPQR");
+
+            Assert.Contains("could not be reached", message);
+            Assert.Null(su.getActivationCode());
+            Assert.Equal(RegistrationResponseTypes.NotRegistered, su.getRegistrationStatus("", false));
+            Assert.Throws<InvalidOperationException>(() => su.ReleaseThisPc(out _));
+        }
+
+        [Fact]
+        public void FailingChecksAreMarkedAndCountAsLongAfterTwoWeeks()
+        {
+            var su = new SubscriptionUtils();
+            Store(SubscriptionUtils.ActivationCodeValue, "ABCD-EFGH-JKLM-NPQR");
+            su.getRegistrationStatus();
+            Assert.False(su.LicenseCheckFailingLong());
+
+            Store(SubscriptionUtils.LicenseCheckFailingSinceValue, DateTime.UtcNow.AddDays(-SubscriptionUtils.FailingLongDays - 1).Ticks.ToString());
+            su.getRegistrationStatus();
+            Assert.True(su.LicenseCheckFailingLong());
+
+            su.RemoveSubscriptionInfromation(false);
+            Assert.False(su.LicenseCheckFailingLong());
+            Assert.False(su.MayBePaidUser());
+        }
+
+        [Fact]
+        public void StoredDatesGiveDaysLeftSeatsAndSaleSuppression()
+        {
+            var su = new SubscriptionUtils();
+            Store(SubscriptionUtils.SerialExpiryDateValue, DateTime.Today.AddDays(10).Ticks.ToString());
+            Assert.Equal(10, su.GetSerialExpirationDaysLeftOffiline());
+            Assert.False(su.SuppressSaleOffers());
+            Assert.Null(su.GetSeatsFullSince());
+
+            Store(SubscriptionUtils.ActivationCodeValue, "ABCD-EFGH-JKLM-NPQR");
+            Store(SubscriptionUtils.SerialExpiryDateValue, DateTime.Today.AddDays(-1).Ticks.ToString());
+            Assert.Equal(0, su.GetSerialExpirationDaysLeftOffiline());
+            Assert.True(su.SuppressSaleOffers());
+
+            var since = new DateTime(2026, 3, 1, 8, 0, 0);
+            Store(SubscriptionUtils.SeatsFullSinceValue, since.Ticks.ToString());
+            Assert.Equal(since, su.GetSeatsFullSince());
+        }
+    }
+}
