@@ -221,5 +221,83 @@ namespace DraleRel.Tests
             Assert.False(ProEnded.MayInterruptNow(false, false, true, false));
             Assert.True(ProEnded.MayInterruptNow(false, false, false, false));
         }
+
+        // ---- activity history
+
+        [Fact]
+        public void HistoryGathersCleanLinesUnderTheirCleanAndTotalsByMonth()
+        {
+            var oldPath = ActivityLog.FilePath;
+            try
+            {
+                ActivityLog.FilePath = Path.Combine(TestData.NewFolder(), "activity.log");
+                var lastYear = DateTime.UtcNow.AddYears(-1);
+                ActivityLog.Append(new ActivityLog.Entry { WhenUtc = lastYear, Kind = "blocked", Count = 2, Items = new List<string> { "bad.exe" } });
+                ActivityLog.Add("scan", 1, 0, "Manual");
+                // a clean logs its totals first, then its own entry, then one line per category
+                ActivityLog.Add("spyware-removed", 1, 0L, new List<Services.Reputation.DetectionRef> { new Services.Reputation.DetectionRef { Name = "Stealer", Path = @"C:\x\steal.exe" } });
+                ActivityLog.Add("cleaned", 1, 3L * 1024 * 1024);
+                ActivityLog.Add("clean-run", 1, 0, "run-7");
+                ActivityLog.Add("cat:Junk Files", 12, 3L * 1024 * 1024);
+                ActivityLog.Add("cat:Tracking Cookies", 0);
+                File.AppendAllText(ActivityLog.FilePath, "not json" + Environment.NewLine);
+
+                var data = HistoryBuilder.Build(HistoryBuilder.ReadAll(null));
+                Assert.Equal(new[] { "clean", "scan", "protection" }, data.Events.Select(e => e.Kind).ToArray());
+                var clean = data.Events[0];
+                Assert.Equal("run-7", clean.RunId);
+                Assert.Equal("3 MB", clean.Size);
+                Assert.Equal(new[] { "Junk Files" }, clean.Categories.Select(c => c.Label).ToArray());
+                Assert.Equal("Stealer", clean.Detections.Single().Name);
+                Assert.True(HistoryBuilder.Expands(clean));
+                Assert.False(HistoryBuilder.Expands(data.Events[1]));
+
+                var now = DateTime.Now;
+                Assert.Equal(new long[] { 1, 3L * 1024 * 1024, 0, 0 }, HistoryBuilder.Tiles(data.Counts, now, false));
+                Assert.Equal(2, HistoryBuilder.Tiles(data.Counts, now, true)[2]);
+                var totals = HistoryBuilder.Totals(data.Counts, now);
+                var blocked = totals.Single(t => t.Label == "Programs blocked");
+                Assert.Equal(0, blocked.Month);
+                Assert.Equal(2, blocked.AllTime);
+                Assert.True(totals.Single(t => t.Label == "Junk cleaned").IsBytes);
+                Assert.DoesNotContain(totals, t => t.Label == "Tracking Cookies");
+
+                Assert.Single(HistoryBuilder.Filter(data.Events, "JUNK", "all"));
+                Assert.Single(HistoryBuilder.Filter(data.Events, "bad.exe", "protection"));
+                Assert.Empty(HistoryBuilder.Filter(data.Events, "bad.exe", "scan"));
+                Assert.Contains("3 MB cleaned", ActivityLog.MonthLine());
+            }
+            finally { ActivityLog.FilePath = oldPath; }
+        }
+
+        [Fact]
+        public void ReviewIsAskedAfterThreeCleansOverAWeekAndOnlyOnce()
+        {
+            var oldPath = ActivityLog.FilePath;
+            var oldKey = ActivityLog.FlagsKey;
+            var testKey = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                ActivityLog.FilePath = Path.Combine(TestData.NewFolder(), "activity.log");
+                ActivityLog.FlagsKey = testKey;
+                ActivityLog.Append(new ActivityLog.Entry { WhenUtc = DateTime.UtcNow.AddDays(-8), Kind = "clean-run", Count = 1 });
+                ActivityLog.Add("clean-run", 1);
+                Assert.False(ActivityLog.ShouldAskForReview());
+                ActivityLog.Add("clean-run", 1);
+                Assert.True(ActivityLog.ShouldAskForReview());
+                ActivityLog.MarkReviewDone();
+                Assert.False(ActivityLog.ShouldAskForReview());
+
+                Assert.False(ActivityLog.CarlsNoteDone());
+                ActivityLog.MarkCarlsNoteDone();
+                Assert.True(ActivityLog.CarlsNoteDone());
+            }
+            finally
+            {
+                ActivityLog.FilePath = oldPath;
+                ActivityLog.FlagsKey = oldKey;
+                Registry.CurrentUser.DeleteSubKeyTree(testKey, false);
+            }
+        }
     }
 }
