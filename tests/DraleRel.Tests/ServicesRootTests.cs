@@ -4,7 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Services;
+using System.Data.SQLite;
+using Microsoft.Win32;
 using Services.Cleaning;
+using Services.Definitions;
 using Services.Rescue;
 using Xunit;
 
@@ -186,6 +189,82 @@ namespace DraleRel.Tests
             Assert.Equal("Chrome", CleanTally.BrowserOf("Google Chrome Cookies"));
             Assert.Equal("Firefox", CleanTally.BrowserOf("firefox cache"));
             Assert.Equal("Editor temp files", CleanTally.BrowserOf("Editor temp files"));
+        }
+
+        [Fact]
+        public void ScanStatisticsAreSavedFromTheLiveCountersAndReadBack()
+        {
+            var key = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                var stats = new UsageStatisticsUtils(null, key);
+                Assert.Null(stats.getLastScanTime());
+                Assert.Equal(0, stats.GetTrackingCookiesErrors());
+
+                stats.live_FileSpyware = 3;
+                stats.live_TrackingCookies = 41;
+                stats.live_RegistryErrors = 17;
+                stats.live_WindowsBloatWareFileSize = 5UL << 30;
+                Assert.Equal(41, stats.getLiveTrackingCookiesErrors());
+                stats.saveLiveDetectedErrors();
+                stats.resetLiveCounters();
+                Assert.Equal(0, stats.getLiveTrackingCookiesErrors());
+
+                var read = new UsageStatisticsUtils(null, key);
+                Assert.Equal(3, read.GetErrorItemCounter(ErrorTypes.ThreatsFound));
+                Assert.Equal(41, read.GetTrackingCookiesErrors());
+                Assert.Equal(17, read.GetRegistryErrors());
+                Assert.Equal(5UL << 30, read.GetWindowsBloatWareFileSizeScanned());
+                Assert.True((DateTime.Now - read.getLastScanTime().Value).TotalMinutes < 1);
+                // Nothing cleaned was recorded yet.
+                Assert.Equal(0, read.GetRegistryErrorsCleaned());
+                Assert.Equal(0UL, read.GetWindowsBloatWareFileSizeRepaired());
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(key, false); }
+        }
+
+        static string CookieDb(string dir)
+        {
+            var db = Path.Combine(dir, "Cookies");
+            using (var c = new SQLiteConnection("Data Source=" + db + ";Version=3;"))
+            {
+                c.Open();
+                using (var cmd = new SQLiteCommand("CREATE TABLE cookies (host_key TEXT); INSERT INTO cookies VALUES ('.tracker.example');", c)) cmd.ExecuteNonQuery();
+            }
+            return db;
+        }
+
+        static long Rows(SQLiteConnection c)
+        {
+            using (c) using (var cmd = new SQLiteCommand("SELECT count(*) FROM cookies;", c)) return (long)cmd.ExecuteScalar();
+        }
+
+        [Fact]
+        public void BrowserDatabaseHeldLockedIsReadFromAScanCopyAndTheHolderIsRecorded()
+        {
+            var dir = TestData.NewFolder();
+            SQLiteUtils.ScanCopyFolder = Path.Combine(dir, "copies");
+            var db = CookieDb(dir);
+            var item = "Testbrowser cookies " + Guid.NewGuid();
+
+            Assert.Equal(1, Rows(SQLiteUtils.OpenForScan(db, item, "testbrowser")));
+            Assert.False(SQLiteUtils.InUseBy.ContainsKey(item));
+
+            using (var holder = new SQLiteConnection("Data Source=" + db + ";Version=3;"))
+            {
+                holder.Open();
+                using (var cmd = new SQLiteCommand("BEGIN EXCLUSIVE; INSERT INTO cookies VALUES ('.ads.example');", holder)) cmd.ExecuteNonQuery();
+                SQLiteUtils.Unattended = () => true;
+                try { Assert.Equal(1, Rows(SQLiteUtils.OpenForScan(db, item, "testbrowser"))); }
+                finally { SQLiteUtils.Unattended = () => false; }
+            }
+            Assert.Equal("testbrowser", SQLiteUtils.InUseBy[item]);
+            Assert.True(SQLiteUtils.OpenUnattended.ContainsKey(item));
+            Assert.NotEmpty(Directory.GetFiles(SQLiteUtils.ScanCopyFolder));
+
+            SQLiteUtils.ClearScanCopies();
+            Assert.Empty(Directory.GetFiles(SQLiteUtils.ScanCopyFolder));
+            Assert.Null(SQLiteUtils.OpenForScan(Path.Combine(dir, "missing"), item, "testbrowser"));
         }
     }
 }
