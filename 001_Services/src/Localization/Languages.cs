@@ -9,7 +9,7 @@ namespace Services.Localization
 {
     public static class Languages
     {
-        public static readonly LanguageInfo English = new LanguageInfo("en", "English");
+        public static readonly LanguageInfo English = new LanguageInfo("en", "English", "Segoe UI");
 
         public static List<LanguageInfo> PickerList { get; } = new List<LanguageInfo> { English };
 
