@@ -6,6 +6,7 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Services.Definitions;
+using Services.Localization;
 using Services.Reputation;
 using System;
 using System.Collections;
@@ -102,11 +103,11 @@ namespace Services.Utils
             long bytes = month.Where(e => e.Kind == "cleaned").Sum(e => e.Bytes);
             long blocked = month.Where(e => e.Kind == "blocked").Sum(e => e.Count);
             long removed = month.Where(e => e.Kind == "spyware-removed").Sum(e => e.Count);
-            if (scans > 0) parts.Add(scans + (scans == 1 ? " scan" : " scans"));
-            if (bytes > 0) parts.Add(HistoryBuilder.Bytes(bytes) + " cleaned");
-            if (removed > 0) parts.Add(removed + (removed == 1 ? " threat removed" : " threats removed"));
-            if (blocked > 0) parts.Add(blocked + " blocked");
-            return parts.Count == 0 ? null : "This month: " + string.Join(", ", parts);
+            if (scans > 0) parts.Add(Loc.P("Home.ProSummary.Scans", scans));
+            if (bytes > 0) parts.Add(Loc.F("Home.ProSummary.Cleaned", HistoryBuilder.Bytes(bytes)));
+            if (removed > 0) parts.Add(Loc.P("Home.ProSummary.Removed", removed));
+            if (blocked > 0) parts.Add(Loc.F("Home.ProSummary.Blocked", Loc.N(blocked)));
+            return parts.Count == 0 ? null : Loc.F("Home.ProSummary.Month", string.Join(", ", parts));
         }
 
         public static bool CarlsNoteDone() => ReadFlag(CarlsNoteValue);

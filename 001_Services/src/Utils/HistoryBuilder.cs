@@ -3,9 +3,9 @@
  * the four tiles (scans, junk cleaned, blocked, allowed), and the timeline, in which the category
  * lines and detections of one clean are gathered under that clean's entry.
  */
+using Services.Localization;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Services.Utils
@@ -17,12 +17,12 @@ namespace Services.Utils
 
         private static readonly string[][] TotalKinds =
         {
-            new[] { "scan", "Scans" },
-            new[] { "cleaned", "Junk cleaned" },
-            new[] { "spyware-removed", "Threats removed" },
-            new[] { "blocked", "Programs blocked" },
-            new[] { "allowed", "Programs allowed" },
-            new[] { "spam-removed", "Notification spam removed" },
+            new[] { "scan", "Options.History.Total.Scans" },
+            new[] { "cleaned", "Options.History.Total.Cleaned" },
+            new[] { "spyware-removed", "Options.History.Total.SpywareRemoved" },
+            new[] { "blocked", "Options.History.Total.Blocked" },
+            new[] { "allowed", "Options.History.Total.Allowed" },
+            new[] { "spam-removed", "Options.History.Total.SpamRemoved" },
         };
 
         /// <summary>The log's entries; path null reads the app's own log.</summary>
@@ -39,7 +39,7 @@ namespace Services.Utils
 
             var events = new List<HistoryEvent>();
             var cleans = all.Where(e => e.Kind == "clean-run")
-                .Select(e => new HistoryEvent { Kind = "clean", WhenUtc = e.WhenUtc, Title = "Clean", RunId = e.Detail }).ToList();
+                .Select(e => new HistoryEvent { Kind = "clean", WhenUtc = e.WhenUtc, Title = Loc.T("Options.History.Event.Clean"), RunId = e.Detail }).ToList();
             events.AddRange(cleans);
             foreach (var e in all)
             {
@@ -48,13 +48,13 @@ namespace Services.Utils
                     case "clean-run":
                         break;
                     case "scan":
-                        events.Add(new HistoryEvent { Kind = "scan", WhenUtc = e.WhenUtc, ScanType = e.Detail ?? "Manual", Title = "Scan",
-                            Summary = e.Count == 1 ? "1 scan" : e.Count + " scans" });
+                        events.Add(new HistoryEvent { Kind = "scan", WhenUtc = e.WhenUtc, ScanType = e.Detail ?? "Manual", Title = Loc.T("Options.History.Event.Scan"),
+                            Summary = Loc.P("Options.History.Event.Scans", e.Count) });
                         break;
                     case "blocked":
                     case "allowed":
                         events.Add(new HistoryEvent { Kind = "protection", WhenUtc = e.WhenUtc,
-                            Title = e.Kind == "blocked" ? "Program blocked" : "Program allowed",
+                            Title = Loc.T(e.Kind == "blocked" ? "Options.History.Event.Blocked" : "Options.History.Event.Allowed"),
                             Summary = e.Items != null && e.Items.Count > 0 ? string.Join(", ", e.Items) : null,
                             Detections = e.Detections ?? new List<Reputation.DetectionRef>() });
                         break;
@@ -80,8 +80,7 @@ namespace Services.Utils
             }
             foreach (var c in events.Where(x => x.Kind == "clean"))
             {
-                long items = c.Categories.Sum(x => x.Cleaned);
-                c.Summary = items == 1 ? "1 item cleaned" : items + " items cleaned";
+                c.Summary = Loc.P("Options.History.Event.ItemsCleaned", c.Categories.Sum(x => x.Cleaned));
             }
             data.Events = Timeline(events);
             return data;
@@ -144,7 +143,7 @@ namespace Services.Utils
             {
                 bool bytes = k[0] == "cleaned";
                 var of = counts.Where(c => c.Kind == k[0]).ToList();
-                var row = new HistoryTotalRow { Label = k[1], IsBytes = bytes, AllTime = of.Sum(c => Value(c, bytes)),
+                var row = new HistoryTotalRow { Label = Loc.T(k[1]), IsBytes = bytes, AllTime = of.Sum(c => Value(c, bytes)),
                     Month = of.Where(c => InMonth(c, nowLocal)).Sum(c => Value(c, bytes)) };
                 if (row.AllTime > 0) rows.Add(row);
             }
@@ -159,11 +158,7 @@ namespace Services.Utils
         /// <summary>A byte count in the largest unit that keeps it at 1 or more: 1536 gives "1.5 KB".</summary>
         public static string Bytes(long bytes)
         {
-            string[] units = { "B", "KB", "MB", "GB", "TB" };
-            double v = Math.Max(0, bytes);
-            int u = 0;
-            while (v >= 1024 && u < units.Length - 1) { v /= 1024; u++; }
-            return (u == 0 ? v.ToString("0", CultureInfo.CurrentCulture) : v.ToString("0.#", CultureInfo.CurrentCulture)) + " " + units[u];
+            return Loc.Bytes(bytes);
         }
     }
 }
