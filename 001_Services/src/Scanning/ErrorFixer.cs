@@ -1,0 +1,182 @@
+/*
+ * The repair: for every ticked item of the results, deletes its junk files, removes its registry
+ * entry or moves its spyware file to the quarantine. Registry entries are first exported to a .reg
+ * backup. Files in use are left in place and listed on their item, which is then marked locked.
+ * What was removed goes into the clean history under the history's current scan id.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Services.Antispyware;
+using Services.Interfaces;
+using Services.Models;
+using Services.Reporsitories;
+using Services.Reporsitories.Interfaces;
+using Services.Utils;
+
+namespace Services.Scanning
+{
+    public class ErrorFixer : IErrorFixer
+    {
+        private readonly Publisher<ErrorFixProgressStatus> _status = new Publisher<ErrorFixProgressStatus>();
+        private readonly ILog _logger;
+        private readonly QuarantineService _quarantine;
+        private readonly RegistryRepairUtils _registry;
+
+        public ErrorFixer(ILog logger) : this(logger, QuarantineService.Default)
+        {
+        }
+
+        public ErrorFixer(ILog logger, QuarantineService quarantine)
+        {
+            _logger = logger;
+            _quarantine = quarantine;
+            _registry = new RegistryRepairUtils(logger);
+        }
+
+        public IDisposable Subscribe(IObserver<ErrorFixProgressStatus> observer) => _status.Subscribe(observer);
+
+        public Task<int> ErrorRepairStart(IEnumerable<ErrorModel> errors, ICleanHistroyRepository cleanHistory, CancellationToken cancellationToken)
+        {
+            return Task.Run(() =>
+            {
+                var work = (errors ?? Enumerable.Empty<ErrorModel>())
+                    .SelectMany(e => (e.Items ?? new List<IErrorItem>()).Where(i => i != null && i.ShouldFix).Select(i => new { Model = e, Item = i }))
+                    .ToList();
+                BackUpRegistry(work.Select(w => w.Item).OfType<RegistryErrorItem>().ToList());
+
+                var cleaned = new List<ScanCleanHistoryItem>();
+                uint done = 0;
+                int handled = 0;
+                foreach (var w in work)
+                {
+                    if (cancellationToken.IsCancellationRequested) break;
+                    bool fixedIt = false;
+                    try
+                    {
+                        fixedIt = Fix(w.Item);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger?.Error("[Repair] " + w.Item.Category, ex);
+                    }
+                    if (fixedIt)
+                    {
+                        done++;
+                        cleaned.Add(HistoryItemOf(w.Item, cleanHistory?.ScanId));
+                    }
+                    _status.Publish(new ErrorFixProgressStatus
+                    {
+                        ErrorItem = w.Item,
+                        CurrentlyFixedCategory = w.Model.Category,
+                        FixProgress = 100d * ++handled / work.Count,
+                        FixedItems = done,
+                        ErrorCount = (uint)work.Count
+                    });
+                }
+                if (cleanHistory != null && cleaned.Count > 0)
+                    cleanHistory.InsertCleanItems(cleaned);
+                return (int)done;
+            });
+        }
+
+        private bool Fix(IErrorItem item)
+        {
+            var file = item as FileErrorItem;
+            if (file != null) return DeleteFiles(file);
+            var reg = item as RegistryErrorItem;
+            if (reg != null)
+            {
+                if (string.IsNullOrEmpty(reg.Value)) _registry.DeleteRegistryKey(reg.Key);
+                else _registry.DeleteRegistryValue(reg.Key, reg.Value);
+                return true;
+            }
+            var spy = item as FileSpywareErrorItem;
+            if (spy != null)
+            {
+                if (_quarantine.Quarantine(spy.Path, spy.FileSpyware?.Name)) return true;
+                spy.LockedOnClean = File.Exists(spy.Path);
+                return false;
+            }
+            return false;
+        }
+
+        /// <summary>Deletes the item's files; true when at least one went and none is left in use.</summary>
+        private bool DeleteFiles(FileErrorItem item)
+        {
+            var paths = item.Paths.Count > 0 ? item.Paths : TargetsOf(item);
+            int deleted = 0;
+            foreach (var path in paths)
+            {
+                try
+                {
+                    if (!File.Exists(path)) continue;
+                    File.SetAttributes(path, FileAttributes.Normal);
+                    File.Delete(path);
+                    deleted++;
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    item.LockedFiles.Add(new FileInfo(path));
+                }
+            }
+            if (item.IncludeSubFolders && !string.IsNullOrEmpty(item.FolderName))
+                RemoveEmptyFolders(item.FolderName);
+            item.LockedOnClean = item.LockedFiles.Count > 0;
+            return deleted > 0 && !item.LockedOnClean;
+        }
+
+        /// <summary>The files an item names without a list: one file, or the files of a folder (and below it, when IncludeSubFolders).</summary>
+        private static IEnumerable<string> TargetsOf(FileErrorItem item)
+        {
+            var path = string.IsNullOrEmpty(item.FolderName) ? item.FileName : Path.Combine(item.FolderName, item.FileName ?? "");
+            if (string.IsNullOrEmpty(path)) return new string[0];
+            if (File.Exists(path)) return new[] { path };
+            if (Directory.Exists(path))
+                return Directory.GetFiles(path, "*", item.IncludeSubFolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+            return new string[0];
+        }
+
+        private static void RemoveEmptyFolders(string folder)
+        {
+            try
+            {
+                foreach (var sub in Directory.GetDirectories(folder))
+                {
+                    RemoveEmptyFolders(sub);
+                    if (!Directory.EnumerateFileSystemEntries(sub).Any()) Directory.Delete(sub);
+                }
+            }
+            catch (Exception) { }
+        }
+
+        private void BackUpRegistry(List<RegistryErrorItem> items)
+        {
+            if (items.Count == 0) return;
+            try
+            {
+                var file = Path.Combine(RegistryExport.BackupFolder, "Repair_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".reg");
+                RegistryExport.Export(items.Select(i => new KeyValuePair<string, string>(i.Key, i.Value)), file);
+            }
+            catch (Exception ex)
+            {
+                _logger?.Error("[Repair] registry backup", ex);
+            }
+        }
+
+        /// <summary>The history line of a fixed item, named as the scan history names it.</summary>
+        private static ScanCleanHistoryItem HistoryItemOf(IErrorItem item, string scanId)
+        {
+            var type = item is RegistryErrorItem ? ScanCleanHistoryItemType.Registry
+                : (item.Category ?? "").IndexOf("cookie", StringComparison.OrdinalIgnoreCase) >= 0 ? ScanCleanHistoryItemType.TrackingCookies
+                : ScanCleanHistoryItemType.File;
+            var name = item is RegistryErrorItem ? (item as RegistryErrorItem).Key
+                : item is FileErrorItem ? (item as FileErrorItem).FolderName + " | " + (item as FileErrorItem).FileName
+                : item is FileSpywareErrorItem ? (item as FileSpywareErrorItem).Path : "UNKNOWN";
+            return new ScanCleanHistoryItem { ScanId = scanId, Type = type, Name = name, Category = item.Category, RootCategory = item.RootCategory };
+        }
+    }
+}
