@@ -9,6 +9,15 @@ namespace Services
         public static void ConfigureContainerBuilder(ContainerBuilder builder)
         {
             // Step 03: core
+
+            // Step 07: scan and clean engine
+            builder.Register(c => new Scanning.ScanExclusions());
+            builder.Register(c => new Scanning.ScanningService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IScanningService>().SingleInstance();
+            builder.Register(c => new Scanning.RulesEngine(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRulesEngine>().SingleInstance();
+            builder.Register(c => new Scanning.RegistryScanner(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IRegistryScanner>();
+            builder.Register(c => new Scanning.FileScanner(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IFileScanner>();
+            builder.Register(c => new Scanning.ErrorFixer(c.Resolve<Interfaces.ILog>())).As<Interfaces.IErrorFixer>();
+            builder.Register(c => new Antispyware.FileSpywareScannerFactory(c.Resolve<Interfaces.ILog>())).As<Interfaces.Antispyware.IFileSpywareScannerFactory>().SingleInstance();
         }
     }
 }
