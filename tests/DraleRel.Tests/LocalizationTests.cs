@@ -8,6 +8,8 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
+    /* Shares the product's registry key with the licence tests, so the two never run at once. */
+    [Collection("ProductRegistry")]
     public class LocalizationTests
     {
         [Fact]
