@@ -1,6 +1,8 @@
 /* Registers the Services library's own services in a program's Autofac container. Each program
    calls this after its own registrations. */
 using Autofac;
+using Services.Interfaces;
+using Services.Settings;
 
 namespace Services
 {
@@ -9,6 +11,7 @@ namespace Services
         public static void ConfigureContainerBuilder(ContainerBuilder builder)
         {
             // Step 03: core
+            builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
 
             // Step 07: scan and clean engine
             builder.Register(c => new Scanning.ScanExclusions());

@@ -12,6 +12,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Services.Definitions;
 using Services.Models;
+using Services.Settings;
 
 namespace Services
 {
@@ -208,8 +209,7 @@ namespace Services
         /// <summary>The stored date under the given value name, as DateTime ticks; 0 when none.</summary>
         public long getExpirationDate(string valueName)
         {
-            long ticks;
-            return long.TryParse(ReadValue(valueName), out ticks) ? ticks : 0;
+            return ProductKey.ToLong(ReadValue(valueName), 0);
         }
 
         public int GetSerialExpirationDaysLeftOffiline()
@@ -377,22 +377,10 @@ namespace Services
             return Array.IndexOf(words, word) >= 0;
         }
 
-        private static string ReadValue(string name)
-        {
-            using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY))
-                return key?.GetValue(name)?.ToString();
-        }
+        private static string ReadValue(string name) { return ProductKey.Read(name); }
 
-        private static void WriteValue(string name, string value)
-        {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                key.SetValue(name, value);
-        }
+        private static void WriteValue(string name, string value) { ProductKey.Write(name, value); }
 
-        private static void DeleteValue(string name)
-        {
-            using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY, true))
-                key?.DeleteValue(name, false);
-        }
+        private static void DeleteValue(string name) { ProductKey.Delete(name); }
     }
 }

@@ -1,7 +1,7 @@
 using System;
-using Microsoft.Win32;
 using Services;
 using Services.Definitions;
+using Services.Settings;
 using Xunit;
 
 namespace DraleRel.Tests
@@ -10,28 +10,17 @@ namespace DraleRel.Tests
     [Collection("ProductRegistry")]
     public class LicenceTests : IDisposable
     {
-        static readonly string[] Values = { SubscriptionUtils.ActivationCodeValue, SubscriptionUtils.SerialExpiryDateValue, SubscriptionUtils.SeatsFullSinceValue, SubscriptionUtils.LicenseCheckFailingSinceValue };
-        readonly object[] _saved = new object[Values.Length];
+        readonly ProductKeySnapshot _snapshot = new ProductKeySnapshot(SubscriptionUtils.ActivationCodeValue, SubscriptionUtils.SerialExpiryDateValue, SubscriptionUtils.SeatsFullSinceValue, SubscriptionUtils.LicenseCheckFailingSinceValue);
 
-        public LicenceTests()
-        {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                for (int i = 0; i < Values.Length; i++) { _saved[i] = key.GetValue(Values[i]); key.DeleteValue(Values[i], false); }
-            new SubscriptionUtils().RemoveSubscriptionInfromation(false);
-        }
+        public LicenceTests() { new SubscriptionUtils().RemoveSubscriptionInfromation(false); }
 
         public void Dispose()
         {
             new SubscriptionUtils().RemoveSubscriptionInfromation(false);
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                for (int i = 0; i < Values.Length; i++) if (_saved[i] != null) key.SetValue(Values[i], _saved[i]);
+            _snapshot.Dispose();
         }
 
-        static void Store(string name, string value)
-        {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                key.SetValue(name, value);
-        }
+        static void Store(string name, string value) { ProductKey.Write(name, value); }
 
         [Fact]
         public void UnreachableServerLeavesStoredCodeUnlicensed()

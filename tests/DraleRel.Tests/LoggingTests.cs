@@ -5,6 +5,7 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
+    [Collection("ProductRegistry")]
     public class LoggingTests
     {
         [Fact]
@@ -29,8 +30,12 @@ namespace DraleRel.Tests
             var logger = new LoggerNLog(file, 3, false, true);
             logger.Info("not written");
             logger.Warning("disk {0} almost full");
-            logger.IsLogReportsEnabled = false;
-            logger.Fatal("switched off");
+            using (new ProductKeySnapshot(LoggerNLog.LogReportsValue))
+            {
+                logger.IsLogReportsEnabled = false;
+                logger.Fatal("switched off");
+                Assert.False(new LoggerNLog(file, 0, false, true).IsLogReportsEnabled);
+            }
 
             var text = File.ReadAllText(file);
             Assert.DoesNotContain("not written", text);

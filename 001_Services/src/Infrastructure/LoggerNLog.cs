@@ -9,6 +9,7 @@ using NLog.Config;
 using NLog.Targets;
 using Services.Definitions;
 using Services.Interfaces;
+using Services.Settings;
 
 namespace Services.Infrastructure
 {
@@ -18,7 +19,26 @@ namespace Services.Infrastructure
 
         private Logger _logger;
 
-        public bool IsLogReportsEnabled { get; set; } = true;
+        private bool _isLogReportsEnabled = ReadLogReportsSetting();
+
+        /// <summary>The "log reports" setting of the product; off, the logger writes nothing.</summary>
+        public bool IsLogReportsEnabled
+        {
+            get { return _isLogReportsEnabled; }
+            set
+            {
+                _isLogReportsEnabled = value;
+                ProductKey.Write(LogReportsValue, ProductKey.FromBool(value));
+            }
+        }
+
+        public const string LogReportsValue = "IsLogReportsEnabled";
+
+        private static bool ReadLogReportsSetting()
+        {
+            try { return ProductKey.ToBool(ProductKey.Read(LogReportsValue), true); }
+            catch (Exception) { return true; }
+        }
 
         public LoggerNLog(String fileName = null, int level = 0, bool deleteOnStartup = false, bool useAbsolutePath = false)
         {

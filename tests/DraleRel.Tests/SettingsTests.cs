@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Microsoft.Win32;
+using Services;
+using Services.Definitions;
+using Services.Settings;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    /* Saves the named values of the product's registry key and puts them back afterwards. */
+    sealed class ProductKeySnapshot : IDisposable
+    {
+        readonly Dictionary<string, object> _saved = new Dictionary<string, object>();
+        readonly Dictionary<string, RegistryValueKind> _kinds = new Dictionary<string, RegistryValueKind>();
+
+        public ProductKeySnapshot(params string[] names)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+                foreach (var name in names)
+                {
+                    _saved[name] = key.GetValue(name);
+                    if (_saved[name] != null) _kinds[name] = key.GetValueKind(name);
+                    key.DeleteValue(name, false);
+                }
+        }
+
+        public void Dispose()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+                foreach (var pair in _saved)
+                    if (pair.Value == null) key.DeleteValue(pair.Key, false);
+                    else key.SetValue(pair.Key, pair.Value, _kinds[pair.Key]);
+        }
+    }
+
+    [Collection("ProductRegistry")]
+    public class SettingsTests
+    {
+        [Fact]
+        public void SavedSettingsAreReadBackByANewInstance()
+        {
+            using (new ProductKeySnapshot("EnableScheduling", "AutoScanDaysInterval", "AutoScanStartDate", "SmartScanCleanSize", "MonitoringAction", "FileDeleteOption", "IgnoredKeys", "IsUninsatllAppPopupEnabled"))
+            {
+                var settings = new ApplicationSettings();
+                Assert.True(settings.IsUninsatllAppPopupEnabled);
+                settings.IsScanSchedulingEnabled = true;
+                settings.AutoScanDaysInterval = 14;
+                settings.AutoScanStartDate = new DateTime(2026, 5, 4);
+                settings.SmartScanCleanSize = 1.5;
+                settings.MonitoringAction = MonitoringAction.CleanLeftOvers;
+                settings.FileDeleteOption = ShredType.Overwrite7;
+                settings.IgnoredKeys = new List<string> { @"HKCU\Software\A", @"HKCU\Software\B" };
+                settings.IsUninsatllAppPopupEnabled = false;
+                Assert.Null(ProductKey.Read("EnableScheduling"));
+                Assert.True(settings.Save().Result);
+
+                var again = new ApplicationSettings();
+                Assert.True(again.IsScanSchedulingEnabled);
+                Assert.Equal(14, again.AutoScanDaysInterval);
+                Assert.Equal(new DateTime(2026, 5, 4), again.AutoScanStartDate);
+                Assert.Equal(1.5, again.SmartScanCleanSize);
+                Assert.Equal(MonitoringAction.CleanLeftOvers, again.MonitoringAction);
+                Assert.Equal(ShredType.Overwrite7, again.FileDeleteOption);
+                Assert.Equal(new[] { @"HKCU\Software\A", @"HKCU\Software\B" }, again.IgnoredKeys);
+                // The service reads these flags as "1" / "0" and the leftovers action by name.
+                Assert.Equal("0", ProductKey.Read("IsUninsatllAppPopupEnabled"));
+                Assert.Equal("1", ProductKey.Read("EnableScheduling"));
+                Assert.Equal("CleanLeftOvers", ProductKey.Read("MonitoringAction"));
+            }
+        }
+
+        [Fact]
+        public void UnreadableValuesFallBackToDefaults()
+        {
+            using (new ProductKeySnapshot("AutoScanDaysInterval", "MonitoringAction", "IsAutoRunOnStartup"))
+            {
+                ProductKey.Write("AutoScanDaysInterval", "seven");
+                ProductKey.Write("MonitoringAction", "Explode");
+                ProductKey.Write("IsAutoRunOnStartup", "maybe");
+                var settings = new ApplicationSettings();
+                Assert.Equal(7, settings.AutoScanDaysInterval);
+                Assert.Equal(MonitoringAction.ShowIncompleteUninstallNotification, settings.MonitoringAction);
+                Assert.True(settings.IsAutoRunOnStartup);
+            }
+        }
+
+        [Fact]
+        public void NotifySwitchIsSavedByItsCardId()
+        {
+            using (new ProductKeySnapshot("NotifyProtection", "NotifyWhatsNew", "NotifySubscription", "NotifyOffers", "NotifyProblems"))
+            {
+                Assert.True(NotifySettings.Load().Offers);
+                Assert.True(NotifySettings.Load().Save("Settings_notifyOffers", false));
+                var loaded = NotifySettings.Load();
+                Assert.False(loaded.OffersAlert);
+                Assert.True(loaded.Problems);
+            }
+        }
+
+        [Fact]
+        public void ScheduleModeAndActionRules()
+        {
+            Assert.Equal("custom", ScheduleDefaults.Decide("custom", false, false));
+            Assert.Null(ScheduleDefaults.Decide(null, false, true));
+            Assert.Equal("custom", ScheduleDefaults.Decide(null, true, true));
+            Assert.Equal("auto", ScheduleDefaults.Decide(null, true, false));
+
+            Assert.Equal(2, ScheduleDefaults.IndexForAction(ScheduleDefaults.Notify));
+            Assert.Equal(0, ScheduleDefaults.IndexForAction(9));
+            Assert.Equal(ScheduleDefaults.RemoveAll, ScheduleDefaults.ActionForIndex(-1));
+        }
+
+        [Fact]
+        public void ScheduleTimesAndChoices()
+        {
+            Assert.Equal(0, ScheduleChoices.ToMinutes(12, 0, "AM"));
+            Assert.Equal(13 * 60 + 15, ScheduleChoices.ToMinutes(1, 15, "PM"));
+            Assert.Equal(Tuple.Create(12, 30, "PM"), ScheduleChoices.FromMinutes(12 * 60 + 30));
+
+            var times = ScheduleChoices.TimeChoices(605, CultureInfo.InvariantCulture);
+            Assert.Equal(49, times.Count);
+            Assert.Contains(times, c => c.Value == 605);
+
+            var today = new DateTime(2026, 6, 10);
+            Assert.Equal(today, ScheduleChoices.StartFor(today, today.AddDays(-3)));
+            Assert.Equal(8, ScheduleChoices.StartChoices(today, today.AddDays(20), CultureInfo.InvariantCulture).Count);
+            Assert.Equal(new[] { 1, 2, 3, 5, 7, 14, 30 }, ScheduleChoices.IntervalChoices(5).Select(c => c.Value));
+            Assert.False(ScheduleChoices.RunsAfterStartup(ScheduleChoices.MissedAction(false)));
+            Assert.True(ScheduleChoices.RunsAfterStartup(0));
+        }
+
+        [Fact]
+        public void ProDefaultsApplyOncePerLicence()
+        {
+            string id = ProDefaults.LicenseId("abcd-efgh jklm");
+            Assert.Equal(id, ProDefaults.LicenseId("ABCDEFGHJKLM"));
+            Assert.Null(ProDefaults.LicenseId("  "));
+            Assert.True(ProDefaults.Decide(id, id, null, false, null, true, null).Skip);
+            Assert.True(ProDefaults.Decide(null, null, null, false, null, true, null).Skip);
+
+            var fresh = ProDefaults.Decide(null, id, null, false, null, true, null);
+            Assert.False(fresh.Skip);
+            Assert.Equal("auto", fresh.ScheduleMode);
+            Assert.True(fresh.TurnOnBlocker);
+            Assert.False(fresh.KeepAutoUpdateOff);
+
+            var own = ProDefaults.Decide("other", id, null, true, false, true, "0");
+            Assert.Equal("custom", own.ScheduleMode);
+            Assert.False(own.TurnOnBlocker);
+            Assert.True(own.KeepAutoUpdateOff);
+
+            Assert.True(ProDefaults.MarkExistingInstall(null, true));
+            Assert.False(ProDefaults.MarkExistingInstall(id, true));
+        }
+    }
+}
