@@ -299,5 +299,23 @@ namespace DraleRel.Tests
                 Registry.CurrentUser.DeleteSubKeyTree(testKey, false);
             }
         }
+
+        // ---- held-back background work
+
+        [Fact]
+        public void HeldBackWorkStartsInBackgroundModeAndStopsBeingSupervised()
+        {
+            // Under Mono the Windows checks are missing; a failing check lets the work start.
+            var ran = new System.Threading.ManualResetEventSlim();
+            bool timedOut = false;
+            BackgroundWork.RunWhenAllowed(() => ran.Set(), () => timedOut = true, TimeSpan.FromHours(1), null, true);
+            Assert.True(ran.Wait(TimeSpan.FromSeconds(10)));
+            Assert.False(timedOut);
+            Assert.True(BackgroundWork.IsSupervising);
+            Assert.True(BackgroundWork.LeaveForAutomaticClean(true));
+            Assert.False(BackgroundWork.LeaveForAutomaticClean(true));
+            BackgroundWork.StopSupervising();
+            Assert.False(BackgroundWork.IsSupervising);
+        }
     }
 }
