@@ -6,6 +6,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Services.Models;
+using Services.Utils;
 
 namespace Services
 {
@@ -55,6 +57,28 @@ namespace Services
         public List<string> Names(string key)
         {
             lock (_lock) return _removed.Where(l => l.Key == key).Select(l => l.Name).ToList();
+        }
+
+        /// <summary>An item found but not ticked: recorded as left off in settings.</summary>
+        public void RecordNotSelected(string key, IErrorItem item)
+        {
+            Skipped(key, NameOf(item), 1, CleanSkipReason.OffInSettings, null, LocationOf(item));
+        }
+
+        /// <summary>The name a scan item is listed under: its issue, else its category.</summary>
+        public static string NameOf(IErrorItem item)
+        {
+            return string.IsNullOrEmpty(item?.Issue) ? item?.Category : item.Issue;
+        }
+
+        /// <summary>Where a scan item is: the file or folder of a file item, the key of a registry item, else its description.</summary>
+        public static string LocationOf(IErrorItem item)
+        {
+            var file = item as FileErrorItem;
+            if (file != null) return string.IsNullOrEmpty(file.FileName) ? file.FolderName : file.FileName;
+            var reg = item as RegistryErrorItem;
+            if (reg != null) return reg.Key;
+            return item?.Description;
         }
 
         /// <summary>The browser a scan category belongs to ("Google Chrome Cookies" gives "Chrome"); any other category comes back as it is.</summary>

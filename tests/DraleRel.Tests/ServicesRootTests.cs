@@ -189,6 +189,11 @@ namespace DraleRel.Tests
             Assert.Equal("Chrome", CleanTally.BrowserOf("Google Chrome Cookies"));
             Assert.Equal("Firefox", CleanTally.BrowserOf("firefox cache"));
             Assert.Equal("Editor temp files", CleanTally.BrowserOf("Editor temp files"));
+
+            // A found item left unticked is recorded by its issue and file as off in settings.
+            t.RecordNotSelected("junk", new Services.Models.FileErrorItem { Issue = "Editor temp files", Category = "Editor", FileName = @"C:\\x\\a.tmp" });
+            var skip = t.SkippedLines.Last();
+            Assert.Equal(new object[] { "Editor temp files", CleanSkipReason.OffInSettings, @"C:\\x\\a.tmp" }, new object[] { skip.Name, skip.Reason, skip.Where });
         }
 
         [Fact]
@@ -265,6 +270,56 @@ namespace DraleRel.Tests
             SQLiteUtils.ClearScanCopies();
             Assert.Empty(Directory.GetFiles(SQLiteUtils.ScanCopyFolder));
             Assert.Null(SQLiteUtils.OpenForScan(Path.Combine(dir, "missing"), item, "testbrowser"));
+        }
+
+        [Fact]
+        public void ShredDriveChecksRefuseTheWindowsAndAppDrivesAndPeekAtTheTopFolder()
+        {
+            Assert.Equal("windows", ShredDrives.EntireBlockedReason(@"C:\", @"c:\", @"D:\"));
+            Assert.Equal("app", ShredDrives.EntireBlockedReason(@"D:\", @"C:\", @"d:"));
+            Assert.Null(ShredDrives.EntireBlockedReason(@"E:\", @"C:\", @"D:\"));
+
+            var root = TestData.NewFolder();
+            Directory.CreateDirectory(Path.Combine(root, "Photos"));
+            foreach (var n in new[] { "a.txt", "b.txt", "c.txt" }) File.WriteAllText(Path.Combine(root, n), n);
+            int count;
+            var first = ShredDrives.FirstEntries(root, 2, out count);
+            Assert.Equal(4, count);
+            Assert.Equal(new[] { "Photos", "a.txt" }, first.ToArray());
+            Assert.Empty(ShredDrives.FirstEntries(Path.Combine(root, "gone"), 6, out count));
+            Assert.Equal(0, count);
+            Assert.False(ShredDrives.Present(Path.Combine(root, "gone")));
+            // Every listed drive names its root and sizes.
+            Assert.All(ShredDrives.List(), d => Assert.True(d.TotalBytes > 0 && !string.IsNullOrEmpty(d.Root)));
+        }
+
+        [Fact]
+        public void StartupListReadsCommandsAndTheirPrograms()
+        {
+            using (WindwsStartupOptimizerUtils.Quick())
+                Assert.NotNull(new WindwsStartupOptimizerUtils(null).getStartupItemList());
+            Assert.Equal(@"C:\Program Files\App\app.exe", WindwsStartupOptimizerUtils.ExePart("\"C:\\Program Files\\App\\app.exe\" --tray"));
+            Assert.Equal(@"C:\Tools\sync.EXE", WindwsStartupOptimizerUtils.ExePart(@"C:\Tools\sync.EXE /min"));
+            Assert.Equal("rundll32", WindwsStartupOptimizerUtils.ExePart("rundll32 shell32.dll,Control_RunDLL"));
+        }
+
+        [Fact]
+        public void ServiceIsRestartedAtMostOnceAMinuteAndThirdRestartInAnHourWarnsOncePerDay()
+        {
+            var now = new DateTime(2026, 5, 1, 8, 0, 0);
+            var self = new SelfProtection(() => now);
+            Assert.False(self.ShouldRestartService(true));
+            Assert.True(self.ShouldRestartService(false));
+            Assert.False(self.ShouldRestartService(false));
+            Assert.False(self.RecordRestart());
+            now = now.AddMinutes(20); Assert.True(self.ShouldRestartService(false)); Assert.False(self.RecordRestart());
+            now = now.AddMinutes(20); Assert.True(self.RecordRestart());
+            now = now.AddMinutes(20); Assert.False(self.RecordRestart());
+            // Restarts older than an hour no longer count; a day later the warning may come again.
+            now = now.AddDays(1); Assert.False(self.RecordRestart());
+            Assert.False(self.RecordRestart());
+            Assert.True(self.RecordRestart());
+            Assert.NotEqual("Secure.SelfProtection.KeepsClosing", SelfProtection.KeepsClosingMessage);
         }
     }
 }
