@@ -19,7 +19,7 @@ namespace FennoLin.Converters
         private static Dictionary<string, string> ReasonsMap = new Dictionary<string, string>()
         {
             {FileShredStatus.Success.ToString(), string.Empty},
-            {FileShredStatus.NotFound.ToString(), Resources.Resources.FileNotFoundText },
+            {FileShredStatus.FileNotFound.ToString(), Resources.Resources.FileNotFoundText },
             {FileShredStatus.InUse.ToString(), Resources.Resources.FileInUseText },
             {FileShredStatus.Error.ToString(), Resources.Resources.ErrorText },
         };

@@ -56,7 +56,7 @@ namespace FennoLin.ViewModels.Uninstall
 
         public ulong Size
         {
-            get { return Model.Size; }
+            get { return (ulong)Model.Size; }
         }
 
         public string Version

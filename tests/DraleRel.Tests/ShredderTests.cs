@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Services;
+using Services.FileShred;
+using Services.Models.FileShred;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    public class ShredderTests
+    {
+        public ShredderTests() { TestData.Isolate(); }
+
+        static List<FileShredProgressInfo> Shred(IEnumerable<string> paths, ShredType type, CancellationToken token = default(CancellationToken))
+        {
+            var reports = new List<FileShredProgressInfo>();
+            var svc = new FileShredService();
+            svc.Subscribe(reports.Add);
+            svc.ShredAsync(paths, (ulong)paths.Count(), type, token).GetAwaiter().GetResult();
+            return reports;
+        }
+
+        [Fact]
+        public void ShreddedFileIsGoneAndNoCopyIsLeft()
+        {
+            var dir = TestData.NewFolder();
+            var file = Path.Combine(dir, "secret.txt");
+            File.WriteAllText(file, new string('s', 100000));
+            File.SetAttributes(file, FileAttributes.ReadOnly);
+
+            var report = Assert.Single(Shred(new[] { file }, ShredType.Overwrite3));
+
+            Assert.Equal(FileShredStatus.Success, report.Status);
+            Assert.Equal(file, report.CurrentFile);
+            Assert.Equal(1ul, report.ShredFileIndex);
+            Assert.Empty(Directory.GetFileSystemEntries(dir));
+        }
+
+        [Fact]
+        public void LockedAndMissingFilesReportWhyTheyStay()
+        {
+            var dir = TestData.NewFolder();
+            var locked = Path.Combine(dir, "open.db");
+            File.WriteAllText(locked, "data");
+            var missing = Path.Combine(dir, "gone.txt");
+            List<FileShredProgressInfo> reports;
+            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                reports = Shred(new[] { locked, missing }, ShredType.Overwrite7);
+
+            Assert.Equal(new[] { FileShredStatus.InUse, FileShredStatus.FileNotFound }, reports.Select(r => r.Status).ToArray());
+            Assert.Equal(new[] { 1ul, 2ul }, reports.Select(r => r.ShredFileIndex).ToArray());
+            Assert.Equal("data", File.ReadAllText(locked));
+        }
+
+        [Fact]
+        public void FolderIsShreddedFileByFileAndRemoved()
+        {
+            var dir = Path.Combine(TestData.NewFolder(), "folder");
+            Directory.CreateDirectory(Path.Combine(dir, "sub", "deeper"));
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(dir, "sub", "deeper", "b.txt"), "b");
+
+            var reports = Shred(new[] { dir }, ShredType.SimpleDeletion);
+
+            Assert.Equal(2, reports.Count(r => r.Status == FileShredStatus.Success));
+            Assert.Equal(2ul, reports.Last().TotalShredFileCount);
+            Assert.False(Directory.Exists(dir));
+        }
+
+        [Fact]
+        public void CancelledRunStopsBeforeTheFiles()
+        {
+            var file = Path.Combine(TestData.NewFolder(), "keep.txt");
+            File.WriteAllText(file, "k");
+            var cts = new CancellationTokenSource();
+            cts.Cancel();
+            Assert.ThrowsAny<OperationCanceledException>(() => Shred(new[] { file }, ShredType.Overwrite35, cts.Token));
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
+        public void EachShredTypeHasItsPasses()
+        {
+            Assert.Empty(FileShredService.PassesOf(ShredType.SimpleDeletion));
+            Assert.Single(FileShredService.PassesOf(ShredType.Bleach));
+            Assert.Equal(3, FileShredService.PassesOf(ShredType.Overwrite3).Length);
+            Assert.Equal(7, FileShredService.PassesOf(ShredType.Overwrite7).Length);
+            var gutmann = FileShredService.PassesOf(ShredType.Overwrite35);
+            Assert.Equal(35, gutmann.Length);
+            Assert.Equal(8, gutmann.Count(p => p == null));
+        }
+    }
+}
