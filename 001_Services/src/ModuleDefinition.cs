@@ -11,7 +11,6 @@ namespace Services
         public static void ConfigureContainerBuilder(ContainerBuilder builder)
         {
             // Step 03: core
-<<<<<<< HEAD
             builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
 
             // Step 07: scan and clean engine
@@ -22,13 +21,11 @@ namespace Services
             builder.Register(c => new Scanning.FileScanner(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IFileScanner>();
             builder.Register(c => new Scanning.ErrorFixer(c.Resolve<Interfaces.ILog>())).As<Interfaces.IErrorFixer>();
             builder.Register(c => new Antispyware.FileSpywareScannerFactory(c.Resolve<Interfaces.ILog>())).As<Interfaces.Antispyware.IFileSpywareScannerFactory>().SingleInstance();
-=======
 
             // Step 08: uninstaller, shredders
             builder.Register(c => new Uninstaller.AppUninstallerService(c.ResolveOptional<Reporsitories.Interfaces.ICleanHistroyRepository>())).As<Interfaces.Uninstaller.IUninstallerService>().SingleInstance();
             builder.Register(c => new Uninstaller.UninstallerReportService(c.Resolve<Interfaces.Uninstaller.IUninstallerService>(), c.Resolve<Interfaces.ILog>())).As<Interfaces.Uninstaller.IUninstallerReportService>().SingleInstance();
             builder.RegisterType<FileShred.FileShredService>().As<Interfaces.IFileShredService>();
->>>>>>> 8d709db (Step 08: uninstaller service (installed programs, uninstall/modify/repair, forced removal, leftover files and keys), report service, file shredder and its models; registrations; tests)
         }
     }
 }
