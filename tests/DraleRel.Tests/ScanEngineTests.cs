@@ -19,6 +19,7 @@ using Services.Models;
 using Services.Models.Antispyware;
 using Services.Reporsitories;
 using Services.Scanning;
+using Services.Settings;
 using Services.Utils;
 using Xunit;
 
@@ -83,6 +84,11 @@ namespace DraleRel.Tests
                 new RegistryScanRule { Category = ErrorTypes.AppPath, Key = Hkcu("App Paths"), Check = RegistryCheck.SubKeysPointToFiles, Setting = "IsApplicationPathsEnabled" },
             });
 
+            var statisticsKey = _keyPath + @"\Statistics";
+            // what earlier scans of this class counted is taken out of the way first
+            new StatisticsEngine(null, _keyPath + @"\Earlier").IncrementScansCount();
+            var statistics = new StatisticsEngine(null, statisticsKey);
+
             using (var c = Container())
             {
                 IEnumerable<IFix> fixes;
@@ -95,11 +101,19 @@ namespace DraleRel.Tests
                 var found = fixes.Cast<RegistryFix>().Select(f => f.Key + "|" + f.ValueName).OrderBy(s => s).ToList();
                 Assert.Equal(new[] { Hkcu(@"App Paths\bad.exe") + "|", Hkcu("Run") + "|Bad" }, found);
                 Assert.Equal(2, published.Count);
+                statistics.IncrementScansCount();
 
                 var history = new CleanHistroyRepository(null) { ScanId = "Scan_" + Guid.NewGuid() };
                 var errors = ErrorModel.Create(fixes.ToList()).ToList();
-                Assert.Equal(2, await c.Resolve<Func<IErrorFixer>>()().ErrorRepairStart(errors, history, CancellationToken.None));
+                Assert.Equal(2, await new ErrorFixer(null, QuarantineService.Default, statisticsKey).ErrorRepairStart(errors, history, CancellationToken.None));
             }
+            await statistics.Refresh();
+            Assert.Equal(1, statistics.TotalScans);
+            Assert.Equal(2, statistics.ErrorsToDate);
+            Assert.Equal(2, statistics.ErrorsClearedToDate);
+            var startup = Assert.Single(statistics.Statistics, s => s.Category == "Startup Items");
+            Assert.Equal(1, startup.ErrorsFound);
+            Assert.Equal(1, startup.ErrorsCleaned);
             using (var run = Registry.CurrentUser.OpenSubKey(_keyPath + @"\Run"))
                 Assert.Equal(new[] { "Good" }, run.GetValueNames());
             using (var paths = Registry.CurrentUser.OpenSubKey(_keyPath + @"\App Paths"))
@@ -136,7 +150,7 @@ namespace DraleRel.Tests
                 var history = new CleanHistroyRepository(null) { ScanId = scanId };
                 var errors = ErrorModel.Create(fixes.Cast<IFix>().ToList()).ToList();
                 Assert.Equal("Windows", errors.Single().Items.Single().RootCategory);
-                Assert.Equal(1, await c.Resolve<Func<IErrorFixer>>()().ErrorRepairStart(errors, history, CancellationToken.None));
+                Assert.Equal(1, await new ErrorFixer(null, QuarantineService.Default, _keyPath + @"\Statistics").ErrorRepairStart(errors, history, CancellationToken.None));
 
                 Assert.DoesNotContain(junk, File.Exists);
                 Assert.True(File.Exists(fresh) && File.Exists(other));
@@ -170,7 +184,7 @@ namespace DraleRel.Tests
             var quarantine = new QuarantineService(Path.Combine(_dir, "quarantine"));
             var errors = ErrorModel.Create(found.Select(f => (IFix)new FileSpywareFix(f)).ToList()).ToList();
             Assert.Equal(FixTypes.Spyware, errors.Single().FixType);
-            Assert.Equal(1, await new ErrorFixer(null, quarantine).ErrorRepairStart(errors, null, CancellationToken.None));
+            Assert.Equal(1, await new ErrorFixer(null, quarantine, _keyPath + @"\Statistics").ErrorRepairStart(errors, null, CancellationToken.None));
             Assert.False(File.Exists(spy));
 
             var item = Assert.Single(quarantine.List());
@@ -179,6 +193,137 @@ namespace DraleRel.Tests
             Assert.True(quarantine.Restore(item.Id));
             Assert.Equal("not a real program", File.ReadAllText(spy));
             Assert.Empty(quarantine.List());
+        }
+
+        [Fact]
+        public async Task IgnoredKeysValuesAndExcludedLocationsAreLeftOut()
+        {
+            var gone = Path.Combine(_dir, "gone.exe");
+            using (var run = Registry.CurrentUser.CreateSubKey(_keyPath + @"\Run"))
+            {
+                run.SetValue("Bad1", gone);
+                run.SetValue("Bad2", gone);
+            }
+            using (var a = Registry.CurrentUser.CreateSubKey(_keyPath + @"\App Paths\bad.exe")) a.SetValue("", gone);
+            var kept = NewFile(@"junk\a.tmp");
+            var excludedFolder = Path.Combine(_dir, "junk", "skip");
+            NewFile(@"junk\skip\b.tmp");
+            var ignoredFile = NewFile(@"junk\c.tmp");
+            var exclusions = new ScanExclusions
+            {
+                IgnoredKeys = { Hkcu("App Paths") },
+                IgnoredValues = { Hkcu("Run") + "|Bad2" },
+                IgnoredPaths = { excludedFolder, ignoredFile },
+            };
+            var registryRules = new List<RegistryScanRule>
+            {
+                new RegistryScanRule { Category = ErrorTypes.Startup, Key = Hkcu("Run"), Check = RegistryCheck.ValuesPointToFiles },
+                new RegistryScanRule { Category = ErrorTypes.AppPath, Key = Hkcu("App Paths"), Check = RegistryCheck.SubKeysPointToFiles },
+            };
+            var fileRules = new List<FileScanRule> { new FileScanRule { Category = ErrorTypes.TemporaryFiles, Folder = Path.Combine(_dir, "junk"), Pattern = "*.tmp", IncludeSubFolders = true } };
+
+            var registry = (await new RegistryScanner(null, exclusions).Scan(null, registryRules, CancellationToken.None)).Cast<RegistryFix>().ToList();
+            var files = await new FileScanner(null, exclusions).Scan(null, fileRules, CancellationToken.None);
+
+            Assert.Equal(new[] { "Bad1" }, registry.Select(f => f.ValueName));
+            Assert.Equal(new[] { kept }, files.Single().Paths);
+        }
+
+        [Fact]
+        public async Task RulesComeFromTheRulesFileOrTheBuiltInSetAndOptionsSwitchThemOff()
+        {
+            var noFile = new RulesEngine(null, Path.Combine(_dir, "none.json"));
+            await noFile.Load();
+            Assert.Contains(noFile.GetActiveRegistryRules(), r => r.Key.EndsWith(@"CurrentVersion\Run"));
+            Assert.Contains(noFile.GetActiveFileRules(), r => r.Folder == "%TEMP%");
+
+            NewFile(@"junk\a.tmp");
+            var rules = Rules(new List<FileScanRule>
+            {
+                new FileScanRule { Category = ErrorTypes.TemporaryFiles, Folder = Path.Combine(_dir, "junk"), Pattern = "*.tmp", Setting = "IsTemporaryFilesEnabled" },
+                new FileScanRule { Category = ErrorTypes.LogFiles, Folder = Path.Combine(_dir, "junk"), Pattern = "*", IsActive = false },
+            }, null);
+            var active = Assert.Single(rules.GetActiveFileRules());
+            Assert.Equal(ErrorTypes.TemporaryFiles, active.Category);
+
+            var settings = new ScannerSettings(null);
+            settings.WindowsFiles.IsTemporaryFilesEnabled = false;
+            Assert.Empty(await new FileScanner(null, null).Scan(settings, rules.GetActiveFileRules(), CancellationToken.None));
+            settings.WindowsFiles.IsTemporaryFilesEnabled = true;
+            Assert.Single(await new FileScanner(null, null).Scan(settings, rules.GetActiveFileRules(), CancellationToken.None));
+        }
+
+        [Fact]
+        public void RegistryDataIsReadAsThePathItNames()
+        {
+            Assert.Equal("/opt/app one/app.exe", RegistryScanner.PathOf("\"/opt/app one/app.exe\" /min"));
+            Assert.Equal("/opt/app.exe", RegistryScanner.PathOf("/opt/app.exe --tray"));
+            Assert.Equal("/opt/lib.dll", RegistryScanner.PathOf("/opt/lib.dll,0"));
+            // no full path, nothing to check: such entries are never reported
+            Assert.Null(RegistryScanner.PathOf("rundll32.exe shell32.dll,Control_RunDLL"));
+            Assert.Null(RegistryScanner.PathOf(""));
+        }
+
+        [Fact]
+        public async Task FilesInUseStayAndAreReportedWhileTheRestIsCleaned()
+        {
+            var free = NewFile(@"junk\a.tmp");
+            var busy = NewFile(@"junk\b.tmp");
+            var rules = new List<FileScanRule> { new FileScanRule { Category = ErrorTypes.TemporaryFiles, Folder = Path.Combine(_dir, "junk"), Pattern = "*.tmp" } };
+            var errors = ErrorModel.Create((await new FileScanner(null, null).Scan(null, rules, CancellationToken.None)).Cast<IFix>().ToList()).ToList();
+            var scanId = "Scan_" + Guid.NewGuid();
+            var history = new CleanHistroyRepository(null) { ScanId = scanId };
+            var fixer = new ErrorFixer(null, QuarantineService.Default, _keyPath + @"\Statistics");
+            var statuses = new List<ErrorFixProgressStatus>();
+            fixer.Subscribe(new Observer<ErrorFixProgressStatus>(statuses.Add));
+
+            int fixedCount;
+            // held open without sharing, as another program holds a file; Linux lets that be deleted, so it is also made immutable there
+            using (File.Open(busy, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                SetImmutable(busy, true);
+                try { fixedCount = await fixer.ErrorRepairStart(errors, history, CancellationToken.None); }
+                finally { SetImmutable(busy, false); }
+            }
+
+            Assert.Equal(0, fixedCount);
+            Assert.False(File.Exists(free));
+            Assert.True(File.Exists(busy));
+            var item = (FileErrorItem)Assert.Single(statuses).ErrorItem;
+            Assert.True(item.LockedOnClean);
+            Assert.Equal(new[] { busy }, item.LockedFiles.Select(f => f.FullName));
+            Assert.DoesNotContain(history.GetCleanHistory(), h => h.ScanId == scanId);
+        }
+
+        [Fact]
+        public void SpywareThatCannotBeBackedUpIsRemovedOnlyWhenTheUserAgrees()
+        {
+            var blocked = NewFile("not-a-folder");
+            var quarantine = new QuarantineService(blocked);
+            var asked = new List<string>();
+            try
+            {
+                QuarantineService.ConfirmRemovalWithoutBackup = (path, threat) => { asked.Add(threat); return false; };
+                var kept = NewFile(@"a\tool.exe");
+                Assert.False(quarantine.Quarantine(kept, "Test.Tool"));
+                Assert.True(File.Exists(kept));
+
+                QuarantineService.ConfirmRemovalWithoutBackup = (path, threat) => { asked.Add(threat); return true; };
+                Assert.True(quarantine.Quarantine(kept, "Test.Tool"));
+                Assert.False(File.Exists(kept));
+                Assert.Equal(new[] { "Test.Tool", "Test.Tool" }, asked);
+            }
+            finally
+            {
+                QuarantineService.ConfirmRemovalWithoutBackup = null;
+            }
+        }
+
+        static void SetImmutable(string path, bool on)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix) return;
+            using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chattr", (on ? "+i " : "-i ") + "\"" + path + "\"") { UseShellExecute = false }))
+                p.WaitForExit();
         }
 
         class Observer<T> : IObserver<T>

@@ -26,14 +26,17 @@ namespace Services.Scanning
         private readonly QuarantineService _quarantine;
         private readonly RegistryRepairUtils _registry;
 
-        public ErrorFixer(ILog logger) : this(logger, QuarantineService.Default)
+        private readonly string _statisticsKey;
+
+        public ErrorFixer(ILog logger) : this(logger, QuarantineService.Default, UsageStatisticsUtils.StatisticsKey)
         {
         }
 
-        public ErrorFixer(ILog logger, QuarantineService quarantine)
+        public ErrorFixer(ILog logger, QuarantineService quarantine, string statisticsKey)
         {
             _logger = logger;
             _quarantine = quarantine;
+            _statisticsKey = statisticsKey;
             _registry = new RegistryRepairUtils(logger);
         }
 
@@ -49,6 +52,7 @@ namespace Services.Scanning
                 BackUpRegistry(work.Select(w => w.Item).OfType<RegistryErrorItem>().ToList());
 
                 var cleaned = new List<ScanCleanHistoryItem>();
+                var fixedItems = new List<IErrorItem>();
                 uint done = 0;
                 int handled = 0;
                 foreach (var w in work)
@@ -67,6 +71,7 @@ namespace Services.Scanning
                     {
                         done++;
                         cleaned.Add(HistoryItemOf(w.Item, cleanHistory?.ScanId));
+                        fixedItems.Add(w.Item);
                     }
                     _status.Publish(new ErrorFixProgressStatus
                     {
@@ -79,6 +84,14 @@ namespace Services.Scanning
                 }
                 if (cleanHistory != null && cleaned.Count > 0)
                     cleanHistory.InsertCleanItems(cleaned);
+                try
+                {
+                    if (fixedItems.Count > 0) StatisticsEngine.CountCleaned(_statisticsKey, fixedItems);
+                }
+                catch (Exception ex)
+                {
+                    _logger?.Error("[Repair] statistics", ex);
+                }
                 return (int)done;
             });
         }

@@ -56,6 +56,9 @@ namespace Services.Scanning
                         Logger?.Error("[File scan] " + rule.Folder, ex);
                     }
                     all.AddRange(found);
+                    var live = settings?.progressStatus?.liveStatistics;
+                    if (live != null) System.Threading.Interlocked.Add(ref live.live_TrackingCookies, (int)found.Where(IsCookie).Sum(f => f.nFilesNumber));
+                    StatisticsEngine.CountFound(found);
                     if (found.Count > 0)
                     {
                         Found.Publish(found.Cast<IFix>().ToList());
@@ -96,12 +99,16 @@ namespace Services.Scanning
             }
             if (paths.Count == 0) return null;
             _errors += (uint)paths.Count;
-            if (name.IndexOf("cookie", StringComparison.OrdinalIgnoreCase) >= 0) _cookies += (uint)paths.Count;
+            if (IsCookie(name)) _cookies += (uint)paths.Count;
             _sizeMb += size / (1024.0 * 1024.0);
             var fix = new FileFix(rule.Category, string.Join(";", rule.Patterns()), folder, name, "", (uint)paths.Count, size, rule.IncludeSubFolders);
             fix.Paths.AddRange(paths);
             return fix;
         }
+
+        static bool IsCookie(FileFix fix) => IsCookie(fix.Category);
+
+        static bool IsCookie(string category) => (category ?? "").IndexOf("cookie", StringComparison.OrdinalIgnoreCase) >= 0;
 
         /// <summary>The folders a rule's folder names, with environment variables expanded and '*' segments matched.</summary>
         public static List<string> FoldersOf(string folder)

@@ -51,6 +51,9 @@ namespace Services.Scanning
                         Logger?.Error("[Registry scan] " + active[i].Key, ex);
                     }
                     all.AddRange(found);
+                    var live = settings?.progressStatus?.liveStatistics;
+                    if (live != null) System.Threading.Interlocked.Add(ref live.live_RegistryErrors, found.Count);
+                    StatisticsEngine.CountFound(found);
                     if (found.Count > 0)
                     {
                         Found.Publish(found);

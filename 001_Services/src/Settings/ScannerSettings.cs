@@ -31,7 +31,7 @@ namespace Services.Settings
             Firefox = new FirefoxScanOptions(true);
             Opera = new OperaScanOptions(true);
             SoftwareUpdates = new SoftwareUpdatesScanOptions(true);
-            progressStatus = new ScanProgressStatus();
+            progressStatus = new ScanProgressStatus { liveStatistics = new UsageStatisticsUtils(logger) };
             ApplyRecommended(this);
         }
 
