@@ -25,6 +25,7 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
+    [Collection("ProductRegistry")]
     public class ScanEngineTests : IDisposable
     {
         readonly string _keyPath = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
