@@ -39,35 +39,49 @@ namespace Services.IPC
 
         void Serve()
         {
+            NamedPipeServerStream pipe = null;
             while (!_stopping)
             {
+                NamedPipeServerStream current = null;
                 try
                 {
-                    using (var pipe = Create())
-                    {
-                        pipe.WaitForConnection();
-                        if (_stopping) return;
-                        Answer(pipe);
-                    }
+                    if (pipe == null) pipe = Create();
+                    pipe.WaitForConnection();
+                    current = pipe;
+                    // The next instance listens before this one closes, so a sender that arrives
+                    // meanwhile is not turned away.
+                    pipe = null;
+                    pipe = Create();
+                    if (!_stopping) Answer(current);
                 }
                 catch (Exception)
                 {
-                    // A broken exchange only ends that connection; a pipe that cannot be created
-                    // is retried after a pause.
-                    if (!_stopping) Thread.Sleep(200);
+                    // A broken exchange only ends that connection; a pipe that cannot be made or
+                    // waited on is made again after a pause.
+                    if (current == null)
+                    {
+                        pipe?.Dispose();
+                        pipe = null;
+                        if (!_stopping) Thread.Sleep(200);
+                    }
+                }
+                finally
+                {
+                    current?.Dispose();
                 }
             }
+            pipe?.Dispose();
         }
 
         NamedPipeServerStream Create()
         {
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                return new NamedPipeServerStream(_name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
+                return new NamedPipeServerStream(_name, PipeDirection.InOut, 2, PipeTransmissionMode.Byte);
             // An elevated copy must still hear an unelevated second start.
             var security = new PipeSecurity();
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
             security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-            return new NamedPipeServerStream(_name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security);
+            return new NamedPipeServerStream(_name, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security);
         }
 
         void Answer(Stream pipe)
