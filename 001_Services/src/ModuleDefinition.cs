@@ -14,12 +14,13 @@ namespace Services
             builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
 
             // Step 07: scan and clean engine
-            builder.Register(c => new Scanning.ScanExclusions());
+            builder.Register(c => Scanning.ScanExclusions.FromSettings(c.Resolve<Interfaces.IApplicationSettings>()));
             builder.Register(c => new Scanning.ScanningService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IScanningService>().SingleInstance();
             builder.Register(c => new Scanning.RulesEngine(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRulesEngine>().SingleInstance();
             builder.Register(c => new Scanning.RegistryScanner(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IRegistryScanner>();
             builder.Register(c => new Scanning.FileScanner(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IFileScanner>();
             builder.Register(c => new Scanning.ErrorFixer(c.Resolve<Interfaces.ILog>())).As<Interfaces.IErrorFixer>();
+            builder.Register(c => new AppScanner.AppScannerService(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IAppScannerService>().SingleInstance();
             builder.Register(c => new Scanning.StatisticsEngine(c.Resolve<Interfaces.ILog>())).As<Interfaces.IStatisticsEngine>().SingleInstance();
             builder.Register(c => new Antispyware.FileSpywareScannerFactory(c.Resolve<Interfaces.ILog>())).As<Interfaces.Antispyware.IFileSpywareScannerFactory>().SingleInstance();
 

@@ -197,6 +197,36 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task AppScanScansInstalledApplicationsFromTheDataFile()
+        {
+            var junk = NewFile(@"editor\cache\a.bin");
+            var apps = new List<Services.Models.AppCleaner.AppInfo>
+            {
+                new Services.Models.AppCleaner.AppInfo { AppName = "Editor", RegsitrySettingsKey = "IsEditorScanEnabled", DetectPath = Path.Combine(_dir, "editor"),
+                    FileRules = { new FileScanRule { Category = ErrorTypes.ApplicationJunkFiles, Folder = Path.Combine(_dir, "editor", "cache"), Pattern = "*.bin" } } },
+                new Services.Models.AppCleaner.AppInfo { AppName = "Absent", DetectPath = Path.Combine(_dir, "absent"),
+                    FileRules = { new FileScanRule { Category = ErrorTypes.ApplicationJunkFiles, Folder = _dir, Pattern = "*", IncludeSubFolders = true } } },
+            };
+            var dataFile = Path.Combine(_dir, AppScannerService.DataFileName);
+            File.WriteAllText(dataFile, JsonConvert.SerializeObject(apps));
+            var service = new AppScannerService(null, new ScanExclusions(), Path.Combine(_dir, "missing.json"), dataFile);
+            var events = new List<AppScanProgressEventArgs>();
+            service.AppScanProgressUpdated += (s, e) => events.Add(e);
+
+            var listed = service.GetApplicationsToScan();
+            Assert.Equal(new[] { "Editor", "Absent" }, listed.Select(a => a.AppName));
+            await service.ScanApplications(listed, CancellationToken.None);
+
+            var scanned = Assert.Single(events, e => e.Type == AppScanProgressEventTpye.ApplicationScanned);
+            Assert.Equal("Editor", scanned.Application);
+            var fix = Assert.IsType<FileFix>(Assert.Single(scanned.Errors));
+            Assert.Equal(new[] { junk }, fix.Paths);
+            Assert.Equal("Applications", fix.RootCategory);
+            Assert.Same(fix, Assert.Single(events.Last().Errors));
+            Assert.Equal(AppScanProgressEventTpye.Finish, events.Last().Type);
+        }
+
+        [Fact]
         public async Task IgnoredKeysValuesAndExcludedLocationsAreLeftOut()
         {
             var gone = Path.Combine(_dir, "gone.exe");

@@ -1,6 +1,7 @@
 /*
  * Progress of the application scan. Each event carries one kind of payload: the progress of an
- * area, the application and area being scanned, or the file or registry errors found.
+ * area, the application and area being scanned, the file or registry errors found, the errors of
+ * one application once it is done, or (Finish) all the errors at the end.
  */
 using System;
 using System.Collections.Generic;
@@ -15,12 +16,7 @@ namespace Services.AppScanner
         FileError,
         RegistryError,
         ApplicationScanned,
-        Finish,
-        OnFinished,
-        ScanArea,
-        Progress,
-        FileErrors,
-        RegistryErrors
+        Finish
     }
 
     public class AppScanProgressEventArgs : EventArgs

@@ -12,9 +12,19 @@ namespace Services.Scanning
     public class ScanExclusions
     {
         public List<string> IgnoredKeys { get; set; } = new List<string>();
-        /// <summary>Values as "key path|value name".</summary>
+        /// <summary>Values as "key path|value name" or "key path\value name".</summary>
         public List<string> IgnoredValues { get; set; } = new List<string>();
         public List<string> IgnoredPaths { get; set; } = new List<string>();
+
+        /// <summary>The ignore list as the settings keep it: registry keys (both lists) and registry values.</summary>
+        public static ScanExclusions FromSettings(Services.Interfaces.IApplicationSettings settings)
+        {
+            var exclusions = new ScanExclusions();
+            if (settings == null) return exclusions;
+            exclusions.IgnoredKeys.AddRange((settings.IgnoredKeys ?? new List<string>()).Concat(settings.IgnoredRegistryKeys ?? new List<string>()));
+            exclusions.IgnoredValues.AddRange(settings.IgnoredRegistryValues ?? new List<string>());
+            return exclusions;
+        }
 
         /// <summary>A key is ignored when it or a key above it is on the list; a value also when "key|value" is.</summary>
         public bool IsKeyIgnored(string key, string valueName)
@@ -22,7 +32,8 @@ namespace Services.Scanning
             var k = Trim(key);
             if (IgnoredKeys.Any(i => { var t = Trim(i); return k.Equals(t, StringComparison.OrdinalIgnoreCase) || k.StartsWith(t + "\\", StringComparison.OrdinalIgnoreCase); }))
                 return true;
-            return !string.IsNullOrEmpty(valueName) && IgnoredValues.Any(v => string.Equals(v, k + "|" + valueName, StringComparison.OrdinalIgnoreCase));
+            return !string.IsNullOrEmpty(valueName) && IgnoredValues.Any(v => string.Equals(v, k + "|" + valueName, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(v, k + "\\" + valueName, StringComparison.OrdinalIgnoreCase));
         }
 
         public bool IsPathIgnored(string path)

@@ -84,7 +84,7 @@ namespace EvlaNex.ViewModels
             IAppScannerService appScannerService = container.Resolve<IAppScannerService>();
             appScannerService.AppScanProgressUpdated += (s, e) =>
             {
-                if (e.Type == AppScanProgressEventTpye.OnFinished)
+                if (e.Type == AppScanProgressEventTpye.Finish)
                 {
                     fileFixes.AddRange(e.Errors.Where(err => err is FileFix).Select(err => (FileFix)err).ToList());
                 }
