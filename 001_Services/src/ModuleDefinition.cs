@@ -28,6 +28,14 @@ namespace Services
             builder.Register(c => new Uninstaller.AppUninstallerService(c.ResolveOptional<Reporsitories.Interfaces.ICleanHistroyRepository>())).As<Interfaces.Uninstaller.IUninstallerService>().SingleInstance();
             builder.Register(c => new Uninstaller.UninstallerReportService(c.Resolve<Interfaces.Uninstaller.IUninstallerService>(), c.Resolve<Interfaces.ILog>())).As<Interfaces.Uninstaller.IUninstallerReportService>().SingleInstance();
             builder.RegisterType<FileShred.FileShredService>().As<Interfaces.IFileShredService>();
+
+            // Step 09: system tools
+            builder.Register(c => new Reporsitories.StartupOptimizerFilesRepository()).As<Interfaces.IStartupOptimizerFilesRepository>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerWindowsService(c.Resolve<Interfaces.ILog>(), c.Resolve<Interfaces.IStartupOptimizerFilesRepository>())).As<Interfaces.IStartupOptimizerWindowsService>().SingleInstance();
+            builder.Register(c => new AdvancedTools.HostsFileToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IHostsFileToolsService>();
+            builder.Register(c => new AdvancedTools.WindowsServicesToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IWindowsServicesToolsService>();
+            builder.Register(c => new RegistryBackup.RegistryBackupService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRegistryBackupService>();
+            builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
         }
     }
 }

@@ -18,17 +18,30 @@ namespace Services
 {
     public class WindwsStartupOptimizerUtils
     {
-        const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-        const string RunKey32 = @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run";
-        const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
+        internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        internal const string RunKey32 = @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run";
+        internal const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
 
         [ThreadStatic] private static int _quick;
 
         private readonly ILog _logger;
+        private readonly RegistryKey _user, _machine;
+        private readonly string _userFolder, _commonFolder;
 
         public WindwsStartupOptimizerUtils(ILog logger)
+            : this(logger, Registry.CurrentUser, Registry.LocalMachine,
+                Environment.GetFolderPath(Environment.SpecialFolder.Startup), Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup))
+        {
+        }
+
+        /// <summary>Reads the given hives and Startup folders instead of the system's own.</summary>
+        public WindwsStartupOptimizerUtils(ILog logger, RegistryKey user, RegistryKey machine, string userFolder, string commonFolder)
         {
             _logger = logger;
+            _user = user;
+            _machine = machine;
+            _userFolder = userFolder;
+            _commonFolder = commonFolder;
         }
 
         /// <summary>A scope in which lists are read without hashing each file.</summary>
@@ -41,11 +54,11 @@ namespace Services
         public List<StartupItem> getStartupItemList()
         {
             var items = new List<StartupItem>();
-            ReadRun(items, Registry.CurrentUser, "HKCU", RunKey, "Run");
-            ReadRun(items, Registry.LocalMachine, "HKLM", RunKey, "Run");
-            ReadRun(items, Registry.LocalMachine, "HKLM", RunKey32, "Run32");
-            ReadFolder(items, Environment.GetFolderPath(Environment.SpecialFolder.Startup), Registry.CurrentUser);
-            ReadFolder(items, Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Registry.LocalMachine);
+            ReadRun(items, _user, "HKCU", RunKey, "Run");
+            ReadRun(items, _machine, "HKLM", RunKey, "Run");
+            ReadRun(items, _machine, "HKLM", RunKey32, "Run32");
+            ReadFolder(items, _userFolder, _user);
+            ReadFolder(items, _commonFolder, _machine);
             return items;
         }
 

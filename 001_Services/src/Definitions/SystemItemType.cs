@@ -1,8 +1,9 @@
-/* The kinds of system item listed in the system report. */
+/* The kinds of system item listed in the system report and the services tool. */
 namespace Services.Definitions
 {
     public enum SystemItemType
     {
-        ScheduledTask
+        ScheduledTask,
+        Service
     }
 }

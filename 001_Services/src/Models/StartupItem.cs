@@ -1,6 +1,6 @@
 /*
  * A program that starts with Windows: a value of a Run key or an entry of a Startup folder, with
- * the command it runs, its publisher and whether it is switched on.
+ * the command it runs, its publisher and whether it is switched on; or a browser's extension.
  */
 using Services.Definitions;
 
@@ -18,5 +18,18 @@ namespace Services.Models
         public string MD5Hash { get; set; }
         public bool IsEnabled { get; set; }
         public StartupItemTypes Type { get; set; }
+        /// <summary>A browser extension's id; null for Windows entries.</summary>
+        public string Id { get; set; }
+        /// <summary>The icon file of a browser extension.</summary>
+        public string IconPath { get; set; }
+        /// <summary>The icon shown for the entry (an ImageSource, set by the view).</summary>
+        public object Icon { get; set; }
+        public StartupItemStatus Status => IsEnabled ? StartupItemStatus.Enabled : StartupItemStatus.Disabled;
+    }
+
+    public enum StartupItemStatus
+    {
+        Enabled,
+        Disabled
     }
 }

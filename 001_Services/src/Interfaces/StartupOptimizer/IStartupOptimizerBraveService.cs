@@ -1,0 +1,9 @@
+/* The extensions that start with Brave. */
+using Services.Interfaces;
+
+namespace Services.Interfaces.StartupOptimizer
+{
+    public interface IStartupOptimizerBraveService : IStartupOptimizerService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+/* The extensions that start with Internet Explorer. */
+using Services.Interfaces;
+
+namespace Services.Interfaces.StartupOptimizer
+{
+    public interface IStartupOptimizerIEService : IStartupOptimizerService
+    {
+    }
+}

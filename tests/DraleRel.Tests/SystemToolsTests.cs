@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32;
+using Services;
+using Services.AdvancedTools;
+using Services.Definitions;
+using Services.DuplicateFileScan;
+using Services.Models;
+using Services.Models.RegistryBackup;
+using Services.RegistryBackup;
+using Services.Reporsitories;
+using Services.Scanning;
+using Services.StartupOptimizer;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    public class SystemToolsTests : IDisposable
+    {
+        readonly string _keyPath = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+        readonly string _dir = TestData.NewFolder();
+
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(_keyPath, false);
+        }
+
+        // The optimizer over two test keys standing in for HKCU and HKLM, and two test Startup folders.
+        StartupOptimizerWindowsService Optimizer(out RegistryKey user, out string userFolder, out string kept)
+        {
+            user = Registry.CurrentUser.CreateSubKey(_keyPath + @"\user");
+            var machine = Registry.CurrentUser.CreateSubKey(_keyPath + @"\machine");
+            userFolder = Directory.CreateDirectory(Path.Combine(_dir, "Startup")).FullName;
+            var common = Directory.CreateDirectory(Path.Combine(_dir, "CommonStartup")).FullName;
+            kept = Path.Combine(_dir, "kept");
+            return new StartupOptimizerWindowsService(null, new StartupOptimizerFilesRepository(kept), user, machine, userFolder, common, false);
+        }
+
+        [Fact]
+        public void StartupItemDisabledFromRunKeyAndEnabledAgain()
+        {
+            RegistryKey user; string folder, kept;
+            var optimizer = Optimizer(out user, out folder, out kept);
+            using (var run = user.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                run.SetValue("Tray helper", "\"C:\\Tools\\tray.exe\" /min");
+
+            var item = optimizer.GetItemsAsync().Result.Single();
+            Assert.Equal(StartupItemTypes.Registry, item.Type);
+            Assert.True(item.IsEnabled);
+
+            optimizer.DisableItemAsync(item).Wait();
+            var off = optimizer.GetItemsAsync().Result.Single();
+            Assert.Equal(StartupItemStatus.Disabled, off.Status);
+            using (var approved = user.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run"))
+                Assert.Equal(3, ((byte[])approved.GetValue("Tray helper"))[0]);
+            using (var run = user.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.Equal("\"C:\\Tools\\tray.exe\" /min", run.GetValue("Tray helper"));
+
+            optimizer.EnableItemAsync(off).Wait();
+            Assert.True(optimizer.GetItemsAsync().Result.Single().IsEnabled);
+        }
+
+        [Fact]
+        public void StartupItemsRemovedFromRunKeyAndStartupFolder()
+        {
+            RegistryKey user; string folder, kept;
+            var optimizer = Optimizer(out user, out folder, out kept);
+            using (var run = user.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                run.SetValue("Updater", @"C:\Tools\upd.exe");
+            File.WriteAllText(Path.Combine(folder, "notes.lnk"), "shortcut");
+            File.WriteAllText(Path.Combine(folder, "desktop.ini"), "[.ShellClassInfo]");
+
+            var items = optimizer.GetItemsAsync().Result.ToList();
+            Assert.Equal(new[] { "Updater", "notes" }, items.Select(i => i.Name));
+            optimizer.DisableItemAsync(items[1]).Wait();
+            Assert.False(optimizer.GetItemsAsync().Result.Single(i => i.Name == "notes").IsEnabled);
+
+            foreach (var item in items) optimizer.DeleteItemAsyc(item).Wait();
+
+            Assert.Empty(optimizer.GetItemsAsync().Result);
+            Assert.False(File.Exists(Path.Combine(folder, "notes.lnk")));
+            Assert.Equal("shortcut", File.ReadAllText(Directory.GetFiles(kept).Single()));
+            using (var approved = user.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder"))
+                Assert.Null(approved.GetValue("notes.lnk"));
+        }
+
+        [Fact]
+        public void RegistryBackupOfTestKeyWrittenAndRestored()
+        {
+            var full = @"HKEY_CURRENT_USER\" + _keyPath + @"\app";
+            using (var key = Registry.CurrentUser.CreateSubKey(_keyPath + @"\app"))
+            {
+                key.SetValue("Path", "C:\\Program Files\\\"App\"");
+                key.SetValue("Count", 7, RegistryValueKind.DWord);
+                key.SetValue("Lists", new[] { "one", "two" }, RegistryValueKind.MultiString);
+                key.SetValue("Blob", new byte[] { 1, 2, 255 }, RegistryValueKind.Binary);
+                using (var sub = key.CreateSubKey("Options")) sub.SetValue("", "default");
+            }
+            var folder = Path.Combine(_dir, "backups");
+            RegistryExport.Export(new[] { new KeyValuePair<string, string>(full, null) }, Path.Combine(folder, "Repair_1.reg"));
+            Registry.CurrentUser.DeleteSubKeyTree(_keyPath + @"\app");
+
+            var service = new RegistryBackupService(null, folder);
+            var backup = service.GetBackupsAsync().Result.Single();
+            Assert.Equal("Repair_1", backup.Name);
+            Assert.True(service.RestoreBackupAsync(backup).Result.Success);
+
+            using (var key = Registry.CurrentUser.OpenSubKey(_keyPath + @"\app"))
+            {
+                Assert.Equal("C:\\Program Files\\\"App\"", key.GetValue("Path"));
+                Assert.Equal(7, key.GetValue("Count"));
+                Assert.Equal(new[] { "one", "two" }, (string[])key.GetValue("Lists"));
+                Assert.Equal(new byte[] { 1, 2, 255 }, (byte[])key.GetValue("Blob"));
+                using (var sub = key.OpenSubKey("Options")) Assert.Equal("default", sub.GetValue(""));
+            }
+
+            Assert.True(service.DeleteBackupsAsync(new List<RegistryBackupInfo> { backup }).Result.Success);
+            Assert.Empty(service.GetBackupsAsync().Result);
+        }
+
+        [Fact]
+        public void RegistryRestoreReportsBadLinesAndWritesTheRest()
+        {
+            var folder = Path.Combine(_dir, "backups");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "b.reg"), "Windows Registry Editor Version 5.00\r\n\r\n" +
+                "[HKEY_NOWHERE\\Software\\x]\r\n\"a\"=\"1\"\r\n\r\n" +
+                "[HKEY_CURRENT_USER\\" + _keyPath + "\\ok]\r\n\"b\"=dword:zz\r\n\"c\"=hex:0a,\\\r\n  0b\r\n\"d\"=-\r\n", Encoding.Unicode);
+            using (var key = Registry.CurrentUser.CreateSubKey(_keyPath + @"\ok")) key.SetValue("d", "gone");
+
+            var service = new RegistryBackupService(null, folder);
+            var result = service.RestoreBackupAsync(service.GetBackupsAsync().Result.Single()).Result;
+
+            Assert.Equal(new[] { "[HKEY_NOWHERE\\Software\\x]", "\"b\"=dword:zz" }, result.Errors);
+            using (var key = Registry.CurrentUser.OpenSubKey(_keyPath + @"\ok"))
+            {
+                Assert.Equal(new byte[] { 10, 11 }, (byte[])key.GetValue("c"));
+                Assert.Null(key.GetValue("d"));
+            }
+            Assert.False(service.RestoreBackupAsync(new RegistryBackupInfo { FilePath = Path.Combine(folder, "missing.reg") }).Result.Success);
+        }
+
+        [Fact]
+        public void HostsFileLinesReadToggledAndDeleted()
+        {
+            var path = Path.Combine(_dir, "hosts");
+            File.WriteAllLines(path, new[] { "# local names", "127.0.0.1 localhost", "", "0.0.0.0 ads.example" });
+            var hosts = new HostsFileToolsService(null, path);
+
+            Assert.True(hosts.HostsFileExists());
+            Assert.Equal(4, hosts.GetLines().Count());
+            Assert.Equal(new[] { "# local names", "127.0.0.1 localhost", "", "# 0.0.0.0 ads.example" }, hosts.ToggleLines(2, 2));
+            Assert.Equal(new[] { "# local names", "127.0.0.1 localhost", "", "0.0.0.0 ads.example" }, hosts.ToggleLines(3, 1));
+            Assert.Equal(new[] { "# local names", "0.0.0.0 ads.example" }, hosts.DeleteLines(1, 2));
+            Assert.Equal(new[] { "# local names" }, hosts.DeleteLines(1, 5));
+            Assert.Equal(new[] { "# local names" }, File.ReadAllLines(path));
+        }
+
+        [Fact]
+        public void HostsFileMissingGivesNoLines()
+        {
+            var hosts = new HostsFileToolsService(null, Path.Combine(_dir, "none", "hosts"));
+            Assert.False(hosts.HostsFileExists());
+            Assert.Empty(hosts.GetLines());
+            Assert.Empty(hosts.DeleteLines(0, 1));
+        }
+
+        string NewFile(string name, string text)
+        {
+            var path = Path.Combine(_dir, "scan", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        List<Services.Utilss.FindDataInfo> FindDuplicates(DuplicateScanOptions options)
+        {
+            var service = new DuplicateFileScanService(null);
+            var found = new DuplicateCollector();
+            EventHandler<DuplicateFileScanProgessEventArgs> onProgress = (s, e) => found.Add(e.DuplicateFiles);
+            service.DuplicateFileScanProgressUpdated += onProgress;
+            service.Scan(new List<string> { Path.Combine(_dir, "scan") }, options, CancellationToken.None).Wait();
+            service.DuplicateFileScanProgressUpdated -= onProgress;
+            return found.Snapshot();
+        }
+
+        [Fact]
+        public void DuplicateScanFindsCopiesByContent()
+        {
+            var a = NewFile("photo.jpg", "same picture");
+            var b = NewFile(@"backup/photo (copy).jpg", "same picture");
+            NewFile("other.jpg", "diff picture");
+            NewFile("lonely.txt", "only one");
+
+            var found = FindDuplicates(new DuplicateScanOptions { MatchSize = true, MatchHash = true, IgnoreName = true });
+
+            Assert.Equal(new[] { a, b }.OrderBy(p => p), found.Select(f => f.FullPath).OrderBy(p => p));
+            Assert.Single(found.Select(f => f.GroupId).Distinct());
+            Assert.Equal(12u, found[0].FindData.nFileSizeLow);
+        }
+
+        [Fact]
+        public void DuplicateScanRulesNameAndSizeLimits()
+        {
+            NewFile("a.txt", "same");
+            NewFile(@"x/a.txt", "same");
+            NewFile(@"y/b.txt", "same");
+
+            Assert.Equal(2, FindDuplicates(new DuplicateScanOptions { MatchSize = true, MatchHash = true }).Count);
+            Assert.Equal(3, FindDuplicates(new DuplicateScanOptions { MatchSize = true, MatchHash = true, IgnoreName = true }).Count);
+            Assert.Empty(FindDuplicates(new DuplicateScanOptions { MatchSize = true, MatchHash = true, IgnoreName = true, IgnoreBelow = true, IgnoreBelowMB = 1 }));
+            Assert.Empty(FindDuplicates(new DuplicateScanOptions { MatchSize = true, MatchHash = true, IgnoreName = true, IgnoreAbove = true, IgnoreAboceMB = 0 }));
+        }
+
+        [Fact]
+        public void DuplicateScanStopsWhenCancelled()
+        {
+            NewFile("a.txt", "same");
+            var cts = new CancellationTokenSource();
+            cts.Cancel();
+            var scan = new DuplicateFileScanService(null).Scan(new List<string> { Path.Combine(_dir, "scan") }, new DuplicateScanOptions(), cts.Token);
+            Assert.Throws<AggregateException>(() => scan.Wait());
+            Assert.True(scan.IsCanceled);
+        }
+    }
+}
