@@ -8,6 +8,8 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
+    // registry tests share the Mono registry store with the other registry tests, so they do not run alongside them
+    [Collection("ProductRegistry")]
     public class UtilsTests
     {
         public UtilsTests() { TestData.Isolate(); }
@@ -316,6 +318,84 @@ namespace DraleRel.Tests
             Assert.False(BackgroundWork.LeaveForAutomaticClean(true));
             BackgroundWork.StopSupervising();
             Assert.False(BackgroundWork.IsSupervising);
+        }
+
+        // ---- checkouts opened in popups, watched by the service
+
+        class FakeLookup : ActivationLookup
+        {
+            public string PaidToken;
+            public int Asked;
+            protected override string Ask(string form)
+            {
+                Asked++;
+                return PaidToken != null && form.Contains("token=" + PaidToken) ? "OK|PAID-CODE-1" : "not_paid";
+            }
+        }
+
+        [Fact]
+        public void CheckoutHandedOverByPopupIsRecordedPaidAndWakesTheApp()
+        {
+            var oldQueue = CheckoutHandoff.QueueFile;
+            var oldPaid = CheckoutWatcher.PaidFile;
+            try
+            {
+                var dir = TestData.NewFolder();
+                CheckoutHandoff.QueueFile = Path.Combine(dir, "checkouts.json");
+                CheckoutWatcher.PaidFile = Path.Combine(dir, "checkout-paid.json");
+                var url = CheckoutHandoff.Prepare(Services.Definitions.Constants.BUY_NOW_LINK + "?a=1", "offer_popup");
+                var token = url.Substring(url.IndexOf("checkout=") + "checkout=".Length);
+                Assert.Equal(32, token.Length);
+
+                var lookup = new FakeLookup();
+                int woken = 0;
+                var watcher = new CheckoutWatcher { Lookup = lookup, MachineId = () => "mid", WakeApp = () => woken++ };
+                watcher.Add("uninstall_offer", "other-token");
+                watcher.Tick();
+                Assert.Equal(2, watcher.Count);
+                Assert.Null(CheckoutWatcher.ReadPaid());
+                Assert.Empty(CheckoutHandoff.TakeQueued());
+
+                lookup.PaidToken = token;
+                watcher.Tick();
+                var paid = CheckoutWatcher.ReadPaid();
+                Assert.Equal("PAID-CODE-1", paid.Code);
+                Assert.Equal("offer_popup", paid.Source);
+                Assert.Equal(1, woken);
+                Assert.Equal(1, watcher.Count);
+            }
+            finally
+            {
+                CheckoutHandoff.QueueFile = oldQueue;
+                CheckoutWatcher.PaidFile = oldPaid;
+            }
+        }
+
+        [Fact]
+        public void LookupAnswersAndTypedInputChecks()
+        {
+            Assert.Equal("ABC-123", ActivationLookup.Parse("OK|ABC-123\n").Code);
+            var wrong = ActivationLookup.Parse("WRONG_PIN");
+            Assert.False(wrong.HasCode);
+            Assert.Equal("wrong_pin", wrong.Result);
+            Assert.Equal("offline", ActivationLookup.Parse(null).Result);
+            Assert.False(ActivationLookup.Parse("ok|").HasCode);
+
+            Assert.True(ActivationLookup.EmailOk(" ann@example.org "));
+            Assert.False(ActivationLookup.LooksLikeEmail("ann@example"));
+            Assert.False(ActivationLookup.EmailOk(new string('a', 250) + "@example.org"));
+            Assert.True(ActivationLookup.PinOk("0421"));
+            Assert.False(ActivationLookup.PinOk("42a1"));
+            Assert.NotEqual(ActivationLookup.NewCheckoutToken(), ActivationLookup.NewCheckoutToken());
+        }
+
+        [Fact]
+        public void AppLinksTagOnlyTheProductsOwnSites()
+        {
+            var own = AppLink.Build(Services.Definitions.Constants.PRICING_LINK + "#plans", "options", null);
+            Assert.Equal(Services.Definitions.Constants.PRICING_LINK + "?src=options#plans", own);
+            Assert.Equal("https://elsewhere.example/x", AppLink.Build("https://elsewhere.example/x", "options", null));
+            Assert.Equal(Services.Definitions.Constants.PRICING_LINK + "?src=a", AppLink.Build(Services.Definitions.Constants.PRICING_LINK + "?src=a", "options", null));
         }
     }
 }
