@@ -10,14 +10,14 @@ namespace DraleRel.Tests
     [Collection("ProductRegistry")]
     public class LicenceTests : IDisposable
     {
-        readonly ProductKeySnapshot _snapshot = new ProductKeySnapshot(SubscriptionUtils.ActivationCodeValue, SubscriptionUtils.SerialExpiryDateValue, SubscriptionUtils.SeatsFullSinceValue, SubscriptionUtils.LicenseCheckFailingSinceValue);
+        readonly TestProductKey _key = new TestProductKey();
 
         public LicenceTests() { new SubscriptionUtils().RemoveSubscriptionInfromation(false); }
 
         public void Dispose()
         {
             new SubscriptionUtils().RemoveSubscriptionInfromation(false);
-            _snapshot.Dispose();
+            _key.Dispose();
         }
 
         static void Store(string name, string value) { ProductKey.Write(name, value); }

@@ -6,8 +6,12 @@ using Xunit;
 namespace DraleRel.Tests
 {
     [Collection("ProductRegistry")]
-    public class LoggingTests
+    public class LoggingTests : IDisposable
     {
+        readonly TestProductKey _key = new TestProductKey();
+
+        public void Dispose() { _key.Dispose(); }
+
         [Fact]
         public void ConfiguredFileReceivesErrorWithException()
         {
@@ -30,22 +34,18 @@ namespace DraleRel.Tests
             var logger = new LoggerNLog(file, 3, false, true);
             logger.Info("not written");
             logger.Warning("disk {0} almost full");
-            using (new ProductKeySnapshot(LoggerNLog.LogReportsValue))
-            {
-                logger.IsLogReportsEnabled = false;
-                logger.Fatal("switched off");
-                Assert.False(new LoggerNLog(file, 0, false, true).IsLogReportsEnabled);
-            }
+            var named = new LoggerNLog();
+            named.ConfigLogger("SmartScanLog-" + Guid.NewGuid().ToString("N") + ".txt", 0, false, false);
+            named.Info("in the logs folder");
+            Assert.Single(Directory.GetFiles(LoggerNLog.LogsFolder, "SmartScanLog-*.txt"));
+            logger.IsLogReportsEnabled = false;
+            logger.Fatal("switched off");
+            Assert.False(new LoggerNLog(file, 0, false, true).IsLogReportsEnabled);
 
             var text = File.ReadAllText(file);
             Assert.DoesNotContain("not written", text);
             Assert.Contains("disk {0} almost full", text);
             Assert.DoesNotContain("switched off", text);
-
-            var named = new LoggerNLog();
-            named.ConfigLogger("SmartScanLog-" + Guid.NewGuid().ToString("N") + ".txt", 0, false, false);
-            named.Info("in the logs folder");
-            Assert.Single(Directory.GetFiles(LoggerNLog.LogsFolder, "SmartScanLog-*.txt"));
         }
     }
 }
@@ -88,7 +88,7 @@ namespace DraleRel.Tests
                 var error = new InvalidOperationException("service start failed");
                 error.Data["Initializing Service"] = "";
 
-                using (new ProductKeySnapshot(CrashReporter.SilentBugReportingValue))
+                using (new TestProductKey())
                 {
                     Services.Settings.ProductKey.Write(CrashReporter.SilentBugReportingValue, "0");
                     CrashReporter.Report(error, SharpRaven.Data.ErrorLevel.Warning);

@@ -10,29 +10,17 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
-    /* Saves the named values of the product's registry key and puts them back afterwards. */
-    sealed class ProductKeySnapshot : IDisposable
+    /* Points the product's registry key at a test key of its own, and deletes it afterwards. */
+    sealed class TestProductKey : IDisposable
     {
-        readonly Dictionary<string, object> _saved = new Dictionary<string, object>();
-        readonly Dictionary<string, RegistryValueKind> _kinds = new Dictionary<string, RegistryValueKind>();
+        public readonly string Path = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
 
-        public ProductKeySnapshot(params string[] names)
-        {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                foreach (var name in names)
-                {
-                    _saved[name] = key.GetValue(name);
-                    if (_saved[name] != null) _kinds[name] = key.GetValueKind(name);
-                    key.DeleteValue(name, false);
-                }
-        }
+        public TestProductKey() { ProductKey.KeyPath = Path; }
 
         public void Dispose()
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                foreach (var pair in _saved)
-                    if (pair.Value == null) key.DeleteValue(pair.Key, false);
-                    else key.SetValue(pair.Key, pair.Value, _kinds[pair.Key]);
+            ProductKey.KeyPath = Constants.REGISTRY_MAIN_KEY;
+            Registry.CurrentUser.DeleteSubKeyTree(Path, false);
         }
     }
 
@@ -42,7 +30,7 @@ namespace DraleRel.Tests
         [Fact]
         public void SavedSettingsAreReadBackByANewInstance()
         {
-            using (new ProductKeySnapshot("EnableScheduling", "AutoScanDaysInterval", "AutoScanStartDate", "SmartScanCleanSize", "MonitoringAction", "FileDeleteOption", "IgnoredKeys", "IsUninsatllAppPopupEnabled"))
+            using (new TestProductKey())
             {
                 var settings = new ApplicationSettings();
                 Assert.True(settings.IsUninsatllAppPopupEnabled);
@@ -75,7 +63,7 @@ namespace DraleRel.Tests
         [Fact]
         public void UnreadableValuesFallBackToDefaults()
         {
-            using (new ProductKeySnapshot("AutoScanDaysInterval", "MonitoringAction", "IsAutoRunOnStartup"))
+            using (new TestProductKey())
             {
                 ProductKey.Write("AutoScanDaysInterval", "seven");
                 ProductKey.Write("MonitoringAction", "Explode");
@@ -90,7 +78,7 @@ namespace DraleRel.Tests
         [Fact]
         public void NotifySwitchIsSavedByItsCardId()
         {
-            using (new ProductKeySnapshot("NotifyProtection", "NotifyWhatsNew", "NotifySubscription", "NotifyOffers", "NotifyProblems"))
+            using (new TestProductKey())
             {
                 Assert.True(NotifySettings.Load().Offers);
                 Assert.True(NotifySettings.Load().Save("Settings_notifyOffers", false));

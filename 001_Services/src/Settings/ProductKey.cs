@@ -1,6 +1,6 @@
 /* Reads and writes the per-user values under the product's registry key
    (HKEY_CURRENT_USER\Software\DraleRel). Values are strings; flags are "1" or "0", as the
-   service reads them. */
+   service reads them. Each write is flushed at once, so the next reader sees it. */
 using System;
 using System.Globalization;
 using Microsoft.Win32;
@@ -10,9 +10,12 @@ namespace Services.Settings
 {
     public static class ProductKey
     {
+        /// <summary>The key under HKEY_CURRENT_USER; tests point it at a key of their own.</summary>
+        public static string KeyPath { get; set; } = Constants.REGISTRY_MAIN_KEY;
+
         public static string Read(string name)
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY))
+            using (var key = Registry.CurrentUser.OpenSubKey(KeyPath))
             {
                 var value = key?.GetValue(name);
                 return value is string[] lines ? String.Join("\n", lines) : value?.ToString();
@@ -21,7 +24,7 @@ namespace Services.Settings
 
         public static string[] ReadLines(string name)
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY))
+            using (var key = Registry.CurrentUser.OpenSubKey(KeyPath))
             {
                 var value = key?.GetValue(name);
                 if (value == null)
@@ -32,20 +35,29 @@ namespace Services.Settings
 
         public static void Write(string name, string value)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+            using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
+            {
                 key.SetValue(name, value ?? "");
+                key.Flush();
+            }
         }
 
         public static void WriteLines(string name, string[] lines)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+            using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
+            {
                 key.SetValue(name, lines ?? new string[0], RegistryValueKind.MultiString);
+                key.Flush();
+            }
         }
 
         public static void Delete(string name)
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY, true))
+            using (var key = Registry.CurrentUser.OpenSubKey(KeyPath, true))
+            {
                 key?.DeleteValue(name, false);
+                key?.Flush();
+            }
         }
 
         public static string FromBool(bool value)
