@@ -23,6 +23,7 @@ namespace Services
             builder.Register(c => new AppScanner.AppScannerService(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IAppScannerService>().SingleInstance();
             builder.Register(c => new Scanning.StatisticsEngine(c.Resolve<Interfaces.ILog>())).As<Interfaces.IStatisticsEngine>().SingleInstance();
             builder.Register(c => new Antispyware.FileSpywareScannerFactory(c.Resolve<Interfaces.ILog>())).As<Interfaces.Antispyware.IFileSpywareScannerFactory>().SingleInstance();
+            builder.Register(c => new Antispyware.FileSpywareFixer(c.Resolve<Interfaces.ILog>(), Antispyware.QuarantineService.Default)).As<Interfaces.Antispyware.IFileSpywareFixer>();
 
             // Step 08: uninstaller, shredders
             builder.Register(c => new Uninstaller.AppUninstallerService(c.ResolveOptional<Reporsitories.Interfaces.ICleanHistroyRepository>())).As<Interfaces.Uninstaller.IUninstallerService>().SingleInstance();

@@ -110,7 +110,7 @@ namespace Services.Scanning
             var spy = item as FileSpywareErrorItem;
             if (spy != null)
             {
-                if (_quarantine.Quarantine(spy.Path, spy.FileSpyware?.Name)) return true;
+                if (spy.FileSpyware != null && new FileSpywareFixer(_logger, _quarantine).Fix(spy.FileSpyware)) return true;
                 spy.LockedOnClean = File.Exists(spy.Path);
                 return false;
             }

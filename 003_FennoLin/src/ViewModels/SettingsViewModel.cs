@@ -237,7 +237,7 @@ namespace FennoLin.ViewModels
             // an SSD.
             _hardwareMonitorForDrives = hardwareMonitorService;
             _shredOperationTypes = new Dictionary<ShredOperation, string>();
-            _shredOperationTypes.Add(ShredOperation.ShredEmptyDrive, "Shred empty space only");
+            _shredOperationTypes.Add(ShredOperation.ShredEmptySpaceOnly, "Shred empty space only");
             _shredOperationTypes.Add(ShredOperation.ShredFullDrive, "Shred full drive");
 
             // These are the units offered for the smart scan clean size, stored as text in

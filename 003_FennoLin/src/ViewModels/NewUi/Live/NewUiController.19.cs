@@ -201,7 +201,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             // step only reports when Current still holds this same progress screen.
             Current = new ScreenHolder { Key = "driveshredder", Screen = progress };
             svc.StartDriveShredding(drives,
-                entire ? ShredOperation.FormatDrive : ShredOperation.WipeFreeSpace,
+                entire ? ShredOperation.ShredFullDrive : ShredOperation.ShredEmptySpaceOnly,
                 passInfo, cts.Token)
                 .ContinueWith(t => Run(() => {
                     // Unsubscribing first, whatever the outcome, stops this handler from writing
