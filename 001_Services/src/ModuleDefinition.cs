@@ -37,6 +37,10 @@ namespace Services
             builder.Register(c => new AdvancedTools.WindowsServicesToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IWindowsServicesToolsService>();
             builder.Register(c => new RegistryBackup.RegistryBackupService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRegistryBackupService>();
             builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
+
+            // Step 10: program and definitions updates, reminders
+            builder.Register(c => new AppUpdate.AppUpdateEngine(c.Resolve<Interfaces.ILog>())).AsSelf().As<Interfaces.IAppUpdateEngine>().SingleInstance();
+            builder.Register(c => new AppUpdate.AppUpdateService(c.Resolve<AppUpdate.AppUpdateEngine>())).As<Interfaces.IAppUpdateService>().SingleInstance();
         }
     }
 }
