@@ -397,5 +397,52 @@ namespace DraleRel.Tests
             Assert.Equal("https://elsewhere.example/x", AppLink.Build("https://elsewhere.example/x", "options", null));
             Assert.Equal(Services.Definitions.Constants.PRICING_LINK + "?src=a", AppLink.Build(Services.Definitions.Constants.PRICING_LINK + "?src=a", "options", null));
         }
+
+        // ---- sale offers
+
+        [Fact]
+        public void TodaysOfferIsDueUntilShownAndCountsDownToTheEndOfItsLastDay()
+        {
+            var oldFile = OfferEngine.OffersFile;
+            var oldKey = OfferEngine.ShownKey;
+            var testKey = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                OfferEngine.OffersFile = Path.Combine(TestData.NewFolder(), "offers.json");
+                OfferEngine.ShownKey = testKey;
+                AppCounting.IdKey = testKey;
+                var today = DateTime.Now.Date;
+                File.WriteAllText(OfferEngine.OffersFile, "[" +
+                    "{\"Id\":\"old\",\"Percent\":30,\"StartDate\":\"2020-01-01\",\"EndDate\":\"2020-01-31\"}," +
+                    "{\"Id\":\"spring\",\"Percent\":40,\"FirstYearPrice\":\"$19.99\",\"RenewalPrice\":\"$39.99\",\"StartDate\":\"" + today.AddDays(-1).ToString("yyyy-MM-dd") +
+                    "\",\"EndDate\":\"" + today.AddDays(2).ToString("yyyy-MM-dd") + "\",\"Url\":\"https://shop.example/buy\"}]");
+
+                var offer = OfferEngine.Current(DateTime.Now);
+                Assert.Equal("spring", offer.Id);
+                Assert.True(OfferEngine.HasUnshownOfferToday());
+                OfferEngine.MarkShown(offer, "install-1");
+                Assert.False(OfferEngine.HasUnshownOfferToday());
+
+                var texts = OfferEngine.PopupTexts(offer);
+                Assert.Equal("40% off", texts.Percent);
+                Assert.Equal("then $39.99 a year", texts.Renewal);
+                Assert.StartsWith("https://shop.example/buy?offer=spring&utm_source=app&utm_medium=popup", OfferEngine.CheckoutLink(offer, "install-1"));
+                Assert.True(OfferEngine.IsOfferPopupType("OfferCard"));
+
+                var end = OfferEngine.CountdownEndUtc(offer, TimeZoneInfo.Utc);
+                Assert.Equal(DateTime.SpecifyKind(today.AddDays(3), DateTimeKind.Utc), end);
+                var c = OfferEngine.Countdown(end, end.AddDays(-1).AddHours(-2).AddMinutes(-3).AddSeconds(-4));
+                Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { c.Days, c.Hours, c.Minutes, c.Seconds });
+                Assert.False(c.Over);
+                Assert.True(OfferEngine.Countdown(end, end).Over);
+            }
+            finally
+            {
+                OfferEngine.OffersFile = oldFile;
+                OfferEngine.ShownKey = oldKey;
+                AppCounting.IdKey = Services.Definitions.Constants.REGISTRY_MAIN_KEY;
+                Registry.CurrentUser.DeleteSubKeyTree(testKey, false);
+            }
+        }
     }
 }

@@ -14,6 +14,9 @@ namespace Services.Utils
         private const string InstallIdValue = "InstallId";
         private static string _installId;
 
+        /// <summary>The HKCU key a new id is kept under (the installer may put one in HKLM's product key).</summary>
+        public static string IdKey { get; set; } = Constants.REGISTRY_MAIN_KEY;
+
         /// <summary>This install's id, made and stored on first use.</summary>
         public static string LinkInstallId()
         {
@@ -23,7 +26,7 @@ namespace Services.Utils
                 using (var machine = Registry.LocalMachine.OpenSubKey(Constants.REGISTRY_MAIN_KEY, false))
                     _installId = machine?.GetValue(InstallIdValue) as string;
                 if (string.IsNullOrEmpty(_installId))
-                    using (var user = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
+                    using (var user = Registry.CurrentUser.CreateSubKey(IdKey))
                     {
                         _installId = user.GetValue(InstallIdValue) as string;
                         if (string.IsNullOrEmpty(_installId))
