@@ -191,8 +191,11 @@ namespace DraleRel.Tests
             var item = Assert.Single(quarantine.List());
             Assert.Equal(spy, item.OriginalPath);
             Assert.Equal("Test.Tool", item.ThreatName);
+            var restored = new List<string>();
+            Assert.Equal("quarantine-" + item.Id, Assert.Single(quarantine.AsRescueEntries(restored.Add)).Id);
             Assert.True(quarantine.Restore(item.Id));
             Assert.Equal("not a real program", File.ReadAllText(spy));
+            Assert.Equal(new[] { spy }, restored);
             Assert.Empty(quarantine.List());
         }
 
@@ -322,6 +325,8 @@ namespace DraleRel.Tests
             Assert.True(File.Exists(busy));
             var item = (FileErrorItem)Assert.Single(statuses).ErrorItem;
             Assert.True(item.LockedOnClean);
+            Assert.Equal(FixItemEntryState.Locked, item.ItemState);
+            Assert.Equal(Services.CleanSkipReason.InUse, item.FixResult.Reason);
             Assert.Equal(new[] { busy }, item.LockedFiles.Select(f => f.FullName));
             Assert.DoesNotContain(history.GetCleanHistory(), h => h.ScanId == scanId);
         }

@@ -25,6 +25,7 @@ namespace Services.Antispyware
 
         private static readonly object Gate = new object();
         private readonly string _folder;
+        private Action<string> _onRestored;
 
         /// <summary>Asked with the path and threat name when a file cannot be backed up; true removes it anyway.</summary>
         public static Func<string, string, bool> ConfirmRemovalWithoutBackup { get; set; }
@@ -96,21 +97,41 @@ namespace Services.Antispyware
             return true;
         }
 
+        /// <summary>
+        /// The quarantined files as Rescue Center entries (id "quarantine-" plus the item's id). A file
+        /// restored afterwards is passed to onRestored with its path.
+        /// </summary>
+        public IEnumerable<Services.Rescue.RescueEntry> AsRescueEntries(Action<string> onRestored)
+        {
+            _onRestored = onRestored;
+            return List().Select(i => new Services.Rescue.RescueEntry
+            {
+                Id = "quarantine-" + i.Id,
+                Area = "quarantine",
+                WhenUtc = i.WhenUtc,
+                DisplayTitle = i.ThreatName,
+                DisplayHow = "Moved to quarantine: " + i.OriginalPath,
+                Steps = { new Services.Rescue.RescueStep { Kind = "quarantine", Path = i.OriginalPath, SavedAs = CopyOf(i.Id) } }
+            }).ToList();
+        }
+
         /// <summary>Puts a quarantined file back where it was; false when the item is unknown or its place is taken.</summary>
         public bool Restore(string id)
         {
+            Item item;
             lock (Gate)
             {
                 var items = List();
-                var item = items.FirstOrDefault(i => i.Id == id);
+                item = items.FirstOrDefault(i => i.Id == id);
                 if (item == null || File.Exists(item.OriginalPath)) return false;
                 Directory.CreateDirectory(Path.GetDirectoryName(item.OriginalPath));
                 File.Copy(CopyOf(id), item.OriginalPath);
                 File.Delete(CopyOf(id));
                 items.Remove(item);
                 Save(items);
-                return true;
             }
+            _onRestored?.Invoke(item.OriginalPath);
+            return true;
         }
     }
 }

@@ -24,6 +24,10 @@ namespace Services.Models
         public bool ShouldFix { get; set; }
         [JsonIgnore]
         public bool LockedOnClean { get; set; }
+        [JsonIgnore]
+        public FixItemEntryState ItemState { get; set; }
+        [JsonIgnore]
+        public FixResult FixResult { get; set; }
         /// <summary>The files of this item that were in use when it was cleaned.</summary>
         [JsonIgnore]
         public List<FileInfo> LockedFiles { get; } = new List<FileInfo>();

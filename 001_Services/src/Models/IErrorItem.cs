@@ -14,5 +14,8 @@ namespace Services.Models
         /// <summary>Set by the fixer when the item could not be removed because it was in use.</summary>
         bool LockedOnClean { get; set; }
         ulong LargestFileSize { get; }
+        /// <summary>Set by the fixer: how the last repair left the item.</summary>
+        FixItemEntryState ItemState { get; set; }
+        FixResult FixResult { get; set; }
     }
 }

@@ -62,10 +62,14 @@ namespace Services.Scanning
                     try
                     {
                         fixedIt = Fix(w.Item);
+                        w.Item.ItemState = fixedIt ? FixItemEntryState.Fixed : w.Item.LockedOnClean ? FixItemEntryState.Locked : FixItemEntryState.Failed;
+                        w.Item.FixResult = fixedIt ? FixResult.Ok() : FixResult.Not(w.Item.LockedOnClean ? CleanSkipReason.InUse : w.Item is FileErrorItem ? CleanSkipReason.AlreadyClean : CleanSkipReason.Refused);
                     }
                     catch (Exception ex)
                     {
                         _logger?.Error("[Repair] " + w.Item.Category, ex);
+                        w.Item.ItemState = FixItemEntryState.Failed;
+                        w.Item.FixResult = FixResult.Not(CleanSkipReason.Refused, ex.Message);
                     }
                     if (fixedIt)
                     {

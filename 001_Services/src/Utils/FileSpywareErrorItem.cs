@@ -23,6 +23,8 @@ namespace Services.Utils
         public string Description => Path;
         public bool ShouldFix { get; set; }
         public bool LockedOnClean { get; set; }
+        public FixItemEntryState ItemState { get; set; }
+        public FixResult FixResult { get; set; }
         public ulong LargestFileSize => Size;
     }
 }

@@ -16,6 +16,8 @@ namespace Services.Utils
         public string Description { get; set; }
         public bool ShouldFix { get; set; }
         public bool LockedOnClean { get; set; }
+        public FixItemEntryState ItemState { get; set; }
+        public FixResult FixResult { get; set; }
         public ulong LargestFileSize => 0;
     }
 }
