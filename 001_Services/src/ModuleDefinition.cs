@@ -41,6 +41,7 @@ namespace Services
             // Step 10: program and definitions updates, reminders
             builder.Register(c => new AppUpdate.AppUpdateEngine(c.Resolve<Interfaces.ILog>())).AsSelf().As<Interfaces.IAppUpdateEngine>().SingleInstance();
             builder.Register(c => new AppUpdate.AppUpdateService(c.Resolve<AppUpdate.AppUpdateEngine>())).As<Interfaces.IAppUpdateService>().SingleInstance();
+            builder.Register(c => new AppUpdate.DatabaseUpdateService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IDatabaseUpdateService>().SingleInstance();
         }
     }
 }

@@ -4,7 +4,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using Services.AppUpdate;
+using Services.Reporsitories;
+using Services.Utils;
 using Services.Infrastructure;
 using Services.IPC;
 using Xunit;
@@ -83,6 +88,7 @@ namespace DraleRel.Tests
         readonly HttpListener _listener = new HttpListener();
         readonly string _oldBase = UpdateServer.ApiBase;
         public readonly Dictionary<string, string> Answers = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> Signatures = new Dictionary<string, string>();
         public readonly List<string> Requests = new List<string>();
 
         public LocalUpdateServer()
@@ -108,6 +114,8 @@ namespace DraleRel.Tests
                 string body;
                 lock (Answers) Answers.TryGetValue(ctx.Request.Url.AbsolutePath.TrimStart('/'), out body);
                 ctx.Response.StatusCode = body == null ? 404 : 200;
+                string signature;
+                lock (Answers) if (Signatures.TryGetValue(ctx.Request.Url.AbsolutePath.TrimStart('/'), out signature)) ctx.Response.Headers[UpdateServer.SignatureHeader] = signature;
                 var bytes = Encoding.UTF8.GetBytes(body ?? "");
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 ctx.Response.Close();
@@ -187,6 +195,126 @@ namespace DraleRel.Tests
                 server.Answers.Remove("updates/v2/version/latest");
                 Assert.Null(engine.GetLatestVersion());
                 Assert.False(engine.ValidAnswer);
+            }
+        }
+    }
+
+    /* The spyware definitions update: the server's additions and removals applied to the local database. */
+    [Collection("UpdateServer")]
+    public class DefinitionsUpdateTests : IDisposable
+    {
+        public DefinitionsUpdateTests()
+        {
+            TestData.Isolate();
+            Clean();
+        }
+
+        public void Dispose() { Clean(); }
+
+        static void Clean()
+        {
+            var dir = Path.GetDirectoryName(DeltaDefinitionUpdater.DatabaseFile);
+            foreach (var f in new[] { "FennoLin.SPY.db", "definitions-state.json", "definitions-health.json" })
+                File.Delete(Path.Combine(dir, f));
+        }
+
+        static string NewFile(string content)
+        {
+            var file = Path.Combine(TestData.NewFolder(), "sample.bin");
+            File.WriteAllText(file, content);
+            return file;
+        }
+
+        static string Md5(string file) { return FileSpywareDefinitionRepository.Hash(MD5.Create(), file); }
+
+        static string Items(int version, params string[] items) { return "{\"version\":" + version + ",\"items\":[" + string.Join(",", items) + "]}"; }
+
+        static string Item(string name, string md5) { return "{\"name\":\"" + name + "\",\"md5\":\"" + md5.ToUpperInvariant() + "\"}"; }
+
+        [Fact]
+        public void AdditionsAndRemovalsFromTheServerReachTheLocalDatabase()
+        {
+            string a = NewFile("spy a"), b = NewFile("spy b"), c = NewFile("spy c");
+            using (var server = new LocalUpdateServer())
+            {
+                var service = new DatabaseUpdateService(new LoggerNoLog());
+                var progress = new List<double>();
+                service.DatabaseUpdateProgressUpdated += (s, e) => progress.Add(e.Progress);
+                server.Answers["updates/v2/additions"] = Items(5, Item("Spy.A", Md5(a)), Item("Spy.B", Md5(b)));
+                server.Answers["updates/v2/removals"] = Items(5);
+                Assert.True(service.UpdatesAvailableSync());
+                Assert.True(service.UpdateDatabase(false).Result);
+
+                var repo = new FileSpywareDefinitionRepository();
+                Assert.Equal("Spy.A", repo.LookupFile(a)?.Name);
+                Assert.Equal("Spy.B", repo.LookupFile(b)?.Name);
+                Assert.Equal(100, progress.Last());
+
+                server.Answers["updates/v2/additions"] = Items(6, Item("Spy.C", Md5(c)));
+                server.Answers["updates/v2/removals"] = Items(6, Item(null, Md5(a)));
+                Assert.True(service.UpdateDatabase(true).Result);
+
+                Assert.Null(repo.LookupFile(a));
+                Assert.Equal("Spy.B", repo.LookupFile(b)?.Name);
+                Assert.Equal("Spy.C", repo.LookupFile(c)?.Name);
+                Assert.Contains("/updates/v2/additions?since=5", server.Requests);
+                Assert.Equal(6, new DeltaDefinitionUpdater().LoadState().Version);
+                Assert.False(service.AutoUpdateRunning || service.ManualUpdateRunning);
+
+                server.Answers["updates/v2/additions"] = Items(6);
+                server.Answers["updates/v2/removals"] = Items(6);
+                Assert.False(service.UpdatesAvailableSync());
+                Assert.NotNull(DefinitionsHealth.Load().LastCurrentUtc);
+            }
+        }
+
+        [Fact]
+        public void UnreadableAnswerLeavesTheDatabaseAndRecordsTheFailure()
+        {
+            string a = NewFile("spy a2");
+            using (var server = new LocalUpdateServer())
+            {
+                var service = new DatabaseUpdateService(new LoggerNoLog());
+                server.Answers["updates/v2/additions"] = Items(3, Item("Spy.A", Md5(a)));
+                server.Answers["updates/v2/removals"] = "<html>busy</html>";
+
+                Assert.False(service.UpdateDatabase(false).Result);
+                Assert.False(service.UpdatesAvailableSync());
+
+                Assert.False(File.Exists(DeltaDefinitionUpdater.DatabaseFile));
+                Assert.NotNull(DefinitionsHealth.Load().LastFailureUtc);
+                Assert.Null(DefinitionsHealth.Load().LastCurrentUtc);
+                Assert.Equal(DateTime.MinValue, new DeltaDefinitionUpdater().LoadState().LastSuccessUtc);
+            }
+        }
+
+        [Fact]
+        public void WithAKeyOnlySignedAnswersAreTaken()
+        {
+            string a = NewFile("spy a3");
+            var old = DeltaDefinitionUpdater.PublicKeyXml;
+            using (var rsa = new RSACryptoServiceProvider(2048))
+            using (var server = new LocalUpdateServer())
+            {
+                DeltaDefinitionUpdater.PublicKeyXml = rsa.ToXmlString(false);
+                try
+                {
+                    var service = new DatabaseUpdateService(new LoggerNoLog());
+                    string additions = Items(2, Item("Spy.A", Md5(a))), removals = Items(2);
+                    server.Answers["updates/v2/additions"] = additions;
+                    server.Answers["updates/v2/removals"] = removals;
+                    Assert.False(service.UpdateDatabase(false).Result);
+
+                    Func<string, string> sign = body => Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(body), CryptoConfig.MapNameToOID("SHA256")));
+                    server.Signatures["updates/v2/additions"] = sign(additions);
+                    server.Signatures["updates/v2/removals"] = sign(removals);
+                    Assert.True(service.UpdateDatabase(false).Result);
+                    Assert.Equal("Spy.A", new FileSpywareDefinitionRepository().LookupFile(a)?.Name);
+                }
+                finally
+                {
+                    DeltaDefinitionUpdater.PublicKeyXml = old;
+                }
             }
         }
     }
