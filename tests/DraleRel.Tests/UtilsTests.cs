@@ -444,5 +444,49 @@ namespace DraleRel.Tests
                 Registry.CurrentUser.DeleteSubKeyTree(testKey, false);
             }
         }
+
+        // ---- removing leftovers and junk from disk
+
+        [Fact]
+        public void LeftoverFolderIsShreddedWholeAndWrittenToCleanHistory()
+        {
+            var dir = TestData.NewFolder();
+            var app = Path.Combine(dir, "OldApp");
+            Directory.CreateDirectory(Path.Combine(app, "data", "deep"));
+            File.WriteAllText(Path.Combine(app, "app.exe"), "x");
+            File.WriteAllText(Path.Combine(app, "data", "deep", "a.db"), "y");
+            var history = new Services.Reporsitories.CleanHistroyRepository(null) { ScanId = "leftovers-" + Guid.NewGuid() };
+
+            new FileErrorRepairUtils(null, null, history).genericDeleteFile(new Services.Models.FileErrorItem
+            {
+                Issue = "Application Files", FolderName = app, FileName = "", IncludeSubFolders = true, ShouldFix = true
+            }, false, Services.ShredType.Bleach);
+
+            Assert.False(Directory.Exists(app));
+            Assert.Contains(history.GetCleanHistory(), h => h.ScanId == history.ScanId && h.Name == app && h.Category == "Application Files");
+        }
+
+        [Fact]
+        public void PatternItemRemovesOnlyMatchingFilesAndKeepsTheFolder()
+        {
+            var dir = TestData.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "a.tmp"), "1");
+            File.WriteAllText(Path.Combine(dir, "keep.txt"), "2");
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "sub", "b.tmp"), "3");
+            var item = new Services.Models.FileErrorItem { FolderName = dir, FileName = "*.tmp", IncludeSubFolders = false };
+
+            new FileErrorRepairUtils(null, null, null).genericDeleteFile(item, false, Services.ShredType.SimpleDeletion);
+
+            Assert.False(File.Exists(Path.Combine(dir, "a.tmp")));
+            Assert.True(File.Exists(Path.Combine(dir, "keep.txt")));
+            Assert.True(File.Exists(Path.Combine(dir, "sub", "b.tmp")));
+            Assert.Empty(item.LockedFiles);
+
+            // a full path in FileName names the file itself
+            var single = new Services.Models.FileErrorItem { FileName = Path.Combine(dir, "keep.txt") };
+            new FileErrorRepairUtils(null, null, null).genericDeleteFile(single, false, Services.ShredType.Overwrite3);
+            Assert.False(File.Exists(Path.Combine(dir, "keep.txt")));
+        }
     }
 }
