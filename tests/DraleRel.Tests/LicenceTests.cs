@@ -85,3 +85,35 @@ namespace DraleRel.Tests
         }
     }
 }
+
+namespace DraleRel.Tests
+{
+    public class ActivationCodeTests
+    {
+        [Fact]
+        public void CodesAreTwentyDigitsInAnyGrouping()
+        {
+            Assert.True(ActivationCodeFormat.IsValid("9979 1235-4444 8283 6251"));
+            Assert.Equal("99791235444482836251", ActivationCodeFormat.Normalize(" 9979-1235 4444-8283-6251 "));
+            Assert.False(ActivationCodeFormat.IsValid("9979 1235"));
+            Assert.False(ActivationCodeFormat.LooksWrong("9979 1235"));
+            Assert.True(ActivationCodeFormat.LooksWrong("9979 12A5"));
+            Assert.True(ActivationCodeFormat.LooksWrong("997912354444828362519"));
+
+            Assert.Equal("99791235444482836251", ActivationCodeFormat.FromClipboard("Thanks!\nYour code: 9979 1235 4444 8283 6251\nKeep it safe."));
+            Assert.Null(ActivationCodeFormat.FromClipboard("order 123456789012345678901 shipped"));
+            Assert.Null(ActivationCodeFormat.FromClipboard("hello"));
+        }
+
+        [Fact]
+        public void SeatsNoticeShowsOncePerFullMoment()
+        {
+            var since = new DateTime(2026, 2, 1, 9, 30, 0);
+            Assert.True(LicenseSeats.ShouldShowNotice(since, null));
+            Assert.False(LicenseSeats.ShouldShowNotice(since, since.Ticks.ToString()));
+            Assert.True(LicenseSeats.ShouldShowNotice(since.AddDays(3), since.Ticks.ToString()));
+            Assert.False(LicenseSeats.ShouldShowNotice(null, null));
+            Assert.False(LicenseKeyWriter.ServiceAnswers());
+        }
+    }
+}

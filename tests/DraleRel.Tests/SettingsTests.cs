@@ -145,3 +145,37 @@ namespace DraleRel.Tests
         }
     }
 }
+
+namespace DraleRel.Tests
+{
+    public class FeatureFlagsTests
+    {
+        [Fact]
+        public void StoredFlagListTurnsNamedFeaturesOffAndSurvivesAFailedRefresh()
+        {
+            var file = FeatureFlags.CacheFile;
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            try
+            {
+                System.IO.File.WriteAllText(file, "{\"scan\":false,\"blocker\":true}");
+                Assert.False(FeatureFlags.IsOn("scan"));
+                Assert.True(FeatureFlags.IsOn("blocker"));
+                Assert.True(FeatureFlags.IsOn("drivers"));
+
+                bool changed = false;
+                Action onChange = () => changed = true;
+                FeatureFlags.Changed += onChange;
+                FeatureFlags.Refresh();
+                FeatureFlags.Changed -= onChange;
+                Assert.False(changed);
+                Assert.False(FeatureFlags.IsOn("scan"));
+
+                System.IO.File.WriteAllText(file, "not json at all");
+                Assert.True(FeatureFlags.IsOn("scan"));
+                Assert.Equal("Ransomware Shield", FeatureFlags.NameOf("ransomware"));
+                Assert.Equal("newthing", FeatureFlags.NameOf("newthing"));
+            }
+            finally { System.IO.File.Delete(file); }
+        }
+    }
+}

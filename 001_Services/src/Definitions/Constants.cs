@@ -60,6 +60,7 @@ namespace Services.Definitions
         public static readonly String BELVAREX_API = "https://api2.company.example";
         public static readonly String FENNOLIN_API_RESOURCE = "/optimizer/v1/data";
         public static readonly String FENNOLIN_API_RESOURCE_COOKIE = "/optimizer/v1/cookie";
+        public static readonly String FENNOLIN_API_FLAGS = "/optimizer/v1/flags";
         public static readonly String FENNOLIN_API_SYS_REPORT = "/fennolin/system-report.php";
         public static readonly String BELVAREX_STORE_INSTALLED_APPS = "/store";
         public static readonly String BELVAREX_STORE_DRIVERS = "/drivers";

@@ -1,7 +1,7 @@
 /* The choice lists of the scheduled-scan card: start day, time of day (every half hour) and
    interval, and the conversions between the stored hour/minute/AM-PM and minutes after
-   midnight. Missed-run actions are the ScheduledTaskMissedAction ints (RunAtNextLogon 1,
-   SkipWaitForNextScheduledTime 2). */
+   midnight. Missed-run actions are the ScheduledTaskMissedAction ints (RunAtNextLogon 2,
+   SkipWaitForNextScheduledTime 1, as the older start read "2" as a missed run to remind of). */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,8 +11,8 @@ namespace Services.Settings
 {
     public class ScheduleChoices
     {
-        public const int RunAtNextLogon = 1;
-        public const int SkipWaitForNextScheduledTime = 2;
+        public const int RunAtNextLogon = 2;
+        public const int SkipWaitForNextScheduledTime = 1;
 
         public const int StartDays = 7;
         public static readonly int[] Intervals = { 1, 2, 3, 7, 14, 30 };
