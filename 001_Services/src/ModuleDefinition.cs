@@ -33,6 +33,13 @@ namespace Services
             // Step 09: system tools
             builder.Register(c => new Reporsitories.StartupOptimizerFilesRepository()).As<Interfaces.IStartupOptimizerFilesRepository>().SingleInstance();
             builder.Register(c => new StartupOptimizer.StartupOptimizerWindowsService(c.Resolve<Interfaces.ILog>(), c.Resolve<Interfaces.IStartupOptimizerFilesRepository>())).As<Interfaces.IStartupOptimizerWindowsService>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerChromeService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerChromeService>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerFirefoxService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerFirefoxService>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerIEService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerIEService>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerOperaService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerOperaService>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerEdgeService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerEdgeService>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerBraveService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerBraveService>().SingleInstance();
+            builder.Register(c => new StartupOptimizer.StartupOptimizerReportService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerReportService>();
             builder.Register(c => new AdvancedTools.HostsFileToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IHostsFileToolsService>();
             builder.Register(c => new AdvancedTools.WindowsServicesToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IWindowsServicesToolsService>();
             builder.Register(c => new RegistryBackup.RegistryBackupService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRegistryBackupService>();

@@ -226,5 +226,51 @@ namespace DraleRel.Tests
             Assert.Throws<AggregateException>(() => scan.Wait());
             Assert.True(scan.IsCanceled);
         }
+
+        [Fact]
+        public void ChromiumExtensionsListedSwitchedAndRemoved()
+        {
+            var userData = Path.Combine(_dir, "User Data");
+            var profile = Directory.CreateDirectory(Path.Combine(userData, "Profile 1")).FullName;
+            var ext = Directory.CreateDirectory(Path.Combine(profile, "Extensions", "abc", "1.0", "_locales", "fr")).FullName;
+            File.WriteAllText(Path.Combine(ext, "messages.json"), "{\"AppName\": {\"message\": \"Bloqueur\"}}");
+            File.WriteAllText(Path.Combine(profile, "Preferences"), "{\"extensions\": {\"settings\": {" +
+                "\"abc\": {\"state\": 1, \"location\": 1, \"path\": \"abc/1.0\", \"manifest\": {\"name\": \"__MSG_appName__\", \"default_locale\": \"fr\", \"icons\": {\"16\": \"i16.png\", \"128\": \"i128.png\"}}}," +
+                "\"pdf\": {\"state\": 1, \"location\": 5, \"manifest\": {\"name\": \"Viewer\"}}}}}");
+            var chrome = new Services.StartupOptimizer.ChromiumBase.ChromiumStartupOptimizerServiceBase(null, userData);
+
+            Assert.True(chrome.IsBrowserInstalled());
+            var item = chrome.GetItemsAsync().Result.Single();
+            Assert.Equal("Bloqueur", item.Name);
+            Assert.Equal(Path.Combine(profile, "Extensions", "abc", "1.0", "i128.png"), item.IconPath);
+            Assert.Equal("N/A", item.Publisher);
+
+            chrome.DisableItemAsync(item).Wait();
+            Assert.Equal(StartupItemStatus.Disabled, chrome.GetItemsAsync().Result.Single().Status);
+            chrome.EnableItemAsync(item).Wait();
+            Assert.True(chrome.GetItemsAsync().Result.Single().IsEnabled);
+            chrome.DeleteItemAsyc(item).Wait();
+            Assert.Empty(chrome.GetItemsAsync().Result);
+            Assert.False(Directory.Exists(Path.Combine(profile, "Extensions", "abc", "1.0")));
+            Assert.False(new Services.StartupOptimizer.ChromiumBase.ChromiumStartupOptimizerServiceBase(null, Path.Combine(_dir, "none")).IsBrowserInstalled());
+        }
+
+        [Fact]
+        public void FirefoxAddonsListedAndSwitchedOff()
+        {
+            var profile = Directory.CreateDirectory(Path.Combine(_dir, "Profiles", "x.default")).FullName;
+            File.WriteAllText(Path.Combine(profile, "extensions.json"), "{\"addons\": [" +
+                "{\"id\": \"a@b\", \"type\": \"extension\", \"location\": \"app-profile\", \"active\": true, \"defaultLocale\": {\"name\": \"Tabs\", \"creator\": \"Tab Co\"}}," +
+                "{\"id\": \"shot@mozilla\", \"type\": \"extension\", \"location\": \"app-system-defaults\", \"active\": true}," +
+                "{\"id\": \"dark@t\", \"type\": \"theme\", \"location\": \"app-profile\", \"active\": true}]}");
+            var firefox = new StartupOptimizerFirefoxService(null, Path.Combine(_dir, "Profiles"));
+
+            var item = firefox.GetItemsAsync().Result.Single();
+            Assert.Equal("Tabs", item.Name);
+            Assert.Equal("Tab Co", item.Publisher);
+            firefox.DisableItemAsync(item).Wait();
+            Assert.False(firefox.GetItemsAsync().Result.Single().IsEnabled);
+            Assert.Contains("\"userDisabled\":true", File.ReadAllText(Path.Combine(profile, "extensions.json")));
+        }
     }
 }
