@@ -232,6 +232,22 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void RightClickedFileFindsTheProgramItBelongsTo()
+        {
+            var root = TestData.NewFolder();
+            var apps = new List<InstalledAppModel>
+            {
+                new InstalledAppModel { Name = "Suite", Path = root },
+                new InstalledAppModel { Name = "Viewer", Path = Path.Combine(root, "Viewer"), InstallLocation = Path.Combine(root, "Viewer") },
+                new InstalledAppModel { Name = "Tool", Path = Path.Combine(root, "Tools"), RealUninstallPath = Path.Combine(root, "Shared", "untool.exe") },
+            };
+            Assert.Equal("Viewer", UninstallTarget.Find("\"" + Path.Combine(root, "Viewer", "bin", "view.exe") + "\"", apps, null).Name);
+            Assert.Equal("Suite", UninstallTarget.Find(Path.Combine(root, "ViewerPlus", "x.exe"), apps, null).Name);
+            Assert.Equal("Tool", UninstallTarget.Find(Path.Combine(root, "Shared", "untool.exe"), apps, null).Name);
+            Assert.Null(UninstallTarget.Find(Path.Combine(TestData.NewFolder(), "y.exe"), apps, null));
+        }
+
+        [Fact]
         public void ModelsCompareByNameVersionAndPublisher()
         {
             var a = new InstalledAppModel { Name = "Viewer", Version = "1", Publisher = "Acme", Path = "a" };
