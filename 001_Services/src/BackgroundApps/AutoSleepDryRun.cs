@@ -6,8 +6,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using Microsoft.Win32;
-using Services.Definitions;
 using Services.Utils;
 
 namespace Services.BackgroundApps
@@ -17,18 +15,7 @@ namespace Services.BackgroundApps
         public const string ValueName = "AutoSleepDryRun";
         static readonly object _lock = new object();
 
-        public static bool IsOn
-        {
-            get
-            {
-                try
-                {
-                    using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY))
-                        return Convert.ToInt32(key?.GetValue(ValueName) ?? 0) == 1;
-                }
-                catch (Exception) { return false; }
-            }
-        }
+        public static bool IsOn => AutoSleepSetting.Flag(ValueName);
 
         public static string LogPath => Path.Combine(FileUtils.GetLogsFolder(), "autosleep-dryrun.log");
 

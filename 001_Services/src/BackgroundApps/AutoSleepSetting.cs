@@ -11,17 +11,17 @@ namespace Services.BackgroundApps
     {
         public const string ValueName = "AutoSleep";
 
-        public static bool IsOn
+        public static bool IsOn => Flag(ValueName);
+
+        /// <summary>True when the product's registry key holds 1 under the name.</summary>
+        internal static bool Flag(string valueName)
         {
-            get
+            try
             {
-                try
-                {
-                    using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY))
-                        return Convert.ToInt32(key?.GetValue(ValueName) ?? 0) == 1;
-                }
-                catch (Exception) { return false; }
+                using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY))
+                    return Convert.ToInt32(key?.GetValue(valueName) ?? 0) == 1;
             }
+            catch (Exception) { return false; }
         }
     }
 }
