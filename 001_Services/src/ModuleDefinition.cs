@@ -12,6 +12,8 @@ namespace Services
         {
             // Step 03: core
             builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
+            builder.Register(c => new Reporsitories.ScanHistoryRepository(c.Resolve<ILog>())).As<Reporsitories.Interfaces.IScanHistoryRepository>().SingleInstance();
+            builder.Register(c => new Reporsitories.CleanHistroyRepository(c.Resolve<ILog>())).As<Reporsitories.Interfaces.ICleanHistroyRepository>().SingleInstance();
 
             // Step 07: scan and clean engine
             builder.Register(c => Scanning.ScanExclusions.FromSettings(c.Resolve<Interfaces.IApplicationSettings>()));

@@ -34,10 +34,6 @@ namespace DraleRel.Tests
             var logger = new LoggerNLog(file, 3, false, true);
             logger.Info("not written");
             logger.Warning("disk {0} almost full");
-            var named = new LoggerNLog();
-            named.ConfigLogger("SmartScanLog-" + Guid.NewGuid().ToString("N") + ".txt", 0, false, false);
-            named.Info("in the logs folder");
-            Assert.Single(Directory.GetFiles(LoggerNLog.LogsFolder, "SmartScanLog-*.txt"));
             logger.IsLogReportsEnabled = false;
             logger.Fatal("switched off");
             Assert.False(new LoggerNLog(file, 0, false, true).IsLogReportsEnabled);

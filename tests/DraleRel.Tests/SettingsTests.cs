@@ -1,4 +1,5 @@
 using System;
+using Autofac;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -176,6 +177,56 @@ namespace DraleRel.Tests
                 Assert.Equal("newthing", FeatureFlags.NameOf("newthing"));
             }
             finally { System.IO.File.Delete(file); }
+        }
+    }
+}
+
+namespace DraleRel.Tests
+{
+    public class IgnoredProgramsTests
+    {
+        [Fact]
+        public void ProgramsAreAddedReplacedMatchedAndRemoved()
+        {
+            try
+            {
+                Services.Reporsitories.IgnoredPrograms.Add("app-1", "Photo Tool", false, "2.1");
+                Services.Reporsitories.IgnoredPrograms.Add("app-1", "Photo Tool", true, null);
+                Services.Reporsitories.IgnoredPrograms.Add("app-2", "Zip Maker", false, "9.0");
+
+                var entries = Services.Reporsitories.IgnoredPrograms.Load();
+                Assert.Equal(new[] { "Never update", "Skip version 9.0 only" }, entries.Select(e => e.Description));
+                var names = Services.Reporsitories.IgnoredPrograms.Names();
+                Assert.True(Services.Reporsitories.IgnoredPrograms.MatchesName(names, " photo tool "));
+                Assert.False(Services.Reporsitories.IgnoredPrograms.MatchesName(names, "Photo"));
+
+                Services.Reporsitories.IgnoredPrograms.Remove("app-1", "Photo Tool");
+                Assert.Equal(new[] { "Zip Maker" }, Services.Reporsitories.IgnoredPrograms.Load().Select(e => e.Name));
+            }
+            finally { System.IO.File.Delete(Services.Reporsitories.IgnoredPrograms.FilePath); }
+        }
+    }
+}
+
+namespace DraleRel.Tests
+{
+    public class ModuleDefinitionTests
+    {
+        [Fact]
+        public void ProgramContainerGetsSettingsAndRepositories()
+        {
+            // As the service and the updater build theirs: their own logger, then the module.
+            var builder = new ContainerBuilder();
+            builder.RegisterType<Services.Infrastructure.LoggerNoLog>().As<Services.Interfaces.ILog>().SingleInstance();
+            ModuleDefinition.ConfigureContainerBuilder(builder);
+            using (var container = builder.Build())
+            {
+                var settings = container.Resolve<Services.Interfaces.IApplicationSettings>();
+                Assert.IsType<ApplicationSettings>(settings);
+                Assert.Same(settings, container.Resolve<Services.Interfaces.IApplicationSettings>());
+                Assert.NotNull(container.Resolve<Services.Reporsitories.Interfaces.ICleanHistroyRepository>());
+                Assert.NotNull(container.Resolve<Services.Reporsitories.Interfaces.IScanHistoryRepository>());
+            }
         }
     }
 }

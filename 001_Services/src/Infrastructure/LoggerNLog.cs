@@ -1,6 +1,6 @@
-/* ILog through NLog: each logger writes to one file, by default DraleRel.log in the per-user logs
-   folder; ConfigLogger points it at another file (a bare name goes into the logs folder) and sets
-   the lowest level written (0 = trace ... 5 = fatal). */
+/* ILog through NLog: each logger writes to one file, by default DraleRel.log in the product's
+   logs folder (FileUtils.GetLogsFolder); ConfigLogger points it at another file (a bare name goes
+   into the logs folder) and sets the lowest level written (0 = trace ... 5 = fatal). */
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -47,7 +47,7 @@ namespace Services.Infrastructure
 
         public static string LogsFolder
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.APP_DATA_FOLDER, "logs"); }
+            get { return Utils.FileUtils.GetLogsFolder(); }
         }
 
         public void ConfigLogger(String fileName, int level, bool deleteOnStartup, bool useAbsolutePath)
