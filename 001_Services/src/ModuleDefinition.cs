@@ -31,6 +31,7 @@ namespace Services
             builder.Register(c => new Uninstaller.AppUninstallerService(c.ResolveOptional<Reporsitories.Interfaces.ICleanHistroyRepository>())).As<Interfaces.Uninstaller.IUninstallerService>().SingleInstance();
             builder.Register(c => new Uninstaller.UninstallerReportService(c.Resolve<Interfaces.Uninstaller.IUninstallerService>(), c.Resolve<Interfaces.ILog>())).As<Interfaces.Uninstaller.IUninstallerReportService>().SingleInstance();
             builder.RegisterType<FileShred.FileShredService>().As<Interfaces.IFileShredService>();
+            builder.RegisterType<DriveShredder.DriveShredderService>().As<Interfaces.DriveShredder.IDriveShredderService>().SingleInstance();
 
             // Step 09: system tools
             builder.Register(c => new Reporsitories.StartupOptimizerFilesRepository()).As<Interfaces.IStartupOptimizerFilesRepository>().SingleInstance();

@@ -4,7 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Services;
+using Services.DriveShredder;
 using Services.FileShred;
+using Services.Interfaces.DriveShredder;
+using Services.Models.Antispyware;
 using Services.Models.FileShred;
 using Xunit;
 
@@ -91,6 +94,48 @@ namespace DraleRel.Tests
             var gutmann = FileShredService.PassesOf(ShredType.Overwrite35);
             Assert.Equal(35, gutmann.Length);
             Assert.Equal(8, gutmann.Count(p => p == null));
+        }
+
+        [Fact]
+        public void WholeDriveWipeShredsEveryFileAndReportsEachStage()
+        {
+            var root = TestData.NewFolder();
+            Directory.CreateDirectory(Path.Combine(root, "docs", "old"));
+            File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(root, "docs", "old", "b.txt"), "b");
+            var gone = Path.Combine(TestData.NewFolder(), "unplugged");
+            var svc = new DriveShredderService();
+            var reports = new List<DriveShredderProgressEventArgs>();
+            svc.DriveShredderProgressUpdated += (s, e) => reports.Add(e);
+
+            svc.StartDriveShredding(new List<SpywareOptionInfo>
+            {
+                new SpywareOptionInfo { DisplayName = "Stick", Paths = new[] { root }, IsDriveOption = true },
+                new SpywareOptionInfo { DisplayName = "Gone", Paths = new[] { gone }, IsDriveOption = true },
+            }, ShredOperation.ShredFullDrive, ShredType.Overwrite3, CancellationToken.None).Wait();
+
+            Assert.Empty(Directory.GetFileSystemEntries(root));
+            Assert.Equal(new[] { DriveShredderService.StageAnalyzing, DriveShredderService.StageShredding, DriveShredderService.StageClearing, DriveShredderService.StageFinished },
+                reports.Select(r => r.Stage).Distinct().ToArray());
+            Assert.Equal(2, reports.Count(r => r.Stage == DriveShredderService.StageShredding));
+            Assert.All(reports, r => { Assert.Equal(1, r.CurrentDrive); Assert.Equal(2, r.TotalDrives); Assert.Equal("Stick", r.DriveName); });
+            Assert.Equal(new[] { "Gone" }, svc.RemovedDrives);
+            // no format here: the drive is listed as not formatted
+            Assert.Equal(new[] { "Stick" }, svc.FormatFailedDrives);
+        }
+
+        [Fact]
+        public void CancelledDriveWipeLeavesTheFiles()
+        {
+            var root = TestData.NewFolder();
+            File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+            var svc = new DriveShredderService();
+            var cts = new CancellationTokenSource();
+            cts.Cancel();
+            svc.StartDriveShredding(new List<SpywareOptionInfo> { new SpywareOptionInfo { DisplayName = "D", Paths = new[] { root } } },
+                ShredOperation.ShredFullDrive, ShredType.SimpleDeletion, cts.Token).Wait();
+            svc.CancelDriveShredding().Wait();
+            Assert.True(File.Exists(Path.Combine(root, "a.txt")));
         }
     }
 }
