@@ -52,6 +52,8 @@ namespace Services
             builder.Register(c => new AppUpdate.AppUpdateEngine(c.Resolve<Interfaces.ILog>())).AsSelf().As<Interfaces.IAppUpdateEngine>().SingleInstance();
             builder.Register(c => new AppUpdate.AppUpdateService(c.Resolve<AppUpdate.AppUpdateEngine>())).As<Interfaces.IAppUpdateService>().SingleInstance();
             builder.Register(c => new AppUpdate.DatabaseUpdateService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IDatabaseUpdateService>().SingleInstance();
+            builder.Register(c => new Updater.UpdaterService(c.Resolve<Interfaces.ILog>(), c.Resolve<AppUpdate.AppUpdateEngine>(), c.Resolve<Interfaces.IDatabaseUpdateService>())).As<Interfaces.IUpdaterService>().SingleInstance();
+            builder.Register(c => new ReminderService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IReminderService>().SingleInstance();
         }
     }
 }

@@ -7,7 +7,9 @@ using System.Threading;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using Services;
 using Services.AppUpdate;
+using Services.Definitions;
 using Services.Reporsitories;
 using Services.Utils;
 using Services.Infrastructure;
@@ -182,6 +184,26 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void UpdaterFromTheProgramsContainerSeesTheNewerVersion()
+        {
+            using (var server = new LocalUpdateServer())
+            {
+                var builder = new Autofac.ContainerBuilder();
+                Autofac.RegistrationExtensions.RegisterType<LoggerNoLog>(builder).As<Services.Interfaces.ILog>();
+                Services.ModuleDefinition.ConfigureContainerBuilder(builder);
+                using (var container = builder.Build())
+                {
+                    var updater = Autofac.ResolutionExtensions.Resolve<Services.Interfaces.IUpdaterService>(container);
+                    var current = Autofac.ResolutionExtensions.Resolve<Services.Interfaces.IAppUpdateEngine>(container).CurrentVersion;
+                    server.Answers["updates/v2/version/latest"] = VersionAnswer(current);
+                    Assert.False(updater.NewAppVersionAvailable());
+                    server.Answers["updates/v2/version/latest"] = VersionAnswer(new Version(current.Major, current.Minor + 1, 0, 0));
+                    Assert.True(updater.NewAppVersionAvailable());
+                }
+            }
+        }
+
+        [Fact]
         public void UnreadableOrMissingAnswerKeepsTheInstalledVersion()
         {
             using (var server = new LocalUpdateServer())
@@ -316,6 +338,24 @@ namespace DraleRel.Tests
                     DeltaDefinitionUpdater.PublicKeyXml = old;
                 }
             }
+        }
+    }
+
+    /* Which licence reminders the updater is started for. */
+    public class ReminderTests
+    {
+        [Theory]
+        [InlineData(RegistrationResponseTypes.NotRegistered, false, false, true, false)]
+        [InlineData(RegistrationResponseTypes.NotRegistered, false, true, false, false)]
+        [InlineData(RegistrationResponseTypes.Expired, false, false, false, true)]
+        [InlineData(RegistrationResponseTypes.Expired, true, false, false, false)]
+        [InlineData(RegistrationResponseTypes.RegisteredPaid, false, false, false, false)]
+        [InlineData(RegistrationResponseTypes.RegisteredServerError, false, false, false, false)]
+        public void LicenceStateAndChoicesPickTheReminders(RegistrationResponseTypes status, bool popupsOff, bool registerOff, bool register, bool renew)
+        {
+            var nags = ReminderService.NagsFor(status, popupsOff, registerOff);
+            Assert.Equal(register, nags.Register);
+            Assert.Equal(renew, nags.Renew);
         }
     }
 }
