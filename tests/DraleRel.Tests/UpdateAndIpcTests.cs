@@ -18,9 +18,16 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
-    /* The local pipe between the programs: a second start's request reaches the running copy. */
-    public class IpcTests
+    /* The local pipe between the programs: a second start's request reaches the running copy. Each
+       run takes its own pipe name, as other test runs on the machine share the default one. */
+    public class IpcTests : IDisposable
     {
+        readonly string _defaultName = IpcEndpoint.Name;
+
+        public IpcTests() { IpcEndpoint.Name = "DraleRelTests-" + Guid.NewGuid().ToString("N"); }
+
+        public void Dispose() { IpcEndpoint.Name = _defaultName; }
+
         [Fact]
         public void MessageReachesTheServerWithItsFields()
         {
