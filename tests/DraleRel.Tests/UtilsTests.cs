@@ -488,5 +488,51 @@ namespace DraleRel.Tests
             new FileErrorRepairUtils(null, null, null).genericDeleteFile(single, false, Services.ShredType.Overwrite3);
             Assert.False(File.Exists(Path.Combine(dir, "keep.txt")));
         }
+
+        // ---- bundled app tools still listed as installed
+
+        [Fact]
+        public void StraySweepFindsAppToolsAndTellsInstalledFromStrayEntries()
+        {
+            var testKey = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+            var dir = TestData.NewFolder();
+            try
+            {
+                Action<string, string, string, int> entry = (id, name, location, system) =>
+                {
+                    using (var k = Registry.CurrentUser.CreateSubKey(testKey + @"\" + id))
+                    {
+                        k.SetValue("DisplayName", name);
+                        if (location != null) k.SetValue("InstallLocation", location);
+                        if (system != 0) k.SetValue("SystemComponent", system, RegistryValueKind.DWord);
+                    }
+                };
+                entry("a", "Super PC Optimizer 3", dir, 0);
+                entry("b", "Best Toolbar", Path.Combine(dir, "gone"), 0);
+                entry("c", "Text Editor", dir, 0);
+                entry("d", "Hidden Booster", dir, 1);
+                var sweep = new LegacyAppSweep();
+                sweep.Lists.Clear();
+                sweep.Lists.Add(Tuple.Create(RegistryHive.CurrentUser, RegistryView.Default, testKey));
+
+                var found = sweep.FindStray(Services.Filters.ProgramSoftwareFilter.GetAppToolsKeyWords()).OrderBy(s => s.Name).ToList();
+                Assert.Equal(new[] { "Best Toolbar", "Super PC Optimizer 3" }, found.Select(s => s.Name).ToArray());
+                Assert.False(found[0].IsInstalled);
+                Assert.True(found[1].IsInstalled);
+                Assert.Equal(1, found.Count(s => s.IsInstalled));
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(testKey, false); }
+        }
+
+        [Fact]
+        public void UpgradeDownloadProgressAndRetryWaits()
+        {
+            Assert.Equal(100, ProUpgradeText.Clamp(140));
+            Assert.Equal(0, ProUpgradeText.Clamp(double.NaN));
+            Assert.Equal("Downloading... 42%", ProUpgradeText.Downloading(42.7));
+            Assert.Equal(TimeSpan.FromMinutes(1), ProUpgradeText.RetryDelay(1));
+            Assert.Equal(TimeSpan.FromMinutes(15), ProUpgradeText.RetryDelay(4));
+            Assert.Equal(TimeSpan.FromMinutes(30), ProUpgradeText.RetryDelay(12));
+        }
     }
 }
