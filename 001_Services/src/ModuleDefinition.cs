@@ -46,6 +46,7 @@ namespace Services
             builder.Register(c => new AdvancedTools.HostsFileToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IHostsFileToolsService>();
             builder.Register(c => new AdvancedTools.WindowsServicesToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IWindowsServicesToolsService>();
             builder.Register(c => new RegistryBackup.RegistryBackupService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRegistryBackupService>();
+            builder.Register(c => new Tuneup.RegistryDefragmenter(c.Resolve<Interfaces.ILog>())).As<Interfaces.Tuneup.IRegistryDefragmenter>().SingleInstance();
             builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
 
             // Step 10: program and definitions updates, reminders

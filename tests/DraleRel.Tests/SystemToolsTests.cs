@@ -272,5 +272,49 @@ namespace DraleRel.Tests
             Assert.False(firefox.GetItemsAsync().Result.Single().IsEnabled);
             Assert.Contains("\"userDisabled\":true", File.ReadAllText(Path.Combine(profile, "extensions.json")));
         }
+
+        List<Services.Interfaces.Tuneup.RegistryDefragProgressEventArgs> Defrag(Services.Tuneup.DefragmentationMode mode, Func<string, int> fragmentsOf, bool stopAfterFirst = false)
+        {
+            var hives = new[] { "SOFTWARE", "SYSTEM", "NTUSER" }.Select(n => new Services.Tuneup.RegistryDefragmenter.Hive
+                { File = Path.Combine(_dir, n), Root = RegistryHive.CurrentUser, SubKey = _keyPath, Name = n }).ToList();
+            var defragmenter = new Services.Tuneup.RegistryDefragmenter(null, () => hives, new Services.Tuneup.RegistryCompactor(Path.Combine(_dir, "work")), fragmentsOf);
+            var steps = new List<Services.Interfaces.Tuneup.RegistryDefragProgressEventArgs>();
+            defragmenter.RegistryDefragProgressUpdated += (s, e) => { steps.Add(e); if (stopAfterFirst) defragmenter.StopRegistryDefrag(); };
+            defragmenter.RegistryDefrag(mode);
+            return steps;
+        }
+
+        [Fact]
+        public void RegistryDefragAnalysesEachHive()
+        {
+            var steps = Defrag(Services.Tuneup.DefragmentationMode.Analyze, f => f.EndsWith("SYSTEM") ? 4 : 1);
+            var analysed = steps.Where(e => e.ProgressType == Services.Tuneup.ProgressType.FileAnalyzed).ToList();
+            Assert.Equal(new[] { 1, 4, 1 }, analysed.Select(e => e.FileFragments));
+            Assert.Equal(100, steps.Last().Progress);
+            Assert.DoesNotContain(steps, e => e.ProgressType == Services.Tuneup.ProgressType.DefragProgress);
+        }
+
+        [Fact]
+        public void RegistryDefragSkipsHivesItCannotReadOrCompactAndStops()
+        {
+            // compacting needs the Windows registry functions; a hive that fails is skipped
+            var steps = Defrag(Services.Tuneup.DefragmentationMode.AnalyzeAndDefrag, f => { if (f.EndsWith("NTUSER")) throw new IOException("in use"); return 3; });
+            Assert.Equal(new[] { 3, 3, 0 }, steps.Where(e => e.ProgressType == Services.Tuneup.ProgressType.FileAnalyzed).Select(e => e.FileFragments));
+            Assert.Equal(2, steps.Count(e => e.ProgressType == Services.Tuneup.ProgressType.FileDefragmenting));
+            Assert.Equal(100, steps.Last().Progress);
+
+            Assert.Single(Defrag(Services.Tuneup.DefragmentationMode.AnalyzeAndDefrag, f => 3, stopAfterFirst: true), e => e.ProgressType == Services.Tuneup.ProgressType.FileAnalyzed);
+        }
+
+        [Fact]
+        public void RegistryCompactorCleansUpAfterRestart()
+        {
+            var compactor = new Services.Tuneup.RegistryCompactor(Path.Combine(_dir, "work"));
+            compactor.CleanUpAfterRestart();
+            Directory.CreateDirectory(compactor.WorkFolder);
+            File.WriteAllText(Path.Combine(compactor.WorkFolder, "SOFTWARE.old"), "hive");
+            compactor.CleanUpAfterRestart();
+            Assert.Empty(Directory.GetFiles(compactor.WorkFolder));
+        }
     }
 }
