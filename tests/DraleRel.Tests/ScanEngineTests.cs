@@ -230,6 +230,33 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task CustomLocationsAreFoundWholeAndShareTheProgress()
+        {
+            var inFolder = new[] { NewFile(@"mine\a.log"), NewFile(@"mine\deep\b.log") };
+            var ignored = NewFile(@"mine\keep.log");
+            var single = NewFile("single.dat");
+            var service = new Services.SimpleFileScanner.SimpleFileScannerService(null, new ScanExclusions { IgnoredPaths = { ignored } });
+            var events = new List<SimpleFileScanProgressEventArgs>();
+            service.SimpleFileScanProgressUpdated += (s, e) => events.Add(e);
+
+            await service.Scan(new List<Services.SimpleFileScanner.SimpleFileScanRule>
+            {
+                new Services.SimpleFileScanner.SimpleFileScanRule { Path = Path.Combine(_dir, "mine") },
+                new Services.SimpleFileScanner.SimpleFileScanRule { Path = single, IsFile = true },
+                new Services.SimpleFileScanner.SimpleFileScanRule { Path = Path.Combine(_dir, "gone.dat"), IsFile = true },
+            }, CancellationToken.None);
+
+            Assert.Equal(3, events.Count);
+            Assert.Equal(100f, events.Sum(e => e.Progress), 3);
+            var folder = (FileFix)Assert.Single(events[0].Errors);
+            Assert.Equal(inFolder.OrderBy(p => p), folder.Paths.OrderBy(p => p));
+            Assert.Equal(3u, events[0].ScannedObjects);
+            Assert.Equal(new[] { single }, ((FileFix)Assert.Single(events[1].Errors)).Paths);
+            Assert.Empty(events[2].Errors);
+            Assert.Equal(ErrorTypes.CustomFolders, folder.ErrorType);
+        }
+
+        [Fact]
         public async Task IgnoredKeysValuesAndExcludedLocationsAreLeftOut()
         {
             var gone = Path.Combine(_dir, "gone.exe");
