@@ -21,7 +21,7 @@ namespace Services
             builder.Register(c => new Scanning.RulesEngine(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRulesEngine>().SingleInstance();
             builder.Register(c => new Scanning.RegistryScanner(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IRegistryScanner>();
             builder.Register(c => new Scanning.FileScanner(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IFileScanner>();
-            builder.Register(c => new Scanning.ErrorFixer(c.Resolve<Interfaces.ILog>())).As<Interfaces.IErrorFixer>();
+            builder.Register(c => new Scanning.ErrorFixer(c.Resolve<Interfaces.ILog>(), c.Resolve<Interfaces.IApplicationSettings>())).As<Interfaces.IErrorFixer>();
             builder.Register(c => new SimpleFileScanner.SimpleFileScannerService(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<SimpleFileScanner.ISimpleFileScannerService>().SingleInstance();
             builder.Register(c => new AppScanner.AppScannerService(c.Resolve<Interfaces.ILog>(), c.Resolve<Scanning.ScanExclusions>())).As<Interfaces.IAppScannerService>().SingleInstance();
             builder.Register(c => new Scanning.StatisticsEngine(c.Resolve<Interfaces.ILog>())).As<Interfaces.IStatisticsEngine>().SingleInstance();

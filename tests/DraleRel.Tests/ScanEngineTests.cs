@@ -106,7 +106,7 @@ namespace DraleRel.Tests
 
                 var history = new CleanHistroyRepository(null) { ScanId = "Scan_" + Guid.NewGuid() };
                 var errors = ErrorModel.Create(fixes.ToList()).ToList();
-                Assert.Equal(2, await new ErrorFixer(null, QuarantineService.Default, statisticsKey).ErrorRepairStart(errors, history, CancellationToken.None));
+                Assert.Equal(2, await new ErrorFixer(null, QuarantineService.Default, statisticsKey, null).ErrorRepairStart(errors, history, CancellationToken.None));
             }
             await statistics.Refresh();
             Assert.Equal(1, statistics.TotalScans);
@@ -151,13 +151,13 @@ namespace DraleRel.Tests
                 var history = new CleanHistroyRepository(null) { ScanId = scanId };
                 var errors = ErrorModel.Create(fixes.Cast<IFix>().ToList()).ToList();
                 Assert.Equal("Windows", errors.Single().Items.Single().RootCategory);
-                Assert.Equal(1, await new ErrorFixer(null, QuarantineService.Default, _keyPath + @"\Statistics").ErrorRepairStart(errors, history, CancellationToken.None));
+                Assert.Equal(1, await new ErrorFixer(null, QuarantineService.Default, _keyPath + @"\Statistics", null).ErrorRepairStart(errors, history, CancellationToken.None));
 
                 Assert.DoesNotContain(junk, File.Exists);
                 Assert.True(File.Exists(fresh) && File.Exists(other));
-                var line = Assert.Single(history.GetCleanHistory(), h => h.ScanId == scanId);
-                Assert.Equal(folder + " | *.tmp", line.Name);
-                Assert.Equal("Temporary Files", line.Category);
+                var lines = history.GetCleanHistory().Where(h => h.ScanId == scanId).ToList();
+                Assert.Equal(junk.OrderBy(p => p), lines.Select(h => h.Name).OrderBy(p => p));
+                Assert.All(lines, h => Assert.Equal("Temporary Files", h.Category));
             }
         }
 
@@ -185,7 +185,7 @@ namespace DraleRel.Tests
             var quarantine = new QuarantineService(Path.Combine(_dir, "quarantine"));
             var errors = ErrorModel.Create(found.Select(f => (IFix)new FileSpywareFix(f)).ToList()).ToList();
             Assert.Equal(FixTypes.Spyware, errors.Single().FixType);
-            Assert.Equal(1, await new ErrorFixer(null, quarantine, _keyPath + @"\Statistics").ErrorRepairStart(errors, null, CancellationToken.None));
+            Assert.Equal(1, await new ErrorFixer(null, quarantine, _keyPath + @"\Statistics", null).ErrorRepairStart(errors, null, CancellationToken.None));
             Assert.False(File.Exists(spy));
 
             var item = Assert.Single(quarantine.List());
@@ -334,7 +334,7 @@ namespace DraleRel.Tests
             var errors = ErrorModel.Create((await new FileScanner(null, null).Scan(null, rules, CancellationToken.None)).Cast<IFix>().ToList()).ToList();
             var scanId = "Scan_" + Guid.NewGuid();
             var history = new CleanHistroyRepository(null) { ScanId = scanId };
-            var fixer = new ErrorFixer(null, QuarantineService.Default, _keyPath + @"\Statistics");
+            var fixer = new ErrorFixer(null, QuarantineService.Default, _keyPath + @"\Statistics", null);
             var statuses = new List<ErrorFixProgressStatus>();
             fixer.Subscribe(new Observer<ErrorFixProgressStatus>(statuses.Add));
 
@@ -355,7 +355,8 @@ namespace DraleRel.Tests
             Assert.Equal(FixItemEntryState.Locked, item.ItemState);
             Assert.Equal(Services.CleanSkipReason.InUse, item.FixResult.Reason);
             Assert.Equal(new[] { busy }, item.LockedFiles.Select(f => f.FullName));
-            Assert.DoesNotContain(history.GetCleanHistory(), h => h.ScanId == scanId);
+            // what did go is in the history, the file in use is not
+            Assert.Equal(new[] { free }, history.GetCleanHistory().Where(h => h.ScanId == scanId).Select(h => h.Name));
         }
 
         [Fact]

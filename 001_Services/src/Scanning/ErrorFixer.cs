@@ -1,8 +1,9 @@
 /*
- * The repair: for every ticked item of the results, deletes its junk files, removes its registry
- * entry or moves its spyware file to the quarantine. Registry entries are first exported to a .reg
- * backup. Files in use are left in place and listed on their item, which is then marked locked.
- * What was removed goes into the clean history under the history's current scan id.
+ * The repair: for every ticked item of the results, deletes (or shreds, as the delete option in the
+ * settings says) its junk files, removes its registry entry or moves its spyware file to the
+ * quarantine. Registry entries are first exported to a .reg backup. Files in use are left in place
+ * and listed on their item, which is then marked locked. What was removed goes into the clean
+ * history under the history's current scan id.
  */
 using System;
 using System.Collections.Generic;
@@ -27,16 +28,18 @@ namespace Services.Scanning
         private readonly RegistryRepairUtils _registry;
 
         private readonly string _statisticsKey;
+        private readonly IApplicationSettings _settings;
 
-        public ErrorFixer(ILog logger) : this(logger, QuarantineService.Default, UsageStatisticsUtils.StatisticsKey)
+        public ErrorFixer(ILog logger, IApplicationSettings settings) : this(logger, QuarantineService.Default, UsageStatisticsUtils.StatisticsKey, settings)
         {
         }
 
-        public ErrorFixer(ILog logger, QuarantineService quarantine, string statisticsKey)
+        public ErrorFixer(ILog logger, QuarantineService quarantine, string statisticsKey, IApplicationSettings settings)
         {
             _logger = logger;
             _quarantine = quarantine;
             _statisticsKey = statisticsKey;
+            _settings = settings;
             _registry = new RegistryRepairUtils(logger);
         }
 
@@ -61,7 +64,7 @@ namespace Services.Scanning
                     bool fixedIt = false;
                     try
                     {
-                        fixedIt = Fix(w.Item);
+                        fixedIt = Fix(w.Item, cleanHistory);
                         w.Item.ItemState = fixedIt ? FixItemEntryState.Fixed : w.Item.LockedOnClean ? FixItemEntryState.Locked : FixItemEntryState.Failed;
                         w.Item.FixResult = fixedIt ? FixResult.Ok() : FixResult.Not(w.Item.LockedOnClean ? CleanSkipReason.InUse : w.Item is FileErrorItem ? CleanSkipReason.AlreadyClean : CleanSkipReason.Refused);
                     }
@@ -74,7 +77,8 @@ namespace Services.Scanning
                     if (fixedIt)
                     {
                         done++;
-                        cleaned.Add(HistoryItemOf(w.Item, cleanHistory?.ScanId));
+                        // file items are written to the history by the file repair itself
+                        if (!(w.Item is FileErrorItem)) cleaned.Add(HistoryItemOf(w.Item, cleanHistory?.ScanId));
                         fixedItems.Add(w.Item);
                     }
                     _status.Publish(new ErrorFixProgressStatus
@@ -100,10 +104,16 @@ namespace Services.Scanning
             });
         }
 
-        private bool Fix(IErrorItem item)
+        private bool Fix(IErrorItem item, ICleanHistroyRepository cleanHistory)
         {
             var file = item as FileErrorItem;
-            if (file != null) return DeleteFiles(file);
+            if (file != null)
+            {
+                string root;
+                var present = FileErrorRepairUtils.FilesOf(file, out root).Count;
+                new FileErrorRepairUtils(_logger, null, cleanHistory).genericDeleteFile(file, true, _settings?.FileDeleteOption ?? ShredType.SimpleDeletion);
+                return present > 0 && !file.LockedOnClean;
+            }
             var reg = item as RegistryErrorItem;
             if (reg != null)
             {
@@ -119,55 +129,6 @@ namespace Services.Scanning
                 return false;
             }
             return false;
-        }
-
-        /// <summary>Deletes the item's files; true when at least one went and none is left in use.</summary>
-        private bool DeleteFiles(FileErrorItem item)
-        {
-            var paths = item.Paths.Count > 0 ? item.Paths : TargetsOf(item);
-            int deleted = 0;
-            foreach (var path in paths)
-            {
-                try
-                {
-                    if (!File.Exists(path)) continue;
-                    File.SetAttributes(path, FileAttributes.Normal);
-                    File.Delete(path);
-                    deleted++;
-                }
-                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-                {
-                    item.LockedFiles.Add(new FileInfo(path));
-                }
-            }
-            if (item.IncludeSubFolders && !string.IsNullOrEmpty(item.FolderName))
-                RemoveEmptyFolders(item.FolderName);
-            item.LockedOnClean = item.LockedFiles.Count > 0;
-            return deleted > 0 && !item.LockedOnClean;
-        }
-
-        /// <summary>The files an item names without a list: one file, or the files of a folder (and below it, when IncludeSubFolders).</summary>
-        private static IEnumerable<string> TargetsOf(FileErrorItem item)
-        {
-            var path = string.IsNullOrEmpty(item.FolderName) ? item.FileName : Path.Combine(item.FolderName, item.FileName ?? "");
-            if (string.IsNullOrEmpty(path)) return new string[0];
-            if (File.Exists(path)) return new[] { path };
-            if (Directory.Exists(path))
-                return Directory.GetFiles(path, "*", item.IncludeSubFolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
-            return new string[0];
-        }
-
-        private static void RemoveEmptyFolders(string folder)
-        {
-            try
-            {
-                foreach (var sub in Directory.GetDirectories(folder))
-                {
-                    RemoveEmptyFolders(sub);
-                    if (!Directory.EnumerateFileSystemEntries(sub).Any()) Directory.Delete(sub);
-                }
-            }
-            catch (Exception) { }
         }
 
         private void BackUpRegistry(List<RegistryErrorItem> items)
@@ -187,11 +148,8 @@ namespace Services.Scanning
         /// <summary>The history line of a fixed item, named as the scan history names it.</summary>
         private static ScanCleanHistoryItem HistoryItemOf(IErrorItem item, string scanId)
         {
-            var type = item is RegistryErrorItem ? ScanCleanHistoryItemType.Registry
-                : (item.Category ?? "").IndexOf("cookie", StringComparison.OrdinalIgnoreCase) >= 0 ? ScanCleanHistoryItemType.TrackingCookies
-                : ScanCleanHistoryItemType.File;
+            var type = item is RegistryErrorItem ? ScanCleanHistoryItemType.Registry : ScanCleanHistoryItemType.File;
             var name = item is RegistryErrorItem ? (item as RegistryErrorItem).Key
-                : item is FileErrorItem ? (item as FileErrorItem).FolderName + " | " + (item as FileErrorItem).FileName
                 : item is FileSpywareErrorItem ? (item as FileSpywareErrorItem).Path : "UNKNOWN";
             return new ScanCleanHistoryItem { ScanId = scanId, Type = type, Name = name, Category = item.Category, RootCategory = item.RootCategory };
         }
