@@ -56,6 +56,7 @@ namespace Services
             builder.Register(c => new AppUpdate.DatabaseUpdateService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IDatabaseUpdateService>().SingleInstance();
             builder.Register(c => new Updater.UpdaterService(c.Resolve<Interfaces.ILog>(), c.Resolve<AppUpdate.AppUpdateEngine>(), c.Resolve<Interfaces.IDatabaseUpdateService>())).As<Interfaces.IUpdaterService>().SingleInstance();
             builder.Register(c => new ReminderService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IReminderService>().SingleInstance();
+            builder.Register(c => new CookieExclusionListService(c.Resolve<Interfaces.ILog>())).As<Interfaces.ICookieExclusionListService>().SingleInstance();
         }
     }
 }

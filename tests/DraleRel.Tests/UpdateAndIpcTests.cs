@@ -365,4 +365,78 @@ namespace DraleRel.Tests
             Assert.Equal(renew, nags.Renew);
         }
     }
+
+    /* The options window's update cards: what the program and definitions checks show. */
+    public class UpdateCardsTests
+    {
+        static readonly Version Installed = new Version(5, 4, 0, 1);
+
+        [Theory]
+        [InlineData("5.4.0.2", true, UpdateCards.ProgramState.Available)]
+        [InlineData("5.4.0.1", true, UpdateCards.ProgramState.UpToDate)]
+        [InlineData("5.3.9.9", true, UpdateCards.ProgramState.UpToDate)]
+        [InlineData(null, false, UpdateCards.ProgramState.CheckFailed)]
+        public void ProgramCardFollowsTheOfferedVersion(string offered, bool valid, UpdateCards.ProgramState expected)
+        {
+            var state = UpdateCards.ProgramStateOf(Installed, offered == null ? null : Version.Parse(offered), valid);
+            Assert.Equal(expected, state);
+            Assert.Equal(valid, UpdateCards.CheckSucceeded(state, true));
+            Assert.False(UpdateCards.CheckSucceeded(state, false));
+        }
+
+        [Theory]
+        [InlineData(2, null, UpdateCards.DatabaseState.Current)]
+        [InlineData(10, null, UpdateCards.DatabaseState.Old)]
+        [InlineData(2, 1, UpdateCards.DatabaseState.CheckFailed)]
+        [InlineData(2, 3, UpdateCards.DatabaseState.Current)]
+        [InlineData(null, null, UpdateCards.DatabaseState.Unknown)]
+        public void DefinitionsCardFollowsTheLastSuccessAndFailure(int? currentDaysAgo, int? failedDaysAgo, UpdateCards.DatabaseState expected)
+        {
+            var now = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
+            DateTime? current = currentDaysAgo.HasValue ? now.AddDays(-currentDaysAgo.Value) : (DateTime?)null;
+            DateTime? failed = failedDaysAgo.HasValue ? now.AddDays(-failedDaysAgo.Value) : (DateTime?)null;
+            Assert.Equal(expected, UpdateCards.DatabaseStateOf(current, failed, now, TimeSpan.FromDays(7)));
+            Assert.Equal(currentDaysAgo ?? 0, UpdateCards.DaysOld(current, now));
+        }
+    }
+
+    /* The notice owed once after an update, kept under the product's registry key. */
+    [Collection("ProductRegistry")]
+    public class UpdateNoticeTests
+    {
+        [Fact]
+        public void NoticeIsOwedOnceAfterAnUpdateAndNotAfterAFirstInstall()
+        {
+            using (new TestProductKey())
+            {
+                Assert.Null(UpdateNotice.Pending());
+                Assert.Null(UpdateNotice.Pending());
+
+                Services.Settings.ProductKey.Write(UpdateNotice.NoticedVersionValue, "0.0.0.1");
+                Assert.Equal(Constants.AppVersion, UpdateNotice.Pending());
+                Assert.Equal(3, UpdateNotice.WhatsNew(null).Count);
+
+                UpdateNotice.MarkShown();
+                Assert.Null(UpdateNotice.Pending());
+            }
+        }
+    }
+
+    /* The sites whose cookies are kept survive a restart of the program. */
+    public class CookieExclusionTests
+    {
+        [Fact]
+        public void ListChangesAreReadBackByANewInstance()
+        {
+            TestData.Isolate();
+            File.Delete(CookieExclusionListService.FilePath);
+            var list = new CookieExclusionListService(new LoggerNoLog());
+            list.ExcludedCookies.Add("mail.example.com");
+            list.ExcludedCookies.Add("bank.example.com");
+            list.ExcludedCookies.Remove("mail.example.com");
+
+            Assert.Equal(new[] { "bank.example.com" }, new CookieExclusionListService(new LoggerNoLog()).ExcludedCookies);
+            File.Delete(CookieExclusionListService.FilePath);
+        }
+    }
 }
