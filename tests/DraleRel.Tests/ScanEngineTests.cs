@@ -257,6 +257,32 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void OnlyEnabledStartupProgramsUnusedForLongAreReported()
+        {
+            Services.ScanCategories.StartupCandidate C(string name, bool enabled = true, bool exists = true, string publisher = "Vendor") =>
+                new Services.ScanCategories.StartupCandidate { Name = name, ExePath = Path.Combine(_dir, name + ".exe"), Enabled = enabled, FileExists = exists, Publisher = publisher };
+            var usage = new Dictionary<string, Services.Usage.LastUsedResult>
+            {
+                { "Old", new Services.Usage.LastUsedResult { Known = true, When = DateTime.Now.AddDays(-60), Source = "prefetch", Label = "2 months ago" } },
+                { "NeverSeen", new Services.Usage.LastUsedResult { Known = true, Source = "none", Label = "Not used in 20 days" } },
+                { "Recent", new Services.Usage.LastUsedResult { Known = true, When = DateTime.Now.AddDays(-2), Source = "log", Label = "2 days ago" } },
+                { "Learning", new Services.Usage.LastUsedResult { Known = false, Source = "none" } },
+            };
+            var candidates = new List<Services.ScanCategories.StartupCandidate>
+            {
+                C("Old", publisher: null), C("NeverSeen"), C("Recent"), C("Learning"),
+                C("Off", enabled: false), C("Gone", exists: false), C("Shell", publisher: "Microsoft Windows"),
+            };
+            usage["Off"] = usage["Gone"] = usage["Shell"] = usage["Old"];
+
+            var found = Services.ScanCategories.UnusedStartupRules.Find(candidates, c => usage[c.Name], p => "Looked Up Inc.");
+
+            Assert.Equal(new[] { "Old", "NeverSeen" }, found.Select(f => f.Item.Name));
+            Assert.Equal("Looked Up Inc.", found[0].Item.Publisher);
+            Assert.Equal("2 months ago", found[0].Evidence);
+        }
+
+        [Fact]
         public async Task IgnoredKeysValuesAndExcludedLocationsAreLeftOut()
         {
             var gone = Path.Combine(_dir, "gone.exe");
