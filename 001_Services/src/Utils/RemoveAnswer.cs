@@ -1,0 +1,16 @@
+/*
+ * The server's answer to removing one computer from a Pro licence.
+ */
+namespace Services.Utils
+{
+    public enum RemoveAnswer
+    {
+        Failed,
+        Removed,
+        NotFound,
+        Forbidden,
+        UnknownCode,
+        Problem,
+        Busy
+    }
+}
