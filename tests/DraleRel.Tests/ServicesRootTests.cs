@@ -196,38 +196,6 @@ namespace DraleRel.Tests
             Assert.Equal(new object[] { "Editor temp files", CleanSkipReason.OffInSettings, @"C:\\x\\a.tmp" }, new object[] { skip.Name, skip.Reason, skip.Where });
         }
 
-        [Fact]
-        public void ScanStatisticsAreSavedFromTheLiveCountersAndReadBack()
-        {
-            var key = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
-            try
-            {
-                var stats = new UsageStatisticsUtils(null, key);
-                Assert.Null(stats.getLastScanTime());
-                Assert.Equal(0, stats.GetTrackingCookiesErrors());
-
-                stats.live_FileSpyware = 3;
-                stats.live_TrackingCookies = 41;
-                stats.live_RegistryErrors = 17;
-                stats.live_WindowsBloatWareFileSize = 5UL << 30;
-                Assert.Equal(41, stats.getLiveTrackingCookiesErrors());
-                stats.saveLiveDetectedErrors();
-                stats.resetLiveCounters();
-                Assert.Equal(0, stats.getLiveTrackingCookiesErrors());
-
-                var read = new UsageStatisticsUtils(null, key);
-                Assert.Equal(3, read.GetErrorItemCounter(ErrorTypes.ThreatsFound));
-                Assert.Equal(41, read.GetTrackingCookiesErrors());
-                Assert.Equal(17, read.GetRegistryErrors());
-                Assert.Equal(5UL << 30, read.GetWindowsBloatWareFileSizeScanned());
-                Assert.True((DateTime.Now - read.getLastScanTime().Value).TotalMinutes < 1);
-                // Nothing cleaned was recorded yet.
-                Assert.Equal(0, read.GetRegistryErrorsCleaned());
-                Assert.Equal(0UL, read.GetWindowsBloatWareFileSizeRepaired());
-            }
-            finally { Registry.CurrentUser.DeleteSubKeyTree(key, false); }
-        }
-
         static string CookieDb(string dir)
         {
             var db = Path.Combine(dir, "Cookies");
@@ -294,16 +262,6 @@ namespace DraleRel.Tests
         }
 
         [Fact]
-        public void StartupListReadsCommandsAndTheirPrograms()
-        {
-            using (WindwsStartupOptimizerUtils.Quick())
-                Assert.NotNull(new WindwsStartupOptimizerUtils(null).getStartupItemList());
-            Assert.Equal(@"C:\Program Files\App\app.exe", WindwsStartupOptimizerUtils.ExePart("\"C:\\Program Files\\App\\app.exe\" --tray"));
-            Assert.Equal(@"C:\Tools\sync.EXE", WindwsStartupOptimizerUtils.ExePart(@"C:\Tools\sync.EXE /min"));
-            Assert.Equal("rundll32", WindwsStartupOptimizerUtils.ExePart("rundll32 shell32.dll,Control_RunDLL"));
-        }
-
-        [Fact]
         public void ServiceIsRestartedAtMostOnceAMinuteAndThirdRestartInAnHourWarnsOncePerDay()
         {
             var now = new DateTime(2026, 5, 1, 8, 0, 0);
@@ -320,6 +278,76 @@ namespace DraleRel.Tests
             Assert.False(self.RecordRestart());
             Assert.True(self.RecordRestart());
             Assert.NotEqual("Secure.SelfProtection.KeepsClosing", SelfProtection.KeepsClosingMessage);
+        }
+
+        [Fact]
+        public void ProcessMonitorMeasuresCpuBetweenSnapshotsAndEndsAProcess()
+        {
+            var mon = new ProcessMonitorService();
+            var self = System.Diagnostics.Process.GetCurrentProcess().Id;
+            Assert.Equal(0f, mon.Snapshot(false).Single(p => p.Pid == self).CpuPercent);
+            var until = DateTime.UtcNow.AddMilliseconds(300);
+            while (DateTime.UtcNow < until) { }
+            var me = mon.Snapshot(false).Single(p => p.Pid == self);
+            Assert.True(me.CpuPercent > 0);
+            Assert.True(me.MemoryMB > 1);
+            Assert.Null(me.Trust);
+
+            using (var child = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+            {
+                Assert.True(ProcessMonitorService.EndProcess(child.Id));
+                Assert.True(child.HasExited);
+                Assert.False(ProcessMonitorService.EndProcess(child.Id));
+            }
+        }
+    }
+
+    // The Mono registry store is shared with the other registry tests, so these do not run alongside them.
+    [Collection("ProductRegistry")]
+    public class ServicesRootRegistryTests
+    {
+        public ServicesRootRegistryTests() { TestData.Isolate(); }
+
+        [Fact]
+        public void StartupListReadsCommandsAndTheirPrograms()
+        {
+            using (WindwsStartupOptimizerUtils.Quick())
+                Assert.NotNull(new WindwsStartupOptimizerUtils(null).getStartupItemList());
+            Assert.Equal(@"C:\Program Files\App\app.exe", WindwsStartupOptimizerUtils.ExePart("\"C:\\Program Files\\App\\app.exe\" --tray"));
+            Assert.Equal(@"C:\Tools\sync.EXE", WindwsStartupOptimizerUtils.ExePart(@"C:\Tools\sync.EXE /min"));
+            Assert.Equal("rundll32", WindwsStartupOptimizerUtils.ExePart("rundll32 shell32.dll,Control_RunDLL"));
+        }
+
+        [Fact]
+        public void ScanStatisticsAreSavedFromTheLiveCountersAndReadBack()
+        {
+            var key = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                var stats = new UsageStatisticsUtils(null, key);
+                Assert.Null(stats.getLastScanTime());
+                Assert.Equal(0, stats.GetTrackingCookiesErrors());
+
+                stats.live_FileSpyware = 3;
+                stats.live_TrackingCookies = 41;
+                stats.live_RegistryErrors = 17;
+                stats.live_WindowsBloatWareFileSize = 5UL << 30;
+                Assert.Equal(41, stats.getLiveTrackingCookiesErrors());
+                stats.saveLiveDetectedErrors();
+                stats.resetLiveCounters();
+                Assert.Equal(0, stats.getLiveTrackingCookiesErrors());
+
+                var read = new UsageStatisticsUtils(null, key);
+                Assert.Equal(3, read.GetErrorItemCounter(ErrorTypes.ThreatsFound));
+                Assert.Equal(41, read.GetTrackingCookiesErrors());
+                Assert.Equal(17, read.GetRegistryErrors());
+                Assert.Equal(5UL << 30, read.GetWindowsBloatWareFileSizeScanned());
+                Assert.True((DateTime.Now - read.getLastScanTime().Value).TotalMinutes < 1);
+                // Nothing cleaned was recorded yet.
+                Assert.Equal(0, read.GetRegistryErrorsCleaned());
+                Assert.Equal(0UL, read.GetWindowsBloatWareFileSizeRepaired());
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(key, false); }
         }
     }
 }

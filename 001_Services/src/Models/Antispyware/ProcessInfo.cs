@@ -1,6 +1,8 @@
 /*
  * A running process as the process monitor lists it.
  */
+using Services.TrustRating;
+
 namespace Services.Models.Antispyware
 {
     public class ProcessInfo
@@ -8,6 +10,8 @@ namespace Services.Models.Antispyware
         public int Pid { get; set; }
         public string Name { get; set; }
         public string Path { get; set; }
+        public double MemoryMB { get; set; }
         public float CpuPercent { get; set; }
+        public TrustResult Trust { get; set; }
     }
 }
