@@ -11,8 +11,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using FennoLin.Services.AppUpdate;
-using FennoLin.Services.Interfaces;
+using Services.AppUpdate;
+using Services.Interfaces;
 using FennoLin.Views.NewUi;
 
 namespace FennoLin.ViewModels.NewUi.Live {
@@ -67,7 +67,7 @@ namespace FennoLin.ViewModels.NewUi.Live {
       (progress, done, fail) => DownloadDefinitions(progress, done, fail);
     // True where a signed definitions key is wired; then only the definitions update runs.
     public static Func<bool> UseSignedOnly =
-      () => FennoLin.Services.AppUpdate.DeltaDefinitionUpdater.HasKey;
+      () => Services.AppUpdate.DeltaDefinitionUpdater.HasKey;
     // If the install already has definitions after the update service ran. Read through a
     // delegate because that state lives in Services. A service that ran but produced nothing
     // means the download failed, and that must not close on "Done".
@@ -103,7 +103,7 @@ namespace FennoLin.ViewModels.NewUi.Live {
       Task.Run(() => {
         Services.Interfaces.IDatabaseUpdateService svc = null;
         // Kept in a variable so the very same delegate can be unsubscribed in finally.
-        EventHandler<FennoLin.Services.AppUpdate.DatabaseUpdateProgressEventArgs> onProgress =
+        EventHandler<Services.AppUpdate.DatabaseUpdateProgressEventArgs> onProgress =
           (s, e) => progress(e.Progress);
         try {
           svc = Autofac.ResolutionExtensions.Resolve<IDatabaseUpdateService>(
