@@ -96,6 +96,7 @@ namespace DraleRel.Tests
     {
         readonly HttpListener _listener = new HttpListener();
         readonly string _oldBase = UpdateServer.ApiBase;
+        readonly string _oldCheckBase = UpdateServer.UpdateCheckBase;
         public readonly Dictionary<string, string> Answers = new Dictionary<string, string>();
         public readonly Dictionary<string, string> Signatures = new Dictionary<string, string>();
         public readonly List<string> Requests = new List<string>();
@@ -111,6 +112,7 @@ namespace DraleRel.Tests
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
             UpdateServer.ApiBase = prefix;
+            UpdateServer.UpdateCheckBase = prefix + "check/";
         }
 
         void Serve()
@@ -134,6 +136,7 @@ namespace DraleRel.Tests
         public void Dispose()
         {
             UpdateServer.ApiBase = _oldBase;
+            UpdateServer.UpdateCheckBase = _oldCheckBase;
             try { _listener.Stop(); } catch (Exception) { }
         }
     }
@@ -207,6 +210,23 @@ namespace DraleRel.Tests
                     server.Answers["updates/v2/version/latest"] = VersionAnswer(new Version(current.Major, current.Minor + 1, 0, 0));
                     Assert.True(updater.NewAppVersionAvailable());
                 }
+            }
+        }
+
+        [Fact]
+        public void FreeVersionPopupReadsTheOfferedPackageFromUpdatesIni()
+        {
+            using (var server = new LocalUpdateServer())
+            {
+                server.Answers["check/updates.ini"] = "[Update]\r\n; latest package\r\nVersion = 5.5.0.3\r\nDate=2026-11-02\r\n";
+                var check = new Services.HttpRequestUtils();
+                check.CheckForUpdates();
+                Assert.Equal("5.5.0.3", check.getUpdatePackageRemoteVersion());
+                Assert.Equal("2026-11-02", check.getUpdatePackageRemoteVersionDate());
+
+                server.Answers.Remove("check/updates.ini");
+                check.CheckForUpdates();
+                Assert.Null(check.getUpdatePackageRemoteVersion());
             }
         }
 

@@ -1,6 +1,7 @@
 /*
- * The one place the update and definitions clients build their addresses: the API base from
- * Constants (settable, so a stand-in can be pointed at) and the update paths below it. Get fetches
+ * The one place the update and definitions clients build their addresses: the API base and the
+ * older updates.ini base from Constants (settable, so a stand-in can be pointed at) and the paths
+ * below them. Get fetches
  * an answer and the signature header that comes with it.
  */
 using System;
@@ -17,7 +18,15 @@ namespace Services.AppUpdate
 
         public static string ApiBase { get; set; } = Constants.FENNOLIN_API;
 
+        /// <summary>Where the older update check keeps updates.ini.</summary>
+        public static string UpdateCheckBase { get; set; } = Constants.UPDATE_CHECK_URL_BASE;
+
         public static int TimeoutMs { get; set; } = 15000;
+
+        public static string UpdateCheckFileUrl()
+        {
+            return UpdateCheckBase.TrimEnd('/') + "/" + Constants.UPDATE_CHECK_FILE;
+        }
 
         public static string LatestVersionUrl()
         {
