@@ -54,6 +54,22 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void ProgramListsGetTheLastUseOfTheirFolders()
+        {
+            var file = Path.Combine(TestData.NewFolder(), "usage.log");
+            var used = DateTime.Now.AddDays(-200);
+            File.WriteAllLines(file, new[] { Line(used, "used", @"C:\Apps\Old\old.exe") });
+            var apps = new List<Services.Model.Uninstaller.InstalledAppModel>
+            {
+                new Services.Model.Uninstaller.InstalledAppModel { Name = "Old", Path = @"C:\Apps\Old" },
+                new Services.Model.Uninstaller.InstalledAppModel { Name = "New", Path = @"C:\Apps\New" },
+            };
+            Services.Uninstaller.UninstallerService.FillLastUse(apps, new LastUsedSources(UsageLog.Read(file), null, null));
+            Assert.Equal(used, apps[0].LastUseTime.Value, TimeSpan.FromSeconds(1));
+            Assert.Null(apps[1].LastUseTime);
+        }
+
+        [Fact]
         public void WithoutEvidenceOnlyALongLogSaysNotUsed()
         {
             var file = Path.Combine(TestData.NewFolder(), "usage.log");

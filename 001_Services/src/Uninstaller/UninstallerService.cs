@@ -22,6 +22,7 @@ using Services.Model.Uninstaller;
 using Services.Models.AdvancedTools.HardwareMonitor;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
+using Services.Usage;
 using Services.Utils;
 
 namespace Services.Uninstaller
@@ -180,6 +181,18 @@ namespace Services.Uninstaller
             }
             catch (Exception) { }
             return apps;
+        }
+
+        /// <summary>The last use the evidence shows, where it shows one.</summary>
+        public static void FillLastUse(List<InstalledAppModel> apps, LastUsedSources sources = null)
+        {
+            try
+            {
+                sources = sources ?? LastUsedSources.Load();
+                foreach (var app in apps)
+                    app.LastUseTime = sources.Decide(sources.For(app.Path, false, false)).When;
+            }
+            catch (Exception) { }
         }
 
         public List<WindowsService> GetInstalledServices()
