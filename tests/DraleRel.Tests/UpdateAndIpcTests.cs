@@ -214,6 +214,26 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void InstallerNotMatchingTheOfferIsNotStarted()
+        {
+            using (var server = new LocalUpdateServer())
+            {
+                var engine = new AppUpdateEngine(new LoggerNoLog());
+                var newer = new Version(engine.CurrentVersion.Major + 1, 0, 0, 0);
+                server.Answers["updates/v2/version/latest"] = "{\"version\":\"" + newer + "\",\"url\":\"" + UpdateServer.ApiBase + "setup.exe\",\"sha256\":\"" + new string('0', 64) + "\"}";
+                server.Answers["setup.exe"] = "not the offered installer";
+                var service = new AppUpdateService(engine);
+                Assert.Equal(UpdateAction.Install, engine.Decide(engine.GetLatestVersion(), true));
+
+                new AppUpdateDownloadState(service, engine, newer).DownloadAndInstallUpdate();
+
+                Assert.Equal(AppUpdateStateCode.Error, service.State.Code);
+                Assert.Contains("/setup.exe", server.Requests);
+                Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "DraleRelUpdate", "DraleRelSetup-" + newer + ".exe")));
+            }
+        }
+
+        [Fact]
         public void FreeVersionPopupReadsTheOfferedPackageFromUpdatesIni()
         {
             using (var server = new LocalUpdateServer())
