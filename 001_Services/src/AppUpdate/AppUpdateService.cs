@@ -1,9 +1,11 @@
 /*
  * Runs program update checks and downloads in the background and publishes each state to its
- * subscribers; a new subscriber gets the current state at once.
+ * subscribers; a new subscriber gets the current state at once. A subscriber that subscribed on a
+ * thread with a synchronization context (the UI thread) gets its states posted there.
  */
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Services.Interfaces;
 
@@ -12,7 +14,7 @@ namespace Services.AppUpdate
     public class AppUpdateService : IAppUpdateService
     {
         private readonly AppUpdateEngine _engine;
-        private readonly List<Action<AppUpdateState>> _subscribers = new List<Action<AppUpdateState>>();
+        private readonly List<KeyValuePair<Action<AppUpdateState>, SynchronizationContext>> _subscribers = new List<KeyValuePair<Action<AppUpdateState>, SynchronizationContext>>();
         private readonly object _lock = new object();
         private AppUpdateState _state;
 
@@ -29,19 +31,23 @@ namespace Services.AppUpdate
 
         public void Subscribe(Action<AppUpdateState> onState)
         {
-            lock (_lock) _subscribers.Add(onState);
+            lock (_lock) _subscribers.Add(new KeyValuePair<Action<AppUpdateState>, SynchronizationContext>(onState, SynchronizationContext.Current));
             onState(State);
         }
 
         internal void Publish(AppUpdateState state)
         {
-            List<Action<AppUpdateState>> subscribers;
+            List<KeyValuePair<Action<AppUpdateState>, SynchronizationContext>> subscribers;
             lock (_lock)
             {
                 _state = state;
-                subscribers = new List<Action<AppUpdateState>>(_subscribers);
+                subscribers = new List<KeyValuePair<Action<AppUpdateState>, SynchronizationContext>>(_subscribers);
             }
-            foreach (var s in subscribers) s(state);
+            foreach (var s in subscribers)
+            {
+                if (s.Value == null || s.Value == SynchronizationContext.Current) s.Key(state);
+                else s.Value.Post(_ => s.Key(state), null);
+            }
         }
 
         /// <summary>The wait runs on a worker; a valid answer ends as up to date or available, an
