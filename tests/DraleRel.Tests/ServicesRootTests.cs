@@ -300,6 +300,58 @@ namespace DraleRel.Tests
                 Assert.False(ProcessMonitorService.EndProcess(child.Id));
             }
         }
+
+        [Fact]
+        public void AlertFlagsNameTheCountryAndHowRecentlyTheProgramArrived()
+        {
+            var now = new DateTime(2026, 6, 10, 12, 0, 0, DateTimeKind.Utc);
+            Assert.Equal("Installed today", AlertWording.Arrived(now.AddMinutes(-5), now));
+            Assert.Equal("Installed yesterday", AlertWording.Arrived(now.AddDays(-1), now));
+            Assert.Equal("Installed 3 days ago", AlertWording.Arrived(now.AddDays(-3), now));
+            Assert.Null(AlertWording.Arrived(now.AddDays(-7), now));
+            Assert.Null(AlertWording.Arrived(null, now));
+            Assert.StartsWith("Sends data to ", AlertWording.SendingTo("SG"));
+            Assert.Null(AlertWording.SendingTo(""));
+            Assert.Null(AlertWording.SendingTo("not a country"));
+        }
+
+        [Fact]
+        public void ApplicationsSectionGroupsCleanItemsUnderTheirProgram()
+        {
+            var merged = AppSection.Merge(new List<string> { "Spotify", "Adobe Reader" }, new List<string> { "Spotify offline cache", "Discord cache" }, "Junk files", System.Globalization.CultureInfo.InvariantCulture);
+            Assert.Equal(new[] { "Adobe Reader|Junk files|True", "Discord cache|Discord cache|True", "Spotify|Junk files|True", "Spotify|Spotify offline cache|False" },
+                merged.Select(e => e.Program + "|" + e.Label + "|" + e.First).ToArray());
+            Assert.Equal(new[] { true, false, true, false }, merged.Select(e => e.IsJunk).ToArray());
+            Assert.Equal(new[] { 1, 1, 0, 0 }, merged.Select(e => e.Index).ToArray());
+        }
+
+        [Fact]
+        public void ProLinksCarryWhatTheScanRemovedAndWhereTheyWereOpened()
+        {
+            var tally = new CleanTally();
+            tally.Removed("junk", "Temp", 12, 3L << 20);
+            tally.Removed("cookies", "Trackers", 40);
+            var link = ScanResultsLink.Done(tally, new List<string> { "junk", "cookies", "registry" }, true, 2, "5.1.0");
+            Assert.StartsWith(Services.Definitions.Constants.BuyNowUrlFree_New + "?src=app-done", link);
+            Assert.Contains("&c_junk=12&c_cookies=40&c_registry=0&mb=3&left=2", link);
+            Assert.DoesNotContain("left=", ScanResultsLink.Done(tally, null, false, 0, null));
+            Assert.Equal("app-secure-ransomware", ScanResultsLink.PlaceFor("secure:ransomware"));
+            Assert.Equal("app", ScanResultsLink.PlaceFor(null));
+            Assert.Equal("https://x.example/buy/?computer=pc1&token=t%2B1&feature=vpn&src=badge-app-tools", ProBadgeLinks.GetProUrl("https://x.example/buy/", "pc1", "t+1", "vpn", "tools"));
+        }
+
+        [Fact]
+        public void ScanPlacesAndShredDrivesComeFromTheFixedDrives()
+        {
+            var places = PCUtils.GetSpywareOptionViewModels();
+            Assert.All(places, p => Assert.True(p.Paths.Length > 0 && !string.IsNullOrEmpty(p.RegistrySettingsKey)));
+            Assert.Equal(places.Where(p => p.IsDriveOption).Select(p => p.RegistrySettingsKey).Distinct().Count(), places.Count(p => p.IsDriveOption));
+            Assert.All(PCUtils.GetDrivesForShredding(), d => Assert.True(d.IsDriveOption && d.TotalSpaceInBytes >= d.FreeSpaceInBytes));
+            Assert.EndsWith(" GB", PCUtils.GetTotalHDDSize());
+            // Without WMI the descriptions fall back (Windows version) or stay empty.
+            Assert.NotNull(PCUtils.GetOperatingSystem());
+            Assert.Equal("", PCUtils.GetProcessorSpeed());
+        }
     }
 
     // The Mono registry store is shared with the other registry tests, so these do not run alongside them.
