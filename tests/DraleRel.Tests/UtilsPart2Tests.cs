@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Services.DiskHealth;
 using Services.Utils;
@@ -199,6 +201,97 @@ namespace DraleRel.Tests
             var note = OpenBrowsersNote(new[] { "Chrome" }, new List<string> { "Edge" }, null, null);
             Assert.Contains("Chrome", note);
             Assert.Contains("Edge", note);
+        }
+
+        // ---- the scan watchdog, timing and progress
+
+        [Fact]
+        public void WatchdogRecordsCompletedAndCutOffCategories()
+        {
+            ScanWatchdog.BeginScan("Manual/foreground");
+            using (var scope = ScanWatchdog.Category("registry", CancellationToken.None))
+            {
+                Assert.Same(scope, ScanWatchdog.Current);
+                Assert.Equal(3, scope.RunBounded(t => 3).GetAwaiter().GetResult());
+            }
+            Assert.Null(ScanWatchdog.Current);
+            ScanWatchdog.Skip("cookies", "Chrome cookies", "in use");
+            ScanWatchdog.Skip("cookies", "Edge cookies", "in use");
+            ScanWatchdog.Unskip("cookies", "Edge cookies");
+            Assert.Equal(CategoryOutcome.Completed, ScanWatchdog.OutcomeOf("registry", out IReadOnlyList<ScanSkip> skips));
+            Assert.Empty(skips);
+            ScanWatchdog.OutcomeOf("cookies", out skips);
+            Assert.Equal(new[] { "Chrome cookies" }, skips.Select(s => s.Item).ToArray());
+
+            var late = new List<string>();
+            var release = new ManualResetEventSlim();
+            CategoryScope cut;
+            using (cut = ScanWatchdog.Category("junk", CancellationToken.None, new ScanLimit(TimeSpan.FromMilliseconds(50), TimeSpan.FromMilliseconds(150))))
+            {
+                var scope = cut;
+                Assert.ThrowsAny<OperationCanceledException>(() => scope.RunBounded(t => { release.Wait(5000); return 1; }).GetAwaiter().GetResult());
+                Assert.True(cut.HitHardLimit);
+            }
+            Assert.True(ScanWatchdog.WasAbandoned("junk"));
+            Assert.True(ScanWatchdog.Wedged);   // the abandoned work still runs
+            cut.Commit(() => late.Add("x"));
+            Assert.Empty(late);
+            Assert.Equal(CategoryOutcome.Unfinished, ScanWatchdog.OutcomeOf("junk"));
+            release.Set();
+
+            ScanWatchdog.Forget("junk");
+            Assert.Equal(CategoryOutcome.Checked, ScanWatchdog.OutcomeOf("junk"));
+            Assert.False(ScanWatchdog.WasAbandoned("junk"));
+            ScanWatchdog.EndScan();
+        }
+
+        [Fact]
+        public void ScanProgressWeighsStepsByLastDuration()
+        {
+            var csv = Path.Combine(TestData.NewFolder(), "steps.csv");
+            File.WriteAllLines(csv, new[]
+            {
+                "2026-01-01T00:00:00Z,junk,30,120,1000",
+                "2026-01-01T00:00:00Z,registry,10,5,1000",
+                "bad line"
+            });
+            var p = ScanProgress.LoadLast(csv);
+            Assert.Equal(30, p.Expected("junk"));
+            Assert.Equal(0.5, p.JunkFraction(500));
+            Assert.Equal(0.95, p.JunkFraction(5000));
+            Assert.Null(new ScanProgress(null, 0).JunkFraction(10));
+
+            var rows = new List<ScanProgress.Row>
+            {
+                new ScanProgress.Row { Key = "registry", State = "done" },
+                new ScanProgress.Row { Key = "junk", State = "active", Fraction = p.JunkFraction(500) },
+                new ScanProgress.Row { Key = "software", State = "pending", Weight = 0.5 }
+            };
+            // registry 10 done + junk 30 at half of 30 + software 0.5 x 10 pending
+            Assert.Equal(100 * 25.0 / 45, p.Percent(rows), 6);
+            rows[1] = new ScanProgress.Row { Key = "registry", State = "active", Elapsed = 60 };
+            Assert.True(p.Percent(rows) < 100);
+        }
+
+        [Fact]
+        public void ScanPlanSlotsLimitStepsAndLetNestedStepsThrough()
+        {
+            ScanPlan.Begin(ScanPlan.Default);
+            Assert.False(ScanPlan.Default.RunTogether("junk", "registry"));
+            Assert.True(new ScanPlan(2, 2, new[] { "junk", "registry" }).RunTogether("registry", "junk"));
+            using (ScanPlan.Slot(CancellationToken.None))
+            {
+                using (ScanPlan.Slot(CancellationToken.None)) { }   // nested: no second wait
+                Task other;
+                using (ExecutionContext.SuppressFlow())   // another step, not one running inside this slot
+                    other = Task.Run(() =>
+                    {
+                        using (var cts = new CancellationTokenSource(100))
+                            Assert.ThrowsAny<OperationCanceledException>(() => ScanPlan.Slot(cts.Token));
+                    });
+                other.Wait();
+            }
+            using (ScanPlan.Slot(CancellationToken.None)) { }
         }
 
         // ---- one scan at a time
