@@ -229,7 +229,9 @@ namespace DraleRel.Tests
 
                 Assert.Equal(AppUpdateStateCode.Error, service.State.Code);
                 Assert.Contains("/setup.exe", server.Requests);
-                Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "DraleRelUpdate", "DraleRelSetup-" + newer + ".exe")));
+                var dir = Path.Combine(Path.GetTempPath(), "DraleRelUpdate");
+                Assert.False(File.Exists(Path.Combine(dir, "DraleRelSetup-" + newer + ".exe")));
+                try { Directory.Delete(dir); } catch (IOException) { }
             }
         }
 
