@@ -48,6 +48,7 @@ namespace Services
             builder.Register(c => new AdvancedTools.WindowsServicesToolsService(c.Resolve<Interfaces.ILog>())).As<Interfaces.AdvancedTools.IWindowsServicesToolsService>();
             builder.Register(c => new RegistryBackup.RegistryBackupService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRegistryBackupService>();
             builder.Register(c => new Tuneup.RegistryDefragmenter(c.Resolve<Interfaces.ILog>())).As<Interfaces.Tuneup.IRegistryDefragmenter>().SingleInstance();
+            builder.Register(c => new HardwareMonitor.HardwareMonitorService(c.Resolve<Interfaces.ILog>())).As<Interfaces.HardwareMonitor.IHardwareMonitorService>().SingleInstance();
             builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
 
             // Step 10: program and definitions updates, reminders

@@ -316,5 +316,16 @@ namespace DraleRel.Tests
             compactor.CleanUpAfterRestart();
             Assert.Empty(Directory.GetFiles(compactor.WorkFolder));
         }
+
+        [Fact]
+        public void HardwareOverviewHasEverySectionEvenWithoutWmi()
+        {
+            var monitor = new Services.HardwareMonitor.HardwareMonitorService(null);
+            var overview = monitor.GetHardwareOverview();
+            Assert.Equal(new[] { "OS", "CPU", "RAM", "MB", "GPU", "HDD", "AUD", "PER", "NET", "OPT" }, overview.Keys);
+            Assert.All(overview.Values, Assert.NotNull);
+            Assert.False(monitor.IsDriveSSD("not a drive"));
+            Assert.Contains(monitor.GetSystemFolders(), f => f.Name == "Temp" && f.Path == Path.GetTempPath());
+        }
     }
 }
