@@ -294,6 +294,61 @@ namespace DraleRel.Tests
             using (ScanPlan.Slot(CancellationToken.None)) { }
         }
 
+        // ---- subscription tab, removing this PC, usage ids
+
+        [Fact]
+        public void SubscriptionTabBlocksAndKeys()
+        {
+            Assert.Equal("subscription", SubscriptionTab.TabFor(null));
+            Assert.Equal("subscription", SubscriptionTab.TabFor("Activate"));
+            Assert.Equal("history", SubscriptionTab.TabFor("history"));
+            Assert.Equal("options:subscription", SubscriptionTab.RedirectKey("activate"));
+            Assert.Equal("account", SubscriptionTab.RedirectKey("account"));   // the Secure screen, not the licence
+
+            Assert.Equal(SubscriptionTab.ProCodeBlock.ProKey, SubscriptionTab.ProBlockFor(false, true));
+            Assert.Equal(SubscriptionTab.ProCodeBlock.Account, SubscriptionTab.ProBlockFor(true, true));
+            Assert.Equal(SubscriptionTab.ProCodeBlock.OldCode, SubscriptionTab.ProBlockFor(true, false));
+            Assert.True(SubscriptionTab.ShowLostPin(true, false));
+            Assert.False(SubscriptionTab.ShowLostPin(true, true));
+            Assert.Equal(SubscriptionTab.ActivationBlock.OldCode, SubscriptionTab.BlockFor(false, false));
+            Assert.Equal("", SubscriptionTab.MaskPin(null));
+            Assert.Equal(6, SubscriptionTab.MaskPin("123456").Length);
+            Assert.DoesNotContain("1", SubscriptionTab.MaskPin("123456"));
+            Assert.NotEqual(SubscriptionTab.OtherKey(true), SubscriptionTab.OtherKey(false));
+
+            var url = SubscriptionTab.GetProUrl("https://shop.example/buy/", "PC1", "tok");
+            Assert.Contains("computer=PC1", url);
+            Assert.Contains("token=tok", url);
+            Assert.Contains("section=lost-pin", SubscriptionTab.AccountUrl("https://shop.example/account/", "lost-pin"));
+
+            Assert.Equal("app_options_2", UsageStats.ToId("App-Options 2"));
+            Assert.Equal(40, UsageStats.ToId(new string('x', 60)).Length);
+        }
+
+        [Fact]
+        public void RemovingThisPcChangesNothingUnlessTheServerReleasedIt()
+        {
+            var log = new List<string>();
+            bool downgraded = false;
+            Action down = () => downgraded = true;
+            Assert.Equal(ThisPcRemoval.Outcome.Offline, ThisPcRemoval.Run(() => { throw new System.Net.WebException("unreachable"); }, down, () => true, log.Add));
+            Assert.Equal(ThisPcRemoval.Outcome.Refused, ThisPcRemoval.Run(() => { throw new InvalidOperationException("NO"); }, down, () => true, log.Add));
+            Assert.False(downgraded);
+            Assert.Equal(ThisPcRemoval.Outcome.Error, ThisPcRemoval.Run(() => { }, down, () => true, log.Add));
+            Assert.Equal(ThisPcRemoval.Outcome.Removed, ThisPcRemoval.Run(() => { }, down, () => false, log.Add));
+            Assert.True(downgraded);
+            Assert.Equal(4, log.Count);
+        }
+
+        [Fact]
+        public void LastScanTextAgainstTheGivenClock()
+        {
+            var now = new DateTime(2026, 3, 10, 15, 0, 0);
+            Assert.NotEqual(ScanRecord.Format(null, now), ScanRecord.Format(now.AddHours(-1), now));
+            Assert.NotEqual(ScanRecord.Format(now.AddDays(-1), now), ScanRecord.Format(now.AddHours(-1), now));
+            Assert.Equal(Services.Localization.Loc.Date(now.AddDays(-5)), ScanRecord.Format(now.AddDays(-5), now));
+        }
+
         // ---- one scan at a time
 
         [Fact]
