@@ -327,5 +327,60 @@ namespace DraleRel.Tests
             Assert.False(monitor.IsDriveSSD("not a drive"));
             Assert.Contains(monitor.GetSystemFolders(), f => f.Name == "Temp" && f.Path == Path.GetTempPath());
         }
+
+        [Fact]
+        public void DiskHealthCheckKeepsVerdictsAndReportsDrivesThatGotWorse()
+        {
+            var drives = new List<Services.DiskHealth.DiskReport>
+            {
+                new Services.DiskHealth.DiskReport { Name = "OS (C:)", Verdict = Services.DiskHealth.DiskVerdict.Good },
+                new Services.DiskHealth.DiskReport { Name = "Data (D:)", Verdict = Services.DiskHealth.DiskVerdict.Warning },
+                new Services.DiskHealth.DiskReport { Name = "USB (E:)", Verdict = Services.DiskHealth.DiskVerdict.Unreadable },
+            };
+            var monitor = new Services.DiskHealth.DiskHealthMonitor(Path.Combine(_dir, "DiskHealth.json"), () => drives);
+            Assert.Null(monitor.LastCheckUtc());
+            Assert.True(monitor.WarnOn);
+
+            Assert.Equal(new[] { "Data (D:)" }, monitor.DailyCheck().Select(r => r.Name));
+            Assert.NotNull(monitor.LastCheckUtc());
+            Assert.Empty(monitor.DailyCheck());
+
+            drives[0].Verdict = Services.DiskHealth.DiskVerdict.Bad;
+            drives[1].Verdict = Services.DiskHealth.DiskVerdict.Good;
+            List<Services.DiskHealth.DiskReport> worse;
+            Assert.Equal(3, monitor.CheckNow(out worse).Count);
+            Assert.Equal(Services.DiskHealth.DiskVerdict.NowFailing, worse.Single().Verdict);
+            Assert.Equal(new[] { Services.DiskHealth.DiskVerdict.Bad, Services.DiskHealth.DiskVerdict.Good }, monitor.Load().Verdicts.Values.ToArray());
+
+            monitor.WarnOn = false;
+            Assert.False(new Services.DiskHealth.DiskHealthMonitor(Path.Combine(_dir, "DiskHealth.json"), () => drives).Load().Warn);
+        }
+
+        [Fact]
+        public void DiskVerdictAndTemperatureRules()
+        {
+            Func<Services.DiskHealth.DiskReading, Services.DiskHealth.DiskVerdict> verdict = Services.DiskHealth.DiskHealthService.VerdictOf;
+            Assert.Equal(Services.DiskHealth.DiskVerdict.Unreadable, verdict(null));
+            Assert.Equal(Services.DiskHealth.DiskVerdict.Good, verdict(new Services.DiskHealth.DiskReading { IsSsd = true, WearPercent = 49 }));
+            Assert.Equal(Services.DiskHealth.DiskVerdict.Warning, verdict(new Services.DiskHealth.DiskReading { IsSsd = true, WearPercent = 50 }));
+            Assert.Equal(Services.DiskHealth.DiskVerdict.Good, verdict(new Services.DiskHealth.DiskReading { WearPercent = 80 }));
+            Assert.Equal(Services.DiskHealth.DiskVerdict.Warning, verdict(new Services.DiskHealth.DiskReading { HealthStatus = 1 }));
+            Assert.Equal(Services.DiskHealth.DiskVerdict.Bad, verdict(new Services.DiskHealth.DiskReading { UncorrectedErrors = 2 }));
+            Assert.Equal(Services.DiskHealth.DiskVerdict.Bad, verdict(new Services.DiskHealth.DiskReading { HealthStatus = 2 }));
+
+            Assert.Equal(Services.DiskHealth.TempLevel.Normal, Services.DiskHealth.DiskHealthService.TempLevelOf(49, false));
+            Assert.Equal(Services.DiskHealth.TempLevel.Warm, Services.DiskHealth.DiskHealthService.TempLevelOf(50, false));
+            Assert.Equal(Services.DiskHealth.TempLevel.Normal, Services.DiskHealth.DiskHealthService.TempLevelOf(59, true));
+            Assert.Equal(Services.DiskHealth.TempLevel.Hot, Services.DiskHealth.DiskHealthService.TempLevelOf(70, true));
+            Assert.Equal(122, Services.DiskHealth.DiskHealthService.ToFahrenheit(50));
+        }
+
+        [Fact]
+        public void DiskPowerOnTimeInDaysMonthsOrYears()
+        {
+            Assert.Equal("1 day", Services.DiskHealth.DiskHealthService.FormatPowerOn(30));
+            Assert.Equal("8 months", Services.DiskHealth.DiskHealthService.FormatPowerOn(24 * 250));
+            Assert.Equal("3.6 years", Services.DiskHealth.DiskHealthService.FormatPowerOn(31536));
+        }
     }
 }

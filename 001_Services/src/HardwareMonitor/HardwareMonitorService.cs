@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
@@ -22,6 +21,7 @@ using Microsoft.Win32.TaskScheduler;
 using Services.Interfaces;
 using Services.Interfaces.HardwareMonitor;
 using Services.Models.AdvancedTools.HardwareMonitor;
+using Services.Utils;
 
 namespace Services.HardwareMonitor
 {
@@ -351,49 +351,13 @@ namespace Services.HardwareMonitor
             return versions;
         }
 
-        // WMI reads are kept in their own method, so a runtime without System.Management fails inside the try.
-        private List<Dictionary<string, object>> Query(string wql, string scope = null)
-        {
-            try
-            {
-                return RunQuery(wql, scope);
-            }
-            catch (Exception e)
-            {
-                _logger?.Warning("[Hardware monitor] " + wql, e);
-                return new List<Dictionary<string, object>>();
-            }
-        }
-
-        private static List<Dictionary<string, object>> RunQuery(string wql, string scope)
-        {
-            var rows = new List<Dictionary<string, object>>();
-            using (var searcher = scope == null ? new ManagementObjectSearcher(wql) : new ManagementObjectSearcher(scope, wql))
-            using (var results = searcher.Get())
-                foreach (ManagementBaseObject mo in results)
-                    using (mo)
-                    {
-                        var row = Row();
-                        foreach (var p in mo.Properties) row[p.Name] = p.Value;
-                        rows.Add(row);
-                    }
-            return rows;
-        }
+        private List<Dictionary<string, object>> Query(string wql, string scope = null) => WmiQuery.Rows(wql, scope, _logger);
 
         private static Dictionary<string, object> Row() => new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-        private static string S(Dictionary<string, object> r, string name)
-        {
-            object v;
-            var s = r.TryGetValue(name, out v) ? v?.ToString().Trim() : null;
-            return string.IsNullOrEmpty(s) ? null : s;
-        }
+        private static string S(Dictionary<string, object> r, string name) => WmiQuery.Text(r, name);
 
-        private static long L(Dictionary<string, object> r, string name)
-        {
-            long n;
-            return long.TryParse(S(r, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0;
-        }
+        private static long L(Dictionary<string, object> r, string name) => WmiQuery.Number(r, name) ?? 0;
 
         private static bool B(Dictionary<string, object> r, string name) => string.Equals(S(r, name), "True", StringComparison.OrdinalIgnoreCase);
 
