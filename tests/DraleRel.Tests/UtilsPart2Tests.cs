@@ -326,6 +326,27 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void ComputerListFromTheServerAnswer()
+        {
+            var answer = ServerComputerList.Parse("{\"result\":\"ok\",\"email\":\"a@b.example\",\"total\":3,\"computers\":["
+                + "{\"name\":\"Desk\",\"mid\":\"ffff0000aaaa\",\"last_seen\":\"2026-03-01T10:00:00Z\",\"remove_id\":\"r1\"},"
+                + "{\"name\":\"Laptop\",\"mid\":\"abcd1234abcd\",\"remove_id\":\"r2\"}]}", "ABCD1234ABCD");
+            Assert.True(answer.Ok);
+            Assert.Equal(3, answer.Total);
+            Assert.Equal(new[] { "Laptop", "Desk" }, answer.Computers.Select(c => c.Name).ToArray());   // this PC first
+            Assert.True(answer.Computers[0].IsThisPc);
+            Assert.Equal("abcd1234", answer.Computers[0].MachineIdShort);
+            Assert.Equal(new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc), answer.Computers[1].LastSeenUtc);
+            string reason = null;
+            Assert.Contains("3", ServerComputerList.ComputersLine(answer, ref reason));
+
+            var later = ServerComputerList.Parse("{\"result\":\"try_later\"}", null);
+            Assert.True(ServerComputerList.IsTryLater(later));
+            Assert.Null(ServerComputerList.ComputersLine(later, ref reason));
+            Assert.Contains("try_later", reason);
+        }
+
+        [Fact]
         public void RemovingThisPcChangesNothingUnlessTheServerReleasedIt()
         {
             var log = new List<string>();
