@@ -49,6 +49,8 @@ namespace Services
             builder.Register(c => new RegistryBackup.RegistryBackupService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRegistryBackupService>();
             builder.Register(c => new Tuneup.RegistryDefragmenter(c.Resolve<Interfaces.ILog>())).As<Interfaces.Tuneup.IRegistryDefragmenter>().SingleInstance();
             builder.Register(c => new HardwareMonitor.HardwareMonitorService(c.Resolve<Interfaces.ILog>())).As<Interfaces.HardwareMonitor.IHardwareMonitorService>().SingleInstance();
+            builder.Register(c => new DriversUpdater.DriversUpdaterService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DriversUpdater.IDriversUpdaterService>().SingleInstance();
+            builder.Register(c => new DriversUpdater.DriversReportService(c.Resolve<Interfaces.DriversUpdater.IDriversUpdaterService>(), c.Resolve<Interfaces.ILog>())).As<Interfaces.DriversUpdater.IDriversReportService>();
             builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
 
             // Step 10: program and definitions updates, reminders

@@ -382,5 +382,39 @@ namespace DraleRel.Tests
             Assert.Equal("8 months", Services.DiskHealth.DiskHealthService.FormatPowerOn(24 * 250));
             Assert.Equal("3.6 years", Services.DiskHealth.DiskHealthService.FormatPowerOn(31536));
         }
+
+        [Fact]
+        public void OptionalDriversMatchedWithInstalledByHardwareId()
+        {
+            var offered = new List<Services.DriversUpdater.OptionalDriver>
+            {
+                new Services.DriversUpdater.OptionalDriver { Title = "Intel - System - 1.2", DriverModel = "Intel Chipset", DriverProvider = "Intel", DriverClass = "System", DriverHardwareId = "PCI\\VEN_8086", DriverVerDate = new DateTime(2024, 5, 1) },
+                new Services.DriversUpdater.OptionalDriver { Title = "Realtek Audio", DriverHardwareId = "HDAUDIO\\X", DriverVerDate = new DateTime(2020, 1, 1) },
+                new Services.DriversUpdater.OptionalDriver { Title = "Unknown", DriverHardwareId = "USB\\NONE", DriverVerDate = new DateTime(2020, 1, 1) },
+            };
+            var installed = new List<DriverItem>
+            {
+                new DriverItem { HardwareId = "pci\\ven_8086", Version = "1.0", Date = new DateTime(2023, 1, 1), Provider = "Intel" },
+                new DriverItem { HardwareId = "HDAUDIO\\X", Version = "6.0", Date = new DateTime(2022, 3, 4), Provider = "Realtek" },
+            };
+
+            Services.DriversUpdater.DriverNames.FillInstalled(offered, () => installed);
+
+            Assert.Equal(new[] { "1.0", "6.0", null }, offered.Select(d => d.InstalledVersion));
+            Assert.Equal(new[] { false, true, false }, offered.Select(Services.DriversUpdater.DriverNames.OlderThanInstalled));
+            Assert.Equal(new[] { "Intel Chipset", "Realtek Audio", "Unknown" }, offered.Select(Services.DriversUpdater.DriverNames.Friendly));
+            Assert.Equal("Intel · 2024-05-01 · System · installed 1.0 (2023-01-01)", Services.DriversUpdater.DriverNames.Details(offered[0]));
+        }
+
+        [Fact]
+        public void OptionalDriverInstallWithoutWindowsUpdateFailsEachPick()
+        {
+            var picks = new List<Services.DriversUpdater.OptionalDriver> { new Services.DriversUpdater.OptionalDriver { Title = "a" }, new Services.DriversUpdater.OptionalDriver { Title = "b" } };
+            var report = new Services.DriversUpdater.OptionalDriverService().Install(picks);
+            Assert.Equal(picks, report.Results.Select(r => r.Driver));
+            Assert.All(report.Results, r => { Assert.Equal(Services.DriversUpdater.DriverInstallOutcome.Failed, r.Outcome); Assert.NotNull(r.Error); });
+            Assert.Equal(0, report.Installed);
+            Assert.False(report.RestorePointCreated);
+        }
     }
 }
