@@ -230,3 +230,18 @@ namespace DraleRel.Tests
         }
     }
 }
+
+namespace DraleRel.Tests
+{
+    public class LegacyNamesTests
+    {
+        [Fact]
+        public void OlderDataFolderIsFoundForTheMove()
+        {
+            var root = TestData.NewFolder();
+            Assert.Null(LegacyNames.FirstExistingFolder(root));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "Belvarex"));
+            Assert.Equal(System.IO.Path.Combine(root, "Belvarex"), LegacyNames.FirstExistingFolder(root));
+        }
+    }
+}
