@@ -316,7 +316,7 @@ namespace Services
             return null;
         }
 
-        private static string Post(string url, string body)
+        internal static string Post(string url, string body)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";

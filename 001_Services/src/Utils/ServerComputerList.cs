@@ -8,7 +8,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Services.Definitions;
 using Services.Localization;
@@ -22,8 +21,6 @@ namespace Services.Utils
 
         /// <summary>Where failures are written; settable by the screen that owns the list.</summary>
         public Action<string> Log { get; set; }
-
-        public int TimeoutMs { get; set; } = 15000;
 
         /// <summary>The list for the code, marking this machine; null when no server answered.</summary>
         public ComputersAnswer Read(string code, string machineId)
@@ -125,16 +122,7 @@ namespace Services.Utils
             {
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create(baseUrl + Script);
-                    request.Method = "POST";
-                    request.ContentType = "application/x-www-form-urlencoded";
-                    request.Timeout = TimeoutMs;
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    using (var stream = request.GetRequestStream())
-                        stream.Write(bytes, 0, bytes.Length);
-                    using (var response = request.GetResponse())
-                    using (var reader = new StreamReader(response.GetResponseStream()))
-                        return reader.ReadToEnd();
+                    return SubscriptionUtils.Post(baseUrl + Script, body);
                 }
                 catch (Exception e) when (e is WebException || e is IOException)
                 {
