@@ -6,9 +6,9 @@
  * number of selected lines. The list is then rebuilt from the lines the service returns, so the
  * view always shows the service's result rather than an edited local copy.
  */
-using FennoLin.Services;
-using FennoLin.Services.Interfaces;
-using FennoLin.Services.Interfaces.AdvancedTools;
+using Services;
+using Services.Interfaces;
+using Services.Interfaces.AdvancedTools;
 using Microsoft.Practices.ServiceLocation;
 using Prism.Commands;
 using Prism.Interactivity.InteractionRequest;

@@ -31,7 +31,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using FennoLin.Interfaces.ViewModels;
-using FennoLin.Services.BHO;
+using Services.BHO;
 using FennoLin.ViewModels.AppScanner;
 using FennoLin.Views;
 using ILogger = Services.Interfaces.ILogger;

@@ -2,7 +2,7 @@ using System.Linq;
 using System.Reactive;
 using Prism.Commands;
 using Prism.Mvvm;
-using FennoLin.Services.Models.Antispyware;
+using Services.Models.Antispyware;
 
 namespace FennoLin.ViewModels.DriveShredder
 {

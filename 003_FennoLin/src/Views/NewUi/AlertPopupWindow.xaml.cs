@@ -13,10 +13,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 
-using FennoLin.Services.Localization;
-using FennoLin.Services.Utils;
-using FennoLin.Services.SecurityExtras;
-using FennoLin.Services.TrustRating;
+using Services.Localization;
+using Services.Utils;
+using Services.SecurityExtras;
+using Services.TrustRating;
 
 namespace FennoLin.Views.NewUi
 {

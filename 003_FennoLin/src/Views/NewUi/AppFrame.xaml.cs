@@ -8,7 +8,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using FennoLin.Services.Utils;
+using Services.Utils;
 
 namespace FennoLin.Views.NewUi
 {

@@ -11,12 +11,12 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using FennoLin.Services.Blocker;
-using FennoLin.Services.Localization;
-using FennoLin.Services.TrustRating;
-using FennoLin.Services.Utils;
+using Services.Blocker;
+using Services.Localization;
+using Services.TrustRating;
+using Services.Utils;
 using System.Windows.Threading;
-using FennoLin.Services.Reputation;
+using Services.Reputation;
 
 namespace FennoLin.Views.NewUi
 {

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using FennoLin.Services.Localization;
+using Services.Localization;
 using FennoLin.Views.NewUi.Controls;
 
 namespace FennoLin.Views.NewUi

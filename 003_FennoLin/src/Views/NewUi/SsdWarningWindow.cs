@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-using FennoLin.Services.Localization;
+using Services.Localization;
 
 namespace FennoLin.Views.NewUi
 {

@@ -13,16 +13,16 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using FennoLin.Services;
-using FennoLin.Services.AntiTracking;
-using FennoLin.Services.BackgroundApps;
-using FennoLin.Services.DiskHealth;
-using FennoLin.Services.Modes;
-using FennoLin.Services.Rescue;
-using FennoLin.Services.Tuneup;
-using FennoLin.Services.SecurityExtras;
+using Services;
+using Services.AntiTracking;
+using Services.BackgroundApps;
+using Services.DiskHealth;
+using Services.Modes;
+using Services.Rescue;
+using Services.Tuneup;
+using Services.SecurityExtras;
 using FennoLin.Views.NewUi;
-using FennoLin.Services.Settings;
+using Services.Settings;
 
 namespace FennoLin.ViewModels.NewUi.Live
 {
@@ -116,12 +116,12 @@ namespace FennoLin.ViewModels.NewUi.Live
             // the second run.
             System.Threading.Tasks.Task.Run(new System.Action(() => {
                 try {
-                    FennoLin.Services.Tuneup.RegistryCompactor.RemoveOldRunOnce();
+                    Services.Tuneup.RegistryCompactor.RemoveOldRunOnce();
                 }
                 catch (Exception) {
                 }
                 try {
-                    FennoLin.Services.Tuneup.RegistryCompactor.Real().CleanUpAfterRestart();
+                    Services.Tuneup.RegistryCompactor.Real().CleanUpAfterRestart();
                 }
                 catch (Exception) {
                 }
@@ -188,7 +188,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             // minutes.
             if (ModeHoldsWork || DateTime.UtcNow - _lastUnknownSend < TimeSpan.FromMinutes(5)) return;
             _lastUnknownSend = DateTime.UtcNow;
-            try { FennoLin.Services.Reputation.UnknownItems.SendDue(); }
+            try { Services.Reputation.UnknownItems.SendDue(); }
             catch (Exception) { }
         }
 
@@ -407,7 +407,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                         {
                             // Looks up the installed extension whose key matches the changed one;
                             // if it is gone or the lookup fails, it is reported as not removed.
-                            e = FennoLin.Services.BrowserExtensions.BrowserExtensionsService.GetAll()
+                            e = Services.BrowserExtensions.BrowserExtensionsService.GetAll()
                                 .FirstOrDefault(x => x.Browser + "|" + x.Profile + "|" + x.Id == change2.After.Key);
                         }
                         catch (Exception) { }
@@ -496,7 +496,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             bool pro = false;
             try { pro = IsPro(); } catch (Exception) { }
             if (!pro) return;
-            try { new FennoLin.Services.AntiTracking.AntiTrackingService { Rescue = new RescueCenter() }.EnforceLock(); }
+            try { new Services.AntiTracking.AntiTrackingService { Rescue = new RescueCenter() }.EnforceLock(); }
             catch (Exception) { }
         }
     }

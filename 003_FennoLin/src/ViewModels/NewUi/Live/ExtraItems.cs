@@ -4,7 +4,7 @@
  * also carries a NotCheckedReason for why they were left out.
  */
 using System.Collections.Generic;
-using FennoLin.Services.Reputation;
+using Services.Reputation;
 
 namespace FennoLin.ViewModels.NewUi.Live {
   // One row behind a summary line, with the raw detail behind it, ready to clean.

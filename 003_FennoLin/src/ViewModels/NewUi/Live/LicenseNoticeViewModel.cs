@@ -5,7 +5,7 @@
  */
 using Prism.Mvvm;
 using System.Windows.Input;
-using FennoLin.Services.Localization;
+using Services.Localization;
 
 namespace FennoLin.ViewModels.NewUi.Live
 {

@@ -12,11 +12,11 @@ using System.Linq;
 using System.Windows.Input;
 using Microsoft.Win32;
 using Prism.Commands;
-using FennoLin.Services;
-using FennoLin.Services.BackgroundApps;
-using FennoLin.Services.GameReport;
-using FennoLin.Services.Localization;
-using FennoLin.Services.Modes;
+using Services;
+using Services.BackgroundApps;
+using Services.GameReport;
+using Services.Localization;
+using Services.Modes;
 using FennoLin.ViewModels.NewUi.Screens;
 
 namespace FennoLin.ViewModels.NewUi.Live

@@ -83,7 +83,7 @@ namespace FennoLin.ViewModels.NewUi.Live {
       // Set to 1 by the first failure report; the atomic exchange makes any repeat return early
       // instead of starting a second fallback update.
       int finished = 0;
-      FennoLin.Services.Utils.RestUtil.DownloadSpywareDatabase(
+      Services.Utils.RestUtil.DownloadSpywareDatabase(
         (p, _) => progress(p),
         done,
         (why) => {

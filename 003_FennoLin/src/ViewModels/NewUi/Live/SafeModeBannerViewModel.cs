@@ -6,7 +6,7 @@
 using System.Windows.Input;
 using Prism.Commands;
 using Prism.Mvvm;
-using FennoLin.Services.Startup;
+using Services.Startup;
 
 namespace FennoLin.ViewModels.NewUi.Live {
   // The lines under the Safe mode card: what Safe mode means and the ways out of it.

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Prism.Mvvm;
-using FennoLin.Services.Localization;
+using Services.Localization;
 
 namespace FennoLin.ViewModels.NewUi.Screens {
   // One privacy switch on the anti-tracking screen.

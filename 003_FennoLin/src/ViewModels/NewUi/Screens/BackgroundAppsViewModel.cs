@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Prism.Mvvm;
-using FennoLin.Services.Localization;
+using Services.Localization;
 
 namespace FennoLin.ViewModels.NewUi.Screens {
   // One row of the Apps left open card: an app still running in the background,

@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Prism.Mvvm;
-using FennoLin.Services.Localization;
+using Services.Localization;
 
 namespace FennoLin.ViewModels.NewUi.Screens {
   // One bloatware program, one card.

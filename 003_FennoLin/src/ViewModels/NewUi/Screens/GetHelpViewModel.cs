@@ -14,8 +14,8 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Prism.Commands;
 using Prism.Mvvm;
-using FennoLin.Services.Localization;
-using FennoLin.Services.Support;
+using Services.Localization;
+using Services.Support;
 
 namespace FennoLin.ViewModels.NewUi.Screens
 {

@@ -5,8 +5,8 @@
  */
 using System.Windows.Input;
 using Prism.Mvvm;
-using FennoLin.Services.Localization;
-using FennoLin.Services.Support;
+using Services.Localization;
+using Services.Support;
 
 namespace FennoLin.ViewModels.NewUi.Screens
 {

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Prism.Mvvm;
-using FennoLin.Services.Localization;
+using Services.Localization;
 using FennoLin.ViewModels.NewUi.Live;
 
 namespace FennoLin.ViewModels.NewUi.Screens

@@ -11,7 +11,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Input;
 using Prism.Mvvm;
-using FennoLin.Services.Localization;
+using Services.Localization;
 using FennoLin.Views.NewUi;
 
 namespace FennoLin.ViewModels.NewUi.Screens

@@ -17,9 +17,9 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Services.AppUpdate;
 using static Services.AppUpdate.UpdateCards;
-using FennoLin.Services.Localization;
-using FennoLin.Services.Settings;
-using FennoLin.Services.Utils;
+using Services.Localization;
+using Services.Settings;
+using Services.Utils;
 
 namespace FennoLin.ViewModels.NewUi.Screens {
 /// <summary>
@@ -405,11 +405,11 @@ public class OptionsViewModel : BindableBase {
     /// The choice lists start empty and are filled from outside; SchedStart, SchedTime and
     /// SchedEvery hold the selected values of matching types.
     /// </summary>
-    public List<FennoLin.Services.Settings.ScheduleChoices.Choice<DateTime>> SchedStartChoices { get; set; } = new List<FennoLin.Services.Settings.ScheduleChoices.Choice<DateTime>>();
+    public List<Services.Settings.ScheduleChoices.Choice<DateTime>> SchedStartChoices { get; set; } = new List<Services.Settings.ScheduleChoices.Choice<DateTime>>();
     public int SchedTime { get; set; }
-    public List<FennoLin.Services.Settings.ScheduleChoices.Choice<int>> SchedTimeChoices { get; set; } = new List<FennoLin.Services.Settings.ScheduleChoices.Choice<int>>();
+    public List<Services.Settings.ScheduleChoices.Choice<int>> SchedTimeChoices { get; set; } = new List<Services.Settings.ScheduleChoices.Choice<int>>();
     public int SchedEvery { get; set; }
-    public List<FennoLin.Services.Settings.ScheduleChoices.Choice<int>> SchedEveryChoices { get; set; } = new List<FennoLin.Services.Settings.ScheduleChoices.Choice<int>>();
+    public List<Services.Settings.ScheduleChoices.Choice<int>> SchedEveryChoices { get; set; } = new List<Services.Settings.ScheduleChoices.Choice<int>>();
     public ICommand GetProCommand { get; set; }
     public bool SchedRunMissed { get; set; } = true;
     public bool SchedUninstaller { get; set; }
