@@ -51,6 +51,7 @@ namespace Services
             builder.Register(c => new HardwareMonitor.HardwareMonitorService(c.Resolve<Interfaces.ILog>())).As<Interfaces.HardwareMonitor.IHardwareMonitorService>().SingleInstance();
             builder.Register(c => new DriversUpdater.DriversUpdaterService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DriversUpdater.IDriversUpdaterService>().SingleInstance();
             builder.Register(c => new DriversUpdater.DriversReportService(c.Resolve<Interfaces.DriversUpdater.IDriversUpdaterService>(), c.Resolve<Interfaces.ILog>())).As<Interfaces.DriversUpdater.IDriversReportService>();
+            builder.Register(c => new SoftwareUpdater.SoftwareUpdaterService(c.Resolve<Interfaces.ILog>())).As<Interfaces.SoftwareUpdater.ISoftwareUpdaterService>().SingleInstance();
             builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
 
             // Step 10: program and definitions updates, reminders

@@ -15,6 +15,8 @@ using Services.RegistryBackup;
 using Services.Reporsitories;
 using Services.Scanning;
 using Services.StartupOptimizer;
+using Services.SoftwareUpdater;
+using Services.Interfaces.SoftwareUpdater;
 using Xunit;
 
 namespace DraleRel.Tests
@@ -415,6 +417,129 @@ namespace DraleRel.Tests
             Assert.All(report.Results, r => { Assert.Equal(Services.DriversUpdater.DriverInstallOutcome.Failed, r.Outcome); Assert.NotNull(r.Error); });
             Assert.Equal(0, report.Installed);
             Assert.False(report.RestorePointCreated);
+        }
+
+        const string UpgradeTable = "\r   - \b\\ \bName                 Id                    Version  Available Source\r\n" +
+            "------------------------------------------------------------------------\r\n" +
+            "Notepad++ (64-bit)   Notepad++.Notepad++   8.5.1    8.6.2     winget\r\n" +
+            "Zip Tool             Zip.Tool              1.0      1.1       winget\r\n" +
+            "2 upgrades available.\r\n";
+
+        static readonly Func<string, CancellationToken, Tuple<int, string>> DefaultWinget = SoftwareUpdaterService.Winget;
+
+        SoftwareUpdaterService Updater(Func<string, Tuple<int, string>> winget)
+        {
+            SoftwareUpdaterService.Winget = (args, token) => winget(args);
+            return new SoftwareUpdaterService(null);
+        }
+
+        [Fact]
+        public void SoftwareCheckListsWingetUpgradesAndMarksIgnoredOnes()
+        {
+            var announced = new List<SoftwareUpdateScanResult>();
+            Action<SoftwareUpdateScanResult> early = announced.Add;
+            SoftwareUpdaterService.WingetResultReady += early;
+            IgnoredSoftwareUpdates.Set("Zip Tool", true);
+            try
+            {
+                var result = Updater(a => Tuple.Create(0, UpgradeTable)).ScanAsync(CancellationToken.None).Result;
+
+                Assert.Equal(SoftwareScanState.Updated, result.State);
+                Assert.Equal(new[] { "Notepad++ (64-bit)|Notepad++.Notepad++|8.5.1|8.6.2|False", "Zip Tool|Zip.Tool|1.0|1.1|True" },
+                    result.Updates.Select(u => string.Join("|", u.Name, u.Id, u.Version, u.AvailableVersion, u.IsIgnored)));
+                Assert.Same(result, announced.Single());
+                Assert.Equal(new[] { "Notepad++.Notepad++" }, AutoUpdatePrograms.Picks(result).Select(u => u.Id));
+                Assert.Equal(SoftwareScanState.Completed, Updater(a => Tuple.Create(0, "No installed package found.")).ScanAsync(CancellationToken.None).Result.State);
+            }
+            finally
+            {
+                IgnoredSoftwareUpdates.Set("Zip Tool", false);
+                SoftwareUpdaterService.WingetResultReady -= early;
+                SoftwareUpdaterService.Winget = DefaultWinget;
+            }
+        }
+
+        [Fact]
+        public void SoftwareCheckWithoutWingetIsSkippedAndFailuresAreNotChecked()
+        {
+            try
+            {
+                var skipped = Updater(a => { throw new System.ComponentModel.Win32Exception(2); }).ScanAsync(CancellationToken.None).Result;
+                Assert.Equal(SoftwareScanState.Skipped, skipped.State);
+                Assert.Equal(SoftwareScanReason.WingetDisabled, skipped.Reason);
+                var failed = Updater(a => { throw new IOException("pipe"); }).ScanAsync(CancellationToken.None).Result;
+                Assert.Equal(SoftwareScanReason.Failed, failed.Reason);
+                Assert.Empty(AutoUpdatePrograms.Picks(failed));
+            }
+            finally { SoftwareUpdaterService.Winget = DefaultWinget; }
+        }
+
+        [Fact]
+        public void ProgramUpdateIsVerifiedOrGivesTheDownloadLink()
+        {
+            var app = new SoftwareUpdate { Name = "Zip Tool", Id = "Zip.Tool", Version = "1.0", AvailableVersion = "1.1" };
+            try
+            {
+                var done = Updater(a => a.StartsWith("list") ? Tuple.Create(0, "Name     Id        Version Source\r\n-----------------\r\nZip Tool Zip.Tool  1.1     winget\r\n")
+                    : Tuple.Create(0, "Successfully installed")).UpdateAppAsync(app).Result;
+                Assert.True(done.Confirmed);
+                Assert.Equal("1.1", done.ReportedVersion);
+
+                var missing = Updater(a => a.StartsWith("show") ? Tuple.Create(0, "Found Zip Tool [Zip.Tool]\r\nInstaller:\r\n  Installer Url: https://zip.example/setup.exe\r\n")
+                    : Tuple.Create(unchecked((int)0x8A150014), "No package found matching input criteria.")).UpdateAppAsync(app).Result;
+                Assert.Equal(SoftwareUpdateStatus.PackageMissing, missing.Status);
+                Assert.Equal("https://zip.example/setup.exe", WingetOutput.SafeHttps(missing.DownloadUrl));
+                Assert.Null(WingetOutput.SafeHttps("http://zip.example/setup.exe"));
+                Assert.Null(WingetOutput.SafeHttps("javascript:alert(1)"));
+            }
+            finally { SoftwareUpdaterService.Winget = DefaultWinget; }
+        }
+
+        [Fact]
+        public void UnattendedUpdateSkipsOpenPrograms()
+        {
+            try
+            {
+                var updater = Updater(a => a.StartsWith("upgrade --include") ? Tuple.Create(0, UpgradeTable) : Tuple.Create(unchecked((int)0x8A150109), "Restart your PC to finish installation."));
+                var scan = updater.ScanAsync(CancellationToken.None).Result;
+                bool restorePoint = false;
+                var outcome = AutoUpdatePrograms.RunUnattended(scan, updater, u => u.Id == "Zip.Tool", null, () => restorePoint = true).Result;
+                Assert.True(restorePoint);
+                Assert.Equal(1, outcome.Updated);
+                Assert.Equal(1, outcome.SkippedOpen);
+                Assert.True(outcome.RestartNeeded);
+            }
+            finally { SoftwareUpdaterService.Winget = DefaultWinget; }
+        }
+
+        class FakeProcesses : IProgramProcesses
+        {
+            public HashSet<int> Running = new HashSet<int> { 1, 2, 3 };
+            public HashSet<int> IgnoresClose = new HashSet<int>();
+            public List<ProgramProcess> List() => new List<ProgramProcess>();
+            public bool CloseMainWindow(int pid) { if (!IgnoresClose.Contains(pid)) Running.Remove(pid); return true; }
+            public void Kill(int pid) => Running.Remove(pid);
+            public bool IsRunning(int pid) => Running.Contains(pid);
+        }
+
+        [Fact]
+        public void RunningProgramFoundByInstallFolderThenClosed()
+        {
+            var sep = Path.DirectorySeparatorChar;
+            var processes = new List<ProgramProcess>
+            {
+                new ProgramProcess { Pid = 1, Name = "zip", Path = "C:" + sep + "Zip Tool" + sep + "zip.exe" },
+                new ProgramProcess { Pid = 2, Name = "zipper", Path = "C:" + sep + "Zip Tool 2" + sep + "zipper.exe" },
+                new ProgramProcess { Pid = 3, Name = "ZipTool", Path = null },
+            };
+            var app = new SoftwareUpdate { Name = "Zip Tool" };
+            Assert.Equal(new[] { 1 }, RunningPrograms.Find(app, processes, "C:" + sep + "Zip Tool" + sep).Select(p => p.Pid));
+            Assert.Equal(new[] { 3 }, RunningPrograms.Find(app, processes, null).Select(p => p.Pid));
+            Assert.Equal("C:\\Zip", RunningPrograms.InstallLocationOf("zip tool", new List<InstalledProgram> { new InstalledProgram { DisplayName = "Zip Tool 2.1", InstallLocation = "C:\\Zip" } }));
+
+            var os = new FakeProcesses { IgnoresClose = { 3 } };
+            Assert.Empty(RunningPrograms.CloseGracefully(os, new List<int> { 1, 2 }));
+            Assert.Empty(RunningPrograms.ForceClose(os, new List<int> { 3 }));
         }
     }
 }
