@@ -92,20 +92,20 @@ namespace DraleRel.Tests
 
             using (var c = Container())
             {
-                IEnumerable<IFix> fixes;
+                IEnumerable<RegistryFix> fixes;
                 var published = new List<IFix>();
                 using (var scanner = c.Resolve<Func<IRegistryScanner>>()())
                 {
                     scanner.Subscribe(new Observer<IEnumerable<IFix>>(b => published.AddRange(b)));
                     fixes = await scanner.Scan(c.Resolve<IScanningService>().Settings, rules.GetActiveRegistryRules(), CancellationToken.None);
                 }
-                var found = fixes.Cast<RegistryFix>().Select(f => f.Key + "|" + f.ValueName).OrderBy(s => s).ToList();
+                var found = fixes.Select(f => f.Key + "|" + f.ValueName).OrderBy(s => s).ToList();
                 Assert.Equal(new[] { Hkcu(@"App Paths\bad.exe") + "|", Hkcu("Run") + "|Bad" }, found);
                 Assert.Equal(2, published.Count);
                 statistics.IncrementScansCount();
 
                 var history = new CleanHistroyRepository(null) { ScanId = "Scan_" + Guid.NewGuid() };
-                var errors = ErrorModel.Create(fixes.ToList()).ToList();
+                var errors = ErrorModel.Create(fixes.Cast<IFix>().ToList()).ToList();
                 Assert.Equal(2, await new ErrorFixer(null, QuarantineService.Default, statisticsKey, null).ErrorRepairStart(errors, history, CancellationToken.None));
             }
             await statistics.Refresh();
@@ -309,7 +309,7 @@ namespace DraleRel.Tests
             };
             var fileRules = new List<FileScanRule> { new FileScanRule { Category = ErrorTypes.TemporaryFiles, Folder = Path.Combine(_dir, "junk"), Pattern = "*.tmp", IncludeSubFolders = true } };
 
-            var registry = (await new RegistryScanner(null, exclusions).Scan(null, registryRules, CancellationToken.None)).Cast<RegistryFix>().ToList();
+            var registry = (await new RegistryScanner(null, exclusions).Scan(null, registryRules, CancellationToken.None)).ToList();
             var files = await new FileScanner(null, exclusions).Scan(null, fileRules, CancellationToken.None);
 
             Assert.Equal(new[] { "Bad1" }, registry.Select(f => f.ValueName));

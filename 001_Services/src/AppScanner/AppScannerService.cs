@@ -81,7 +81,7 @@ namespace Services.AppScanner
                         Raise(AppScanProgressEventTpye.ScanState, app.AppName, "Registry", 0, null);
                         using (var registry = new RegistryScanner(_logger, _exclusions))
                         {
-                            var fixes = (await registry.Scan(null, app.RegistryRules, cancellationToken)).ToList();
+                            var fixes = (await registry.Scan(null, app.RegistryRules, cancellationToken)).Cast<IFix>().ToList();
                             Raise(AppScanProgressEventTpye.RegistryError, app.AppName, "Registry", 0, fixes);
                             found.AddRange(fixes);
                         }

@@ -5,12 +5,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Services.AppScanner;
 using Services.Models;
 
 namespace Services.Interfaces
 {
     public interface IRegistryScanner : IErrorSource, IObservable<RegistryScanProgressStatus>
     {
-        Task<IEnumerable<IFix>> Scan(IScannerSettings settings, List<RegistryScanRule> rules, CancellationToken cancellationToken);
+        Task<IEnumerable<RegistryFix>> Scan(IScannerSettings settings, List<RegistryScanRule> rules, CancellationToken cancellationToken);
     }
 }

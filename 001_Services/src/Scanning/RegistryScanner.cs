@@ -32,15 +32,15 @@ namespace Services.Scanning
 
         public IDisposable Subscribe(IObserver<RegistryScanProgressStatus> observer) => _status.Subscribe(observer);
 
-        public Task<IEnumerable<IFix>> Scan(IScannerSettings settings, List<RegistryScanRule> rules, CancellationToken cancellationToken)
+        public Task<IEnumerable<RegistryFix>> Scan(IScannerSettings settings, List<RegistryScanRule> rules, CancellationToken cancellationToken)
         {
             return Task.Run(() =>
             {
-                var all = new List<IFix>();
+                var all = new List<RegistryFix>();
                 var active = (rules ?? new List<RegistryScanRule>()).Where(r => r.IsActive && IsOptionOn(settings, r.Setting)).ToList();
                 for (int i = 0; i < active.Count && !cancellationToken.IsCancellationRequested; i++)
                 {
-                    var found = new List<IFix>();
+                    var found = new List<RegistryFix>();
                     try
                     {
                         ScanRule(active[i], found, cancellationToken);
@@ -56,16 +56,16 @@ namespace Services.Scanning
                     StatisticsEngine.CountFound(found);
                     if (found.Count > 0)
                     {
-                        Found.Publish(found);
+                        Found.Publish(found.Cast<IFix>().ToList());
                         Live.Publish(new LiveStatisticsScanProgressStatus { LiveRegistryErrors = _errors });
                     }
                     Progress.Publish(new ProgressBarScanProgress { ScanProgress = 100f * (i + 1) / active.Count });
                 }
-                return (IEnumerable<IFix>)all;
+                return (IEnumerable<RegistryFix>)all;
             });
         }
 
-        private void ScanRule(RegistryScanRule rule, List<IFix> found, CancellationToken token)
+        private void ScanRule(RegistryScanRule rule, List<RegistryFix> found, CancellationToken token)
         {
             using (var key = _registry.OpenSubKeyByString(rule.Key, false))
             {
@@ -114,7 +114,7 @@ namespace Services.Scanning
             }
         }
 
-        private void Add(List<IFix> found, RegistryScanRule rule, string key, string valueName, string target)
+        private void Add(List<RegistryFix> found, RegistryScanRule rule, string key, string valueName, string target)
         {
             if (Exclusions.IsKeyIgnored(key, valueName)) return;
             _errors++;
