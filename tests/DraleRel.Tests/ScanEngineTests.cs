@@ -296,12 +296,26 @@ namespace DraleRel.Tests
             var excludedFolder = Path.Combine(_dir, "junk", "skip");
             NewFile(@"junk\skip\b.tmp");
             var ignoredFile = NewFile(@"junk\c.tmp");
-            var exclusions = new ScanExclusions
+            // the ignore list as the settings screen stores it, read back as the program builds the scanners
+            ScanExclusions exclusions;
+            using (var product = new TestProductKey())
             {
-                IgnoredKeys = { Hkcu("App Paths") },
-                IgnoredValues = { Hkcu("Run") + "|Bad2" },
-                IgnoredPaths = { excludedFolder, ignoredFile },
-            };
+                RegistryUtils.SettingsKey = product.Path;
+                try
+                {
+                    var settings = new Services.Settings.ApplicationSettings();
+                    settings.IgnoredKeys = new List<string> { Hkcu("App Paths") };
+                    settings.IgnoredRegistryValues = new List<string> { Hkcu("Run") + "|Bad2" };
+                    await settings.Save();
+                    RegistryUtils.SaveIgnoredFilesSettings(new List<string> { excludedFolder, ignoredFile });
+                    using (var c = Container())
+                        exclusions = c.Resolve<ScanExclusions>();
+                }
+                finally
+                {
+                    RegistryUtils.SettingsKey = Constants.REGISTRY_MAIN_KEY;
+                }
+            }
             var registryRules = new List<RegistryScanRule>
             {
                 new RegistryScanRule { Category = ErrorTypes.Startup, Key = Hkcu("Run"), Check = RegistryCheck.ValuesPointToFiles },

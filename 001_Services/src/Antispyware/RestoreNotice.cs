@@ -3,9 +3,7 @@
  * them spyware. Add counts restored files; the count waits under the product's registry key until
  * the notice has been shown.
  */
-using System;
-using Microsoft.Win32;
-using Services.Definitions;
+using Services.Settings;
 
 namespace Services.Antispyware
 {
@@ -16,24 +14,18 @@ namespace Services.Antispyware
         /// <summary>Files restored since the notice was last shown.</summary>
         public static int Pending()
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY, false))
-            {
-                int n;
-                return int.TryParse(key?.GetValue(ValueName)?.ToString(), out n) ? n : 0;
-            }
+            return ProductKey.ToInt(ProductKey.Read(ValueName), 0);
         }
 
         public static void Add(int restored)
         {
             if (restored <= 0) return;
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                key.SetValue(ValueName, (Pending() + restored).ToString(), RegistryValueKind.String);
+            ProductKey.Write(ValueName, (Pending() + restored).ToString());
         }
 
         public static void MarkShown()
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                key.DeleteValue(ValueName, false);
+            ProductKey.Delete(ValueName);
         }
     }
 }

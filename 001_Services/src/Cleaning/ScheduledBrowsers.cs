@@ -5,8 +5,8 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
 using Services.Definitions;
+using Services.Settings;
 
 namespace Services.Cleaning
 {
@@ -41,17 +41,12 @@ namespace Services.Cleaning
 
         public static ScheduledBrowserChoice Load()
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY, false))
-            {
-                int n;
-                return Parse(int.TryParse(key?.GetValue(SettingName)?.ToString(), out n) ? n : 0);
-            }
+            return Parse(ProductKey.ToInt(ProductKey.Read(SettingName), 0));
         }
 
         public static void Save(ScheduledBrowserChoice choice)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
-                key.SetValue(SettingName, ((int)choice).ToString(), RegistryValueKind.String);
+            ProductKey.Write(SettingName, ((int)choice).ToString());
         }
 
         /// <summary>The choice at a list index; an unknown index is the default, next clean.</summary>

@@ -16,13 +16,18 @@ namespace Services.Scanning
         public List<string> IgnoredValues { get; set; } = new List<string>();
         public List<string> IgnoredPaths { get; set; } = new List<string>();
 
-        /// <summary>The ignore list as the settings keep it: registry keys (both lists) and registry values.</summary>
+        /// <summary>The ignore list as the settings keep it: registry keys (both lists), registry values, and the ignored files and folders.</summary>
         public static ScanExclusions FromSettings(Services.Interfaces.IApplicationSettings settings)
         {
             var exclusions = new ScanExclusions();
             if (settings == null) return exclusions;
             exclusions.IgnoredKeys.AddRange((settings.IgnoredKeys ?? new List<string>()).Concat(settings.IgnoredRegistryKeys ?? new List<string>()));
             exclusions.IgnoredValues.AddRange(settings.IgnoredRegistryValues ?? new List<string>());
+            try
+            {
+                exclusions.IgnoredPaths.AddRange(Services.Utils.RegistryUtils.GetIgnoredFilesSettings(false));
+            }
+            catch (Exception) { }
             return exclusions;
         }
 

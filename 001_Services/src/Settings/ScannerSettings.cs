@@ -6,8 +6,6 @@
  */
 using System;
 using System.Linq;
-using Microsoft.Win32;
-using Services.Definitions;
 using Services.Interfaces;
 using Services.Interfaces.AppScanner;
 
@@ -65,15 +63,9 @@ namespace Services.Settings
         {
             try
             {
-                using (var key = Registry.CurrentUser.OpenSubKey(Constants.REGISTRY_MAIN_KEY, false))
-                {
-                    foreach (var area in Areas(this))
-                        foreach (var p in Switches(area))
-                        {
-                            var saved = key?.GetValue(p.Name);
-                            p.SetValue(area, saved == null ? Recommended(p.Name) : saved.ToString().Contains("1"));
-                        }
-                }
+                foreach (var area in Areas(this))
+                    foreach (var p in Switches(area))
+                        p.SetValue(area, ProductKey.ToBool(ProductKey.Read(p.Name), Recommended(p.Name)));
             }
             catch (Exception ex)
             {
