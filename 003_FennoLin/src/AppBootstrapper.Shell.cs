@@ -1,0 +1,56 @@
+/*
+ * The main window: the shell view over ShellViewModel, built after the new UI's palette, laid out
+ * right to left where the language asks, started minimised for a background /startscan run, then
+ * shown; after it is up the start checks run, the pipe for later starts opens and a /startscan
+ * scan starts when background work allows it.
+ */
+using System;
+using System.Windows;
+using Autofac;
+using FennoLin.Interfaces.ViewModels;
+using FennoLin.Utils;
+using FennoLin.ViewModels;
+using FennoLin.Views;
+
+namespace FennoLin
+{
+    public partial class AppBootstrapper
+    {
+        partial void RegisterEngineViewModels(ContainerBuilder builder)
+        {
+            builder.RegisterType<ScanRepairViewModel>().As<IScanRepairViewModel>().AsSelf().SingleInstance();
+            builder.RegisterType<SettingsViewModel>().As<ISettingsViewModel>().AsSelf().SingleInstance();
+            builder.RegisterType<RegisterViewModel>().As<IRegisterViewModel>().AsSelf().SingleInstance();
+            builder.RegisterType<StartupOptimizerViewModel>().As<IStartupOptimizerViewModel>().AsSelf().SingleInstance();
+        }
+
+        partial void RegisterStartupTiming(ContainerBuilder builder)
+        {
+            builder.RegisterModule<ResolveTimingModule>();
+        }
+
+        protected override DependencyObject CreateShell()
+        {
+            Views.NewUi.Palette.Init();
+            var window = new ShellView(Container.Resolve<ShellViewModel>());
+            try { Services.Localization.Rtl.Apply(window); } catch (Exception) { }
+            return window;
+        }
+
+        protected override void InitializeShell()
+        {
+            var window = (Window)Shell;
+            Application.Current.MainWindow = window;
+            BackgroundScanMode.DecideAtStartup(Environment.GetCommandLineArgs());
+            BackgroundScanMode.PrepareWindow(window);
+            window.Show();
+            StartupSafety.AfterWindowShown(window);
+
+            var shell = Container.Resolve<ShellViewModel>();
+            shell.StartIpcServer();
+            Application.Current.Exit += (s, e) => shell.Dispose();
+            if (_appStartupParams.IsStartScan)
+                BackgroundScanMode.StartWhenAllowed(() => shell.IsScanTabSelected = true);
+        }
+    }
+}

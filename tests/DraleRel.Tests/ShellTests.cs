@@ -1,0 +1,135 @@
+/* The main program's start below the window: its command line, the shell's IPC requests and its container. */
+using System;
+using System.Collections.Generic;
+using Autofac;
+using CommandLine;
+using FennoLin;
+using FennoLin.Interfaces;
+using FennoLin.Models;
+using FennoLin.ViewModels;
+using Services;
+using Services.Interfaces;
+using Services.Interfaces.Uninstaller;
+using Services.IPC;
+using Services.Reporsitories.Interfaces;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    public class StartupParamsTests
+    {
+        // As App.ParsStartupParams does it: Parser.Default fills the object, the result is ignored.
+        static AppStartupParams Parse(params string[] args)
+        {
+            var p = new AppStartupParams();
+            Parser.Default.ParseArguments(args, p);
+            return p;
+        }
+
+        [Fact]
+        public void UpdaterScanStartFillsScanAndPopup()
+        {
+            var p = Parse("/startscan", "--popup", "smart-scan", "--scannotificationcount", "3", "--scan-all", "--idle");
+            Assert.True(p.IsStartScan);
+            Assert.Equal("smart-scan", p.SourcePopup);
+            Assert.Equal(3, p.ScanNotificationCount);
+            Assert.True(p.ScanAll);
+            Assert.True(p.IdleMode);
+            Assert.False(p.IsTuneup);
+        }
+
+        [Fact]
+        public void ExplorerShredAndScreenStarts()
+        {
+            Assert.Equal("/tmp/a b.txt", Parse("--shredfile", "/tmp/a b.txt").FileToShred);
+            Assert.Equal("/tmp/x", Parse("--spywarefolder", "/tmp/x").SpywareFolder);
+            Assert.Equal("ransomware", Parse("--screen", "ransomware").Screen);
+            var services = Parse("--showservices", "--servicename", "Spooler");
+            Assert.True(services.ShowServices);
+            Assert.Equal("Spooler", services.ServiceName);
+        }
+
+        [Fact]
+        public void UnknownSwitchLeavesTheKnownOnes()
+        {
+            var p = Parse("--nosuchswitch", "--shredfile", "/tmp/f.txt", "/tuneup");
+            Assert.Equal("/tmp/f.txt", p.FileToShred);
+            Assert.True(p.IsTuneup);
+        }
+    }
+
+    public class ShellIpcTests
+    {
+        [Fact]
+        public void IpcRequestsRaiseScreenAndToolRequests()
+        {
+            var shell = new ShellViewModel(null, null, null, null, null, new AppStartupParams());
+            var screens = new List<string>();
+            var tools = new List<string>();
+            Action<string> onScreen = k => screens.Add(k ?? "<front>");
+            Action<string, string> onTool = (k, v) => tools.Add(k + "=" + v);
+            ShellViewModel.ScreenRequested += onScreen;
+            ShellViewModel.ToolRequested += onTool;
+            try
+            {
+                Assert.True(shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ShowScreen, Screen = "ransomware" }));
+                shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ShredFile, FileToShred = "/tmp/a.txt" });
+                shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ShowMainWindow, UninstallPath = "/opt/app/app.exe" });
+                shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ShredderClicked });
+            }
+            finally
+            {
+                ShellViewModel.ScreenRequested -= onScreen;
+                ShellViewModel.ToolRequested -= onTool;
+            }
+            Assert.Equal(new[] { "ransomware", "<front>", "driveshredder" }, screens);
+            Assert.Equal(new[] { "shred=/tmp/a.txt", "uninstall=/opt/app/app.exe" }, tools);
+            Assert.True(shell.WindowActivated);
+        }
+
+        [Fact]
+        public void TabRequestsMoveTheShellAndRepeat()
+        {
+            var shell = new ShellViewModel(null, null, null, null, null, new AppStartupParams());
+            var changed = new List<string>();
+            shell.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.TuneUpStartup });
+            Assert.True(shell.IsTuneupTabSelected);
+            shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ScanOptionClicked });
+            Assert.True(shell.IsScanTabSelected);
+            Assert.False(shell.IsTuneupTabSelected);
+            Assert.Equal(AppLocations.SCAN, shell.CurrentScreenKey);
+            // Asking again for the tab already shown raises its change again.
+            changed.Clear();
+            shell.IsScanTabSelected = true;
+            Assert.Contains("IsScanTabSelected", changed);
+        }
+    }
+
+    public class BootstrapperTests
+    {
+        [Fact]
+        public void ContainerResolvesWhatTheShellAndEnginesAsk()
+        {
+            TestData.Isolate();
+            var param = new AppStartupParams { SourcePopup = "smart-scan", IsLorvoDor = true };
+            using (var container = new AppBootstrapper(param).BuildContainer())
+            {
+                var popup = container.Resolve<IPopupSourceService>();
+                Assert.Equal("smart-scan", popup.SourcePopup);
+                Assert.True(popup.IsIronSource);
+                Assert.Same(popup, container.Resolve<IPopupSourceService>());
+                Assert.Same(param, container.Resolve<AppStartupParams>());
+                Assert.NotNull(container.Resolve<ILog>());
+                Assert.NotNull(container.Resolve<IInteractionService>());
+                foreach (var service in new[] { typeof(IScanningService), typeof(IRulesEngine), typeof(IReminderService),
+                    typeof(IApplicationSettings), typeof(IStatisticsEngine), typeof(IScanHistoryRepository),
+                    typeof(ICleanHistroyRepository), typeof(IAppUpdateEngine),
+                    typeof(IDatabaseUpdateService) })
+                    Assert.NotNull(container.Resolve(service));
+                // The desktop program's uninstaller draws program icons with WPF, which Mono lacks.
+                Assert.True(container.IsRegistered<IUninstallerService>());
+            }
+        }
+    }
+}
