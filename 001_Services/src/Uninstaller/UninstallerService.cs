@@ -19,6 +19,7 @@ using Services.Definitions;
 using Services.Interfaces;
 using Services.Interfaces.Uninstaller;
 using Services.Model.Uninstaller;
+using Services.Models;
 using Services.Models.AdvancedTools.HardwareMonitor;
 using Services.Reporsitories;
 using Services.Reporsitories.Interfaces;
@@ -303,17 +304,22 @@ namespace Services.Uninstaller
         {
             var shredder = new FileShred.FileShredService();
             shredder.Subscribe(p => Report(app, current, total, UninstallAppStatus.CleaningFile, p.CurrentFile));
-            var history = new List<ScanCleanHistoryItem>();
+            var fileRepair = new FileErrorRepairUtils(logger, shredder, _cleanHistroyRepository);
             foreach (var fix in leftovers)
             {
-                var target = fix.IncludeSubFolders ? fix.FolderName : Path.Combine(fix.FolderName ?? "", fix.FileName ?? "");
+                if (token.IsCancellationRequested) break;
                 try
                 {
-                    shredder.ShredAsync(new[] { target }, fix.nFilesNumber, shredType, token).Wait();
-                    history.Add(new ScanCleanHistoryItem { Type = ScanCleanHistoryItemType.File, Name = target, Category = "Application Files", RootCategory = "Uninstaller" });
+                    fileRepair.genericDeleteFile(new FileErrorItem
+                    {
+                        ErrorId = (int)fix.ErrorType, Issue = "Application Files", Category = "Application Files", RootCategory = "Uninstaller",
+                        FileName = fix.FileName, FolderName = fix.FolderName, IncludeSubFolders = fix.IncludeSubFolders, ShouldFix = true,
+                    }, false, shredType);
                 }
-                catch (Exception e) { logger?.Error("[Uninstaller] leftover not removed: " + target, e); }
+                catch (Exception e) { logger?.Error("[Uninstaller] leftover not removed: " + fix.FolderName, e); }
             }
+            if (token.IsCancellationRequested) return;
+            var history = new List<ScanCleanHistoryItem>();
             var registryRepair = new RegistryRepairUtils(logger);
             foreach (var key in ScanAppRegistryLeftovers(app, null, true, true))
             {
