@@ -352,6 +352,53 @@ namespace DraleRel.Tests
             Assert.NotNull(PCUtils.GetOperatingSystem());
             Assert.Equal("", PCUtils.GetProcessorSpeed());
         }
+
+        // A deleted file's record as NTFS writes it: header, update sequence, $FILE_NAME and a non-resident $DATA.
+        static byte[] DeletedRecord(string name, DateTime modifiedUtc)
+        {
+            var r = new byte[1024];
+            Action<int, byte[]> put = (at, b) => Buffer.BlockCopy(b, 0, r, at, b.Length);
+            put(0, System.Text.Encoding.ASCII.GetBytes("FILE"));
+            put(4, BitConverter.GetBytes((ushort)48)); put(6, BitConverter.GetBytes((ushort)3));
+            put(20, BitConverter.GetBytes((ushort)56)); put(22, BitConverter.GetBytes((ushort)0));
+            put(48, new byte[] { 0xCD, 0xAB, 0x11, 0x22, 0x33, 0x44 });
+            var nameBytes = System.Text.Encoding.Unicode.GetBytes(name);
+            int contentLength = 66 + nameBytes.Length, fnLength = (24 + contentLength + 7) / 8 * 8;
+            put(56, BitConverter.GetBytes(0x30u)); put(60, BitConverter.GetBytes(fnLength)); put(76, BitConverter.GetBytes((ushort)24));
+            put(80, BitConverter.GetBytes(0x1234L | (3L << 48))); put(96, BitConverter.GetBytes(modifiedUtc.ToFileTimeUtc()));
+            r[80 + 64] = (byte)name.Length; r[80 + 65] = 1; put(80 + 66, nameBytes);
+            int d = 56 + fnLength;
+            put(d, BitConverter.GetBytes(0x80u)); put(d + 4, BitConverter.GetBytes(80)); r[d + 8] = 1;
+            put(d + 32, BitConverter.GetBytes((ushort)64)); put(d + 48, BitConverter.GetBytes(70000L));
+            put(d + 64, new byte[] { 0x21, 0x10, 0x00, 0x10, 0x11, 0x05, 0xF0, 0x00 });
+            put(d + 80, BitConverter.GetBytes(0xFFFFFFFFu));
+            put(510, new byte[] { 0xCD, 0xAB }); put(1022, new byte[] { 0xCD, 0xAB });
+            return r;
+        }
+
+        [Fact]
+        public void DeletedFileRecordGivesNameFolderSizeAndWhereItsDataLay()
+        {
+            var when = new DateTime(2026, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+            var record = DeletedRecord("secret.docx", when);
+            Assert.True(Services.FileRecovery.NtfsRecoveryService.ApplyFixups(record));
+            Assert.Equal(new byte[] { 0x11, 0x22 }, record.Skip(510).Take(2).ToArray());
+            var f = Services.FileRecovery.NtfsRecoveryService.ParseRecord(record, 40);
+            Assert.Equal("secret.docx", f.Name);
+            Assert.Equal(0x1234, f.ParentRecord);
+            Assert.Equal(70000, f.Size);
+            Assert.Equal(when, f.Modified);
+            Assert.Equal(new[] { Tuple.Create(4096L, 16L), Tuple.Create(4080L, 5L) }, f.Runs.ToArray());
+
+            // A torn record (a sector's check value does not match) is not read.
+            var torn = DeletedRecord("x.txt", when);
+            torn[1022] = 0;
+            Assert.False(Services.FileRecovery.NtfsRecoveryService.ApplyFixups(torn));
+            Assert.True(Services.FileRecovery.NtfsRecoveryService.IsSafeTarget(@"C:\", @"D:\Recovered"));
+            Assert.False(Services.FileRecovery.NtfsRecoveryService.IsSafeTarget(@"C:\", @"c:\Users\x"));
+            using (var svc = new Services.FileRecovery.NtfsRecoveryService("C"))
+                Assert.True(svc.ScanDeleted(CancellationToken.None, null, 10).IsFaulted);
+        }
     }
 
     // The Mono registry store is shared with the other registry tests, so these do not run alongside them.
