@@ -1,0 +1,176 @@
+/*
+ * The service side of the admin contract: a local pipe on which the app's *ViaService helpers ask
+ * the service (which runs with admin rights) for the actions an accountless user may not do
+ * alone. Each request is one JSON line (op, key, action, argument) answered by one JSON line with
+ * the result or the error. Pro-feature requests go to the handle each host registered under its
+ * key; a licence recheck and a checkout to watch go to the Handler the service wires up.
+ */
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+
+namespace Services.Admin
+{
+    public class AdminServiceHost : IDisposable
+    {
+        public static string PipeName { get; set; } = "DraleRel.Admin";
+
+        public class Request
+        {
+            public string Op { get; set; }
+            public string Key { get; set; }
+            public string Action { get; set; }
+            public string Arg { get; set; }
+        }
+
+        public class Reply
+        {
+            public bool Ok { get; set; }
+            public string Result { get; set; }
+            public string Error { get; set; }
+        }
+
+        /// <summary>The callbacks the service wires to its hosts.</summary>
+        public class AdminHandler
+        {
+            public Action<string> RecheckLicense { get; set; }
+            public Action<string, string> WatchCheckout { get; set; }
+        }
+
+        private readonly string _baseDir;
+        private readonly Action<string> _log;
+        private Thread _thread;
+        private volatile bool _stopping;
+
+        public AdminServiceHost(string baseDir, Action<string> log)
+        {
+            _baseDir = baseDir;
+            _log = log;
+        }
+
+        public AdminHandler Handler { get; } = new AdminHandler();
+
+        public void Start()
+        {
+            if (_thread != null) return;
+            _thread = new Thread(Serve) { IsBackground = true, Name = "Admin contract" };
+            _thread.Start();
+            Say("[Admin] listening (" + _baseDir + ")");
+        }
+
+        void Serve()
+        {
+            NamedPipeServerStream pipe = null;
+            while (!_stopping)
+            {
+                NamedPipeServerStream current = null;
+                try
+                {
+                    if (pipe == null) pipe = Create();
+                    pipe.WaitForConnection();
+                    current = pipe;
+                    // The next instance listens before this one is answered, so a caller that
+                    // arrives meanwhile is not turned away.
+                    pipe = null;
+                    pipe = Create();
+                    if (_stopping) break;
+                    var line = new StreamReader(current, new UTF8Encoding(false)).ReadLine();
+                    var reply = line == null ? null : Handle(JsonConvert.DeserializeObject<Request>(line));
+                    if (reply != null)
+                        new StreamWriter(current, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(JsonConvert.SerializeObject(reply));
+                }
+                catch (Exception e)
+                {
+                    Say("[Admin] request failed: " + e.Message);
+                    if (current == null)
+                    {
+                        pipe?.Dispose();
+                        pipe = null;
+                        if (!_stopping) Thread.Sleep(200);
+                    }
+                }
+                finally { current?.Dispose(); }
+            }
+            pipe?.Dispose();
+        }
+
+        NamedPipeServerStream Create()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return new NamedPipeServerStream(PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte);
+            // The service runs as LocalSystem; every signed-in user's app must reach it.
+            var security = new PipeSecurity();
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security);
+        }
+
+        Reply Handle(Request r)
+        {
+            try
+            {
+                switch (r?.Op)
+                {
+                    case "pro":
+                        var h = ProFeaturesViaService.Find(r.Key);
+                        if (h == null) return new Reply { Error = "Not running: " + r.Key };
+                        return new Reply { Ok = true, Result = h(r.Action, r.Arg) };
+                    case "recheck":
+                        Handler.RecheckLicense?.Invoke(r.Arg);
+                        return new Reply { Ok = true };
+                    case "checkout":
+                        if (Handler.WatchCheckout == null) return new Reply { Error = "Not watching checkouts" };
+                        Handler.WatchCheckout(r.Key, r.Arg);
+                        return new Reply { Ok = true };
+                    case "leftovers":
+                        return new Reply { Ok = true, Result = LeftoversViaService.CleanHere(r.Arg, _log) };
+                    case "drivers":
+                        var picks = JsonConvert.DeserializeObject<System.Collections.Generic.List<Services.DriversUpdater.OptionalDriver>>(r.Arg);
+                        return new Reply { Ok = true, Result = JsonConvert.SerializeObject(new Services.DriversUpdater.OptionalDriverService().Install(picks)) };
+                    default:
+                        return new Reply { Error = "Unknown request " + r?.Op };
+                }
+            }
+            catch (Exception e)
+            {
+                Say("[Admin] " + r?.Op + " " + r?.Key + " " + r?.Action + ": " + e.Message);
+                return new Reply { Error = e.Message };
+            }
+        }
+
+        /// <summary>The app side: sends one request and returns the service's reply, or null when
+        /// the service cannot be reached.</summary>
+        public static Reply Call(Request request, int connectMs = 2000)
+        {
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
+                {
+                    pipe.Connect(connectMs);
+                    var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+                    writer.WriteLine(JsonConvert.SerializeObject(request));
+                    var line = new StreamReader(pipe, new UTF8Encoding(false)).ReadLine();
+                    return line == null ? null : JsonConvert.DeserializeObject<Reply>(line);
+                }
+            }
+            catch (Exception) { return null; }
+        }
+
+        void Say(string s) { try { _log?.Invoke(s); } catch (Exception) { } }
+
+        public void Dispose()
+        {
+            if (_thread == null || _stopping) return;
+            _stopping = true;
+            // WaitForConnection does not return on its own: a short connection wakes it.
+            try { using (var wake = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut)) wake.Connect(500); }
+            catch (Exception) { }
+            _thread.Join(2000);
+        }
+    }
+}
