@@ -33,10 +33,6 @@ namespace Services.Utils
             _outer = outer;
             _closed = closed;
             _source = CancellationTokenSource.CreateLinkedTokenSource(outer);
-            _source.Token.Register(() =>
-            {
-                if (!_outer.IsCancellationRequested) HitHardLimit = true;
-            });
             if (limit != null && limit.Hard > TimeSpan.Zero && limit.Hard < TimeSpan.FromMilliseconds(int.MaxValue))
                 _source.CancelAfter(limit.Hard);
         }
@@ -51,7 +47,7 @@ namespace Services.Utils
         public string Key { get; }
         public ScanLimit Limit { get; }
         public CancellationToken Token => _source.Token;
-        public bool HitHardLimit { get; private set; }
+        public bool HitHardLimit => _source.IsCancellationRequested && !_outer.IsCancellationRequested;
         public WatchState Watch { get; } = new WatchState();
         public List<IFix> Fixes { get; } = new List<IFix>();
         public string FailedReason { get; private set; }
