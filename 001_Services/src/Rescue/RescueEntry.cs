@@ -20,10 +20,13 @@ namespace Services.Rescue
 
     public class RescueStep
     {
-        /// <summary>"file" for a kept copy, "note" for a change that cannot be undone.</summary>
+        /// <summary>"file" for a kept copy, "registry" for a kept registry value, "quarantine" for a quarantined file, "note" for a change that cannot be undone.</summary>
         public string Kind { get; set; }
         public string Path { get; set; }
         public string SavedAs { get; set; }
         public string Text { get; set; }
+        /// <summary>For a registry step: the value's name and its kind; no kind when the value did not exist.</summary>
+        public string Name { get; set; }
+        public string ValueKind { get; set; }
     }
 }

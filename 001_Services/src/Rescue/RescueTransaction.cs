@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 
 namespace Services.Rescue
@@ -35,6 +36,21 @@ namespace Services.Rescue
             var saved = Path.Combine(_folder, Entry.Steps.Count + "_" + Path.GetFileName(path));
             File.Copy(path, saved, true);
             Entry.Steps.Add(new RescueStep { Kind = "file", Path = path, SavedAs = saved });
+        }
+
+        /// <summary>Records a registry value as it is now (or that it is missing), so Undo can put it back.</summary>
+        public void KeepRegistryValue(string keyPath, string name)
+        {
+            using (var key = RescueRegistry.Open(keyPath, false))
+            {
+                var value = key?.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                Entry.Steps.Add(new RescueStep
+                {
+                    Kind = "registry", Path = keyPath, Name = name,
+                    ValueKind = value == null ? null : key.GetValueKind(name).ToString(),
+                    Text = value == null ? null : JsonConvert.SerializeObject(value)
+                });
+            }
         }
 
         public void Note(string path, string text)
