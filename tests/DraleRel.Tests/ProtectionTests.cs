@@ -153,10 +153,12 @@ namespace DraleRel.Tests
             var blocker = new BlockerHost(() => false, () => _noApp, new LoggerNoLog());
             var shieldHost = new RansomwareHost(() => false, () => _noApp, new LoggerNoLog());
             var netmon = new NetMonHost(() => false, () => _noApp, new LoggerNoLog());
-            using (blocker) using (shieldHost) using (netmon)
+            var game = new Services.GameReport.GameReportHost(() => false, () => _noApp, new LoggerNoLog());
+            var secrets = new Services.SecretsGuard.SecretsGuardHost(() => false, () => _noApp, new LoggerNoLog());
+            using (blocker) using (shieldHost) using (netmon) using (game) using (secrets)
             {
-                blocker.Start(); shieldHost.Start(); netmon.Start();
-                blocker.Check(); shieldHost.Check(); netmon.Check();
+                blocker.Start(); shieldHost.Start(); netmon.Start(); game.Start(); secrets.Start();
+                blocker.Check(); shieldHost.Check(); netmon.Check(); game.Check(); secrets.Check();
                 Assert.Null(blocker.Consider(exe, -1));
                 for (int i = 0; i < RansomwareHost.Threshold + 10; i++)
                     File.WriteAllText(Path.Combine(folder, "doc" + i), "x");
