@@ -140,6 +140,36 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void LowMemoryNoticeWaitsForTwoMinutesOfPressure()
+        {
+            var t = new DateTime(2026, 3, 10, 12, 0, 0, DateTimeKind.Utc);
+            var watch = new LowMemoryWatch();
+            Assert.False(watch.Sample(t, 90, 300, false, Mode.Off));
+            Assert.False(watch.Sample(t.AddMinutes(1), 90, 300, false, Mode.Off));
+            Assert.False(watch.Sample(t.AddMinutes(2), 90, 300, false, Mode.Game));
+            Assert.True(watch.Sample(t.AddMinutes(2), 90, 300, false, Mode.Off));
+            Assert.False(watch.Sample(t.AddMinutes(2), 90, 300, true, Mode.Off));
+            watch.LastShownUtc = t.AddHours(-1);
+            Assert.False(watch.Sample(t.AddMinutes(2), 90, 300, false, Mode.Off));
+
+            var calm = new LowMemoryWatch();
+            calm.Sample(t, 90, 0, false, Mode.Off);
+            Assert.False(calm.Sample(t.AddMinutes(2), 90, 10, false, Mode.Off));
+        }
+
+        [Fact]
+        public void SamplerAveragesAndMarksHighMemoryDays()
+        {
+            TestData.Isolate();
+            var now = DateTime.UtcNow;
+            PerfSampler.Add(now.AddMinutes(-20), 90, 50);
+            PerfSampler.Add(now, 30, 95);
+            Assert.Equal(30, PerfSampler.CpuAverage(TimeSpan.FromMinutes(5)));
+            Assert.Equal(72.5, PerfSampler.MemoryAverage(TimeSpan.FromMinutes(25)));
+            Assert.Contains(now.ToLocalTime().Date, PerfSampler.HighDays());
+        }
+
+        [Fact]
         public void ARecordedFixIsUndone()
         {
             using (var key = new TestProductKey())
