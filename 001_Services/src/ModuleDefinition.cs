@@ -52,6 +52,7 @@ namespace Services
             builder.Register(c => new DriversUpdater.DriversUpdaterService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DriversUpdater.IDriversUpdaterService>().SingleInstance();
             builder.Register(c => new DriversUpdater.DriversReportService(c.Resolve<Interfaces.DriversUpdater.IDriversUpdaterService>(), c.Resolve<Interfaces.ILog>())).As<Interfaces.DriversUpdater.IDriversReportService>();
             builder.Register(c => new SoftwareUpdater.SoftwareUpdaterService(c.Resolve<Interfaces.ILog>())).As<Interfaces.SoftwareUpdater.ISoftwareUpdaterService>().SingleInstance();
+            builder.Register(c => new AdvancedTools.AdvancedSystemReportService(c.Resolve<Interfaces.ILog>(), c.Resolve<Interfaces.IStartupOptimizerWindowsService>())).As<Interfaces.IAdvancedSystemReportService>();
             builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
 
             // Step 10: program and definitions updates, reminders

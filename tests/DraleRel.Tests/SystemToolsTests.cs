@@ -541,5 +541,42 @@ namespace DraleRel.Tests
             Assert.Empty(RunningPrograms.CloseGracefully(os, new List<int> { 1, 2 }));
             Assert.Empty(RunningPrograms.ForceClose(os, new List<int> { 3 }));
         }
+
+        [Fact]
+        public void SystemReportSavedAndStartupEntryDisabled()
+        {
+            RegistryKey user; string folder, kept;
+            var optimizer = Optimizer(out user, out folder, out kept);
+            using (var run = user.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) run.SetValue("Helper", @"C:\h.exe");
+            var items = new List<SystemItem>
+            {
+                new SystemItem { Key = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run", DisplayName = "Helper", Value = @"C:\h.exe", Status = "Enabled", Type = SystemItemType.RegistryStartupHKCU },
+                new SystemItem { Key = @"\NoSuchTask", DisplayName = "t", Type = SystemItemType.ScheduledTask },
+            };
+            var service = new AdvancedSystemReportService(null, optimizer, () => items);
+            var file = Path.Combine(_dir, "report.txt");
+
+            service.SaveReportAsync(file, CancellationToken.None).Wait();
+            Assert.Equal(new[] { "Kind\tName\tData\tStatus\tFile", "RegistryStartupHKCU\tHelper\tC:\\h.exe\tEnabled\t", "ScheduledTask\tt\t\t\t" }, File.ReadAllLines(file));
+
+            // the task cannot be changed here: it is skipped and the rest is still done
+            service.FixAsync(items, CancellationToken.None).Wait();
+            Assert.False(optimizer.GetItemsAsync().Result.Single().IsEnabled);
+        }
+
+        [Fact]
+        public void SpywareReportCarriesEntriesWithHashesWhenAsked()
+        {
+            var exe = Path.Combine(_dir, "a.exe");
+            File.WriteAllText(exe, "abc");
+            var items = new List<SystemItem> { new SystemItem { Value = "svc", ExePath = exe, Type = SystemItemType.Service } };
+
+            var json = SpywareReport.ToJson(SpywareReport.Build(items, "Ann", "ann@example.com", "slow", true));
+
+            Assert.Contains("\"Md5\": \"900150983cd24fb0d6963f7d28e17f72\"", json);
+            Assert.Contains("\"Name\": \"svc\"", json);
+            Assert.Contains("\"Email\": \"ann@example.com\"", json);
+            Assert.DoesNotContain("Md5", SpywareReport.ToJson(SpywareReport.Build(items, "Ann", "", "", false)));
+        }
     }
 }

@@ -1,9 +1,15 @@
-/* The kinds of system item listed in the system report and the services tool. */
+/* The kinds of system item listed in the system report and the services tool: Run and RunOnce
+   values of the user (HKCU) and the machine (HKLM), Startup-folder files, services and tasks. */
 namespace Services.Definitions
 {
     public enum SystemItemType
     {
         ScheduledTask,
-        Service
+        Service,
+        RegistryStartupHKCU,
+        RegistryStartupHKLM,
+        RegistryRunOnceHKCU,
+        RegistryRunOnceHKLM,
+        StartupFolderItem
     }
 }

@@ -32,7 +32,7 @@ namespace Services.Utils
             }
         }
 
-        /// <summary>Posts the body; the time is stored only when the server took it. Throws when it was not sent.</summary>
+        /// <summary>Posts the body; the time is stored (when a value name is given) only when the server took it. Throws when it was not sent.</summary>
         public static void Post(string url, object body, string lastSentValue)
         {
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
@@ -45,6 +45,7 @@ namespace Services.Utils
             {
                 if ((int)response.StatusCode >= 300) throw new WebException("The server answered " + (int)response.StatusCode);
             }
+            if (lastSentValue == null) return;
             using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
                 key.SetValue(lastSentValue, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
         }
