@@ -86,6 +86,25 @@ namespace EvlaNex.Models
         [Option("fouroffers")]
         public bool FourOffers { get; set; }
 
+        [Option("autodriveshredreminder")]
+        public bool AutoDriveShredReminderOption { get; set; }
+        [Option("secondpopupshow")]
+        public bool IsSecondUpdateAvailablePopup { get; set; }
+        [Option("onetimeoffer")]
+        public bool OneTimeOfferPopup { get; set; }
+        [Option("blackfriday")]
+        public bool BlackFridayPopup { get; set; }
+        [Option("summer")]
+        public bool SummerPopup { get; set; }
+        [Option("spring")]
+        public bool SpringPopup { get; set; }
+        [Option("newyear")]
+        public bool NewYearPopup { get; set; }
+        [Option("showsixweekspopup")]
+        public bool ShowSixWeeksPopup { get; set; }
+        [Option("showshreddingpopup")]
+        public bool ShowShreddingPopup { get; set; }
+
         /// <summary>
         /// Has no Option attribute, so the parser never sets it and it stays 0 unless code assigns
         /// it.

@@ -42,6 +42,9 @@ namespace EvlaNex.Utils
             {
                 case "OfferCard":
                     return Kind.Sale;
+                case "SmartScanResult":
+                case "FreeWeeklyScanPopup":
+                    return Kind.Issues;
                 case "AppUinstalledPopup":
                 case "AppUninstalledCleanedPopup":
                 case "WinBackCard":

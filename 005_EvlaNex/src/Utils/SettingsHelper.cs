@@ -52,6 +52,11 @@ namespace EvlaNex.Utils
         }
 
 
+        public static string GetValue(string keyName)
+        {
+            return GetValue<string>(keyName);
+        }
+
         public static bool SetValue<T>(string keyName, T value)
         {
             // parse registry key to root and subkey

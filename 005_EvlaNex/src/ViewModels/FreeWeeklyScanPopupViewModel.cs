@@ -7,7 +7,6 @@ using Prism.Events;
 using Services;
 using Services.AppScanner;
 using Services.Definitions;
-using Services.Exceptions;
 using Services.Interfaces;
 using Services.Reporsitories;
 using Services.Settings;
@@ -44,7 +43,9 @@ namespace EvlaNex.ViewModels
 
             if (!string.IsNullOrEmpty(App.APP_PARAMS.SmartJunk))
             {
-                this.JunkFileSize = UInt64.Parse(App.APP_PARAMS.SmartJunk);
+                // a size text ("1.2 GB") is not a byte count: the scan below sets the size then
+                ulong junk;
+                if (UInt64.TryParse(App.APP_PARAMS.SmartJunk, out junk)) this.JunkFileSize = junk;
             }
 
             if (!string.IsNullOrEmpty(App.APP_PARAMS.SmartTrackers))

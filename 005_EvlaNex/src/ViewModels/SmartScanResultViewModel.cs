@@ -134,6 +134,7 @@ namespace EvlaNex.ViewModels
                     _junkFileSize += f.nFileSize;
                 }
             }
+            TotalItemsFound = fileFixes.Count + regFixes.Count + fileSpywares.Count;
         }
 
         public ulong JunkFileSize
