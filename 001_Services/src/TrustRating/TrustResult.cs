@@ -5,5 +5,7 @@ namespace Services.TrustRating
     {
         public TrustLevel Level { get; set; }
         public string Publisher { get; set; }
+        /// <summary>Why the level was given ("unsigned", "sideloaded"...), shown for levels below Signed.</summary>
+        public string Reason { get; set; }
     }
 }

@@ -243,7 +243,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                     // SetOff receives the opposite of the switch, because the row's value means
                     // enabled while the call's flag means off. A null message leaves the row as
                     // the user set it.
-                    msg = new BrowserExtensionToggler { Rescue = StartupRescue() }.SetOff(e, !on, ref byPolicy);
+                    msg = new BrowserExtensionToggler { Rescue = StartupRescue() }.SetOff(e, !on, out byPolicy);
                 }
                 catch (Exception ex)
                 {
