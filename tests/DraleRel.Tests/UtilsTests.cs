@@ -534,5 +534,30 @@ namespace DraleRel.Tests
             Assert.Equal(TimeSpan.FromMinutes(15), ProUpgradeText.RetryDelay(4));
             Assert.Equal(TimeSpan.FromMinutes(30), ProUpgradeText.RetryDelay(12));
         }
+
+        [Fact]
+        public void PopupLifeIsLoggedWithItsTypeAndReasons()
+        {
+            var old = FileUtils.LogsFolderOverride;
+            try
+            {
+                FileUtils.LogsFolderOverride = TestData.NewFolder();
+                PopupTracker.Start(" OfferCard ");
+                PopupTracker.Displayed();
+                PopupTracker.Clicked();
+                PopupTracker.Closed();
+                PopupTracker.Suppressed("a popup was already shown today");
+                PopupTracker.Error(new InvalidOperationException("no browser"), "offer button");
+
+                Assert.Equal("OfferCard", PopupTracker.CurrentPopupType);
+                var lines = File.ReadAllLines(PopupTracker.LogFile);
+                Assert.Equal(6, lines.Length);
+                Assert.All(lines, l => Assert.Contains(" OfferCard ", l));
+                Assert.Contains("closed: after 0 s", lines[3]);
+                Assert.EndsWith("held back: a popup was already shown today", lines[4]);
+                Assert.EndsWith("error: offer button: InvalidOperationException no browser", lines[5]);
+            }
+            finally { FileUtils.LogsFolderOverride = old; }
+        }
     }
 }
