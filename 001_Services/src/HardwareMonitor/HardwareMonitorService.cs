@@ -396,7 +396,7 @@ namespace Services.HardwareMonitor
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct MEMORYSTATUSEX
+        internal struct MEMORYSTATUSEX
         {
             public uint dwLength;
             public uint dwMemoryLoad;
@@ -425,7 +425,7 @@ namespace Services.HardwareMonitor
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
+        internal static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
 
         [DllImport("winmm.dll")]
         private static extern uint waveOutGetNumDevs();

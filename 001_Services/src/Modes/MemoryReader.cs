@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Services.BackgroundApps;
+using Services.HardwareMonitor;
 
 namespace Services.Modes
 {
@@ -23,8 +24,8 @@ namespace Services.Modes
         /// <summary>Memory load in percent, total and available physical bytes; null when Windows does not answer.</summary>
         public static Tuple<int, ulong, ulong> Status()
         {
-            var m = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX)) };
-            try { if (!GlobalMemoryStatusEx(ref m)) return null; }
+            var m = new HardwareMonitorService.MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf(typeof(HardwareMonitorService.MEMORYSTATUSEX)) };
+            try { if (!HardwareMonitorService.GlobalMemoryStatusEx(ref m)) return null; }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return null; }
             return Tuple.Create((int)m.dwMemoryLoad, m.ullTotalPhys, m.ullAvailPhys);
         }
@@ -51,22 +52,5 @@ namespace Services.Modes
         {
             _pagesIn?.Dispose();
         }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MEMORYSTATUSEX
-        {
-            public uint dwLength;
-            public uint dwMemoryLoad;
-            public ulong ullTotalPhys;
-            public ulong ullAvailPhys;
-            public ulong ullTotalPageFile;
-            public ulong ullAvailPageFile;
-            public ulong ullTotalVirtual;
-            public ulong ullAvailVirtual;
-            public ulong ullAvailExtendedVirtual;
-        }
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
     }
 }
