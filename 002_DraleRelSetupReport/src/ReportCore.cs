@@ -22,7 +22,7 @@ namespace DraleRel.SetupReport
         /// EnvelopeUrl using PublicKey, so all three must name the same project.
         /// </summary>
         public const string Dsn = "https://PUBLIC_KEY@ORG_ID.ingest.us.sentry.io/PROJECT_ID";
-        public const string EnvelopeUrl = "https://ORG_ID.ingest.us.sentry.io/api/PROJECT_ID/envelope/";
+        public static readonly string EnvelopeUrl = Services.Definitions.ServerSetting.At("https://ORG_ID.ingest.us.sentry.io/api/PROJECT_ID/envelope/");
         public const string PublicKey = "PUBLIC_KEY";
         /// <summary>
         /// Caps how many log lines LastRun keeps, and BuildEvent also uses it as a character limit

@@ -49,6 +49,25 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void RegistrationRefusedByTheLicenceStandInStoresNoCodeAndStaysFree()
+        {
+            var old = (string[])Constants.REG_BASE_URLs.Clone();
+            using (var server = StandIn.Start(TestData.NewFolder()))
+            {
+                for (int i = 0; i < old.Length; i++) Constants.REG_BASE_URLs[i] = server.BaseAddress + "fennolin/";
+                try
+                {
+                    var su = new SubscriptionUtils();
+                    Assert.Contains("not valid", su.doRegistration("ABCD-EFGH-JKLM-NPQR"));
+                    Assert.Contains(server.Requests, r => r.StartsWith("/fennolin/auth.php?action=register&code=ABCD-EFGH-JKLM-NPQR"));
+                    Assert.Null(su.getActivationCode());
+                    Assert.Equal(RegistrationResponseTypes.NotRegistered, su.getRegistrationStatus("", false));
+                }
+                finally { old.CopyTo(Constants.REG_BASE_URLs, 0); }
+            }
+        }
+
+        [Fact]
         public void FailingChecksAreMarkedAndCountAsLongAfterTwoWeeks()
         {
             var su = new SubscriptionUtils();

@@ -91,54 +91,50 @@ namespace DraleRel.Tests
         }
     }
 
-    /* A local HTTP server for the update clients: answers each path with the body the test gives. */
+    /* The update clients pointed at the server stand-in (stubs/ServerStandIns) on a free loopback
+       port; each answer the test gives is a file of that path in the stand-in's folder. */
     sealed class LocalUpdateServer : IDisposable
     {
-        readonly HttpListener _listener = new HttpListener();
+        readonly ServerStandIns.StandInServer _server;
         readonly string _oldBase = UpdateServer.ApiBase;
         readonly string _oldCheckBase = UpdateServer.UpdateCheckBase;
-        public readonly Dictionary<string, string> Answers = new Dictionary<string, string>();
-        public readonly Dictionary<string, string> Signatures = new Dictionary<string, string>();
-        public readonly List<string> Requests = new List<string>();
+        public readonly AnswerFiles Answers, Signatures;
+        public List<string> Requests { get { return _server.Requests; } }
 
         public LocalUpdateServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var prefix = "http://localhost:" + port + "/";
-            _listener.Prefixes.Add(prefix);
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-            UpdateServer.ApiBase = prefix;
-            UpdateServer.UpdateCheckBase = prefix + "check/";
-        }
-
-        void Serve()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); } catch (Exception) { return; }
-                lock (Requests) Requests.Add(ctx.Request.Url.PathAndQuery);
-                string body;
-                lock (Answers) Answers.TryGetValue(ctx.Request.Url.AbsolutePath.TrimStart('/'), out body);
-                ctx.Response.StatusCode = body == null ? 404 : 200;
-                string signature;
-                lock (Answers) if (Signatures.TryGetValue(ctx.Request.Url.AbsolutePath.TrimStart('/'), out signature)) ctx.Response.Headers[UpdateServer.SignatureHeader] = signature;
-                var bytes = Encoding.UTF8.GetBytes(body ?? "");
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
-            }
+            _server = StandIn.Start(TestData.NewFolder());
+            Answers = new AnswerFiles(_server.Folder, "");
+            Signatures = new AnswerFiles(_server.Folder, ".sig");
+            UpdateServer.ApiBase = _server.BaseAddress;
+            UpdateServer.UpdateCheckBase = _server.BaseAddress + "check/";
         }
 
         public void Dispose()
         {
             UpdateServer.ApiBase = _oldBase;
             UpdateServer.UpdateCheckBase = _oldCheckBase;
-            try { _listener.Stop(); } catch (Exception) { }
+            _server.Dispose();
         }
+    }
+
+    sealed class AnswerFiles
+    {
+        readonly string _folder, _suffix;
+        public AnswerFiles(string folder, string suffix) { _folder = folder; _suffix = suffix; }
+
+        string File(string path) { return Path.Combine(_folder, path.Replace('/', Path.DirectorySeparatorChar)) + _suffix; }
+
+        public string this[string path]
+        {
+            set
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(File(path)));
+                System.IO.File.WriteAllText(File(path), value);
+            }
+        }
+
+        public void Remove(string path) { System.IO.File.Delete(File(path)); }
     }
 
     /* The program update: the latest version asked from the server and what the engine decides. */

@@ -19,7 +19,7 @@ namespace Services.AppUpdate
         public static string ApiBase { get; set; } = Constants.FENNOLIN_API;
 
         /// <summary>Where the older update check keeps updates.ini.</summary>
-        public static string UpdateCheckBase { get; set; } = Constants.UPDATE_CHECK_URL_BASE;
+        public static string UpdateCheckBase { get; set; } = ServerSetting.At(Constants.UPDATE_CHECK_URL_BASE);
 
         public static int TimeoutMs { get; set; } = 15000;
 

@@ -4,11 +4,11 @@ namespace Services.Definitions
 {
     public class Constants
     {
-        public static readonly String[] REG_BASE_URLs = new string[] {"http://registration.vendor.example/fennolin/",
-                                                                            "http://activation-eu.company.example/fennolin/"};
+        public static readonly String[] REG_BASE_URLs = new string[] {ServerSetting.At("http://registration.vendor.example/fennolin/"),
+                                                                            ServerSetting.At("http://activation-eu.company.example/fennolin/")};
 
         public static readonly String[] SUBSCRIPTION_BASE_POST_URLs = new String[] {
-            "https://vendor.example/buy/functions/getSubscription/fennolin.php"
+            ServerSetting.At("https://vendor.example/buy/functions/getSubscription/fennolin.php")
         };
 
         public const string   REGISTRY_MAIN_KEY = @"Software\DraleRel";
@@ -56,8 +56,8 @@ namespace Services.Definitions
         public static readonly String FENNOLIN_TRIAL_LINK = "free-trial.php";
 
         //update infos
-        public static readonly String FENNOLIN_API = "http://api.vendor.example";
-        public static readonly String BELVAREX_API = "https://api2.company.example";
+        public static readonly String FENNOLIN_API = ServerSetting.At("http://api.vendor.example");
+        public static readonly String BELVAREX_API = ServerSetting.At("https://api2.company.example");
         public static readonly String FENNOLIN_API_RESOURCE = "/optimizer/v1/data";
         public static readonly String FENNOLIN_API_RESOURCE_COOKIE = "/optimizer/v1/cookie";
         public static readonly String FENNOLIN_API_FLAGS = "/optimizer/v1/flags";

@@ -78,7 +78,7 @@ namespace Services.Utils
                 client_id = AppCounting.LinkInstallId(),
                 events = new[] { new { name, @params = parameters } }
             });
-            var url = Constants.GA4_BASE_URL + "?measurement_id=" + Uri.EscapeDataString(Constants.GA4_MEASUREMENT_ID) + "&api_secret=" + Uri.EscapeDataString(Constants.GA4_API_SECRET);
+            var url = ServerSetting.At(Constants.GA4_BASE_URL) + "?measurement_id=" + Uri.EscapeDataString(Constants.GA4_MEASUREMENT_ID) + "&api_secret=" + Uri.EscapeDataString(Constants.GA4_API_SECRET);
             Task.Run(() => Http.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json"))).Forget("usage stats");
         }
     }

@@ -1,0 +1,24 @@
+/*
+ * The setting that points the server clients at a local stand-in (stubs/ServerStandIns): when the
+ * environment variable DRALEREL_SERVER holds a base address such as http://127.0.0.1:8790, a server
+ * address the code names keeps its path and takes that base. Without it the addresses stay as written.
+ */
+using System;
+
+namespace Services.Definitions
+{
+    internal static class ServerSetting
+    {
+        public const string Variable = "DRALEREL_SERVER";
+
+        public static string At(string url)
+        {
+            Uri target, given;
+            var setting = Environment.GetEnvironmentVariable(Variable);
+            if (string.IsNullOrWhiteSpace(setting) || !Uri.TryCreate(setting.Trim(), UriKind.Absolute, out target)
+                || !Uri.TryCreate(url, UriKind.Absolute, out given))
+                return url;
+            return target.AbsoluteUri.TrimEnd('/') + given.PathAndQuery;
+        }
+    }
+}
