@@ -22,6 +22,10 @@ namespace Services.BrowserExtensions
         public DateTime? Installed { get; set; }
         public List<string> Permissions { get; set; } = new List<string>();
         public bool HasSpecialPermissions { get; set; }
+        /// <summary>Who the extension names as its author; null when it names none.</summary>
+        public string Owner { get; set; }
+        /// <summary>Where the extension takes its updates from; null for the store's default.</summary>
+        public string UpdateUrl { get; set; }
         public TrustResult Trust { get; set; }
     }
 }

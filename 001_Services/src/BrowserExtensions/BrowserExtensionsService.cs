@@ -141,6 +141,8 @@ namespace Services.BrowserExtensions
                     Installed = FromFileTimeMicro((string)s?["install_time"] ?? (string)s?["first_install_time"]),
                     Permissions = perms,
                     HasSpecialPermissions = perms.Any(SpecialPermissions.Contains),
+                    Owner = manifest["author"] is JObject author ? (string)author["email"] : (string)manifest["author"],
+                    UpdateUrl = (string)manifest["update_url"],
                     Trust = store ? new TrustResult { Level = TrustLevel.Known, Publisher = "Store" }
                         : new TrustResult { Level = TrustLevel.Unknown, Reason = location == 4 ? "unpacked" : "sideloaded" },
                 });
@@ -199,6 +201,8 @@ namespace Services.BrowserExtensions
                     Installed = ms > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime : (DateTime?)null,
                     Permissions = perms,
                     HasSpecialPermissions = perms.Any(SpecialPermissions.Contains),
+                    Owner = (string)a.SelectToken("defaultLocale.creator"),
+                    UpdateUrl = (string)a["updateURL"],
                     Trust = signed ? new TrustResult { Level = TrustLevel.Known, Publisher = "Store" }
                         : new TrustResult { Level = TrustLevel.Unknown, Reason = "unsigned" },
                 });
