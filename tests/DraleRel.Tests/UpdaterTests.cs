@@ -2,6 +2,9 @@
 using System;
 using EvlaNex;
 using EvlaNex.Utils;
+using Services;
+using Services.Settings;
+using Services.Utils;
 using Xunit;
 
 namespace DraleRel.Tests
@@ -71,6 +74,53 @@ namespace DraleRel.Tests
             Assert.True(PopupPolicy.MayShow("OfferCard", now, () => true, null, out reason));
             Assert.True(PopupPolicy.MayShow("WinBackCard", now, () => true, "2026-03-05", out reason));
             Assert.True(PopupPolicy.MayShow("FreeWeeklyScanPopup", now, () => { throw new InvalidOperationException(); }, null, out reason));
+        }
+    }
+}
+
+namespace DraleRel.Tests
+{
+    /* The sale priority of the popup rules with the licence state the updater reads. */
+    [Collection("ProductRegistry")]
+    public class UpdaterLicencePopupTests : IDisposable
+    {
+        readonly TestProductKey _key = new TestProductKey();
+        readonly string _offers = OfferEngine.OffersFile, _shown = OfferEngine.ShownKey;
+        readonly object _lastDay;
+
+        public UpdaterLicencePopupTests()
+        {
+            OfferEngine.OffersFile = System.IO.Path.Combine(TestData.NewFolder(), "offers.json");
+            OfferEngine.ShownKey = _key.Path;
+            var day = DateTime.Today.ToString("yyyy-MM-dd");
+            System.IO.File.WriteAllText(OfferEngine.OffersFile, "[{\"Id\":\"winter\",\"StartDate\":\"" + day + "\",\"EndDate\":\"" + day + "\"}]");
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DraleRel"))
+            {
+                _lastDay = key.GetValue("PopupShownDay");
+                key.DeleteValue("PopupShownDay", false);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (_lastDay != null)
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DraleRel"))
+                    key.SetValue("PopupShownDay", _lastDay);
+            OfferEngine.OffersFile = _offers;
+            OfferEngine.ShownKey = _shown;
+            _key.Dispose();
+        }
+
+        [Fact]
+        public void ADueSaleHoldsBackTheIssuesPopupUnlessTheLicenceHasExpired()
+        {
+            string reason;
+            Assert.False(PopupPolicy.MayShow("FreeWeeklyScanPopup", out reason));
+            Assert.Equal("a sale popup is due today (higher priority)", reason);
+
+            ProductKey.Write(SubscriptionUtils.ActivationCodeValue, "ABCD-EFGH-JKLM-NPQR");
+            ProductKey.Write(SubscriptionUtils.SerialExpiryDateValue, DateTime.Today.AddDays(-1).Ticks.ToString());
+            Assert.True(PopupPolicy.MayShow("FreeWeeklyScanPopup", out reason));
         }
     }
 }
