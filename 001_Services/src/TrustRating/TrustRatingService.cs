@@ -13,10 +13,21 @@ namespace Services.TrustRating
     {
         private static readonly ConcurrentDictionary<string, TrustResult> Cache = new ConcurrentDictionary<string, TrustResult>(StringComparer.OrdinalIgnoreCase);
 
+        [ThreadStatic] private static int _cachedOnly;
+
         public static TrustResult GetTrustRating(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;
+            if (_cachedOnly > 0) return Cache.TryGetValue(path, out var cached) ? cached : null;
             return Cache.GetOrAdd(path, Rate);
+        }
+
+        /// <summary>Runs work with GetTrustRating on this thread giving cached ratings only (null for a path not rated yet).</summary>
+        public static T CachedOnly<T>(Func<T> work)
+        {
+            _cachedOnly++;
+            try { return work(); }
+            finally { _cachedOnly--; }
         }
 
         /// <summary>Fills result from the cache only; it is left as it was when the path was not rated yet.</summary>
