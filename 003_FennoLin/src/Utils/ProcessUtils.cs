@@ -1,11 +1,14 @@
 /* Process helpers of the main program (also built into the updater): whether another copy of it runs for this
-   user's session, and opening a web page in the default browser. */
+   user's session, opening a web page in the default browser, and the open browsers a clean would touch (listed
+   for the close-browsers dialog, and closed on its request). */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using Services.Definitions;
+using Services.Models;
 
 namespace FennoLin.Utils
 {
@@ -54,6 +57,63 @@ namespace FennoLin.Utils
             }
             if (!string.IsNullOrEmpty(message))
                 MessageBox.Show(message);
+        }
+    
+        /// <summary>A running browser whose files the clean would touch; MachineErrorTypeName is the part of the
+        /// error types' names (lower case) that marks that browser's rows.</summary>
+        public class OpenBrowserModel
+        {
+            public string DisplayName { get; set; }
+            public string ProcessName { get; set; }
+            public string MachineErrorTypeName { get; set; }
+        }
+
+        /// <summary>The browsers whose cache, cookie and history rows the classic scan files, by the prefix of their
+        /// error types: FX*, CHR*, OP*, EDGE*.</summary>
+        static readonly OpenBrowserModel[] Browsers =
+        {
+            new OpenBrowserModel { DisplayName = "Mozilla Firefox", ProcessName = "firefox", MachineErrorTypeName = "fx" },
+            new OpenBrowserModel { DisplayName = "Google Chrome", ProcessName = "chrome", MachineErrorTypeName = "chr" },
+            new OpenBrowserModel { DisplayName = "Opera", ProcessName = "opera", MachineErrorTypeName = "op" },
+            new OpenBrowserModel { DisplayName = "Microsoft Edge", ProcessName = "msedge", MachineErrorTypeName = "edge" },
+        };
+
+        /// <summary>The running browsers that have a row to fix among the errors, each once.</summary>
+        public List<OpenBrowserModel> GetOpenBrowsers(IEnumerable<ErrorModel> errors)
+        {
+            var result = new List<OpenBrowserModel>();
+            var types = (errors ?? Enumerable.Empty<ErrorModel>())
+                .Where(e => e.Items != null && e.Items.Any(i => i.ShouldFix))
+                .Select(e => e.MachineErrorType.ToString().ToLower()).ToList();
+            foreach (var browser in Browsers)
+            {
+                if (!types.Any(t => t.StartsWith(browser.MachineErrorTypeName))) continue;
+                var running = Process.GetProcessesByName(browser.ProcessName);
+                bool any = running.Length > 0;
+                foreach (var p in running) p.Dispose();
+                if (any) result.Add(browser);
+            }
+            return result;
+        }
+
+        /// <summary>Asks every process of that name to close its windows; one still running after 5 seconds is ended.</summary>
+        public void CloseWebBrowserProcess(string processName)
+        {
+            foreach (var p in Process.GetProcessesByName(processName))
+            {
+                try
+                {
+                    if (p.MainWindowHandle != IntPtr.Zero) p.CloseMainWindow();
+                    if (!p.WaitForExit(5000)) p.Kill();
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    p.Dispose();
+                }
+            }
         }
     }
 }

@@ -27,31 +27,6 @@ namespace FennoLin.Utils
             popupWindow.Show();
         }
 
-        public static void ShowNewVersionAvailablePopupView(bool showScanAndCleanCompleteMessage, string title = "Scan and cleaning complete!", string popupSource = null)
-        {
-            IContainer container = ServiceLocator.Current.GetInstance<IContainer>();
-
-            AppUpdateFreeVersionPopupViewModel vm = container.Resolve<AppUpdateFreeVersionPopupViewModel>();
-            vm.ShowScanAndCleanCompleteMessage = showScanAndCleanCompleteMessage;
-            vm.Title = title;
-
-            if(popupSource != null)
-            {
-                vm.UrlSource = popupSource;
-            }
-            
-
-            AppUpdateFreeVersionPopupView popupWindow = new AppUpdateFreeVersionPopupView(vm)
-            {
-                WindowStartupLocation = WindowStartupLocation.CenterScreen,
-                SkipSettingWindowPosition = true,
-                Topmost = true,
-                ShowInTaskbar = true
-            };
-
-            popupWindow.ShowDialog();
-        }
-
         public static void DownloadSpywareDatabase(string message = "", string title = "", string details = "", bool showInTaskBar = false)
         {
             Window owner = Application.Current != null && Application.Current.MainWindow != null && Application.Current.MainWindow.IsLoaded ? Application.Current.MainWindow : null;

@@ -1,7 +1,8 @@
 /*
  * Opens the program's extra windows: the scan-finished popup, the close-browsers dialog before a
  * scan and an in-app browser window. Their view models and services are resolved from the Autofac
- * container behind the service locator. DownloadSpywareDatabase hands off to the upgrade flow.
+ * container behind the service locator. DownloadSpywareDatabase hands off to the upgrade flow; the
+ * free version's new-version popup shows modally.
  * WindowExtensions places a window at the bottom-right of the primary work area.
  */
 using System;
@@ -24,6 +25,35 @@ namespace FennoLin.Utils
             var scanFinishedPopup = new ScannFinishedPopupView(viewModel);
             // Show returns at once and does not wait for the popup to close.
             scanFinishedPopup.Show();
+        }
+
+        /// <summary>
+        /// The free version's "new version" popup, modal and on top. Moved from the older ViewsUtils; its parameters
+        /// carry the names the named callers use.
+        /// </summary>
+        public static void ShowNewVersionAvailablePopupView(bool isUpdate, string message = "Scan and cleaning complete!", string targetPage = null)
+        {
+            IContainer container = ServiceLocator.Current.GetInstance<IContainer>();
+
+            FennoLin.ViewModels.AppUpdate.AppUpdateFreeVersionPopupViewModel vm = container.Resolve<FennoLin.ViewModels.AppUpdate.AppUpdateFreeVersionPopupViewModel>();
+            vm.ShowScanAndCleanCompleteMessage = isUpdate;
+            vm.Title = message;
+
+            if(targetPage != null)
+            {
+                vm.UrlSource = targetPage;
+            }
+            
+
+            FennoLin.Views.AppUpdate.AppUpdateFreeVersionPopupView popupWindow = new FennoLin.Views.AppUpdate.AppUpdateFreeVersionPopupView(vm)
+            {
+                WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen,
+                SkipSettingWindowPosition = true,
+                Topmost = true,
+                ShowInTaskbar = true
+            };
+
+            popupWindow.ShowDialog();
         }
 
         public static void DownloadSpywareDatabase(string message = "", string title = "", string details = "", bool showInTaskBar = false)

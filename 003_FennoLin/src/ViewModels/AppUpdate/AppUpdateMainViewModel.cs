@@ -404,7 +404,7 @@ namespace FennoLin.ViewModels.AppUpdate
                 //Jump to upgrade landing page
                 try
                 {
-                    ProcessUtils.StartDownloadBrowser(Constants.UPGRADE_URL, useBitDefenderChecking:true);
+                    ProcessUtils.StartDownloadBrowser(Constants.UPGRADE_URL, isNoAttempts:true);
                 }
                 catch (Exception e)
                 {
