@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Pipes;
 using System.Linq;
-using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Services;
@@ -17,57 +14,67 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
-    // The admin pipe name is static, so these run one after another.
+    /* The step-06 helpers of a clean reach the service through the one admin contract: an
+       AdminServiceHost started here serves their ops as the service does. The pipe name is static,
+       so the tests of the contract run one after another. */
     [Collection("AdminPipe")]
     public class AdminViaServiceTests : IDisposable
     {
-        public AdminViaServiceTests() { AdminEndpoint.Name = "DraleRelTests-" + Guid.NewGuid().ToString("N"); }
+        readonly string _defaultPipe = AdminServiceHost.PipeName;
 
-        public void Dispose() { AdminEndpoint.Name = AdminEndpoint.DefaultName; }
+        public AdminViaServiceTests() { AdminServiceHost.PipeName = "DraleRelTests-" + Guid.NewGuid().ToString("N"); }
 
-        // Runs call while a stand-in for the service answers its one request; gives the request back.
-        static AdminEndpoint.Request Answered(AdminEndpoint.Reply reply, Action call)
-        {
-            AdminEndpoint.Request seen = null;
-            using (var pipe = new NamedPipeServerStream(AdminEndpoint.Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
-            {
-                var served = Task.Run(() =>
-                {
-                    pipe.WaitForConnection();
-                    seen = JsonConvert.DeserializeObject<AdminEndpoint.Request>(new StreamReader(pipe, new UTF8Encoding(false)).ReadLine());
-                    new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(JsonConvert.SerializeObject(reply));
-                });
-                call();
-                Assert.True(served.Wait(5000));
-            }
-            return seen;
-        }
+        public void Dispose() { AdminServiceHost.PipeName = _defaultPipe; }
 
         [Fact]
         public void ServiceFixesWhatTheAppMayNotAndItsAnswersAreRead()
         {
-            Services.Models.FixResult net = null, pers = null;
-            Answered(new AdminEndpoint.Reply { Ok = true }, () => net = SpywareViaService.Fix(new NetFinding { Name = "Proxy", Area = "proxy", MachineWide = true }));
-            Assert.True(net.Done);
-            var asked = Answered(new AdminEndpoint.Reply { Ok = false, Error = "in use" }, () => pers = PersistenceViaService.Remove(new PersistenceItem { Name = "Updater", Location = @"HKLM\Software\Microsoft\Windows\CurrentVersion\Run" }));
-            Assert.Equal(AdminEndpoint.RemovePersistence, asked.Verb);
-            Assert.Equal("Updater", asked.Args["Name"].ToString());
-            Assert.False(pers.Done);
-            Assert.Equal(CleanSkipReason.Refused, pers.Reason);
-            Assert.Equal("in use", pers.Detail);
+            var asked = new List<string>();
+            AdminServiceHost.Serve(AdminServiceHost.FixNetSetting, arg => { asked.Add(arg); return new AdminServiceHost.Reply { Ok = true }; });
+            AdminServiceHost.Serve(AdminServiceHost.RemovePersistence, arg => { asked.Add(arg); return new AdminServiceHost.Reply { Error = "in use" }; });
+            AdminServiceHost.Serve(AdminServiceHost.FixDlls, arg => new AdminServiceHost.Reply
+            {
+                Ok = true,
+                Result = JsonConvert.SerializeObject(JArray.Parse(arg).Select(d => (string)d["Dll"] == "a.dll"
+                    ? new AdminServiceHost.Reply { Ok = true } : new AdminServiceHost.Reply { Error = "no runtime" }))
+            });
+            AdminServiceHost.Serve(AdminServiceHost.FixSecurity, arg => JObject.Parse(arg)["Id"].ToString() == "smb1"
+                ? new AdminServiceHost.Reply { Ok = true, Result = "{\"NeedsRestart\":true}" }
+                : JObject.Parse(arg)["Id"].ToString() == "known" ? new AdminServiceHost.Reply { Error = "access denied" } : new AdminServiceHost.Reply());
+            using (var host = new AdminServiceHost(TestData.NewFolder(), s => { }))
+            {
+                host.Start();
+                Assert.True(SpywareViaService.ServiceUp());
+                var finding = new NetFinding { Name = "Proxy", Area = "proxy", MachineWide = true };
+                Assert.True(SpywareViaService.ServiceCanFix(finding));
+                Assert.True(SpywareViaService.Fix(finding).Done);
+                Assert.Equal("Proxy", JObject.Parse(asked[0])["Name"].ToString());
 
-            List<Tuple<MissingDll, Services.Models.FixResult>> dlls = null;
-            var each = new JArray(JObject.FromObject(new AdminEndpoint.Reply { Ok = true }), JObject.FromObject(new AdminEndpoint.Reply { Ok = false, Error = "no runtime" }));
-            asked = Answered(new AdminEndpoint.Reply { Ok = true, Result = each }, () => dlls = DllsViaService.Fix(new[] { new MissingDll { Dll = "a.dll" }, new MissingDll { Dll = "b.dll" } }));
-            Assert.Equal(2, ((JArray)asked.Args).Count);
-            Assert.Equal(new[] { "a.dll", "b.dll" }, dlls.Select(d => d.Item1.Dll).ToArray());
-            Assert.True(dlls[0].Item2.Done);
-            Assert.Equal("no runtime", dlls[1].Item2.Detail);
+                var pers = PersistenceViaService.Remove(new PersistenceItem { Name = "Updater", Location = @"HKLM\Software\Microsoft\Windows\CurrentVersion\Run" });
+                Assert.Equal("Updater", JObject.Parse(asked[1])["Name"].ToString());
+                Assert.False(pers.Done);
+                Assert.Equal(CleanSkipReason.Refused, pers.Reason);
+                Assert.Equal("in use", pers.Detail);
 
-            bool restart = false; string note = null; bool? fixedIt = null;
-            Answered(new AdminEndpoint.Reply { Ok = true, Result = new JObject { ["NeedsRestart"] = true } }, () => fixedIt = SecurityFixViaService.Fix(new SecurityCheckItem { Id = "smb1" }, ref restart, ref note));
-            Assert.True(fixedIt);
-            Assert.True(restart);
+                var dlls = DllsViaService.Fix(new[] { new MissingDll { Dll = "a.dll" }, new MissingDll { Dll = "b.dll" } });
+                Assert.Equal(new[] { "a.dll", "b.dll" }, dlls.Select(d => d.Item1.Dll).ToArray());
+                Assert.True(dlls[0].Item2.Done);
+                Assert.Equal("no runtime", dlls[1].Item2.Detail);
+
+                bool restart = false; string note = null;
+                Assert.True(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "smb1" }, ref restart, ref note));
+                Assert.True(restart);
+
+                // Nothing fixable under the key is neither done nor failed; a refusal says why.
+                restart = false;
+                Assert.Null(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "other" }, ref restart, ref note));
+                Assert.Null(note);
+                Assert.False(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "known" }, ref restart, ref note));
+                Assert.Equal("access denied", note);
+                Assert.False(restart);
+
+                Assert.False(AdminServiceHost.CanDoFor("nothing.served", finding));
+            }
         }
 
         [Fact]
@@ -90,16 +97,16 @@ namespace DraleRel.Tests
         }
 
         [Fact]
-        public void SecurityFixWithNothingToDoInTheServiceIsNeitherDoneNorFailed()
+        public void StartingAppHoldsTheServiceAlerts()
         {
-            bool restart = false; string note = null; bool? result = true;
-            Answered(new AdminEndpoint.Reply { Ok = false }, () => result = SecurityFixViaService.Fix(new SecurityCheckItem { Id = "other" }, ref restart, ref note));
-            Assert.Null(result);
-            Assert.Null(note);
-            Answered(new AdminEndpoint.Reply { Ok = false, Error = "access denied" }, () => result = SecurityFixViaService.Fix(new SecurityCheckItem { Id = "known" }, ref restart, ref note));
-            Assert.False(result);
-            Assert.Equal("access denied", note);
-            Assert.False(restart);
+            using (var host = new AdminServiceHost(TestData.NewFolder(), s => { }))
+            {
+                host.Start();
+                Services.Admin.StartupHold.Begin();
+                var until = DateTime.UtcNow.AddSeconds(5);
+                while (Services.Admin.StartupHold.Left == TimeSpan.Zero && DateTime.UtcNow < until) Thread.Sleep(50);
+                Assert.InRange(Services.Admin.StartupHold.Left, TimeSpan.FromSeconds(50), Services.Admin.StartupHold.Length);
+            }
         }
     }
 }

@@ -15,6 +15,7 @@ namespace DraleRel.Tests
 {
     /* The service's protection hosts and the admin contract. Each test keeps the hosts' data under its
        own folder, and the admin pipe gets its own name, as other test runs share the default ones. */
+    [Collection("AdminPipe")]
     public class ProtectionTests : IDisposable
     {
         readonly string _root = TestData.NewFolder();

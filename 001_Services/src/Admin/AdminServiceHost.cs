@@ -3,9 +3,12 @@
  * the service (which runs with admin rights) for the actions an accountless user may not do
  * alone. Each request is one JSON line (op, key, action, argument) answered by one JSON line with
  * the result or the error. Pro-feature requests go to the handle each host registered under its
- * key; a licence recheck and a checkout to watch go to the Handler the service wires up.
+ * key; a licence recheck and a checkout to watch go to the Handler the service wires up; the fixes
+ * of a clean (startup entries, network settings, DLLs, security settings) go to the work served
+ * under their op. The app side is Call, with Ask, Up and CanDo over it.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
@@ -18,7 +21,18 @@ namespace Services.Admin
 {
     public class AdminServiceHost : IDisposable
     {
-        public static string PipeName { get; set; } = "DraleRel.Admin";
+        public const string DefaultPipeName = "DraleRel.Admin";
+
+        /// <summary>The pipe the service listens on; a test may point it elsewhere.</summary>
+        public static string PipeName { get; set; } = DefaultPipeName;
+
+        public const string Ping = "ping";
+        public const string CanDo = "cando";
+        public const string RemovePersistence = "persistence.remove";
+        public const string FixNetSetting = "netsettings.fix";
+        public const string FixDlls = "dlls.fix";
+        public const string FixSecurity = "security.fix";
+        public const string Hold = "hold";
 
         public class Request
         {
@@ -30,9 +44,25 @@ namespace Services.Admin
 
         public class Reply
         {
+            /// <summary>The service did the work (or, for a question, answered yes).</summary>
             public bool Ok { get; set; }
             public string Result { get; set; }
+            /// <summary>Why it was not done.</summary>
             public string Error { get; set; }
+        }
+
+        private static readonly Dictionary<string, Func<string, Reply>> Served =
+            new Dictionary<string, Func<string, Reply>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Service side: work that answers op (its argument is the request's Arg).</summary>
+        public static void Serve(string op, Func<string, Reply> work)
+        {
+            lock (Served) Served[op] = work;
+        }
+
+        static Func<string, Reply> Work(string op)
+        {
+            lock (Served) return op != null && Served.TryGetValue(op, out var w) ? w : null;
         }
 
         /// <summary>The callbacks the service wires to its hosts.</summary>
@@ -116,6 +146,13 @@ namespace Services.Admin
             {
                 switch (r?.Op)
                 {
+                    case Ping:
+                        return new Reply { Ok = true };
+                    case CanDo:
+                        return new Reply { Ok = Work(r.Action) != null };
+                    case Hold:
+                        StartupHold.HoldAlerts();
+                        return new Reply { Ok = true };
                     case "pro":
                         var h = ProFeaturesViaService.Find(r.Key);
                         if (h == null) return new Reply { Error = "Not running: " + r.Key };
@@ -133,7 +170,9 @@ namespace Services.Admin
                         var picks = JsonConvert.DeserializeObject<System.Collections.Generic.List<Services.DriversUpdater.OptionalDriver>>(r.Arg);
                         return new Reply { Ok = true, Result = JsonConvert.SerializeObject(new Services.DriversUpdater.OptionalDriverService().Install(picks)) };
                     default:
-                        return new Reply { Error = "Unknown request " + r?.Op };
+                        var work = Work(r?.Op);
+                        if (work == null) return new Reply { Error = "Unknown request " + r?.Op };
+                        return work(r.Arg) ?? new Reply();
                 }
             }
             catch (Exception e)
@@ -159,6 +198,24 @@ namespace Services.Admin
                 }
             }
             catch (Exception) { return null; }
+        }
+
+        /// <summary>Sends op with the item as its JSON argument.</summary>
+        public static Reply Ask(string op, object item, int connectMs = 2000)
+        {
+            return Call(new Request { Op = op, Arg = item == null ? null : JsonConvert.SerializeObject(item) }, connectMs);
+        }
+
+        /// <summary>The service is running and answers.</summary>
+        public static bool Up()
+        {
+            return Call(new Request { Op = Ping })?.Ok == true;
+        }
+
+        /// <summary>The service says it can do op for this item.</summary>
+        public static bool CanDoFor(string op, object item)
+        {
+            return Call(new Request { Op = CanDo, Action = op, Arg = item == null ? null : JsonConvert.SerializeObject(item) })?.Ok == true;
         }
 
         void Say(string s) { try { _log?.Invoke(s); } catch (Exception) { } }

@@ -5,7 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
 using Services.MissingDlls;
 using Services.Models;
 
@@ -16,14 +16,16 @@ namespace Services.Admin
         public static List<Tuple<MissingDll, FixResult>> Fix(IEnumerable<MissingDll> dlls)
         {
             var list = dlls.ToList();
-            var reply = AdminClient.Ask(AdminEndpoint.FixDlls, list);
-            var each = reply?.Result as JArray;
+            var reply = AdminServiceHost.Ask(AdminServiceHost.FixDlls, list);
+            List<AdminServiceHost.Reply> each = null;
+            try { if (reply?.Result != null) each = JsonConvert.DeserializeObject<List<AdminServiceHost.Reply>>(reply.Result); }
+            catch (JsonException) { }
             var results = new List<Tuple<MissingDll, FixResult>>();
             for (int i = 0; i < list.Count; i++)
             {
                 FixResult r;
                 if (reply == null) r = FixResult.Not(CleanSkipReason.RightsNeeded);
-                else if (each != null && i < each.Count) r = SpywareViaService.Outcome(each[i].ToObject<AdminEndpoint.Reply>());
+                else if (each != null && i < each.Count) r = SpywareViaService.Outcome(each[i]);
                 else r = FixResult.Not(CleanSkipReason.Refused, reply.Error);
                 results.Add(Tuple.Create(list[i], r));
             }

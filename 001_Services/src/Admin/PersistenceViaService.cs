@@ -8,13 +8,13 @@ namespace Services.Admin
     {
         public static bool ServiceCanRemove(PersistenceItem item)
         {
-            return AdminClient.CanDo(AdminEndpoint.RemovePersistence, item);
+            return AdminServiceHost.CanDoFor(AdminServiceHost.RemovePersistence, item);
         }
 
         /// <summary>The service's outcome; null when it did not answer.</summary>
         public static FixResult Remove(PersistenceItem item)
         {
-            return SpywareViaService.Outcome(AdminClient.Ask(AdminEndpoint.RemovePersistence, item));
+            return SpywareViaService.Outcome(AdminServiceHost.Ask(AdminServiceHost.RemovePersistence, item));
         }
     }
 }

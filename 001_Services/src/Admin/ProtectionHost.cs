@@ -82,9 +82,16 @@ namespace Services.Admin
             lock (_gate) { _timer?.Change(delay, Period); }
         }
 
-        /// <summary>Opens DraleRel.exe with the given arguments in the signed-in user's session.</summary>
+        /// <summary>Opens DraleRel.exe with the given arguments in the signed-in user's session, once
+        /// a StartupHold is over.</summary>
         protected void Alert(string args)
         {
+            var held = StartupHold.Left;
+            if (held > TimeSpan.Zero)
+            {
+                System.Threading.Tasks.Task.Delay(held).ContinueWith(_ => Alert(args));
+                return;
+            }
             try
             {
                 string exe = AppExe();

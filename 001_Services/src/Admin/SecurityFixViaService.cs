@@ -11,7 +11,7 @@ namespace Services.Admin
     {
         public static bool Active()
         {
-            return AdminClient.Up();
+            return AdminServiceHost.Up();
         }
 
         /// <summary>
@@ -20,11 +20,11 @@ namespace Services.Admin
         /// </summary>
         public static bool? Fix(SecurityCheckItem item, ref bool needRestart, ref string note)
         {
-            var reply = AdminClient.Ask(AdminEndpoint.FixSecurity, item);
+            var reply = AdminServiceHost.Ask(AdminServiceHost.FixSecurity, item);
             if (reply == null) { note = "The protection service did not answer."; return false; }
             if (reply.Ok)
             {
-                if ((reply.Result as Newtonsoft.Json.Linq.JObject)?["NeedsRestart"]?.ToObject<bool>() == true) needRestart = true;
+                if (reply.Result != null && Newtonsoft.Json.Linq.JObject.Parse(reply.Result)["NeedsRestart"]?.ToObject<bool>() == true) needRestart = true;
                 return true;
             }
             if (reply.Error == null) return null;

@@ -13,7 +13,7 @@ namespace Services.Admin
     {
         public static bool ServiceUp()
         {
-            return AdminClient.Up();
+            return AdminServiceHost.Up();
         }
 
         /// <summary>A trace needs administrator rights when it is machine-wide and the service cannot take it.</summary>
@@ -28,16 +28,16 @@ namespace Services.Admin
 
         public static bool ServiceCanFix(NetFinding finding)
         {
-            return AdminClient.CanDo(AdminEndpoint.FixNetSetting, finding);
+            return AdminServiceHost.CanDoFor(AdminServiceHost.FixNetSetting, finding);
         }
 
         /// <summary>The service's outcome; null when it did not answer.</summary>
         public static FixResult Fix(NetFinding finding)
         {
-            return Outcome(AdminClient.Ask(AdminEndpoint.FixNetSetting, finding));
+            return Outcome(AdminServiceHost.Ask(AdminServiceHost.FixNetSetting, finding));
         }
 
-        internal static FixResult Outcome(AdminEndpoint.Reply reply)
+        internal static FixResult Outcome(AdminServiceHost.Reply reply)
         {
             if (reply == null) return null;
             return reply.Ok ? FixResult.Ok() : FixResult.Not(CleanSkipReason.Refused, reply.Error);
