@@ -9,6 +9,8 @@ namespace Services.Models
         public bool Done { get; set; }
         public CleanSkipReason Reason { get; set; }
         public string Detail { get; set; }
+        /// <summary>A line for the clean's notes, when the fix has more to say.</summary>
+        public string Note { get; set; }
 
         public static FixResult Ok()
         {
