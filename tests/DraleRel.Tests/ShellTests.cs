@@ -12,6 +12,9 @@ using Services.Interfaces;
 using Services.Interfaces.Uninstaller;
 using Services.IPC;
 using Services.Reporsitories.Interfaces;
+using Services.Utils;
+using Services.Models;
+using FennoLin.Utils;
 using Xunit;
 
 namespace DraleRel.Tests
@@ -130,6 +133,35 @@ namespace DraleRel.Tests
                 // The desktop program's uninstaller draws program icons with WPF, which Mono lacks.
                 Assert.True(container.IsRegistered<IUninstallerService>());
             }
+        }
+    }
+
+    public class IgnoreActionsTests
+    {
+        [Fact]
+        public void FindingsMapToTheIgnoreListTypeAndValue()
+        {
+            string type, path;
+            Assert.True(IgnoreActions.Describe(new RegistryErrorItem { Key = @"HKCU\Software\Old" }, out type, out path));
+            Assert.Equal(("Registry Key", @"HKCU\Software\Old"), (type, path));
+            Assert.True(IgnoreActions.Describe(new FileErrorItem { Category = "Tracking Cookies", FileName = "Cookies", FolderName = "ads.example.com" }, out type, out path));
+            Assert.Equal(("Cookie", "ads.example.com"), (type, path));
+            Assert.True(IgnoreActions.Describe(new FileErrorItem { Category = "Temp", FileName = "a.tmp", FolderName = "/tmp/x" }, out type, out path));
+            Assert.Equal(("File", System.IO.Path.Combine("/tmp/x", "a.tmp")), (type, path));
+            Assert.True(IgnoreActions.Describe(new FileErrorItem { Category = "Temp", FileName = "*.log", FolderName = "/tmp/x" }, out type, out path));
+            Assert.Equal(("Folder", "/tmp/x"), (type, path));
+            // A cookie row with no host-like name has nothing to file.
+            Assert.False(IgnoreActions.Describe(new FileErrorItem { Category = "Cookies", FileName = "a b", FolderName = @"C:\x" }, out type, out path));
+        }
+
+        [Fact]
+        public void UpdateCardIssueGivesNameAndAvailableVersion()
+        {
+            string name, version;
+            IgnoreActions.ParseUpdateIssue("Foo Player - Installed version:1.0 Available version:2.5", out name, out version);
+            Assert.Equal(("Foo Player", "2.5"), (name, version));
+            IgnoreActions.ParseUpdateIssue("Just a name", out name, out version);
+            Assert.Equal(("Just a name", (string)null), (name, version));
         }
     }
 }
