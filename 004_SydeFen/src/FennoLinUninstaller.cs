@@ -47,7 +47,7 @@ namespace SydeFen
         /// </summary>
         private Thread worker = null;
 
-        private UninstallerService uninstallerService = null;
+        internal UninstallerService uninstallerService = null;
 
         /// <summary>
         /// Shared by the uninstaller service and the worker's file repair helper. It stays null if
@@ -59,7 +59,7 @@ namespace SydeFen
         /// Baseline of known applications, seeded in OnStart and then changed only by the worker.
         /// New apps are added to it, and an app that was handled is removed from it.
         /// </summary>
-        private List<InstalledAppModel> installedApps = null;
+        internal List<InstalledAppModel> installedApps = null;
 
 
 
@@ -372,6 +372,35 @@ namespace SydeFen
                 {
                     // Sleeps before the work, so the first comparison runs 15 seconds after start.
                     Thread.Sleep(15000);
+                    // A new Windows service goes to the updater's --serviceinstalled popup; once
+                    // one was shown, the loop waits 3 minutes before it looks again.
+                    if (HandleNewServices())
+                    {
+                        Logger.Debug("[HandleNewServices] > Service Found. Waiting 3 minutes");
+                        Thread.Sleep(180000);
+                    }
+                    MonitorTick(fileErrorsRepo, subscriptionUtils);
+                }
+
+            });
+            try
+            {
+                worker.Start();
+            }
+            catch (Exception e)
+            {
+                e.Data["Service Start"] = "";
+                CrashReporter.ReportIgnoreSettings(e, SharpRaven.Data.ErrorLevel.Warning);
+            }
+
+        }
+
+        /// <summary>
+        /// One comparison of the worker loop: new apps join the baseline, and the first removed app
+        /// that is not blacklisted is scanned and handed to the updater's popup.
+        /// </summary>
+        internal void MonitorTick(FileErrorRepairUtils fileErrorsRepo, SubscriptionUtils subscriptionUtils)
+        {
                     try
                     {
 
@@ -550,9 +579,9 @@ namespace SydeFen
                                         {
                                             Logger.Debug($"[Uninstall Monitor] > No Leftovers. Move on");
                                             installedApps.Remove(uninstalledApps.FirstOrDefault());
-                                            // Goes back to the top of the while loop, which sleeps
+                                            // Ends this tick; the loop sleeps
                                             // 15 seconds before the next comparison.
-                                            continue;
+                                            return;
                                         }
 
                                         // Write leftovers to file
@@ -640,19 +669,6 @@ namespace SydeFen
                             try { Logger.Error("[Uninstall Monitor] loop failed", ex); } catch (Exception) { }
                         }
                     }
-                }
-
-            });
-            try
-            {
-                worker.Start();
-            }
-            catch (Exception e)
-            {
-                e.Data["Service Start"] = "";
-                CrashReporter.ReportIgnoreSettings(e, SharpRaven.Data.ErrorLevel.Warning);
-            }
-
         }
 
         protected override void OnStop()
@@ -805,11 +821,11 @@ namespace SydeFen
                     }
                     // When no session matches, retInfo keeps whatever this probe last found, or
                     // stays null.
-                    using (RegistryKey userKey2 = baseKey.OpenSubKey(userKeyName + @"Software\DraleRel", false))
+                    using (RegistryKey userKey2 = baseKey.OpenSubKey(userKeyName + @"\Software\DraleRel", false))
                     {
                         if (userKey2 != null)
                         {
-                            retInfo = userKey2.Name;
+                            retInfo = userKey2.Name.Substring(11, userKey2.Name.Length - 11);
                         }
                     }
                 }
