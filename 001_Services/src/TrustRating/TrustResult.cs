@@ -7,5 +7,7 @@ namespace Services.TrustRating
         public string Publisher { get; set; }
         /// <summary>Why the level was given ("unsigned", "sideloaded"...), shown for levels below Signed.</summary>
         public string Reason { get; set; }
+        /// <summary>The file the rating was asked for does not exist.</summary>
+        public bool FileMissing { get; set; }
     }
 }
