@@ -12,5 +12,9 @@ namespace Services.NetworkSettings
         public TrustLevel Trust { get; set; }
         /// <summary>The setting belongs to the whole machine (system DNS, hosts file) rather than the user.</summary>
         public bool MachineWide { get; set; }
+        /// <summary>Where it is: the hosts file, or the registry key that holds the value.</summary>
+        public string Target { get; set; }
+        /// <summary>The hosts line, or the name of the registry value.</summary>
+        public string Value { get; set; }
     }
 }
