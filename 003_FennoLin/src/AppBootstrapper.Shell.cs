@@ -24,11 +24,6 @@ namespace FennoLin
             builder.RegisterType<StartupOptimizerViewModel>().As<IStartupOptimizerViewModel>().AsSelf().SingleInstance();
         }
 
-        partial void RegisterStartupTiming(ContainerBuilder builder)
-        {
-            builder.RegisterModule<ResolveTimingModule>();
-        }
-
         protected override DependencyObject CreateShell()
         {
             Views.NewUi.Palette.Init();

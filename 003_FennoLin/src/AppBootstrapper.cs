@@ -10,6 +10,7 @@ using FennoLin.Interactions;
 using FennoLin.Interfaces;
 using FennoLin.Interfaces.ViewModels;
 using FennoLin.Models;
+using FennoLin.Utils;
 using FennoLin.ViewModels;
 using Prism.Autofac;
 using Services;
@@ -51,8 +52,11 @@ namespace FennoLin
         /// <summary>The classic engine view models, each one instance (AppBootstrapper.Shell.cs).</summary>
         partial void RegisterEngineViewModels(ContainerBuilder builder);
 
-        /// <summary>Times each component's construction while startup timing runs (AppBootstrapper.Shell.cs).</summary>
-        partial void RegisterStartupTiming(ContainerBuilder builder);
+        /// <summary>Times each component's construction while startup timing runs.</summary>
+        private static void RegisterStartupTiming(ContainerBuilder builder)
+        {
+            builder.RegisterModule<ResolveTimingModule>();
+        }
 
         /// <summary>
         /// The container as Run builds it, before any window exists. Of Prism's defaults only the
