@@ -30,7 +30,6 @@ namespace DraleRel.Tests
         public void ServiceFixesWhatTheAppMayNotAndItsAnswersAreRead()
         {
             var asked = new List<string>();
-            AdminServiceHost.Serve(AdminServiceHost.FixNetSetting, arg => { asked.Add(arg); return new AdminServiceHost.Reply { Ok = true }; });
             AdminServiceHost.Serve(AdminServiceHost.RemovePersistence, arg => { asked.Add(arg); return new AdminServiceHost.Reply { Error = "in use" }; });
             AdminServiceHost.Serve(AdminServiceHost.FixDlls, arg => new AdminServiceHost.Reply
             {
@@ -38,20 +37,24 @@ namespace DraleRel.Tests
                 Result = JsonConvert.SerializeObject(JArray.Parse(arg).Select(d => (string)d["Dll"] == "a.dll"
                     ? new AdminServiceHost.Reply { Ok = true } : new AdminServiceHost.Reply { Error = "no runtime" }))
             });
-            AdminServiceHost.Serve(AdminServiceHost.FixSecurity, arg => JObject.Parse(arg)["Id"].ToString() == "smb1"
-                ? new AdminServiceHost.Reply { Ok = true, Result = "{\"NeedsRestart\":true}" }
-                : JObject.Parse(arg)["Id"].ToString() == "known" ? new AdminServiceHost.Reply { Error = "access denied" } : new AdminServiceHost.Reply());
             using (var host = new AdminServiceHost(TestData.NewFolder(), s => { }))
             {
                 host.Start();
                 Assert.True(SpywareViaService.ServiceUp());
-                var finding = new NetFinding { Name = "Proxy", Area = "proxy", MachineWide = true };
-                Assert.True(SpywareViaService.ServiceCanFix(finding));
-                Assert.True(SpywareViaService.Fix(finding).Done);
-                Assert.Equal("Proxy", JObject.Parse(asked[0])["Name"].ToString());
+                // The service puts a network setting back itself (a proxy switched on under a test key here).
+                string proxyKey = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+                using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(proxyKey)) k.SetValue("ProxyEnable", 1);
+                var finding = new NetFinding { Name = "Proxy", Area = "proxy", MachineWide = true, Target = @"HKEY_CURRENT_USER\" + proxyKey, Value = "ProxyEnable" };
+                try
+                {
+                    Assert.True(SpywareViaService.ServiceCanFix(finding));
+                    Assert.True(SpywareViaService.Fix(finding).Done);
+                    Assert.Equal(0, Microsoft.Win32.Registry.GetValue(finding.Target, "ProxyEnable", null));
+                }
+                finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(proxyKey, false); }
 
                 var pers = PersistenceViaService.Remove(new PersistenceItem { Name = "Updater", Location = @"HKLM\Software\Microsoft\Windows\CurrentVersion\Run" });
-                Assert.Equal("Updater", JObject.Parse(asked[1])["Name"].ToString());
+                Assert.Equal("Updater", JObject.Parse(asked[0])["Name"].ToString());
                 Assert.False(pers.Done);
                 Assert.Equal(CleanSkipReason.Refused, pers.Reason);
                 Assert.Equal("in use", pers.Detail);
@@ -61,17 +64,26 @@ namespace DraleRel.Tests
                 Assert.True(dlls[0].Item2.Done);
                 Assert.Equal("no runtime", dlls[1].Item2.Detail);
 
-                bool restart = false; string note = null;
-                Assert.True(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "smb1" }, ref restart, ref note));
-                Assert.True(restart);
-
-                // Nothing fixable under the key is neither done nor failed; a refusal says why.
-                restart = false;
-                Assert.Null(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "other" }, ref restart, ref note));
-                Assert.Null(note);
-                Assert.False(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "known" }, ref restart, ref note));
-                Assert.Equal("access denied", note);
-                Assert.False(restart);
+                // The service writes the machine part of a security fix itself (Mono's emulated machine store here).
+                const string lanman = @"SYSTEM\CurrentControlSet\Services\LanmanServer";
+                bool hadKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(lanman) != null;
+                try
+                {
+                    bool restart = false; string note = null;
+                    Assert.True(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "smb1" }, ref restart, ref note));
+                    Assert.True(restart);
+                    Assert.Equal(0, Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + lanman + @"\Parameters", "SMB1", null));
+                    // Nothing fixable under the key is neither done nor failed.
+                    restart = false;
+                    Assert.Null(SecurityFixViaService.Fix(new SecurityCheckItem { Id = "other" }, ref restart, ref note));
+                    Assert.Null(note);
+                    Assert.False(restart);
+                }
+                finally
+                {
+                    if (hadKey) using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(lanman + @"\Parameters", true)) k?.DeleteValue("SMB1", false);
+                    else Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(lanman, false);
+                }
 
                 Assert.False(AdminServiceHost.CanDoFor("nothing.served", finding));
             }

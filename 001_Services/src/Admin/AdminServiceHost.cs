@@ -54,6 +54,32 @@ namespace Services.Admin
         private static readonly Dictionary<string, Func<string, Reply>> Served =
             new Dictionary<string, Func<string, Reply>>(StringComparer.OrdinalIgnoreCase);
 
+        // The work the service does itself; the clean's other ops are served where their fixers live.
+        static AdminServiceHost()
+        {
+            Serve(FixSecurity, FixSecurityHere);
+            Serve(FixNetSetting, FixNetSettingHere);
+        }
+
+        /// <summary>A machine-wide network setting put back; the service keeps its own undo record.</summary>
+        static Reply FixNetSettingHere(string arg)
+        {
+            var finding = JsonConvert.DeserializeObject<Services.NetworkSettings.NetFinding>(arg);
+            var result = new Services.NetworkSettings.NetworkSettingsCheck().FixChecked(finding, new Services.Rescue.RescueCenter());
+            return result.Done ? new Reply { Ok = true } : new Reply { Error = result.Detail ?? result.Reason.ToString() };
+        }
+
+        /// <summary>The machine part of a security fix; nothing fixable under the item's key gives
+        /// neither Ok nor Error.</summary>
+        static Reply FixSecurityHere(string arg)
+        {
+            var item = JsonConvert.DeserializeObject<Services.SecurityChecks.SecurityCheckItem>(arg);
+            var report = new SecurityFixService { Scope = SecurityFixService.FixScope.MachineOnly }.Fix(item);
+            if (report == null) return new Reply();
+            if (!report.Fixed) return new Reply { Error = report.Message };
+            return new Reply { Ok = true, Result = JsonConvert.SerializeObject(new { report.NeedsRestart }) };
+        }
+
         /// <summary>Service side: work that answers op (its argument is the request's Arg).</summary>
         public static void Serve(string op, Func<string, Reply> work)
         {
