@@ -18,7 +18,6 @@ using Services.Definitions;
 using Services.Interfaces;
 using Services.Utils;
 using FennoLin.ViewModels.NewUi.Screens;
-using FennoLin.ViewModels.NewUi.Shell;
 using LL = Services.Localization.Loc;
 
 namespace FennoLin.ViewModels.NewUi.Live
