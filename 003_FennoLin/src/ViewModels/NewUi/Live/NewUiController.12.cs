@@ -263,7 +263,7 @@ namespace FennoLin.ViewModels.NewUi.Live
     {
       // In manual mode the user first picks categories, and that screen is expected to call
       // StartScan with a selection.
-      if (Frame.IsManualMode) Go("manual", pushHistory: true);
+      if (Frame.IsManualMode) Go("manual", push: true);
       else StartScan(null);
     }
 
@@ -282,9 +282,9 @@ namespace FennoLin.ViewModels.NewUi.Live
       if (_scan == null) return;
       // A foreground request adopts the running silent scan; its done callback is dropped, so the
       // tray is never told about it.
-      if (!silent && _silent && _scan.IsScanningInProgress && ScanIsCurrent) { _silent = false; _silentDone = null; Go("scanning", pushHistory: true, reset: true); return; }   // a scan is already running in the background, so sit on its screen rather than starting a second one
+      if (!silent && _silent && _scan.IsScanningInProgress && ScanIsCurrent) { _silent = false; _silentDone = null; Go("scanning", clearBack: true); return; }   // a scan is already running in the background, so sit on its screen rather than starting a second one
       // With scanning switched off the user lands on home with a notice, and no ticket is claimed.
-      if (!FeatureFlags.IsOn("scan")) { Go("home", pushHistory: true); Current.Notice = SafeModeOffText("scan") ?? Loc.F("Scan.Flow.FeatureOff", FeatureFlags.NameOf("scan")); return; }
+      if (!FeatureFlags.IsOn("scan")) { Go("home", push: true); Current.Notice = SafeModeOffText("scan") ?? Loc.F("Scan.Flow.FeatureOff", FeatureFlags.NameOf("scan")); return; }
       // claim this scan before its work starts, so anything left over from the previous one stops writing results and step marks for this new scan now
       var ticket = _scanTicket = _scanGuard.Begin();
       _silent = silent;
@@ -333,7 +333,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 
       // _manualSel and the scanning view model are set above, before this screen is shown, because
       // NewScanningVm reads VisibleCats.
-      if (!silent) Go("scanning", pushHistory: true, reset: true);   // silent: keep the work screen out of the way, it never left the one the user is on
+      if (!silent) Go("scanning", clearBack: true);   // silent: keep the work screen out of the way, it never left the one the user is on
       _tick?.Start();
       // the engine may still be stopping the previous scan: wait for it, for up to 30 s
       _scan.NextScanAiMode = ai;
@@ -362,7 +362,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         _scanGuard.Cancel();
         _tick?.Stop(); _scanVm = null; _extras = NewExtras(); ScanWatchdog.EndScan();
         Telemetry.Event("scan_engine_busy", "A new scan couldn't start: the previous scan was still stopping after 30 s", category: "engine");
-        if (!_silent) { Go("home", pushHistory: true, reset: true); if (Current != null) Current.Notice = Loc.T("Scan.Flow.PreviousScanStopping"); }   // a silent scan never owns the screen, so leaving the one it was showing would be worse than this
+        if (!_silent) { Go("home", clearBack: true); if (Current != null) Current.Notice = Loc.T("Scan.Flow.PreviousScanStopping"); }   // a silent scan never owns the screen, so leaving the one it was showing would be worse than this
         var done = _silentDone;   // a background check must still get its verdict, even when this scan never started
         _silent = false;
         _silentDone = null;
@@ -396,7 +396,7 @@ namespace FennoLin.ViewModels.NewUi.Live
       ScanWatchdog.EndScan();
       ActivityLog.Add("scan-cancelled", 1);
       ScanTiming.Mark("---- scan cancelled");
-      Go("home", pushHistory: true, reset: true);
+      Go("home", clearBack: true);
     }
 
     ScanningViewModel NewScanningVm()
@@ -429,7 +429,7 @@ namespace FennoLin.ViewModels.NewUi.Live
       if (_unwindingCancelledScan) { if (!_scan.IsScanningInProgress || _scan.IsScanningCompleted) _unwindingCancelledScan = false; return; }   // the cancelled scan's own teardown, not this one's
       // A completed fix counts only if this controller was cleaning or the scanning screen is
       // showing; otherwise step 4 starts the cleaning view and its progress timer.
-      if (_scan.Step == 4) { if (_scan.IsFixingCompleted) { if (!_cleaning && Current?.Key != "scanning") return; _tick?.Stop(); _cleaning = false; OnCleanFinished(); Go("complete", pushHistory: true, reset: true); } else { _cleaning = true; EnsureCleaningVm(); if (Current?.Key != "scanning") Go("scanning", pushHistory: true, reset: true); _tick?.Start(); } return; }   // cleaning -> the real fix screen
+      if (_scan.Step == 4) { if (_scan.IsFixingCompleted) { if (!_cleaning && Current?.Key != "scanning") return; _tick?.Stop(); _cleaning = false; OnCleanFinished(); Go("complete", clearBack: true); } else { _cleaning = true; EnsureCleaningVm(); if (Current?.Key != "scanning") Go("scanning", clearBack: true); _tick?.Start(); } return; }   // cleaning -> the real fix screen
       // A scan the engine started without one of our StartScan calls: take it over as an automatic scan.
       if (!ScanIsCurrent && _scan.IsScanningInProgress && !_scan.IsScanningCompleted && (Current?.Key == "home" || Current?.Key == "manual"))
       {
@@ -445,7 +445,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         _scanVm = NewScanningVm(); _extras = NewExtras();
         _extrasTask = Task.Run(() => RunExtras(ticket));
         _extrasTask.ContinueWith(_ => Run(delegate { if (_scanGuard.IsCurrent(ticket)) MaybeShowResults(); }));
-        Go("scanning", pushHistory: true, reset: true);
+        Go("scanning", clearBack: true);
         _tick?.Start();
         return;
       }
@@ -488,7 +488,7 @@ namespace FennoLin.ViewModels.NewUi.Live
       AskAboutMonitoringSoftware();
       // when the user has left the work (e.g. clicked the header to peek at Home) the scan quietly finishing must not
       // yank them back to Results; they'll see it next time they return to the work.
-      if (Current?.Key == "scanning") Go("results", pushHistory: true, reset: true);
+      if (Current?.Key == "scanning") Go("results", clearBack: true);
     }
 
     #endregion

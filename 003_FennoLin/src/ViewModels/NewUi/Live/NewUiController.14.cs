@@ -261,7 +261,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                     Title = Services.Localization.Loc.T("Scan.Results.PcClean.Title"),
                     Recovered = Services.Localization.Loc.P("Scan.Results.PcClean.Checked", categories.Count(r => r.IsClean)),
                     ShowCarlsNote = false,
-                    CloseCommand = new DelegateCommand(() => Go("home", true, back: true)),
+                    CloseCommand = new DelegateCommand(() => Go("home", clearBack: true)),
                     UpsellLine = IsPro ? null : Services.QuickCheck.ScanLocations.UpsellLine(SafeMorePlaces()),
                     UpgradeCommand = new DelegateCommand(() => GetPro("spywarescan", "pcclean"))
                 };
@@ -272,7 +272,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             _subCookies = cookieCount;
             _subNames = present.Select(r => r.Name).ToList();
             _subNotChecked = categories.Any(r => r.IsNotChecked);
-            v.BackCommand = new DelegateCommand(() => Go("home", true, back: true));
+            v.BackCommand = new DelegateCommand(() => Go("home", clearBack: true));
             v.CleanCommand = new DelegateCommand(Clean);
             v.ShowSecurityLocked = !IsPro && Services.FeatureFlags.IsOn("securitychecks");
             v.ShowFreeLimit = !IsPro && categories.Any(r => (string)r.Data == "quickcheck");

@@ -469,7 +469,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                             if (size > 0)
                             {
                                 a.Size = size;
-                                RunLow(() =>
+                                Run(() =>
                                 {
                                     // The row is found by name and publisher and may be gone if
                                     // the program was removed meanwhile, in which case the update
@@ -486,7 +486,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                         var a = r.Data as Services.Model.Uninstaller.InstalledAppModel;
                         if (a == null) continue;
                         var lu = sources.Decide(sources.For(a.Path, autostart.Contains(Services.Usage.LastUsedRules.NormalizePath(a.Path) ?? ""), false));
-                        if (lu.Known) RunLow(() => r.LastUsed = lu.Label);
+                        if (lu.Known) Run(() => r.LastUsed = lu.Label);
                     }
                 });
 

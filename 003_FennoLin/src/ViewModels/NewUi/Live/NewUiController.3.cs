@@ -226,7 +226,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 new BackgroundMonitors(_ui, k => {
                     // Monitor requests map as follows: "scan" starts a scan, keys beginning with
                     // "extensions" open that tab, and anything else is opened as a screen key.
-                    if (k == "scan") StartScan();
+                    if (k == "scan") StartScan(null);
                     else if (k.StartsWith("extensions")) ShowExtensionsTab(k);
                     else Go(k);
                 }) { IsPro = () => IsPro,

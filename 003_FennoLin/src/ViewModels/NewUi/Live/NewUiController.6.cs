@@ -382,7 +382,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 }
                 // The key passes through RedirectKey before Go, so the page opened can differ from
                 // the key the caller gave.
-                Go(RedirectKey(key), select: true);
+                Go(RedirectKey(key), clearBack: true);
             });
         }
     }
