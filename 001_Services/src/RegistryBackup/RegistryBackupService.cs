@@ -47,6 +47,25 @@ namespace Services.RegistryBackup
             });
         }
 
+        /// <summary>
+        /// The backups as Rescue Center entries (id "regbackup-" plus the file name), newest first,
+        /// at most newest of them when given; undoing one writes the backup back.
+        /// </summary>
+        public static IEnumerable<Services.Rescue.RescueEntry> AsRescueEntries(ILog logger, string folder, int? newest)
+        {
+            var backups = new RegistryBackupService(logger, folder ?? RegistryExport.BackupFolder).GetBackupsAsync().Result
+                .OrderByDescending(b => b.CreatedTime).Take(newest ?? int.MaxValue);
+            return backups.Select(b => new Services.Rescue.RescueEntry
+            {
+                Id = "regbackup-" + Path.GetFileName(b.FilePath),
+                Area = "registry",
+                WhenUtc = b.CreatedTime.ToUniversalTime(),
+                DisplayTitle = Localization.Loc.F("Options.Rescue.RegistryBackup", b.Name),
+                DisplayHow = b.FilePath,
+                Steps = { new Services.Rescue.RescueStep { Kind = "regfile", Path = b.FilePath } }
+            }).ToList();
+        }
+
         public Task<RegistryBackupResult> DeleteBackupsAsync(List<RegistryBackupInfo> backups)
         {
             return Task.Run(() =>

@@ -12,6 +12,8 @@ using Newtonsoft.Json;
 using Services.Antispyware;
 using Services.Definitions;
 using Services.Localization;
+using Services.Models.RegistryBackup;
+using Services.RegistryBackup;
 
 namespace Services.Rescue
 {
@@ -93,6 +95,11 @@ namespace Services.Rescue
                             break;
                         case "registry":
                             UndoRegistry(step);
+                            break;
+                        case "regfile":
+                            var written = new RegistryBackupService(null, Path.GetDirectoryName(step.Path))
+                                .RestoreBackupAsync(new RegistryBackupInfo { FilePath = step.Path }).Result;
+                            failed.AddRange(written.Errors.Select(line => step.Path + ": " + line));
                             break;
                         default:
                             LastSkipped.Add(step.Text ?? step.Path);
