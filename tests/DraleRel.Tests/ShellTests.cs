@@ -164,4 +164,59 @@ namespace DraleRel.Tests
             Assert.Equal(("Just a name", (string)null), (name, version));
         }
     }
+
+    public class ServiceRepairTests
+    {
+        // The service control calls the repair makes, recorded instead of made.
+        class FakeControl : Services.Admin.ServiceControl
+        {
+            public bool Installed, Disabled;
+            public string Program;
+            public System.ServiceProcess.ServiceControllerStatus State = System.ServiceProcess.ServiceControllerStatus.Stopped;
+            public List<string> Calls = new List<string>();
+            public override bool Exists(string name) => Installed;
+            public override System.ServiceProcess.ServiceControllerStatus Status(string name) => State;
+            public override string ProgramPath(string name) => Program;
+            public override bool IsDisabled(string name) => Disabled;
+            public override bool Create(string name, string programPath) { Calls.Add("create " + System.IO.Path.GetFileName(programPath)); Installed = true; Program = programPath; return true; }
+            public override bool Configure(string name, string programPath) { Calls.Add("config " + System.IO.Path.GetFileName(programPath)); Program = programPath; Disabled = false; return true; }
+            public override bool Stop(string name, TimeSpan wait) { Calls.Add("stop"); State = System.ServiceProcess.ServiceControllerStatus.Stopped; return true; }
+            public override bool Start(string name, TimeSpan wait) { Calls.Add("start"); State = System.ServiceProcess.ServiceControllerStatus.Running; return true; }
+        }
+
+        [Fact]
+        public void MissingServiceIsInstalledAndStarted()
+        {
+            var dir = TestData.NewFolder();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "SydeFen.exe"), "");
+            var control = new FakeControl();
+            Assert.Equal(Services.Admin.ServiceRepairer.Result.Running, new Services.Admin.ServiceRepairer(control, dir, () => true).Repair());
+            Assert.Equal(new[] { "create SydeFen.exe", "start" }, control.Calls);
+        }
+
+        [Fact]
+        public void ServiceOfAnotherProgramIsRepointedAndRestarted()
+        {
+            var dir = TestData.NewFolder();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "SydeFen.exe"), "");
+            var control = new FakeControl { Installed = true, Program = "/old/SydeFen.exe", State = System.ServiceProcess.ServiceControllerStatus.Running };
+            Assert.Equal(Services.Admin.ServiceRepairer.Result.Running, new Services.Admin.ServiceRepairer(control, dir, () => true).Repair());
+            Assert.Equal(new[] { "config SydeFen.exe", "stop", "start" }, control.Calls);
+        }
+
+        [Fact]
+        public void ChangesNeedAdminAndTheProgram()
+        {
+            var dir = TestData.NewFolder();
+            var control = new FakeControl { Installed = true, Disabled = true };
+            Assert.Equal(Services.Admin.ServiceRepairer.Result.NeedsAdmin, new Services.Admin.ServiceRepairer(control, dir, () => false).Repair());
+            Assert.Equal(Services.Admin.ServiceRepairer.Result.ProgramMissing, new Services.Admin.ServiceRepairer(control, dir, () => true).Repair());
+            Assert.Empty(control.Calls);
+            // A running service of the right program needs nothing, elevated or not.
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "SydeFen.exe"), "");
+            var fine = new FakeControl { Installed = true, Program = System.IO.Path.Combine(dir, "SydeFen.exe"), State = System.ServiceProcess.ServiceControllerStatus.Running };
+            Assert.Equal(Services.Admin.ServiceRepairer.Result.Running, new Services.Admin.ServiceRepairer(fine, dir, () => false).Repair());
+            Assert.Empty(fine.Calls);
+        }
+    }
 }
