@@ -128,6 +128,26 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void QuickCheckFindsKnownSpywareInItsPlaces()
+        {
+            string place = TestData.NewFolder();
+            Directory.CreateDirectory(Path.Combine(place, "updater", "deep"));
+            File.WriteAllText(Path.Combine(place, "evil.exe"), "x");
+            File.WriteAllText(Path.Combine(place, "updater", "evil.js"), "x");
+            File.WriteAllText(Path.Combine(place, "updater", "deep", "evil.exe"), "x");
+            File.WriteAllText(Path.Combine(place, "evil.txt"), "x");
+            File.WriteAllText(Path.Combine(place, "good.exe"), "x");
+
+            var found = QuickCheckScanner.Scan(p => Path.GetFileNameWithoutExtension(p) == "evil" ? "Trojan.Test" : null,
+                CancellationToken.None, new[] { place, place });
+
+            Assert.Equal(new[] { Path.Combine(place, "evil.exe"), Path.Combine(place, "updater", "evil.js") }, found.Select(f => f.Path).OrderBy(p => p));
+            Assert.All(found, f => Assert.Equal("Trojan.Test", f.Threat));
+            Assert.All(found, f => Assert.Equal(place, f.Place));
+            Assert.Empty(QuickCheckScanner.Scan(p => "x", CancellationToken.None, new[] { Path.Combine(place, "missing") }));
+        }
+
+        [Fact]
         public void ProChecksMorePlacesThanTheQuickCheck()
         {
             var pro = ScanLocations.Pro(new[] { @"D:\" }, new[] { @"C:\Users\ann" });

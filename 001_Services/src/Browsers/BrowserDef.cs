@@ -29,5 +29,12 @@ namespace Services.Browsers
         /// <summary>Full path of the data folder (User Data, or the folder of profiles for Gecko).</summary>
         public string DataPath => Path.Combine(Environment.GetFolderPath(Roaming
             ? Environment.SpecialFolder.ApplicationData : Environment.SpecialFolder.LocalApplicationData), DataFolder);
+
+        /// <summary>The data folder below the given local and roaming application data folders (the user's own when null).</summary>
+        public string DataPathIn(string localAppData, string roamingAppData)
+        {
+            string root = Roaming ? roamingAppData : localAppData;
+            return root == null ? DataPath : Path.Combine(root, DataFolder);
+        }
     }
 }

@@ -54,7 +54,7 @@ namespace Services.SecurityExtras
             var all = new List<BrowserAccounts>();
             foreach (var def in Browsers())
             {
-                var acc = new BrowserAccounts { Browser = def.Name, Profiles = BrowserInstalls.Profiles(def, DataPath(def, localAppData, roamingAppData)) };
+                var acc = new BrowserAccounts { Browser = def.Name, Profiles = BrowserInstalls.Profiles(def, def.DataPathIn(localAppData, roamingAppData)) };
                 var sites = new List<string>();
                 try
                 {
@@ -79,7 +79,7 @@ namespace Services.SecurityExtras
         {
             var hosts = new List<string>();
             foreach (var def in Browsers())
-                foreach (var profile in BrowserInstalls.Profiles(def, DataPath(def, localAppData, roamingAppData)))
+                foreach (var profile in BrowserInstalls.Profiles(def, def.DataPathIn(localAppData, roamingAppData)))
                     foreach (var db in CookieFiles(def, profile).Where(File.Exists))
                         hosts.AddRange(Query(db, def.Engine == BrowserEngine.Gecko ? "SELECT host FROM moz_cookies" : "SELECT host_key FROM cookies"));
             return hosts.Select(h => h.TrimStart('.').ToLowerInvariant()).Where(h => h.Length > 0).Distinct().OrderBy(h => h).ToList();
@@ -139,12 +139,6 @@ namespace Services.SecurityExtras
         }
 
         static IEnumerable<BrowserDef> Browsers() => BrowserCatalog.All.Where(b => !b.Mail);
-
-        static string DataPath(BrowserDef def, string localAppData, string roamingAppData)
-        {
-            string root = def.Roaming ? roamingAppData : localAppData;
-            return root == null ? def.DataPath : Path.Combine(root, def.DataFolder);
-        }
 
         static IEnumerable<string> CookieFiles(BrowserDef def, string profile)
         {

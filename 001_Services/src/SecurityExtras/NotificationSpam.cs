@@ -72,9 +72,7 @@ namespace Services.SecurityExtras
             var sites = new List<NotificationSite>();
             foreach (var def in BrowserCatalog.All.Where(b => !b.Mail && (b.Engine == BrowserEngine.Chromium || firefox && b.Id == "firefox")))
             {
-                string root = def.Roaming ? roamingAppData : localAppData;
-                string data = root == null ? def.DataPath : Path.Combine(root, def.DataFolder);
-                foreach (var profile in BrowserInstalls.Profiles(def, data))
+                foreach (var profile in BrowserInstalls.Profiles(def, def.DataPathIn(localAppData, roamingAppData)))
                 {
                     try
                     {

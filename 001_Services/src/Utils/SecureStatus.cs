@@ -22,15 +22,15 @@ namespace Services.Utils
         /// "Zoom · In use now", "Zoom · Today at 9:12", "Zoom · Yesterday at 18:40" or the date;
         /// lastStartUtc is the app's last use in UTC.
         /// </summary>
-        public static string Camera(string app, DateTime lastStartUtc, bool inUse, DateTime nowUtc)
+        public static string Camera(string app, DateTime? lastStartUtc, bool inUse, DateTime nowUtc)
         {
             if (string.IsNullOrEmpty(app))
                 return null;
             if (inUse)
                 return Loc.F("Secure.Status.Camera", app, Loc.T("Secure.Camera.InUse"));
-            if (lastStartUtc == DateTime.MinValue)
+            if (lastStartUtc == null || lastStartUtc == DateTime.MinValue)
                 return app;
-            var local = lastStartUtc.ToLocalTime();
+            var local = lastStartUtc.Value.ToLocalTime();
             var today = nowUtc.ToLocalTime().Date;
             string when = local.Date == today ? Loc.F("Secure.Camera.TodayAt", Loc.Time(local))
                 : local.Date == today.AddDays(-1) ? Loc.F("Secure.Camera.YesterdayAt", Loc.Time(local))

@@ -25,6 +25,7 @@ using Services.PcHealth;
 using Services.SecretsGuard;
 using System.Diagnostics;
 using Services.Model.Uninstaller;
+using Services.WindowsRepair;
 using Services.Admin;
 using Services.Interfaces;
 using Services.Interfaces.Uninstaller;
