@@ -185,7 +185,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 
             for (int i = 0; i < CardModes.Length; i++)
             {
-                ModeCardModel card = vm.Modes[i];
+                ModeCard card = vm.Modes[i];
                 Mode mode = CardModes[i];
                 // Exactly one card can be on, since each is compared against the single active
                 // mode.
