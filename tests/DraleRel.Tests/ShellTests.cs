@@ -1,6 +1,7 @@
 /* The main program's start below the window: its command line, the shell's IPC requests and its container. */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autofac;
 using CommandLine;
 using FennoLin;
@@ -217,6 +218,27 @@ namespace DraleRel.Tests
             var fine = new FakeControl { Installed = true, Program = System.IO.Path.Combine(dir, "SydeFen.exe"), State = System.ServiceProcess.ServiceControllerStatus.Running };
             Assert.Equal(Services.Admin.ServiceRepairer.Result.Running, new Services.Admin.ServiceRepairer(fine, dir, () => false).Repair());
             Assert.Empty(fine.Calls);
+        }
+    }
+
+    public class SecretTargetsTests
+    {
+        [Fact]
+        public void ReadSecretsAreNamedOnceAndCounted()
+        {
+            var read = new List<Services.SecretsGuard.SecretsAlert.SecretRead>
+            {
+                new Services.SecretsGuard.SecretsAlert.SecretRead { Kind = "passwords", Path = @"C:\Users\a\AppData\Local\Google\Chrome\User Data\Default\Login Data" },
+                new Services.SecretsGuard.SecretsAlert.SecretRead { Kind = "passwords", Path = @"C:\Users\b\AppData\Local\Google\Chrome\User Data\Default\Login Data" },
+                new Services.SecretsGuard.SecretsAlert.SecretRead { Kind = "cookies", Path = @"C:\Users\a\AppData\Local\Microsoft\Edge\User Data\Default\Network\Cookies" },
+                new Services.SecretsGuard.SecretsAlert.SecretRead { Kind = "keys", Path = "/home/a/.ssh/id_rsa" },
+                new Services.SecretsGuard.SecretsAlert.SecretRead { Kind = "keys", Path = "/home/a/.ssh/id_ed25519" },
+            };
+            Assert.Equal("Chrome passwords, Edge cookies, id_rsa, id_ed25519", Services.SecretsGuard.SecretTargets.ReadList(read, null, 6));
+            Assert.Equal("Chrome passwords, Edge cookies +2", Services.SecretsGuard.SecretTargets.ReadList(read, null, 2));
+            // A placed decoy is named by its file, whatever its kind.
+            var decoys = new[] { new Services.SecretsGuard.SecretDecoys.Decoy { Kind = "passwords", Path = read[2].Path } };
+            Assert.Equal("Chrome passwords, Cookies", Services.SecretsGuard.SecretTargets.ReadList(read.Take(3).ToList(), decoys, 6));
         }
     }
 }
