@@ -54,11 +54,14 @@ namespace DraleRel.Tests
                 Assert.Contains("Unsigned", req.Flags);
                 Assert.NotNull(req.Sha256);
 
-                store.WriteAnswer(new BlockerAlertAnswer { Id = id, Allow = false, Remember = true });
+                var answer = new BlockerAlertAnswer { Id = id, Allow = false, Remember = true };
+                store.WriteAnswer(answer);
                 host.Check();
 
                 var res = store.WaitForResult(id, TimeSpan.FromSeconds(2));
                 Assert.True(res.Stopped);
+                // The popup's closing text tells what the host did.
+                Assert.Equal("tool was blocked, now and from now on.", PopupResultText.ForBlocker(req.Reason, answer, res, "tool"));
                 Assert.True(p.WaitForExit(5000));
                 Assert.Contains(exe, store.LoadBlocked());
                 Assert.Equal("Blocked by you", store.LoadActivity().First().Result);
@@ -80,9 +83,14 @@ namespace DraleRel.Tests
                 Assert.NotNull(store.ReadRequest(id));
                 Assert.Empty(store.LoadActivity());
 
-                store.WriteAnswer(new BlockerAlertAnswer { Id = id, Allow = true, Remember = true });
+                var answer = new BlockerAlertAnswer { Id = id, Allow = true, Remember = true };
+                store.WriteAnswer(answer);
                 host.Check();
-                Assert.True(store.WaitForResult(id, TimeSpan.FromSeconds(2)).Allowed);
+                var res = store.WaitForResult(id, TimeSpan.FromSeconds(2));
+                Assert.True(res.Allowed);
+                Assert.Equal("tool2 was allowed to run, now and from now on.", PopupResultText.ForBlocker("Unsigned program", answer, res, "tool2"));
+                // A wait that ran out gives no result: the answer went, unconfirmed.
+                Assert.Equal("Your answer about tool2 was sent, but DraleRel could not confirm it yet.", PopupResultText.ForBlocker("Unsigned program", answer, null, "tool2"));
                 Assert.Equal(new[] { exe }, store.LoadAllowed());
                 Assert.Null(host.Consider(exe, -1));
             }
