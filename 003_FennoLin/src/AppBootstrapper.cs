@@ -43,6 +43,19 @@ namespace FennoLin
                 .WithProperty("IsIronSource", _appStartupParams.IsLorvoDor)
                 .WithProperty("IsAvanquest", _appStartupParams.IsTelranix)
                 .SingleInstance();
+            // Step 16: the classic view models the engines and the settings resolve
+            builder.RegisterType<HomeViewModel>().As<IHomeViewModel>().SingleInstance();
+            builder.RegisterType<AboutViewModel>().As<IAboutViewModel>().SingleInstance();
+            builder.RegisterType<ActivationViewModel>().As<IActivationViewModel>();
+            builder.RegisterType<AdvancedToolsViewModel>().As<IAdvancedToolsViewModel>().SingleInstance();
+            builder.RegisterType<AdvancedSystemToolsViewModel>().As<IAdvancedSystemToolsViewModel>().SingleInstance();
+            builder.RegisterType<RegistryDefragmentViewModel>().As<IRegistryDefragmentViewModel>().SingleInstance();
+            builder.RegisterType<ViewModels.DriversUpdater.DriversUpdaterViewModel>().As<IDriversUpdaterViewModel>().SingleInstance();
+            builder.RegisterType<ViewModels.FileShred.FileShredderViewModel>().As<IFileShredderViewModel>().SingleInstance();
+            // Through a delegate: the uninstaller's type holds WPF fields, so it is loaded only when first resolved.
+            builder.Register<IUninstallViewModel>(c => c.Resolve<ViewModels.Uninstall.UninstallViewModel>()).SingleInstance();
+            builder.RegisterType<ViewModels.Tuneup.TuneupViewModel>().As<ITuneupViewModel>().AsSelf().SingleInstance();
+            builder.RegisterType<ViewModels.Tuneup.TuneupGroupViewModel>().As<ITuneupGroupViewModel>().AsSelf().SingleInstance();
             RegisterEngineViewModels(builder);
             RegisterStartupTiming(builder);
 

@@ -9,7 +9,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using System.Windows.Input;
-using FennoLin.Helpers;
 using FennoLin.Interfaces.ViewModels;
 
 namespace FennoLin.ViewModels

@@ -20,7 +20,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using FennoLin.Helpers;
 using FennoLin.Interactions;
 using FennoLin.Interfaces;
 

@@ -33,12 +33,8 @@ using Services.SimpleFileScanner;
 using FennoLin.Interfaces.ViewModels;
 using FennoLin.Properties;
 using FennoLin.ViewModels.AppScanner;
-using FennoLin.ViewModels.CleanerViewModels;
 using FennoLin.ViewModels.CleanerViewModels.BackupAndRestore.RegBackupAndRestore;
-using FennoLin.ViewModels.CleanerViewModels.RegistryFixes;
 using FennoLin.ViewModels.Antispyware;
-using FennoLin.Utils.Telemetry;
-using FennoLin.Views.CircularProgressBarViewer;
 using Services.Utils;
 using FennoLin.Utils;
 

@@ -20,25 +20,18 @@ using Prism.Mvvm;
 using Services;
 using Services.Definitions;
 using Services.Interfaces;
-using Services.Interfaces.System;
 using Services.Localization;
 using Services.Models;
-using Services.Mongo;
 using Services.Utils;
 using SharpRaven.Data;
 using SharpRaven.Utilities;
 using FennoLin.Events;
-using FennoLin.EventTracking;
 using FennoLin.Interfaces.ViewModels;
 using FennoLin.Models;
 using FennoLin.Utils;
-using FennoLin.ViewModels.SystemCleaner;
 using FennoLin.Views;
 using CommandLine;
-using Services.DiskSpace;
 using Services.SoftwareUpdater;
-using Services.WindowsRepair;
-using FennoLin.Tracking;
 
 namespace FennoLin.ViewModels {
     internal partial class ScanRepairViewModel : BindableBase, IScanRepairViewModel {

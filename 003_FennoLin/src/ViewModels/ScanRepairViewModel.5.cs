@@ -27,7 +27,6 @@ using Services.Interfaces;
 using Services.Localization;
 using Services.Models;
 using Services.Models.Antispyware;
-using Services.Models.Registry;
 using Services.Utils;
 using FennoLin.Converters;
 using FennoLin.Interfaces.ViewModels;

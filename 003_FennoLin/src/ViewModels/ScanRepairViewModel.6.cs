@@ -25,11 +25,9 @@ using Services.Models;
 using Services.Reporsitories;
 using Microsoft.Practices.ServiceLocation;
 using Services.Utils;
-using FennoLin.Core;
 using FennoLin.Interfaces;
 using FennoLin.Interfaces.ViewModels;
 using FennoLin.ViewModels.Antispyware;
-using FennoLin.ViewModels.Themes;
 
 namespace FennoLin.ViewModels
 {

@@ -17,11 +17,8 @@ using System.Linq;
 using System.Management;
 using System.Security.Principal;
 using System.Windows;
-using Themes;
 using FennoLin.ViewModels.Antispyware;
-using FennoLin.ViewModels.Events;
 using FennoLin.Utils;
-using FennoLin.Sounds;
 using Prism.Mvvm;
 using Prism.Commands;
 using FennoLin.Properties;
@@ -31,9 +28,7 @@ using Services.Utils;
 using Services.Models;
 using Services.SoftwareUpdater;
 using FennoLin.Interfaces.ViewModels;
-using FennoLin.Interfaces.Views;
 using static Services.Definitions;
-using FennoLin.Classes;
 
 namespace FennoLin.ViewModels
 {

@@ -311,8 +311,7 @@ namespace FennoLin.ViewModels.DriveShredder
         private async void ExecuteStartShreddingCommand()
         {
             // The confirmation dialog appears only for a full-drive shred. The run continues only
-            // when the dialog result is DialogResult.None; any other result returns before any
-            // state changes.
+            // when the user confirms (OK); any other result returns before any state changes.
             if (_shredOperationType == ShredOperation.ShredFullDrive &&
                FennolinMessageBox.ShowDialog(
                         "Start Shredding",
@@ -320,7 +319,7 @@ namespace FennoLin.ViewModels.DriveShredder
                         "Do you want to start shredding?",
                         FennoLinMessageBoxType.OKCancel,
                         "Shred Drive", false, false, "", null, 600, 265, System.Windows.TextAlignment.Center,
-                        "Cancel") != System.Windows.Forms.DialogResult.None)
+                        "Cancel") != FennoLinMessageBoxResult.OK)
             {
                 return;
             }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Prism.Commands;
 using Prism.Mvvm;
-using Services.Enums;
 using Services.Utils;
 using SharpRaven.Data;
 using Services.Interfaces;
@@ -17,7 +16,6 @@ using System.Reactive.Linq;
 using Services;
 using FennoLin.Interfaces.ViewModels;
 using System.Threading;
-using Utils;
 
 namespace FennoLin.ViewModels.FileShred
 {

@@ -8,10 +8,7 @@ using Services.Models.FileShred;
 using FennoLin.Interfaces.ViewModels;
 using System.Threading.Tasks;
 using Services.Utils;
-using Scanner.Models.Scan;
-using Utils;
 using FennoLin.Utils;
-using Services.Enums;
 using Services.Models;
 
 namespace FennoLin.ViewModels.FileShred

@@ -15,12 +15,9 @@ using Services.Definitions;
 using Services.Interfaces;
 using Services.Models;
 using Services.Models.RegistryBackup;
-using Services.NtRegistry;
-using Services.NtRegistry.Interop;
 using Services.Utils;
-using Services.VersionUpdate;
 using FennoLin.Events;
-using FennoLin.Exceptions;
+using FennoLin.Infrastructure;
 using FennoLin.Interfaces;
 using FennoLin.Interfaces.ViewModels;
 using FennoLin.Interactions;
@@ -104,7 +101,7 @@ namespace FennoLin.ViewModels.RegistryBackup
             // Any change to Backups, including a reload, empties the selection. Clearing raises
             // CollectionChanged on SelectedBackups, which in turn re-evaluates and disables both
             // commands.
-            Backups.CollectionChanged += (s, e) => { UpdateSelectedBackups(); };
+            ((System.Collections.Specialized.INotifyCollectionChanged)Backups).CollectionChanged += (s, e) => { UpdateSelectedBackups(); };
         }
 
 

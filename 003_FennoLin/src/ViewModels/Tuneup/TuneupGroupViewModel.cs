@@ -6,7 +6,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using FennoLin.Infrastructure;
-using FennoLin.Interfaces.Events;
 using FennoLin.Interfaces.ViewModels;
 using Services.Interfaces;
 using Services.Interfaces.DuplicateFinder;

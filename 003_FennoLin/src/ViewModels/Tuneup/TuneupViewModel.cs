@@ -9,7 +9,6 @@ using Microsoft.Practices.ServiceLocation;
 using Prism.Commands;
 using Prism.Mvvm;
 using FennoLin.Infrastructure;
-using FennoLin.Interfaces.Events;
 using FennoLin.Interfaces.ViewModels;
 using Services;
 using Services.Definitions;

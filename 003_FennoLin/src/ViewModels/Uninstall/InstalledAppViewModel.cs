@@ -4,9 +4,7 @@
  * from the uninstaller service after construction.
  */
 using Services.Interfaces.Uninstaller;
-using Services.Interfaces.OnlineReporting;
 using Services.Model.Uninstaller;
-using Services.Http;
 using Prism.Mvvm;
 using System.Windows.Media;
 using FennoLin.Utils;

@@ -1,0 +1,7 @@
+/* One list of the startup optimizer (Windows or one browser), the one its tab header selects. */
+namespace FennoLin.Interfaces
+{
+    public interface IAppStartupOptimizerViewModel
+    {
+    }
+}

@@ -1,0 +1,7 @@
+/* The settings' About page (version, links and the update tab it opens). */
+namespace FennoLin.Interfaces.ViewModels
+{
+    public interface IAboutViewModel
+    {
+    }
+}

@@ -1,0 +1,7 @@
+/* The advanced tools page; callers only resolve it. */
+namespace FennoLin.Interfaces.ViewModels
+{
+    public interface IAdvancedToolsViewModel
+    {
+    }
+}

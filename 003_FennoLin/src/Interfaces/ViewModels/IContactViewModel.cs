@@ -1,0 +1,7 @@
+/* The settings' contact/help page; the settings view model resolves it lazily. */
+namespace FennoLin.Interfaces.ViewModels
+{
+    public interface IContactViewModel
+    {
+    }
+}

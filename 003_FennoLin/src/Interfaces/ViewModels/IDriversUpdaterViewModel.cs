@@ -1,0 +1,7 @@
+/* The drivers updater page; callers only resolve it. */
+namespace FennoLin.Interfaces.ViewModels
+{
+    public interface IDriversUpdaterViewModel
+    {
+    }
+}

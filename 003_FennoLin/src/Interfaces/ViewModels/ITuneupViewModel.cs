@@ -1,0 +1,7 @@
+/* The tune-up page inside the tune-up group. */
+namespace FennoLin.Interfaces.ViewModels
+{
+    public interface ITuneupViewModel
+    {
+    }
+}
