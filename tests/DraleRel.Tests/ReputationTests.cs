@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Services.Blocker;
+using Services.Credentials;
+using Services.SecurityExtras;
 using Services.Reputation;
 using Services.TrustRating;
 using Xunit;
 
 namespace DraleRel.Tests
 {
-    /* False-positive reports (sent once, queued when the lab cannot be reached), blocker detections, and the unknown programs kept for fingerprinting. */
+    /* False-positive reports (sent once, queued when the lab cannot be reached), blocker detections, the unknown programs kept for fingerprinting, and credential exposure. */
     public class ReputationTests
     {
         class Lab : FalsePositiveReporter
@@ -95,6 +97,23 @@ namespace DraleRel.Tests
             Assert.Equal(new[] { unknown }, due.Select(e => e.Path));
             Assert.Equal("process", due[0].Kind);
             File.Delete(UnknownItems.StoreFile);
+        }
+
+        [Fact]
+        public void EveryBrowserKeepingPasswordsIsOneExposureAlert()
+        {
+            var r = ExposureStatus.Evaluate(new[]
+            {
+                new BrowserAccounts { Browser = "Chrome", SavedPasswords = 3, PasswordSites = { "mail.example", "bank.example" } },
+                new BrowserAccounts { Browser = "Edge", SavedPasswords = 1, PasswordSites = { "MAIL.example" } },
+                new BrowserAccounts { Browser = "Firefox", SavedPasswords = 0 },
+                null,
+            });
+            Assert.Equal(2, r.Alerts);
+            Assert.Equal(4, r.SavedPasswords);
+            Assert.Equal(2, r.Sites);
+            Assert.Equal(new[] { "Chrome", "Edge" }, r.Browsers);
+            Assert.Equal(0, ExposureStatus.Evaluate(null).Alerts);
         }
     }
 }
