@@ -26,32 +26,6 @@ namespace Services
             public bool NeedsRestart { get; set; }
         }
 
-        private class Setting
-        {
-            public string Id;
-            public bool Machine;
-            public bool User;
-            public string Path;
-            public string Value;
-            public int Recommended;
-            public bool Restart;
-        }
-
-        // The recommended value of each hole the security check reports.
-        private static readonly Setting[] Settings =
-        {
-            new Setting { Id = "uac", Machine = true, Path = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", Value = "EnableLUA", Recommended = 1, Restart = true },
-            new Setting { Id = "uacprompt", Machine = true, Path = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", Value = "ConsentPromptBehaviorAdmin", Recommended = 5 },
-            new Setting { Id = "autorun", Machine = true, User = true, Path = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer", Value = "NoDriveTypeAutoRun", Recommended = 0xFF },
-            new Setting { Id = "smb1", Machine = true, Path = @"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", Value = "SMB1", Recommended = 0, Restart = true },
-            new Setting { Id = "rdp", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\Terminal Server", Value = "fDenyTSConnections", Recommended = 1 },
-            new Setting { Id = "remoteassistance", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\Remote Assistance", Value = "fAllowToGetHelp", Recommended = 0 },
-            new Setting { Id = "smartscreen", Machine = true, Path = @"SOFTWARE\Policies\Microsoft\Windows\System", Value = "EnableSmartScreen", Recommended = 1 },
-            new Setting { Id = "lmhash", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\Lsa", Value = "NoLMHash", Recommended = 1, Restart = true },
-            new Setting { Id = "wdigest", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\SecurityProviders\WDigest", Value = "UseLogonCredential", Recommended = 0 },
-            new Setting { Id = "fileext", User = true, Path = @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", Value = "HideFileExt", Recommended = 0 },
-        };
-
         private readonly RegistryKey _machine;
         private readonly RegistryKey _user;
 
@@ -72,7 +46,7 @@ namespace Services
 
         public static bool HasUserPart(string id) => Find(id)?.User == true;
 
-        private static Setting Find(string id) => Settings.FirstOrDefault(s => string.Equals(s.Id, id, StringComparison.OrdinalIgnoreCase));
+        private static SecurityHole Find(string id) => SecurityHole.All.FirstOrDefault(s => string.Equals(s.Id, id, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Writes the recommended value in the parts Scope allows; null when the item has no fix here.</summary>
         public Report Fix(SecurityCheckItem item)

@@ -17,33 +17,6 @@ namespace Services.SecurityChecks
     {
         private const string FirewallPolicy = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\";
 
-        /// <summary>One registry setting: where it is, what Windows assumes when it is missing, and when it counts as on.</summary>
-        private class Hole
-        {
-            public string Id;
-            public bool Machine;
-            public bool User;
-            public string Path;
-            public string Value;
-            public int Default;
-            public Func<int, bool> IsOn;
-            public bool RecommendOn;
-        }
-
-        private static readonly Hole[] Holes =
-        {
-            new Hole { Id = "uac", Machine = true, Path = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", Value = "EnableLUA", Default = 1, IsOn = v => v != 0, RecommendOn = true },
-            new Hole { Id = "uacprompt", Machine = true, Path = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", Value = "ConsentPromptBehaviorAdmin", Default = 5, IsOn = v => v != 0, RecommendOn = true },
-            new Hole { Id = "autorun", Machine = true, User = true, Path = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer", Value = "NoDriveTypeAutoRun", Default = 0x91, IsOn = v => (v & 0xFF) != 0xFF, RecommendOn = false },
-            new Hole { Id = "smb1", Machine = true, Path = @"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", Value = "SMB1", Default = 0, IsOn = v => v != 0, RecommendOn = false },
-            new Hole { Id = "rdp", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\Terminal Server", Value = "fDenyTSConnections", Default = 1, IsOn = v => v == 0, RecommendOn = false },
-            new Hole { Id = "remoteassistance", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\Remote Assistance", Value = "fAllowToGetHelp", Default = 1, IsOn = v => v != 0, RecommendOn = false },
-            new Hole { Id = "smartscreen", Machine = true, Path = @"SOFTWARE\Policies\Microsoft\Windows\System", Value = "EnableSmartScreen", Default = 1, IsOn = v => v != 0, RecommendOn = true },
-            new Hole { Id = "lmhash", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\Lsa", Value = "NoLMHash", Default = 1, IsOn = v => v == 0, RecommendOn = false },
-            new Hole { Id = "wdigest", Machine = true, Path = @"SYSTEM\CurrentControlSet\Control\SecurityProviders\WDigest", Value = "UseLogonCredential", Default = 0, IsOn = v => v != 0, RecommendOn = false },
-            new Hole { Id = "fileext", User = true, Path = @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", Value = "HideFileExt", Default = 1, IsOn = v => v == 0, RecommendOn = true },
-        };
-
         // The firewall's registry names for the profiles Windows shows as Domain, Private and Public.
         private static readonly string[][] Profiles =
         {
@@ -68,7 +41,7 @@ namespace Services.SecurityChecks
 
         public void Scan(CancellationToken token)
         {
-            foreach (var hole in Holes)
+            foreach (var hole in SecurityHole.All)
             {
                 if (token.IsCancellationRequested) return;
                 int? value = null;
@@ -117,7 +90,7 @@ namespace Services.SecurityChecks
                 Items.Add(new SecurityCheckItem
                 {
                     Id = "antivirus",
-                    Name = p.Item1,
+                    Name = p.Item1 ?? Loc.T("Security.Check.antivirus"),
                     CurrentStatus = !on ? OnOff(false) : current ? Loc.T("Security.Status.UpToDate") : Loc.T("Security.Status.OutOfDate"),
                     RecommendedStatus = Loc.T("Security.Status.UpToDate"),
                     IsIssue = !on || !current,

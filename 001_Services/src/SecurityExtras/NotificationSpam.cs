@@ -172,14 +172,14 @@ namespace Services.SecurityExtras
             }
         }
 
-        /// <summary>Takes away the permission of kind that the domain has in the browser; running lists the browsers open now.</summary>
+        /// <summary>Takes away the permission of kind ("allow", or its words as listed) that the domain has in the browser; running lists the browsers open now.</summary>
         public bool RemovePermission(string domain, string browser, string kind, HashSet<string> running)
         {
             if (running != null && running.Contains(browser)) return false;
             string why = null;
             bool any = false;
             var rescue = new RescueCenter();
-            foreach (var site in Read(null, null, true).Where(s => s.Domain == domain && s.Browser == browser && (kind == null || s.Kind == kind)))
+            foreach (var site in Read(null, null, true).Where(s => s.Domain == domain && s.Browser == browser && (kind == null || s.Kind == kind || KindWords(s.Kind) == kind)))
                 any |= Remove(site, rescue, ref why);
             return any;
         }
