@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Autofac;
+using IContainer = Autofac.IContainer;
 using Services;
 using Services.SecurityExtras;
 using System.IO;
