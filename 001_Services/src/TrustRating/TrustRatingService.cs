@@ -3,7 +3,8 @@
  * otherwise an Authenticode signature makes it Signed by the publisher named in it; the lab's
  * verdict (kept in the local reputation cache, reputation.json, by SHA-256) makes it Known or
  * Suspicious; anything else is Unknown. A hash the cache does not hold is looked up online and the
- * answer is stored; a lab that did not know the file is asked again after a day. Ratings are also
+ * answer is stored; a lab that did not know the file is asked again after a day, and a lab that
+ * could not be reached is not asked again for ten minutes. Ratings are also
  * cached per path for the run; inside CachedOnly no file is read and no lookup is made.
  */
 using System;
@@ -26,6 +27,7 @@ namespace Services.TrustRating
         private static readonly object FileSync = new object();
         private static Dictionary<string, ReputationEntry> _entries = new Dictionary<string, ReputationEntry>(StringComparer.OrdinalIgnoreCase);
         private static string _loadedStamp = "";
+        private static DateTime _lookupFailedUtc = DateTime.MinValue;
 
         [ThreadStatic]
         private static int _cachedOnly;
@@ -124,6 +126,7 @@ namespace Services.TrustRating
 
         private static ReputationEntry Lookup(string sha256)
         {
+            if (DateTime.UtcNow - _lookupFailedUtc < TimeSpan.FromMinutes(10)) return null;
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(UpdateServer.ApiBase.TrimEnd('/') + LookupPath + "?sha256=" + sha256);
@@ -137,8 +140,8 @@ namespace Services.TrustRating
                     return entry;
                 }
             }
-            catch (WebException) { return null; }
-            catch (IOException) { return null; }
+            catch (WebException) { _lookupFailedUtc = DateTime.UtcNow; return null; }
+            catch (IOException) { _lookupFailedUtc = DateTime.UtcNow; return null; }
             catch (JsonException) { return null; }
         }
 
