@@ -1,6 +1,7 @@
 /* One item of a system list (a service or a scheduled task): its key (the service or task name),
    shown name, value, state text and the program it runs. */
 using Services.Definitions;
+using Services.TrustRating;
 
 namespace Services
 {
@@ -12,5 +13,7 @@ namespace Services
         public string Status { get; set; }
         public string ExePath { get; set; }
         public SystemItemType Type { get; set; }
+        /// <summary>The trust of the program, once rated; null until then.</summary>
+        public TrustResult Trust { get; set; }
     }
 }

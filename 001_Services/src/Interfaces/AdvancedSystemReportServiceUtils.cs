@@ -20,6 +20,16 @@ namespace Services.Interfaces
 
         public List<SystemItem> getAdvancedReportItems()
         {
+            var items = StartupItems();
+            items.AddRange(RunOnceItems());
+            items.AddRange(ServiceItems());
+            items.AddRange(TaskItems());
+            return items;
+        }
+
+        /// <summary>The Run values of the user and the machine, and the Startup folders' files.</summary>
+        public List<SystemItem> StartupItems()
+        {
             var items = new List<SystemItem>();
             foreach (var s in new WindwsStartupOptimizerUtils(null).getStartupItemList())
             {
@@ -31,8 +41,20 @@ namespace Services.Interfaces
                     Type = folder ? SystemItemType.StartupFolderItem : s.Path.StartsWith("HKLM") ? SystemItemType.RegistryStartupHKLM : SystemItemType.RegistryStartupHKCU,
                 });
             }
+            return items;
+        }
+
+        public List<SystemItem> RunOnceItems()
+        {
+            var items = new List<SystemItem>();
             RunOnce(items, Registry.CurrentUser, "HKCU", SystemItemType.RegistryRunOnceHKCU);
             RunOnce(items, Registry.LocalMachine, "HKLM", SystemItemType.RegistryRunOnceHKLM);
+            return items;
+        }
+
+        public List<SystemItem> ServiceItems()
+        {
+            var items = new List<SystemItem>();
             try
             {
                 foreach (var sc in ServiceController.GetServices())
@@ -44,6 +66,12 @@ namespace Services.Interfaces
                         });
             }
             catch (Exception) { }
+            return items;
+        }
+
+        public List<SystemItem> TaskItems()
+        {
+            var items = new List<SystemItem>();
             try
             {
                 using (var ts = new TaskService())
