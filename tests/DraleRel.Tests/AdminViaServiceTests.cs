@@ -29,8 +29,6 @@ namespace DraleRel.Tests
         [Fact]
         public void ServiceFixesWhatTheAppMayNotAndItsAnswersAreRead()
         {
-            var asked = new List<string>();
-            AdminServiceHost.Serve(AdminServiceHost.RemovePersistence, arg => { asked.Add(arg); return new AdminServiceHost.Reply { Error = "in use" }; });
             AdminServiceHost.Serve(AdminServiceHost.FixDlls, arg => new AdminServiceHost.Reply
             {
                 Ok = true,
@@ -53,11 +51,20 @@ namespace DraleRel.Tests
                 }
                 finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(proxyKey, false); }
 
-                var pers = PersistenceViaService.Remove(new PersistenceItem { Name = "Updater", Location = @"HKLM\Software\Microsoft\Windows\CurrentVersion\Run" });
-                Assert.Equal("Updater", JObject.Parse(asked[0])["Name"].ToString());
-                Assert.False(pers.Done);
-                Assert.Equal(CleanSkipReason.Refused, pers.Reason);
-                Assert.Equal("in use", pers.Detail);
+                // A startup value is removed by the service; a service entry is not the scanner's to remove.
+                string runKey = @"Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+                using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(runKey)) k.SetValue("Updater", "updater.exe");
+                try
+                {
+                    Assert.True(PersistenceViaService.ServiceCanRemove(new PersistenceItem()));
+                    Assert.True(PersistenceViaService.Remove(new PersistenceItem { Name = "Updater", Category = "run key", Location = @"HKCU\" + runKey }).Done);
+                    Assert.Null(Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\" + runKey, "Updater", null));
+                    var pers = PersistenceViaService.Remove(new PersistenceItem { Name = "Updater", Category = "service", Location = "Updater" });
+                    Assert.False(pers.Done);
+                    Assert.Equal(CleanSkipReason.Refused, pers.Reason);
+                    Assert.Equal(nameof(CleanSkipReason.ManualRemoval), pers.Detail);
+                }
+                finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(runKey, false); }
 
                 var dlls = DllsViaService.Fix(new[] { new MissingDll { Dll = "a.dll" }, new MissingDll { Dll = "b.dll" } });
                 Assert.Equal(new[] { "a.dll", "b.dll" }, dlls.Select(d => d.Item1.Dll).ToArray());

@@ -59,6 +59,15 @@ namespace Services.Admin
         {
             Serve(FixSecurity, FixSecurityHere);
             Serve(FixNetSetting, FixNetSettingHere);
+            Serve(RemovePersistence, RemovePersistenceHere);
+        }
+
+        /// <summary>A machine-wide startup entry removed; a kind the scanner cannot remove is refused with why.</summary>
+        static Reply RemovePersistenceHere(string arg)
+        {
+            var item = JsonConvert.DeserializeObject<Services.Persistence.PersistenceItem>(arg);
+            var result = new Services.Persistence.PersistenceScanner().RemoveChecked(item, new Services.Rescue.RescueCenter());
+            return result.Done ? new Reply { Ok = true } : new Reply { Error = result.Detail ?? result.Reason.ToString() };
         }
 
         /// <summary>A machine-wide network setting put back; the service keeps its own undo record.</summary>
