@@ -241,15 +241,15 @@ namespace Services.Modes
             }
         }
 
-        private static bool HasWindow(int pid)
+        internal static bool HasWindow(int pid)
         {
             try { using (var p = Process.GetProcessById(pid)) return p.MainWindowHandle != IntPtr.Zero; }
             catch (Exception) { return false; }
         }
 
-        private static bool Suspend(int pid) { return Call(pid, NtSuspendProcess); }
+        internal static bool Suspend(int pid) { return Call(pid, NtSuspendProcess); }
 
-        private static bool Resume(int pid) { return Call(pid, NtResumeProcess); }
+        internal static bool Resume(int pid) { return Call(pid, NtResumeProcess); }
 
         private static bool Call(int pid, Func<IntPtr, int> op)
         {
