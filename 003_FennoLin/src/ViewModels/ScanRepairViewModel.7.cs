@@ -21,14 +21,13 @@ using FennoLin.ViewModels.Antispyware;
 using FennoLin.Utils;
 using Prism.Mvvm;
 using Prism.Commands;
-using FennoLin.Properties;
 using Microsoft.Win32;
 using Services.Interfaces;
 using Services.Utils;
+using Services.Definitions;
 using Services.Models;
 using Services.SoftwareUpdater;
 using FennoLin.Interfaces.ViewModels;
-using static Services.Definitions;
 
 namespace FennoLin.ViewModels
 {

@@ -27,6 +27,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using FennoLin.Events;
+using FennoLin.Infrastructure;
 using FennoLin.Interfaces.ViewModels;
 
 namespace FennoLin.ViewModels
