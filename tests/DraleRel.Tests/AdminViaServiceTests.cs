@@ -29,12 +29,6 @@ namespace DraleRel.Tests
         [Fact]
         public void ServiceFixesWhatTheAppMayNotAndItsAnswersAreRead()
         {
-            AdminServiceHost.Serve(AdminServiceHost.FixDlls, arg => new AdminServiceHost.Reply
-            {
-                Ok = true,
-                Result = JsonConvert.SerializeObject(JArray.Parse(arg).Select(d => (string)d["Dll"] == "a.dll"
-                    ? new AdminServiceHost.Reply { Ok = true } : new AdminServiceHost.Reply { Error = "no runtime" }))
-            });
             using (var host = new AdminServiceHost(TestData.NewFolder(), s => { }))
             {
                 host.Start();
@@ -66,10 +60,11 @@ namespace DraleRel.Tests
                 }
                 finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(runKey, false); }
 
+                // A DLL of no runtime the service can install comes back not done, with why, in its place.
                 var dlls = DllsViaService.Fix(new[] { new MissingDll { Dll = "a.dll" }, new MissingDll { Dll = "b.dll" } });
                 Assert.Equal(new[] { "a.dll", "b.dll" }, dlls.Select(d => d.Item1.Dll).ToArray());
-                Assert.True(dlls[0].Item2.Done);
-                Assert.Equal("no runtime", dlls[1].Item2.Detail);
+                Assert.False(dlls[1].Item2.Done);
+                Assert.Equal("b.dll can't be put back here.", dlls[1].Item2.Detail);
 
                 // The service writes the machine part of a security fix itself (Mono's emulated machine store here).
                 const string lanman = @"SYSTEM\CurrentControlSet\Services\LanmanServer";

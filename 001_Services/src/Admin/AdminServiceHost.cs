@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -60,6 +61,15 @@ namespace Services.Admin
             Serve(FixSecurity, FixSecurityHere);
             Serve(FixNetSetting, FixNetSettingHere);
             Serve(RemovePersistence, RemovePersistenceHere);
+            Serve(FixDlls, FixDllsHere);
+        }
+
+        /// <summary>Missing DLLs put back by reinstalling their runtime: one reply per DLL, in order.</summary>
+        static Reply FixDllsHere(string arg)
+        {
+            var dlls = JsonConvert.DeserializeObject<List<Services.MissingDlls.MissingDll>>(arg);
+            var each = new RuntimeInstaller().Fix(dlls).Select(r => new Reply { Ok = r.Fixed, Error = r.Fixed ? null : r.Message });
+            return new Reply { Ok = true, Result = JsonConvert.SerializeObject(each) };
         }
 
         /// <summary>A machine-wide startup entry removed; a kind the scanner cannot remove is refused with why.</summary>
