@@ -777,7 +777,7 @@ namespace FennoLin.ViewModels
                 // notification instead of holding a result window open until they return.
                 int errors = TotalErrorsFound;
                 BackgroundScanMode.ShowResultNotification(
-                    WithOpenBrowsersNote(BackgroundScanMode.BuildMessage(0, 0, 0, false, errors), null), false);
+                    WithOpenBrowsersNote(BackgroundScanMode.BuildMessage(0, 0, 0, false, errors), null), false, true);
             }
 
             if (!cancelled)

@@ -41,7 +41,7 @@ namespace FennoLin.ViewModels
         private async Task<bool> RunCategory(string key, CancellationToken scanCancellationToken,
     Func<CategoryScope, Task> scanWork, Func<Task<bool>> directWork = null)
         {
-            using (var slot = Services.Utils.ScanPlan.Slot(userCancel))
+            using (var slot = Services.Utils.ScanPlan.Slot(scanCancellationToken))
             {
                 if (CategoryState(key) != CategoryScanState.Enabled)
                     return true;
@@ -82,7 +82,7 @@ namespace FennoLin.ViewModels
 
         private async Task<bool> PerformScanTestScanAsync(CancellationToken scanCancellationToken)
         {
-            using (var slot = Services.Utils.ScanPlan.Slot(userCancel))
+            using (var slot = Services.Utils.ScanPlan.Slot(scanCancellationToken))
             {
                 CleanErrorModels();
                 

@@ -22,6 +22,7 @@ using FennoLin.Utils;
 using Prism.Mvvm;
 using Prism.Commands;
 using Microsoft.Win32;
+using Services;
 using Services.Interfaces;
 using Services.Utils;
 using Services.Definitions;

@@ -3,12 +3,33 @@
  * the copy is licensed, the new-version popup after a scan, and the state the scan, fix and
  * completion stages share.
  */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
 using Prism.Mvvm;
+using Services.Localization;
+using Services.Models;
+using Services.Utils;
 using FennoLin.Interfaces.ViewModels;
+using FennoLin.ViewModels.Antispyware;
 
 namespace FennoLin.ViewModels
 {
+    /// <summary>Where one scan category stands in the running scan.</summary>
+    internal enum CategoryScanState
+    {
+        Disabled,
+        Enabled,
+        Scanning,
+        Completed,
+        Failed
+    }
+
     internal partial class ScanRepairViewModel : BindableBase, IScanRepairViewModel
     {
         private bool _showNewVersionPopupAfterScan;
@@ -69,6 +90,180 @@ namespace FennoLin.ViewModels
         {
             get { return _customScanLocations; }
             set { SetProperty(ref _customScanLocations, value); }
+        }
+
+        /// <summary>The hard limit of one category in the test scan (ten minutes).</summary>
+        private const int ScanCategoryTimeout = 10 * 60 * 1000;
+
+        /// <summary>Registry setting names of the user's own scan locations start with this.</summary>
+        private const string CustomLocationPrefix = "SSK|";
+
+        private readonly ConcurrentDictionary<string, CategoryScanState> _categoryStates = new ConcurrentDictionary<string, CategoryScanState>();
+
+        /// <summary>The token of the scan now running (none when no scan was started).</summary>
+        private CancellationToken scanCancellationToken => _ctsScan?.Token ?? CancellationToken.None;
+
+        /// <summary>
+        /// A category not yet seen in this scan is Enabled when its options are selected, else
+        /// Disabled; afterwards it keeps the state the scan gave it.
+        /// </summary>
+        private CategoryScanState CategoryState(string key)
+        {
+            CategoryScanState state;
+            if (_categoryStates.TryGetValue(key, out state))
+                return state;
+            switch (key)
+            {
+                case "registry": return registrySelected ? CategoryScanState.Enabled : CategoryScanState.Disabled;
+                case "cleaner":
+                case "junk": return junkSelected || trackersSelected ? CategoryScanState.Enabled : CategoryScanState.Disabled;
+                case "appjunk": return IsAnyAppsScanSettingsEnabled() ? CategoryScanState.Enabled : CategoryScanState.Disabled;
+                default: return CategoryScanState.Enabled;
+            }
+        }
+
+        private void SetCategoryState(string key, bool running, CategoryScanState state)
+        {
+            _categoryStates[key] = state;
+            if (running) EngineRunning[key] = true;
+            else { bool ignore; EngineRunning.TryRemove(key, out ignore); }
+        }
+
+        /// <summary>Clears what the last scan found and the category states, so a new scan starts afresh.</summary>
+        private void CleanErrorModels()
+        {
+            _categoryStates.Clear();
+            lock (_fixes) _fixes.Clear();
+        }
+
+        /// <summary>The option objects of one group of the scan options, by the group's display name.</summary>
+        private IEnumerable<object> OptionGroup(string group)
+        {
+            var s = ScanSettings;
+            if (s == null) return Enumerable.Empty<object>();
+            switch (group)
+            {
+                case "Registry Issues": return new object[] { s.RegistryErrors };
+                case "Chrome": return new object[] { s.Chrome };
+                case "Opera": return new object[] { s.Opera };
+                case "Firefox": return new object[] { s.Firefox };
+                case "Internet Explorer": return new object[] { s.InternetExplorer };
+                case "Edge": return new object[] { s.Edge };
+                case "Windows": return new object[] { s.WindowsFiles, s.WindowsExplorer };
+                case "Junk Files":
+                case "Tracking Cookies":
+                    return new object[] { s.WindowsFiles, s.WindowsExplorer, s.InternetExplorer, s.Chrome, s.Edge, s.Firefox, s.Opera };
+                default: return Enumerable.Empty<object>();
+            }
+        }
+
+        /// <summary>The on/off switches of a group; "Tracking Cookies" takes the cookie switches, "Junk Files" the rest.</summary>
+        private List<bool> OptionSwitches(string group)
+        {
+            return OptionGroup(group).Where(o => o != null)
+                .SelectMany(o => o.GetType().GetProperties().Where(p => p.PropertyType == typeof(bool) && p.CanRead)
+                    .Where(p => group == "Tracking Cookies" ? p.Name.Contains("TrackingCookies")
+                        : group == "Junk Files" ? !p.Name.Contains("TrackingCookies") : true)
+                    .Select(p => (bool)p.GetValue(o)))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Run when an option of a group is ticked or cleared: the group's header shows how many of
+        /// its options are on, and the categories the scan runs follow the options.
+        /// </summary>
+        private void ExecuteOptionCheckedCommand(string group)
+        {
+            var switches = OptionSwitches(group);
+            var header = $"{group} ({switches.Count(b => b)}/{switches.Count})";
+            switch (group)
+            {
+                case "Registry Issues": _registryHeaderText = header; break;
+                case "Chrome": _chromeHeaderText = header; break;
+                case "Opera": _operaHeaderText = header; break;
+                case "Firefox": _firefoxHeaderText = header; break;
+                case "Internet Explorer": _internetExplorerHeaderText = header; break;
+                case "Edge": _edgeHeaderText = header; break;
+                case "Windows": _windowHeaderText = header; break;
+                case "Tracking Cookies": _trackingCookiesText = header; break;
+            }
+            registrySelected = OptionSwitches("Registry Issues").Any(b => b);
+            junkSelected = OptionSwitches("Junk Files").Any(b => b);
+            trackersSelected = OptionSwitches("Tracking Cookies").Any(b => b);
+            RaisePropertyChanged(string.Empty);
+        }
+
+        /// <summary>Run when an application option changes: its header counts the ticked applications.</summary>
+        private void ExecuteAppsOptionCheckedCommand()
+        {
+            var apps = AppScanSettings ?? new List<FennoLin.ViewModels.AppScanner.AppScanSettingViewModel>();
+            _applicationsHeaderText = $"Applications ({apps.Count(a => a.IsSelected)}/{apps.Count})";
+            RaisePropertyChanged(string.Empty);
+        }
+
+        /// <summary>Run when a spyware option changes: the header counts the ticked options.</summary>
+        private void ExecuteSpywareOptionCheckedCommand(SpywareOptionInfoViewModel option)
+        {
+            var all = SpywareScanSettings ?? new List<SpywareOptionInfoViewModel>();
+            spySelected = all.Any(o => o.IsSelected);
+            _spywareHeaderText = $"Spyware ({all.Count(o => o.IsSelected)}/{all.Count})";
+            RaisePropertyChanged(string.Empty);
+        }
+
+        /// <summary>Reads the user's own scan locations back from the settings (one "SSK|path" value each).</summary>
+        private void ReloadCustomScanLocations()
+        {
+            CustomScanLocations.Clear();
+            try
+            {
+                using (var key = Registry.CurrentUser.OpenSubKey(RegistryUtils.SettingsKey))
+                {
+                    if (key == null) return;
+                    foreach (var name in key.GetValueNames().Where(n => n.StartsWith(CustomLocationPrefix)))
+                    {
+                        var path = name.Substring(CustomLocationPrefix.Length);
+                        if (File.Exists(path) || Directory.Exists(path))
+                            CustomScanLocations.Add(new CustomScanLocationViewModel(name, File.Exists(path), CustomLocationPrefix));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.Error("Custom scan locations could not be read", e);
+            }
+        }
+
+        /// <summary>Reads the ignored files and folders that still exist back from the settings.</summary>
+        private void ReloadIgnoredFiles()
+        {
+            _ignoredFiles.Clear();
+            foreach (var path in RegistryUtils.GetIgnoredFilesSettings(true))
+                _ignoredFiles.Add(new CustomScanLocationViewModel(path, File.Exists(path), "IGN|"));
+        }
+
+        /// <summary>The completion screen's title and the line saying how much was fixed.</summary>
+        private void PrepareCompleteScreen()
+        {
+            _completeTitle = FixedItems == 0 ? Loc.T("Scan.Complete.NothingRemoved") : Loc.T("Scan.Complete.Done");
+            _completeRecoveredText = Loc.P("Scan.Complete.Fixed", FixedItems, FixedItems);
+            RaisePropertyChanged(string.Empty);
+        }
+
+        /// <summary>The last finished software check, shown at once while the next check still runs.</summary>
+        private static class SoftwareCheckCache
+        {
+            private static readonly object Gate = new object();
+            private static SoftwareUpdateScanResult _last;
+
+            public static SoftwareUpdateScanResult Load()
+            {
+                lock (Gate) return _last;
+            }
+
+            public static void Save(SoftwareUpdateScanResult result)
+            {
+                lock (Gate) _last = result;
+            }
         }
     }
 }
