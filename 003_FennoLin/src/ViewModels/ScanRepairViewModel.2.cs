@@ -41,6 +41,7 @@ using Services;
 using Services.Definitions;
 using Services.Infrastructure;
 using Services.Interfaces;
+using Services.Interfaces.Antispyware;
 using Services.Models;
 using Services.Reporsitories.Interfaces;
 using Services.Settings;

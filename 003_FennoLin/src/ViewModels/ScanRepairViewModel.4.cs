@@ -20,6 +20,7 @@ using Prism.Mvvm;
 using Services;
 using Services.Definitions;
 using Services.Interfaces;
+using Services.WindowsRepair;
 using Services.Localization;
 using Services.Models;
 using Services.Utils;

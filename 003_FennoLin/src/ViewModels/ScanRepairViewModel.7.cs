@@ -144,7 +144,7 @@ namespace FennoLin.ViewModels
                         if (junkOutcome != CategoryOutcome.Completed && ScanWatchdog.WasAbandoned("junk"))
                             ScanWatchdog.Record("cookies", junkOutcome);
                     }
-                    FilesTrackingCookies = ScanSettings.progressStatus.liveStatistics.getLiveTrackingCookiesErrors();
+                    FilesTrackingCookies = (uint)ScanSettings.progressStatus.liveStatistics.getLiveTrackingCookiesErrors();
                     
                     if (IsAnyFilesSettingsEnabled())
                         FileScanProgress = 100;

@@ -10,10 +10,13 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Prism.Mvvm;
 using Services.Localization;
 using Services.Models;
+using Services;
+using Services.Definitions;
 using Services.Utils;
 using FennoLin.Interfaces.ViewModels;
 using FennoLin.ViewModels.Antispyware;
@@ -247,6 +250,48 @@ namespace FennoLin.ViewModels
             _completeTitle = FixedItems == 0 ? Loc.T("Scan.Complete.NothingRemoved") : Loc.T("Scan.Complete.Done");
             _completeRecoveredText = Loc.P("Scan.Complete.Fixed", FixedItems, FixedItems);
             RaisePropertyChanged(string.Empty);
+        }
+
+        /// <summary>Registers the code typed on the results screen; the copy counts as licensed only when the server says so.</summary>
+        private void ExecuteScanResultRegisterProduct()
+        {
+            var reg = new SubscriptionUtils();
+            var message = reg.doRegistration(ActivationCode);
+            _reminderService.UpdateRemindersByProductRegistrationStatus();
+            System.Windows.MessageBox.Show(message, "Registration", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+            IsActivated = reg.getRegistrationStatus(ActivationCode) == RegistrationResponseTypes.RegisteredPaid;
+        }
+
+        private bool CanExecuteScanResultRegisterProduct()
+        {
+            return !string.IsNullOrEmpty(ActivationCode);
+        }
+
+        /// <summary>Shows what a found object is: its category and each of its items.</summary>
+        private void ShowScanResultObjectInformation(ErrorModel error)
+        {
+            if (error == null) return;
+            var lines = (error.Items ?? new List<IErrorItem>()).Select(i => i.Issue + (string.IsNullOrEmpty(i.Description) ? "" : ": " + i.Description));
+            System.Windows.MessageBox.Show(string.Join(Environment.NewLine, lines), error.Category, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+        }
+
+        /// <summary>The defragmenter's analysis adds each hive's fragments to the count the results show.</summary>
+        private void RegistryDefragProgressUpdated(object sender, Services.Interfaces.Tuneup.RegistryDefragProgressEventArgs e)
+        {
+            if (e.ProgressType == Services.Tuneup.ProgressType.FileAnalyzed)
+                RunOnUi(() => RegistryFragments += e.FileFragments);
+        }
+
+        /// <summary>The junk category (with its tracking cookies) of the running scan, for the plan that runs it beside another.</summary>
+        private Task<bool> RunJunk()
+        {
+            return RunCategory("junk", scanCancellationToken, c => ScanFilesAsync(c.Token));
+        }
+
+        /// <summary>The applications' junk category of the running scan, for the plan that runs it beside another.</summary>
+        private Task<bool> RunAppJunk()
+        {
+            return RunCategory("appjunk", scanCancellationToken, c => ScanApplicationsAsync(c.Token));
         }
 
         /// <summary>The last finished software check, shown at once while the next check still runs.</summary>

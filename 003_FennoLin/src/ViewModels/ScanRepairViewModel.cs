@@ -296,7 +296,7 @@ namespace FennoLin.ViewModels
                     {
                         // Only a Yes result counts as consent; any other dialog result leaves yes
                         // false.
-                        yes = MessageBox(Loc.F("Legacy.Clean.RemoveWithoutBackup", path),
+                        yes = System.Windows.Forms.MessageBox.Show(Loc.F("Legacy.Clean.RemoveWithoutBackup", path),
                             LegacyUiLanguage.Scan_MsgCaption, MessageBoxButtons.YesNo,
                             MessageBoxIcon.Error) == DialogResult.Yes;
                         return yes;
