@@ -6,6 +6,7 @@ using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Services;
+using Services.AntiTracking;
 using Services.Browsers;
 using Services.Footprints;
 using Services.NetworkSettings;
@@ -165,6 +166,42 @@ namespace DraleRel.Tests
                 var dnsEntry = rescue.List().Single(e => e.Steps[0].Kind == "registry");
                 Assert.Empty(rescue.Undo(dnsEntry.Id));
                 using (var k = Registry.CurrentUser.OpenSubKey(key.Substring(18) + @"\Interfaces\{wifi}")) Assert.Equal("203.0.113.53,8.8.8.8", k.GetValue("NameServer"));
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(key.Substring(18), false); }
+        }
+
+        [Fact]
+        public void AntiTrackingTurnsOnOnlyInstalledBrowsersAndTheLockPutsBackWhatWasTurnedOff()
+        {
+            var key = @"HKEY_CURRENT_USER\Software\DraleRelTests\" + Guid.NewGuid().ToString("N");
+            var svc = new AntiTrackingService { KeyPrefix = key, LockFile = Path.Combine(TestData.NewFolder(), "lock.json"),
+                InstalledBrowsers = () => new List<string> { "chrome" }, Rescue = new RescueCenter(TestData.NewFolder()) };
+            try
+            {
+                var before = svc.GetStates();
+                Assert.False(before.Single(p => p.Def.Id == "fingerprint").Applies);
+                Assert.Equal("Chrome", before.Single(p => p.Def.Id == "cookies").Where);
+                Assert.DoesNotContain(before, p => p.On);
+
+                svc.TurnAllOn();
+                Assert.All(svc.GetStates().Where(p => p.Applies), p => Assert.True(p.On));
+                using (var k = Registry.CurrentUser.OpenSubKey(key.Substring(18) + @"\HKCU\SOFTWARE\Policies\Google\Chrome"))
+                    Assert.Equal(1, k.GetValue("BlockThirdPartyCookies"));
+                using (var k = Registry.CurrentUser.OpenSubKey(key.Substring(18) + @"\HKCU\SOFTWARE\Policies\Microsoft\Edge")) Assert.Null(k);
+
+                svc.Lock(true);
+                // Another program turns two protections off; the lock turns them back on and counts them.
+                svc.Set(new[] { "adid", "cookies" }, false, null);
+                using (var k = Registry.CurrentUser.OpenSubKey(key.Substring(18) + @"\HKCU\Software\Microsoft\Windows\CurrentVersion\AdvertisingInfo"))
+                    Assert.Equal(1, k.GetValue("Enabled"));
+                svc.EnforceLock();
+                Assert.All(svc.GetStates().Where(p => p.Applies), p => Assert.True(p.On));
+                Assert.Equal(2, svc.ChangedBackThisMonth());
+
+                svc.Lock(false);
+                svc.Set(new[] { "adid" }, false, null);
+                svc.EnforceLock();
+                Assert.False(svc.GetStates().Single(p => p.Def.Id == "adid").On);
             }
             finally { Registry.CurrentUser.DeleteSubKeyTree(key.Substring(18), false); }
         }
