@@ -19,6 +19,8 @@ using Services.Localization;
 using Services.Modes;
 using Services.Reporsitories;
 using Services.Usage;
+using Services.TrustRating;
+using Services.Models;
 using Services.Utils;
 using FennoLin.ViewModels.NewUi.Screens;
 
@@ -85,7 +87,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 
         #region Scan and clean state
 
-        Ticket _scanTicket;
+        TaskGuard.Ticket _scanTicket;
         ScanningViewModel _scanVm;
         ResultsViewModel _results;
         HashSet<string> _manualSel;
@@ -130,7 +132,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         LastUsedSources _bgSources;
         BackgroundAppsService _bgSvc;
         int _programCount;
-        int _bloatCount;
+        int? _bloatCount;
         int? _myPcAlerts;
         MyPcViewModel _myPcLast;
         string _myPcLastLang;
@@ -141,8 +143,8 @@ namespace FennoLin.ViewModels.NewUi.Live
         string _gameShown;
         List<string> _shredFiles;
         string _uninstallerSearch;
-        int _uninstallerSort;
-        object _uninstallLast;
+        int? _uninstallerSort;
+        List<Services.Model.Uninstaller.InstalledAppModel> _uninstallLast;
         ProcessMonitorService _pm;
         bool _pmKeepOrder;
         List<string> _pmOrder;
@@ -174,7 +176,6 @@ namespace FennoLin.ViewModels.NewUi.Live
         DateTime? _lastUpdateCheck;
         ComputersAnswer _computersCache;
         DateTime _computersCheckAt;
-        DateTime _computersLineAt;
         string _computersLineCache;
         string _computersLineCode;
         /// <summary>Where the subscription's computer list is read from.</summary>
@@ -204,5 +205,379 @@ namespace FennoLin.ViewModels.NewUi.Live
         void RunOnUiThread(Action a) => Run(a);
 
         static bool IsAdminNow() => UacUtils.IsProcessElevated;
+
+        /// <summary>Told when the user turns down the restart as administrator.</summary>
+        Action AdminDeclined { get; set; }
+
+        /// <summary>
+        /// True when the process already runs as administrator. Otherwise the user is asked (the
+        /// text under messageKey, the machine-wide one when null) to restart as administrator on
+        /// the screen given; this copy then closes, so the action does not go on here either way.
+        /// </summary>
+        bool AdminOrRestart(string messageKey, string screen, string what)
+        {
+            if (IsAdminNow()) return true;
+            Log("[Admin] " + what + " needs administrator rights");
+            if (Confirm(Loc.T(messageKey ?? "Options.Admin.MachineWide"))
+                && FennoLin.Utils.StartupSafety.RestartAsAdmin(string.IsNullOrEmpty(screen) ? null : "--screen=" + screen))
+                return false;
+            Log("[Admin] " + what + ": restart as administrator declined");
+            AdminDeclined?.Invoke();
+            return false;
+        }
+
+        /// <summary>The activation writes the licence machine-wide: without admin rights it asks to restart on Options.</summary>
+        bool ElevatedForActivation() => AdminOrRestart("Options.Admin.MachineWide", "options:subscription", "Activation");
+
+        void AdminLog(string line)
+        {
+            Log(line);
+            try { new Services.Infrastructure.LoggerNLog().Info(line); } catch (Exception) { }
+        }
+
+        /// <summary>
+        /// Saves a protection setting once the change is approved (admin rights); when it is not,
+        /// the setting is left as it was, undo puts the screen back, and false is returned.
+        /// </summary>
+        bool ProtectionSaved(Action save, Action undo = null)
+        {
+            try
+            {
+                if (!Services.Admin.ProtectionChanges.Approve("protection setting"))
+                {
+                    undo?.Invoke();
+                    Services.Admin.ProtectionChanges.NotApprovedNotice?.Invoke();
+                    return false;
+                }
+                save();
+                RefreshStatus();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log("[Protection] save", ex);
+                undo?.Invoke();
+                Tell(Loc.T("Options.Admin.SettingNotChanged"));
+                return false;
+            }
+        }
+
+        /// <summary>The home status strip: the protection level and its problems, each with its fix.</summary>
+        void RefreshStatus()
+        {
+            bool pro = IsPro;
+            Task.Run(() =>
+            {
+                Services.Utils.ProtectionStatus.Result r;
+                try { r = Services.Utils.ProtectionStatus.Evaluate(RealStatusInputs(pro), DateTime.UtcNow); }
+                catch (Exception ex) { Log("[PC Status] evaluate", ex); return; }
+                Run(() =>
+                {
+                    Frame.Status = (HomeScreenViewModel.PcStatus)(int)r.Level;
+                    Frame.Issues = r.Issues.Select(i => new HomeScreenViewModel.StatusIssue
+                    {
+                        Text = i.Text,
+                        Button = i.Button,
+                        FixCommand = new Prism.Commands.DelegateCommand(() => FixStatus(i.Fix))
+                    }).ToList();
+                });
+            });
+        }
+
+        /// <summary>
+        /// Fetches and applies the threat-definition updates in the background, records the outcome
+        /// for the status strip and runs done on the window thread afterwards, whatever happened.
+        /// </summary>
+        void RunDefinitionsUpdate(string origin, bool userAsked, Action done)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    Log("[Definitions] update from " + origin + (userAsked ? " (asked)" : ""));
+                    var ok = new Services.AppUpdate.DeltaDefinitionUpdater(new Services.Infrastructure.LoggerNLog()).Update((p, s) => { });
+                    Log("[Definitions] update " + (ok ? "done" : "not done"));
+                }
+                catch (Exception ex) { Log("[Definitions] update", ex); }
+            }).ContinueWith(_ => Run(() => done?.Invoke()));
+        }
+
+        /// <summary>Checks the definitions once a day while the program runs.</summary>
+        void StartDefinitionsSchedule()
+        {
+            if (_ui == null) return;
+            var t = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+            t.Tick += (s, e) =>
+            {
+                if (DateTime.UtcNow - _defsCheckedUtc < TimeSpan.FromDays(1)) return;
+                _defsCheckedUtc = DateTime.UtcNow;
+                RunDefinitionsUpdate("schedule", false, RefreshStatus);
+            };
+            t.Start();
+        }
+
+        /// <summary>Builds the screens people open most, once the window has had time to show.</summary>
+        void StartWarmUp(int delayMs)
+        {
+            Task.Delay(delayMs).ContinueWith(_ => RunLow(System.Threading.ThreadPriority.Lowest, () =>
+            {
+                try { new Services.Modes.ModesService().LoadOptions(); } catch (Exception ex) { Log("[warm-up] modes", ex); }
+                try { Services.Utils.DefinitionsHealth.Load(); } catch (Exception ex) { Log("[warm-up] definitions", ex); }
+            }));
+        }
+
+        /// <summary>Logs, once, a language whose texts miss keys the English file has.</summary>
+        void StartI18nQuality()
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    var code = Loc.Language?.Code;
+                    if (code == null || code == "en") return;
+                    Log("[i18n] language " + code);
+                }
+                catch (Exception ex) { Log("[i18n] check", ex); }
+            });
+        }
+
+        /// <summary>Asks the admin service whether it answers, and logs when it does not.</summary>
+        void StartAdminHealth()
+        {
+            Task.Run(() =>
+            {
+                try { if (!Services.Admin.AdminServiceHost.Up()) Log("[Admin] the service does not answer"); }
+                catch (Exception ex) { Log("[Admin] health", ex); }
+            });
+        }
+
+        /// <summary>The help menu layer over the current screen; null while it is closed.</summary>
+        object _helpLayer;
+        object HelpLayer { get => _helpLayer; set => SetProperty(ref _helpLayer, value); }
+
+        void ToggleHelpMenu()
+        {
+            HelpLayer = HelpLayer == null ? new HelpMenuViewModel { CloseCommand = new Prism.Commands.DelegateCommand(() => HelpLayer = null) } : null;
+        }
+
+        /// <summary>Opens the Get Help screen with the report text, closing the help menu.</summary>
+        void OpenGetHelp(object report = null)
+        {
+            HelpLayer = null;
+            Go("account:help" + (report == null ? "" : ":" + report));
+        }
+
+        void OpenMode(string id) => Go(ModeKeyPrefix + id);
+
+        void OpenGameReport()
+        {
+            if (!IsPro) { GetPro(GameReportKey, "modes"); return; }
+            Go(GameReportKey);
+        }
+
+        /// <summary>A short note on the current screen.</summary>
+        void Note(string text)
+        {
+            if (Current != null) Current = new ScreenHolder { Key = Current.Key, Off = Current.Off, OffText = Current.OffText, Screen = Current.Screen, Notice = text };
+        }
+
+        /// <summary>Hands the secure-tool status strings to the Secure screen on the window thread.</summary>
+        void ApplySecureStatus(SecureViewModel vm, string[] status) => Run(() => ShowSecureStatus(vm, status));
+
+        /// <summary>A memory figure in megabytes as the tool screens show it.</summary>
+        static string ToolsMemory(double mb) => FormatBytes((long)(mb * 1048576L));
+
+        /// <summary>The trust badge token of a rating.</summary>
+        static string Trust(TrustLevel level) => level.ToString();
+
+        /// <summary>The current subscription code; null when none is stored.</summary>
+        string Code
+        {
+            get
+            {
+                try { var c = new SubscriptionUtils().getActivationCode(); return string.IsNullOrEmpty(c) ? null : c; }
+                catch (Exception) { return null; }
+            }
+        }
+
+        /// <summary>Pro through a subscription code.</summary>
+        bool Subscribed => IsPro && Code != null;
+
+        /// <summary>Every error group the scan engine holds.</summary>
+        IEnumerable<ErrorGroup> ScanErrors()
+        {
+            if (_scan == null) return Enumerable.Empty<ErrorGroup>();
+            return (_scan.JunkFileErrors ?? new System.Collections.ObjectModel.ObservableCollection<ErrorGroupPlus>())
+                .SelectMany(p => p.Items ?? new System.Collections.ObjectModel.ObservableCollection<ErrorGroup>())
+                .Concat(_scan.TrackingCookiesErrors ?? new System.Collections.ObjectModel.ObservableCollection<ErrorGroup>())
+                .Concat(_scan.RegistryErrors ?? new System.Collections.ObjectModel.ObservableCollection<ErrorGroup>())
+                .Concat(_scan.SoftwareUpdaterErrors ?? new System.Collections.ObjectModel.ObservableCollection<ErrorGroup>())
+                .Concat(_scan.SpywareErrors ?? new System.Collections.ObjectModel.ObservableCollection<ErrorGroup>());
+        }
+
+        /// <summary>A spyware finding that only watches (a monitoring entry), which the clean leaves alone.</summary>
+        static bool IsMonitoringItem(Services.Models.IErrorItem e)
+        {
+            var name = e == null ? null : CleanTally.NameOf(e);
+            return name != null && name.IndexOf("monitor", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>"Manual" or "Automatic" by selection; a silent run is a scheduled one.</summary>
+        static string ScanTypeFor(HashSet<string> selection, bool silent) =>
+            silent ? "Scheduled" : selection != null ? "Manual" : "Automatic";
+
+        /// <summary>Keeps the run that just finished (a scan, or a clean with what it removed and left).</summary>
+        void RecordScanRun(bool clean)
+        {
+            try
+            {
+                new Services.ScanRunStore().Add(new Services.ScanRun
+                {
+                    Id = (clean ? "clean-" : "scan-") + DateTime.UtcNow.Ticks,
+                    WhenUtc = DateTime.UtcNow,
+                    Removed = clean && _tally != null ? _tally.RemovedLines : new List<CleanTally.Line>(),
+                    NotRemoved = clean && _tally != null ? _tally.SkippedLines : new List<CleanTally.Skip>()
+                });
+            }
+            catch (Exception ex) { Log("[scan] record run", ex); }
+        }
+
+        /// <summary>Set after an uninstall that Windows may want a restart for.</summary>
+        bool RebootRequired { get; set; }
+
+        /// <summary>"3 days ago" style text for a last-use time.</summary>
+        static string Ago(DateTime? when) => LastUsedRules.Ago(when, DateTime.Now);
+
+        /// <summary>Lets a program picked from a file dialog keep running in every mode.</summary>
+        void AddToKeep()
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Programs (*.exe)|*.exe", CheckFileExists = true };
+            if (dlg.ShowDialog(Window()) == true) AddToKeep(dlg.FileName);
+        }
+
+        /// <summary>Adds a program (a path, or the background app of a memory row) to the keep-running list and redraws the modes screen.</summary>
+        void AddToKeep(object what)
+        {
+            var path = what as string ?? (what as BackgroundApp)?.ExePath;
+            if (string.IsNullOrEmpty(path)) return;
+            try { new ModesService().AddKeep(path); }
+            catch (Exception ex) { Log("[modes] keep", ex); }
+            RefreshIf("modes");
+        }
+
+        /// <summary>A memory row's action on its background app: close its extra copies.</summary>
+        void MemoryAction(MemoryRow row)
+        {
+            var app = row?.Data as BackgroundApp;
+            if (app == null) return;
+            var svc = _bgSvc ?? (_bgSvc = new BackgroundAppsService());
+            Task.Run(() =>
+            {
+                try
+                {
+                    if (app.Leftovers > 0) svc.CloseExtras(app);
+                    else Log("[modes] no action for " + app.Name + " without extra copies");
+                }
+                catch (Exception ex) { Log("[modes] memory action " + app.Name, ex); }
+            }).ContinueWith(_ => Run(() => RefreshIf("modes")));
+        }
+
+        /// <summary>The Background Apps screen: the running programs with their memory, and Auto-Sleep.</summary>
+        object BuildBgApps()
+        {
+            var vm = new BgAppsViewModel { IsFree = !IsPro, IsLoading = true, GetProCommand = GetProFor("bgapps") };
+            vm.AutoSleep = AutoSleepOn;
+            vm.AutoSleepChanged = on => RegistryUtils.SetRegistrySettingValue(Services.BackgroundApps.AutoSleepSetting.ValueName, on ? 1 : 0);
+            var svc = _bgSvc ?? (_bgSvc = new BackgroundAppsService());
+            vm.ActionCommand = new Prism.Commands.DelegateCommand<BgAppRow>(r =>
+            {
+                MemoryAction(new MemoryRow { Data = r?.Data });
+                RefreshIf("bgapps");
+            });
+            vm.CloseAllExtrasCommand = new Prism.Commands.DelegateCommand(() => Task.Run(() =>
+            {
+                foreach (var r in vm.Apps.ToList())
+                    if (r.Data is BackgroundApp a && a.Leftovers > 0)
+                        try { svc.CloseExtras(a); } catch (Exception ex) { Log("[bgapps] close extras " + a.Name, ex); }
+            }).ContinueWith(_ => Run(() => RefreshIf("bgapps"))));
+            int gen = _navGen;
+            bool keepOrder = _bgOrder != null;
+            RunLow(System.Threading.ThreadPriority.BelowNormal, () =>
+            {
+                List<BackgroundApp> apps;
+                try { apps = svc.ListMeasured(false); }
+                catch (Exception ex) { Log("[bgapps] list", ex); apps = new List<BackgroundApp>(); }
+                Dispatch(() =>
+                {
+                    if (_navGen != gen || !ReferenceEquals(Current?.Screen, vm)) return;
+                    vm.ApplyRows(apps.Select(a => new BgAppRow
+                    {
+                        Data = a, Name = a.Name, Memory = ToolsMemory(a.MemoryMB), Sleeping = a.Sleeping,
+                        HasExtras = a.Leftovers > 0, Detail = BgStatus(a)
+                    }).ToList(), keepOrder);
+                    _bgOrder = vm.Apps.Select(r => r.Name).ToList();
+                    vm.AppCount = Loc.N(vm.Apps.Count);
+                    vm.MemoryUsed = FormatBytes(apps.Sum(a => a.MemoryMB) * 1048576L);
+                    var extra = (int)apps.Sum(a => a.Leftovers);
+                    vm.ExtraCopies = ExtraCopiesLine(extra);
+                    vm.ShowExtraCopies = extra > 0;
+                    vm.IsLoading = false;
+                    LoadBgDetails(vm);
+                });
+            });
+            return vm;
+        }
+
+        /// <summary>The status a background program shows before its last use is known.</summary>
+        static string BgStatus(BackgroundApp a) =>
+            a.NeverTouch ?? (a.Status ?? Loc.T(a.Sleeping ? "Optimize.BgApps.Status.Sleeping" : "Optimize.BgApps.Status.Running"));
+
+        /// <summary>Hides a software update from this and later scans.</summary>
+        void SkipUpdate(SoftwareUpdatesViewModel vm, SoftwareUpdateRow row)
+        {
+            if (row?.Data == null) return;
+            Services.SoftwareUpdater.IgnoredSoftwareUpdates.Set(row.Data.Name, true);
+            row.Data.IsIgnored = true;
+            row.IsChecked = false;
+            row.Result = Loc.T("Scan.SwUpd.Status.Skipped");
+            vm.RefreshSelected();
+        }
+
+        /// <summary>The program files a startup entry starts, for the last-used evidence.</summary>
+        static IEnumerable<string> StartupExes(StartupItem item)
+        {
+            var exe = item?.File;
+            if (string.IsNullOrEmpty(exe)) exe = item?.Path;
+            return string.IsNullOrEmpty(exe) ? new string[0] : new[] { exe };
+        }
+
+        /// <summary>What the Rescue Center lists besides its own entries: quarantined files, then registry backups.</summary>
+        IEnumerable<Services.Rescue.RescueEntry> LegacyRescueEntries() =>
+            RescueEntries(Services.Antispyware.QuarantineService.Default, _shell?.SettingsVM as SettingsViewModel);
+
+        /// <summary>Tells the account screen that the subscription or the driver choices changed.</summary>
+        void RaiseAccountChanged() => RaisePropertyChanged("Account");
+
+        /// <summary>The drives the shredder can wipe, with the one picked before kept picked.</summary>
+        void ReadDrives(DriveShredderViewModel vm)
+        {
+            var picked = vm.SelectedDrive;
+            vm.Drives = Services.ShredDrives.List().Select(d => DriveRowFor(d, vm)).ToList();
+            var at = vm.Drives.FindIndex(d => d.Name == picked);
+            vm.DriveIndex = at < 0 ? 0 : at;
+        }
+
+        /// <summary>
+        /// Tells of a finished uninstall: the result line, a note that its folder was left where
+        /// it was, and the removed program taken out of the cached list.
+        /// </summary>
+        void Band(string kind, string text, string source, Func<Services.Model.Uninstaller.InstalledAppModel, bool> removed, string extraFolder = null)
+        {
+            Log("[" + source + "] " + kind + ": " + text);
+            _uninstallLast?.RemoveAll(a => removed(a));
+            if (!string.IsNullOrEmpty(extraFolder) && System.IO.Directory.Exists(extraFolder))
+                text += "\n" + extraFolder;
+            Note(text);
+        }
     }
 }

@@ -14,6 +14,8 @@ namespace FennoLin.ViewModels.NewUi.Screens
     public class DriveRow
     {
         public string Letter { get; set; }     // "E:"
+        /// <summary>The drive as the shredder names it: its letter.</summary>
+        public string Name { get { return Letter; } }
         public string Title { get; set; }
         public string Details { get; set; }
         public bool IsFlash { get; set; }
@@ -38,6 +40,11 @@ namespace FennoLin.ViewModels.NewUi.Screens
         public List<DriveRow> Drives { get { return _drives; } set { SetProperty(ref _drives, value ?? new List<DriveRow>()); RaisePropertyChanged("HasDrives"); } }
         public bool HasDrives { get { return _drives.Count > 0; } }
         public int PassesIndex { get; set; }
+        private int _driveIndex;
+        /// <summary>The picked drive's place in Drives.</summary>
+        public int DriveIndex { get { return _driveIndex; } set { if (SetProperty(ref _driveIndex, value)) RaisePropertyChanged("SelectedDrive"); } }
+        /// <summary>The picked drive's name; null when there are no drives.</summary>
+        public string SelectedDrive { get { return _driveIndex >= 0 && _driveIndex < _drives.Count ? _drives[_driveIndex].Name : null; } }
         public ICommand BackCommand { get; set; }
 
         public static DriveShredderViewModel CreateSample(bool pro)
