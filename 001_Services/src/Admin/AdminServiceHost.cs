@@ -12,11 +12,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.IO.Pipes;
-using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using Services.IPC;
 
 namespace Services.Admin
 {
@@ -140,49 +140,21 @@ namespace Services.Admin
 
         void Serve()
         {
-            NamedPipeServerStream pipe = null;
-            while (!_stopping)
-            {
-                NamedPipeServerStream current = null;
-                try
-                {
-                    if (pipe == null) pipe = Create();
-                    pipe.WaitForConnection();
-                    current = pipe;
-                    // The next instance listens before this one is answered, so a caller that
-                    // arrives meanwhile is not turned away.
-                    pipe = null;
-                    pipe = Create();
-                    if (_stopping) break;
-                    var line = new StreamReader(current, new UTF8Encoding(false)).ReadLine();
-                    var reply = line == null ? null : Handle(JsonConvert.DeserializeObject<Request>(line));
-                    if (reply != null)
-                        new StreamWriter(current, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(JsonConvert.SerializeObject(reply));
-                }
-                catch (Exception e)
-                {
-                    Say("[Admin] request failed: " + e.Message);
-                    if (current == null)
-                    {
-                        pipe?.Dispose();
-                        pipe = null;
-                        if (!_stopping) Thread.Sleep(200);
-                    }
-                }
-                finally { current?.Dispose(); }
-            }
-            pipe?.Dispose();
+            PipeServer.Serve(() => _stopping, Create, Answer, e => Say("[Admin] request failed: " + e.Message));
+        }
+
+        void Answer(Stream pipe)
+        {
+            var line = new StreamReader(pipe, new UTF8Encoding(false)).ReadLine();
+            var reply = line == null ? null : Handle(JsonConvert.DeserializeObject<Request>(line));
+            if (reply != null)
+                new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(JsonConvert.SerializeObject(reply));
         }
 
         NamedPipeServerStream Create()
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                return new NamedPipeServerStream(PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte);
             // The service runs as LocalSystem; every signed-in user's app must reach it.
-            var security = new PipeSecurity();
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security);
+            return PipeServer.Create(PipeName, () => new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null));
         }
 
         Reply Handle(Request r)

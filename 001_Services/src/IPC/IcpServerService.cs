@@ -6,7 +6,6 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
-using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
@@ -39,49 +38,14 @@ namespace Services.IPC
 
         void Serve()
         {
-            NamedPipeServerStream pipe = null;
-            while (!_stopping)
-            {
-                NamedPipeServerStream current = null;
-                try
-                {
-                    if (pipe == null) pipe = Create();
-                    pipe.WaitForConnection();
-                    current = pipe;
-                    // The next instance listens before this one closes, so a sender that arrives
-                    // meanwhile is not turned away.
-                    pipe = null;
-                    pipe = Create();
-                    if (!_stopping) Answer(current);
-                }
-                catch (Exception)
-                {
-                    // A broken exchange only ends that connection; a pipe that cannot be made or
-                    // waited on is made again after a pause.
-                    if (current == null)
-                    {
-                        pipe?.Dispose();
-                        pipe = null;
-                        if (!_stopping) Thread.Sleep(200);
-                    }
-                }
-                finally
-                {
-                    current?.Dispose();
-                }
-            }
-            pipe?.Dispose();
+            // A broken exchange only ends that connection.
+            PipeServer.Serve(() => _stopping, Create, Answer, e => { });
         }
 
         NamedPipeServerStream Create()
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                return new NamedPipeServerStream(_name, PipeDirection.InOut, 2, PipeTransmissionMode.Byte);
             // An elevated copy must still hear an unelevated second start.
-            var security = new PipeSecurity();
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-            return new NamedPipeServerStream(_name, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security);
+            return PipeServer.Create(_name, () => WindowsIdentity.GetCurrent().User);
         }
 
         void Answer(Stream pipe)
