@@ -1,5 +1,4 @@
 using System.Windows;
-using FennoLin.Core.Services;
 
 namespace FennoLin.Views
 {
