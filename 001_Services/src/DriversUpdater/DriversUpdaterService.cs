@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Services.Interfaces;
 using Services.Interfaces.DriversUpdater;
+using Services.Localization;
 using Services.Models;
 using Services.Utils;
 
@@ -43,6 +44,34 @@ namespace Services.DriversUpdater
                     IsSigned = string.Equals(WmiQuery.Text(r, "IsSigned"), "True", StringComparison.OrdinalIgnoreCase),
                     HardwareId = WmiQuery.Text(r, "HardWareID"),
                 }).ToList();
+        }
+
+        /// <summary>
+        /// The devices Device Manager reports as not working (a problem code other than 0, such as
+        /// 28 for a driver that is not installed), the code's text in Description; empty without WMI.
+        /// </summary>
+        public List<DriverItem> Problems()
+        {
+            return WmiQuery.Rows("SELECT Name, DeviceID, PNPClass, Manufacturer, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0", null, _logger)
+                .Select(r => new DriverItem
+                {
+                    Name = WmiQuery.Text(r, "Name") ?? WmiQuery.Text(r, "DeviceID"),
+                    Description = ProblemText(WmiQuery.Number(r, "ConfigManagerErrorCode") ?? 0),
+                    Manufacturer = WmiQuery.Text(r, "Manufacturer"),
+                    DeviceClass = WmiQuery.Text(r, "PNPClass"),
+                    HardwareId = WmiQuery.Text(r, "DeviceID"),
+                }).ToList();
+        }
+
+        /// <summary>What Device Manager's problem code means for the driver.</summary>
+        public static string ProblemText(long code)
+        {
+            switch (code)
+            {
+                case 22: return Loc.F("Scan.Detail.Drivers.Problem.Disabled", code);
+                case 28: return Loc.F("Scan.Detail.Drivers.Problem.Missing", code);
+                default: return Loc.F("Scan.Detail.Drivers.Problem.Broken", code);
+            }
         }
 
         // WMI dates: "yyyyMMddHHmmss.ffffff+zzz".

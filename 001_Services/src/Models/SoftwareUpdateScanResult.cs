@@ -15,6 +15,8 @@ namespace Services.Models
         public string Via { get; set; }
         public List<SoftwareUpdate> Updates { get; set; } = new List<SoftwareUpdate>();
         public List<WindowsUpdateItem> Windows { get; set; } = new List<WindowsUpdateItem>();
+        /// <summary>How many Windows updates wait to be installed; null when there is no list.</summary>
+        public int? WindowsWaiting => Windows?.Count;
         /// <summary>Other programs were checked even though this check has no list.</summary>
         public bool HasOtherFindings { get; set; }
 

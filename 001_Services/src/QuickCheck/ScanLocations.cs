@@ -1,6 +1,7 @@
 /*
  * The places the spyware checks look. The Free quick check looks in the usual hiding places of this
- * user; Pro also looks in every user's profile and on every fixed drive. The upsell line tells a Free
+ * user, in steps (a step whose places another check also covers is named after that check); Pro
+ * also looks in every user's profile and on every fixed drive. The upsell line tells a Free
  * user how many more places Pro checks.
  */
 using System;
@@ -13,22 +14,26 @@ namespace Services.QuickCheck
 {
     public static class ScanLocations
     {
-        /// <summary>The quick check's places, with environment variables.</summary>
-        public static string[] Quick { get; } =
+        // The quick check's steps: a name (the check's key where the places are also another check's),
+        // that check's key (null for the quick check's own) and the places.
+        static readonly Tuple<string, string, string[]>[] Steps =
         {
-            @"%APPDATA%",
-            @"%APPDATA%\Microsoft\Windows\Start Menu\Programs\Startup",
-            @"%LOCALAPPDATA%",
-            @"%LOCALAPPDATA%\Temp",
-            @"%USERPROFILE%\Downloads",
-            @"%USERPROFILE%\Desktop",
-            @"%PROGRAMDATA%",
-            @"%PROGRAMDATA%\Microsoft\Windows\Start Menu\Programs\Startup",
-            @"%PUBLIC%",
-            @"%WINDIR%\Temp",
-            @"%WINDIR%\Tasks",
-            @"%WINDIR%\System32\Tasks",
+            Tuple.Create("files", (string)null, new[] { @"%APPDATA%", @"%LOCALAPPDATA%", @"%PROGRAMDATA%", @"%PUBLIC%" }),
+            Tuple.Create("unusedstartup", "unusedstartup", new[] { @"%APPDATA%\Microsoft\Windows\Start Menu\Programs\Startup", @"%PROGRAMDATA%\Microsoft\Windows\Start Menu\Programs\Startup" }),
+            Tuple.Create("junk", "junk", new[] { @"%LOCALAPPDATA%\Temp", @"%WINDIR%\Temp" }),
+            Tuple.Create("downloads", (string)null, new[] { @"%USERPROFILE%\Downloads", @"%USERPROFILE%\Desktop" }),
+            Tuple.Create("tasks", (string)null, new[] { @"%WINDIR%\Tasks", @"%WINDIR%\System32\Tasks" }),
         };
+
+        /// <summary>The quick check's places, with environment variables.</summary>
+        public static string[] Quick { get; } = Steps.SelectMany(s => s.Item3).ToArray();
+
+        /// <summary>The category whose places the step also looks in; null for the quick check's own step or an unknown one.</summary>
+        public static string StepCat(string step) => Steps.FirstOrDefault(s => s.Item1 == step)?.Item2;
+
+        /// <summary>The places of the steps that runs lets through (all when runs is null).</summary>
+        public static List<string> QuickPlaces(Func<string, bool> runs) =>
+            Steps.Where(s => runs == null || runs(s.Item1)).SelectMany(s => s.Item3).ToList();
 
         // Places in each user profile, and on each fixed drive, that Pro adds.
         static readonly string[] ProfilePlaces = { "", @"Documents", @"AppData\Roaming", @"AppData\Local", @"AppData\LocalLow", @"Downloads", @"Desktop" };

@@ -1,8 +1,9 @@
 /*
  * ExtraItem is a plain data row behind a summary line: display strings, an untyped Data payload,
- * the matched detection and flags, ticked by default. NotCheckedList is a list of such rows that
+ * the matched detection and flags, ticked by default; a changed setting's row can put it back. NotCheckedList is a list of such rows that
  * also carries a NotCheckedReason for why they were left out.
  */
+using System;
 using System.Collections.Generic;
 using Services.Reputation;
 
@@ -22,6 +23,13 @@ namespace FennoLin.ViewModels.NewUi.Live {
     public DetectionRef Detection;
     public bool Optional;
     public bool Manual;
+    // The category the row counts toward, when it is not the one its list is kept under.
+    public string Cat;
+    // Puts a changed setting back (null for an action, which has nothing to put back); Revert does
+    // the same and says whether it took, RevertDesc names what it puts back.
+    public Action Restore;
+    public Func<bool> Revert;
+    public string RevertDesc;
 
     // Ticked unless the customer unticks it.
     public bool Checked = true;

@@ -236,7 +236,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         if (report == null) { Log("[drivers] scheduled scan: " + list.Count + " driver update(s) left: no administrator rights and no DraleRel service"); return 0; }
         Log("[drivers] scheduled scan: " + list.Count + " driver update(s), installed " + report.Installed + (report.RestorePointCreated ? "" : " (no restore point: nothing installed)"));
         if (report.Installed > 0) ActivityLog.Add("cat:" + OptionalDriversCat.LogName, report.Installed);
-        return report.Installed;
+        return (int)report.Installed;
       });
       // This timer drives UpdateProgress every 400 ms while a scan or clean is shown; StartScan,
       // StageChanged, CancelScan and MaybeShowResults start and stop it.

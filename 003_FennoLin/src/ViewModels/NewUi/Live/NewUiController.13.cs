@@ -391,8 +391,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 // With a manual selection, a step passes if it was selected or if StepCat gives it
                 // no category. Without a selection no filter is passed.
                 return QuickCheckRows(_manualSel != null ? (Func<string, bool>)(s => _manualSel.Contains(s) || StepCat(s) == null) : null); });
-            StepNow(UnusedStartupKey, "startup", _ => new SlimDeckService().UnusedStartupItems()
-                .Select(i => new ExtraItem { Name = i.Name, Detail = i.Command, Data = i.Remove }).ToList());
+            StepNow(UnusedStartupKey, "startup", _ => FindUnusedStartup());
             StepNow(ExtraCopiesKey, ExtraCopiesKey, _ => new ExtraCopiesService().SafeToRemove()
                 .Select(i => new ExtraItem { Name = i.Area, Detail = FormatBytes((long)i.Size), Data = i }).ToList());
             // Both optimization steps return empty lists under the shared "optimizations" watchdog

@@ -444,6 +444,17 @@ namespace FennoLin.ViewModels.NewUi.Live
             /// ExtraCopies is the one category that reads its description from a second text key.
             /// </summary>
             public string Description => Loc.T(Id == "ExtraCopies" ? "Scan.Category.ExtraCopies.Description2" : "Scan.Category." + Id + ".Description");
+
+            /// <summary>
+            /// What Windows already knows for the category without a search: for the drivers, the
+            /// devices Device Manager reports as not working; nothing for any other category.
+            /// </summary>
+            public List<ExtraItem> Found()
+            {
+                if (Key != "drivers" && Key != OptionalDriversCat.Key) return new List<ExtraItem>();
+                return new Services.DriversUpdater.DriversUpdaterService(Get<Services.Interfaces.ILog>()).Problems()
+                    .Select(d => new ExtraItem { Name = d.Name, Detail = d.Description, Data = d }).ToList();
+            }
         }
 
         /// <summary>

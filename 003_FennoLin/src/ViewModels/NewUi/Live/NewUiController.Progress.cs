@@ -345,7 +345,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 		private static int Weight(IErrorItem i)
 		{
 			var f = i as FileErrorItem;
-			return f == null ? 1 : Math.Max(0, f.FileCount);
+			return f == null ? 1 : (int)Math.Max(0, f.FileCount);
 		}
 
 		private static int Count(IEnumerable<IErrorItem> items)

@@ -2,8 +2,8 @@
  * The controller's own state and small helpers: the shell and dispatcher it runs on, the fields
  * every screen and scan step shares, the screen and category keys the switch in Build and the
  * scan code use, service lookup through the container (Get), the admin-rights checks with their
- * restart offer, the home status strip (RefreshStatus) and the background starts the constructor
- * kicks off.
+ * restart offer, the home status strip (RefreshStatus), the background starts the constructor
+ * kicks off, and the Optimize Windows tab, the quick My PC screen and the quick check's rows.
  */
 using System;
 using System.Collections.Generic;
@@ -579,5 +579,147 @@ namespace FennoLin.ViewModels.NewUi.Live
                 text += "\n" + extraFolder;
             Note(text);
         }
+
+        #region Optimize, quick check and tools
+
+        /// <summary>
+        /// Windows' own startup list on one Optimize tab: a row per entry with its last use, a switch
+        /// that turns it on or off and a remove that asks first and reads the screen again after.
+        /// </summary>
+        object BuildOptimize()
+        {
+            var svc = Get<Services.Interfaces.IStartupOptimizerWindowsService>();
+            var vm = new OptimizeViewModel();
+            var win = OptimizeViewModel.WindowsTab();
+            vm.Tabs.Add(win);
+            vm.Select(win.Key);
+            var sources = LastUsedSources.Load();
+            var rows = new List<StartupRow>();
+            foreach (var item in StartupItemsQuick(svc))
+            {
+                var used = sources.Decide(sources.ForAny(StartupExes(item), true, true));
+                var row = new StartupRow
+                {
+                    Data = item,
+                    Name = item.Name,
+                    Detail = Loc.F("Optimize.Startup.Windows.Detail", string.IsNullOrEmpty(item.Publisher) || item.Publisher == "N/A"
+                        ? Loc.T("Optimize.Startup.Services.UnknownPublisher") : item.Publisher, item.File ?? item.Path),
+                    LastUsed = used.Label,
+                    LastUsedAt = used.When,
+                    Enabled = item.IsEnabled,
+                    CanToggle = svc != null,
+                    CanRemove = svc != null,
+                };
+                row.PropertyChanged += (o, e) =>
+                {
+                    if (e.PropertyName != nameof(StartupRow.Enabled) || row.Quiet) return;
+                    var on = row.Enabled;
+                    Task.Run(() =>
+                    {
+                        try { (on ? svc.EnableItemAsync(item) : svc.DisableItemAsync(item)).Wait(); }
+                        catch (Exception ex) { Log("[Optimize] switch " + item.Name, ex); Run(() => { row.SetEnabledQuietly(!on); Tell(Loc.F("Optimize.Startup.Windows.ChangeFailed", item.Name)); }); }
+                    });
+                };
+                rows.Add(row);
+            }
+            win.Remove = r =>
+            {
+                var item = r?.Data as StartupItem;
+                if (item == null || svc == null || !Confirm(Loc.F("Optimize.Startup.Windows.ConfirmRemove", item.Name))) return;
+                Task.Run(() =>
+                {
+                    try { svc.DeleteItemAsyc(item).Wait(); }
+                    catch (Exception ex) { Log("[Optimize] remove " + item.Name, ex); Run(() => Tell(Loc.F("Optimize.Startup.Windows.ChangeFailed", item.Name))); return; }
+                    Run(() => { if (Current?.Key != null && Current.Key.StartsWith("optimize")) Go(Current.Key, push: false); });
+                });
+            };
+            vm.SetRows(win, rows);
+            return vm;
+        }
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
+        static extern bool GlobalMemoryStatusEx([System.Runtime.InteropServices.In, System.Runtime.InteropServices.Out] MEMORYSTATUSEX buffer);
+
+        /// <summary>
+        /// My PC at once, from what costs nothing to read: the processor average the sampler already
+        /// has, the memory load, the system drive and the Windows version; everything else shows "…"
+        /// until BuildMyPcFull's screen replaces this one.
+        /// </summary>
+        object BuildMyPcQuick()
+        {
+            const string later = "…";
+            var vm = MyPcViewModel.CreateSample(IsPro);
+            vm.BackCommand = BackCommand;
+            var cards = vm.Cards.ToDictionary(c => c.Id, c => c);
+            foreach (var c in vm.Cards) { c.Lines.Clear(); c.Used = c.Free = null; c.Percent = 0; }
+
+            var cpu = cards[MyPcViewModel.CardProcessor];
+            double? cpuAvg = Services.PcHealth.PerfSampler.CpuAverage(TimeSpan.FromMinutes(5));
+            cpu.BigValue = cpuAvg.HasValue ? Loc.N(cpuAvg.Value, 1) : later;
+            cpu.Percent = cpuAvg ?? 0;
+            cpu.BigUnit = Loc.T(cpuAvg.HasValue ? "Tuneup.MyPc.Cpu.UnitAvg" : "Tuneup.MyPc.Cpu.UnitUsage");
+
+            var mem = cards[MyPcViewModel.CardMemory];
+            var status = new MEMORYSTATUSEX();
+            bool memRead;
+            try { memRead = GlobalMemoryStatusEx(status) && status.ullTotalPhys > 0; }
+            catch (Exception) { memRead = false; }   // no kernel32 (not Windows)
+            mem.BigValue = memRead ? Loc.N(100.0 * (status.ullTotalPhys - status.ullAvailPhys) / status.ullTotalPhys, 1) : later;
+            if (memRead)
+            {
+                mem.Percent = 100.0 * (status.ullTotalPhys - status.ullAvailPhys) / status.ullTotalPhys;
+                mem.Used = FormatBytes((long)(status.ullTotalPhys - status.ullAvailPhys));
+                mem.Free = FormatBytes((long)status.ullAvailPhys);
+                mem.Lines.Add(Loc.F("Tuneup.MyPc.Mem.Total", FormatBytes((long)status.ullTotalPhys)));
+            }
+
+            var disk = cards[MyPcViewModel.CardStorage];
+            System.IO.DriveInfo sys = null;
+            try { sys = System.IO.DriveInfo.GetDrives().FirstOrDefault(d => string.Equals(d.Name, System.IO.Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase) && d.IsReady); }
+            catch (Exception) { }
+            disk.BigValue = sys != null && sys.TotalSize > 0 ? Loc.N(100.0 * (sys.TotalSize - sys.TotalFreeSpace) / sys.TotalSize, 1) : later;
+            if (sys != null && sys.TotalSize > 0)
+            {
+                disk.Percent = 100.0 * (sys.TotalSize - sys.TotalFreeSpace) / sys.TotalSize;
+                disk.Used = FormatBytes(sys.TotalSize - sys.TotalFreeSpace);
+                disk.Free = FormatBytes(sys.TotalFreeSpace);
+            }
+
+            var os = cards[MyPcViewModel.CardOs];
+            string product = null;
+            try { product = new RealRegistry().GetString("HKLM", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName"); }
+            catch (Exception) { }
+            os.Headline = (product ?? "Windows") + (Environment.Is64BitOperatingSystem ? " 64-bit" : " 32-bit");
+            os.Lines.Add(Loc.F("Tuneup.MyPc.Os.Version", Environment.OSVersion.Version.ToString(3)));
+            cards[MyPcViewModel.CardGraphics].Headline = later;
+            cards[MyPcViewModel.CardNetwork].Headline = later;
+            foreach (var spec in vm.Specs) spec.Value = later;
+            return vm;
+        }
+
+        /// <summary>A date on the tool screens (the recovery list's deleted column): the app's language, month abbreviated.</summary>
+        static string ToolsDate(DateTime d) => LocDates.Medium(d);
+
+        /// <summary>
+        /// The engine has a new software-updates result: once it has answered (it is no longer
+        /// scanning), its Results row and the Software Updates page are brought up to date.
+        /// </summary>
+        void HookAppUpdateProgress()
+        {
+            var r = _scan?.SoftwareUpdateScan;
+            if (r == null || r.State == SoftwareScanState.Scanning) return;
+            OnSoftwareCheckAnswered();
+        }
+
+        /// <summary>The quick check's findings as rows, in the places of the steps runs lets through (every step when null).</summary>
+        List<ExtraItem> QuickCheckRows(Func<string, bool> runs) =>
+            Services.QuickCheck.QuickCheckScanner.Scan(LookupDefinitions, System.Threading.CancellationToken.None,
+                Services.QuickCheck.ScanLocations.QuickPlaces(runs)).Select(QuickCheckItem).ToList();
+
+        /// <summary>The check category a quick-check step's places also belong to; null for the quick check's own steps.</summary>
+        static string StepCat(string step) => Services.QuickCheck.ScanLocations.StepCat(step);
+
+        #endregion
     }
 }
