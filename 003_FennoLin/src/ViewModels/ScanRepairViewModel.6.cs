@@ -126,8 +126,8 @@ namespace FennoLin.ViewModels
                 await RunCategory("appjunk", scanCancellationToken, c => ScanApplicationsAsync(c.Token));
 
                 // True when at least one spyware option is a drive option accepted by SpySel; only
-                // then does the drive scan run and SpywareErrorWindow add its results to Errors.
-                var driveSelected = Engine.Settings.Spyware.AvailableOptions.Any(o => o.IsDriveOption && SpySel(o));
+                // then does the drive scan run and the spyware list show what it found.
+                var driveSelected = SpywareScanSettings.Any(o => o.IsDriveOption && SpySel(o));
 
                 if (driveSelected)
                 {
@@ -139,7 +139,7 @@ namespace FennoLin.ViewModels
 
                 if (driveSelected)
                 {
-                    SpywareErrorWindow.AddToErrors(Errors);
+                    ShowSpywareFound();
                 }
 
                 //--------------------FINAL ------------------------------
@@ -175,7 +175,7 @@ namespace FennoLin.ViewModels
                 if (!Errors.IsComplete)
                    _logger.Warning("Final result assembly hit its Normal-mode time budget; using already-collected findings. " + string.Join(",", Errors.Incomplete));
 
-                if (CategoryState("special").ToString() == "Scanning") CategoryState("special", false);
+                if (CategoryState("special").ToString() == "Scanning") SetCategoryState("special", false, CategoryScanState.Failed);
 
                 // Not awaited, so the method returns before the rows are stored; failures are
                 // logged rather than passed to the caller.

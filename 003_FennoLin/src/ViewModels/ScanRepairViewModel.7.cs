@@ -77,7 +77,7 @@ namespace FennoLin.ViewModels
                             ApplySoftwareResult(fixedShown);
                             if (fixedShown.State == Services.Models.SoftwareScanState.Outdated ||
                                 fixedShown.State == Services.Models.SoftwareScanState.Updated)
-                                RepairViewModel.Instance.PublishRepairDetails(true);
+                                PublishRepairDetails(true);
                         });
                     };
                     // Subscribed before the software task starts so an early result raised during
@@ -127,11 +127,11 @@ namespace FennoLin.ViewModels
                     var cookieLimit = new ScanLimit(
                         junkLimit.For("junk").Soft + junkLimit.For("cookies").Soft,
                         junkLimit.For("junk").Hard + junkLimit.For("cookies").Hard);
-                    await RunCategory("junk", scanCancellationToken, c =>
+                    await RunCategoryCore("junk", scanCancellationToken, c =>
                     {
-                        // The fix count is always added to FilesCount, but fixes from an abandoned
+                        // The fix count is always added to FileCount, but fixes from an abandoned
                         // watch are not added to _fixes, so they never reach the review lists.
-                        FilesCount.AddToCount(c.Fixes.Count);
+                        FileCount += (uint)c.Fixes.Count;
                         if (!c.Watch.Abandoned) _fixes.AddRange(c.Fixes);
                         return Task.CompletedTask;
                     }, cookieLimit);
@@ -218,10 +218,10 @@ namespace FennoLin.ViewModels
                                         if (token.IsCancellationRequested) return;
                                         // Read before publishing, so the repair list is refiltered
                                         // only when it was showing outdated software.
-                                        var wasOutdated = RepairViewModel.Instance.SoftwareOutdated;
-                                        RepairViewModel.Instance.PublishRepairObject(null);
-                                        RepairViewModel.Instance.PublishRepairDetails(true);
-                                        if (wasOutdated) RepairViewModel.Instance.RefilterRepairList(null);
+                                        var wasOutdated = SoftwareOutdated;
+                                        PublishRepairObject(null);
+                                        PublishRepairDetails(true);
+                                        if (wasOutdated) RefilterRepairList(null);
                                     });
                                 }), "software check (late)");
                             }
@@ -279,15 +279,15 @@ namespace FennoLin.ViewModels
                     SetRunning("spyware");
 
                     // The exhaustive budget applies to context-menu scans, background mode, or any
-                    // selected setting that uses ExhaustiveSearch.
+                    // selected drive option (a whole-drive walk).
                     var useExhaustive = IsContextMenuSpywareScan || BackgroundScanMode.IsActive
                         || SpywareScanSettings.Any(x =>
                             (x.IsSelected) &&
-                            x.Method == ScanningMethod.ExhaustiveSearch);
+                            x.IsDriveOption);
                     // A spyware partition walk obeys its own two-level budget (drives is a sub-scope)
                     var spywareLimit = ScanWatchdog.Limits.For(useExhaustive ? "spywaredrives" : "spyware");
-                    await RunCategory("spyware", scanCancellationToken, c => c.RunBounded(
-                        new Func<CancellationToken, bool>(tok => UtilsViewModel.Instance.FindSpywareAsync())), spywareLimit);
+                    await RunCategoryCore("spyware", scanCancellationToken, c => c.RunBounded(
+                        new Func<CancellationToken, bool>(tok => { ScanSpyware(tok); return true; })), spywareLimit);
                     // Cleared so the next scan runs every phase again.
                     IsContextMenuSpywareScan = false;
                     SpywareOpacity = 1;
@@ -329,8 +329,8 @@ namespace FennoLin.ViewModels
 
             DrainFound();
 
-            // The flush runs on the thread pool and is not awaited.
-            _ = Task.Run(() => { AllTimeStats.Flush(); });
+            // The all-time totals are read again on the thread pool, not awaited.
+            _ = Task.Run(() => { _statisticsEngine.Refresh(); });
 
             Errors = ErrorModel.Create(_fixes);
 
@@ -395,9 +395,9 @@ namespace FennoLin.ViewModels
                 new ErrorGroup{ Category = "Registry Fragmentation", ShouldFix = true, Items = fragments }
             };
 
-            UpdateFlags(UpdateWhat.ReminderText);
+            UpdateFlags(3);
             // The software problem check runs on the thread pool and is not awaited.
-            Task.Run(() => DatabaseViewModel.Instance.CheckAndUpdateSoftwareProblems());
+            Task.Run(() => CheckAndUpdateSoftwareProblems());
         } 
     }
 }

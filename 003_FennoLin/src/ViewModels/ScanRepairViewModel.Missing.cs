@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using Microsoft.Win32;
 using Prism.Mvvm;
 using Services.Localization;
@@ -31,6 +32,13 @@ namespace FennoLin.ViewModels
         Scanning,
         Completed,
         Failed
+    }
+
+    /// <summary>What kind of scan produced the results: the full scan, or the test scan.</summary>
+    internal enum ScanTypes
+    {
+        Full,
+        Test
     }
 
     internal partial class ScanRepairViewModel : BindableBase, IScanRepairViewModel
@@ -308,6 +316,193 @@ namespace FennoLin.ViewModels
             public static void Save(SoftwareUpdateScanResult result)
             {
                 lock (Gate) _last = result;
+            }
+        }
+    
+
+        private bool _wipeOut;
+        private string _valueDisplay;
+        private string _cleanersCount;
+        private ScanTypes _scanType;
+        private List<string> _scanInfoCategories = new List<string>();
+        private List<string> _scanInfoUnfinished = new List<string>();
+        private ErrorCollector _errorCollector;
+
+        /// <summary>True when someone is there to be alerted before the fix actions run; the earlier items then keep their state.</summary>
+        private bool _cachedAlertBeforeActions => !UnattendedClean;
+
+        /// <summary>Set when what was found is to be removed without review; a test scan always starts with it off.</summary>
+        public bool WipeOut
+        {
+            get { return _wipeOut; }
+            set { SetProperty(ref _wipeOut, value); }
+        }
+
+        /// <summary>While set, ValueDisplay changes without notice; the summary is announced once it is complete.</summary>
+        public bool BypassValueDisplay { get; set; }
+
+        /// <summary>The sentence the test scan's summary opens with.</summary>
+        public string ValueDisplay
+        {
+            get { return _valueDisplay; }
+            set
+            {
+                if (BypassValueDisplay) _valueDisplay = value;
+                else SetProperty(ref _valueDisplay, value);
+            }
+        }
+
+        /// <summary>How many of the categories the results show are cleaner (file) categories, as text.</summary>
+        public string CleanersCount
+        {
+            get { return _cleanersCount; }
+            set { SetProperty(ref _cleanersCount, value); }
+        }
+
+        public ScanTypes ScanType
+        {
+            get { return _scanType; }
+            set { SetProperty(ref _scanType, value); }
+        }
+
+        /// <summary>The test scan's summary: its sentence, the risk note, the categories shown and those that did not finish.</summary>
+        public string TestScanSummary
+        {
+            get
+            {
+                var lines = new List<string> { ValueDisplay, HijacksCount };
+                if (_scanInfoCategories.Count > 0) lines.Add("Categories: " + string.Join(", ", _scanInfoCategories));
+                if (_scanInfoUnfinished.Count > 0) lines.Add("Not finished: " + string.Join(", ", _scanInfoUnfinished));
+                return string.Join(Environment.NewLine, lines.Where(l => !string.IsNullOrEmpty(l)));
+            }
+        }
+
+        /// <summary>True when a category of the test scan ran out of time, so only part of the data was tested.</summary>
+        private bool IsTestScanYaSure => _categoryStates.Values.Any(s => s == CategoryScanState.Failed);
+
+        /// <summary>The scan categories that are still running or ran out of time.</summary>
+        private IEnumerable<string> UnfinishedCategories()
+        {
+            return _categoryStates.Where(s => s.Value == CategoryScanState.Scanning || s.Value == CategoryScanState.Failed)
+                .Select(s => s.Key).OrderBy(k => k).ToList();
+        }
+
+        /// <summary>Commits the fixes of the running scan into the error list the results show.</summary>
+        private ErrorCollector _collector => _errorCollector ?? (_errorCollector = new ErrorCollector(
+            () => { lock (_fixes) return _fixes.ToList(); }, UnfinishedCategories));
+
+        /// <summary>How many findings the running scan has collected.</summary>
+        private int TotalScannedCount()
+        {
+            lock (_fixes) return _fixes.Count;
+        }
+
+        /// <summary>Junk files and tracking cookies are the cleaner's categories.</summary>
+        private static bool IsCleanerCategory(ErrorModel model)
+        {
+            return model.FixType == FixTypes.File;
+        }
+
+        /// <summary>
+        /// Takes the categories the results show when they are given, and each time the categories
+        /// that have not finished, for the test scan's summary.
+        /// </summary>
+        private void CheckScanInfo(IEnumerable<ErrorModel> visible = null)
+        {
+            if (visible != null)
+                _scanInfoCategories = visible.Select(m => m.Category).Distinct().ToList();
+            _scanInfoUnfinished = UnfinishedCategories().ToList();
+        }
+
+        /// <summary>The spyware review list takes the spyware found so far, grouped by category.</summary>
+        private void ShowSpywareFound()
+        {
+            List<Services.Interfaces.IFix> found;
+            lock (_fixes) found = _fixes.Where(f => f.FixType == FixTypes.Spyware).ToList();
+            var groups = new ObservableCollection<ErrorGroup>(ErrorModel.Create(found).SelectMany(e => e.Items)
+                .GroupBy(i => i.Category)
+                .Select(g => new ErrorGroup { Category = g.Key, Items = new ObservableCollection<IErrorItem>(g), ShouldFix = true }));
+            // Spyware marked StartsUnticked starts with its item unticked, as after a full scan.
+            groups.SelectMany(g => g.Items).OfType<FileSpywareErrorItem>()
+                .Where(fs => fs.FileSpyware != null && fs.FileSpyware.StartsUnticked)
+                .ToList().ForEach(fs => fs.ShouldFix = false);
+            RunOnUi(() => SpywareErrors = groups);
+        }
+
+        /// <summary>True while the results list outdated software.</summary>
+        public bool SoftwareOutdated => AvailableUpdates > 0;
+
+        /// <summary>Applies a software check result; with none, the applied one is announced again so bindings refresh.</summary>
+        private void PublishRepairObject(SoftwareUpdateScanResult result)
+        {
+            if (result != null)
+            {
+                ApplySoftwareResult(result);
+                return;
+            }
+            RaisePropertyChanged(nameof(SoftwareUpdateScan));
+            RaisePropertyChanged(nameof(SoftwareUpdaterErrors));
+        }
+
+        /// <summary>Announces the software counts the results show; with totals also the error total and the tiles.</summary>
+        private void PublishRepairDetails(bool withTotals)
+        {
+            RaisePropertyChanged(nameof(AvailableUpdates));
+            RaisePropertyChanged(nameof(SoftwareStillChecking));
+            if (!withTotals) return;
+            RaisePropertyChanged(nameof(TotalErrorsFound));
+            ScanResults?.NotifyPropertyChanged();
+        }
+
+        /// <summary>
+        /// Drops the software rows whose update the applied check no longer lists, and the rows the
+        /// filter (when given) rejects; the rows that stay keep their ticks.
+        /// </summary>
+        private void RefilterRepairList(Func<IErrorItem, bool> keep)
+        {
+            var scan = SoftwareUpdateScan;
+            var pending = new HashSet<string>((scan != null && scan.State == SoftwareScanState.Updated ? scan.Updates : new List<SoftwareUpdate>())
+                .Select(u => u.Id));
+            SoftwareUpdaterErrors = new ObservableCollection<ErrorGroup>((SoftwareUpdaterErrors ?? new ObservableCollection<ErrorGroup>())
+                .Select(g => new ErrorGroup
+                {
+                    Category = g.Category,
+                    ShouldFix = g.ShouldFix,
+                    Items = new ObservableCollection<IErrorItem>((g.Items ?? new ObservableCollection<IErrorItem>())
+                        .Where(i => (!(i is UpdateItem) || ((UpdateItem)i).Update != null && pending.Contains(((UpdateItem)i).Update.Id))
+                            && (keep == null || keep(i))))
+                }));
+        }
+
+        /// <summary>
+        /// Shows the stored software check when it is not the one the results show, as when the
+        /// check finished after the scan had moved on.
+        /// </summary>
+        private void CheckAndUpdateSoftwareProblems()
+        {
+            var stored = SoftwareCheckCache.Load();
+            if (stored == null || ReferenceEquals(stored, SoftwareUpdateScan)) return;
+            RunOnUi(() =>
+            {
+                var wasOutdated = SoftwareOutdated;
+                ApplySoftwareResult(stored);
+                PublishRepairDetails(true);
+                if (wasOutdated) RefilterRepairList(null);
+            });
+        }
+
+        /// <summary>Runs work on the UI thread (here, when there is none or this is it) and completes when it has run.</summary>
+        private static class Execute
+        {
+            public static Task OnUIThreadAsync(Action work)
+            {
+                var d = Application.Current?.Dispatcher;
+                if (d == null || d.CheckAccess())
+                {
+                    work();
+                    return Task.CompletedTask;
+                }
+                return d.InvokeAsync(work).Task;
             }
         }
     }
