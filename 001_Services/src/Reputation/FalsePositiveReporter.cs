@@ -94,6 +94,20 @@ namespace Services.Reputation
             return result ?? FpResult.CouldNotSend;
         }
 
+        /// <summary>Drops what this PC kept about a detection (its reported mark and any queued report), so it can be reported again.</summary>
+        public void Forget(DetectionRef d)
+        {
+            var key = KeyOf(d);
+            if (key == null) return;
+            lock (_sync)
+            {
+                var store = Load();
+                store.Reported.RemoveAll(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase));
+                store.Queued.RemoveAll(q => KeyOf(q) == key);
+                Save(store);
+            }
+        }
+
         /// <summary>Sends the queued reports again; those that go through leave the queue.</summary>
         public void RetryQueued()
         {

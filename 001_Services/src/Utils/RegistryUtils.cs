@@ -28,6 +28,9 @@ namespace Services.Utils
         /// <summary>The per-user settings key, under HKEY_CURRENT_USER.</summary>
         public static string SettingsKey { get; set; } = Constants.REGISTRY_MAIN_KEY;
 
+        /// <summary>Where the Explorer menu entries go, under HKEY_CURRENT_USER.</summary>
+        public static string ClassesKey { get; set; } = @"Software\Classes\";
+
         /// <summary>
         /// A value from the app's settings key, converted to T; default(T) when it is missing or
         /// cannot be converted. localMachine reads the install key under HKLM instead.
@@ -248,6 +251,12 @@ namespace Services.Utils
                 RemoveMenu(target + ShredderMenuName, throwOnError);
         }
 
+        /// <summary>True when the shredder entry is on the Explorer menu of files and folders.</summary>
+        public static bool IsShredderContextMenuRegistered()
+        {
+            return new[] { @"*\shell\", @"Directory\shell\" }.All(t => MenuExists(t + ShredderMenuName));
+        }
+
         /// <summary>Adds "Uninstall with DraleRel" to the Explorer menu of programs and shortcuts.</summary>
         public static void CreateUninstallContextMenu()
         {
@@ -263,9 +272,21 @@ namespace Services.Utils
                 RemoveMenu(target + UninstallMenuName, throwOnError);
         }
 
+        /// <summary>True when the uninstall entry is on the Explorer menu of programs and shortcuts.</summary>
+        public static bool IsUninstallContextMenuRegistered()
+        {
+            return new[] { @"exefile\shell\", @"lnkfile\shell\" }.All(t => MenuExists(t + UninstallMenuName));
+        }
+
+        private static bool MenuExists(string keyPath)
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(ClassesKey + keyPath + @"\command"))
+                return key?.GetValue("") != null;
+        }
+
         private static void CreateMenu(string keyPath, string text, string command)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + keyPath))
+            using (var key = Registry.CurrentUser.CreateSubKey(ClassesKey + keyPath))
             {
                 key.SetValue("", text);
                 key.SetValue("Icon", AppExe());
@@ -278,7 +299,7 @@ namespace Services.Utils
         {
             try
             {
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + keyPath, false);
+                Registry.CurrentUser.DeleteSubKeyTree(ClassesKey + keyPath, false);
             }
             catch (Exception)
             {

@@ -201,7 +201,7 @@ namespace FennoLin.ViewModels
                                 "If the issue remains after updating please report the bug.", 
                                 FennoLinMessageBoxType.OKCancel, "Update", false, false, "", null, 600, 265, System.Windows.TextAlignment.Center, "Cancel");
                             
-                            if (mbResult == Views.MessageBoxResult.OK)
+                            if (mbResult == FennoLinMessageBoxResult.OK)
                             {
                                 HelpView?.Close();
                                 _shellViewModel.IsSettingsTabSelected = true;

@@ -908,6 +908,36 @@ namespace FennoLin.ViewModels
                 if (SetProperty(ref _enableRightClickShredder, value)) IsDirty = true;
             }
         }
+        /// <summary>
+        /// The shredder entry as it stands on the Explorer menu now. Setting it adds or removes
+        /// the entry at once and keeps EnableRightClickShredder in step for the next save.
+        /// </summary>
+        public bool ShredContextIsRegistered
+        {
+            get { return RegistryUtils.IsShredderContextMenuRegistered(); }
+            set
+            {
+                if (value) RegistryUtils.CreateShredderContextMenu();
+                else RegistryUtils.RemoveShredderContextMenu(false);
+                EnableRightClickShredder = value;
+            }
+        }
+
+        /// <summary>
+        /// The uninstall entry as it stands on the Explorer menu now; setting it works as
+        /// ShredContextIsRegistered does, with EnableRightClickUninstall.
+        /// </summary>
+        public bool UninstallerContextIsRegistered
+        {
+            get { return RegistryUtils.IsUninstallContextMenuRegistered(); }
+            set
+            {
+                if (value) RegistryUtils.CreateUninstallContextMenu();
+                else RegistryUtils.RemoveUninstallContextMenu(false);
+                EnableRightClickUninstall = value;
+            }
+        }
+
         public bool IsCloseAfterRepair
         {
             get
@@ -2257,6 +2287,16 @@ namespace FennoLin.ViewModels
                     _logger.Error("[ShellViewModel.constructor] Init Exception", e);
                 }
             }
+        }
+
+        /// <summary>
+        /// Reads the stored preferences and the ignore list again, so everything shown from them
+        /// follows a change made elsewhere.
+        /// </summary>
+        public void Refresh()
+        {
+            LoadSettings();
+            OnPropertyChanged(string.Empty);
         }
 
         private bool CanSave()

@@ -10,6 +10,7 @@ namespace FennoLin.Interfaces.ViewModels
         bool UpdateSelected { get; set; }
         ICommand RefreshScanStatsCmd { get; }
         Visibility SaveVisibilityState { get; set; }
+        FennoLin.ViewModels.AppUpdate.AppUpdateMainViewModel Update { get; }
         void AddToIgnoreList(string type, string path, bool neverUpdate = true, string skipVersion = null, string programId = null);
         void UpdateScanResults();
     }

@@ -133,7 +133,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             vm.RestoreIgnoreCommand = new Prism.Commands.DelegateCommand<Services.Reputation.DetectionRef>(d =>
             {
                 // A null detection skips the forget step but still triggers the refresh.
-                if (d != null) { Services.Settings.Settings.ForgetKnownFalsePositive(d); }
+                if (d != null) { Views.NewUi.NotSpywareWindow.Reporter.Forget(d); }
                 settings?.Refresh();
             });
             // Same lookup as the removed list: the row's Id finds its quarantine item, and the
@@ -173,7 +173,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         {
             // Only rows holding an IgnoredItemViewModel are restored. LoadHistory then runs on vm
             // again, as it does at the end of this build.
-            if (d.Data is IgnoredItemViewModel it) { settings?.RestoreIgnoredItem(it); LoadHistory(vm); }
+            if (d.Data is IgnoredItemViewModel it) { settings?.RemoveIgnoredItemCommand.Execute(it); LoadHistory(vm); }
         });
         // History, subscription, upgrade, activation paste and the update tab are each wired by
         // their own helper into the same vm.
@@ -193,7 +193,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         // read it when they run, so a toggle after the build uses the assigned action, and the
         // null-conditional covers any earlier call.
         System.Action saved = null;
-        System.Action saveOld = () => (Application.Current?.MainWindow as ShellWindow)?.Show(
+        System.Action saveOld = () => (Application.Current?.MainWindow as Views.ShellView)?.Show(
             Services.Localization.Loc.T("Shell.Applying.Global"), "Shell.Applying.Global");
         // Each card's Changed handler first applies the new state through set (skipped when set is
         // null) and then shows the Saved label.
@@ -201,7 +201,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             vm.Settings.Add(new ViewModels.NewUi.Screens.SettingCheck(card, label, note)
             { Get = get, AutomationId = aid, Changed = c =>
             {
-                set?.Invoke(c.On);
+                set?.Invoke(c.IsChecked);
                 saved?.Invoke();
             } });
         // Notification settings are loaded once here. Their getters read this snapshot, and their
@@ -209,11 +209,10 @@ namespace FennoLin.ViewModels.NewUi.Live
         var ns = Services.Settings.NotifySettings.Load();
         if (settings != null)
         {
-            // The classic value 1 means install automatically. Turning the card off writes 2, and
-            // any value other than 1 reads as off. The change is saved to disk at once.
+            // The classic automatic-update flag. The change is saved to disk at once.
             add("general", Services.Localization.Loc.T("Options.Settings.AutoInstall"), null,
-                () => settings.UpdateFoundActionSelected == 1,
-                v => { settings.UpdateFoundActionSelected = v ? 1 : 2; settings.SaveAll(); },
+                () => settings.EnableAutoUpdate,
+                v => { settings.EnableAutoUpdate = v; SaveSettingsQuietly(settings); },
                 "Settings_autoInstall");
         }
         // "Update programs automatically" — the same global switch the
@@ -259,10 +258,10 @@ namespace FennoLin.ViewModels.NewUi.Live
         {
             add("notifications", Services.Localization.Loc.T("Options.Settings.NotifyScan"),
                 Services.Localization.Loc.T("Options.Settings.NotifyScan.Note"),
-                () => settings.NotifyAlertWhenScanCompleted, v => settings.NotifyAlertWhenScanCompleted = v, "Settings_notifyScan");
+                () => settings.EnableScanNotifications, v => settings.EnableScanNotifications = v, "Settings_notifyScan");
             add("notifications", Services.Localization.Loc.T("Options.Settings.NotifyUninstalled"),
                 Services.Localization.Loc.T("Options.Settings.NotifyUninstalled.Note"),
-                () => settings.NotifyOnProgramUninstalled, v => settings.NotifyOnProgramUninstalled = v, "Settings_notifyUninstalled");
+                () => settings.EnableUninstallProgramNotification, v => settings.EnableUninstallProgramNotification = v, "Settings_notifyUninstalled");
         }
         // Like the protection card, this one has no setter. The loop below gives it its only way
         // to save.
@@ -299,7 +298,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             // ns.Save("Settings_notifyOffers", false) and then shows Saved.
             s.Changed = c =>
             {
-                ns.Save(id, c.On);
+                ns.Save(id, c.IsChecked);
                 saved?.Invoke();
             };
         }
@@ -309,8 +308,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             // Bug reports need the classic settings. The other privacy cards do not.
             add("privacy", Services.Localization.Loc.T("Options.Settings.BugReports"),
                 Services.Localization.Loc.T("Options.Settings.BugReports.Note"),
-                () => settings.BugReportsEnabled,
-                v => settings.BugReportsEnabled = v, "Settings_bugReports");
+                () => settings.EnableSilentBugReporting,
+                v => settings.EnableSilentBugReporting = v, "Settings_bugReports");
         }
         // The fingerprint card appears only when the file-submission flag is on and file uploads
         // are off.
@@ -328,17 +327,17 @@ namespace FennoLin.ViewModels.NewUi.Live
         // An inline "Saved" at each save, gone after a couple of seconds.
         var savedTimer = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromSeconds(2) };
         // The timer fires once per save and clears the label.
-        savedTimer.Tick += (s, e) => { savedTimer.Stop(); vm.LastSaved = ""; };
+        savedTimer.Tick += (s, e) => { savedTimer.Stop(); vm.SettingsSaved = ""; };
         // Stopping and restarting resets the two-second wait. Saves made a second apart keep
         // "Saved" on screen until two seconds after the last one.
-        saved = () => { vm.LastSaved = Services.Localization.Loc.T("Options.SavedNow"); savedTimer.Stop(); savedTimer.Start(); };
+        saved = () => { vm.SettingsSaved = Services.Localization.Loc.T("Options.SavedNow"); savedTimer.Stop(); savedTimer.Start(); };
         // Appearance applies at once and is saved too.
         vm.AppearanceIndex = (int)Views.NewUi.Palette.Load();
-        // The selected index is cast straight to Palette.Choice, so the list order must match that
+        // The selected index is cast straight to Palette.Appearance, so the list order must match that
         // enum's order.
         vm.AppearanceChanged = i =>
         {
-            Views.NewUi.Palette.Save((Views.NewUi.Palette.Choice)i);
+            Views.NewUi.Palette.Save((Views.NewUi.Palette.Appearance)i);
         };
         // App language: applied and saved at once.
         vm.LanguageChanged = c =>
@@ -355,7 +354,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             vm.DeletionIndex = Services.ShredTypes.SettingsIndexOf(settings.FileDeleteOption);
             vm.DeletionChanged = i =>
             {
-                // Shows Saved but does not call SaveAll here; SaveCommand saves the classic
+                // Shows Saved but does not save here; SaveCommand saves the classic
                 // settings.
                 settings.FileDeleteOption = Services.ShredTypes.FileDeleteTypeForSettingsIndex(i);
                 saved?.Invoke();
@@ -401,7 +400,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             }
         }
         // Saves the classic settings when they exist. The Saved label shows either way.
-        vm.SaveCommand = new Prism.Commands.DelegateCommand(() => { settings?.SaveAll(); saved?.Invoke(); });
+        vm.SaveCommand = new Prism.Commands.DelegateCommand(() => { SaveSettingsQuietly(settings); saved?.Invoke(); });
         return vm;
     }
 
@@ -556,7 +555,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 if (_computersCache != null)
                 {
                     vm.ComputerList = Rows(_computersCache, vm.CanRemoveThisPc);
-                    vm.SeatsTotal = _computersCache.Total;
+                    vm.SeatsTotal = _computersCache.Total ?? 0;
                     vm.SeatsUsed = _computersCache.Computers.Count;
                 }
             }
@@ -602,7 +601,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                         // Rows are rebuilt with the CanRemoveThisPc value at the time the answer
                         // arrives.
                         vm.ComputerList = Rows(answer, vm.CanRemoveThisPc);
-                        vm.SeatsTotal = answer.Total;
+                        vm.SeatsTotal = answer.Total ?? 0;
                         vm.SeatsUsed = answer.Computers.Count;
                     }
                 });

@@ -576,6 +576,26 @@ namespace FennoLin.ViewModels.NewUi.Screens
         /// </summary>
         bool _isChecked = true;
         int _choiceIndex;
+        Func<bool> _get;
+
+        public SettingCheck() { }
+
+        public SettingCheck(string card, string text, string note)
+        {
+            Card = card;
+            Text = text;
+            Note = note;
+        }
+
+        /// <summary>
+        /// Reads the setting the row shows; assigning it sets the tick from the stored value
+        /// without calling Changed.
+        /// </summary>
+        public Func<bool> Get
+        {
+            get => _get;
+            set { _get = value; if (value != null) { _isChecked = value(); RaisePropertyChanged(nameof(IsChecked)); } }
+        }
         public string Text { get; set; }
         public string Note { get; set; }
         public string Header { get; set; }   // group heading for a card's band rows
