@@ -505,5 +505,32 @@ namespace FennoLin.ViewModels
                 return d.InvokeAsync(work).Task;
             }
         }
+
+        /// <summary>
+        /// Once a week, on the thread pool: the tracking cookies the cleans removed (name and browser,
+        /// counted) go to the cookie resource of the product server. Nothing is sent without any; a
+        /// failure is logged and tried again at the next start.
+        /// </summary>
+        private Task SendCookiesToServerAsync()
+        {
+            const string lastSent = "LastCookieReport";
+            return Task.Run(() =>
+            {
+                try
+                {
+                    if (!WeeklyReport.Due(lastSent)) return;
+                    var cookies = (_cleanHistroyRepository?.GetCleanHistory() ?? new List<Services.Reporsitories.ScanCleanHistoryItem>())
+                        .Where(i => i.Type == Services.Reporsitories.ScanCleanHistoryItemType.TrackingCookies)
+                        .GroupBy(i => new { i.Name, i.RootCategory })
+                        .Select(g => new { g.Key.Name, Browser = g.Key.RootCategory, Count = g.Count() }).ToList();
+                    if (cookies.Count == 0) return;
+                    WeeklyReport.Post(Constants.FENNOLIN_API + Constants.FENNOLIN_API_RESOURCE_COOKIE, new { Cookies = cookies }, lastSent);
+                }
+                catch (Exception e)
+                {
+                    _logger?.Error("[Cookie report] not sent: " + e.Message);
+                }
+            });
+        }
     }
 }

@@ -64,8 +64,8 @@ namespace FennoLin.ViewModels.NewUi.Live
         {
             SkipMoreClean(b.Id);
             foreach (var e in ScanErrors())
-                foreach (var i in e.Items ?? new List<IErrorItem>())
-                    if (i != null && OpenBrowsers.ForItem(e.MachineErrorType.ToString(), i)?.Id == b.Id)
+                foreach (var i in (IEnumerable<IErrorItem>)e.Items ?? new List<IErrorItem>())
+                    if (i != null && OpenBrowsers.ForItem(e.Category, i)?.Id == b.Id)
                         i.ShouldFix = false;
             if (tell) lock (_browsersSkipped) if (!_browsersSkipped.Contains(b.DisplayName)) _browsersSkipped.Add(b.DisplayName);
         }

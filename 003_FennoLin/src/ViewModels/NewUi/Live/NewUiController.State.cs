@@ -721,5 +721,107 @@ namespace FennoLin.ViewModels.NewUi.Live
         static string StepCat(string step) => Services.QuickCheck.ScanLocations.StepCat(step);
 
         #endregion
+
+        #region Open browsers
+
+        /// <summary>The tracking-cookie type of a browser named on the results screen; null when its cookies are not checked.</summary>
+        static Services.Definitions.ErrorTypes? BrowserCookieType(string browser) => Services.Cleaning.ScheduledBrowsers.CookieType(browser);
+
+        /// <summary>
+        /// The cookie row's "close and check": closes the browser on the thread pool and, once it is
+        /// gone, checks its cookies again and rebuilds the row; a browser that stays open gets a note.
+        /// </summary>
+        void CloseBrowserAndCheckCookies(string browser)
+        {
+            var info = Services.Cleaning.OpenBrowsers.All.FirstOrDefault(x => x.DisplayName == browser || x.ProcessName == browser);
+            var type = BrowserCookieType(browser);
+            var scan = _scan;
+            if (info == null || type == null || scan == null) return;
+            var os = BrowserOs;
+            Log("[browsers] closing " + browser + " to check its cookies");
+            Task.Run(async () =>
+            {
+                var running = Services.Cleaning.OpenBrowsers.Running(os, new List<Services.Browsers.BrowserInfo> { info });
+                var outcome = Services.Cleaning.OpenBrowsers.CloseAndSettle(os, running, Log);
+                if (outcome.StillOpen.Any(b => b.Id == info.Id))
+                {
+                    Run(() => Note(Loc.F("Scan.SwUpd.StillOpen", browser)));
+                    return;
+                }
+                // The item key must match the one the scan recorded the locked database under.
+                var item = browser + " cookies";
+                SQLiteUtils.InUseBy.TryRemove(item, out _);
+                ScanWatchdog.Unskip("cookies", item);
+                var found = await scan.RecheckCookiesAsync(type.Value);
+                Log("[browsers] " + item + " checked after the browser closed: " + found + " found");
+                Run(() => RefreshResultRow("cookies"));
+            }).ContinueWith(t => Log("[browsers] close and check " + browser, t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+        }
+
+        /// <summary>Whether a results row is ticked for this clean, as Clean reads the rows.</summary>
+        bool CleanRowTicked(string key) => _results != null && _results.Categories.Any(r => r.IsChecked && !r.IsPro && (string)r.Data == key);
+
+        /// <summary>
+        /// Before a clean: finds the running browsers whose ticked items the clean would touch and asks
+        /// what to do. Cancel returns false; Skip unticks their items (they are reported as skipped);
+        /// Close hands them back in closeBrowsers for CloseBrowsersForClean. The skipped list starts
+        /// empty for each run.
+        /// </summary>
+        bool BrowsersBeforeClean(out List<Services.Cleaning.RunningBrowser> closeBrowsers)
+        {
+            closeBrowsers = new List<Services.Cleaning.RunningBrowser>();
+            lock (_browsersSkipped) _browsersSkipped.Clear();
+            var data = new List<Services.Browsers.BrowserInfo>();
+            foreach (var e in ScanErrors())
+                foreach (var i in (IEnumerable<IErrorItem>)e.Items ?? new List<IErrorItem>())
+                    if (i != null && i.ShouldFix && Services.Cleaning.OpenBrowsers.ForItem(e.Category, i) is var b && b != null && !data.Any(x => x.Id == b.Id))
+                        data.Add(b);
+            if (CleanRowTicked(MoreCleanKey))
+                data.AddRange(MoreCleanBrowsers().Where(b => !data.Any(x => x.Id == b.Id)));
+            // Hijacked settings can only be put back while their browser is closed.
+            var hijack = CleanRowTicked("spyware")
+                ? Extra("spyware").Where(x => x.Checked && x.Data is HijackFinding).Select(x => Services.Cleaning.OpenBrowsers.Get(((HijackFinding)x.Data).BrowserId)).Where(b => b != null).ToList()
+                : new List<Services.Browsers.BrowserInfo>();
+            var wanted = data.Concat(hijack.Where(b => !data.Any(x => x.Id == b.Id))).GroupBy(b => b.Id).Select(g => g.First()).ToList();
+            List<Services.Cleaning.RunningBrowser> running;
+            try { running = Services.Cleaning.OpenBrowsers.Running(BrowserOs, wanted); }
+            catch (Exception ex) { Log("[browsers] list", ex); return true; }
+            if (running.Count == 0) return true;
+            var names = running.Select(r => r.Browser.DisplayName).ToList();
+            var hijackOnly = running.All(r => !data.Any(x => x.Id == r.Browser.Id));
+            var choice = FennoLin.Views.NewUi.BrowsersOpenWindow.Ask(Application.Current?.MainWindow, names,
+                Services.Cleaning.OpenBrowsers.TabsComeBack(running.Select(r => r.Browser)), hijackOnly);
+            Log("[browsers] open before the clean: " + string.Join(", ", names) + ": " + choice);
+            switch (choice)
+            {
+                case FennoLin.Views.NewUi.BrowsersOpenWindow.Choice.Cancel:
+                    return false;
+                case FennoLin.Views.NewUi.BrowsersOpenWindow.Choice.Skip:
+                    foreach (var r in running) SkipBrowser(r.Browser, true);
+                    return true;
+                default:
+                    closeBrowsers = running;
+                    return true;
+            }
+        }
+
+        /// <summary>Closes the browsers the user agreed to close (on the clean's background task); one that stays open is skipped.</summary>
+        void CloseBrowsersForClean(List<Services.Cleaning.RunningBrowser> closeBrowsers)
+        {
+            if (closeBrowsers == null || closeBrowsers.Count == 0) return;
+            try
+            {
+                var outcome = Services.Cleaning.OpenBrowsers.CloseAndSettle(BrowserOs, closeBrowsers, Log);
+                foreach (var b in outcome.StillOpen) SkipBrowser(b, true);
+            }
+            catch (Exception ex)
+            {
+                // Nothing is known to be closed: every browser's items are left alone.
+                Log("[browsers] close before the clean", ex);
+                foreach (var r in closeBrowsers) SkipBrowser(r.Browser, true);
+            }
+        }
+
+        #endregion
     }
 }
