@@ -81,19 +81,9 @@ namespace FennoLin.Utils
         /// <summary>The running browsers that have a row to fix among the errors, each once.</summary>
         public List<OpenBrowserModel> GetOpenBrowsers(IEnumerable<ErrorModel> errors)
         {
-            var result = new List<OpenBrowserModel>();
-            var types = (errors ?? Enumerable.Empty<ErrorModel>())
-                .Where(e => e.Items != null && e.Items.Any(i => i.ShouldFix))
-                .Select(e => e.MachineErrorType.ToString().ToLower()).ToList();
-            foreach (var browser in Browsers)
-            {
-                if (!types.Any(t => t.StartsWith(browser.MachineErrorTypeName))) continue;
-                var running = Process.GetProcessesByName(browser.ProcessName);
-                bool any = running.Length > 0;
-                foreach (var p in running) p.Dispose();
-                if (any) result.Add(browser);
-            }
-            return result;
+            var running = Services.Cleaning.OpenBrowsers.Running(new Services.Cleaning.WindowsBrowserProcesses(),
+                Services.Cleaning.OpenBrowsers.WithCheckedItems((errors ?? Enumerable.Empty<ErrorModel>()).ToList()));
+            return Browsers.Where(b => running.Any(r => r.Browser.ProcessName == b.ProcessName)).ToList();
         }
 
         /// <summary>Asks every process of that name to close its windows; one still running after 5 seconds is ended.</summary>
