@@ -221,6 +221,26 @@ namespace FennoLin.ViewModels
             RaisePropertyChanged(string.Empty);
         }
 
+        /// <summary>
+        /// A finding's Ignore: the finding goes on the ignore list (IgnoreActions.IgnoreResult) and,
+        /// once it is there, leaves the result groups, so the pages built from them no longer list it.
+        /// </summary>
+        public Prism.Commands.DelegateCommand<IErrorItem> IgnoreResultItemCommand
+        {
+            get
+            {
+                return _ignoreResultItemCommand ?? (_ignoreResultItemCommand = new Prism.Commands.DelegateCommand<IErrorItem>(item =>
+                {
+                    if (!FennoLin.Utils.IgnoreActions.IgnoreResult(item)) return;
+                    var groups = (JunkFileErrors ?? new ObservableCollection<ErrorGroupPlus>()).SelectMany(p => p.Items ?? new ObservableCollection<ErrorGroup>())
+                        .Concat(new[] { TrackingCookiesErrors, RegistryErrors, SoftwareUpdaterErrors, SpywareErrors }.Where(g => g != null).SelectMany(g => g));
+                    foreach (var g in groups.Where(g => g?.Items != null))
+                        g.Items.Remove(item);
+                    RaisePropertyChanged(string.Empty);
+                }, item => item != null));
+            }
+        }
+
         /// <summary>Reads the user's own scan locations back from the settings (one "SSK|path" value each).</summary>
         private void ReloadCustomScanLocations()
         {

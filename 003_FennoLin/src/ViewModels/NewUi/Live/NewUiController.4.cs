@@ -217,10 +217,9 @@ namespace FennoLin.ViewModels.NewUi.Live
 			{
 				try
 				{
-					var t = SecurityToolStatus.Summarize();
 					// The cache is tagged with the language captured before the task started, not
 					// with the language at the moment the summary finishes.
-					_secureStatus = t; _secureStatusLang = lang; ApplySecureStatus(vm, t);
+					GatherSecureStatus(vm, lang);
 				}
 				catch (Exception ex) { Log("[Secure status]", ex); }
 			});

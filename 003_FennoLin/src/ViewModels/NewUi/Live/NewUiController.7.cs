@@ -141,7 +141,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             vm.UndoCommand = new Prism.Commands.DelegateCommand<ViewModels.NewUi.Screens.RescueEntry>(d =>
             {
                 // The quarantine item behind the row, by its id.
-                var component = d.Data.Id != null && quarantined.TryGetValue(d.Data.Id, out var item)
+                var id = (d.Data as Services.Rescue.RescueEntry)?.Id;
+                var component = id != null && quarantined.TryGetValue(id, out var item)
                     ? new Services.Antispyware.Component { Name = item.ThreatName, Path = item.OriginalPath }
                     : null;
                 // Undo receives a null component when the row has no quarantine item.

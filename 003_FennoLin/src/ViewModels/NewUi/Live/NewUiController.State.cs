@@ -823,5 +823,82 @@ namespace FennoLin.ViewModels.NewUi.Live
         }
 
         #endregion
+
+        #region Rescue, ignore list, My PC protection
+
+        /// <summary>
+        /// Undoes a Rescue Center row. A row whose quarantine item is known (component) is put back
+        /// and its file goes on the ignore list; any other row is undone through the center.
+        /// </summary>
+        void Undo(RescueEntry row, Services.Antispyware.Component component)
+        {
+            var rc = new Services.Rescue.RescueCenter(null);
+            rc.Legacy = LegacyRescueEntries;
+            var id = (row?.Data as Services.Rescue.RescueEntry)?.Id;
+            const string quarantine = "quarantine-";
+            if (component != null && id != null && id.StartsWith(quarantine, StringComparison.Ordinal))
+                RestoreAndIgnore(rc, _shell?.SettingsVM as SettingsViewModel, new Services.Reputation.DetectionRef
+                    { Name = component.Name, Path = component.Path, QuarantineId = id.Substring(quarantine.Length), Source = "quarantine" });
+            else
+                UndoRescue(rc, row);
+        }
+
+        /// <summary>
+        /// Adds to the ignore list: an entry type ("Program", "Cookie", "File", "Folder", "Registry Key")
+        /// opens the classic picker for it; anything else is a dropped path, added as the file or folder
+        /// it is. Without the classic settings nothing can be added. The Ignore tab is drawn again.
+        /// </summary>
+        void AddIgnore(SettingsViewModel settings, string what)
+        {
+            if (settings == null || string.IsNullOrWhiteSpace(what)) return;
+            try
+            {
+                switch (what)
+                {
+                    case "Program": settings.ChooseIgnoredProgramCommand.Execute(null); break;
+                    case "Cookie": settings.SetExcludedCookieCommand.Execute(null); break;
+                    case "File": settings.ChooseIgnoredFileCommand.Execute(null); break;
+                    case "Folder": settings.ChooseIgnoredFolderCommand.Execute(null); break;
+                    case "Registry Key": settings.ChooseIgnoredKeysCommand.Execute(null); break;
+                    default: settings.AddDroppedToIgnoreList(new[] { what }); break;
+                }
+            }
+            catch (Exception e) { Log("add ignore", e); }
+            Go("options:ignore", false, false);
+        }
+
+        /// <summary>Why a found thing was left as it was, as "What was removed" says it.</summary>
+        static string ReasonText(CleanSkipReason reason) => Loc.T("Scan.Removed.Why." + reason);
+
+        /// <summary>The saved passwords of the installed browsers, for the credentials exposure.</summary>
+        static List<Services.SecurityExtras.BrowserAccounts> Credentials_Exposure() =>
+            Services.SecurityExtras.AccountProtection.Read(null, null)
+                .Where(a => Services.SecurityExtras.AccountProtection.IsInstalled(a.Browser)).ToList();
+
+        /// <summary>
+        /// The PC's own health signals that are flagged (security updates, Windows Update, stability,
+        /// drives), read as the My PC screen reads them.
+        /// </summary>
+        static int ressql()
+        {
+            var now = DateTime.Now;
+            var results = new List<Services.PcHealth.HealthResult>();
+            var os = Services.PcHealth.PcHealthReader.ReadOs();
+            results.Add(Services.PcHealth.PcHealthRules.SecurityUpdates(os, now));
+            var last = Services.PcHealth.PcHealthReader.LastWindowsUpdate();
+            results.Add(Services.PcHealth.PcHealthRules.WindowsUpdate(last == null ? (int?)null : (int)(now.Date - last.Value.Date).TotalDays,
+                Services.PcHealth.PcHealthReader.UpdatesWaitingForRestart()));
+            int crashes, hangs;
+            Services.PcHealth.PcHealthReader.CrashesThisWeek(out crashes, out hangs);
+            results.Add(Services.PcHealth.PcHealthRules.Stability(crashes, hangs, Services.PcHealth.PcHealthReader.DaysSinceRestart()));
+            List<Services.DiskHealth.DiskReport> drives;
+            try { drives = Services.DiskHealth.DiskHealthService.Check() ?? new List<Services.DiskHealth.DiskReport>(); }
+            catch (Exception) { drives = new List<Services.DiskHealth.DiskReport>(); }
+            results.Add(Services.PcHealth.PcHealthRules.Drives(drives.Select(d => d.Verdict == Services.DiskHealth.DiskVerdict.Good ? "Good"
+                : d.Verdict == Services.DiskHealth.DiskVerdict.Bad ? "Bad" : d.Verdict == Services.DiskHealth.DiskVerdict.Caution ? "Caution" : "").ToList()));
+            return results.Count(r => r != null && r.Flagged);
+        }
+
+        #endregion
     }
 }

@@ -17,11 +17,15 @@ namespace FennoLin.ViewModels.NewUi.Screens
         public string Detail { get; set; }
         public string Browser { get; set; }
         public string Rating { get; set; }
+        /// <summary>The words for the site's permission kind (allowed or blocked), as the list shows them.</summary>
+        public string Kind { get; set; }
         /// <summary>
         /// An exact, case-sensitive match on the English rating Spam, separate from the localized
         /// RatingText.
         /// </summary>
         public bool IsSpam { get { return Rating == "Spam"; } }
+        /// <summary>The warning line a spam site carries; empty for any other site.</summary>
+        public string Banner { get { return IsSpam ? Loc.T("Secure.Notifications.Banner.Spam") : ""; } }
         public string RatingText
         {
             get

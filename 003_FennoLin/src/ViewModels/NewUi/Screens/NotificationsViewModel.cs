@@ -45,7 +45,7 @@ namespace FennoLin.ViewModels.NewUi.Screens
             var m = new NotificationsViewModel();
             // Known ones first, then the unrated.
             foreach (var s in svc.Read(null, null, true).OrderBy(x => x.Rating == "Spam" ? 0 : x.Rating == "Unknown" ? 2 : 1).ThenBy(x => x.Domain))
-                m.Sites.Add(new NotifRow { Site = s, Domain = s.Domain, Browser = s.Browser, Rating = s.Rating, Detail = s.Rating == "Spam" ? Loc.T("Secure.Notifications.KnownSpam") : "" });
+                m.Sites.Add(new NotifRow { Site = s, Domain = s.Domain, Browser = s.Browser, Rating = s.Rating, Kind = svc.KindWords(s.Kind), Detail = s.Rating == "Spam" ? Loc.T("Secure.Notifications.KnownSpam") : "" });
             return m;
         }
     }
