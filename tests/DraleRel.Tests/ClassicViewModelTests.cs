@@ -122,8 +122,8 @@ namespace DraleRel.Tests
             var register = new RegisterViewModel(new LoggerNoLog(), alerts, null);
             register.ActivationCode = " ABCD-EFGH-JKLM-NPQR ";
 
-            Assert.True(register.RegisterTabButtonClick.CanExecute());
-            register.RegisterTabButtonClick.Execute();
+            Assert.True(register.RegisterTabButtonClick.CanExecute(null));
+            register.RegisterTabButtonClick.Execute(null);
 
             Assert.False(register.IsActivated);
             Assert.NotEqual(RegistrationResponseTypes.RegisteredPaid, new SubscriptionUtils().getRegistrationStatus("", false));
@@ -132,7 +132,7 @@ namespace DraleRel.Tests
 
             register.QuietResult = true;
             register.ActivationCode = "";
-            register.RegisterTabButtonClick.Execute();
+            register.RegisterTabButtonClick.Execute(null);
             Assert.Equal("Please enter your activation code.", register.LastResult);
             Assert.Single(alerts.Shown);
         }

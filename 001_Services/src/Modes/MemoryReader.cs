@@ -13,7 +13,7 @@ namespace Services.Modes
     {
         public string Name { get; set; }
         public string ExePath { get; set; }
-        public decimal WorkingSetMB { get; set; }
+        public double WorkingSetMB { get; set; }
         public double Processes { get; set; }
     }
 

@@ -5,6 +5,7 @@
  * other answer leaves the copy Free and LastResult tells which failure it was.
  */
 using System;
+using System.Windows.Input;
 using FennoLin.Interfaces;
 using FennoLin.Interfaces.ViewModels;
 using Microsoft.Practices.ServiceLocation;
@@ -44,7 +45,7 @@ namespace FennoLin.ViewModels
             {
                 _logger?.Error("[RegisterViewModel] registration status", e);
             }
-            RegisterTabButtonClick = new DelegateCommand(Register, () => !IsBusy);
+            _registerCommand = new DelegateCommand(Register, () => !IsBusy);
         }
 
         public string ActivationCode
@@ -65,7 +66,7 @@ namespace FennoLin.ViewModels
             private set
             {
                 SetProperty(ref _isBusy, value);
-                RegisterTabButtonClick?.RaiseCanExecuteChanged();
+                _registerCommand?.RaiseCanExecuteChanged();
             }
         }
 
@@ -75,7 +76,8 @@ namespace FennoLin.ViewModels
         /// <summary>The last attempt's outcome: the success message, or one of the failure results above.</summary>
         public string LastResult { get; private set; }
 
-        public DelegateCommand RegisterTabButtonClick { get; }
+        private readonly DelegateCommand _registerCommand;
+        public ICommand RegisterTabButtonClick { get { return _registerCommand; } }
 
         private void Register()
         {

@@ -283,7 +283,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             catch (Exception) { heavy = new List<BackgroundApp>(); }
             System.Diagnostics.Trace.WriteLine("[modes] low-memory notice: memory " + ms.Item1 + "% for 2+ minutes, paging " + Math.Round(_lowMem.AveragePaging()) + " pages/s; top: " + string.Join(", ", heavy.Select(a => a.Name + " " + a.MemoryMB + " MB")));
             var content = AlertContent.LowMemory(ms.Item1, heavy.Select(a => Tuple.Create(a.Name, a.MemoryMB, a.Pids.Count)).ToList());
-            _ui.BeginInvoke(new Action(new Action(() =>
+            _ui.BeginInvoke(new Action(() =>
             {
                 var win = new AlertPopupWindow(content)
                 {
@@ -300,7 +300,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 win.Show();
                 // The popup closes itself if it is unanswered after 30 seconds.
                 win.CloseUnansweredAfter(TimeSpan.FromSeconds(30));
-            }), new object[0]));
+            }), new object[0]);
         }
 
         private void Show(AlertContent c, Func<int, PopupOutcome> act)

@@ -21,6 +21,7 @@ using Prism.Mvvm;
 using Services;
 using Services.BackgroundApps;
 using Services.DiskHealth;
+using Services.Models.Antispyware;
 using Services.Localization;
 using Services.PcHealth;
 using Services.TrustRating;

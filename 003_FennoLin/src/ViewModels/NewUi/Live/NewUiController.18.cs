@@ -441,11 +441,11 @@ namespace FennoLin.ViewModels.NewUi.Live
             // Last-used times for the listed programs, filled in by the background pass below.
             LastUsedSources sources = LastUsedSources.Load();
             // Paths compare as paths - reinstalls rewrite case and separators
-            HashSet<string> autostart = AutostartNormalized();
+            HashSet<string> autostart = new HashSet<string>(AutostartNormalized(), StringComparer.OrdinalIgnoreCase);
             // The name alone doesn't identify a program, so the key pairs name with publisher.
             Func<Services.Model.Uninstaller.InstalledAppModel, ProgramRow> row = a => new ProgramRow
             {
-                Name = a.Name, Detail = a.Path, Size = FormatBytes(a.Size), Data = a, IsChecked = false
+                Name = a.Name, Publisher = a.Publisher, Detail = a.Path, Size = FormatBytes(a.Size), Data = a, IsChecked = false
             };
             // Key for finding a row again: "Viewer" by "Acme" gives "Viewer|Acme", and a null
             // publisher gives "Viewer|".
@@ -465,7 +465,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                     foreach (var a in apps)
                         if (a.Size <= 0 && !string.IsNullOrEmpty(a.Path))
                         {
-                            long size = UninstallerService.ComputeSize(a.Path);
+                            long size = Services.Uninstaller.UninstallerService.ComputeSize(a.Path);
                             if (size > 0)
                             {
                                 a.Size = size;

@@ -369,6 +369,19 @@ namespace FennoLin.ViewModels.NewUi.Live
 
         void OpenMode(string id) => Go(ModeKeyPrefix + id);
 
+        /// <summary>A mode card's switch or auto box on the modes list: On switches the mode and
+        /// redraws the list once done; Auto saves the card's auto option.</summary>
+        void OnModeCardChanged(ModesService svc, ModesViewModel vm, ModeCard card, Mode mode, string propertyName)
+        {
+            if (propertyName == nameof(ModeCard.On)) SwitchMode(svc, mode, card.On, "modes");
+            else if (propertyName == nameof(ModeCard.Auto) && card.HasAuto)
+            {
+                ModeOptions o = svc.LoadOptions();
+                if (mode == Mode.Battery) o.BatteryAuto = card.Auto; else o.GameAuto = card.Auto;
+                svc.SaveOptions(o);
+            }
+        }
+
         void OpenGameReport()
         {
             if (!IsPro) { GetPro(GameReportKey, "modes"); return; }
@@ -387,8 +400,8 @@ namespace FennoLin.ViewModels.NewUi.Live
         /// <summary>A memory figure in megabytes as the tool screens show it.</summary>
         static string ToolsMemory(double mb) => FormatBytes((long)(mb * 1048576L));
 
-        /// <summary>The trust badge token of a rating.</summary>
-        static string Trust(TrustLevel level) => level.ToString();
+        /// <summary>The trust badge token of a rating: Safe, Unknown, Suspicious, Missing, or Checking… while there is none.</summary>
+        static string Trust(TrustResult t) => TrustDisplay.Label(t);
 
         /// <summary>The current subscription code; null when none is stored.</summary>
         string Code

@@ -20,7 +20,7 @@ namespace FennoLin.ViewModels.NewUi.Screens
 
         /// <summary> Rows by how trusted their program is, with the chosen level first;
         /// names break the ties. </summary>
-        public static IEnumerable<T> ByTrust<T>(IEnumerable<T> rows, int sortIndex, System.Func<T, string> trust, System.Func<T, string> name)
+        public static IEnumerable<T> ByTrust<T>(this IEnumerable<T> rows, int sortIndex, System.Func<T, string> trust, System.Func<T, string> name)
         {
             // Index 3 ignores trust and orders by name alone, with null names treated as empty.
             if (sortIndex == 3)

@@ -173,6 +173,23 @@ namespace FennoLin.ViewModels.NewUi.Screens
 		/// </summary>
 		public List<MemoryRow> MemoryRows { get { return _memoryRows; } set { SetProperty(ref _memoryRows, value); } }
 
+		/// <summary>
+		/// The apps read live for the memory table; rows arrive after the screen is shown, so the
+		/// collection reports each one.
+		/// </summary>
+		public ObservableCollection<MemoryRow> Memory { get; } = new ObservableCollection<MemoryRow>();
+
+		private string _memoryTotal;
+		public string MemoryTotal { get { return _memoryTotal; } set { SetProperty(ref _memoryTotal, value); } }
+
+		/// <summary>The text shown when a read found no app to list; null until then.</summary>
+		private string _memoryEmpty;
+		public string MemoryEmpty { get { return _memoryEmpty; } set { SetProperty(ref _memoryEmpty, value); } }
+
+		/// <summary>True while the memory table is being read.</summary>
+		private bool _memoryBusy = true;
+		public bool MemoryBusy { get { return _memoryBusy; } set { SetProperty(ref _memoryBusy, value); } }
+
 		public static ModesViewModel CreateSample(bool pro)
 		{
 			var m = new ModesViewModel

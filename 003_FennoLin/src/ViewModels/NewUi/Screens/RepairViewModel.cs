@@ -17,7 +17,7 @@ namespace FennoLin.ViewModels.NewUi.Screens
         private string _crashesNote;
         public string CrashesNote { get { return _crashesNote; } set { SetProperty(ref _crashesNote, value); } }
         public ICommand BackCommand { get; set; }
-        public DelegateCommand RepairCommand { get; set; }
+        public ICommand RepairCommand { get; set; }
         public DelegateCommand<CrashRow> CrashActionCommand { get; set; }
     }
 }

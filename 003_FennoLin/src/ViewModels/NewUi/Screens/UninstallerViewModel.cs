@@ -2,7 +2,8 @@
  * Holds the installed-program list for the uninstaller page and works out what is shown from it.
  * Setting Programs, Search or SortIndex reruns Apply. Apply filters on name and publisher, then
  * sorts by the chosen index, or keeps the incoming order while KeepGivenOrder holds and no sort
- * has been picked. The full list, also exposed as AllRows, is never reordered.
+ * has been picked. The full list, also exposed as AllRows, is never reordered. Find and Remove
+ * look a row up by name and publisher.
  */
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,11 @@ namespace FennoLin.ViewModels.NewUi.Screens
         /// </summary>
         public DateTime? InstalledAt { get; set; }
         public DateTime? LastUsedAt { get; set; }
+        /// <summary>The install folder, shown under the name.</summary>
+        public string Detail { get; set; }
+        public bool IsChecked { get; set; }
+        /// <summary>The last-use words, filled in once the evidence gives a known answer.</summary>
+        public string LastUsed { get; set; }
     }
 
     public class UninstallerViewModel : BindableBase
@@ -96,6 +102,24 @@ namespace FennoLin.ViewModels.NewUi.Screens
             // calls go straight into it with no filtering or notification.
             get { return _shown ?? _all; }
             set { _all = value ?? new List<ProgramRow>(); Apply(); }
+        }
+
+        /// <summary>The row whose name and publisher give this key, shown or filtered out; null when it is gone.</summary>
+        public ProgramRow Find(string key)
+        {
+            return _all.FirstOrDefault(r => KeyOf(r) == key);
+        }
+
+        /// <summary>Takes the rows with this key off the list and redraws what is shown.</summary>
+        public void Remove(string key)
+        {
+            if (_all.RemoveAll(r => KeyOf(r) == key) > 0) Apply();
+        }
+
+        /// <summary>Name and publisher joined by '|': "Viewer" by "Acme" is "Viewer|Acme", no publisher "Viewer|".</summary>
+        private static string KeyOf(ProgramRow r)
+        {
+            return r.Name + "|" + (r.Publisher ?? "");
         }
 
         public ICommand BackCommand { get; set; }
