@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using FennoLin.ViewModels.NewUi.Screens;
 using Microsoft.Win32;
-using Services.Interfaces.Uninstaller;
 using Services.Model.Uninstaller;
 using Services.TrustRating;
 using Services.Uninstaller;
@@ -33,7 +32,8 @@ namespace DraleRel.Tests
             }
             try
             {
-                IUninstallerService svc = new AppUninstallerService(null);
+                // the base service: the program's own class also draws icons (WPF, which Mono lacks)
+                var svc = new UninstallerService(null);
                 var vm = new UninstallerViewModel { KeepGivenOrder = true };
                 vm.Programs = svc.GetInstalledApps().Select(a => new ProgramRow { Name = a.Name, Publisher = a.Publisher, Data = a }).ToList();
 
@@ -50,10 +50,10 @@ namespace DraleRel.Tests
         }
 
         [Fact]
-        public void ProcessRowsComeSuspiciousFirstThenUnknownThenSafeAndMissingLast()
+        public void RowsComeSuspiciousFirstThenUnknownThenSafeAndMissingLast()
         {
-            Func<string, TrustResult, ProcessRow> row = (n, t) => new ProcessRow { Name = n, Trust = TrustDisplay.Label(t) };
-            var rows = new List<ProcessRow>
+            Func<string, TrustResult, Tuple<string, string>> row = (n, t) => Tuple.Create(n, TrustDisplay.Label(t));
+            var rows = new List<Tuple<string, string>>
             {
                 row("zeta", new TrustResult { Level = TrustLevel.Signed }),
                 row("alpha", new TrustResult { Level = TrustLevel.Safe, FileMissing = true }),
@@ -62,7 +62,7 @@ namespace DraleRel.Tests
                 row("Alpha2", new TrustResult { Level = TrustLevel.Known }),
             };
 
-            Assert.Equal(new[] { "mid", "beta", "Alpha2", "zeta", "alpha" }, rows.ByTrust(0, r => r.Trust, r => r.Name).Select(r => r.Name));
+            Assert.Equal(new[] { "mid", "beta", "Alpha2", "zeta", "alpha" }, rows.ByTrust(0, r => r.Item2, r => r.Item1).Select(r => r.Item1));
         }
     }
 }
