@@ -56,8 +56,8 @@ namespace Services.Reporsitories
             string md5, sha256;
             try
             {
-                md5 = Hash(MD5.Create(), path);
-                sha256 = Hash(SHA256.Create(), path);
+                md5 = Utils.FileHashes.Md5(path);
+                sha256 = Utils.FileHashes.Sha256(path);
             }
             catch (Exception)
             {

@@ -13,6 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
+using Prism.Commands;
 using Prism.Mvvm;
 using Services.Localization;
 using Services.Models;
@@ -41,7 +42,7 @@ namespace FennoLin.ViewModels
         Test
     }
 
-    internal partial class ScanRepairViewModel : BindableBase, IScanRepairViewModel
+    internal partial class ScanRepairViewModel : BindableBase, IScanRepairViewModel, IErrorRemover
     {
         private bool _showNewVersionPopupAfterScan;
         private string _statusMessage;
@@ -277,7 +278,37 @@ namespace FennoLin.ViewModels
         {
             _completeTitle = FixedItems == 0 ? Loc.T("Scan.Complete.NothingRemoved") : Loc.T("Scan.Complete.Done");
             _completeRecoveredText = Loc.P("Scan.Complete.Fixed", FixedItems, FixedItems);
+            IsFirstScanOffer = !IsActivated && !RegistryUtils.GetRegistrySettingValue(FIRST_SCAN_OFFER_SHOWN, false);
             RaisePropertyChanged(string.Empty);
+        }
+
+        /// <summary>True on the completion screen of a free copy that has not yet been shown the first-scan offer.</summary>
+        public bool IsFirstScanOffer
+        {
+            get { return _isFirstScanOffer; }
+            set { SetProperty(ref _isFirstScanOffer, value); }
+        }
+
+        /// <summary>A finished scan that brought back its result list (empty when the PC is clean).</summary>
+        public bool HasResults => IsScanningCompleted && Errors != null;
+
+        /// <summary>Closes the completion screen: an offer shown there counts as shown for good, and the scan starts over.</summary>
+        public System.Windows.Input.ICommand CloseCompleteScreenCommand
+        {
+            get { return _closeCompleteScreenCommand ?? (_closeCompleteScreenCommand = new DelegateCommand(ExecuteCloseCompleteScreen)); }
+        }
+
+        private void ExecuteCloseCompleteScreen()
+        {
+            if (IsFirstScanOffer) RegistryUtils.SetRegistrySettingValue(FIRST_SCAN_OFFER_SHOWN, true);
+            IsFirstScanOffer = false;
+            ResetScanning();
+        }
+
+        /// <summary>Opens the note on the results page of the site, with this scan's stats.</summary>
+        public System.Windows.Input.ICommand ReadCarlsNoteCommand
+        {
+            get { return _readCarlsNoteCommand ?? (_readCarlsNoteCommand = new DelegateCommand(() => OpenStatsUrl(Constants.BuyNowUrlFree_New))); }
         }
 
         /// <summary>Registers the code typed on the results screen; the copy counts as licensed only when the server says so.</summary>

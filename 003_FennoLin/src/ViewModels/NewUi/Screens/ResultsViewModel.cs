@@ -240,6 +240,25 @@ namespace FennoLin.ViewModels.NewUi.Screens
             }
         }
 
+        /// <summary>
+        /// How the page shares its room: with keepOpenTile false every tile closes, so no bucket
+        /// takes the room and every row list shows again; showClear folds the clean rows out or in.
+        /// </summary>
+        public void Size(bool keepOpenTile, bool showClear)
+        {
+            if (!keepOpenTile) foreach (var t in Tiles) t.IsOpen = false;
+            ShowClear = showClear;
+            RaiseOpen();
+        }
+
+        /// <summary>Shows the page again from its rows: the view rereads the row lists, and the
+        /// numbers and tiles are redone from the ticks.</summary>
+        public void LoadPage()
+        {
+            RaiseRowsChanged();
+            Recompute();
+        }
+
         /// <summary>The short label a result carries on its tile, or the key itself when the
         /// category is unknown.</summary>
         public static string ShortName(string key)
