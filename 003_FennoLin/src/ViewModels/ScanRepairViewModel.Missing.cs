@@ -311,6 +311,21 @@ namespace FennoLin.ViewModels
             get { return _readCarlsNoteCommand ?? (_readCarlsNoteCommand = new DelegateCommand(() => OpenStatsUrl(Constants.BuyNowUrlFree_New))); }
         }
 
+        private CleanResultsViewModel _cleanResultsViewModel;
+
+        /// <summary>The clean results tab, counted from this scan's errors.</summary>
+        public CleanResultsViewModel CleanResultsViewModel => _cleanResultsViewModel ?? (_cleanResultsViewModel = new CleanResultsViewModel(() => _errors));
+
+        /// <summary>The rows of the clean results tab.</summary>
+        public IEnumerable<CleanResultRow> CleanResults => CleanResultsViewModel.Rows;
+
+        /// <summary>Logs a status line set off the UI thread and has the bound line redrawn there.</summary>
+        private void DisplayStatusMessage(string message)
+        {
+            _logger?.Info("[clean] " + message);
+            RunOnUi(() => RaisePropertyChanged(nameof(StatusMessage)));
+        }
+
         /// <summary>Registers the code typed on the results screen; the copy counts as licensed only when the server says so.</summary>
         private void ExecuteScanResultRegisterProduct()
         {
