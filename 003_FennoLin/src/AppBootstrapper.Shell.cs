@@ -16,14 +16,6 @@ namespace FennoLin
 {
     public partial class AppBootstrapper
     {
-        partial void RegisterEngineViewModels(ContainerBuilder builder)
-        {
-            builder.RegisterType<ScanRepairViewModel>().As<IScanRepairViewModel>().AsSelf().SingleInstance();
-            builder.RegisterType<SettingsViewModel>().As<ISettingsViewModel>().AsSelf().SingleInstance();
-            builder.RegisterType<RegisterViewModel>().As<IRegisterViewModel>().AsSelf().SingleInstance();
-            builder.RegisterType<StartupOptimizerViewModel>().As<IStartupOptimizerViewModel>().AsSelf().SingleInstance();
-        }
-
         protected override DependencyObject CreateShell()
         {
             Views.NewUi.Palette.Init();

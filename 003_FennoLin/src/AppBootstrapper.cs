@@ -56,14 +56,15 @@ namespace FennoLin
             builder.Register<IUninstallViewModel>(c => c.Resolve<ViewModels.Uninstall.UninstallViewModel>()).SingleInstance();
             builder.RegisterType<ViewModels.Tuneup.TuneupViewModel>().As<ITuneupViewModel>().AsSelf().SingleInstance();
             builder.RegisterType<ViewModels.Tuneup.TuneupGroupViewModel>().As<ITuneupGroupViewModel>().AsSelf().SingleInstance();
-            RegisterEngineViewModels(builder);
+            // The classic engine view models, each one instance; through delegates as well, since they hold WPF fields.
+            builder.Register<IScanRepairViewModel>(c => c.Resolve<ScanRepairViewModel>()).SingleInstance();
+            builder.Register<ISettingsViewModel>(c => c.Resolve<SettingsViewModel>()).SingleInstance();
+            builder.Register<IRegisterViewModel>(c => c.Resolve<RegisterViewModel>()).SingleInstance();
+            builder.Register<IStartupOptimizerViewModel>(c => c.Resolve<StartupOptimizerViewModel>()).SingleInstance();
             RegisterStartupTiming(builder);
 
             ModuleDefinition.ConfigureContainerBuilder(builder);
         }
-
-        /// <summary>The classic engine view models, each one instance (AppBootstrapper.Shell.cs).</summary>
-        partial void RegisterEngineViewModels(ContainerBuilder builder);
 
         /// <summary>Times each component's construction while startup timing runs.</summary>
         private static void RegisterStartupTiming(ContainerBuilder builder)

@@ -6,6 +6,7 @@ using Autofac;
 using CommandLine;
 using FennoLin;
 using FennoLin.Interfaces;
+using FennoLin.Interfaces.ViewModels;
 using FennoLin.Models;
 using FennoLin.ViewModels;
 using Services;
@@ -131,8 +132,11 @@ namespace DraleRel.Tests
                     typeof(ICleanHistroyRepository), typeof(IAppUpdateEngine),
                     typeof(IDatabaseUpdateService) })
                     Assert.NotNull(container.Resolve(service));
-                // The desktop program's uninstaller draws program icons with WPF, which Mono lacks.
+                // The desktop program's uninstaller and the engine view models hold WPF types, which Mono lacks.
                 Assert.True(container.IsRegistered<IUninstallerService>());
+                foreach (var vm in new[] { typeof(IShellViewModel), typeof(IScanRepairViewModel), typeof(ISettingsViewModel),
+                    typeof(IRegisterViewModel), typeof(IStartupOptimizerViewModel) })
+                    Assert.True(container.IsRegistered(vm));
             }
         }
     }

@@ -1,15 +1,13 @@
-/* The shell's new-UI part: the controller that drives the new design over this shell. */
+/* The shell's new-UI part: the controller that drives the new design over this shell. It is built
+ * on first use, which is the shell window's creation. */
 using FennoLin.ViewModels.NewUi.Live;
 
 namespace FennoLin.ViewModels
 {
     public partial class ShellViewModel
     {
-        public NewUiController NewUi { get; private set; }
+        private NewUiController _newUi;
 
-        partial void CreateController()
-        {
-            NewUi = new NewUiController(this);
-        }
+        public NewUiController NewUi => _newUi ?? (_newUi = new NewUiController(this));
     }
 }

@@ -74,11 +74,7 @@ namespace FennoLin.ViewModels
 
             // The bootstrapper registers the parameters App.OnStartup parsed into App.APP_PARAMS.
             ApplyStartParams(startupParams);
-            CreateController();
         }
-
-        /// <summary>Builds the new UI's controller over this shell (ShellViewModel.NewUi.cs).</summary>
-        partial void CreateController();
 
         public IScanRepairViewModel ScanRepairVM { get; }
         public ISettingsViewModel SettingsVM { get; }
