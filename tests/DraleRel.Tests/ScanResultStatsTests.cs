@@ -51,3 +51,37 @@ namespace DraleRel.Tests
         }
     }
 }
+
+namespace DraleRel.Tests
+{
+    using System.Linq;
+    using FennoLin.ViewModels.NewUi.Screens;
+
+    public class ResultsPageTests
+    {
+        [Fact]
+        public void Engine_results_become_rows_whose_ticks_drive_the_page_numbers()
+        {
+            // What the engine found: three junk files and two registry keys, grouped by row key.
+            var found = new Dictionary<string, List<IErrorItem>>
+            {
+                { "junk", Enumerable.Range(0, 3).Select(i => (IErrorItem)new FileErrorItem { Category = "Temp", ShouldFix = true }).ToList() },
+                { "registry", Enumerable.Range(0, 2).Select(i => (IErrorItem)new FileErrorItem { Category = "Keys", ShouldFix = true }).ToList() },
+            };
+            var page = new ResultsViewModel();
+            foreach (var k in found.Keys) page.Categories.Add(new ResultRow { Data = k, Name = k, State = ResultRowState.Found, IsChecked = true });
+            page.UseNumbers(r => new ResultRows.RowNumbers
+            {
+                State = r.State, Checked = r.IsChecked, Selectable = true,
+                Shown = found[r.Data].Count, Selected = r.IsChecked ? found[r.Data].Count(i => i.ShouldFix) : 0,
+            }, b => b + " B", null);
+            Assert.True(page.HasSelection);
+            Assert.Equal(2, page.ReadyRows.Count);
+            page.Categories.First(r => r.Data == "junk").IsChecked = false;
+            page.Categories.First(r => r.Data == "registry").IsChecked = false;
+            page.Size(false, false);
+            page.LoadPage();
+            Assert.False(page.HasSelection);
+        }
+    }
+}
