@@ -650,10 +650,6 @@ namespace FennoLin.ViewModels.NewUi.Live
             return vm;
         }
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
-        static extern bool GlobalMemoryStatusEx([System.Runtime.InteropServices.In, System.Runtime.InteropServices.Out] MEMORYSTATUSEX buffer);
-
         /// <summary>
         /// My PC at once, from what costs nothing to read: the processor average the sampler already
         /// has, the memory load, the system drive and the Windows version; everything else shows "…"
@@ -674,17 +670,16 @@ namespace FennoLin.ViewModels.NewUi.Live
             cpu.BigUnit = Loc.T(cpuAvg.HasValue ? "Tuneup.MyPc.Cpu.UnitAvg" : "Tuneup.MyPc.Cpu.UnitUsage");
 
             var mem = cards[MyPcViewModel.CardMemory];
-            var status = new MEMORYSTATUSEX();
-            bool memRead;
-            try { memRead = GlobalMemoryStatusEx(status) && status.ullTotalPhys > 0; }
-            catch (Exception) { memRead = false; }   // no kernel32 (not Windows)
-            mem.BigValue = memRead ? Loc.N(100.0 * (status.ullTotalPhys - status.ullAvailPhys) / status.ullTotalPhys, 1) : later;
+            // Load, total and available bytes; null where Windows does not answer.
+            var status = Services.Modes.MemoryReader.Status();
+            bool memRead = status != null && status.Item2 > 0;
+            mem.BigValue = memRead ? Loc.N(100.0 * (status.Item2 - status.Item3) / status.Item2, 1) : later;
             if (memRead)
             {
-                mem.Percent = 100.0 * (status.ullTotalPhys - status.ullAvailPhys) / status.ullTotalPhys;
-                mem.Used = FormatBytes((long)(status.ullTotalPhys - status.ullAvailPhys));
-                mem.Free = FormatBytes((long)status.ullAvailPhys);
-                mem.Lines.Add(Loc.F("Tuneup.MyPc.Mem.Total", FormatBytes((long)status.ullTotalPhys)));
+                mem.Percent = 100.0 * (status.Item2 - status.Item3) / status.Item2;
+                mem.Used = FormatBytes((long)(status.Item2 - status.Item3));
+                mem.Free = FormatBytes((long)status.Item3);
+                mem.Lines.Add(Loc.F("Tuneup.MyPc.Mem.Total", FormatBytes((long)status.Item2)));
             }
 
             var disk = cards[MyPcViewModel.CardStorage];
