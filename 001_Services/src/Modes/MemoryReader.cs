@@ -15,6 +15,7 @@ namespace Services.Modes
         public string ExePath { get; set; }
         public double WorkingSetMB { get; set; }
         public double Processes { get; set; }
+        public bool Sleeping { get; set; }
     }
 
     public class MemoryReader : IDisposable
@@ -45,7 +46,7 @@ namespace Services.Modes
         public static List<MemoryAppRow> Rows()
         {
             return new BackgroundAppsService().List(false).OrderByDescending(a => a.MemoryMB)
-                .Select(a => new MemoryAppRow { Name = a.Name, ExePath = a.ExePath, WorkingSetMB = a.MemoryMB, Processes = a.Pids.Count }).ToList();
+                .Select(a => new MemoryAppRow { Name = a.Name, ExePath = a.ExePath, WorkingSetMB = a.MemoryMB, Processes = a.Pids.Count, Sleeping = a.Sleeping }).ToList();
         }
 
         public void Dispose()

@@ -208,6 +208,13 @@ namespace Services.Modes
             SaveState(new ModeState());
         }
 
+        /// <summary>Puts every process of the program at this path to sleep, or wakes it; gives how many changed.</summary>
+        public int SetSleeping(string exePath, bool sleep)
+        {
+            return new BackgroundAppsService().List(false).Where(a => string.Equals(a.ExePath, exePath, StringComparison.OrdinalIgnoreCase))
+                .SelectMany(a => a.Pids).Count(sleep ? (Func<int, bool>)Suspend : Resume);
+        }
+
         /// <summary>Puts back what a mode left asleep or stopped when the program ended with the mode on.</summary>
         public void RestoreLeftovers()
         {

@@ -222,8 +222,8 @@ namespace FennoLin.ViewModels.NewUi.Live
 
                 // Only shown when sessions exist both with and without the GameModeOn flag, so
                 // neither average is taken over an empty set.
-                var off = all.Where(x => x.GameModeOn).ToList();
-                var on = all.Where(x => !x.GameModeOn).ToList();
+                var off = all.Where(x => !x.GameModeOn).ToList();
+                var on = all.Where(x => x.GameModeOn).ToList();
                 if (off.Count > 0 && on.Count > 0)
                     vm.ModeEffect = Loc.F("Optimize.Game.ModeEffect", Loc.N((long)Math.Round(off.Average(x => x.AverageFps))),
                         off.Count, Loc.N((long)Math.Round(on.Average(x => x.AverageFps))), on.Count);

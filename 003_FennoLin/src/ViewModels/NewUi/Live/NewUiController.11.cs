@@ -306,9 +306,9 @@ namespace FennoLin.ViewModels.NewUi.Live
             // A null list or a failed check both become an empty drive list.
             try { drives = Services.DiskHealth.DiskHealthService.Check() ?? new List<DiskReport>(); }
             catch (Exception) { drives = new List<DiskReport>(); }
-            // Verdicts are turned into the strings the rules expect. Any verdict other than Good,
-            // Bad or Caution becomes an empty string.
-            List<string> verdicts = drives.Select(d => d.Verdict == DiskVerdict.Good ? "Good" : d.Verdict == DiskVerdict.Bad ? "Bad" : d.Verdict == DiskVerdict.Caution ? "Caution" : "").ToList();
+            // Verdicts are turned into the strings the rules expect (a Warning, as the disk health
+            // service gives it, is "Caution"). Any other verdict becomes an empty string.
+            List<string> verdicts = drives.Select(d => d.Verdict == DiskVerdict.Good ? "Good" : d.Verdict == DiskVerdict.Bad ? "Bad" : d.Verdict == DiskVerdict.Warning ? "Caution" : "").ToList();
             Services.PcHealth.HealthResult diskH = PcHealthRules.Drives(verdicts);
             results.Add(diskH);
             vm.Health.Add(DrivesCard(verdicts, diskH));

@@ -358,10 +358,10 @@ namespace FennoLin.ViewModels.NewUi.Live
             object optGate = new object();
             Func<string, List<ExtraItem>> optimizations = cat =>
             {
-                // The lines are built once under the lock and reused by every caller. The category
-                // argument does not change what is returned.
+                // The lines are built once under the lock and reused by every caller; each caller
+                // gets the lines of its category (the internet lines for "netopt", the rest for "sysopt").
                 lock (optGate)
-                    return opt ?? (opt = SystemOptimization.All().SelectMany(ScreenChanges.Lines)
+                    return (opt ?? (opt = SystemOptimization.All().SelectMany(ScreenChanges.Lines)
                         .Select(l => new {
                             Line = l,
                             OptIn = l.Key == "showhidden" || l.Key == "backup" || l.Key == "sethp",
@@ -376,7 +376,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                             Revert = l.Line.IsAction ? (Func<bool>)null : () => OptionalTweaks.Apply(l.Line.Key, l.Line.Was),
                             Data = l.Line.Remove, RevertDesc = l.Line.IsAction ? null : l.Line.Key,
                             Cat = l.Cat })
-                        .ToList());
+                        .ToList())).Where(x => (x.Cat == "netopt") == (cat == "netopt")).ToList();
             };
             // The condition covers only the quick check that follows. The startup step after it is
             // queued in both builds.
@@ -394,10 +394,10 @@ namespace FennoLin.ViewModels.NewUi.Live
             StepNow(UnusedStartupKey, "startup", _ => FindUnusedStartup());
             StepNow(ExtraCopiesKey, ExtraCopiesKey, _ => new ExtraCopiesService().SafeToRemove()
                 .Select(i => new ExtraItem { Name = i.Area, Detail = FormatBytes((long)i.Size), Data = i }).ToList());
-            // Both optimization steps return empty lists under the shared "optimizations" watchdog
-            // category.
-            StepNow("sysopt", "optimizations", _ => new List<ExtraItem>());
-            StepNow("netopt", "optimizations", _ => new List<ExtraItem>());
+            // Both optimization steps return their category's lines under the shared "optimizations"
+            // watchdog category.
+            StepNow("sysopt", "optimizations", _ => optimizations("sysopt"));
+            StepNow("netopt", "optimizations", _ => optimizations("netopt"));
             // Only items flagged as issues are kept, and each shows its current status against the
             // recommended one.
             Func<List<SecurityCheckItem>, List<ExtraItem>> sec = l =>

@@ -257,7 +257,21 @@ namespace FennoLin.ViewModels.NewUi.Live
                                 if (rep.Installed > 0) ActivityLog.Add("cat:" + OptionalDriversCat.LogName, rep.Installed);
                             }
                             break;
-                        case "antivirus": case "sysopt": case "netopt": case "holes": case "firewall":
+                        case "sysopt": case "netopt":   // Optimizations: each line writes its value through OptionalTweaks
+                            // The value as it was goes into a Rescue Center record first, so the
+                            // change can be undone; an action line (the restore point) has none.
+                            var optTx = rescue.Begin("optimizations", CatTitle(key));
+                            foreach (var x in items)
+                            {
+                                var setting = OptionalTweaks.Find(x.Name);
+                                if (setting != null) optTx.KeepRegistryValue(OptionalTweaks.Registry.FullPath(setting.Hive, setting.Path), setting.Name);
+                                ((Action)x.Data)();
+                                if (setting == null || OptionalTweaks.Is(x.Name)) _tally?.Removed(key, x.Detail, 1);
+                                else _tally?.Skipped(key, x.Detail, 1, CleanSkipReason.RightsNeeded);
+                            }
+                            optTx.Commit();
+                            break;
+                        case "antivirus": case "holes": case "firewall":
                             // One fixer serves every item of this category; its Scope is switched
                             // per item and put back to All.
                             var fixSvc = new SecurityFixService { Rescue = rescue };

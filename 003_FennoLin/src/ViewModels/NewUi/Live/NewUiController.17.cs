@@ -241,10 +241,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                 SyncSoftwareResultRow();
                 Go("results");
             });
-            // StartUpdates filters again, so ticked rows that can't update or are already done are
-            // dropped there.
+            // StartUpdates filters again, so rows that can't update or are already done are
+            // dropped there; Update all takes every row not ignored, ticked or not.
             vm.UpdateSelectedCommand = new DelegateCommand(() => StartUpdates(vm, vm.Rows.Where(r => r.IsChecked).ToList()));
-            vm.UpdateAllCommand = new DelegateCommand(() => StartUpdates(vm, vm.Rows.ToList()));
+            vm.UpdateAllCommand = new DelegateCommand(() => StartUpdates(vm, vm.Rows.Where(r => !r.IsIgnored).ToList()));
             vm.CloseAndUpdateCommand = new DelegateCommand<SoftwareUpdateRow>(r => CloseAndUpdate(vm, r));
             vm.SkipCommand = new DelegateCommand<SoftwareUpdateRow>(r => SkipUpdate(vm, r));
             vm.OpenDownloadCommand = new DelegateCommand<SoftwareUpdateRow>(r => { if (!string.IsNullOrEmpty(r?.DownloadUrl)) OpenUrl(r.DownloadUrl); });
@@ -262,9 +262,9 @@ namespace FennoLin.ViewModels.NewUi.Live
             // IsBusy stops a second run from starting; it is cleared only in the continuation at
             // the end.
             if (vm.IsBusy) return;
-            // A row must be updatable, ticked and not done. For example, with three ticked rows
-            // where one is already done, two are updated.
-            rows = rows.Where(r => r.CanUpdate && r.IsChecked && !r.IsDone).ToList();
+            // A row must be updatable and not done. For example, with three rows where one is
+            // already done, two are updated.
+            rows = rows.Where(r => r.CanUpdate && !r.IsDone).ToList();
             if (rows.Count == 0) return;
             var svc = Get<ISoftwareUpdaterService>();
             // With no updater service nothing happens and the rows keep their old texts.

@@ -258,16 +258,16 @@ namespace FennoLin.ViewModels.NewUi.Live
                 if (d.DriveType == System.IO.DriveType.Fixed && d.IsReady)
                     vm.Drives.Add(new DriveChoice { Name = d.Name.TrimEnd('\\'), IsChecked = d.Name.StartsWith("C", StringComparison.OrdinalIgnoreCase) });
             }
-            var extraFolders = new List<string>();
+            // Folders added with Add folder are listed, ticked, each time the screen is built.
+            foreach (var folder in _dupFolders) vm.Drives.Add(new DriveChoice { Name = folder, IsChecked = true });
             vm.AddFolderCommand = new DelegateCommand(() =>
             {
                 using (var dlg = new System.Windows.Forms.FolderBrowserDialog { Description = Services.Localization.Loc.T("Tools.Dup.ChooseFolder") })
                 {
-                    // A cancelled dialog adds nothing; a chosen folder is added ticked and the
-                    // dupfinder screen is shown again.
+                    // A cancelled dialog adds nothing; a chosen folder is kept and the dupfinder
+                    // screen is built again with it.
                     if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-                    extraFolders.Add(dlg.SelectedPath);
-                    vm.Drives.Add(new DriveChoice { Name = dlg.SelectedPath, IsChecked = true });
+                    if (!_dupFolders.Contains(dlg.SelectedPath)) _dupFolders.Add(dlg.SelectedPath);
                     Go("dupfinder");
                 }
             });
@@ -520,7 +520,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                             // nothing is deleted behind your back - the folder and its
                             // settings are left exactly where the program put them.
                             Band("popup.result.off", Loc.F("Result.Removed", target.Name), "uninstaller",
-                                f => f == null || f.Name == target.Name || f.Publisher == target.Publisher, extraFolder: target.Path);
+                                f => f == null || (f.Name == target.Name && f.Publisher == target.Publisher), extraFolder: target.Path);
                             vm.Remove(appKey(target));            // computed before the removal, so it names exactly what this row did
                             // Forced and automatic removal are indistinguishable here -
                             // both reporting a reboot as needed would queue one every time
@@ -529,9 +529,9 @@ namespace FennoLin.ViewModels.NewUi.Live
                         else
                         {
                             Tell(forced ? Loc.T("Tools.Uninstaller.ForceCantRemove") : Loc.T("Tools.Uninstaller.UninstallCouldNot"));
+                            // The uninstaller screen is shown again; after a removal Band shows it.
+                            Go("uninstaller");
                         }
-                        // The uninstaller screen is shown again whether the removal worked or not.
-                        Go("uninstaller");
                     });
                 });
             };

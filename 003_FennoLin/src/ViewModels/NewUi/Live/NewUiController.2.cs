@@ -251,15 +251,15 @@ namespace FennoLin.ViewModels.NewUi.Live
                         {
                             vm.Memory.Add(new MemoryRow
                             {
-                                Data = null,
+                                Data = a.ExePath,
                                 Name = a.Name,
                                 Memory = ToolsMemory(a.WorkingSetMB),
                                 Processes = Loc.N(a.Processes),
                                 Detail = Loc.T("Tools.Modes.Row.Idle"),
-                                Action = Loc.T("Optimize.BgApps.Action.Sleep"),
+                                Action = Loc.T(a.Sleeping ? "Optimize.BgApps.Action.Wake" : "Optimize.BgApps.Action.Sleep"),
                                 CanKeep = true,
-                                Status = Loc.T("Optimize.BgApps.Status.Running"),
-                                Sleeping = false
+                                Status = Loc.T(a.Sleeping ? "Optimize.BgApps.Status.Sleeping" : "Optimize.BgApps.Status.Running"),
+                                Sleeping = a.Sleeping
                             });
                         }
 

@@ -313,7 +313,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         /// <summary>
         /// The modes offered as cards, in this order.
         /// </summary>
-        static readonly Mode[] CardModes = { Mode.Gamer, Mode.Streamer, Mode.OfficeWork };
+        static readonly Mode[] CardModes = { Mode.Game, Mode.Focus, Mode.Battery };
         /// <summary>
         /// Maps a screen key to the feature flag that gates it. Several scan screens share "scan",
         /// and screens with no entry, such as home or options, are not gated by this table.

@@ -142,6 +142,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         Tuple<Mode, string> _modeResult;
         string _gameShown;
         List<string> _shredFiles;
+        List<string> _dupFolders = new List<string>();
         string _uninstallerSearch;
         int? _uninstallerSort;
         List<Services.Model.Uninstaller.InstalledAppModel> _uninstallLast;
@@ -478,20 +479,23 @@ namespace FennoLin.ViewModels.NewUi.Live
             RefreshIf("modes");
         }
 
-        /// <summary>A memory row's action on its background app: close its extra copies.</summary>
+        /// <summary>A memory row's action on its program (a background app or its path): close its
+        /// extra copies, else put it to sleep or wake it, as the row offers.</summary>
         void MemoryAction(MemoryRow row)
         {
             var app = row?.Data as BackgroundApp;
-            if (app == null) return;
+            var path = app?.ExePath ?? row?.Data as string;
+            if (path == null) return;
+            bool asleep = app?.Sleeping ?? row.Sleeping;
             var svc = _bgSvc ?? (_bgSvc = new BackgroundAppsService());
             Task.Run(() =>
             {
                 try
                 {
-                    if (app.Leftovers > 0) svc.CloseExtras(app);
-                    else Log("[modes] no action for " + app.Name + " without extra copies");
+                    if (app != null && app.Leftovers > 0) svc.CloseExtras(app);
+                    else new ModesService().SetSleeping(path, !asleep);
                 }
-                catch (Exception ex) { Log("[modes] memory action " + app.Name, ex); }
+                catch (Exception ex) { Log("[modes] memory action " + path, ex); }
             }).ContinueWith(_ => Run(() => RefreshIf("modes")));
         }
 
@@ -581,8 +585,9 @@ namespace FennoLin.ViewModels.NewUi.Live
         }
 
         /// <summary>
-        /// Tells of a finished uninstall: the result line, a note that its folder was left where
-        /// it was, and the removed program taken out of the cached list.
+        /// Tells of a finished uninstall: the removed program taken out of the cached list, the
+        /// source screen built again from it, with the result line and a note that its folder was
+        /// left where it was (set on the new holder, which the loading build carries over).
         /// </summary>
         void Band(string kind, string text, string source, Func<Services.Model.Uninstaller.InstalledAppModel, bool> removed, string extraFolder = null)
         {
@@ -590,7 +595,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             _uninstallLast?.RemoveAll(a => removed(a));
             if (!string.IsNullOrEmpty(extraFolder) && System.IO.Directory.Exists(extraFolder))
                 text += "\n" + extraFolder;
-            Note(text);
+            Go(source);
+            if (Current != null) Current.Notice = text;
         }
 
         #region Optimize, quick check and tools
@@ -903,7 +909,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             try { drives = Services.DiskHealth.DiskHealthService.Check() ?? new List<Services.DiskHealth.DiskReport>(); }
             catch (Exception) { drives = new List<Services.DiskHealth.DiskReport>(); }
             results.Add(Services.PcHealth.PcHealthRules.Drives(drives.Select(d => d.Verdict == Services.DiskHealth.DiskVerdict.Good ? "Good"
-                : d.Verdict == Services.DiskHealth.DiskVerdict.Bad ? "Bad" : d.Verdict == Services.DiskHealth.DiskVerdict.Caution ? "Caution" : "").ToList()));
+                : d.Verdict == Services.DiskHealth.DiskVerdict.Bad ? "Bad" : d.Verdict == Services.DiskHealth.DiskVerdict.Warning ? "Caution" : "").ToList()));
             return results.Count(r => r != null && r.Flagged);
         }
 

@@ -535,7 +535,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 			// Any key other than these three maps to Mode.None.
 			switch (key)
 			{
-				case "game": return Services.Modes.Mode.SilentGame;
+				case "game": return Services.Modes.Mode.Game;
 				case "battery": return Services.Modes.Mode.Battery;
 				case "focus": return Services.Modes.Mode.Focus;
 				default: return Services.Modes.Mode.None;

@@ -463,8 +463,9 @@ namespace FennoLin.ViewModels.NewUi.Live
         private object BuildDriveShredder()
         {
             var vm = new DriveShredderViewModel { BackCommand = BackCommand };
-            // Every reload refreshes the screen, even when reading the drives throws.
-            Action reload = () => { try { ReadDrives(vm); } catch (Exception e) { Log("driveshredder drives", e); } Refresh(); };
+            // A reload only sets the list, which the screen shows as it changes: refreshing here would
+            // build this screen again, which reloads again, without end.
+            Action reload = () => { try { ReadDrives(vm); } catch (Exception e) { Log("driveshredder drives", e); } };
             reload();
 
             // A drive the user plugs in or pulls out while this screen is open
@@ -481,6 +482,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
             timer.Tick += (s, e) => Run(() =>
             {
+                // Once this screen is no longer shown (left, or built again), its timer stops.
+                if (!ReferenceEquals(Current?.Screen, vm)) { timer.Stop(); return; }
                 string now = letters();
                 if (now == seen) return;
                 seen = now;

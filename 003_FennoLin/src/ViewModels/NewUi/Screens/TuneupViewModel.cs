@@ -15,7 +15,7 @@ using System.Windows.Input;
 namespace FennoLin.ViewModels.NewUi.Screens
 {
     /// <summary>One tool card on the tune-up page.</summary>
-    public class ToolCard
+    public class ToolCard : BindableBase
     {
         /// <summary>
         /// Key stays the same across languages, while Name holds localized text.
@@ -39,10 +39,13 @@ namespace FennoLin.ViewModels.NewUi.Screens
         public bool IsPro { get; set; }
         /// <summary>
         /// StatusWarn and StatusGood are independent flags; nothing here keeps them exclusive.
+        /// They and Status notify, as background work sets them after the page is shown.
         /// </summary>
-        public string Status { get; set; }      // live state line
-        public bool StatusWarn { get; set; }    // amber hint state
-        public bool StatusGood { get; set; }
+        string _status;
+        bool _statusWarn, _statusGood;
+        public string Status { get { return _status; } set { SetProperty(ref _status, value); } }      // live state line
+        public bool StatusWarn { get { return _statusWarn; } set { SetProperty(ref _statusWarn, value); } }    // amber hint state
+        public bool StatusGood { get { return _statusGood; } set { SetProperty(ref _statusGood, value); } }
     }
 
     public class TuneupViewModel : BindableBase
