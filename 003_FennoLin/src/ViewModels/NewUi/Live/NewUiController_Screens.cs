@@ -449,9 +449,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                    .ContinueWith(x => Run(() =>
                    {
                        // Only files that are gone afterwards leave the list, so any file that
-                       // survived stays for another try.
+                       // survived (in use, read-only) stays for another try and is not counted.
                        _shredFiles.RemoveAll(f => !File.Exists(f));
-                       Tell(x.IsFaulted ? Loc.T("Tools.Shredder.SomeFailed") : Loc.P("Tools.Shredder.Done", files.Count));
+                       int left = files.Count(File.Exists);
+                       Tell(Loc.P("Tools.Shredder.Done", files.Count - left) + (x.IsFaulted || left > 0 ? " " + Loc.T("Tools.Shredder.SomeFailed") : ""));
                        Refresh();
                    }));
             });
