@@ -431,7 +431,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             if (!FeatureFlags.IsOn("selfprotection")) return;
             try
             {
-                using (var sc = new System.ServiceProcess.ServiceController("DraleRelService"))
+                using (var sc = new System.ServiceProcess.ServiceController(Services.Uninstaller.UninstallerService.WatcherServiceName))
                 {
                     // StartPending counts as running, so a service that is already starting is not
                     // started again.
