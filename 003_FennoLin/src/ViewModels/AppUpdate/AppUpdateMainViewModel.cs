@@ -326,6 +326,28 @@ namespace FennoLin.ViewModels.AppUpdate
                     StateInfo = new AppUpdateStateInfo(AppUpdateCheckStatus.Downloading, state);
                     break;
             }
+            // A check UpdateNow started installs the version it finds.
+            if (_installWhenOffered && state.Code != AppUpdateStateCode.Checking)
+            {
+                _installWhenOffered = false;
+                if (state is AppUpdateAvailableState) InstallUpdate();
+            }
+        }
+
+        private bool _installWhenOffered;
+
+        /// <summary>
+        /// Check and Update in one: a newer version already found is installed at once; otherwise a
+        /// check runs (or the running one is awaited) and installs what it finds. Nothing starts
+        /// while a download runs.
+        /// </summary>
+        public void UpdateNow()
+        {
+            var state = StateInfo?.State;
+            if (state == null || state.Code == AppUpdateStateCode.Downloading) return;
+            if (state is AppUpdateAvailableState) { InstallUpdate(); return; }
+            _installWhenOffered = true;
+            if (state.Code != AppUpdateStateCode.Checking) state.CheckForNewVersion();
         }
 
         /// <summary>

@@ -170,12 +170,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             // A drop of several paths is handled as that many single adds, in the order given.
             foreach (var p in paths) AddIgnore(settings, p);
         });
-        vm.RemoveIgnoreCommand = new Prism.Commands.DelegateCommand<ViewModels.NewUi.Screens.IgnoreEntry>(d =>
-        {
-            // Only rows holding an IgnoredItemViewModel are restored. LoadHistory then runs on vm
-            // again, as it does at the end of this build.
-            if (d.Data is IgnoredItemViewModel it) { settings?.RemoveIgnoredItemCommand.Execute(it); LoadHistory(vm); }
-        });
+        // RemoveIgnored redraws the ignore page, so the removed row leaves the screen.
+        vm.RemoveIgnoreCommand = new Prism.Commands.DelegateCommand<ViewModels.NewUi.Screens.IgnoreEntry>(d => RemoveIgnored(settings, d));
         // History, subscription, upgrade, activation paste and the update tab are each wired by
         // their own helper into the same vm.
         LoadHistory(vm);
@@ -400,8 +396,9 @@ namespace FennoLin.ViewModels.NewUi.Live
                 vm.SchedUninstaller = settings.EnableUninstallCleanProgramNotification;
             }
         }
-        // Saves the classic settings when they exist. The Saved label shows either way.
-        vm.SaveCommand = new Prism.Commands.DelegateCommand(() => { SaveSettingsQuietly(settings); saved?.Invoke(); });
+        // Stores the schedule choices and saves the classic settings; SaveSchedule tells whether
+        // it was saved.
+        vm.SaveCommand = new Prism.Commands.DelegateCommand(() => SaveSchedule(settings, vm));
         return vm;
     }
 
@@ -584,8 +581,8 @@ namespace FennoLin.ViewModels.NewUi.Live
 
                 Run(() =>
                 {
-                    // No late card update once the user has left Options.
-                    if (_shell?.CurrentScreenKey != Services.AppLocations.OPTIONS) return;
+                    // No late card update once the user has left this Options screen.
+                    if (!ReferenceEquals(Current?.Screen, vm)) return;
                     // A null answer keeps both caches and the current list, but the line below is
                     // still set to null.
                     if (answer != null)

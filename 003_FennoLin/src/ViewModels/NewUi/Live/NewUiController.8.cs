@@ -137,9 +137,10 @@ namespace FennoLin.ViewModels.NewUi.Live
             vm.LastChecked = _lastUpdateCheck.HasValue ? LocDates.MonthDayTime(_lastUpdateCheck.Value) : null;
 
             vm.CheckUpdatesCommand = new Prism.Commands.DelegateCommand(() => CheckBoth(vm));
+            // The classic update page's check, download and installer start, in one click.
             vm.ProgramUpdateNowCommand = new Prism.Commands.DelegateCommand(() =>
             {
-                try { _shell?.UpdateTabClick?.Execute(null); }
+                try { (_shell?.SettingsVM?.Update?.CheckForUpdatesViewModel)?.UpdateNow(); }
                 catch (Exception e) { Log("update", e); }
             });
             vm.WhatsNewCommand = new Prism.Commands.DelegateCommand(() => OpenUrl(WhatsNewUrl, "options"));
@@ -524,7 +525,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 // record usage never blocks the link.
                 if (IsPro) { Upgrade(); return; }
                 try { Services.Utils.UsageStats.CheckoutOpened("activate", "app-options", "page"); } catch (Exception) { }
-                OpenUrl(OptionsGetProUrl, "options");
+                OpenCheckout(vm);
             });
             vm.MyAccountCommand = new Prism.Commands.DelegateCommand(() =>
                 OpenUrl(SubscriptionTab.AccountUrl(Services.Definitions.Constants.MY_ACCOUNT_URL, "free"), "options"));
