@@ -504,9 +504,10 @@ namespace FennoLin.ViewModels.NewUi.Live
         object Build(string key, ScreenHolder h)
         {
             var parts = key.Split(':');
-            // Only the first segment after the root becomes arg; "account" alone rejoins all later
-            // segments, so "account:a:b" passes "a:b".
+            // Only the first segment after the root becomes arg; "account", "gethelp" and
+            // "translationreport" take rest, all later segments rejoined, so "account:a:b" passes "a:b".
             string arg = parts.Length > 1 ? parts[1] : null;
+            string rest = parts.Length > 1 ? string.Join(":", parts.Skip(1)) : null;
             switch (parts[0])
             {
                 case "home": return Frame;
@@ -552,8 +553,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                 case SecretsKey: return BuildSecrets();
                 case GameReportKey: return Loading(h, BuildGameReport);
                 case "account":
-                    return Loading(h, () => BuildAccount(parts.Length > 1 ? string.Join(":", parts.Skip(1)) : null));
+                    return Loading(h, () => BuildAccount(rest));
                 case "options": return BuildOptions(arg ?? "subscription");
+                case "gethelp": return BuildGetHelp(rest);
+                case "translationreport": return BuildTranslationReport(rest);
                 // Unknown roots show the home frame rather than failing.
                 default: return Frame;
             }

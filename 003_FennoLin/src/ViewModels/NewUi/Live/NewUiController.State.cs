@@ -357,15 +357,40 @@ namespace FennoLin.ViewModels.NewUi.Live
 
         void ToggleHelpMenu()
         {
-            HelpLayer = HelpLayer == null ? new HelpMenuViewModel { CloseCommand = new Prism.Commands.DelegateCommand(() => HelpLayer = null) } : null;
+            // The menu's entries open their screens; the translation report has its own opener.
+            HelpLayer = HelpLayer == null ? new HelpMenuViewModel
+            {
+                ShowTranslationProblem = Loc.Language?.Code != "en",
+                OpenCommand = new Prism.Commands.DelegateCommand<string>(k => { if (k == "translationreport") OpenTranslationReport(); else { HelpLayer = null; Go(k); } }),
+                CloseCommand = new Prism.Commands.DelegateCommand(() => HelpLayer = null)
+            } : null;
         }
 
         /// <summary>Opens the Get Help screen with the report text, closing the help menu.</summary>
         void OpenGetHelp(object report = null)
         {
             HelpLayer = null;
-            Go("account:help" + (report == null ? "" : ":" + report));
+            Go("gethelp" + (report == null ? "" : ":" + report));
         }
+
+        /// <summary>Opens the translation report for the screen it is asked from, closing the help menu.</summary>
+        void OpenTranslationReport()
+        {
+            HelpLayer = null;
+            Go("translationreport:" + Current?.Key);
+        }
+
+        object BuildGetHelp(string report) => new GetHelpViewModel
+        {
+            IsPro = IsPro, AppVersion = Services.Definitions.Constants.AppVersion, Message = report ?? "",
+            Details = new Services.Support.GetHelpReport.TechnicalDetails(), CloseCommand = BackCommand
+        };
+
+        object BuildTranslationReport(string screen) => new TranslationReportViewModel
+        {
+            Lang = Loc.Language?.Code ?? "", Screen = screen ?? "", AppVersion = Services.Definitions.Constants.AppVersion,
+            InstallId = AppCounting.LinkInstallId(), CloseCommand = BackCommand
+        };
 
         void OpenMode(string id) => Go(ModeKeyPrefix + id);
 
