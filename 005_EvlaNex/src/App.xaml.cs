@@ -2,6 +2,7 @@
  * The updater's start (Windows only): parses the command line into APP_PARAMS, sets up the early service locator,
  * then either runs the auto-update path (--autoupdate) or picks the one popup window the switches
  * ask for (else the dated popup PopupHelper chooses), records its type and runs the bootstrapper.
+ * A popup that may not start now (its setting off, no offer to show) ends the run without a window.
  */
 using System;
 using System.Windows;
@@ -39,6 +40,11 @@ namespace EvlaNex
             }
             if (popupType == "WinBackCard")
                 ViewModels.OfferPopupViewModel.WinBack = true;
+            if (popupType == "OfferCard" && (ViewModels.OfferPopupViewModel.CurrentOffer = StartupChoice.ChooseOffer(APP_PARAMS.Discount)) == null)
+            {
+                Shutdown();
+                return;
+            }
             PopupTracker.Start(popupType);
             new Bootstrapper(shell, APP_PARAMS).Run(true);
         }
@@ -49,6 +55,8 @@ namespace EvlaNex
             var view = StartupChoice.ChooseView(p, out popupType);
             if (view == null)
             {
+                if (popupType != null)
+                    return null;
                 var dated = PopupHelper.GetCurrentPopupViewType();
                 popupType = dated == null ? null : dated.Name.Replace("View", "");
                 return dated;

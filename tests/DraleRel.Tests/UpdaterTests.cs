@@ -19,6 +19,8 @@ namespace DraleRel.Tests
         [InlineData("--winback", "WinBackCard", "OfferCardView")]
         [InlineData("--discount spring25", "OfferCard", "OfferCardView")]
         [InlineData("--showexpiredreminder", "SubscriptionExpiredPopup", "SubscriptionExpiredPopupView")]
+        [InlineData("--autoscanreminder", "AutoScanReminder", "AutoScanReminderView")]
+        [InlineData("--showregisterreminder", "RegisterReminder", "ReminderView")]
         public void EachSwitchSelectsItsPopup(string args, string popupType, string view)
         {
             string type;
@@ -121,6 +123,110 @@ namespace DraleRel.Tests
             ProductKey.Write(SubscriptionUtils.ActivationCodeValue, "ABCD-EFGH-JKLM-NPQR");
             ProductKey.Write(SubscriptionUtils.SerialExpiryDateValue, DateTime.Today.AddDays(-1).Ticks.ToString());
             Assert.True(PopupPolicy.MayShow("FreeWeeklyScanPopup", out reason));
+        }
+    }
+}
+
+namespace DraleRel.Tests
+{
+    using System.IO;
+    using System.Linq;
+    using EvlaNex.ViewModels;
+    using Newtonsoft.Json;
+    using Services.Definitions;
+    using Services.Infrastructure;
+    using Services.Models;
+    using Services.Model.Uninstaller;
+    using Services.Uninstaller;
+
+    /* The popups' jobs below their windows: the leftovers clean, the offer the card shows, the
+       reminders' cancel and the cleaned popup's own setting; settings under a test key. */
+    [Collection("ProductRegistry")]
+    public class UpdaterPopupJobTests : IDisposable
+    {
+        readonly TestProductKey _key = new TestProductKey();
+        readonly string _offers = OfferEngine.OffersFile;
+
+        public UpdaterPopupJobTests()
+        {
+            RegistryUtils.SettingsKey = _key.Path;
+        }
+
+        public void Dispose()
+        {
+            RegistryUtils.SettingsKey = Constants.REGISTRY_MAIN_KEY;
+            OfferEngine.OffersFile = _offers;
+            OfferPopupViewModel.CurrentOffer = null;
+            _key.Dispose();
+        }
+
+        [Fact]
+        public void TheCleanRemovesTheFolderOfEachLeftoverTheServiceWroteAndCountsWhatIsGone()
+        {
+            string folder = TestData.NewFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "data"));
+            File.WriteAllText(Path.Combine(folder, "tool.exe"), "left behind");
+            File.WriteAllText(Path.Combine(folder, "data", "a.ini"), "x=1");
+            var fix = new UninstallerService(null).ScanUninstalledApp(new InstalledAppModel { Name = "Tool " + Guid.NewGuid().ToString("N"), InstallLocation = folder }).Single();
+            // the leftovers as the service writes them: a mask with the folder, and one folder already gone
+            var app = JsonConvert.DeserializeObject<UninstalledAppVM>(JsonConvert.SerializeObject(new
+            {
+                Name = "Tool",
+                FilesLeft = new[]
+                {
+                    new FileErrorItem { FileName = fix.FileName, FolderName = fix.FolderName, ShouldFix = true },
+                    new FileErrorItem { FileName = "*.*", FolderName = TestData.NewFolder() + "-gone", ShouldFix = true },
+                }
+            }));
+
+            Assert.Equal("*.*", app.FilesLeft[0].FileName);
+            Assert.Equal(2, app.RemoveFilesLeft(new FileErrorRepairUtils(null, null, null)));
+            Assert.False(Directory.Exists(folder));
+        }
+
+        [Fact]
+        public void TheCleanedPopupStartsOnlyWhileItsOwnSettingIsOn()
+        {
+            var p = StartupChoice.ParseArgs(new[] { "--appuninstalledcleaned", "--uninstsalledapp", "Foo" });
+            string type;
+            Assert.Equal("AppUninstalledCleanedPopupView", StartupChoice.ChooseView(p, out type));
+
+            RegistryUtils.SetRegistrySettingValue("IsUninsatllAppCleanedPopupEnabled", false);
+            Assert.Null(StartupChoice.ChooseView(p, out type));
+            Assert.Equal("AppUninstalledCleanedPopup", type);
+        }
+
+        [Fact]
+        public void TheDiscountSwitchShowsTheOfferItNamesElseTodaysElseNone()
+        {
+            OfferEngine.OffersFile = Path.Combine(TestData.NewFolder(), "offers.json");
+            Assert.Null(StartupChoice.ChooseOffer("spring25"));
+
+            var day = DateTime.Today.ToString("yyyy-MM-dd");
+            File.WriteAllText(OfferEngine.OffersFile, "[{\"Id\":\"winter\",\"StartDate\":\"" + day + "\",\"EndDate\":\"" + day + "\"}," +
+                "{\"Id\":\"spring25\",\"Title\":\"Spring sale\",\"Percent\":25,\"FirstYearPrice\":\"$29.99\",\"StartDate\":\"2099-03-20\",\"EndDate\":\"2099-03-27\"}]");
+            Assert.Equal("winter", StartupChoice.ChooseOffer("nosuch").Id);
+
+            OfferPopupViewModel.CurrentOffer = StartupChoice.ChooseOffer("spring25");
+            var card = new OfferCardViewModel(new Prism.Events.EventAggregator());
+            Assert.Equal("Spring sale", card.Title);
+            Assert.Equal("$29.99", card.FirstYearPriceText);
+            Assert.True(card.ShowPrices);
+        }
+
+        [Fact]
+        public void TheRenewReminderTurnsOffThePopupRemindersTheRegisterReminderItsOwnToo()
+        {
+            var source = new PopupSourceService();
+            var renew = new SubscriptionExpiredPopupViewModel(new ReminderService(null), new LoggerNLog(), source, null);
+            Assert.Equal("renew-popup", source.SourcePopup);
+
+            renew.TurnOffReminders(null);
+            Assert.True(ProductKey.ToBool(ProductKey.Read("PopupRemindersDisabled"), false));
+            Assert.Null(ProductKey.Read("UnregisteredProductReminderDisabled"));
+
+            new ReminderViewModel(new ReminderService(null), null, source).TurnOffReminders(ReminderTypes.UnregisteredProduct);
+            Assert.True(ProductKey.ToBool(ProductKey.Read("UnregisteredProductReminderDisabled"), false));
         }
     }
 }

@@ -208,7 +208,6 @@ namespace EvlaNex.ViewModels
             }
 
             var fileErrorRepairUtils = new FileErrorRepairUtils(_logger, null, _cleanHistroyRepository);
-            var removedFilesCount = 0;
             var removedRegistryKeysCount = 0;
 
 
@@ -223,36 +222,7 @@ namespace EvlaNex.ViewModels
                 _logger?.Error("[Uninstall popup] service clean: " + ex.Message);
             }
 
-            // A path already absent from disk counts as removed without a delete attempt. For
-            // example, three entries, one missing, one deleted and one whose delete throws, give
-            // removedFilesCount 2.
-            foreach (var item in UninstalledApp.FilesLeft ?? new List<FileErrorItem>())
-            {
-                if (item == null) { continue; }
-
-                if (!File.Exists(item.FileName) && !Directory.Exists(item.FileName))
-                {
-                    removedFilesCount++;
-                    continue;
-                }
-                try
-                {
-                    fileErrorRepairUtils.genericDeleteFile(item, false, ShredType.SpaceFiller);
-                    // only count it once it is really gone from the disk
-                    if (!File.Exists(item.FileName) && !Directory.Exists(item.FileName))
-                    {
-                        removedFilesCount++;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    // A failure is reported with the method and path attached, and the loop goes
-                    // on with the next entry.
-                    ex.Data["METHOD"] = "UninstallApps";
-                    ex.Data["FILE"] = item.FileName;
-                    CrashReporter.Report(ex, ErrorLevel.Warning);
-                }
-            }
+            var removedFilesCount = UninstalledApp.RemoveFilesLeft(fileErrorRepairUtils);
 
             var registryRepairUtils = new RegistryRepairUtils(_logger);
 
@@ -407,6 +377,45 @@ namespace EvlaNex.ViewModels
 
         List<FileErrorItem> filesLeft;
         private List<string> _regKeysLeft;
+
+        /// <summary>
+        /// Removes what each leftover file item names: its folder when the file name is a mask
+        /// ("*.*", as the service writes it). An item counts as removed only once nothing it names
+        /// is left on the disk; one already gone counts without a delete attempt. For example,
+        /// three entries, one missing, one deleted and one whose delete throws, give 2.
+        /// </summary>
+        internal int RemoveFilesLeft(FileErrorRepairUtils fileErrorRepairUtils)
+        {
+            var removedFilesCount = 0;
+            foreach (var item in FilesLeft ?? new List<FileErrorItem>())
+            {
+                if (item == null) { continue; }
+                try
+                {
+                    if (!LeftoverGone(item))
+                        fileErrorRepairUtils.genericDeleteFile(item, false, ShredType.SpaceFiller);
+                    // only count it once it is really gone from the disk
+                    if (LeftoverGone(item))
+                        removedFilesCount++;
+                }
+                catch (Exception ex)
+                {
+                    // A failure is reported with the method and path attached, and the loop goes
+                    // on with the next entry.
+                    ex.Data["METHOD"] = "UninstallApps";
+                    ex.Data["FILE"] = item.FileName;
+                    CrashReporter.Report(ex, ErrorLevel.Warning);
+                }
+            }
+            return removedFilesCount;
+        }
+
+        // no file the item names is left, nor a folder it takes away with it
+        static bool LeftoverGone(FileErrorItem item)
+        {
+            string root;
+            return FileErrorRepairUtils.FilesOf(item, out root).Count == 0 && root == null;
+        }
 
         // a leftover registry key or value only counts as removed
         // if it is really gone when it is probed again

@@ -40,6 +40,7 @@ namespace EvlaNex.ViewModels
             {
                 eventAggregator.GetEvent<CloseWindowInstantlyEvent>().Publish();
             });
+            StartTimerCommand = new DelegateCommand(StartTimer);
 
             if (!string.IsNullOrEmpty(App.APP_PARAMS.SmartJunk))
             {
@@ -293,11 +294,9 @@ namespace EvlaNex.ViewModels
                 }
             }
 
-            if (((UInt64)this.JunkFileSize + (UInt64)this.RegistryIssues + (UInt64)this.Trackers + (UInt64)this.AvailableUpdates) > 1000)
-            {
-                this.StartTimer();
-            }
-            else
+            // few issues: no popup; else its 30-second close starts once the window is shown (StartTimerCommand),
+            // since the window is held until the user comes back
+            if (((UInt64)this.JunkFileSize + (UInt64)this.RegistryIssues + (UInt64)this.Trackers + (UInt64)this.AvailableUpdates) <= 1000)
             {
                 Application.Current.Shutdown();
             }

@@ -28,7 +28,9 @@ namespace EvlaNex.ViewModels
         void ExecuteBuyNow()
         {
             var url = Discount == "33%" ? Constants.OneTimeOffer25 : Constants.OneTimeOffer50;
-            url += "?src=one-time-offer-" + Discount.Substring(0, 2);
+            // without --discount the link carries no source
+            if (!string.IsNullOrEmpty(Discount))
+                url += "?src=one-time-offer-" + Discount.Substring(0, 2);
             ProcessUtils.StartDownloadBrowser(url, "Please go to " + url);
             Application.Current.MainWindow.Close();
         }

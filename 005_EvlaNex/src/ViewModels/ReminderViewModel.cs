@@ -82,17 +82,26 @@ namespace EvlaNex.ViewModels
 
         private void CancelReminder(ReminderTypes? reminderType)
         {
+            TurnOffReminders(reminderType);
+            Application.Current.MainWindow.Close();
+        }
+
+        /// <summary>
+        /// Turns the popup reminders off, and the register reminder too when the view names it; a
+        /// view that sends no type (the renew reminder) turns off the popup reminders only.
+        /// </summary>
+        internal void TurnOffReminders(ReminderTypes? reminderType)
+        {
             _reminderService.DisablePopupReminders();
 
-            if (reminderType.Value == ReminderTypes.UnregisteredProduct)
+            if (reminderType == ReminderTypes.UnregisteredProduct)
             {
                 _reminderService.DisableUnregisteredProductReminder();
             }
-            else
+            else if (reminderType != null)
             {
                 throw new Exception($"Unexpected reminder type {reminderType.Value}");
             }
-            Application.Current.MainWindow.Close();
         }
     }
 }

@@ -9,6 +9,7 @@ using Services.Definitions;
 using Services.Interfaces;
 using Services.Interfaces.Antispyware;
 using Services.Interfaces.AppScanner;
+using Services.Localization;
 using Services.Models;
 using Services.Models.Antispyware;
 using Services.Settings;
@@ -27,6 +28,7 @@ namespace EvlaNex.ViewModels
         private IReminderService _reminderService;
 
         private ulong _junkFileSize;
+        private string _junkText;
         private uint _trackers;
         private long totalItemsFound;
         private bool shouldShowPopup;
@@ -38,8 +40,16 @@ namespace EvlaNex.ViewModels
             StartFennoLinCommand = new DelegateCommand(StartFennoLin);
             ToggleSmartScanService = new DelegateCommand(ExecuteToggleSmartScanService);
             IsMouseOver = false;
+            // the "show results" tick is kept in the scan-notifications setting
+            ShouldShowPopup = !RegistryUtils.GetRegistrySettingValue("DisableScanNotifications", false, false);
 
             Scan();
+
+            // what the smart scan passed on (--smjunk "1.2 GB", --smtrackers 4) is shown as given
+            _junkText = string.IsNullOrEmpty(App.APP_PARAMS.SmartJunk) ? null : App.APP_PARAMS.SmartJunk;
+            uint trackers;
+            if (uint.TryParse(App.APP_PARAMS.SmartTrackers, out trackers))
+                _trackers = trackers;
         }
         private void Scan()
         {
@@ -149,6 +159,12 @@ namespace EvlaNex.ViewModels
             }
         }
 
+        /// <summary>The junk found: the size the smart scan passed on, else the size found here.</summary>
+        public string JunkText
+        {
+            get { return _junkText ?? Loc.Bytes((long)_junkFileSize); }
+        }
+
         public uint Trackers
         {
             get
@@ -201,7 +217,8 @@ namespace EvlaNex.ViewModels
 
         private void ExecuteToggleSmartScanService()
         {
-
+            // as the weekly scan popup keeps its tick: ticked shows the results
+            RegistryUtils.SetRegistrySettingValue("DisableScanNotifications", !ShouldShowPopup);
         }
     }
 }

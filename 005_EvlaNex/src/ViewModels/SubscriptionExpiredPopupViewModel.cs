@@ -28,6 +28,9 @@ namespace EvlaNex.ViewModels
             ProductSubscriptionExpiryDate = new DateTime(sub.getExpirationDate("SerialExpiryDate"));
 
 
+            // "Scan now" and "Open" tell the main program where they came from
+            popupSourceService.SourcePopup = "renew-popup";
+
             Statistics = new RepairStatisticsViewModel(logger);
             _appUpdateEngine = appUpdateEngine;
 

@@ -37,6 +37,8 @@ namespace EvlaNex.Views {
             storyboard.Children.Add(animation);
 
             Loaded += OnLoad;
+            // the popup is held until the user comes back: its close timer starts once it is seen
+            ContentRendered += (s, e) => (DataContext as ViewModels.FreeWeeklyScanPopupViewModel)?.StartTimerCommand.Execute(null);
         }
 
         private async void OnMouseLeave(object sender, MouseEventArgs e) {
