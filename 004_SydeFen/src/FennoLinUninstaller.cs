@@ -208,11 +208,8 @@ namespace SydeFen
             try
             {
                 // The license test and the app path are passed as delegates. They are computed
-                // whenever the host invokes them, not once at start, and each license test builds
-                // a fresh SubscriptionUtils.
-                blockerHost = new Services.Blocker.BlockerHost(
-                    () => new SubscriptionUtils().getRegistrationStatus("", false)
-                        == RegistrationResponseTypes.RegisteredPaid,
+                // whenever the host invokes them, not once at start.
+                blockerHost = new Services.Blocker.BlockerHost(IsLicensed,
                     () => Path.Combine(RegistryUtils.GetFennoLinInstallPath() ?? "", Constants.FennoLinAppFileName),
                     Logger);
                 // A failure in this constructor or in Start is only logged. blockerHost may then
@@ -228,9 +225,7 @@ namespace SydeFen
                 // licensed + app-installed gate, same as the other protection
                 // hosts (mere registry-key presence was satisfied by a stale
                 // key with the app uninstalled, so nothing was blocked)
-                shieldHost = new Services.Ransomware.RansomwareHost(
-                    () => new SubscriptionUtils().getRegistrationStatus("", false)
-                        == RegistrationResponseTypes.RegisteredPaid,
+                shieldHost = new Services.Ransomware.RansomwareHost(IsLicensed,
                     () => Path.Combine(RegistryUtils.GetFennoLinInstallPath() ?? "", Constants.FennoLinAppFileName),
                     Logger);
                 // If this fails, shieldHost stays null and the session-change, recheck and
@@ -246,8 +241,7 @@ namespace SydeFen
 
             // The later "license only" parties, brought in-process like the
             // two above. Each gates on the license.
-            Func<bool> licensed = () => new SubscriptionUtils().getRegistrationStatus("", false)
-                == RegistrationResponseTypes.RegisteredPaid;
+            Func<bool> licensed = IsLicensed;
             // The same app-path delegate is shared by the three hosts below.
             Func<string> dralerelExe = () => Path.Combine(RegistryUtils.GetFennoLinInstallPath() ?? "", Constants.FennoLinAppFileName);
             try
@@ -343,8 +337,8 @@ namespace SydeFen
             try
             {
                 // The watch is given the current flag reader and a callback for each change. On a
-                // change the blocker and the shield are each asked to Check in separate tries, so
-                // one failure does not skip the other.
+                // change every host is asked to Check in its own try, so one failure does not skip
+                // the others; each host reads the flag and stays off while it is set.
                 safeModeWatch = new Services.Startup.SafeModeWatch(Services.Startup.SafeModeFlag.IsOn,
                     on =>
                     {
@@ -352,6 +346,9 @@ namespace SydeFen
                             : "off: protection back on"));
                         try { blockerHost?.Check(); } catch (Exception) { }
                         try { shieldHost?.Check(); } catch (Exception) { }
+                        try { netMonHost?.Check(); } catch (Exception) { }
+                        try { gameHost?.Check(); } catch (Exception) { }
+                        try { secretsHost?.Check(); } catch (Exception) { }
                     });
                 safeModeWatch.Start();
             }
@@ -366,8 +363,6 @@ namespace SydeFen
                 FileErrorRepairUtils fileErrorsRepo = new FileErrorRepairUtils(new LoggerNLog(), null, this.cleanHistroyRepository);
 
 
-                SubscriptionUtils subscriptionUtils = new SubscriptionUtils();
-
                 while (true)
                 {
                     // Sleeps before the work, so the first comparison runs 15 seconds after start.
@@ -379,7 +374,7 @@ namespace SydeFen
                         Logger.Debug("[HandleNewServices] > Service Found. Waiting 3 minutes");
                         Thread.Sleep(180000);
                     }
-                    MonitorTick(fileErrorsRepo, subscriptionUtils);
+                    MonitorTick(fileErrorsRepo);
                 }
 
             });
@@ -399,7 +394,7 @@ namespace SydeFen
         /// One comparison of the worker loop: new apps join the baseline, and the first removed app
         /// that is not blacklisted is scanned and handed to the updater's popup.
         /// </summary>
-        internal void MonitorTick(FileErrorRepairUtils fileErrorsRepo, SubscriptionUtils subscriptionUtils)
+        internal void MonitorTick(FileErrorRepairUtils fileErrorsRepo)
         {
                     try
                     {
@@ -514,7 +509,7 @@ namespace SydeFen
                                     Logger.Debug($"[Uninstall Monitor] > Registry Leftovers Scan Results > Leftovers: {registryLeftoversFound.Count}");
 
                                     // Used only as an input to AutoDeleteLeftovers.
-                                    bool isProUser = subscriptionUtils.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid;
+                                    bool isProUser = IsLicensed();
 
                                  
                                     string monitoringAction = this.GetFennoLinSetting("MonitoringAction");
@@ -831,6 +826,17 @@ namespace SydeFen
                 }
             }
             return retInfo;
+        }
+
+        /// <summary>
+        /// Whether the registration server licenses the activation code the app stored in the
+        /// signed-in user's DraleRel key (the service's own account holds none).
+        /// </summary>
+        internal bool IsLicensed()
+        {
+            string code = GetFennoLinSetting(SubscriptionUtils.ActivationCodeValue);
+            return !String.IsNullOrWhiteSpace(code)
+                && new SubscriptionUtils().getRegistrationStatus(code, false) == RegistrationResponseTypes.RegisteredPaid;
         }
 
         /// <summary>

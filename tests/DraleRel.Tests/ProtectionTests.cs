@@ -149,6 +149,65 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void ProRequest_IsRefusedInAFreeCopy_AndNothingIsRun()
+        {
+            // A netsh of the test's own, first on the PATH, records each run.
+            string bin = Path.Combine(_root, "bin"), runs = Path.Combine(_root, "netsh-runs"), path = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "netsh"), "#!/bin/sh\necho \"$@\" >> '" + runs + "'\n");
+            using (var chmod = Process.Start("chmod", "+x " + Path.Combine(bin, "netsh"))) chmod.WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            var service = new SydeFen.FennoLinUninstaller();
+            var free = new ProtectionHost[] { new NetMonHost(service.IsLicensed, () => _noApp, new LoggerNoLog()),
+                new Services.GameReport.GameReportHost(service.IsLicensed, () => _noApp, new LoggerNoLog()),
+                new Services.SecretsGuard.SecretsGuardHost(service.IsLicensed, () => _noApp, new LoggerNoLog()) };
+            var keys = new[] { "netmon", "game", "secrets" };
+            try
+            {
+                using (var admin = new AdminServiceHost(_root, s => { }))
+                using (var licensed = new NetMonHost(() => true, () => _noApp, new LoggerNoLog()))
+                {
+                    admin.Start();
+                    string err;
+                    for (int i = 0; i < keys.Length; i++)
+                    {
+                        free[i].Start();
+                        ProFeaturesViaService.Register(keys[i], free[i].Handle);
+                        Assert.Null(ProFeaturesViaService.Ask(keys[i], "block", "/opt/tool", out err));
+                        Assert.Equal("Not licensed", err);
+                    }
+                    Assert.False(File.Exists(runs));
+
+                    // Licensed, a quote in the path is refused before netsh; a plain path is blocked.
+                    ProFeaturesViaService.Register("netmon", licensed.Handle);
+                    Assert.Null(ProFeaturesViaService.Ask("netmon", "block", "/opt/tool\" dir=in", out err));
+                    Assert.False(File.Exists(runs));
+                    Assert.Equal("blocked", ProFeaturesViaService.Ask("netmon", "block", "/opt/tool", out err));
+                    Assert.Contains("program=/opt/tool enable=yes", File.ReadAllText(runs));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                foreach (var h in free) h.Dispose();
+            }
+        }
+
+        [Fact]
+        public void HostStaysOff_WhileTheSafeModeFlagIsSet()
+        {
+            using (var blocker = new BlockerHost(() => true, () => _noApp, new LoggerNoLog()))
+            {
+                Services.Startup.SafeModeFlag.Set(true);
+                blocker.Check();
+                Assert.False(BlockerStatus.Running(null));
+                Services.Startup.SafeModeFlag.Set(false);
+                blocker.Check();
+                Assert.True(BlockerStatus.Running(null));
+            }
+        }
+
+        [Fact]
         public void EveryHostStaysIdle_WhenNotLicensed()
         {
             string folder = TestData.NewFolder();

@@ -64,7 +64,7 @@ namespace DraleRel.Tests
 
         static void Tick(SydeFen.FennoLinUninstaller svc)
         {
-            svc.MonitorTick(new FileErrorRepairUtils(new LoggerNLog(), null, null), new Services.SubscriptionUtils());
+            svc.MonitorTick(new FileErrorRepairUtils(new LoggerNLog(), null, null));
         }
 
         [Fact]
@@ -88,6 +88,25 @@ namespace DraleRel.Tests
             Assert.Equal(folder, left.FolderName);
             Assert.Equal(2, left.FileCount);
             Assert.True(left.ShouldFix);
+        }
+
+        [Fact]
+        public void Licence_IsAskedForTheCodeInTheSignedInUsersKey_AndTheStandInRefuses()
+        {
+            string code = "TEST-" + _id;
+            var old = (string[])Constants.REG_BASE_URLs.Clone();
+            using (new TestProductKey())
+            using (var server = StandIn.Start(TestData.NewFolder()))
+            {
+                for (int i = 0; i < old.Length; i++) Constants.REG_BASE_URLs[i] = server.BaseAddress + "fennolin/";
+                try
+                {
+                    using (var k = Registry.Users.CreateSubKey(_hive + @"\" + Constants.REGISTRY_MAIN_KEY)) k.SetValue(Services.SubscriptionUtils.ActivationCodeValue, code);
+                    Assert.False(new SydeFen.FennoLinUninstaller().IsLicensed());
+                    Assert.Contains(server.Requests, r => r.StartsWith("/fennolin/auth.php?action=check&code=" + code));
+                }
+                finally { old.CopyTo(Constants.REG_BASE_URLs, 0); }
+            }
         }
 
         [Fact]

@@ -1,8 +1,9 @@
 /*
  * Shared frame of the protection hosts that the service runs in-process: a timer calls the host's
- * Tick only while the licence delegate says the copy is licensed, alerts open DraleRel.exe with a
- * flag in the signed-in user's session, and each host's Handle answers the app's requests that the
- * admin contract forwards to it. The hosts keep their files under DataRoot (ProgramData\DraleRel).
+ * Tick only while the licence delegate says the copy is licensed and the safe-mode flag is not set,
+ * alerts open DraleRel.exe with a flag in the signed-in user's session, and each host's Handle
+ * answers the app's requests that the admin contract forwards to it, only while licensed. The hosts
+ * keep their files under DataRoot (ProgramData\DraleRel).
  */
 using System;
 using System.Diagnostics;
@@ -38,16 +39,20 @@ namespace Services.Admin
 
         protected abstract string Name { get; }
 
-        /// <summary>One look of the watch; only called while licensed.</summary>
+        /// <summary>One look of the watch; only called while licensed and not in safe mode.</summary>
         protected abstract void Tick();
 
-        /// <summary>Called when the licence is gone: the watch lets go of what it holds.</summary>
+        /// <summary>Called when the licence is gone or safe mode is on: the watch lets go of what it holds.</summary>
         protected virtual void Idle() { }
 
         /// <summary>Answers an app request (op, argument) forwarded by the admin contract.</summary>
         protected virtual string Answer(string op, string arg) { throw new InvalidOperationException("Unknown request " + op); }
 
-        public Func<string, string, string> Handle => Answer;
+        public Func<string, string, string> Handle => (op, arg) =>
+        {
+            if (!Licensed()) throw new InvalidOperationException("Not licensed");
+            return Answer(op, arg);
+        };
 
         public void Start()
         {
@@ -58,7 +63,7 @@ namespace Services.Admin
             }
         }
 
-        /// <summary>Runs one look now when licensed; otherwise the host idles.</summary>
+        /// <summary>Runs one look now when licensed and not in safe mode; otherwise the host idles.</summary>
         public void Check()
         {
             if (_disposed) return;
@@ -67,7 +72,7 @@ namespace Services.Admin
                 try
                 {
                     bool on;
-                    try { on = Licensed(); }
+                    try { on = !Startup.SafeModeFlag.IsOn() && Licensed(); }
                     catch (Exception) { on = false; }
                     if (on) Tick(); else Idle();
                 }

@@ -98,6 +98,8 @@ namespace Services.NetworkMonitor
 
         protected override string Answer(string op, string arg)
         {
+            // The path goes quoted into netsh's command line: a quote in it would end the argument.
+            if (arg != null && arg.IndexOf('"') >= 0) throw new ArgumentException("Not a program path");
             switch (op)
             {
                 case "snapshot":

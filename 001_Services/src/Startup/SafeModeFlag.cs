@@ -5,7 +5,6 @@
  */
 using System;
 using System.IO;
-using Services.Definitions;
 
 namespace Services.Startup
 {
@@ -13,7 +12,7 @@ namespace Services.Startup
     {
         public static string FlagFile
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.APP_DATA_FOLDER, "safe-mode.flag"); }
+            get { return Path.Combine(Admin.ProtectionHost.DataRoot, "safe-mode.flag"); }
         }
 
         public static bool IsOn()
