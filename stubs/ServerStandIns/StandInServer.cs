@@ -8,7 +8,8 @@
  *   X-Signature header from "<file>.sig" where that file exists), 404 when there is none;
  * - any other POST (system and uninstaller reports, statistics, analytics, crash envelopes) is
  *   accepted and stored under "received" in the folder.
- * The programs are pointed at it by the DRALEREL_SERVER setting (Services.Definitions.ServerSetting).
+ * The programs are pointed at it by the DRALEREL_SERVER setting (Services.Definitions.ServerSetting),
+ * except for the registration and subscription addresses, which tests point at it themselves.
  */
 using System;
 using System.Collections.Generic;

@@ -4,11 +4,11 @@ namespace Services.Definitions
 {
     public class Constants
     {
-        public static readonly String[] REG_BASE_URLs = new string[] {ServerSetting.At("http://registration.vendor.example/fennolin/"),
-                                                                            ServerSetting.At("http://activation-eu.company.example/fennolin/")};
+        public static readonly String[] REG_BASE_URLs = new string[] {"http://registration.vendor.example/fennolin/",
+                                                                            "http://activation-eu.company.example/fennolin/"};
 
         public static readonly String[] SUBSCRIPTION_BASE_POST_URLs = new String[] {
-            ServerSetting.At("https://vendor.example/buy/functions/getSubscription/fennolin.php")
+            "https://vendor.example/buy/functions/getSubscription/fennolin.php"
         };
 
         public const string   REGISTRY_MAIN_KEY = @"Software\DraleRel";

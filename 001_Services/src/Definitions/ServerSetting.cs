@@ -2,6 +2,7 @@
  * The setting that points the server clients at a local stand-in (stubs/ServerStandIns): when the
  * environment variable DRALEREL_SERVER holds a base address such as http://127.0.0.1:8790, a server
  * address the code names keeps its path and takes that base. Without it the addresses stay as written.
+ * The registration and subscription addresses never take it: no setting may make a copy licensed.
  */
 using System;
 
