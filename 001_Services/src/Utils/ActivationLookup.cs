@@ -9,7 +9,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Services.Utils
@@ -24,7 +23,6 @@ namespace Services.Utils
         }
 
         public const string LookupScript = "lookup.php";
-        private const int RequestTimeoutMs = 15000;
         private static readonly Regex EmailShape = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s.]{2,}$", RegexOptions.Compiled);
 
         public static bool LooksLikeEmail(string text)
@@ -101,17 +99,7 @@ namespace Services.Utils
             {
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create(baseUrl + LookupScript);
-                    request.Method = "POST";
-                    request.ContentType = "application/x-www-form-urlencoded";
-                    request.Timeout = RequestTimeoutMs;
-                    request.ReadWriteTimeout = RequestTimeoutMs;
-                    var bytes = Encoding.UTF8.GetBytes(form);
-                    using (var stream = request.GetRequestStream())
-                        stream.Write(bytes, 0, bytes.Length);
-                    using (var response = request.GetResponse())
-                    using (var reader = new StreamReader(response.GetResponseStream()))
-                        return reader.ReadToEnd();
+                    return SubscriptionUtils.Post(baseUrl + LookupScript, form);
                 }
                 catch (WebException) { }
                 catch (IOException) { }
