@@ -30,20 +30,5 @@ namespace LiveCharts
                 byOrientation[orientation] = config;
             }
         }
-
-        /// <summary>The mapper registered for T and the orientation, else the one for all orientations.</summary>
-        public static object GetConfig<T>(SeriesOrientation orientation = SeriesOrientation.All)
-        {
-            lock (Configurations)
-            {
-                Dictionary<SeriesOrientation, object> byOrientation;
-                object config;
-                if (!Configurations.TryGetValue(typeof(T), out byOrientation))
-                    return null;
-                if (byOrientation.TryGetValue(orientation, out config) || byOrientation.TryGetValue(SeriesOrientation.All, out config))
-                    return config;
-                return null;
-            }
-        }
     }
 }

@@ -2,8 +2,7 @@
  * Stand-in for the SharpRaven package (SharpRaven.RavenClient), written from the crash reporter
  * that calls it: Capture turns an event into its JSON packet and posts it to the DSN's store
  * address with the Sentry authentication header, and returns the event id the server accepted. A
- * failed send is not the caller's problem: it returns null (and hands the error to ErrorOnCapture
- * when one is set).
+ * failed send is not the caller's problem: it returns null.
  */
 using System;
 using System.IO;
@@ -38,8 +37,6 @@ namespace SharpRaven
         public string Environment { get; set; }
 
         public TimeSpan Timeout { get; set; }
-
-        public Action<Exception> ErrorOnCapture { get; set; }
 
         public string Capture(SentryEvent @event)
         {
@@ -78,9 +75,8 @@ namespace SharpRaven
                     return (string)answer["id"];
                 }
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                ErrorOnCapture?.Invoke(exception);
                 return null;
             }
         }

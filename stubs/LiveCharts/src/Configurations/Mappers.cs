@@ -32,10 +32,5 @@ namespace LiveCharts.Configurations
             _y = (value, index) => predicate(value);
             return this;
         }
-
-        public ChartPoint Map(T value, int index)
-        {
-            return new ChartPoint(_x(value, index), _y(value, index));
-        }
     }
 }
