@@ -90,9 +90,9 @@ namespace Services
         }
 
         /// <summary>
-        /// Records an answer: it becomes this process's status for its code; an expiry date and a
-        /// full-seats answer are stored; a check that reached no server starts (or keeps) the
-        /// failing mark, one that did clears it.
+        /// Records an answer: it becomes this process's status for its code and is reported to
+        /// LicenseState (Pro or Free); an expiry date and a full-seats answer are stored; a check
+        /// that reached no server starts (or keeps) the failing mark, one that did clears it.
         /// </summary>
         public void ApplyBackgroundOnlineCheckResult(OnlineCheckResult result)
         {
@@ -103,6 +103,7 @@ namespace Services
                 _lastCode = result.Code;
                 _lastStatus = result.Status;
             }
+            Utils.LicenseState.Report(result.Status == RegistrationResponseTypes.RegisteredPaid);
             if (String.IsNullOrWhiteSpace(result.Code))
                 return;
             if (!result.Reached || result.ServerBusy)
@@ -199,6 +200,7 @@ namespace Services
                 _lastCode = null;
                 _lastStatus = null;
             }
+            Utils.LicenseState.Report(false);
         }
 
         public string getActivationCode()

@@ -58,7 +58,14 @@ namespace DraleRel.Tests
                 try
                 {
                     var su = new SubscriptionUtils();
-                    Assert.Contains("not valid", su.doRegistration("ABCD-EFGH-JKLM-NPQR"));
+                    // The refusal reaches the app's listeners as Free when Pro was reported before.
+                    bool? changed = null;
+                    Action<bool> listener = pro => changed = pro;
+                    Services.Utils.LicenseState.Report(true);
+                    Services.Utils.LicenseState.Changed += listener;
+                    try { Assert.Contains("not valid", su.doRegistration("ABCD-EFGH-JKLM-NPQR")); }
+                    finally { Services.Utils.LicenseState.Changed -= listener; }
+                    Assert.False(changed);
                     Assert.Contains(server.Requests, r => r.StartsWith("/fennolin/auth.php?action=register&code=ABCD-EFGH-JKLM-NPQR"));
                     Assert.Null(su.getActivationCode());
                     Assert.Equal(RegistrationResponseTypes.NotRegistered, su.getRegistrationStatus("", false));

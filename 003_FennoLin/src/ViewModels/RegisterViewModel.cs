@@ -149,6 +149,7 @@ namespace FennoLin.ViewModels
             {
                 _logger?.Error("[RegisterViewModel] shell update", e);
             }
+            Services.Utils.ActivationEvents.RaiseProActivated();
         }
     }
 }
