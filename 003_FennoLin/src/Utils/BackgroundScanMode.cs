@@ -189,11 +189,11 @@ namespace FennoLin.Utils
                 if (args != null && args.Any(a => a.Contains("/startscan"))
                     && !args.Contains("--popup"))
                 {
-                    // Only a Trial registration status continues; any other status leaves IsActive
-                    // false and the run stays normal.
-                    bool isTrial = new Services.SubscriptionUtils().getRegistrationStatus("", false)
-                                   == Services.Definitions.RegistrationResponseTypes.Trial;
-                    if (!isTrial)
+                    // Only a licensed copy continues; any other status leaves IsActive false and
+                    // the run stays normal.
+                    bool isLicensed = new Services.SubscriptionUtils().getRegistrationStatus("", false)
+                                   == Services.Definitions.RegistrationResponseTypes.RegisteredPaid;
+                    if (!isLicensed)
                         return;
 
                     IsActive = true;
