@@ -131,24 +131,6 @@ namespace FennoLin
             // Fills AppStartupParams in place; arguments that fail to parse leave its defaults.
             AppStartupParams param = ParsStartupParams(args);
 
-            // Moves a legacy data folder to the current name only when the exe has the expected
-            // name and the target folder does not exist yet; any IO error is swallowed so startup
-            // goes on.
-            try
-            {
-                if (Constants.FennoLinAppFileName == "DraleRel.exe")
-                {
-                    string root = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                    if (!Directory.Exists(Path.Combine(root, "DraleRel")))
-                    {
-                        var legacyDir = Services.Definitions.LegacyNames.FirstExistingFolder(root);
-                        if (legacyDir != null)
-                            Directory.Move(legacyDir, Path.Combine(root, "DraleRel"));
-                    }
-                }
-            }
-            catch (Exception) { }
-
             // Reads the leftover-error file into the parameters and then deletes it, so the same
             // errors are reported only once.
             if (args.Contains("--leftovererrors"))
@@ -213,6 +195,9 @@ namespace FennoLin
         {
             MainEnteredUtc = System.DateTime.UtcNow;
             PriorityNote = RestoreNormalPriority(args);
+            // Before anything below creates the data folder; any error (a missing Services.dll
+            // too) is swallowed so startup goes on.
+            try { MoveLegacyDataFolder(); } catch (Exception) { }
 
             // Profile-guided background JIT reuses the methods recorded on earlier runs to speed
             // up this start; if the folder or profile cannot be set up, startup simply goes on
@@ -296,6 +281,18 @@ namespace FennoLin
             // protection change.
             ProtectionChanges.Log = s => { try { new Services.Infrastructure.LoggerNLog().Info(s); } catch (System.Exception) { } };
             return false;
+        }
+
+        /// <summary>
+        /// Moves a legacy data folder to %LOCALAPPDATA%\DraleRel only when the exe has the expected
+        /// name and that folder does not exist yet. NoInlining, as ProtectionHelper, keeps Services
+        /// out of Main's own body.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void MoveLegacyDataFolder()
+        {
+            if (Constants.FennoLinAppFileName == "DraleRel.exe")
+                LegacyNames.MoveToCurrent(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraleRel");
         }
 
         private static void InitLanguage()
@@ -734,7 +731,8 @@ namespace FennoLin
                 SourcePopup = es.SourcePopup,
                 SpywareFolder = es.SpywareFolder,
                 Screen = icpMessage == IpcMessage.ShowScreen ? StartScreen.ForArgs(args) : null,
-                UninstallPath = es.UninstallFilePath
+                UninstallPath = es.UninstallFilePath,
+                ServiceName = es.ServiceName
             };
             if (shouldWait)
             {

@@ -1,8 +1,8 @@
 /*
  * The main window: the shell view over ShellViewModel, built after the new UI's palette, laid out
  * right to left where the language asks, started minimised for a background /startscan run, then
- * shown; after it is up the start checks run, the pipe for later starts opens and a /startscan
- * scan starts when background work allows it.
+ * shown; after it is up the start checks run, the pipe for later starts opens and the start's
+ * own request (a /startscan scan when background work allows it, a tool or screen) is opened.
  */
 using System;
 using System.Windows;
@@ -36,8 +36,7 @@ namespace FennoLin
             var shell = Container.Resolve<ShellViewModel>();
             shell.StartIpcServer();
             Application.Current.Exit += (s, e) => shell.Dispose();
-            if (_appStartupParams.IsStartScan)
-                BackgroundScanMode.StartWhenAllowed(() => shell.IsScanTabSelected = true);
+            shell.OpenStartRequest(_appStartupParams, BackgroundScanMode.StartWhenAllowed);
         }
     }
 }

@@ -46,7 +46,6 @@ namespace FennoLin
             // Step 16: the classic view models the engines and the settings resolve
             builder.RegisterType<HomeViewModel>().As<IHomeViewModel>().SingleInstance();
             builder.RegisterType<AboutViewModel>().As<IAboutViewModel>().SingleInstance();
-            builder.RegisterType<ActivationViewModel>().As<IActivationViewModel>();
             builder.RegisterType<AdvancedToolsViewModel>().As<IAdvancedToolsViewModel>().SingleInstance();
             builder.RegisterType<AdvancedSystemToolsViewModel>().As<IAdvancedSystemToolsViewModel>().SingleInstance();
             builder.RegisterType<RegistryDefragmentViewModel>().As<IRegistryDefragmentViewModel>().SingleInstance();

@@ -236,12 +236,18 @@ namespace DraleRel.Tests
     public class LegacyNamesTests
     {
         [Fact]
-        public void OlderDataFolderIsFoundForTheMove()
+        public void OlderDataFolderMovesUnlessTheCurrentOneExists()
         {
             var root = TestData.NewFolder();
+            Assert.False(LegacyNames.MoveToCurrent(root, "DraleRel"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "Belvarex", "logs"));
+            Assert.True(LegacyNames.MoveToCurrent(root, "DraleRel"));
+            Assert.True(System.IO.Directory.Exists(System.IO.Path.Combine(root, "DraleRel", "logs")));
             Assert.Null(LegacyNames.FirstExistingFolder(root));
+            // Once the current folder exists, an older one is left alone.
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "Belvarex"));
-            Assert.Equal(System.IO.Path.Combine(root, "Belvarex"), LegacyNames.FirstExistingFolder(root));
+            Assert.False(LegacyNames.MoveToCurrent(root, "DraleRel"));
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(root, "DraleRel", "Belvarex")));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace DraleRel.Tests
     public class StartupParamsTests
     {
         // As App.ParsStartupParams does it: Parser.Default fills the object, the result is ignored.
-        static AppStartupParams Parse(params string[] args)
+        internal static AppStartupParams Parse(params string[] args)
         {
             var p = new AppStartupParams();
             Parser.Default.ParseArguments(args, p);
@@ -92,6 +92,79 @@ namespace DraleRel.Tests
             Assert.True(shell.WindowActivated);
         }
 
+        // The engines the shell sets flags on, as plain values.
+        class FakeScanEngine : IScanRepairViewModel
+        {
+            public bool IsActivated { get; set; }
+            public bool IsAutoScan { get; set; }
+            public bool IsAutoClean { get; set; }
+            public bool IsAutoScanPopup { get; set; }
+            public bool ShowNewVersionPopupAfterScan { get; set; }
+            public bool IsScanningCompleted { get; set; }
+            public string SpywareScanFolder { get; set; }
+            public bool IsContextMenuSpywareScan { get; set; }
+            public void SetScanResults(List<FileErrorItem> fileFixes, bool moveToBin, ShredType shredType, bool isUninstaller) { }
+        }
+
+        class FakeOptimizer : IStartupOptimizerViewModel
+        {
+            public bool IsServicesPopup { get; set; }
+            public string SelectedServiceName { get; set; }
+        }
+
+        [Fact]
+        public void StartRequestsReachScanToolsAndServices()
+        {
+            var requests = new List<string>();
+            Action<string> onScreen = k => requests.Add("screen " + k);
+            Action<string, string> onTool = (k, v) => requests.Add(k + "=" + v);
+            ShellViewModel.ScreenRequested += onScreen;
+            ShellViewModel.ToolRequested += onTool;
+            var engine = new FakeScanEngine();
+            var optimizer = new FakeOptimizer();
+            var spooler = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Print Spooler"));
+            // The first start, as the bootstrapper opens it once the window is up.
+            Func<string[], ShellViewModel> start = args =>
+            {
+                var p = StartupParamsTests.Parse(args);
+                var s = new ShellViewModel(engine, null, null, optimizer, null, p);
+                s.OpenStartRequest(p, scan => scan());
+                return s;
+            };
+            try
+            {
+                start(new[] { "/startscan", "--scanonly", "--popup", "smart-scan" });
+                Assert.False(engine.IsAutoScan);
+                start(new[] { "/startscan" });
+                Assert.True(engine.IsAutoScan);
+                Assert.True(start(new[] { "/tuneup", "--tuneupresult" }).IsTuneupTabSelected);
+                start(new[] { "--shredfile", "/tmp/a.txt" });
+                start(new[] { "--spywarefolder", "/tmp/x" });
+                Assert.Equal("/tmp/x", engine.SpywareScanFolder);
+                Assert.True(engine.IsContextMenuSpywareScan);
+                start(new[] { "/shred" });
+                Assert.True(start(new[] { "--showservices", "--servicename", spooler }).IsOptimizerTabSelected);
+                Assert.Equal(("Print Spooler", true), (optimizer.SelectedServiceName, optimizer.IsServicesPopup));
+                Assert.Equal(new[] { "scan=", "scan=", "shred=/tmp/a.txt", "scanfolder=/tmp/x", "screen driveshredder" }, requests);
+
+                // The same requests handed to a running copy.
+                requests.Clear();
+                optimizer.SelectedServiceName = null;
+                var shell = new ShellViewModel(engine, null, null, optimizer, null, new AppStartupParams());
+                shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ScanOptionClicked, SourcePopup = "smart-scan" });
+                Assert.True(engine.IsAutoScanPopup);
+                shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ShowMainWindow, ServiceName = spooler });
+                Assert.Equal("Print Spooler", optimizer.SelectedServiceName);
+                Assert.True(shell.IsOptimizerTabSelected);
+                Assert.Equal(new[] { "scan=", "screen " }, requests);
+            }
+            finally
+            {
+                ShellViewModel.ScreenRequested -= onScreen;
+                ShellViewModel.ToolRequested -= onTool;
+            }
+        }
+
         [Fact]
         public void TabRequestsMoveTheShellAndRepeat()
         {
@@ -100,7 +173,7 @@ namespace DraleRel.Tests
             shell.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.TuneUpStartup });
             Assert.True(shell.IsTuneupTabSelected);
-            shell.OnIpcMessage(new IpcMessageData { IpcMessage = IpcMessage.ScanOptionClicked });
+            shell.IsScanTabSelected = true;
             Assert.True(shell.IsScanTabSelected);
             Assert.False(shell.IsTuneupTabSelected);
             Assert.Equal(AppLocations.SCAN, shell.CurrentScreenKey);
@@ -137,6 +210,11 @@ namespace DraleRel.Tests
                 foreach (var vm in new[] { typeof(IShellViewModel), typeof(IScanRepairViewModel), typeof(ISettingsViewModel),
                     typeof(IRegisterViewModel), typeof(IStartupOptimizerViewModel) })
                     Assert.True(container.IsRegistered(vm));
+                // Each type the container builds by reflection has a constructor it can fill.
+                Assert.Empty(container.ComponentRegistry.Registrations.Select(r => r.Activator)
+                    .OfType<Autofac.Core.Activators.Reflection.ReflectionActivator>()
+                    .Where(a => !a.LimitType.GetConstructors().Any(c => c.GetParameters().All(p => p.IsOptional || container.IsRegistered(p.ParameterType))))
+                    .Select(a => a.LimitType.Name));
             }
         }
     }

@@ -15,5 +15,7 @@ namespace Services.IPC
         /// <summary>The new-UI screen key; set only for ShowScreen.</summary>
         public string Screen { get; set; }
         public string UninstallPath { get; set; }
+        /// <summary>--servicename as the updater sent it (Base64).</summary>
+        public string ServiceName { get; set; }
     }
 }

@@ -288,8 +288,6 @@ namespace FennoLin.ViewModels
                     var spywareLimit = ScanWatchdog.Limits.For(useExhaustive ? "spywaredrives" : "spyware");
                     await RunCategoryCore("spyware", scanCancellationToken, c => c.RunBounded(
                         new Func<CancellationToken, bool>(tok => { ScanSpyware(tok); return true; })), spywareLimit);
-                    // Cleared so the next scan runs every phase again.
-                    IsContextMenuSpywareScan = false;
                     SpywareOpacity = 1;
                     spywareSelectedSettings = "";
                     // Each selected name is followed by ";", so "A" and "B" give "A;B;".
@@ -320,6 +318,9 @@ namespace FennoLin.ViewModels
             }
             finally
             {
+                // Cleared so the next scan runs every phase again, also where the spyware phase did
+                // not run (not activated).
+                IsContextMenuSpywareScan = false;
                 // A completed record is written only for a full, uncancelled run; live detected
                 // errors are saved in every case.
                 if (fullCleanupFinished)

@@ -2,17 +2,20 @@
  * The hub of the main window. It holds the classic engine view models, the tab flags the classic
  * code flips (the new UI's controller follows them), the window's title, front and register states,
  * and it receives the requests a second start sends over the local pipe: bring the window forward,
- * open a screen or tab, shred a file, uninstall a program. Screen and tool requests go out through
- * the static ScreenRequested and ToolRequested events. The start parameters become the engines' flags.
+ * open a screen or tab, scan, shred a file, uninstall a program, show a service. Screen and tool
+ * requests go out through the static ScreenRequested and ToolRequested events. The start parameters
+ * become the engines' flags, and the first start's own request opens what a hand-over opens.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
 using System.Windows.Input;
 using FennoLin.Interfaces.ViewModels;
 using FennoLin.Models;
+using FennoLin.Utils;
 using Prism.Commands;
 using Prism.Mvvm;
 using Services;
@@ -27,7 +30,10 @@ namespace FennoLin.ViewModels
         /// <summary>A screen key for the new UI; null or empty means "come to the front" (home unless a task runs).</summary>
         public static event Action<string> ScreenRequested;
 
-        /// <summary>(kind, path): "shred" with a file, "uninstall" with a program's file.</summary>
+        /// <summary>
+        /// (kind, path): "shred" with a file, "uninstall" with a program's file, "scanfolder" with a
+        /// folder, "scan" with "silent" for a background run (else null).
+        /// </summary>
         public static event Action<string, string> ToolRequested;
 
         private readonly ILog _logger;
@@ -188,22 +194,64 @@ namespace FennoLin.ViewModels
         }
 
         /// <summary>
-        /// A start with /startscan scans (with --popup it came from a popup), --shredfile and the
-        /// uninstall file came from Explorer, --showservices opens the optimizer on the services list.
+        /// A start with /startscan scans and cleans on its own unless --scanonly (with --popup it came
+        /// from a popup), --shredfile and the uninstall file came from Explorer, --showservices opens
+        /// the optimizer on the services list.
         /// </summary>
         private void ApplyStartParams(AppStartupParams param)
         {
             if (param == null) return;
             if (ScanRepairVM != null)
             {
-                ScanRepairVM.IsAutoScan = param.IsStartScan;
+                ScanRepairVM.IsAutoScan = param.IsStartScan && !param.ScanOnly;
                 ScanRepairVM.IsAutoScanPopup = param.IsStartScan && !string.IsNullOrEmpty(param.SourcePopup);
             }
-            if (param.ShowServices && StartupOptimizerVM != null)
+            if (param.ShowServices) ShowServices(param.ServiceName);
+        }
+
+        /// <summary>
+        /// The first start's own request, once the window and the new UI are up: the switches open
+        /// what they open when a later start hands them over (in HandleICP's order), without
+        /// bringing the window forward; a /startscan scan starts through whenAllowed (the bootstrapper
+        /// passes BackgroundScanMode.StartWhenAllowed) and stays out of sight in a background run.
+        /// </summary>
+        public void OpenStartRequest(AppStartupParams param, Action<Action> whenAllowed)
+        {
+            if (param == null) return;
+            if (param.IsStartScan)
+                whenAllowed(() => ToolRequested?.Invoke("scan", BackgroundScanMode.IsActive ? "silent" : null));
+            else if (param.IsTuneup) IsTuneupTabSelected = true;
+            else if (!string.IsNullOrEmpty(param.FileToShred)) ToolRequested?.Invoke("shred", param.FileToShred);
+            else if (!string.IsNullOrEmpty(param.SpywareFolder)) ScanFolder(param.SpywareFolder);
+            else if (param.IsShred) ScreenRequested?.Invoke("driveshredder");
+            if (param.ShowServices) IsOptimizerTabSelected = true;
+        }
+
+        /// <summary>The engine's spyware scan takes this folder alone; the new UI starts it.</summary>
+        private void ScanFolder(string folder)
+        {
+            if (ScanRepairVM != null)
             {
-                StartupOptimizerVM.IsServicesPopup = true;
-                StartupOptimizerVM.SelectedServiceName = param.ServiceName;
+                ScanRepairVM.SpywareScanFolder = folder;
+                ScanRepairVM.IsContextMenuSpywareScan = true;
             }
+            ToolRequested?.Invoke("scanfolder", folder);
+        }
+
+        /// <summary>The optimizer opens on its services list at the named service, sent Base64-encoded by the updater.</summary>
+        private void ShowServices(string encodedName)
+        {
+            if (StartupOptimizerVM == null) return;
+            StartupOptimizerVM.IsServicesPopup = true;
+            StartupOptimizerVM.SelectedServiceName = DecodeServiceName(encodedName);
+        }
+
+        /// <summary>The UTF-8 name inside the updater's Base64, or null when there is none.</summary>
+        private static string DecodeServiceName(string encoded)
+        {
+            if (string.IsNullOrEmpty(encoded)) return null;
+            try { return Encoding.UTF8.GetString(Convert.FromBase64String(encoded)); }
+            catch (FormatException) { return null; }
         }
 
         /// <summary>Called once the window is up; a later start's requests arrive from then on.</summary>
@@ -216,7 +264,8 @@ namespace FennoLin.ViewModels
 
         /// <summary>
         /// Handles one request of a second start (on the pipe's thread; the window follows on its
-        /// own thread). The window always comes forward; an uninstall path travels with any message.
+        /// own thread). The window always comes forward; an uninstall path and a service name
+        /// travel with any message.
         /// </summary>
         internal bool OnIpcMessage(IpcMessageData data)
         {
@@ -235,7 +284,7 @@ namespace FennoLin.ViewModels
                         break;
                     case IpcMessage.ScanOptionClicked:
                         if (ScanRepairVM != null) ScanRepairVM.IsAutoScanPopup = !string.IsNullOrEmpty(data.SourcePopup);
-                        IsScanTabSelected = true;
+                        ToolRequested?.Invoke("scan", null);
                         break;
                     case IpcMessage.TuneUpStartup:
                         IsTuneupTabSelected = true;
@@ -244,7 +293,7 @@ namespace FennoLin.ViewModels
                         ToolRequested?.Invoke("shred", data.FileToShred);
                         break;
                     case IpcMessage.ScanFolder:
-                        ToolRequested?.Invoke("scanfolder", data.SpywareFolder);
+                        ScanFolder(data.SpywareFolder);
                         break;
                     case IpcMessage.ShredderClicked:
                         ScreenRequested?.Invoke("driveshredder");
@@ -252,6 +301,11 @@ namespace FennoLin.ViewModels
                 }
                 if (!string.IsNullOrEmpty(data.UninstallPath))
                     ToolRequested?.Invoke("uninstall", data.UninstallPath);
+                if (!string.IsNullOrEmpty(data.ServiceName))
+                {
+                    ShowServices(data.ServiceName);
+                    IsOptimizerTabSelected = true;
+                }
             });
             return true;
         }

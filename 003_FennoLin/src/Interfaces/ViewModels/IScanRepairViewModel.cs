@@ -13,6 +13,8 @@ namespace FennoLin.Interfaces.ViewModels
         bool IsAutoScanPopup { get; set; }
         bool ShowNewVersionPopupAfterScan { get; set; }
         bool IsScanningCompleted { get; set; }
+        string SpywareScanFolder { get; set; }
+        bool IsContextMenuSpywareScan { get; set; }
         void SetScanResults(List<FileErrorItem> fileFixes, bool moveToBin, ShredType shredType, bool isUninstaller);
     }
 }

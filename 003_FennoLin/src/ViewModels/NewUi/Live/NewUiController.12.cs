@@ -289,7 +289,8 @@ namespace FennoLin.ViewModels.NewUi.Live
       var ticket = _scanTicket = _scanGuard.Begin();
       _silent = silent;
       _silentDone = done;
-      BackgroundWork.ReleaseToForeground();
+      // A silent scan keeps a background run's low priority and supervision.
+      if (!silent) BackgroundWork.ReleaseToForeground();
       _manualSel = selection;   // null -> automatic; non-null -> manual (just these)
       _finalCounts.Clear();
       _resultsShown = _cleaning = _cleanLogged = false;

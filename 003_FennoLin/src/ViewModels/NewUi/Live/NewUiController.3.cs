@@ -293,8 +293,9 @@ namespace FennoLin.ViewModels.NewUi.Live
         /// <summary>
         /// Handles a file handed over while the app is already running, always on the UI thread:
         /// "shred" queues the file and opens the shredder with a cleared history, while "uninstall"
-        /// only sets the search term and leaves the current screen. Other kinds do nothing, and
-        /// failures are logged, not thrown.
+        /// only sets the search term and leaves the current screen. "scan" starts a scan ("silent"
+        /// keeps it out of sight) or shows the one running; "scanfolder" starts the spyware scan the
+        /// shell pointed at the folder. Other kinds do nothing, and failures are logged, not thrown.
         /// </summary>
         void OnToolRequested(string kind, string value)
         {
@@ -304,6 +305,9 @@ namespace FennoLin.ViewModels.NewUi.Live
                 {
                     if (kind == "shred") { AddShredFile(value); Go("fileshredder", clearBack: true); }
                     else if (kind == "uninstall") SetUninstallTarget(value);
+                    else if (kind == "scan" && !_silent && (_cleaning || _scan?.IsScanningInProgress == true)) Go(ScanScreenNow(), clearBack: true);
+                    else if (kind == "scan") StartScan(null, value == "silent", null);
+                    else if (kind == "scanfolder") StartScan(new HashSet<string> { "spyware" });
                 }
                 catch (Exception ex) { Log("[Start] right-click " + kind, ex); }
             });
