@@ -353,7 +353,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 
         /// <summary>The help menu layer over the current screen; null while it is closed.</summary>
         object _helpLayer;
-        object HelpLayer { get => _helpLayer; set => SetProperty(ref _helpLayer, value); }
+        public object HelpLayer { get => _helpLayer; private set => SetProperty(ref _helpLayer, value); }
 
         void ToggleHelpMenu()
         {
