@@ -361,6 +361,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             // The menu's entries open their screens; the translation report has its own opener.
             HelpLayer = HelpLayer == null ? new HelpMenuViewModel
             {
+                IsPro = IsPro, VersionLine = Services.Support.GetHelpReport.VersionLine(IsPro, Services.Definitions.Constants.AppVersion, null),
                 ShowTranslationProblem = Loc.Language?.Code != "en",
                 OpenCommand = new Prism.Commands.DelegateCommand<string>(k => { if (k == "translationreport") OpenTranslationReport(); else { HelpLayer = null; Go(k); } }),
                 CloseCommand = new Prism.Commands.DelegateCommand(() => HelpLayer = null)
