@@ -302,13 +302,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 vm.Health.Add(BatteryCard(batt, battRes));
             }
 
-            List<DiskReport> drives;
-            // A null list or a failed check both become an empty drive list.
-            try { drives = Services.DiskHealth.DiskHealthService.Check() ?? new List<DiskReport>(); }
-            catch (Exception) { drives = new List<DiskReport>(); }
-            // Verdicts are turned into the strings the rules expect (a Warning, as the disk health
-            // service gives it, is "Caution"). Any other verdict becomes an empty string.
-            List<string> verdicts = drives.Select(d => d.Verdict == DiskVerdict.Good ? "Good" : d.Verdict == DiskVerdict.Bad ? "Bad" : d.Verdict == DiskVerdict.Warning ? "Caution" : "").ToList();
+            List<string> verdicts = DriveVerdicts();
             Services.PcHealth.HealthResult diskH = PcHealthRules.Drives(verdicts);
             results.Add(diskH);
             vm.Health.Add(DrivesCard(verdicts, diskH));
@@ -331,6 +325,19 @@ namespace FennoLin.ViewModels.NewUi.Live
             _myPcLast = vm;
             _myPcLastLang = langNow;
             return vm;
+        }
+
+        /// <summary>
+        /// The drives' verdicts as the rules expect them: "Good", "Bad", "Caution" for a Warning (as
+        /// the disk health service gives it), any other verdict "". A null list or a failed check
+        /// both give no drives.
+        /// </summary>
+        static List<string> DriveVerdicts()
+        {
+            List<DiskReport> drives;
+            try { drives = Services.DiskHealth.DiskHealthService.Check() ?? new List<DiskReport>(); }
+            catch (Exception) { drives = new List<DiskReport>(); }
+            return drives.Select(d => d.Verdict == DiskVerdict.Good ? "Good" : d.Verdict == DiskVerdict.Bad ? "Bad" : d.Verdict == DiskVerdict.Warning ? "Caution" : "").ToList();
         }
     }
 }

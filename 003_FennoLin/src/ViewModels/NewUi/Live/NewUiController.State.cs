@@ -931,11 +931,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             int crashes, hangs;
             Services.PcHealth.PcHealthReader.CrashesThisWeek(out crashes, out hangs);
             results.Add(Services.PcHealth.PcHealthRules.Stability(crashes, hangs, Services.PcHealth.PcHealthReader.DaysSinceRestart()));
-            List<Services.DiskHealth.DiskReport> drives;
-            try { drives = Services.DiskHealth.DiskHealthService.Check() ?? new List<Services.DiskHealth.DiskReport>(); }
-            catch (Exception) { drives = new List<Services.DiskHealth.DiskReport>(); }
-            results.Add(Services.PcHealth.PcHealthRules.Drives(drives.Select(d => d.Verdict == Services.DiskHealth.DiskVerdict.Good ? "Good"
-                : d.Verdict == Services.DiskHealth.DiskVerdict.Bad ? "Bad" : d.Verdict == Services.DiskHealth.DiskVerdict.Warning ? "Caution" : "").ToList()));
+            results.Add(Services.PcHealth.PcHealthRules.Drives(DriveVerdicts()));
             return results.Count(r => r != null && r.Flagged);
         }
 
