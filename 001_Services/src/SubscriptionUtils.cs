@@ -58,7 +58,11 @@ namespace Services
         {
             string code = String.IsNullOrWhiteSpace(activationCode) ? getActivationCode() : activationCode.Trim();
             if (String.IsNullOrWhiteSpace(code))
+            {
+                // Known as Free from the first check, so a later activation the server confirms is a change.
+                Utils.LicenseState.Report(false);
                 return RegistrationResponseTypes.NotRegistered;
+            }
             if (!checkOnline)
             {
                 lock (Sync)

@@ -37,6 +37,21 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void WithoutACodeTheFirstCheckMakesTheCopyFreeSoALaterProAnswerIsAChange()
+        {
+            // As in a new process, nothing is known yet.
+            typeof(Services.Utils.LicenseState).GetField("_pro", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Assert.Equal(RegistrationResponseTypes.NotRegistered, new SubscriptionUtils().getRegistrationStatus("", false));
+            Assert.False(Services.Utils.LicenseState.IsPro);
+            bool? changed = null;
+            Action<bool> listener = pro => changed = pro;
+            Services.Utils.LicenseState.Changed += listener;
+            try { Services.Utils.LicenseState.Report(true); }
+            finally { Services.Utils.LicenseState.Changed -= listener; Services.Utils.LicenseState.Report(false); }
+            Assert.True(changed);
+        }
+
+        [Fact]
         public void RegistrationWithoutServerStoresNoCode()
         {
             var su = new SubscriptionUtils();

@@ -83,6 +83,44 @@ namespace DraleRel.Tests
             }
         }
 
+        /* The page's view model holds a WPF image and does not load under Mono; the report it
+           builds and the answer whose Message it shows are taken here directly. */
+        [Fact]
+        public void TranslationReportListsTheScreensStringsAndSendsAFlaggedRowToTheServer()
+        {
+            var old = TranslationReport.Address;
+            // A screen opens and shows its strings; a key no table has is not listed.
+            Loc.StartNote();
+            Loc.T("Common.Close"); Loc.F("I18nQa.Report.Counter", 3, 2000); Loc.T("No.Such.Key"); Loc.T("Common.Close");
+            Assert.Equal(new[] { "Common.Close", "I18nQa.Report.Counter" }, Loc.Noted());
+            var data = new FennoLin.ViewModels.TranslationReportData { Lang = "en", Screen = "home" };
+            data.Items.Add(new FennoLin.ViewModels.TranslationReportItem { Key = "Common.Close", Text = "Close", Source = "Close", Flagged = true, Suggested = "Shut" });
+            try
+            {
+                using (var server = StandIn.Start(TestData.NewFolder()))
+                {
+                    TranslationReport.Address = server.BaseAddress + "i18n/v1/report";
+                    var sent = TranslationReport.Send(data);
+                    var stored = Directory.GetFiles(Path.Combine(server.Folder, "received")).Single();
+                    Assert.Contains("\"Key\":\"Common.Close\",\"Text\":\"Close\",\"Source\":\"Close\",\"Flagged\":true,\"Suggested\":\"Shut\"", File.ReadAllText(stored));
+                    Assert.True(sent.Ok);
+                    Assert.Contains(sent.ReportId.Substring(0, 8), stored);
+                    Assert.Equal(Loc.T("I18nQa.Report.Thanks"), sent.Message);
+
+                    // A refusal shows the server's own text.
+                    TranslationReport.Address = server.BaseAddress + "getSubscription/fennolin.php";
+                    var refused = TranslationReport.Send(data);
+                    Assert.Equal(TranslationReport.Outcome.Rejected, refused.Result);
+                    Assert.Equal("INVALID", refused.Message);
+                    TranslationReport.Address = server.BaseAddress + "i18n/v1/report";
+                }
+                var unreached = TranslationReport.Send(data);
+                Assert.Equal(Loc.T("I18nQa.Report.Unreachable"), unreached.Message);
+                Assert.False(unreached.Ok);
+            }
+            finally { TranslationReport.Address = old; }
+        }
+
         [Fact]
         public void EveryKeyTheCodeUsesIsInTheTable()
         {

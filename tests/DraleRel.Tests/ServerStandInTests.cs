@@ -28,6 +28,22 @@ namespace DraleRel.Tests
         }
     }
 
+    public class ServerSettingTests
+    {
+        [Fact]
+        public void TheSettingTakesTheBaseAndKeepsWhatFollowsTheHostAsWritten()
+        {
+            var old = Environment.GetEnvironmentVariable(Services.Definitions.ServerSetting.Variable);
+            Environment.SetEnvironmentVariable(Services.Definitions.ServerSetting.Variable, "http://127.0.0.1:8790/");
+            try
+            {
+                Assert.Equal("http://127.0.0.1:8790", Services.Definitions.ServerSetting.At("http://api.vendor.example"));
+                Assert.Equal("http://127.0.0.1:8790/fennolin/x.php?a=1", Services.Definitions.ServerSetting.At("https://Api.Vendor.example:443/fennolin/x.php?a=1"));
+            }
+            finally { Environment.SetEnvironmentVariable(Services.Definitions.ServerSetting.Variable, old); }
+        }
+    }
+
     /* The setup-report tool, run as its own process with the setting pointing it at the stand-in. */
     public class SetupReportSendTests
     {

@@ -6,6 +6,7 @@
  * too shows as the key itself. Tables are JSON resources in this assembly (Localization/<code>.json):
  * a key maps to its text, or for counted texts to an object with "one" and "other" forms.
  * Placeholders are {0}, {1}, ... as in string.Format; in P texts {0} is the count.
+ * The keys asked for since a screen opened are noted (StartNote, Noted) for the translation report.
  */
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,10 @@ namespace Services.Localization
         private static JObject _table;
         private static LanguageInfo _language;
         private static CultureInfo _culture;
+        // The keys asked for since StartNote, each once, in the order first asked; bounded.
+        private const int NoteLimit = 500;
+        private static readonly List<string> Asked = new List<string>();
+        private static readonly HashSet<string> AskedSet = new HashSet<string>();
 
         /// <summary>Raised after the language is switched, so open screens can swap their labels.</summary>
         public static event Action LanguageChanged;
@@ -129,6 +134,18 @@ namespace Services.Localization
             return entry.Type == JTokenType.Object ? (string)entry["other"] : (string)entry;
         }
 
+        /// <summary>Starts a new note of the keys asked for, as a screen opens.</summary>
+        public static void StartNote()
+        {
+            lock (Asked) { Asked.Clear(); AskedSet.Clear(); }
+        }
+
+        /// <summary>The keys with a text asked for since StartNote, in the order first asked.</summary>
+        public static List<string> Noted()
+        {
+            lock (Asked) return new List<string>(Asked);
+        }
+
         /// <summary>A size in bytes in the largest unit that keeps the number at 1 or more.</summary>
         public static string Bytes(long bytes)
         {
@@ -161,6 +178,7 @@ namespace Services.Localization
                 lock (ReportedMissing) first = ReportedMissing.Add(key);
                 if (first) Log("[Loc] missing key: " + key);
             }
+            else lock (Asked) { if (Asked.Count < NoteLimit && AskedSet.Add(key)) Asked.Add(key); }
             return entry;
         }
 

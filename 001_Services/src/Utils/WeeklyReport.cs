@@ -2,6 +2,7 @@
    the last accepted one is kept under the product's registry key) and posting it as JSON. */
 using System;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Text;
 using Microsoft.Win32;
@@ -32,9 +33,10 @@ namespace Services.Utils
             }
         }
 
-        /// <summary>Posts the body; the time is stored (when a value name is given) only when the server took it. Throws when it was not sent.</summary>
-        public static void Post(string url, object body, string lastSentValue)
+        /// <summary>Posts the body; the time is stored (when a value name is given) only when the server took it. Gives the server's answer; throws when it was not sent.</summary>
+        public static string Post(string url, object body, string lastSentValue)
         {
+            string answer;
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
@@ -44,10 +46,12 @@ namespace Services.Utils
             using (var response = (HttpWebResponse)request.GetResponse())
             {
                 if ((int)response.StatusCode >= 300) throw new WebException("The server answered " + (int)response.StatusCode);
+                using (var reader = new StreamReader(response.GetResponseStream())) answer = reader.ReadToEnd();
             }
-            if (lastSentValue == null) return;
+            if (lastSentValue == null) return answer;
             using (var key = Registry.CurrentUser.CreateSubKey(Constants.REGISTRY_MAIN_KEY))
                 key.SetValue(lastSentValue, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+            return answer;
         }
     }
 }

@@ -445,6 +445,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             // Only roots listed in FeatureOf can be off; the screen is still built, and OffText
             // prefers the Safe Mode wording over the generic "feature off" text.
             bool off = FeatureOf.TryGetValue(root, out var feature) && !Services.FeatureFlags.IsOn(feature);
+            // The strings asked for from here on are the ones this screen shows.
+            Loc.StartNote();
             var holder = new ScreenHolder
             {
                 Key = key,

@@ -356,9 +356,13 @@ namespace FennoLin.ViewModels.NewUi.Live
         object _helpLayer;
         public object HelpLayer { get => _helpLayer; private set => SetProperty(ref _helpLayer, value); }
 
+        /// <summary>The keys of the strings the screen showed when the help menu opened over it.</summary>
+        List<string> _shownKeys = new List<string>();
+
         void ToggleHelpMenu()
         {
             // The menu's entries open their screens; the translation report has its own opener.
+            if (HelpLayer == null) _shownKeys = Loc.Noted();
             HelpLayer = HelpLayer == null ? new HelpMenuViewModel
             {
                 IsPro = IsPro, VersionLine = Services.Support.GetHelpReport.VersionLine(IsPro, Services.Definitions.Constants.AppVersion, null),
@@ -388,11 +392,18 @@ namespace FennoLin.ViewModels.NewUi.Live
             Details = new Services.Support.GetHelpReport.TechnicalDetails(), CloseCommand = BackCommand
         };
 
-        object BuildTranslationReport(string screen) => new TranslationReportViewModel
+        /// <summary>The report lists the strings the screen it was opened from showed, and posts to the API.</summary>
+        object BuildTranslationReport(string screen)
         {
-            Lang = Loc.Language?.Code ?? "", Screen = screen ?? "", AppVersion = Services.Definitions.Constants.AppVersion,
-            InstallId = AppCounting.LinkInstallId(), CloseCommand = BackCommand
-        };
+            var vm = new TranslationReportViewModel
+            {
+                Lang = Loc.Language?.Code ?? "", Screen = screen ?? "", AppVersion = Services.Definitions.Constants.AppVersion,
+                InstallId = AppCounting.LinkInstallId(), CloseCommand = BackCommand,
+                Sender = data => Task.FromResult(TranslationReport.Send(data))
+            };
+            vm.SetStrings(_shownKeys.Select(k => new ShownString(k, Loc.T(k))));
+            return vm;
+        }
 
         void OpenMode(string id) => Go(ModeKeyPrefix + id);
 
@@ -506,7 +517,8 @@ namespace FennoLin.ViewModels.NewUi.Live
         }
 
         /// <summary>A memory row's action on its program (a background app or its path): close its
-        /// extra copies, else put it to sleep or wake it, as the row offers.</summary>
+        /// extra copies, else put it to sleep or wake it, as the row offers; the screen that asked
+        /// is redrawn once it is done.</summary>
         void MemoryAction(MemoryRow row)
         {
             var app = row?.Data as BackgroundApp;
@@ -514,6 +526,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             if (path == null) return;
             bool asleep = app?.Sleeping ?? row.Sleeping;
             var svc = _bgSvc ?? (_bgSvc = new BackgroundAppsService());
+            string asked = Current?.Key;
             Task.Run(() =>
             {
                 try
@@ -522,7 +535,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                     else new ModesService().SetSleeping(path, !asleep);
                 }
                 catch (Exception ex) { Log("[modes] memory action " + path, ex); }
-            }).ContinueWith(_ => Run(() => RefreshIf("modes")));
+            }).ContinueWith(_ => Run(() => RefreshIf(asked)));
         }
 
         /// <summary>The Background Apps screen: the running programs with their memory, and Auto-Sleep.</summary>
@@ -532,11 +545,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             vm.AutoSleep = AutoSleepOn;
             vm.AutoSleepChanged = on => RegistryUtils.SetRegistrySettingValue(Services.BackgroundApps.AutoSleepSetting.ValueName, on ? 1 : 0);
             var svc = _bgSvc ?? (_bgSvc = new BackgroundAppsService());
-            vm.ActionCommand = new Prism.Commands.DelegateCommand<BgAppRow>(r =>
-            {
-                MemoryAction(new MemoryRow { Data = r?.Data });
-                RefreshIf("bgapps");
-            });
+            vm.ActionCommand = new Prism.Commands.DelegateCommand<BgAppRow>(r => MemoryAction(new MemoryRow { Data = r?.Data }));
             vm.CloseAllExtrasCommand = new Prism.Commands.DelegateCommand(() => Task.Run(() =>
             {
                 foreach (var r in vm.Apps.ToList())
