@@ -239,14 +239,14 @@ namespace DraleRel.Tests
                 var engine = new AppUpdateEngine(new LoggerNoLog());
                 server.Answers["updates/v2/version/latest"] = VersionAnswer(engine.CurrentVersion);
                 var page = new FennoLin.ViewModels.AppUpdate.CheckForUpdatesViewModel(new AppUpdateService(engine), new DatabaseUpdateService(new LoggerNoLog()), null, null, null, null, null);
-                Func<int> asked = () => server.Requests.Count(r => r.Contains("version/latest"));
+                Func<int> asked = () => { lock (server.Requests) return server.Requests.Count(r => r.Contains("version/latest")); };
                 Func<bool> settled = () => page.StateInfo.Status == FennoLin.ViewModels.AppUpdate.AppUpdateCheckStatus.AlreadyUptodate && !page.DatabaseCheckingInProgress;
                 Assert.True(SpinWait.SpinUntil(() => asked() == 1 && settled(), 10000));
 
                 page.UpdateNow();
 
                 Assert.True(SpinWait.SpinUntil(() => asked() == 2 && settled(), 10000));
-                Assert.DoesNotContain(server.Requests, r => r.Contains("setup"));
+                lock (server.Requests) Assert.DoesNotContain(server.Requests, r => r.Contains("setup"));
             }
         }
 
