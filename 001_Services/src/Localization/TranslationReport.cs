@@ -16,8 +16,8 @@ namespace Services.Localization
     {
         public const string Resource = "/i18n/v1/report";
 
-        /// <summary>Where reports are posted; DRALEREL_SERVER points it at a stand-in.</summary>
-        public static string Address { get; set; } = ServerSetting.At(Constants.FENNOLIN_API + Resource);
+        /// <summary>Where reports are posted; DRALEREL_SERVER points it at a stand-in (through FENNOLIN_API).</summary>
+        public static string Address { get; set; } = Constants.FENNOLIN_API + Resource;
 
         public enum Outcome { Sent, Rejected, Unreachable }
 

@@ -99,7 +99,7 @@ namespace Services.Support
         {
             try
             {
-                WeeklyReport.Post(ServerSetting.At(Constants.FENNOLIN_API + SupportResource), json, null);
+                WeeklyReport.Post(Constants.FENNOLIN_API + SupportResource, json, null);
                 return true;
             }
             catch (Exception e) when (e is WebException || e is IOException || e is NotSupportedException || e is UriFormatException)
