@@ -362,7 +362,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         void ToggleHelpMenu()
         {
             // The menu's entries open their screens; the translation report has its own opener.
-            if (HelpLayer == null) _shownKeys = Loc.Noted();
+            if (HelpLayer == null) { _shownKeys = Loc.Noted(); TakeScreenshot(); }
             HelpLayer = HelpLayer == null ? new HelpMenuViewModel
             {
                 IsPro = IsPro, VersionLine = Services.Support.GetHelpReport.VersionLine(IsPro, Services.Definitions.Constants.AppVersion, null),
@@ -375,6 +375,8 @@ namespace FennoLin.ViewModels.NewUi.Live
         /// <summary>Opens the Get Help screen with the report text, closing the help menu.</summary>
         void OpenGetHelp(object report = null)
         {
+            // Asked for from a screen rather than the help menu, which took its picture when it opened.
+            if (HelpLayer == null) TakeScreenshot();
             HelpLayer = null;
             Go("gethelp" + (report == null ? "" : ":" + report));
         }
@@ -389,7 +391,8 @@ namespace FennoLin.ViewModels.NewUi.Live
         object BuildGetHelp(string report) => new GetHelpViewModel
         {
             IsPro = IsPro, AppVersion = Services.Definitions.Constants.AppVersion, Message = report ?? "",
-            Details = new Services.Support.GetHelpReport.TechnicalDetails(), CloseCommand = BackCommand
+            Details = new Services.Support.GetHelpReport.TechnicalDetails(), CloseCommand = BackCommand,
+            ScreenshotPng = _shotPng, ScreenshotThumb = _shotThumb
         };
 
         /// <summary>The report lists the strings the screen it was opened from showed, and posts to the API.</summary>
@@ -399,7 +402,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             {
                 Lang = Loc.Language?.Code ?? "", Screen = screen ?? "", AppVersion = Services.Definitions.Constants.AppVersion,
                 InstallId = AppCounting.LinkInstallId(), CloseCommand = BackCommand,
-                Sender = data => Task.FromResult(TranslationReport.Send(data))
+                Sender = data => Task.FromResult(TranslationReport.Send(data)),
+                ScreenshotPng = _shotPng, ScreenshotThumb = _shotThumb
             };
             vm.SetStrings(_shownKeys.Select(k => new ShownString(k, Loc.T(k))));
             return vm;

@@ -67,6 +67,41 @@ namespace FennoLin.ViewModels.NewUi.Live
 			return null;
 		}
 
+		/// <summary>The picture of the window taken when help was asked for, and its thumbnail; null when none was taken.</summary>
+		byte[] _shotPng;
+		BitmapSource _shotThumb;
+
+		/// <summary>
+		/// Takes a picture of the window as it shows the screen help is asked about (rendered
+		/// as the game report's card is, as a PNG), fitted under 2 MB, with a 240-pixel-wide thumbnail.
+		/// </summary>
+		void TakeScreenshot()
+		{
+			_shotPng = null;
+			_shotThumb = null;
+			try
+			{
+				FrameworkElement root = Application.Current?.MainWindow?.Content as FrameworkElement;
+				if (root == null || root.ActualWidth < 1 || root.ActualHeight < 1) return;
+				RenderTargetBitmap bmp = new RenderTargetBitmap((int)root.ActualWidth, (int)root.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+				bmp.Render(root);
+				bmp.Freeze();
+				PngBitmapEncoder encoder = new PngBitmapEncoder();
+				encoder.Frames.Add(BitmapFrame.Create(bmp));
+				using (MemoryStream stream = new MemoryStream())
+				{
+					encoder.Save(stream);
+					_shotPng = FitScreenshot(stream.ToArray(), bmp);
+				}
+				if (_shotPng == null) return;
+				double scale = Math.Min(1, 240.0 / bmp.PixelWidth);
+				TransformedBitmap thumb = new TransformedBitmap(bmp, new System.Windows.Media.ScaleTransform(scale, scale));
+				thumb.Freeze();
+				_shotThumb = thumb;
+			}
+			catch (Exception ex) { Log("[help] screenshot", ex); }
+		}
+
 		#region The license notice
 
 		public LicenseNoticeViewModel LicenseNotice

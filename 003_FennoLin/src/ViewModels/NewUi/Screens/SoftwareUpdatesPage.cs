@@ -42,9 +42,11 @@ namespace FennoLin.ViewModels.NewUi.Screens
         }
         public Action<bool> AutoUpdateChanged { get; set; }
 
-        /// <summary>Ticks or unticks every row that can still be updated, then tells SelectAllDone.</summary>
+        /// <summary>Ticks or unticks every row that can still be updated, then tells SelectAllDone;
+        /// reads as ticked while every such row is.</summary>
         public bool SelectAll
         {
+            get { var open = Rows.Where(r => r.CanUpdate && !r.IsDone && !r.IsIgnored).ToList(); return open.Count > 0 && open.All(r => r.IsChecked); }
             set
             {
                 foreach (var r in Rows.Where(r => r.CanUpdate && !r.IsDone && !r.IsIgnored)) r.IsChecked = value;
@@ -109,6 +111,7 @@ namespace FennoLin.ViewModels.NewUi.Screens
             }
             RaisePropertyChanged("SelectedCount");
             RaisePropertyChanged("HasSelection");
+            RaisePropertyChanged("SelectAll");
         }
 
         private static SoftwareUpdateRow RowFor(SoftwareUpdate u)

@@ -1,5 +1,7 @@
 /* The new UI's screen for GetHelpViewModel: a plain layout binding the texts, lists and commands its view model exposes. */
+using System.Windows;
 using System.Windows.Controls;
+using FennoLin.ViewModels.NewUi.Screens;
 
 namespace FennoLin.Views.NewUi.Screens
 {
@@ -8,6 +10,12 @@ namespace FennoLin.Views.NewUi.Screens
         public GetHelpScreen()
         {
             InitializeComponent();
+        }
+
+        // Leaving the email box marks it touched, so a wrong address shows its error before a send.
+        void EmailBox_LostFocus(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is GetHelpViewModel vm) vm.EmailTouched = true;
         }
     }
 }
