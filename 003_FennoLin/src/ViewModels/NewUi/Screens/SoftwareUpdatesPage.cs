@@ -46,15 +46,18 @@ namespace FennoLin.ViewModels.NewUi.Screens
         /// reads as ticked while every such row is.</summary>
         public bool SelectAll
         {
-            get { var open = Rows.Where(r => r.CanUpdate && !r.IsDone && !r.IsIgnored).ToList(); return open.Count > 0 && open.All(r => r.IsChecked); }
+            get { return OpenRows.Any() && OpenRows.All(r => r.IsChecked); }
             set
             {
-                foreach (var r in Rows.Where(r => r.CanUpdate && !r.IsDone && !r.IsIgnored)) r.IsChecked = value;
+                foreach (var r in OpenRows) r.IsChecked = value;
                 RefreshSelected();
                 if (SelectAllDone != null) SelectAllDone();
             }
         }
         public Action SelectAllDone { get; set; }
+
+        /// <summary>The rows that can still be updated: the ones Select all ticks.</summary>
+        IEnumerable<SoftwareUpdateRow> OpenRows { get { return Rows.Where(r => r.CanUpdate && !r.IsDone && !r.IsIgnored); } }
 
         private string _sizeForYourSelection;
         /// <summary>The room the page takes beside the results screen's selection; null gives it back.</summary>
