@@ -160,12 +160,29 @@ namespace FennoLin
 		}
 
 
+		private static string QuoteArgument(string arg)
+		{
+			var sb = new System.Text.StringBuilder("\"");
+			int backslashes = 0;
+			foreach (char c in arg) {
+				if (c == '\\') {
+					backslashes++;
+					continue;
+				}
+				sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+				backslashes = 0;
+				sb.Append(c);
+			}
+			sb.Append('\\', backslashes * 2);
+			return sb.Append('"').ToString();
+		}
+
 		private static void StartElevatedProcessAndExit(string appPath, string[] args)
 		{
 			var startInfo = new ProcessStartInfo();
 			startInfo.UseShellExecute = true;
 			startInfo.FileName = appPath;
-			startInfo.Arguments = String.Join(" ", args.Select(s => $"\"{s}\"").ToArray());
+			startInfo.Arguments = String.Join(" ", args.Select(QuoteArgument).ToArray());
 			//Ask for admin rights
 			startInfo.Verb = "runas";
 			try {

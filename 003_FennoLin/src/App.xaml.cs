@@ -623,12 +623,31 @@ namespace FennoLin
         {
             try
             {
-                var info = new ProcessStartInfo { UseShellExecute = true, FileName = appPath, Verb = "runas", Arguments = string.Join(" ", args.Select(s => "\"" + s + "\"").ToArray()) };
+                var info = new ProcessStartInfo { UseShellExecute = true, FileName = appPath, Verb = "runas", Arguments = string.Join(" ", args.Select(QuoteArgument).ToArray()) };
                 if (Process.Start(info) != null)
                     System.Environment.Exit(0);
             }
             catch (System.ComponentModel.Win32Exception) { }
             catch (System.Exception) { }
+        }
+
+        private static string QuoteArgument(string arg)
+        {
+            var sb = new System.Text.StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                sb.Append(c);
+            }
+            sb.Append('\\', backslashes * 2);
+            return sb.Append('"').ToString();
         }
 
         /// <summary>
@@ -641,7 +660,7 @@ namespace FennoLin
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.UseShellExecute = true;
             startInfo.FileName = appPath;
-            startInfo.Arguments = String.Join(" ", args.Select(s => "\"" + s + "\"").ToArray());
+            startInfo.Arguments = String.Join(" ", args.Select(QuoteArgument).ToArray());
             startInfo.Verb = "runas";
             try
             {
