@@ -1,6 +1,7 @@
 /*
  * Attached to a button, this shows a confirmation dialog with WarningText and CheckBoxText when
- * the button is clicked. ContinueCommand runs only if the dialog returns OK. The click handler is
+ * the button is clicked. ContinueCommand runs only if the dialog returns OK, or directly when
+ * ShowWarning is false. The click handler is
  * added on attach and removed on detach, so a detached behavior no longer reacts.
  */
 using FennoLin.Views;
@@ -48,8 +49,8 @@ namespace FennoLin.Behaviors
             Console.WriteLine("ButtonClickWarningBehavior");
             var name = string.Format("{0}_DisableWarning", SettingName);
 
-            // When ShowWarning is false the click does nothing here, and ContinueCommand is not
-            // run.
+            // When ShowWarning is false no dialog is shown, and ContinueCommand is run
+            // directly.
             if (ShowWarning)
             {
                 var dialogResult = FennolinMessageBox.ShowDialog("Scan Notification", WarningText, "",
@@ -64,6 +65,10 @@ namespace FennoLin.Behaviors
                     Console.WriteLine("dialogResult == FennoLinMessageBoxResult.OK");
                     ContinueCommand?.Execute(null);
                 }
+            }
+            else
+            {
+                ContinueCommand?.Execute(null);
             }
         }
 
