@@ -43,7 +43,15 @@ namespace FennoLin.Behaviors
 		/// <param name="e">The <see cref="System.EventArgs" /> instance containing the event data.</param>
 		private void ItemsSourceChanged(object sender, System.EventArgs e)
 		{
-			AssociatedObject.Columns[0].SortDirection = ListSortDirection.Ascending;
+			if (AssociatedObject.Columns.Count == 0)
+				return;
+			var column = AssociatedObject.Columns[0];
+			column.SortDirection = ListSortDirection.Ascending;
+			if (!string.IsNullOrEmpty(column.SortMemberPath))
+			{
+				AssociatedObject.Items.SortDescriptions.Clear();
+				AssociatedObject.Items.SortDescriptions.Add(new SortDescription(column.SortMemberPath, ListSortDirection.Ascending));
+			}
 		}
 	}
 }
