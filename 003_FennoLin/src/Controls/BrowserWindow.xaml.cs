@@ -21,6 +21,7 @@ namespace FennoLin.Controls
         public BrowserWindow(string startUrl)
         {
             InitializeComponent();
+            defaultButtonContent = button.Content;
 
             // new Uri throws UriFormatException for a relative or malformed start string, so the
             // window is never constructed in that case.
@@ -41,18 +42,26 @@ namespace FennoLin.Controls
         {
             try
             {
+                cert2 = null;
+                button.Content = defaultButtonContent;
                 if (e.Uri.Port == 443)
                 {
                     // This separate request exists only to fill ServicePoint.Certificate. It
-                    // blocks the UI thread until the response arrives, and any failure lands in
-                    // the catch below.
+                    // blocks the UI thread until the response arrives, and a failed request or
+                    // error status is caught around GetResponse.
                     var request = (HttpWebRequest)WebRequest.Create("https://" + e.Uri.Host);
-                    ((HttpWebResponse)request.GetResponse()).Close();
+                    try
+                    {
+                        ((HttpWebResponse)request.GetResponse()).Close();
+                    }
+                    catch (WebException ex)
+                    {
+                        ex.Response?.Close();
+                    }
                     var cert = request.ServicePoint.Certificate;
                     if (cert != null)
                     {
-                        // cert2 changes only when a certificate is found. A later page without one
-                        // leaves the previous certificate for the button.
+                        // cert2 is cleared for every page and set only when a certificate is found.
                         cert2 = new X509Certificate2(cert);
 
                         // cN holds the O= value and oU holds the C= value. For example, the button
@@ -82,6 +91,8 @@ namespace FennoLin.Controls
 
         private X509Certificate2 cert2;
 
+        private object defaultButtonContent;
+
         void Button_Click(object sender, RoutedEventArgs e)
         {
             if (cert2 != null)
@@ -94,12 +105,12 @@ namespace FennoLin.Controls
         /// Reads one value from a distinguished-name string. For example, with key "O=" and subject
         /// "CN=example.com, O=Example Org, C=US", the scan finds "C=" at index 31 and walks back to
         /// the comma at 29. iEnd is then 28, and the result is Substring(18, 11), which is "Example
-        /// Org". Returns null when the key is absent or no later "X=" key follows it.
+        /// Org". Returns null when the key is absent; a value with no later "X=" key runs to the end.
         /// </summary>
         string GetSubjectValueByKey(string subject, string key)
         {
             int iStart = subject.IndexOf(key);
-            int iEnd = -1;
+            int iEnd = subject.Length - 1;
             if (iStart > -1)
             {
                 for (var i = iStart + key.Length; i < subject.Length - 2; i++)
