@@ -54,7 +54,7 @@ namespace FennoLin.Controls
             if (panel == null)
                 return;
             if (panel.ColumnDefinitions.Count < Items.Count)
-                for (var i = 0; i < Items.Count; i++)
+                for (var i = panel.ColumnDefinitions.Count; i < Items.Count; i++)
                     panel.ColumnDefinitions.Add(new ColumnDefinition());
         }
 
@@ -75,6 +75,8 @@ namespace FennoLin.Controls
             // The click source is walked up to its ContentPresenter container. That container's
             // Grid column, set to the step index in UpdateItem, is the index that gets reported.
             var cp = VisualTreeHelperEx.FindAncestorOrSelf<ContentPresenter>(e.OriginalSource as FrameworkElement);
+            if (cp == null)
+                return;
             ItemClick(this, Grid.GetColumn(cp));
         }
 
