@@ -65,7 +65,7 @@ namespace FennoLin.Interactions
                 Filter = filter,
                 DefaultExt = defaultExt,
                 Title = title,
-                FileName = string.Format("Report-{0}.txt", DateTime.Now.ToString("yyMMddhhmmss"))
+                FileName = string.Format("Report-{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))
             };
 
             if (dialog.ShowDialog() == true)
