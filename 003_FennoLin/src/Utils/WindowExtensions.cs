@@ -13,8 +13,8 @@ namespace FennoLin.Utils
                 margin = 10;
             }
 
-            window.Left = SystemParameters.WorkArea.Right - window.Width - margin;
-            window.Top = SystemParameters.WorkArea.Bottom - window.Height - margin;
+            window.Left = SystemParameters.WorkArea.Right - (double.IsNaN(window.Width) ? window.ActualWidth : window.Width) - margin;
+            window.Top = SystemParameters.WorkArea.Bottom - (double.IsNaN(window.Height) ? window.ActualHeight : window.Height) - margin;
         }
     }
 }
