@@ -171,6 +171,14 @@ namespace FennoLin.ViewModels.AppUpdate
                 catch (Exception exception)
                 {
                     this._logger.Trace("[SaveSettings] Exception=" + exception.ToString());
+                    try
+                    {
+                        await this._userInteractionService.ShowAlertAsync("Settings could not be saved.", "Settings");
+                    }
+                    catch (Exception alertException)
+                    {
+                        this._logger.Trace("[SaveSettings] Exception=" + alertException.ToString());
+                    }
                 }
 
                 this._logger.Trace("[Settings] Saving settings---");

@@ -146,9 +146,17 @@ namespace FennoLin.ViewModels.AppUpdate
                 }
                 catch (Exception e)
                 {
-                    // Failures from saving or from showing the alert are traced, not reported to
+                    // Failures from saving or from showing the alert are traced and reported to
                     // the user.
                     _logger.Trace("[SaveSettings] Exception=" + e.ToString());
+                    try
+                    {
+                        await _userInteractionService.ShowAlertAsync("Settings could not be saved.", "Settings");
+                    }
+                    catch (Exception alertException)
+                    {
+                        _logger.Trace("[SaveSettings] Exception=" + alertException.ToString());
+                    }
                 }
                 _logger.Trace($"[Settings] Saving settings---");
             }
