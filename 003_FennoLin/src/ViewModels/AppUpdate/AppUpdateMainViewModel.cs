@@ -389,7 +389,7 @@ namespace FennoLin.ViewModels.AppUpdate
             SubscriptionUtils subscriptionUtils = new SubscriptionUtils();
             if (subscriptionUtils.getRegistrationStatus() == RegistrationResponseTypes.RegisteredPaid || forceFree is true)
             {
-                (StateInfo.State as AppUpdateAvailableState).Download();
+                (StateInfo.State as AppUpdateAvailableState)?.Download();
             }
             else
             {

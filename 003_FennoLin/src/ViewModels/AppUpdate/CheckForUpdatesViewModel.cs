@@ -435,7 +435,11 @@ namespace FennoLin.ViewModels.AppUpdate
 
             if (isRegistered == RegistrationResponseTypes.FennoLinNowRegistered || (forceFree.HasValue && forceFree.Value))
             {
-                ((AppUpdateAvailableState)this.StateInfo.State).Download();
+                var availableState = this.StateInfo.State as AppUpdateAvailableState;
+                if (availableState != null)
+                {
+                    availableState.Download();
+                }
             }
             else
             {
