@@ -551,7 +551,10 @@ namespace FennoLin.ViewModels.DriveShredder
             // An EtaMS of -1 means no estimate, and the previous ETA text is kept. For example,
             // 125000 ms shows as "02:05".
             if (e.EtaMS != -1)
-                ETA = TimeSpan.FromMilliseconds(e.EtaMS).ToString(@"mm\:ss");
+            {
+                TimeSpan eta = TimeSpan.FromMilliseconds(e.EtaMS);
+                ETA = eta.TotalHours >= 1 ? (int)eta.TotalHours + eta.ToString(@"\:mm\:ss") : eta.ToString(@"mm\:ss");
+            }
 
             // The completion event fires only when the finished stage arrives for the last drive,
             // for example drive 2 of 2. The match is on the exact stage text.
@@ -564,9 +567,10 @@ namespace FennoLin.ViewModels.DriveShredder
             {
                 // The finished-drive list and its label are updated on the application's
                 // dispatcher, queued rather than run inline.
+                string finishedDriveLabel = e.DriveName;
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    ShreddedDrives.Add(CurrentDriveLabel);
+                    ShreddedDrives.Add(finishedDriveLabel);
                     IsNoShredLabelVisible = false;
                 }));
             }
