@@ -85,6 +85,41 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task SecondShredRunReportsEachFileOnce()
+        {
+            var screen = new ShredderScreen();
+            var results = new FennoLin.ViewModels.FileShred.FileShredResultsViewModel(screen);
+            var service = new FileShredService();
+            var progress = new FennoLin.ViewModels.FileShred.FileShredProgressViewModel(() => service, screen, results);
+            var missing = Path.Combine(TestData.NewFolder(), "gone.txt");
+
+            for (int run = 0; run < 2; run++)
+            {
+                screen.IsResultVisible = false;
+                progress.Init(new FennoLin.ViewModels.FileShred.FilesShredData { Files = new[] { missing }, ShredType = ShredType.Overwrite3 });
+                for (int wait = 0; wait < 200 && !screen.IsResultVisible; wait++)
+                    await System.Threading.Tasks.Task.Delay(50);
+                Assert.True(screen.IsResultVisible);
+            }
+
+            Assert.Single(results.Result.Errors);
+        }
+
+        class ShredderScreen : FennoLin.Interfaces.ViewModels.IFileShredderViewModel
+        {
+            public IEnumerable<string> FilesToShred { get; set; }
+            public bool IsRecycleBinShred { get; set; }
+            public bool IsRightClickShred { get; set; }
+            public bool IsSelectVisible { get; set; }
+            public bool IsProgressVisible { get; set; }
+            public bool IsResultVisible { get; set; }
+            public bool ShouldShowUpdateAfterOperation { get; set; }
+            public FennoLin.ViewModels.FileShred.FileShredSelectFilesViewModel SelectVM { get; set; }
+            public FennoLin.ViewModels.FileShred.FileShredProgressViewModel ProgressVM { get; set; }
+            public void ResetSelection() { }
+        }
+
+        [Fact]
         public void EachShredTypeHasItsPasses()
         {
             Assert.Empty(FileShredService.PassesOf(ShredType.SimpleDeletion));

@@ -29,10 +29,18 @@ namespace Services.FileShred
 
         private readonly List<Action<FileShredProgressInfo>> _subscribers = new List<Action<FileShredProgressInfo>>();
 
-        public void Subscribe(Action<FileShredProgressInfo> onFile)
+        public IDisposable Subscribe(Action<FileShredProgressInfo> onFile)
         {
-            if (onFile == null) return;
+            if (onFile == null) return null;
             lock (_subscribers) _subscribers.Add(onFile);
+            return new Unsubscriber(() => { lock (_subscribers) _subscribers.Remove(onFile); });
+        }
+
+        private class Unsubscriber : IDisposable
+        {
+            private Action _remove;
+            public Unsubscriber(Action remove) { _remove = remove; }
+            public void Dispose() { _remove?.Invoke(); _remove = null; }
         }
 
         public Task ShredAsync(IEnumerable<string> filesOrFolders, ulong totalFileCount, ShredType shredType, CancellationToken token)

@@ -12,7 +12,7 @@ namespace Services.Interfaces
 {
     public interface IFileShredService
     {
-        void Subscribe(Action<FileShredProgressInfo> onFile);
+        IDisposable Subscribe(Action<FileShredProgressInfo> onFile);
         Task ShredAsync(IEnumerable<string> filesOrFolders, ulong totalFileCount, ShredType shredType, CancellationToken token);
     }
 }

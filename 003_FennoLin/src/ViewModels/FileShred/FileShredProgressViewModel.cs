@@ -62,6 +62,7 @@ namespace FennoLin.ViewModels.FileShred
 		}
 
 		CancellationTokenSource _tcsShredFiles = null;
+		IDisposable _shredSubscription = null;
 
 		private async void StartFilesShred(FilesShredData filesShredData)
 		{
@@ -92,13 +93,24 @@ namespace FennoLin.ViewModels.FileShred
 
 			try
 			{
-				this._fileShredder
+				this._shredSubscription = this._fileShredder
 					.Subscribe(this.OnFileShredStatus);
 
 				await this._fileShredder.ShredAsync(filesShredData.Files, shredFileCount, filesShredData.ShredType, this._tcsShredFiles.Token);
 			}
 			catch (OperationCanceledException ex)
 			{
+			}
+			catch (Exception ex)
+			{
+			}
+			finally
+			{
+				if (this._shredSubscription != null)
+				{
+					this._shredSubscription.Dispose();
+					this._shredSubscription = null;
+				}
 			}
 
 			this._tcsShredFiles = null;
