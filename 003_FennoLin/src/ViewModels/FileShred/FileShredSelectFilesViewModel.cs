@@ -207,7 +207,7 @@ namespace FennoLin.ViewModels.FileShred
 
 		private void AddRecycleBinFiles()
 		{
-			new DirectoryInfo(Services.Utils.RegistryUtils.GetRecycleBinPath()).EnumerateFiles("*.*").Select(e => e.FullName).ToList().ForEach(f => { FilesToShred.Add(f); });
+			AddFiles(new DirectoryInfo(Services.Utils.RegistryUtils.GetRecycleBinPath()).EnumerateFileSystemInfos("*.*").Select(e => e.FullName).ToList());
 		}
 	}
 }
