@@ -163,6 +163,20 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void HostsFileManagerDeletesOnlyTheSelectedLines()
+        {
+            var path = Path.Combine(_dir, "hosts");
+            File.WriteAllLines(path, new[] { "# local names", "127.0.0.1 localhost", "", "0.0.0.0 ads.example" });
+            var vm = new FennoLin.ViewModels.HostsFileManagerViewModel(new HostsFileToolsService(null, path));
+
+            vm.SelectedLines.Add(vm.Lines[3]);
+            vm.SelectedLines.Add(vm.Lines[1]);
+            vm.DeleteLinesCommand.Execute();
+
+            Assert.Equal(new[] { "# local names", "" }, File.ReadAllLines(path));
+        }
+
+        [Fact]
         public void HostsFileMissingGivesNoLines()
         {
             var hosts = new HostsFileToolsService(null, Path.Combine(_dir, "none", "hosts"));

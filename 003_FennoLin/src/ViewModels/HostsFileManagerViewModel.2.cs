@@ -74,20 +74,26 @@ namespace FennoLin.ViewModels
 
         private void ToggleLines()
         {
-            int firstSelectedIndex = this.SelectedLines.OrderBy(sl => sl.Index).First().Index;
-            int selectedCount = this.SelectedLines.Count();
+            IEnumerable<string> lines = null;
+            foreach (int index in this.SelectedLines.Select(sl => sl.Index).OrderBy(i => i).ToList())
+            {
+                lines = _hostsFileToolsService.ToggleLines(index, 1);
+            }
 
             this.Lines.Clear();
-            this.Lines.AddRange(CreateHostsFileLineList(_hostsFileToolsService.ToggleLines(firstSelectedIndex, selectedCount)));
+            this.Lines.AddRange(CreateHostsFileLineList(lines));
         }
 
         private void DeleteLines()
         {
-            int firstSelectedIndex = this.SelectedLines.OrderBy(sl => sl.Index).First().Index;
-            int selectedCount = this.SelectedLines.Count();
+            IEnumerable<string> lines = null;
+            foreach (int index in this.SelectedLines.Select(sl => sl.Index).OrderByDescending(i => i).ToList())
+            {
+                lines = _hostsFileToolsService.DeleteLines(index, 1);
+            }
 
             this.Lines.Clear();
-            this.Lines.AddRange(CreateHostsFileLineList(_hostsFileToolsService.DeleteLines(firstSelectedIndex, selectedCount)));
+            this.Lines.AddRange(CreateHostsFileLineList(lines));
         }
 
         private void OpenHostsFileInNotePad()

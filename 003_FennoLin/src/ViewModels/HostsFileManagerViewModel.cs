@@ -2,8 +2,8 @@
  * Shows the hosts file as a list of numbered lines and lets the user select, comment out, delete
  * or open them. Init asks IHostsFileToolsService for the file's location and whether it exists,
  * then loads its lines. Changes to SelectedLines re-evaluate whether the delete and toggle
- * commands are enabled. Toggle and delete send the service the lowest selected index and the
- * number of selected lines. The list is then rebuilt from the lines the service returns, so the
+ * commands are enabled. Toggle and delete send the service each selected index in turn, one
+ * line at a time. The list is then rebuilt from the lines the service returns, so the
  * view always shows the service's result rather than an edited local copy.
  */
 using Services;
@@ -96,25 +96,30 @@ namespace FennoLin.ViewModels
 
         private void ToggleLines()
         {           
-            // CanExecute ensures the selection is not empty, so First() has an element. For
-            // example, selected indexes 4 and 2 give firstSelectedIndex 2 and count 2, and the
-            // service receives (2, 2).
-            int firstSelectedIndex = this.SelectedLines.OrderBy(sl => sl.Index).First().Index;
-            int selectedLinesCount = this.SelectedLines.Count();
+            // CanExecute ensures the selection is not empty, so lines is set. For example,
+            // selected indexes 4 and 2 give the service (2, 1) and then (4, 1).
+            IEnumerable<string> lines = null;
+            foreach (int index in this.SelectedLines.Select(sl => sl.Index).OrderBy(i => i).ToList())
+            {
+                lines = this._hostsFileToolsService.ToggleLines(index, 1);
+            }
            
             // The displayed lines are replaced by the file content the service returns after
             // toggling, so indexes are renumbered from zero.
             this.Lines.Clear();
-            this.Lines.AddRange(this.CreateHostsFileLineList(this._hostsFileToolsService.ToggleLines(firstSelectedIndex, selectedLinesCount)));
+            this.Lines.AddRange(this.CreateHostsFileLineList(lines));
         }
 
         private void DeleteLines()
         {
-            int firstSelectedIndex = this.SelectedLines.OrderBy(sl => sl.Index).First().Index;
-            int selectedLinesCount = this.SelectedLines.Count();
+            IEnumerable<string> lines = null;
+            foreach (int index in this.SelectedLines.Select(sl => sl.Index).OrderByDescending(i => i).ToList())
+            {
+                lines = this._hostsFileToolsService.DeleteLines(index, 1);
+            }
 
             this.Lines.Clear();
-            this.Lines.AddRange(this.CreateHostsFileLineList(this._hostsFileToolsService.DeleteLines(firstSelectedIndex, selectedLinesCount)));
+            this.Lines.AddRange(this.CreateHostsFileLineList(lines));
         }
 
         private void OpenHostsFileInNotePad()
