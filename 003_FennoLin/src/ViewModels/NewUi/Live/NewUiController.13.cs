@@ -346,8 +346,8 @@ namespace FennoLin.ViewModels.NewUi.Live
 
             StepNow(WinCleanupKey, WinCleanupKey, FindWindowsCleanup);
             StepNow(MoreCleanKey, MoreCleanKey, FindMoreClean);
-            // This line holds the drivers already known. Windows Update results are added to the
-            // same key later.
+            // This line holds the drivers already known. Windows Update results go to the
+            // optional drivers key.
             StepNow("drivers", "drivers", _ => OptionalDriversCat.Found());
             // Each missing DLL becomes a row, and only fixable ones start ticked.
             StepNow("dlls", "missingdlls", t => MissingDllService.Scan(MissingDllService.DefaultCandidates(), 30)
@@ -532,6 +532,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                     {
                         List<Services.DriversUpdater.OptionalDriver> found = null;
                         try { found = w.Result; } catch (Exception) { return; }
+                        if (found == null) return;
                         if (found.Count > 0) DriverNames.FillInstalled(found, DriverNames.InstalledFromWmi);
                         // The result is applied on the UI thread, because it rewrites the extras
                         // set and rebuilds the screen.
@@ -542,18 +543,17 @@ namespace FennoLin.ViewModels.NewUi.Live
                             if (ticket != null && !_scanGuard.IsCurrent(ticket)) return;
                             if (_manualSel != null && !_manualSel.Contains("drivers")) return;
                             List<ExtraItem> cur;
-                            // The line is patched only if it already holds Windows Update entries.
-                            // Otherwise it is left as it is.
-                            if (!target.TryGetValue("drivers", out cur) || !cur.Any(e => e.Data is Services.DriversUpdater.OptionalDriver)) return;
+                            // The line is patched only if it exists. Otherwise it is left as it is.
+                            if (!target.TryGetValue("drivers", out cur)) return;
                             if (found.Count == 0) return;
                             var later = NotOlder(found).Select(OptionalDriverItem).ToList();
                             var had = cur.Count(e => e.Data is Services.DriversUpdater.OptionalDriver);
                             // The exclusion list is cleared whenever either the new or the old
                             // Windows Update entries are present.
                             if (later.Count > 0 || had > 0) ExcludeOnNextScan.Clear();
-                            // Entries from other sources are kept, and the old Windows Update
-                            // entries are replaced by the new ones.
-                            target["drivers"] = cur.Where(e => !(e.Data is Services.DriversUpdater.OptionalDriver)).Concat(later).ToList();
+                            // The Windows Update entries go to their own line, as when the search
+                            // answers in time.
+                            target[OptionalDriversCat.Key] = later;
                             RefreshResultRow("drivers");
                         });
                     });
