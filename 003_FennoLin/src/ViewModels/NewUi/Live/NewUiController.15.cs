@@ -430,11 +430,11 @@ namespace FennoLin.ViewModels.NewUi.Live
                 syncing = true;
                 // Only the Windows Update group pushes its check down to its items.
                 if (windowsUpdate) foreach (var x in items) x.Checked = group.IsChecked;
-                var drivers = Extra("drivers");
+                var drivers = items;
                 int d = 0;
-                foreach (bool b in drivers.Where(x => x.Optional).Select(x => x.Checked)) if (b) d++;
-                // Partial is recomputed from the checked optional drivers against all driver
-                // extras before the account change is raised.
+                foreach (bool b in drivers.Select(x => x.Checked)) if (b) d++;
+                // Partial is recomputed from the group's checked items against all of its items
+                // before the account change is raised.
                 group.IsPartial = d > 0 && d < drivers.Count;
                 RaiseAccountChanged();
                 syncing = false;
