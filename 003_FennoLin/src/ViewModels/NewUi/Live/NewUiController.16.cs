@@ -68,10 +68,6 @@ namespace FennoLin.ViewModels.NewUi.Live
             // its lock.
             lock (_cleanDone) _cleanDone.Clear();
             _cleanActive = null;
-            // password stealer traces that this clean removes
-            _stealersRemoved = (from it in OldItems("spyware") where it.ShouldFix select it.Issue)
-                .Concat(from x in _extras.Values.SelectMany(l => l) where x.Checked && x.ThreatName != null select x.ThreatName)
-                .Where(AccountProtection.IsPasswordStealer).Distinct().ToList();
 
             // Without administrator rights and without the service, leave the admin-only fixes for a later run.
             _adminSkippedNotes.Clear();
@@ -120,6 +116,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                 }
             }
 
+            // password stealer traces that this clean removes
+            _stealersRemoved = (from it in OldItems("spyware") where it.ShouldFix select it.Issue)
+                .Concat(on.SelectMany(k => Extra(k)).Where(x => x.Checked && x.ThreatName != null).Select(x => x.ThreatName))
+                .Where(AccountProtection.IsPasswordStealer).Distinct().ToList();
             // If the browser prompt is declined, the method returns here after the ShouldFix
             // flags, the tally and the admin notes have already been set.
             if (!BrowsersBeforeClean(out var closeBrowsers)) return;
@@ -361,7 +361,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                                     if (rep != null && rep.Fixed) _tally?.Removed(key, x.Name, 1);
                                     else _tally?.Skipped(key, x.Name, 1, CleanSkipReason.Runner, rep?.Message);
                                 }
-                                catch (Exception ex) { Log($"fix {x.Name}", ex); _fixNotes.Add(Loc.F("Scan.Clean.CouldntFix", x.Name)); _tally?.Skipped(key, x.Name, 1, CleanSkipReason.Runner); }
+                                catch (Exception ex) { fixSvc.Scope = SecurityFixService.FixScope.All; Log($"fix {x.Name}", ex); _fixNotes.Add(Loc.F("Scan.Clean.CouldntFix", x.Name)); _tally?.Skipped(key, x.Name, 1, CleanSkipReason.Runner); }
                             }
                             break;
                         case "quickcheck":   // Quick check findings
