@@ -406,9 +406,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                 if (del.Count == 0 || !Confirm(Services.Localization.Loc.P("Tools.Dup.MoveConfirm", del.Count), "DraleRel")) return;
                 // Clean runs with no cancellation; once its task completes, the number of chosen
                 // files is reported and the picker is shown again.
-                svc.Clean(del, System.Threading.CancellationToken.None).ContinueWith(_ => Run(() =>
+                svc.Clean(del, System.Threading.CancellationToken.None).ContinueWith(t => Run(() =>
                 {
-                    Tell(Services.Localization.Loc.P("Tools.Dup.Moved", del.Count));
+                    if (t.IsFaulted) Log("dupfinder clean", t.Exception);
+                    else Tell(Services.Localization.Loc.P("Tools.Dup.Moved", del.Count));
                     Go("dupfinder");
                 }));
             });
@@ -425,6 +426,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             var svc       = Get<Services.Interfaces.Uninstaller.IUninstallerService>();
             // Mutated by the closure below - hoisted to a local before use.
             var cached = _uninstallLast;
+            _uninstallLast = null;
             List<Services.Model.Uninstaller.InstalledAppModel> apps;
             if (svc != null)
             {
@@ -504,14 +506,14 @@ namespace FennoLin.ViewModels.NewUi.Live
                 // Background, so the band can say the program is on its way out
                 Task.Run(() =>
                 {
-                    // Read before the removal starts and stored for the next build of this screen,
-                    // which then skips its own query.
-                    _uninstallLast = svc.GetInstalledApps();      // the same snapshot for the follow-up pass
                     // Forced removal passes the install path and RealUninstallPath to Uninstall;
                     // normal removal goes through GetAppModuleFromUninstaller with the app model.
                     var ok = forced
                         ? svc.Uninstall(target.Path, target.RealUninstallPath, target.Name)
                         : svc.GetAppModuleFromUninstaller(target, target.Name);
+                    // Read after the removal ends and stored for the next build of this screen,
+                    // which then skips its own query.
+                    _uninstallLast = svc.GetInstalledApps();      // the same snapshot for the follow-up pass
                     Run(() =>
                     {
                         if (ok)
