@@ -300,8 +300,8 @@ namespace FennoLin.ViewModels.NewUi.Live
                 RefreshCommand = new DelegateCommand(() => { _pmKeepOrder = true; Refresh(); }),
             };
             var rows = new List<ProcessRow>();
-            TrustResult t = default(TrustResult);
             foreach (var p in snapshot) {
+                TrustResult t = default(TrustResult);
                 // A process without a path is rated Safe with the system publisher label. The
                 // others take only a cached rating here; uncached ones are rated later.
                 if (String.IsNullOrEmpty(p.Path))
@@ -354,9 +354,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                 Run(() => {
                     foreach (var r in rows) {
                         var p = (ProcessInfo)r.Data;
-                        if (cpu.TryGetValue(p.Pid, out float c))
+                        if (cpu.TryGetValue(p.Pid, out float c)) {
                             p.CpuPercent = c;
-                        r.Cpu = TrustDisplay.Cpu(c);
+                            r.Cpu = TrustDisplay.Cpu(c);
+                        }
                     }
                 });
             });
@@ -469,18 +470,21 @@ namespace FennoLin.ViewModels.NewUi.Live
             // Export asks for a file name and hands saving to the service; the saved message is
             // queued through Run when the save task ends.
             vm.ExportCommand = new DelegateCommand(() => {
+                if (svc == null) return;
                 var dlg = new System.Windows.Forms.SaveFileDialog {
                     FileName = Loc.T("Tools.SysReport.ExportFileName"), Filter = Loc.T("Tools.SysReport.ExportFilter")
                 };
                 using (dlg) {
                     if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                        svc.SaveReportAsync(dlg.FileName, CancellationToken.None).ContinueWith(_ => Run(() =>
-                            Tell(Loc.F("Tools.SysReport.Saved", dlg.FileName))));
+                        svc.SaveReportAsync(dlg.FileName, CancellationToken.None).ContinueWith(t => Run(() => {
+                            if (t.IsFaulted) { Log("sysreport export", t.Exception); Tell(t.Exception.GetBaseException().Message); return; }
+                            Tell(Loc.F("Tools.SysReport.Saved", dlg.FileName)); }));
                     }
                 }
             });
             // Disable works on the selected row, or else on every row whose label is "Suspicious".
             vm.DisableCommand = new DelegateCommand(() => {
+                if (svc == null) return;
                 // The selected row, else every row rated Suspicious.
                 List<SystemItem> targets = vm.Selected != null
                     ? new List<SystemItem> { (SystemItem)vm.Selected.Data }
