@@ -147,15 +147,15 @@ namespace FennoLin.ViewModels.NewUi.Live
             }
             // Quick check and the Pro spyware scan share one phrase, so either finding names it.
             Add(Loc.T("Options.UpdateOverlay.Found.Spyware"), "quickcheck", "spyware");
-            Add(Loc.T("Options.UpdateOverlay.Found.Privacy"), "cookies");
-            Add(Loc.T("Options.UpdateOverlay.Found.Junk"), "junk");
+            Add(Loc.T("Options.UpdateOverlay.Found.Privacy"), "cookies", "moreclean");
+            Add(Loc.T("Options.UpdateOverlay.Found.Junk"), "junk", "wincleanup");
             // Registry and defrag findings are reported under the same registry phrase.
             Add(Loc.T("Options.UpdateOverlay.Found.Registry"), "registry", "defrag");
             Add(Loc.T("Options.UpdateOverlay.Found.Software"), "software");
             Add(Loc.T("Options.UpdateOverlay.Found.Drivers"), "drivers");
             Add(Loc.T("Options.UpdateOverlay.Found.Dlls"), "dlls");
             // System and internet optimizations are both reported as settings.
-            Add(Loc.T("Options.UpdateOverlay.Found.Settings"), "sysopt", "netopt");
+            Add(Loc.T("Options.UpdateOverlay.Found.Settings"), "sysopt", "netopt", "unusedstartup", "extracopies");
 
             // With nothing found the fixed nothing-found text replaces the list.
             if (parts.Count == 0) return Loc.T("Options.UpdateOverlay.Found.Nothing");
