@@ -695,9 +695,9 @@ namespace FennoLin.ViewModels.NewUi.Live
                     if (line == null)
                         Log($"[Subscription] not showing \"Activated on N of M computers\": {reason}", null);
 
-                    // Only an Ok answer is kept as the list; the line may still come from the
-                    // fallback.
-                    var list = answer != null && answer.Ok ? answer : null;
+                    // Only an Ok answer replaces the list, and with no answer the cached list is
+                    // kept; the line may still come from the fallback.
+                    var list = answer != null && answer.Ok ? answer : answer == null ? card : null;
                     // The cache is written before the screen update is handed to Run, and it
                     // records the code it belongs to.
                     _computersLineCache = line;
