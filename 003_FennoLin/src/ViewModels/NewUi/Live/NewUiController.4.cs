@@ -162,7 +162,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 							int n = Services.Credentials.ExposureStatus.Evaluate(Credentials_Exposure()).Alerts + ressql();
 							Run(() => { _myPcAlerts = n; var t2 = default(Services.Utils.SecureStatus.Tone); mypc.Status = Services.Utils.TuneupStatus.MyPc(n, ref t2); mypc.StatusGood = t2 == Services.Utils.SecureStatus.Tone.Good; mypc.StatusWarn = t2 == Services.Utils.SecureStatus.Tone.Warn; });
 						}
-						catch (Exception ex) { Log("[MyPCProtection status]", ex); }
+						catch (Exception ex) { Log("[MyPCProtection status]", ex); Run(() => { _myPcWarming = false; }); }
 					});
 				}
 			}
