@@ -395,7 +395,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 				return IsPro ? OldItems("spyware").Count(i => i.ShouldFix) + Extra("spyware").Count(x => x.Checked) : 0;
 			if (key == "quickcheck")
 				return Extra("quickcheck").Count(x => x.Checked) + (IsPro ? 0 : OldItems("spyware").Count(i => i.ShouldFix));
-			if (IsOldCategory(key))
+			if (IsOldCategory(key) && key != "software")
 			{
 				var ticked = OldItems(key).Where(i => i.ShouldFix).ToList();
 				// Ticked engine items are weighted as in Count, but without the minimum of 1.
