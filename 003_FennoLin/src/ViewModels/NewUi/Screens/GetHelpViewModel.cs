@@ -45,12 +45,13 @@ namespace FennoLin.ViewModels.NewUi.Screens
 
         public GetHelpViewModel()
         {
-            // The command re-queries CanSend whenever one of the four observed properties raises a
+            // The command re-queries CanSend whenever one of the five observed properties raises a
             // change. SendAsync checks CanSend again itself, so a click that races a state change
             // cannot start a send.
             SendCommand = new DelegateCommand(async () => await SendAsync(),
                 () => CanSend).ObservesProperty(() => Message).ObservesProperty(() => Email)
-                .ObservesProperty(() => IsBusy).ObservesProperty(() => DetailsLoading);
+                .ObservesProperty(() => IsBusy).ObservesProperty(() => DetailsLoading)
+                .ObservesProperty(() => IncludeDetails);
             // The text is rebuilt just before the panel opens, so it never shows what was current
             // the last time it was open; while it stays open, Changed keeps it up to date.
             PreviewCommand = new DelegateCommand(() =>
