@@ -208,6 +208,11 @@ namespace FennoLin.ViewModels.NewUi.Screens
         /// </summary>
         public bool KeepEmpty => KeepRunning.Count == 0;
 
+        public ModeDetailViewModel()
+        {
+            KeepRunning.CollectionChanged += (s, e) => RaisePropertyChanged(nameof(KeepEmpty));
+        }
+
         public ICommand AddKeepCommand { get; set; }
         public ICommand RemoveKeepCommand { get; set; }
 
