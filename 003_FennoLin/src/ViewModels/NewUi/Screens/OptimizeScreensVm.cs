@@ -309,7 +309,7 @@ namespace FennoLin.ViewModels.NewUi.Screens
             else if (key == "shell")
             {
                 // Shell extensions: missing entries lead, then trust, then name.
-                q = _sort == 1 ? q.OrderByDescending(r => r.IsMissing).ThenBy(r => r.Name, cmp)
+                q = _sort == 1 ? q.OrderBy(r => r.Name, cmp)
                     : _sort == 2 ? q.OrderByDescending(r => r.Enabled).ThenBy(r => r.Name, cmp)
                     : q.OrderByDescending(r => r.IsMissing).ThenBy(r => TrustOrder(r.Trust)).ThenBy(r => r.Name, cmp);
             }
