@@ -393,7 +393,8 @@ public class OptionsViewModel : BindableBase {
     public string NextScanLine => SchedMode == "auto"
         ? Loc.T("Options.Scheduler.NextScan") : null;
     string _schedMode = "auto";
-    public string SchedMode { get => _schedMode; set => SetProperty(ref _schedMode, value); }
+    public string SchedMode { get => _schedMode;
+        set { if (SetProperty(ref _schedMode, value)) RaisePropertyChanged(nameof(NextScanLine)); } }
     public bool SchedScan { get; set; }
     public int SchedBrowserIndex { get; set; }
     public bool SchedUsesManual { get; set; }
