@@ -79,7 +79,7 @@ namespace FennoLin.ViewModels.NewUi.Screens
         public bool NeedsClose { get { return _needsClose; } set { SetProperty(ref _needsClose, value); } }
         public string DownloadUrl { get { return _downloadUrl; } set { SetProperty(ref _downloadUrl, value); OnPropertyChanged("HasDownload"); } }
         public bool HasDownload { get { return !string.IsNullOrEmpty(DownloadUrl); } }
-        public bool IsDone { get { return _done; } set { SetProperty(ref _done, value); OnPropertyChanged("ShowCheckbox"); } }
+        public bool IsDone { get { return _done; } set { SetProperty(ref _done, value); OnPropertyChanged("ShowCheckbox"); OnPropertyChanged("ShowIgnore"); } }
         public bool IsSelfUpdating { get; set; }
         public string SelfButton { get; set; }
         public bool HasSelfButton { get { return !string.IsNullOrEmpty(SelfButton); } }
