@@ -89,6 +89,45 @@ namespace DraleRel.Tests
             Assert.Equal(0UL, results.TotalCount);
             Assert.Equal(0UL, results.ApplicationFileSize);
         }
+
+        sealed class SlowBackups : IRegistryBackupService
+        {
+            public readonly List<TaskCompletionSource<List<Services.Models.RegistryBackup.RegistryBackupInfo>>> Asked =
+                new List<TaskCompletionSource<List<Services.Models.RegistryBackup.RegistryBackupInfo>>>();
+            public Task<List<Services.Models.RegistryBackup.RegistryBackupInfo>> GetBackupsAsync()
+            {
+                var answer = new TaskCompletionSource<List<Services.Models.RegistryBackup.RegistryBackupInfo>>();
+                Asked.Add(answer);
+                return answer.Task;
+            }
+            public Task<Services.Models.RegistryBackup.RegistryBackupResult> DeleteBackupsAsync(List<Services.Models.RegistryBackup.RegistryBackupInfo> backups) => Task.FromResult(new Services.Models.RegistryBackup.RegistryBackupResult());
+            public Task<Services.Models.RegistryBackup.RegistryBackupResult> RestoreBackupAsync(Services.Models.RegistryBackup.RegistryBackupInfo backup) => Task.FromResult(new Services.Models.RegistryBackup.RegistryBackupResult());
+        }
+
+        [Fact]
+        public void AReloadWhileTheFirstLoadWaitsListsEachBackupOnce()
+        {
+            var old = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                var service = new SlowBackups();
+                var list = new FennoLin.ViewModels.RegistryBackup.RegistryBackupListViewModel(service);
+                list.LoadBackups();
+                Assert.Equal(2, service.Asked.Count);
+
+                var backup = new Services.Models.RegistryBackup.RegistryBackupInfo { Name = "one", CreatedTime = DateTime.Now };
+                foreach (var answer in service.Asked)
+                    answer.SetResult(new List<Services.Models.RegistryBackup.RegistryBackupInfo> { backup });
+
+                Assert.Single(list.Backups);
+                Assert.False(list.IsBusy);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(old);
+            }
+        }
     }
 
     [Collection("ProductRegistry")]

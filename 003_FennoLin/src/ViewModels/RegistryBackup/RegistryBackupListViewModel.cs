@@ -4,6 +4,7 @@
  * first and then clears the busy flag. Views bind to a read-only wrapper over the private
  * collection, so only this class changes the contents.
  */
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Microsoft.Win32;
@@ -26,6 +27,11 @@ namespace FennoLin.ViewModels.RegistryBackup
         ///   Internal backing store for <see cref="Backups" />.
         /// </summary>
         private readonly ObservableCollection<RegistryBackupInfoViewModel> _backups;
+
+        /// <summary>
+        ///   Counts started loads so that only the latest one fills the list.
+        /// </summary>
+        private int _loadVersion;
 
         /// <summary>
         ///   Whether or not the view model is busy.
@@ -84,21 +90,34 @@ namespace FennoLin.ViewModels.RegistryBackup
         /// </summary>
         public async void LoadBackups()
         {
+            var version = ++_loadVersion;
             IsBusy = true;
             BusyMessage = string.Empty;
             // Clearing first makes a reload replace earlier entries rather than append to them.
             _backups.Clear();
 
-            var backups = await _registryBackupService.GetBackupsAsync();
-            // A null result leaves the list empty.
-            if (backups != null)
+            try
             {
-                // Newest first using created datestamp.
-                _backups.AddRange(backups.OrderByDescending(b => b.CreatedTime)
-                                         .Select(b => new RegistryBackupInfoViewModel(b)));
+                var backups = await _registryBackupService.GetBackupsAsync();
+                // A null result leaves the list empty; a newer load fills the list itself.
+                if (backups != null && version == _loadVersion)
+                {
+                    // Newest first using created datestamp.
+                    _backups.AddRange(backups.OrderByDescending(b => b.CreatedTime)
+                                             .Select(b => new RegistryBackupInfoViewModel(b)));
+                }
             }
-
-            IsBusy = false;
+            catch (Exception)
+            {
+                // A failed load leaves the list empty.
+            }
+            finally
+            {
+                if (version == _loadVersion)
+                {
+                    IsBusy = false;
+                }
+            }
         }
     }
 }
