@@ -869,7 +869,15 @@ namespace FennoLin.ViewModels
                     // The software check runs beside the two engines, and its result is published
                     // as soon as it returns, not after the others finish.
                     if (scanCancellationToken.IsCancellationRequested) return;
-                    ApplySoftwareResult(await SharedSoftwareCheck(scanCancellationToken));
+                    try
+                    {
+                        ApplySoftwareResult(await SharedSoftwareCheck(scanCancellationToken));
+                    }
+                    catch (Exception x) when (!(x is OperationCanceledException))
+                    {
+                        _logger?.Error("[SoftwareUpdater] check failed", x);
+                        ApplySoftwareResult(FixSoftwareReason(null, false, scanCancellationToken));
+                    }
                 });
 
                 // Results the service announces on its own are published as well.
