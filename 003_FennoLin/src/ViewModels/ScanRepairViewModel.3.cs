@@ -475,7 +475,6 @@ namespace FennoLin.ViewModels
                     }
 
                     AddFixes(e.Errors);
-                    Live.Add(e.Errors);
                     break;
                 case AppScanProgressEventTpye.RegistryError:
                     // Registry findings raise only the registry counter. They do not affect
@@ -487,7 +486,6 @@ namespace FennoLin.ViewModels
                     }
 
                     AddFixes(e.Errors);
-                    Live.Add(e.Errors);
                     break;
             }
         }
