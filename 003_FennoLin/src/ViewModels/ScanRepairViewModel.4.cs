@@ -83,8 +83,9 @@ namespace FennoLin.ViewModels {
 
             TotalObjectsScanned = (uint)_fixes.Count;
             FileCount = (uint)_fixes.Count;
-            // Sizes are added onto the value ScanResults.ApplicationFileSize already holds; the
+            // Sizes are summed into ScanResults.ApplicationFileSize starting from zero; the
             // cast never yields null because every entry was built as a FileFix above.
+            ScanResults.ApplicationFileSize = 0;
             _fixes.ForEach(
               f => {
                   ScanResults.ApplicationFileSize += (f as FileFix).nFileSize;
@@ -300,8 +301,8 @@ namespace FennoLin.ViewModels {
         }
 
         /// <summary>
-        /// Raises only its own change notification, yet the value still counts toward
-        /// TotalScanProgress.
+        /// Raises its own change notification and those of the two totals, since the value
+        /// counts toward TotalScanProgress.
         /// </summary>
         public float AppUpdatesProgress {
             get {
@@ -309,6 +310,8 @@ namespace FennoLin.ViewModels {
             }
             set {
                 SetProperty(ref _appUpdatesProgress, value);
+                OnPropertyChanged(() => TotalScanProgress);
+                OnPropertyChanged(() => TotalScanProgressPercent);
             }
         }
 

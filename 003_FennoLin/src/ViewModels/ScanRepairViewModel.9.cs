@@ -221,6 +221,7 @@ namespace FennoLin.ViewModels
 
             TotalObjectsScanned = (uint)_fixes.Count;
             FileCount = (uint)_fixes.Count;
+            ScanResults.ApplicationFileSize = 0;
             _fixes.ForEach(f => ScanResults.ApplicationFileSize += (f as FileFix).nFileSize);
             ScanResults.JunkFilesSize = ScanResults.ApplicationFileSize;
             UpdateFlags(3);
