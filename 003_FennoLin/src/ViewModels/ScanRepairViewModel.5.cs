@@ -193,9 +193,12 @@ namespace FennoLin.ViewModels
                 if (UnattendedClean && !cancellationToken.IsCancellationRequested)
                     StatusMessage = WithOpenBrowsersNote(StatusMessage, outcome);
             }).ContinueWith(t => {
-                // The continuation runs whether or not the body faulted. A stalled watchdog or a
-                // cancellation leaves IsFixingCompleted false and turns the detect tab back on.
-                if (ScanWatchdog.Wedged || cancellationToken.IsCancellationRequested)
+                // The continuation runs whether or not the body faulted. A stalled watchdog, a
+                // failure or a cancellation leaves IsFixingCompleted false and turns the detect
+                // tab back on.
+                if (t.IsFaulted)
+                    _logger.Error("[StartFixTask] clean failed", t.Exception);
+                if (ScanWatchdog.Wedged || cancellationToken.IsCancellationRequested || t.IsFaulted)
                 {
                     IsFixingCompleted = false;
                     IsDetectTabEnabled = true;
