@@ -73,6 +73,11 @@ namespace FennoLin.ViewModels
                     SetCategoryState(key, false, CategoryScanState.Failed);
                     return true;
                 }
+                catch (Exception)
+                {
+                    SetCategoryState(key, false, CategoryScanState.Failed);
+                    throw;
+                }
                 finally
                 {
                     scope.Dispose();
