@@ -51,6 +51,8 @@ namespace FennoLin.ViewModels
             // Set only at the very end of the try block, and only when the scan was not cancelled;
             // any exception leaves it false, so no completed scan is recorded.
             bool fullCleanupFinished = false;
+            Action<SoftwareUpdateScanResult> onWinget = null;
+            bool wingetLate = false;
             try
             {
                 // A context-menu spyware scan skips every phase except spyware.
@@ -64,7 +66,7 @@ namespace FennoLin.ViewModels
                     // Early-result handler: it keeps the latest winget result, then on the UI
                     // thread shows the cached check if one exists, otherwise this result. It does
                     // nothing once the scan is cancelled or while a verification is in progress.
-                    Action<SoftwareUpdateScanResult> onWinget = x =>
+                    onWinget = x =>
                     {
                         wingetEarly = x;
                         RunOnUi(() =>
@@ -81,8 +83,8 @@ namespace FennoLin.ViewModels
                         });
                     };
                     // Subscribed before the software task starts so an early result raised during
-                    // the scan is not missed; it is removed only in the branch where the software
-                    // task has already finished.
+                    // the scan is not missed; it is removed when the software task finishes, or
+                    // when the scan ends if the software task is not left running.
                     SoftwareUpdaterService.WingetResultReady += onWinget;
                     if (!scanCancellationToken.IsCancellationRequested &&
                         ScanSettings.SoftwareUpdates.IsSoftwareUpdatesScanEnabled)
@@ -106,11 +108,15 @@ namespace FennoLin.ViewModels
                         }));
                     }
 
-                    // When the plan runs junk and registry together, RunJunk starts here and is
-                    // later awaited in place of the inline registry phase; otherwise junkTask is
-                    // null and registry runs inline after junk.
+                    // When the plan runs junk and registry together, the registry phase starts here
+                    // and is later awaited in place of the inline registry phase; otherwise junkTask
+                    // is null and registry runs inline after junk.
                     var junkAndRegistryTogether = ScanPlan.Current ?? ScanPlan.Default;
-                    var junkTask = !junkAndRegistryTogether.RunTogether("junk", "registry") ? null : Task.Run(() => RunJunk());
+                    var junkTask = !junkAndRegistryTogether.RunTogether("junk", "registry") ? null : Task.Run(() => RunCategory("registry", scanCancellationToken, c =>
+                    {
+                        _fixes.AddRange(c.Fixes);
+                        return Task.CompletedTask;
+                    }));
 
                     // App junk starts now if the plan pairs it with junk or with registry;
                     // otherwise it runs inline after the software phase.
@@ -155,7 +161,7 @@ namespace FennoLin.ViewModels
                     JunkFilesOpacity = 1;
                     SetRunning("registryissues");
                     
-                    // Either waits for the parallel RunJunk task or runs the registry phase inline
+                    // Either waits for the parallel registry task or runs the registry phase inline
                     // and collects its fixes.
                     if (junkTask != null) await junkTask; else
                     await RunCategory("registry", scanCancellationToken, c =>
@@ -198,11 +204,13 @@ namespace FennoLin.ViewModels
                                 ApplySoftwareResult(
                                     early ?? cached ?? SoftwareUpdateScanResult.NotChecked(SoftwareScanReason.WingetDisabled, "none"));
                                 softwareShown = true;
+                                wingetLate = true;
                                 // CancellationToken is a struct, so this copy keeps the unawaited
                                 // continuation checking the token this scan started with.
                                 var token = scanCancellationToken;
                                 TaskExt.Forget(softwareTask.ContinueWith(t =>
                                 {
+                                    SoftwareUpdaterService.WingetResultReady -= onWinget;
                                     // t.Result is the bool returned by the software category run,
                                     // passed on as the failure flag.
                                     var fixedResult = FixSoftwareReason(scanResult, t.Result, token);
@@ -325,6 +333,8 @@ namespace FennoLin.ViewModels
                 // errors are saved in every case.
                 if (fullCleanupFinished)
                     ScanRecord.Completed(ScanSettings.progressStatus.liveStatistics);
+                if (onWinget != null && !wingetLate)
+                    SoftwareUpdaterService.WingetResultReady -= onWinget;
                 ScanSettings.progressStatus.liveStatistics.saveLiveDetectedErrors();
             }
 
