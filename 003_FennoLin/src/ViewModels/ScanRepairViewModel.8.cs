@@ -198,7 +198,7 @@ namespace FennoLin.ViewModels
                     // Wait blocks this worker thread until the repair and both continuations
                     // finish, so the completion steps below never run while fixing is still in
                     // progress.
-                    errorFixer.ErrorRepairStart(_errors, _cleanHistroyRepository, cancellationToken)
+                    errorFixer.ErrorRepairStart(preferredOrder, _cleanHistroyRepository, cancellationToken)
                         .ContinueWith(t =>
                         {
                             // Only a successful run stores its result, under _lockPerformedFixes;
@@ -206,9 +206,12 @@ namespace FennoLin.ViewModels
                             if (t.Status == TaskStatus.RanToCompletion)
                                 lock (_lockPerformedFixes)
                                 { _fixResult = t.Result; }
+                            else
+                                t.Wait();
                         })
                         .ContinueWith(final =>
                         {
+                            final.Wait();
                         })
                         .Wait();
 
