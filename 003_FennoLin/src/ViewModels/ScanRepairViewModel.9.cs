@@ -502,7 +502,12 @@ namespace FennoLin.ViewModels
         public float AppUpdatesProgress
         {
             get { return _appUpdatesProgress; }
-            set { SetProperty(ref _appUpdatesProgress, value); }
+            set
+            {
+                SetProperty(ref _appUpdatesProgress, value);
+                OnPropertyChanged(() => TotalScanProgress);
+                OnPropertyChanged(() => TotalScanProgressPercent);
+            }
         }
 
         /// <summary>
