@@ -498,7 +498,7 @@ namespace FennoLin.ViewModels
             IsSoftwareUpdaterScanRunning = false;
             IsJunkFilesScanRunning = false;
             IsSpywareScanRunning = false;
-            switch (section.ToLower())
+            switch (section.ToLowerInvariant())
             {
                 case "trackingcookies":
                     IsTrackingCookiesScanRunning = true;
