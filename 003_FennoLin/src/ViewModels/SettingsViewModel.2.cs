@@ -353,6 +353,7 @@ namespace FennoLin.ViewModels
 
 
         private DelegateCommand<bool?> _saveSaveCommand;
+        private readonly System.Threading.SemaphoreSlim _schedulerSaveLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public async Task SaveScheduler(bool? param)
         {
@@ -368,7 +369,20 @@ namespace FennoLin.ViewModels
             if (su.getRegistrationStatus("", false) == RegistrationResponseTypes.RegisteredPaid)
             {
                 _logger.Trace("[Settings] Saving settings+++");
-                await SaveSchedulerSettings(param);
+                await _schedulerSaveLock.WaitAsync();
+                try
+                {
+                    await SaveSchedulerSettings(param);
+                }
+                catch (Exception e)
+                {
+                    _logger.Error("[SaveScheduler] Exception", e);
+                    return;
+                }
+                finally
+                {
+                    _schedulerSaveLock.Release();
+                }
                 OnPropertyChanged(nameof(SchedulerScanString));
                 OnPropertyChanged(nameof(SchedulerUpdateString));
                 OnPropertyChanged(nameof(SchedulerTuneupString));
@@ -472,7 +486,8 @@ namespace FennoLin.ViewModels
                 _selectedScanMinute = Int32.Parse(_applicationSettings.AutoScanTimeMinute);
 
             _selectedTuneupHour = 1;
-            Int32.TryParse(_applicationSettings.ScheduledTuneupHour, out _selectedTuneupHour);
+            if (!Int32.TryParse(_applicationSettings.ScheduledTuneupHour, out _selectedTuneupHour))
+                _selectedTuneupHour = 1;
             _selectedTuneupMinute = 0;
             Int32.TryParse(_applicationSettings.ScheduledTuneupMinute, out _selectedTuneupMinute);
             _selectedTuneupAMPM = _applicationSettings.ScheduledTuneupAMPM;
@@ -693,7 +708,7 @@ namespace FennoLin.ViewModels
                 UpadateAutoUpdateScheduling();
 
                 _applicationSettings.IsShredSchedulingEnabled = _isShredSchedulingEnabled;
-                _applicationSettings.SelectedDrive = SelectedDrive.DisplayName;
+                _applicationSettings.SelectedDrive = SelectedDrive?.DisplayName;
                 _applicationSettings.DriveShredOption = (int)_driveShredOption;
                 _applicationSettings.ShredOperationType = (int)_shredOperationType;
                 _applicationSettings.AutoShredStartDate = _autoShredStartDate;
@@ -725,6 +740,7 @@ namespace FennoLin.ViewModels
             }
             catch (Exception)
             {
+                throw;
             }
 
             return _applicationSettings.SaveSchedulerSettings();
@@ -739,8 +755,8 @@ namespace FennoLin.ViewModels
             if (useCurrentTime)
             {
                 DateTime currentTime = DateTime.Now.AddMinutes(15);
-                scanAMPM = currentTime.Hour > 12 ? "PM" : "AM";
-                scanHour = scanAMPM == "AM" ? currentTime.Hour.ToString() : (currentTime.Hour - 12).ToString();
+                scanAMPM = currentTime.Hour >= 12 ? "PM" : "AM";
+                scanHour = (currentTime.Hour % 12 == 0 ? 12 : currentTime.Hour % 12).ToString();
                 scanMinute = currentTime.Minute.ToString();
             }
             else
@@ -769,8 +785,8 @@ namespace FennoLin.ViewModels
             if (useCurrentTime)
             {
                 DateTime currentTime = DateTime.Now.AddMinutes(15);
-                scanAMPM = currentTime.Hour > 12 ? "PM" : "AM";
-                scanHour = scanAMPM == "AM" ? currentTime.Hour.ToString() : (currentTime.Hour - 12).ToString();
+                scanAMPM = currentTime.Hour >= 12 ? "PM" : "AM";
+                scanHour = (currentTime.Hour % 12 == 0 ? 12 : currentTime.Hour % 12).ToString();
                 scanMinute = currentTime.Minute.ToString();
             }
             else
@@ -799,8 +815,8 @@ namespace FennoLin.ViewModels
             if (useCurrentTime)
             {
                 DateTime currentTime = DateTime.Now.AddMinutes(15);
-                scanAMPM = currentTime.Hour > 12 ? "PM" : "AM";
-                scanHour = scanAMPM == "AM" ? currentTime.Hour.ToString() : (currentTime.Hour - 12).ToString();
+                scanAMPM = currentTime.Hour >= 12 ? "PM" : "AM";
+                scanHour = (currentTime.Hour % 12 == 0 ? 12 : currentTime.Hour % 12).ToString();
                 scanMinute = currentTime.Minute.ToString();
             }
             else

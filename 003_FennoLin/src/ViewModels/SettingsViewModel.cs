@@ -3196,8 +3196,8 @@ namespace FennoLin.ViewModels
 
                 // Example: at 14:50 the target is 15:05, which gives "PM", hour "3" and minute
                 // "5". The minute text is not padded.
-                autoScanampm = dt.Hour > 12 ? "PM" : "AM";
-                autoScanHour = autoScanampm == "AM" ? dt.Hour.ToString() : (dt.Hour - 12).ToString();
+                autoScanampm = dt.Hour >= 12 ? "PM" : "AM";
+                autoScanHour = (dt.Hour % 12 == 0 ? 12 : dt.Hour % 12).ToString();
                 autoScanMinute = dt.Minute.ToString();
             }
             else
@@ -3247,8 +3247,8 @@ namespace FennoLin.ViewModels
 
                 // Splits into 12-hour parts the same way as the scan version. For example, 16:20
                 // gives "PM" and "4".
-                autoTuneupAmPm = dt.Hour > 12 ? "PM" : "AM";
-                autoTuneupHour = autoTuneupAmPm == "AM" ? dt.Hour.ToString() : (dt.Hour - 12).ToString();
+                autoTuneupAmPm = dt.Hour >= 12 ? "PM" : "AM";
+                autoTuneupHour = (dt.Hour % 12 == 0 ? 12 : dt.Hour % 12).ToString();
                 autoTuneupMinute = dt.Minute.ToString();
             }
             else
@@ -3295,8 +3295,8 @@ namespace FennoLin.ViewModels
                 //calculate the next cycle
                 var dt = DateTime.Now.AddMinutes(15);
 
-                autoShredAmPm = dt.Hour > 12 ? "PM" : "AM";
-                autoShredHour = autoShredAmPm == "AM" ? dt.Hour.ToString() : (dt.Hour - 12).ToString();
+                autoShredAmPm = dt.Hour >= 12 ? "PM" : "AM";
+                autoShredHour = (dt.Hour % 12 == 0 ? 12 : dt.Hour % 12).ToString();
                 autoShredMinute = dt.Minute.ToString();
             }
             else
