@@ -210,9 +210,9 @@ namespace FennoLin.ViewModels
             MonitoringActions.Add(MonitoringAction.CleanLeftOvers, "Automatically removes leftover entries after uninstall");
             MonitoringActions.Add(MonitoringAction.ShowIncompleteUninstallNotification, "Shows incomplete uninstall notification for manual removal");
 
-            // Goes through the property, so its dirty marking applies here. LoadSettings later
+            // Sets the backing field, so no dirty marking or save starts here. LoadSettings later
             // replaces the value with the stored one and clears the dirty flag.
-            SelectedMonitoringAction = MonitoringAction.ShowIncompleteUninstallNotification;
+            _selectedMonitoringAction = MonitoringAction.ShowIncompleteUninstallNotification;
 
             // The scan, tune-up and shred missed-task tables offer the same two choices.
             // LoadSettings folds any other stored number into RunAtNextLogon, so a bound value
@@ -2032,7 +2032,8 @@ namespace FennoLin.ViewModels
                         stringBuilder.Append("\n\n");
                     }
                     // An existing file at the chosen path is replaced.
-                    File.WriteAllText(reportFilePath, stringBuilder.ToString());
+                    try { File.WriteAllText(reportFilePath, stringBuilder.ToString()); }
+                    catch (Exception ex) { _logger.Error("[ExportCleanHistory] " + ex.Message); return; }
                     // The dialog and the opening of the file are sent through the dispatcher,
                     // because this code runs off the UI thread.
                     Application.Current.Dispatcher.Invoke(() =>
@@ -2337,7 +2338,15 @@ namespace FennoLin.ViewModels
                 _logger.Trace("[Settings] Saving settings+++");
                 // The parameter is passed on. SaveSchedulerSettings clears the dirty flag only
                 // when it is null.
-                await SaveSchedulerSettings(param);
+                await _schedulerSaveLock.WaitAsync();
+                try
+                {
+                    await SaveSchedulerSettings(param);
+                }
+                finally
+                {
+                    _schedulerSaveLock.Release();
+                }
                 OnPropertyChanged("SchedulerScanString");
                 OnPropertyChanged("SchedulerUpdateString");
                 OnPropertyChanged("SchedulerTuneupString");
@@ -2477,6 +2486,7 @@ namespace FennoLin.ViewModels
         private IRegisterViewModel _registerVM;
         private DelegateCommand _saveCommand;
         private DelegateCommand<bool?> _saveSaveCommand;
+        private readonly System.Threading.SemaphoreSlim _schedulerSaveLock = new System.Threading.SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Load and save paths write this field directly to clear it. That way they skip the
@@ -2532,12 +2542,9 @@ namespace FennoLin.ViewModels
             set
             {
                 SetProperty(ref _isDirty, value);
-                // SaveScheduler is started on the thread pool and handed to Forget instead of
-                // being awaited, so the setter returns at once.
-                Task.Run(() =>
-                {
-                    (SaveScheduler(true)).Forget("Settings.SaveScheduler");
-                });
+                // SaveScheduler is handed to Forget instead of being awaited, so the setter
+                // returns without waiting for the save.
+                (SaveScheduler(true)).Forget("Settings.SaveScheduler");
                 OnPropertyChanged("SchedulerScanString");
                 OnPropertyChanged("SchedulerUpdateString");
                 OnPropertyChanged("SchedulerTuneupString");
@@ -2634,9 +2641,12 @@ namespace FennoLin.ViewModels
             }
 
             _selectedTuneupHour = 1;
-            // The tune-up hour and minute text goes straight to TryParse, which stores either the
-            // parsed number or 0.
-            Int32.TryParse(_applicationSettings.ScheduledTuneupHour, out _selectedTuneupHour);
+            // The tune-up hour is parsed only from digit-only text, like the scan hour. The minute
+            // text goes straight to TryParse, which stores either the parsed number or 0.
+            if (!String.IsNullOrEmpty(_applicationSettings.ScheduledTuneupHour) && _applicationSettings.ScheduledTuneupHour.All(Char.IsDigit))
+            {
+                Int32.TryParse(_applicationSettings.ScheduledTuneupHour, out _selectedTuneupHour);
+            }
 
             _selectedTuneupMinute = 0;
             Int32.TryParse(_applicationSettings.ScheduledTuneupMinute, out _selectedTuneupMinute);
@@ -2820,7 +2830,7 @@ namespace FennoLin.ViewModels
         /// Writes the settings every version may change, then applies their effects: weekly scan
         /// reminder, auto-update reminder when unregistered, boot-start task, shredder and
         /// uninstall context menus, uninstaller service and tune-up reminder. Exceptions in those
-        /// steps are swallowed, and the free settings save always runs.
+        /// steps are logged, and the free settings save always runs.
         /// </summary>
         public Task SaveFreeVersionSettings(bool isFirstRun)
         {
@@ -2933,6 +2943,7 @@ namespace FennoLin.ViewModels
             }
             catch (Exception ex1)
             {
+                _logger.Error("[SaveFreeVersionSettings] " + ex1.Message);
             }
 
             // Returns the store's free settings save for the caller to await.
@@ -2943,7 +2954,7 @@ namespace FennoLin.ViewModels
         /// Writes the scan, tune-up, auto-update, shred, monitoring and smart scan clean settings.
         /// After each group it updates the matching Windows scheduled task or reminder, then saves
         /// the scheduler settings. The task scheduler changes happen before the store write.
-        /// Exceptions while writing are swallowed.
+        /// Exceptions while writing are logged and end the returned task, without the store write.
         /// </summary>
         public Task SaveSchedulerSettings(bool? param)
         {
@@ -3020,6 +3031,8 @@ namespace FennoLin.ViewModels
             }
             catch (Exception ex2)
             {
+                _logger.Error("[SaveSchedulerSettings] " + ex2.Message);
+                return Task.FromException(ex2);
             }
 
             // Returns the store's scheduler save. SaveScheduler awaits it, while
@@ -3455,10 +3468,7 @@ namespace FennoLin.ViewModels
             OnPropertyChanged("SchedulerUninstallString");
             OnPropertyChanged("SchedulerServicesString");
 
-            Task.Run(() => 
-            {
-                (SaveScheduler(true)).Forget("Settings.SaveScheduler");
-            });
+            (SaveScheduler(true)).Forget("Settings.SaveScheduler");
         }
         #endregion
 
@@ -3471,10 +3481,7 @@ namespace FennoLin.ViewModels
         {
             if (e.PropertyName == "IsDirty")
             {
-                Task.Run(() =>
-                {
-                    (SaveScheduler(true)).Forget("Settings.SaveScheduler");
-                });
+                (SaveScheduler(true)).Forget("Settings.SaveScheduler");
             }
         }
     }
