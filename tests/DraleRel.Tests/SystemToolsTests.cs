@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using FennoLin.ViewModels.SoftwareUpdater;
 using Microsoft.Win32;
 using Services;
 using Services.AdvancedTools;
@@ -471,6 +473,25 @@ namespace DraleRel.Tests
                 SoftwareUpdaterService.WingetResultReady -= early;
                 SoftwareUpdaterService.Winget = DefaultWinget;
             }
+        }
+
+        sealed class OfflineUpdates : ISoftwareUpdaterService
+        {
+            public event EventHandler<SoftwareUpdateScanResultEventArgs> ScanResult { add { } remove { } }
+            public Task<SoftwareUpdateScanResult> ScanAsync(CancellationToken token) => throw new NotSupportedException();
+            public Task<List<SoftwareUpdate>> GetSoftwareUpdatesAsync() => Task.FromException<List<SoftwareUpdate>>(new IOException("offline"));
+            public Task<SoftwareUpdateResult> UpdateAppAsync(SoftwareUpdate app) => throw new NotSupportedException();
+            public Task<SoftwareUpdateStatus> UpdateAppAsync(string id) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void AFailedUpdateListEndsTheRefreshSoItCanBeRefreshedAgain()
+        {
+            SoftwareUpdaterViewModel page = null;
+
+            Assert.Null(AsyncVoidErrors.During(() => page = new SoftwareUpdaterViewModel(new OfflineUpdates(), new Services.Infrastructure.LoggerNoLog())));
+            Assert.False(page.IsRefreshingData);
+            Assert.True(page.RefreshDataCommand.CanExecute(null));
         }
 
         [Fact]

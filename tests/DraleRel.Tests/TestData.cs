@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 
 namespace DraleRel.Tests
 {
@@ -22,6 +23,26 @@ namespace DraleRel.Tests
             var dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+    }
+
+    /* Keeps what an async void method throws during a step, instead of letting it end the test run. */
+    sealed class AsyncVoidErrors : SynchronizationContext
+    {
+        Exception _thrown;
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            try { d(state); } catch (Exception e) { _thrown = e; }
+        }
+
+        public static Exception During(Action step)
+        {
+            var errors = new AsyncVoidErrors();
+            var old = Current;
+            SetSynchronizationContext(errors);
+            try { step(); } finally { SetSynchronizationContext(old); }
+            return errors._thrown;
         }
     }
 }

@@ -88,9 +88,16 @@ namespace FennoLin.ViewModels.SoftwareUpdater
             Stopwatch stopWatch = new Stopwatch();
             stopWatch.Start();
 
-            foreach (var item in await _softwareUpdater.GetSoftwareUpdatesAsync())
+            try
             {
-                Records.Add(item);
+                foreach (var item in await _softwareUpdater.GetSoftwareUpdatesAsync())
+                {
+                    Records.Add(item);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error($"LoadDataAsync failed: {ex}");
             }
 
             if (Records.Count > 0)
@@ -170,11 +177,22 @@ namespace FennoLin.ViewModels.SoftwareUpdater
                 app.IsUpdating = true;
                 app.Status = "Updating";
 
-                var result = await _softwareUpdater.UpdateAppAsync(app.Id);
+                SoftwareUpdateStatus result;
+                try
+                {
+                    result = await _softwareUpdater.UpdateAppAsync(app.Id);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error($"[SoftwareUpdaterViewModel] OnUpdateApps failed: {ex}");
+                    app.IsUpdating = false;
+                    app.Status = "Error";
+                    continue;
+                }
 
                 app.IsUpdating = false;
 
-                IsUpdating = Records.Any(r => r.IsUpdating);
+                IsUpdating = true;
 
                 if (result == SoftwareUpdateStatus.OK)
                 {
