@@ -24,7 +24,10 @@ namespace FennoLin.ViewModels
             this.OnPropertyChanged(() => IsCancelling);
             _taskViewModel.PropertyChanged += (s, e) => {
                 if (e.PropertyName == "IsCancelling")
+                {
+                    this.IsCancelling = _taskViewModel.IsCancelling;
                     this.OnPropertyChanged(() => IsCancelling);
+                }
                 };
         }
     }
