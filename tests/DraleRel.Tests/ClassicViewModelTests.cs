@@ -54,6 +54,16 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void AFailedTaskRunEndsOnceAsCancelledInsteadOfThrowing()
+        {
+            var ends = new List<bool>();
+            var run = new TaskRunViewModel<int>(t => Task.FromException<int>(new InvalidOperationException("failed")), (r, cancelled) => ends.Add(cancelled));
+
+            Assert.Null(AsyncVoidErrors.During(run.Start));
+            Assert.Equal(new[] { true }, ends);
+        }
+
+        [Fact]
         public void FindingsGoToTheirAreaAndQuietBatchesNotifyOnceAtTheEnd()
         {
             var results = new ScanResultsViewModel();

@@ -30,31 +30,38 @@ namespace FennoLin.ViewModels
         public async void Start()
         {
             _tcsTask = new CancellationTokenSource();
+            TTaskResult result = default(TTaskResult);
+            bool cancelled = false;
             try
             {
-                TTaskResult result = await _taskFactory(_tcsTask.Token);
-                if (_onTaskCompleted != null)
-                    _onTaskCompleted(result, false);
+                result = await _taskFactory(_tcsTask.Token);
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
+                cancelled = true;
             }
-            _tcsTask = null;
+            finally
+            {
+                _tcsTask = null;
+            }
+            if (IsCancelling)
+            {
+                IsCancelling = false;
+                OnPropertyChanged(() => IsCancelling);
+            }
+            if (_onTaskCompleted != null)
+                _onTaskCompleted(result, cancelled);
         }
 
         public void ExecuteCancel()
         {
+            if (_tcsTask == null)
+                return;
+
             IsCancelling = true;
             OnPropertyChanged(() => IsCancelling);
 
-            if (_tcsTask != null)
-                _tcsTask.Cancel();
-
-            IsCancelling = false;
-            OnPropertyChanged(() => IsCancelling);
-
-            if (_onTaskCompleted != null)
-                _onTaskCompleted(default(TTaskResult), true);
+            _tcsTask.Cancel();
         }
     }
 }
