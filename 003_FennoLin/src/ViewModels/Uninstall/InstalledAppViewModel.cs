@@ -23,15 +23,15 @@ namespace FennoLin.ViewModels.Uninstall
             Model = model;
             _uninstallerService = uninstallerService;
             // The icon lookup is queued on the UI dispatcher instead of running inside the
-            // constructor, so Icon returns null until that work runs. The field is assigned
-            // directly, so no change notification is raised for Icon. Metro apps skip the lookup,
+            // constructor, so Icon returns null until that work runs. A change notification is
+            // raised for Icon once the field is assigned. Metro apps skip the lookup,
             // and their Icon stays null.
             System.Windows.Application.Current.Dispatcher.BeginInvoke((System.Delegate)new System.Action(() =>
             {
                 if (!this.IsMetroApp)
                 {
                     ImageSource imageSource = _uninstallerService.GetApplicationIcon(this.Model.IconPath);
-                    this._icon = imageSource;
+                    SetProperty(ref this._icon, imageSource, nameof(Icon));
                 }
             }), Array.Empty<object>());
         }
