@@ -599,14 +599,14 @@ namespace FennoLin.ViewModels.Uninstall
                         }
                     });
 
-                    InstalledAppsView.Filter = p;
+                    InstalledAppsView.Filter = a => p(a) && MatchesOperation(a);
                     if (installedMetroAppsView != null)
                         installedMetroAppsView.Filter = p;
                     UnusedAppsView.Filter = p;
                 }
                 else
                 {
-                    InstalledAppsView.Filter = null;
+                    InstalledAppsView.Filter = MatchesOperation;
                     if (installedMetroAppsView != null)
                         installedMetroAppsView.Filter = null;
                     UnusedAppsView.Filter = null;
@@ -848,7 +848,7 @@ namespace FennoLin.ViewModels.Uninstall
             }
             else
             {
-                SelectedMode = 1;
+                SelectedMode = 2;
             }
 
             ShouldShowProgramsBox = true;
@@ -873,6 +873,7 @@ namespace FennoLin.ViewModels.Uninstall
                 if (!File.Exists(UninstallFilePath))
                 {
                     FennolinMessageBox.ShowDialog("Application not found!", "We were not able to find application, associated with:", UninstallFilePath);
+                    IsContextMenuUninstall = false;
 
                     if (ShouldShowUpdateAfterOperation)
                     {
@@ -888,7 +889,7 @@ namespace FennoLin.ViewModels.Uninstall
 
                 foreach (var app in InstalledApps)
                 {
-                    var uninstalldir = new FileInfo(app.Model.UninstallInfo.UninstallExePath).DirectoryName;
+                    var uninstalldir = File.Exists(app.Model.UninstallInfo.UninstallExePath) ? new FileInfo(app.Model.UninstallInfo.UninstallExePath).DirectoryName : null;
 
                     if (app.InstallLocation == filedir
                         || (File.Exists(app.Model.UninstallInfo.UninstallExePath) && uninstalldir == filedir))
@@ -910,6 +911,7 @@ namespace FennoLin.ViewModels.Uninstall
 
 
                 FennolinMessageBox.ShowDialog("Application not found!", "We were not able to find application, associated with:", UninstallFilePath);
+                IsContextMenuUninstall = false;
 
                 if (ShouldShowUpdateAfterOperation)
                 {
@@ -917,9 +919,9 @@ namespace FennoLin.ViewModels.Uninstall
                     ShouldShowUpdateAfterOperation = false;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                _logger.Error("[UninstallViewModel] ContextMenuUninstall failed: " + ex.Message);
             }
         }
 
@@ -1178,7 +1180,7 @@ namespace FennoLin.ViewModels.Uninstall
         private void ResetSelectedApps()
         {
             if (SelectedApps != null)
-                SelectedApps.CollectionChanged -= (s, e) => { };
+                SelectedApps.CollectionChanged -= SelectionChanged;
 
             SelectedApps = new ObservableCollection<object>();
 
@@ -1192,6 +1194,14 @@ namespace FennoLin.ViewModels.Uninstall
             StartUninstallCommand.RaiseCanExecuteChanged();
         }
 
+        private bool MatchesOperation(object a)
+        {
+            var appModel = a as InstalledAppViewModel;
+            if (ModifyOperation) return appModel != null && appModel.CanModify;
+            if (RepairOperation) return appModel != null && appModel.CanRepair;
+            return true;
+        }
+
         public Task Init()
         {
 
@@ -1202,8 +1212,11 @@ namespace FennoLin.ViewModels.Uninstall
                     .ToList();
 
                 InstalledApps = new ObservableCollection<InstalledAppViewModel>(installedApps);
-                InstalledAppsView = new ListCollectionView(InstalledApps);
-                UninstallOperation = true;
+                Application.Current.Dispatcher.Invoke((Action)delegate
+                {
+                    InstalledAppsView = new ListCollectionView(InstalledApps);
+                    UninstallOperation = true;
+                });
 
                 if (ShouldShowMetro)
                 {
@@ -1212,7 +1225,10 @@ namespace FennoLin.ViewModels.Uninstall
                         .ToList();
 
                     InstalledMetroApps = new ObservableCollection<InstalledAppViewModel>(metroApps);
-                    InstalledMetroAppsView = new ListCollectionView(InstalledMetroApps);
+                    Application.Current.Dispatcher.Invoke((Action)delegate
+                    {
+                        InstalledMetroAppsView = new ListCollectionView(InstalledMetroApps);
+                    });
 
                     //Lists Selection
                     var both = installedApps;
@@ -1238,7 +1254,10 @@ namespace FennoLin.ViewModels.Uninstall
 
 
                 UnusedApps = new ObservableCollection<InstalledAppViewModel>(unused.OrderBy(a => a.Name).ToList());
-                UnusedAppsView = new ListCollectionView(UnusedApps);
+                Application.Current.Dispatcher.Invoke((Action)delegate
+                {
+                    UnusedAppsView = new ListCollectionView(UnusedApps);
+                });
             });
            
             
