@@ -120,8 +120,12 @@ namespace FennoLin.ViewModels
 
                 await LoadWindowsServicesAsync();
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                IsBusy = false;
+                OnPropertyChanged(() => IsBusy);
+                await _interactionService.ShowConfirmationAsync(
+                    "Could not stop selected service! " + ex.Message, "Error");
             }
         }
 
