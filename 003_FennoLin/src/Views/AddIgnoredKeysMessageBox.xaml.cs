@@ -64,9 +64,9 @@ namespace FennoLin.Views
         {
             if (!String.IsNullOrEmpty(this.keys.Text))
             {
-                // For " a;;b;A " the trim and split give a, b and A, Distinct ignoring case keeps
-                // a and b, and the loop then trims each entry.
-                result = keys.Text.Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.InvariantCultureIgnoreCase).ToList();
+                // For " a; ;b; A " the split gives each entry, which is trimmed and dropped if blank,
+                // then Distinct ignoring case keeps a and b, and the loop then trims each entry.
+                result = keys.Text.Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(k => k.Trim()).Where(k => k.Length > 0).Distinct(StringComparer.InvariantCultureIgnoreCase).ToList();
 
                 for (int i = 0; i < result.Count; i++)
                 {
