@@ -19,7 +19,10 @@ namespace FennoLin.Views.AppUpdate
         }
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            this.DragMove();
+            if (e.ChangedButton == MouseButton.Left && e.ButtonState == MouseButtonState.Pressed)
+            {
+                this.DragMove();
+            }
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
