@@ -144,7 +144,7 @@ namespace SydeFen
 
 
                     Logger.Debug("[Uninstall Monitor] > Start Registry Leftovers Scan > Application: " + app.Name);
-                    var currentLoggedUser = GetCurrentLoggedUserFennoLinRegistry().Split('\\')[0];
+                    var currentLoggedUser = GetCurrentLoggedUserFennoLinRegistry()?.Split('\\')[0];
                     var registryLeftovers = uninstallerService.ScanAppRegistryLeftovers(app, currentLoggedUser,true, false);
                     Logger.Debug($"[Uninstall Monitor] > Registry Leftovers Scan Results > Leftovers: {registryLeftovers.Count}");
 
@@ -265,7 +265,8 @@ namespace SydeFen
           }
           catch (Exception ex)
           {
-            //empty     
+            Logger.Debug("[SERVICE LOOP] > Error > " + ex);
+            CrashReporter.Report(ex, ErrorLevel.Error);
           }
         }
       });
@@ -357,11 +358,11 @@ namespace SydeFen
               }
             }
           }
-          using (RegistryKey imageKey = usersKey.OpenSubKey(subkey + "Software\\DraleRel", false))
+          using (RegistryKey imageKey = usersKey.OpenSubKey(subkey + "\\Software\\DraleRel", false))
           {
             if (imageKey != null)
             {
-              fennoLinRegistryName = imageKey.Name;
+              fennoLinRegistryName = imageKey.Name.Substring(11, imageKey.Name.Length - 11);
             }
           }
         }
@@ -396,12 +397,12 @@ namespace SydeFen
     {
       try
       {
-        var searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-
-        var collection = searcher.Get();
-
-        var managementBaseObjects = collection.Cast<ManagementBaseObject>();
-        return (string)managementBaseObjects.First()["UserName"];
+        using (var searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
+        using (var collection = searcher.Get())
+        {
+          var managementBaseObjects = collection.Cast<ManagementBaseObject>();
+          return (string)managementBaseObjects.First()["UserName"];
+        }
       }
       catch (Exception ex)
       {

@@ -496,13 +496,13 @@ namespace SydeFen
                                     Logger.Debug($"[Uninstall Monitor] > Start Registry Leftovers Scan > Application: {uninstalledApp.Name}");
 
                                     // Returns a path such as "<sid>\Software\DraleRel", or
-                                    // null. Null makes the Split below throw, which ends this tick
-                                    // in the catch.
+                                    // null. Null gives a null user, so the scan below looks in
+                                    // the current user's hive.
                                     string currentUserInfo = GetCurrentLoggedUserFennoLinRegistry();
 
                                     // The first segment is the HKEY_USERS subkey of the signed-in
                                     // user, for example "<sid>" from "<sid>\Software\DraleRel".
-                                    string username = currentUserInfo.Split('\\')[0];
+                                    string username = currentUserInfo?.Split('\\')[0];
 
                                     List<string> registryLeftoversFound = uninstallerService.ScanAppRegistryLeftovers(
                                         uninstalledApp, username, true, false);

@@ -91,6 +91,20 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public void RemovedApp_WithNoUserHoldingTheProductKey_IsStillHandedToThePopup()
+        {
+            Registry.Users.DeleteSubKeyTree(_hive);
+            string folder = TestData.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "tool.exe"), "left behind");
+            var svc = ServiceWith("Test Tool " + _id, folder);
+            Registry.CurrentUser.DeleteSubKeyTree(_uninstall);
+
+            Tick(svc);
+
+            Assert.True(File.Exists(_leftovers));
+        }
+
+        [Fact]
         public void Licence_IsAskedForTheCodeInTheSignedInUsersKey_AndTheStandInRefuses()
         {
             string code = "TEST-" + _id;
