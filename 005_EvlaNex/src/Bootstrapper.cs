@@ -349,7 +349,7 @@ namespace EvlaNex
             var startInfo = new ProcessStartInfo(FileUtils.GetPathOfFileInSameDirectory(Constants.FennoLinAppFileName), "--idle --executeupdate");
             try
             {
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
             }
             catch (Exception e)
             {
