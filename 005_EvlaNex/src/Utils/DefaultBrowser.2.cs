@@ -20,8 +20,8 @@ namespace EvlaNex.Utils
                 // trim off quotes
                 if (key != null)
                 {
-                    browserPath = key.GetValue(null).ToString().ToLower().Replace("\"", "");
-                    if (!browserPath.EndsWith("exe"))
+                    browserPath = Convert.ToString(key.GetValue(null)).ToLower().Replace("\"", "");
+                    if (!browserPath.EndsWith("exe") && browserPath.LastIndexOf(".exe") >= 0)
                     { 
                     	//get rid of everything after the ".exe"
 	                    browserPath = browserPath.Substring(0, browserPath.LastIndexOf(".exe") + 4);

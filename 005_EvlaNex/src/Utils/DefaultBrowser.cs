@@ -22,9 +22,10 @@ namespace EvlaNex.Utils
                     // Example: the command "C:\Apps\Web.exe" -url "%1" becomes c:\apps\web.exe
                     // -url %1 after lowercasing and removing quotes. It is then cut just after the
                     // last .exe, leaving c:\apps\web.exe.
-                    value = key.GetValue(null).ToString().ToLower().Replace("\"", "");
-                    if (!value.EndsWith("exe"))
-                        value = value.Substring(0, value.LastIndexOf(".exe") + 4);
+                    value = Convert.ToString(key.GetValue(null)).ToLower().Replace("\"", "");
+                    int exeIndex = value.LastIndexOf(".exe");
+                    if (!value.EndsWith("exe") && exeIndex >= 0)
+                        value = value.Substring(0, exeIndex + 4);
                 }
 
                 // A missing key returns the empty string, and the finally closes any key that was
