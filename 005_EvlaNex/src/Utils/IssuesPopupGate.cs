@@ -154,20 +154,31 @@ namespace EvlaNex.Utils
         {
             try
             {
-                int session = Process.GetCurrentProcess().SessionId;
+                int session;
+                using (Process current = Process.GetCurrentProcess())
+                    session = current.SessionId;
                 // The oldest explorer process in this session stands for sign-in time. A process
                 // whose StartTime throws becomes MaxValue and so loses in Min.
                 // DefaultIfEmpty(MinValue) keeps Min from throwing when no explorer runs. Either
                 // sentinel means unknown.
-                DateTime started = Process.GetProcessesByName("explorer")
-                    .Where(p => p.SessionId == session)
-                    .Select(p =>
-                    {
-                        try { return p.StartTime; }
-                        catch (Exception) { return DateTime.MaxValue; }
-                    })
-                    .DefaultIfEmpty(DateTime.MinValue)
-                    .Min();
+                Process[] explorers = Process.GetProcessesByName("explorer");
+                DateTime started;
+                try
+                {
+                    started = explorers
+                        .Where(p => p.SessionId == session)
+                        .Select(p =>
+                        {
+                            try { return p.StartTime; }
+                            catch (Exception) { return DateTime.MaxValue; }
+                        })
+                        .DefaultIfEmpty(DateTime.MinValue)
+                        .Min();
+                }
+                finally
+                {
+                    foreach (Process explorer in explorers) explorer.Dispose();
+                }
                 if (started == DateTime.MaxValue || started == DateTime.MinValue)
                     return TimeSpan.MaxValue;
                 return DateTime.Now - started;
