@@ -199,7 +199,7 @@ namespace EvlaNex.Utils
                         DateTime installdt = currentDate;
                         if (DateTime.TryParse(SettingsHelper.GetValue<string>(SETTING_KEY_EXPERIENCE8), out installdt))
                         {
-                            if (currentDate.Subtract(installdt).TotalDays >= 28)
+                            if (currentDate.Subtract(installdt).TotalDays >= 42)
                             {
                                 SettingsHelper.SetValue(SETTING_KEY_SIXWEEKS, "1");
                                 popup = PopupType.SixWeeks;
