@@ -186,13 +186,14 @@ namespace EvlaNex.ViewModels
                             string keyName = values[0];
                             string valueName = values[1];
                             registryRepairer.DeleteRegistryValue(keyName, valueName);
+                            deletedRegistry++;
                         }
                     }
                     else
                     {
                         registryRepairer.DeleteRegistryKey(item);
+                        deletedRegistry++;
                     }
-                    deletedRegistry++;
                 }
                 catch (Exception ex)
                 {
