@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Windows.Input;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -62,6 +63,12 @@ namespace EvlaNex.ViewModels
                 }
 
                 string leftoverFile = Path.Combine(localAppData, "leftovers");
+                // Only a file owned by the Administrators group or SYSTEM is read.
+                var leftoverFileOwner = new FileInfo(leftoverFile).GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+                if (leftoverFileOwner == null || !(leftoverFileOwner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || leftoverFileOwner.IsWellKnown(WellKnownSidType.LocalSystemSid)))
+                {
+                    throw new UnauthorizedAccessException();
+                }
                 var data = Convert.FromBase64String(File.ReadAllText(leftoverFile));
                 var str = System.Text.Encoding.UTF8.GetString(data);
                 this.UninstalledApp = JsonConvert.DeserializeObject<UninstalledAppVM>(str);

@@ -28,6 +28,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
@@ -78,6 +79,12 @@ namespace EvlaNex.ViewModels
 
                 // The file holds Base64 text whose decoded bytes are the JSON of an
                 // UninstalledAppVM.
+                // Only a file owned by the Administrators group or SYSTEM is read.
+                var leftOversOwner = new FileInfo(leftOversfilePath).GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+                if (leftOversOwner == null || !(leftOversOwner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || leftOversOwner.IsWellKnown(WellKnownSidType.LocalSystemSid)))
+                {
+                    throw new UnauthorizedAccessException();
+                }
                 var converted1 = Convert.FromBase64String(System.IO.File.ReadAllText(leftOversfilePath));
                 var base64DString = Encoding.UTF8.GetString(converted1);
                 UninstalledApp = JsonConvert.DeserializeObject<UninstalledAppVM>(base64DString);
