@@ -28,8 +28,11 @@ namespace EvlaNex.ViewModels
             _reminderService = reminderService;
 
             _reminderService.DisableTunupAnalyzeReminder();
-            _reminderService.EnableTunupAnalyzeReminder();
             DisablePopup = !RegistryUtils.GetRegistrySettingValue<bool>("IsTuneupNotificationEnabled", true);
+            if (!DisablePopup)
+            {
+                _reminderService.EnableTunupAnalyzeReminder();
+            }
         }
 
         public int Fragments
