@@ -81,7 +81,7 @@ namespace EvlaNex.ViewModels
         {
             string service = "";
 
-            var firstService = NewServices.FirstOrDefault();
+            var firstService = NewServices.FirstOrDefault(s => !String.IsNullOrEmpty(s.Name));
 
             if (firstService != null)
             {
