@@ -27,8 +27,10 @@ namespace EvlaNex.ViewModels
             {
                 Process.Start(startInfo);
             }
-            catch (System.ComponentModel.Win32Exception)
+            catch (System.ComponentModel.Win32Exception ex)
             {
+                MessageBox.Show(ex.Message);
+                return;
             }
             catch (System.Exception)
             {
