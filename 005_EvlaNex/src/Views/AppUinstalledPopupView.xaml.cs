@@ -67,9 +67,11 @@ namespace EvlaNex.Views
 
         private async void OnMouseLeave(object sender, MouseEventArgs e)
         {
-            // Waits 5 seconds after the pointer leaves, then restarts the fade from full opacity.
+            // Waits 5 seconds after the pointer leaves, then restarts the fade from full opacity
+            // unless the pointer is back over the window.
             await Task.Delay(5000);
-            storyboard.Begin();
+            if (!IsMouseOver)
+                storyboard.Begin();
         }
 
         private void OnMouseEnter(object sender, MouseEventArgs e)

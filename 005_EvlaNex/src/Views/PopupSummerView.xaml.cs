@@ -41,7 +41,8 @@ namespace EvlaNex.Views {
 
         private async void OnMouseLeave(object sender, MouseEventArgs e) {
             await Task.Delay(TimeSpan.FromSeconds(5.0));
-            storyboard.Begin();
+            if (!IsMouseOver)
+                storyboard.Begin();
         }
 
         private void OnMouseEnter(object sender, MouseEventArgs e) {

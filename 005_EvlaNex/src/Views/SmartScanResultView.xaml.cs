@@ -45,7 +45,8 @@ namespace EvlaNex.Views
         private async void OnMouseLeave(object sender, MouseEventArgs e)
         {
             await Task.Delay(10000);
-            this.storyboard.Begin();
+            if (!this.IsMouseOver)
+                this.storyboard.Begin();
         }
 
         private void OnMouseEnter(object sender, MouseEventArgs e)

@@ -48,7 +48,8 @@ namespace EvlaNex.Views
         private async void OnMouseLeave(object sender, MouseEventArgs e)
         {
             await Task.Delay(5000);
-            this.storyboard.Begin();
+            if (!this.IsMouseOver)
+                this.storyboard.Begin();
         }
 
         private void OnMouseEnter(object sender, MouseEventArgs e)
