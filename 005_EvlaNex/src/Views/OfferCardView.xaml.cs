@@ -64,10 +64,16 @@ namespace EvlaNex.Views
             Loaded += OnLoad;
         }
 
+        private int leaveVersion;
+
         private async void OnMouseLeave(object sender, MouseEventArgs e)
         {
-            // Each mouse leave waits 5 seconds and then begins the fade again from full opacity.
+            // Each mouse leave waits 5 seconds and then begins the fade again from full opacity,
+            // unless the pointer has come back over the card in the meantime.
+            var version = ++leaveVersion;
             await Task.Delay(5000);
+            if (version != leaveVersion)
+                return;
             storyboard.Begin();
         }
 
@@ -75,6 +81,7 @@ namespace EvlaNex.Views
         {
             // This runs on both MouseEnter and MouseMove, so movement over the card keeps the fade
             // stopped.
+            leaveVersion++;
             storyboard.Stop();
         }
 
