@@ -10,12 +10,12 @@ namespace Services
     {
         public static void ConfigureContainerBuilder(ContainerBuilder builder)
         {
-            // Step 03: core
+            // Core
             builder.RegisterType<ApplicationSettings>().As<IApplicationSettings>().SingleInstance();
             builder.Register(c => new Reporsitories.ScanHistoryRepository(c.Resolve<ILog>())).As<Reporsitories.Interfaces.IScanHistoryRepository>().SingleInstance();
             builder.Register(c => new Reporsitories.CleanHistroyRepository(c.Resolve<ILog>())).As<Reporsitories.Interfaces.ICleanHistroyRepository>().SingleInstance();
 
-            // Step 07: scan and clean engine
+            // Scan and clean engine
             builder.Register(c => Scanning.ScanExclusions.FromSettings(c.Resolve<Interfaces.IApplicationSettings>()));
             builder.Register(c => new Scanning.ScanningService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IScanningService>().SingleInstance();
             builder.Register(c => new Scanning.RulesEngine(c.Resolve<Interfaces.ILog>())).As<Interfaces.IRulesEngine>().SingleInstance();
@@ -28,13 +28,13 @@ namespace Services
             builder.Register(c => new Antispyware.FileSpywareScannerFactory(c.Resolve<Interfaces.ILog>())).As<Interfaces.Antispyware.IFileSpywareScannerFactory>().SingleInstance();
             builder.Register(c => new Antispyware.FileSpywareFixer(c.Resolve<Interfaces.ILog>(), Antispyware.QuarantineService.Default)).As<Interfaces.Antispyware.IFileSpywareFixer>();
 
-            // Step 08: uninstaller, shredders
+            // Uninstaller, shredders
             builder.Register(c => new Uninstaller.AppUninstallerService(c.ResolveOptional<Reporsitories.Interfaces.ICleanHistroyRepository>())).As<Interfaces.Uninstaller.IUninstallerService>().SingleInstance();
             builder.Register(c => new Uninstaller.UninstallerReportService(c.Resolve<Interfaces.Uninstaller.IUninstallerService>(), c.Resolve<Interfaces.ILog>())).As<Interfaces.Uninstaller.IUninstallerReportService>().SingleInstance();
             builder.RegisterType<FileShred.FileShredService>().As<Interfaces.IFileShredService>();
             builder.RegisterType<DriveShredder.DriveShredderService>().As<Interfaces.DriveShredder.IDriveShredderService>().SingleInstance();
 
-            // Step 09: system tools
+            // System tools
             builder.Register(c => new Reporsitories.StartupOptimizerFilesRepository()).As<Interfaces.IStartupOptimizerFilesRepository>().SingleInstance();
             builder.Register(c => new StartupOptimizer.StartupOptimizerWindowsService(c.Resolve<Interfaces.ILog>(), c.Resolve<Interfaces.IStartupOptimizerFilesRepository>())).As<Interfaces.IStartupOptimizerWindowsService>().SingleInstance();
             builder.Register(c => new StartupOptimizer.StartupOptimizerChromeService(c.Resolve<Interfaces.ILog>())).As<Interfaces.StartupOptimizer.IStartupOptimizerChromeService>().SingleInstance();
@@ -55,7 +55,7 @@ namespace Services
             builder.Register(c => new AdvancedTools.AdvancedSystemReportService(c.Resolve<Interfaces.ILog>(), c.Resolve<Interfaces.IStartupOptimizerWindowsService>())).As<Interfaces.IAdvancedSystemReportService>();
             builder.Register(c => new DuplicateFileScan.DuplicateFileScanService(c.Resolve<Interfaces.ILog>())).As<Interfaces.DuplicateFinder.IDuplicateFileScanService>().SingleInstance();
 
-            // Step 10: program and definitions updates, reminders
+            // Program and definitions updates, reminders
             builder.Register(c => new AppUpdate.AppUpdateEngine(c.Resolve<Interfaces.ILog>())).AsSelf().As<Interfaces.IAppUpdateEngine>().SingleInstance();
             builder.Register(c => new AppUpdate.AppUpdateService(c.Resolve<AppUpdate.AppUpdateEngine>())).As<Interfaces.IAppUpdateService>().SingleInstance();
             builder.Register(c => new AppUpdate.DatabaseUpdateService(c.Resolve<Interfaces.ILog>())).As<Interfaces.IDatabaseUpdateService>().SingleInstance();

@@ -32,7 +32,7 @@ namespace FennoLin
         {
             base.ConfigureContainerBuilder(builder);
 
-            // Step 15: start parameters, shell, dialogs, logger, popup source, engines
+            // Start parameters, shell, dialogs, logger, popup source, engines
             builder.RegisterInstance(_appStartupParams).AsSelf();
             builder.RegisterType<ShellViewModel>().As<IShellViewModel>().AsSelf().SingleInstance();
             builder.RegisterType<InteractionService>().As<IInteractionService>().SingleInstance();
@@ -43,7 +43,7 @@ namespace FennoLin
                 .WithProperty("IsIronSource", _appStartupParams.IsLorvoDor)
                 .WithProperty("IsAvanquest", _appStartupParams.IsTelranix)
                 .SingleInstance();
-            // Step 16: the classic view models the engines and the settings resolve
+            // The classic view models the engines and the settings resolve
             builder.RegisterType<HomeViewModel>().As<IHomeViewModel>().SingleInstance();
             builder.RegisterType<AboutViewModel>().As<IAboutViewModel>().SingleInstance();
             builder.RegisterType<AdvancedToolsViewModel>().As<IAdvancedToolsViewModel>().SingleInstance();
