@@ -129,7 +129,7 @@ namespace DraleRel.Tests
             foreach (var file in SourceFiles())
             {
                 var src = File.ReadAllText(file);
-                foreach (Match m in Regex.Matches(src, @"\b(?:Loc|LL)\.(?:T|F|P|HasKey)\("))
+                foreach (Match m in Regex.Matches(src, @"\bLoc\.(?:T|F|P|HasKey)\("))
                     foreach (Match k in Regex.Matches(FirstArgument(src, m.Index + m.Length - 1), "\"([A-Z][A-Za-z0-9_]*(?:\\.[A-Za-z0-9_]+)+)\""))
                         if (++checkedKeys > 0 && Loc.EnglishText(k.Groups[1].Value) == null) missing.Add(k.Groups[1].Value + "  (" + Path.GetFileName(file) + ")");
             }

@@ -18,7 +18,7 @@ using Services.Definitions;
 using Services.Interfaces;
 using Services.Utils;
 using FennoLin.ViewModels.NewUi.Screens;
-using LL = Services.Localization.Loc;
+using Services.Localization;
 
 namespace FennoLin.ViewModels.NewUi.Live
 {
@@ -89,7 +89,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 vm.LastScan = null;
             }
             var never = vm.LastScan == null;
-            if (never) vm.LastScan = LL.T("Options.History.Never");
+            if (never) vm.LastScan = Loc.T("Options.History.Never");
             // Blanked first so an older count is not shown while the build runs.
             vm.TotalScans = "";
             Task.Run(() =>
@@ -107,7 +107,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 var newest = data.Events.Where(e => e.Kind == "scan").Select(e => (DateTime?)e.WhenUtc).FirstOrDefault();
                 Run(() =>
                 {
-                    vm.TotalScans = LL.N(scans);
+                    vm.TotalScans = Loc.N(scans);
                     // Only the Never text is replaced. A date that ScanRecord gave stays as it is,
                     // and the stored UTC time is converted to local time for display.
                     if (never && newest.HasValue) vm.LastScan = LocDates.Full(newest.Value.ToLocalTime());
@@ -296,7 +296,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 catch (Exception) { }
                 if (string.IsNullOrWhiteSpace(text))
                 {
-                    vm.CodeStatus = LL.T("Options.Activate.ClipboardEmpty");
+                    vm.CodeStatus = Loc.T("Options.Activate.ClipboardEmpty");
                     vm.CodeStatusIsError = true;
                     return;
                 }
@@ -356,7 +356,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             if (!ActivationCodeFormat.IsValid(text))
             {
                 var wrong = ActivationCodeFormat.LooksWrong(text);
-                vm.CodeStatus = wrong ? LL.T("Options.Activate.Format") : null;
+                vm.CodeStatus = wrong ? Loc.T("Options.Activate.Format") : null;
                 vm.CodeStatusIsError = wrong;
                 return;
             }
@@ -372,7 +372,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             _lastCodeTried = code;
             vm.ClipboardCodeFound = false;
             vm.Activating = true;
-            vm.CodeStatus = LL.T("Options.Activate.Working");
+            vm.CodeStatus = Loc.T("Options.Activate.Working");
             vm.CodeStatusIsError = false;
 
             Action go = () =>
@@ -403,12 +403,12 @@ namespace FennoLin.ViewModels.NewUi.Live
         private void SendEmailCode(OptionsViewModel vm)
         {
             var email = (vm.EmailCodeInput ?? "").Trim();
-            if (!ActivationLookup.LooksLikeEmail(email)) { vm.EmailCodeStatus = LL.T("Options.Activate.EmailBad"); return; }
+            if (!ActivationLookup.LooksLikeEmail(email)) { vm.EmailCodeStatus = Loc.T("Options.Activate.EmailBad"); return; }
             // Checked after the address test, so a bad address still gets its message while a send
             // is running.
             if (vm.EmailCodeSending) return;
             vm.EmailCodeSending = true;
-            vm.EmailCodeStatus = LL.T("Options.Activate.EmailSending");
+            vm.EmailCodeStatus = Loc.T("Options.Activate.EmailSending");
             Task.Run(() =>
             {
                 // A thrown lookup counts as Failed. Busy is shown with the offline sentence, and
@@ -418,7 +418,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             }).ContinueWith(t => Run(() =>
             {
                 vm.EmailCodeSending = false;
-                vm.EmailCodeStatus = LL.T(t.Result == ActivationLookup.EmailCodeResult.Sent ? "Options.Activate.EmailSent"
+                vm.EmailCodeStatus = Loc.T(t.Result == ActivationLookup.EmailCodeResult.Sent ? "Options.Activate.EmailSent"
                     : t.Result == ActivationLookup.EmailCodeResult.Busy ? "Options.Activate.EmailOffline"
                     : "Options.Activate.EmailFailed");
             }));
@@ -435,7 +435,7 @@ namespace FennoLin.ViewModels.NewUi.Live
             catch (Exception) { }
             if (licensed)
             {
-                vm.CodeStatus = LL.T("Options.Activate.Done");
+                vm.CodeStatus = Loc.T("Options.Activate.Done");
                 vm.CodeStatusIsError = false;
                 return;
             }
@@ -446,16 +446,16 @@ namespace FennoLin.ViewModels.NewUi.Live
             switch (ActivationResultKind(result))
             {
                 case "invalid":
-                    vm.CodeStatus = LL.T("Options.Activate.Invalid");
+                    vm.CodeStatus = Loc.T("Options.Activate.Invalid");
                     break;
                 case "expired":
-                    vm.CodeStatus = LL.T("Options.Activate.Expired");
-                    vm.CodeStatusLink = LL.T("Options.Activate.RenewLink");
+                    vm.CodeStatus = Loc.T("Options.Activate.Expired");
+                    vm.CodeStatusLink = Loc.T("Options.Activate.RenewLink");
                     vm.CodeStatusLinkCommand = new Prism.Commands.DelegateCommand(() => OpenUrl(RenewLink.Url(), "options"));
                     break;
                 case "seats":
-                    vm.CodeStatus = LL.T("Options.Activate.AllPcsUsed");
-                    vm.CodeStatusLink = LL.T("Options.Activate.ComputersLink");
+                    vm.CodeStatus = Loc.T("Options.Activate.AllPcsUsed");
+                    vm.CodeStatusLink = Loc.T("Options.Activate.ComputersLink");
                     vm.CodeStatusLinkCommand = new Prism.Commands.DelegateCommand(() =>
                         OpenUrl(SubscriptionTab.AccountUrl(Services.Definitions.Constants.MY_ACCOUNT_URL, "computers"), "options"));
                     break;
@@ -463,10 +463,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                     vm.CodeStatus = ServerBusy.Message(false);
                     break;
                 case "offline":
-                    vm.CodeStatus = LL.T("Options.Activate.Offline");
+                    vm.CodeStatus = Loc.T("Options.Activate.Offline");
                     break;
                 default:
-                    vm.CodeStatus = LL.T("Options.Activate.Failed");
+                    vm.CodeStatus = Loc.T("Options.Activate.Failed");
                     break;
             }
         }
@@ -541,8 +541,8 @@ namespace FennoLin.ViewModels.NewUi.Live
             vm.EmailPinError = "";
             var email = (vm.EmailInput ?? "").Trim();
             var pin = vm.PinInput ?? "";
-            if (!ActivationLookup.EmailOk(email)) { vm.EmailPinError = LL.T("Options.Upgrade.EmailPin.BadEmail"); return; }
-            if (!ActivationLookup.PinOk(pin)) { vm.EmailPinError = LL.T("Options.Upgrade.EmailPin.BadPin"); return; }
+            if (!ActivationLookup.EmailOk(email)) { vm.EmailPinError = Loc.T("Options.Upgrade.EmailPin.BadEmail"); return; }
+            if (!ActivationLookup.PinOk(pin)) { vm.EmailPinError = Loc.T("Options.Upgrade.EmailPin.BadPin"); return; }
             if (_shell == null || register == null) return; // preview: nothing to activate
             if (!ElevatedForActivation()) return;
             vm.Activating = true;
@@ -581,11 +581,11 @@ namespace FennoLin.ViewModels.NewUi.Live
             switch (result)
             {
                 case "wrong_pin":
-                case "no_license": return LL.T("Options.Upgrade.EmailPin.WrongPin");
-                case "expired": return LL.T("Options.Upgrade.EmailPin.Expired");
-                case "try_later": return LL.T("Options.Upgrade.EmailPin.TryLater");
+                case "no_license": return Loc.T("Options.Upgrade.EmailPin.WrongPin");
+                case "expired": return Loc.T("Options.Upgrade.EmailPin.Expired");
+                case "try_later": return Loc.T("Options.Upgrade.EmailPin.TryLater");
                 case "server_busy": return ServerBusy.Message(false);
-                default: return LL.T("Options.Upgrade.EmailPin.Offline");
+                default: return Loc.T("Options.Upgrade.EmailPin.Offline");
             }
         }
 
