@@ -325,7 +325,6 @@ namespace FennoLin.ViewModels.NewUi.Live
                 // Add returns false for a pair already present, so the HashSet works as both the
                 // check and the record.
                 if (!_cameraAlerted.Add(u.App + "|" + u.Device)) continue; // one popup per app and device
-                var use = u;
                 var app = System.IO.Path.GetFileName(u.App);
                 Show(AlertContent.CameraInUse(u.Device, u.App, u.Trust.ToString()),
                     choice =>
@@ -333,8 +332,8 @@ namespace FennoLin.ViewModels.NewUi.Live
                         // Any choice other than 1 counts as allowing the app. A failed block is
                         // still reported, with blocked left false.
                         if (choice != 1) return new PopupOutcome(Services.Blocker.PopupResultText.CameraAllowed(app), 3000);
-                        bool blocked = false; try { _cam.Block(use, new RescueCenter()); blocked = true; } catch (Exception) { }
-                        return new PopupOutcome(Services.Blocker.PopupResultText.CameraBlocked(app, use.Device, blocked), 3000);
+                        bool blocked = false; try { _cam.Block(u, new RescueCenter()); blocked = true; } catch (Exception) { }
+                        return new PopupOutcome(Services.Blocker.PopupResultText.CameraBlocked(app, u.Device, blocked), 3000);
                     });
             }
         }
@@ -396,7 +395,6 @@ namespace FennoLin.ViewModels.NewUi.Live
                 // The key is browser|profile|id, matching the lookup below, so parts[0] is the
                 // browser.
                 var parts = change.After.Key.Split('|');
-                var change2 = change;
                 var name = change.After.Name;
                 Show(AlertContent.ExtensionChanged(change, parts[0]),
                     choice =>
@@ -408,7 +406,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                             // Looks up the installed extension whose key matches the changed one;
                             // if it is gone or the lookup fails, it is reported as not removed.
                             e = Services.BrowserExtensions.BrowserExtensionsService.GetAll()
-                                .FirstOrDefault(x => x.Browser + "|" + x.Profile + "|" + x.Id == change2.After.Key);
+                                .FirstOrDefault(x => x.Browser + "|" + x.Profile + "|" + x.Id == change.After.Key);
                         }
                         catch (Exception) { }
                         if (e == null) return new PopupOutcome(Services.Blocker.PopupResultText.ExtensionRemoved(name, false, false, null), 3000);

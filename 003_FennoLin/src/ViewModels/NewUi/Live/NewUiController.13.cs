@@ -417,7 +417,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                     ? new PersistenceScanner().Scan() : new List<Services.Persistence.PersistenceItem>();
                 // Dangerous entries that are only leftovers are dropped.
                 found.AddRange(persistence.Where(i => i.Trust == TrustLevel.Dangerous && !OnlyLeftover(i))
-                    .Select(i => (ExtraItem)new ExtraItem { Name = i.Name,
+                    .Select(i => new ExtraItem { Name = i.Name,
                         Detail = Loc.F("Scan.Spyware.StartupDetail",
                             Services.TrustRating.TrustDisplay.Text(i.Category), i.Note ?? i.Command),
                         Data = i, ThreatName = "Hidden startup item",
@@ -448,7 +448,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                 // Only network settings rated dangerous are reported.
                 if (FeatureFlags.IsOn("netsettings"))
                     found.AddRange(new Services.NetworkSettings.NetworkSettingsCheck().Scan()
-                        .Where(f => f.Trust == TrustLevel.Dangerous).Select(f => (ExtraItem)new ExtraItem
+                        .Where(f => f.Trust == TrustLevel.Dangerous).Select(f => new ExtraItem
                             { Name = f.Name, Detail = Loc.F("Scan.Spyware.NetworkDetail",
                                 Services.TrustRating.TrustDisplay.Text(f.Area), f.Detail),
                               Data = f, ThreatName = "Changed network setting" }));

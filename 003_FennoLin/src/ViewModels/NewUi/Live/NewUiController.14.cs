@@ -385,16 +385,15 @@ namespace FennoLin.ViewModels.NewUi.Live
                 row.CanRetry = true;
                 row.RetryLabel = Services.Localization.Loc.F("Scan.Results.CloseAndCheck", inUseBrowser);
                 row.RetryCommand = new DelegateCommand(() => CloseBrowserAndCheckCookies(inUseBrowser));
-                var browser = inUseBrowser;
                 // The second label already reads as waiting when _waitingForBrowser equals this
                 // browser, so a rebuilt row shows a pending wait.
-                row.SecondLabel = _waitingForBrowser == browser ? Services.Localization.Loc.F("Scan.Results.CheckWhenClosed.Waiting", browser) : Services.Localization.Loc.F("Scan.Results.CheckWhenClosed", browser);
+                row.SecondLabel = _waitingForBrowser == inUseBrowser ? Services.Localization.Loc.F("Scan.Results.CheckWhenClosed.Waiting", inUseBrowser) : Services.Localization.Loc.F("Scan.Results.CheckWhenClosed", inUseBrowser);
                 // The lambda captures row so its label switches to waiting right after the wait is
                 // requested.
                 row.SecondCommand = new DelegateCommand(() =>
                 {
-                    CheckCookiesWhenBrowserCloses(browser);
-                    row.SecondLabel = Services.Localization.Loc.F("Scan.Results.CheckWhenClosed.Waiting", browser);
+                    CheckCookiesWhenBrowserCloses(inUseBrowser);
+                    row.SecondLabel = Services.Localization.Loc.F("Scan.Results.CheckWhenClosed.Waiting", inUseBrowser);
                 });
             }
             // A separate software row becomes selectable when auto-update picks exist, and starts

@@ -430,12 +430,11 @@ namespace FennoLin.ViewModels.NewUi.Live
                 syncing = true;
                 // Only the Windows Update group pushes its check down to its items.
                 if (windowsUpdate) foreach (var x in items) x.Checked = group.IsChecked;
-                var drivers = items;
                 int d = 0;
-                foreach (bool b in drivers.Select(x => x.Checked)) if (b) d++;
+                foreach (bool b in items.Select(x => x.Checked)) if (b) d++;
                 // Partial is recomputed from the group's checked items against all of its items
                 // before the account change is raised.
-                group.IsPartial = d > 0 && d < drivers.Count;
+                group.IsPartial = d > 0 && d < items.Count;
                 RaiseAccountChanged();
                 syncing = false;
             };

@@ -430,10 +430,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                 RunLow(ThreadPriority.BelowNormal, () => {
                     var Logger = Get<ILog>();
                     try { SystemReportItems.ReadStreaming(Logger, true, part => {
-                        foreach (var i in part) { var ii = i;
+                        foreach (var i in part) {
                             // Only cached results are used while streaming; an item that needs a
                             // real lookup ends up showing "Checking…" and is rated after the read.
-                            ii.Trust = TrustRatingService.CachedOnly(() => SystemReportItems.Rate(ii)); }
+                            i.Trust = TrustRatingService.CachedOnly(() => SystemReportItems.Rate(i)); }
                         var newRows = part.Select(SysReportRow).ToList();    // rated above — the row reads them
                         Run(() => {
                             items.AddRange(part);

@@ -424,11 +424,10 @@ namespace FennoLin.ViewModels.NewUi.Live
 			// Any change of a section clears the notice.
 			foreach (ManualSection section in vm.Sections)
 			{
-				ManualSection captured = section;
 				// The earlier handler is kept and called first, so NoteSection's saving still runs
 				// before the notice is cleared.
-				Action<ManualSection> prev = captured.Changed;
-				captured.Changed = (x) =>
+				Action<ManualSection> prev = section.Changed;
+				section.Changed = (x) =>
 				{
 					prev?.Invoke(x);
 					vm.Notice = null;
