@@ -376,25 +376,25 @@ namespace FennoLin
             if (FennoLin.Views.NewUi.ProFeatureAlerts.TryRun(args))
                 return;
 
-            int blokI = System.Array.IndexOf(args, "--blockeralert");
+            int blockerArg = System.Array.IndexOf(args, "--blockeralert");
             // The flag needs a following value; when the flag is the last argument, the launch
             // falls through to normal startup.
-            if (blokI >= 0 && blokI + 1 < args.Length)
+            if (blockerArg >= 0 && blockerArg + 1 < args.Length)
             {
-                Views.NewUi.BlockerAlertWindow.RunStandalone(args[blokI + 1]);
+                Views.NewUi.BlockerAlertWindow.RunStandalone(args[blockerArg + 1]);
                 return;
             }
 
             // Expects --askupload followed by an id and an optional extra value that defaults to
             // empty. When uploads are disabled, it returns at once and shows no UI.
-            int askI = System.Array.IndexOf(args, "--askupload");
-            if (askI >= 0 && askI + 1 < args.Length)
+            int askUploadArg = System.Array.IndexOf(args, "--askupload");
+            if (askUploadArg >= 0 && askUploadArg + 1 < args.Length)
             {
                 if (!Services.FileSubmission.FileSubmissionService.FileUploadsEnabled)
                     return;
 
-                string id = args[askI + 1];
-                string bg = askI + 2 < args.Length ? args[askI + 2] : "";
+                string id = args[askUploadArg + 1];
+                string bg = askUploadArg + 2 < args.Length ? args[askUploadArg + 2] : "";
                 // OnMainWindowClose makes closing the popup end Run and so the process.
                 var askApp = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
                 var askPopup = new Views.NewUi.AlertPopupWindow(Views.NewUi.AlertContent.AskUpload(bg));

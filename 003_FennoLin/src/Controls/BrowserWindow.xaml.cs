@@ -64,13 +64,13 @@ namespace FennoLin.Controls
                         // cert2 is cleared for every page and set only when a certificate is found.
                         cert2 = new X509Certificate2(cert);
 
-                        // cN holds the O= value and oU holds the C= value. For example, the button
+                        // organization holds the O= value and country holds the C= value. For example, the button
                         // shows "Example Org [US]", and only when both are non-empty.
-                        var cN = GetSubjectValueByKey(cert.Subject, "O=");
-                        var oU = GetSubjectValueByKey(cert.Subject, "C=");
-                        if (!string.IsNullOrEmpty(cN) && !string.IsNullOrWhiteSpace(oU))
+                        var organization = GetSubjectValueByKey(cert.Subject, "O=");
+                        var country = GetSubjectValueByKey(cert.Subject, "C=");
+                        if (!string.IsNullOrEmpty(organization) && !string.IsNullOrWhiteSpace(country))
                         {
-                            button.Content = $"{cN} [{oU}]";
+                            button.Content = $"{organization} [{country}]";
                         }
                     }
                 }

@@ -105,7 +105,7 @@ namespace FennoLin.ViewModels
                 }
 
                 IsFreeScan = false;
-                HijacksCount = "";
+                RiskNote = "";
                 this.WipeOut = false;
 
                 var targets = new ErrorList();
@@ -161,7 +161,7 @@ namespace FennoLin.ViewModels
     
                     BypassValueDisplay = false;
                     IsFreeScan = false;
-                    HijacksCount = IsTestScanYaSure ? "Only some significant technical data was tested." : "The item(s) found present at least several Internet security risks.";
+                    RiskNote = AnyCategoryFailed ? "Only some significant technical data was tested." : "The item(s) found present at least several Internet security risks.";
     
                     CheckScanInfo(returnValue.VisibleCategories);
                     OnPropertyChanged(nameof(TestScanSummary));

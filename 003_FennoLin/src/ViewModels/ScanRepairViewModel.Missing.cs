@@ -47,7 +47,7 @@ namespace FennoLin.ViewModels
         private bool _showNewVersionPopupAfterScan;
         private string _statusMessage;
         private bool _isFreeScan;
-        private string _hijacksCount;
+        private string _riskNote;
 
         /// <summary>Taken while the shared software check is looked up or started, so two scans arriving together start one.</summary>
         private readonly object _softwareGate = new object();
@@ -91,10 +91,10 @@ namespace FennoLin.ViewModels
             set { SetProperty(ref _isFreeScan, value); }
         }
 
-        public string HijacksCount
+        public string RiskNote
         {
-            get { return _hijacksCount; }
-            set { SetProperty(ref _hijacksCount, value); }
+            get { return _riskNote; }
+            set { SetProperty(ref _riskNote, value); }
         }
 
         /// <summary>The folders and files the user added to the scan; the selected ones are scanned.</summary>
@@ -436,7 +436,7 @@ namespace FennoLin.ViewModels
         {
             get
             {
-                var lines = new List<string> { ValueDisplay, HijacksCount };
+                var lines = new List<string> { ValueDisplay, RiskNote };
                 if (_scanInfoCategories.Count > 0) lines.Add("Categories: " + string.Join(", ", _scanInfoCategories));
                 if (_scanInfoUnfinished.Count > 0) lines.Add("Not finished: " + string.Join(", ", _scanInfoUnfinished));
                 return string.Join(Environment.NewLine, lines.Where(l => !string.IsNullOrEmpty(l)));
@@ -444,7 +444,7 @@ namespace FennoLin.ViewModels
         }
 
         /// <summary>True when a category of the test scan ran out of time, so only part of the data was tested.</summary>
-        private bool IsTestScanYaSure => _categoryStates.Values.Any(s => s == CategoryScanState.Failed);
+        private bool AnyCategoryFailed => _categoryStates.Values.Any(s => s == CategoryScanState.Failed);
 
         /// <summary>The scan categories that are still running or ran out of time.</summary>
         private IEnumerable<string> UnfinishedCategories()

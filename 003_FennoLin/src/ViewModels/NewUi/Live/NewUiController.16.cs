@@ -308,13 +308,13 @@ namespace FennoLin.ViewModels.NewUi.Live
                                             // The service answer has three states: null means
                                             // nothing fixable under that key, false means the fix
                                             // failed and viaNote says why, true means done.
-                                            var botOut = SecurityFixViaService.Fix(it, ref need, ref viaNote);
-                                            if (botOut == null)   // nothing fixable under that key in the service: stays for admin
+                                            var serviceFixed = SecurityFixViaService.Fix(it, ref need, ref viaNote);
+                                            if (serviceFixed == null)   // nothing fixable under that key in the service: stays for admin
                                             {
                                                 _tally?.Skipped(key, x.Name, 1, CleanSkipReason.RightsNeeded, null, x.Detail);
                                                 continue;
                                             }
-                                            if (botOut.Value == false)   // refused / timed out / crashed: say why
+                                            if (serviceFixed.Value == false)   // refused / timed out / crashed: say why
                                             {
                                                 Log($"fix {x.Name} via service: {viaNote}");
                                                 _tally?.Skipped(key, x.Name, 1, CleanSkipReason.Runner);
@@ -388,10 +388,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                                     if (x.Data is PersistenceItem p)   // autostart keys / tasks / services
                                     {
                                         // without administrator rights the service removes what it can
-                                        var botPers = PersistenceViaService.ServiceCanRemove(p) && !IsAdminNow()
+                                        var servicePersistenceFix = PersistenceViaService.ServiceCanRemove(p) && !IsAdminNow()
                                             ? PersistenceViaService.Remove(p) ?? FixResult.Not(CleanSkipReason.RightsNeeded)
                                             : null;
-                                        var pFix = botPers ?? new PersistenceScanner().RemoveChecked(p, rescue);
+                                        var pFix = servicePersistenceFix ?? new PersistenceScanner().RemoveChecked(p, rescue);
                                         if (pFix.Done) _tally?.Removed(key, x.Name, 1, 0, det);
                                         else _tally?.Skipped(key, x.Name, 1, pFix.Reason, pFix.Detail, det);
                                     }
@@ -400,10 +400,10 @@ namespace FennoLin.ViewModels.NewUi.Live
                                         // Same rule as for autostart entries: the service fixes
                                         // the network setting when it can and rights are missing,
                                         // otherwise the local check does it.
-                                        var botNet = SpywareViaService.ServiceCanFix(n) && !IsAdminNow()
+                                        var serviceNetworkFix = SpywareViaService.ServiceCanFix(n) && !IsAdminNow()
                                             ? SpywareViaService.Fix(n) ?? FixResult.Not(CleanSkipReason.RightsNeeded)
                                             : null;
-                                        var nFix = botNet ?? new NetworkSettingsCheck().FixChecked(n, rescue);
+                                        var nFix = serviceNetworkFix ?? new NetworkSettingsCheck().FixChecked(n, rescue);
                                         if (nFix.Done) _tally?.Removed(key, x.Name, 1, 0, det);
                                         else _tally?.Skipped(key, x.Name, 1, nFix.Reason, nFix.Detail, det);
                                     }

@@ -158,8 +158,8 @@ namespace FennoLin.ViewModels.NewUi.Live
 						try
 						{
 							// The alert count is the exposure evaluation's Alerts plus the value
-							// of ressql().
-							int n = Services.Credentials.ExposureStatus.Evaluate(Credentials_Exposure()).Alerts + ressql();
+							// of FlaggedHealthSignals().
+							int n = Services.Credentials.ExposureStatus.Evaluate(Credentials_Exposure()).Alerts + FlaggedHealthSignals();
 							Run(() => { _myPcAlerts = n; var t2 = default(Services.Utils.SecureStatus.Tone); mypc.Status = Services.Utils.TuneupStatus.MyPc(n, ref t2); mypc.StatusGood = t2 == Services.Utils.SecureStatus.Tone.Good; mypc.StatusWarn = t2 == Services.Utils.SecureStatus.Tone.Warn; });
 						}
 						catch (Exception ex) { Log("[MyPCProtection status]", ex); Run(() => { _myPcWarming = false; }); }
@@ -405,7 +405,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 			vm.BackCommand = BackCommand;
 			Action<IEnumerable<NotifRow>> remove = rows =>
 			{
-				var svc2 = new Services.SecurityExtras.NotificationSpam();
+				var spam = new Services.SecurityExtras.NotificationSpam();
 				// Which browsers are running is checked once and reused for every row in this
 				// batch.
 				var browsers = Services.SecurityExtras.NotificationSpam.IsRunning();
@@ -416,7 +416,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 					// Only successful removals are counted. For example, 3 rows with 2 removed,
 					// one of them from the Chrome browser constant, gives the removed message for
 					// 2 with a restart note for 1.
-					if (svc2.RemovePermission(r.Domain, r.Browser, r.Kind, browsers))
+					if (spam.RemovePermission(r.Domain, r.Browser, r.Kind, browsers))
 					{
 						if (r.Browser == Services.SecurityExtras.NotificationSpam.Chrome) chrome++;
 						allowed++;

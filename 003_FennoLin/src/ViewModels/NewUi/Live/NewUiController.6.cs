@@ -114,7 +114,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                             ? Loc.F(slow ? "Optimize.Startup.Office.LoadSlow" : "Optimize.Startup.Office.Load", x.LoadMs.Value / 1000d)
                             : null,
                         IsStale = slow,
-                        Trust2 = x.Trust != null ? Trust(x.Trust) : "Unknown",
+                        AddonTrust = x.Trust != null ? Trust(x.Trust) : "Unknown",
                         Enabled = x.Enabled,
                         CanRemove = false, // there is no uninstaller that removes just the add-in key
                         CanToggle = !x.ManagedByPolicy && !x.DisabledByOffice,
@@ -214,7 +214,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                         // Why it sits here: store or sideloaded, which profile, when it was added,
                         // what it was granted.
                         Detail = ExtensionReason(e, many),
-                        Trust2 = Trust(e.Trust),
+                        AddonTrust = Trust(e.Trust),
                         Enabled = e.Enabled && !held,
                         // Where the switch cannot be used it greys out with the reason.
                         CanToggle = blocked == null,

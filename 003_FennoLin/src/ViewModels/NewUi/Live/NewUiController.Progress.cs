@@ -75,10 +75,10 @@ namespace FennoLin.ViewModels.NewUi.Live
 			}
 			var shown = _extras;
 			var vis = VisibleCats().ToList();
-			// A null extras task counts as finished, so wdone then depends on the engine scan
+			// A null extras task counts as finished, so allDone then depends on the engine scan
 			// alone.
-			bool wdone = _scan.IsScanningCompleted && (_extrasTask == null || _extrasTask.IsCompleted);
-			_scanVm.CurrentFolder = wdone ? null : FileWalk.CurrentPath;
+			bool allDone = _scan.IsScanningCompleted && (_extrasTask == null || _extrasTask.IsCompleted);
+			_scanVm.CurrentFolder = allDone ? null : FileWalk.CurrentPath;
 			var cat = string.IsNullOrEmpty(_scan.EngineCategory) ? "junk" : _scan.EngineCategory == "junk" ? "junk" : _scan.EngineCategory;
 			_scanVm.CurrentCategory = Loc.F("Scan.Scanning.Current", Cats.FirstOrDefault(c => c.Key == cat)?.Name ?? "");
 			_scanVm.CurrentDetail = ScanMessage(cat) ?? _scan.CurrentlyScannedItem;
@@ -106,24 +106,22 @@ namespace FennoLin.ViewModels.NewUi.Live
 						? (c.Key == cat || _scan.EngineRunning.ContainsKey(c.Key) || (c.Key == "cookies" && _scan.EngineRunning.ContainsKey("junk")) ? "active" : "pending")
 						: "done";
 				}
-				else if (!shown.TryGetValue(c.Key, out var il))
+				else if (!shown.TryGetValue(c.Key, out var shownItems))
 					ui = !_scan.IsScanningCompleted && ScanTiming.RunningSeconds(TimingKeyOf(c.Key)) == null ? "pending" : "active";
 				else
 					// The row is done when its work completed (a nothing-found result included) and only
 					// skipped when its check gave no responses.
-					ui = il is NotCheckedList na && na.Reason == NotCheckedReason.NoResponse ? "skipped" : "done";
+					ui = shownItems is NotCheckedList na && na.Reason == NotCheckedReason.NoResponse ? "skipped" : "done";
 				// A row shown as done stays done through _shownDone, so it never flips back to
 				// active. A done row whose watchdog abandoned it is shown as skipped instead.
-				string vk = ui;
-				if (vk != "done" && _shownDone.Contains(c.Key))
-					vk = "done";
-				if (vk == "done")
+				if (ui != "done" && _shownDone.Contains(c.Key))
+					ui = "done";
+				if (ui == "done")
 					_shownDone.Add(c.Key);
-				if (vk == "done" && ScanWatchdog.WasAbandoned(WatchKeyOf(c.Key)))
-					vk = "skipped";
-				states[i] = ScanRowOrder.ForRow(vk, c.ProOnly && !IsPro);
+				if (ui == "done" && ScanWatchdog.WasAbandoned(WatchKeyOf(c.Key)))
+					ui = "skipped";
+				states[i] = ScanRowOrder.ForRow(ui, c.ProOnly && !IsPro);
 			}
-			var tS = states;
 
 			// Interlocked.Read gives an atomic 64-bit read of the shared counter, even in a 32-bit
 			// process.
@@ -139,7 +137,7 @@ namespace FennoLin.ViewModels.NewUi.Live
 				visRows.Add(new ScanProgress.Row
 				{
 					Key = tk,
-					State = tS[i],
+					State = states[i],
 					Elapsed = ScanTiming.RunningSeconds(tk) ?? 0,
 					Fraction = tk == "junk" ? _progress.JunkFraction(seenNow) : null,
 					Weight = (vis[i].Key == "cookies" || vis[i].Key == "software") ? (double?)0.5 : null
@@ -150,11 +148,11 @@ namespace FennoLin.ViewModels.NewUi.Live
 			// The bar is monotone and capped at 99 until everything has finished. For example, a
 			// raw value of 97.4 against a current 98 stays at 98, and a raw 100 while extras still
 			// run shows 99.
-			_scanVm.Percent = Math.Round(Math.Min(wdone ? 100 : 99, Math.Max(_scanVm.Percent, raw)));
+			_scanVm.Percent = Math.Round(Math.Min(allDone ? 100 : 99, Math.Max(_scanVm.Percent, raw)));
 			// The first time the bar reaches 99 before everything has finished, the stopwatch
 			// starts and the still-active checks are logged with their elapsed and expected
 			// seconds. Because _at99 is then non-null, this runs only once.
-			if (_at99 == null && !wdone && _scanVm.Percent >= 99)
+			if (_at99 == null && !allDone && _scanVm.Percent >= 99)
 			{
 				_at99 = Stopwatch.StartNew();
 				var stuck = visRows.Where(r => r.State == "active")
@@ -164,14 +162,14 @@ namespace FennoLin.ViewModels.NewUi.Live
 			for (int i = 0; i < vis.Count; i++)
 			{
 				var c = vis[i];
-				string vk2 = tS[i];
-				rows[i].State = vk2;
+				string rowState = states[i];
+				rows[i].State = rowState;
 				rows[i].IsPro = c.ProOnly && !IsPro;
 				// Done rows always show a count, even 0. Active rows show one only when it is
 				// above zero, and other rows show none.
-				int cnt = vk2 == "done" || vk2 == "active" ? LiveCountOf(c.Key) : 0;
-				rows[i].Count = (vk2 == "done" || (vk2 == "active" && cnt > 0)) ? Loc.N(cnt) : null;
-				if (vk2 != "active")
+				int cnt = rowState == "done" || rowState == "active" ? LiveCountOf(c.Key) : 0;
+				rows[i].Count = (rowState == "done" || (rowState == "active" && cnt > 0)) ? Loc.N(cnt) : null;
+				if (rowState != "active")
 					rows[i].Detail = null;
 				else if (c.Key == "junk" || c.Key == "cookies")
 				{
@@ -185,16 +183,16 @@ namespace FennoLin.ViewModels.NewUi.Live
 					double? el = ScanTiming.RunningSeconds(TimingKeyOf(c.Key));
 					rows[i].Detail = el.HasValue ? Loc.F("Scan.Scanning.Row.Checking", Loc.N((int)el.Value)) : null;
 				}
-				found += vk2 == "done" || vk2 == "active" ? cnt : 0;
+				found += rowState == "done" || rowState == "active" ? cnt : 0;
 			}
 			_scanVm.FoundSoFar = Loc.N(found);
 			// The first active row overrides the heading and detail set earlier from the engine
 			// category.
-			int actI = Array.IndexOf(tS, "active");
-			if (!wdone && actI >= 0)
+			int activeIndex = Array.IndexOf(states, "active");
+			if (!allDone && activeIndex >= 0)
 			{
-				_scanVm.CurrentCategory = Loc.F("Scan.Scanning.Current", vis[actI].Name);
-				_scanVm.CurrentDetail = rows[actI].Detail ?? ScanMessage(vis[actI].Key);
+				_scanVm.CurrentCategory = Loc.F("Scan.Scanning.Current", vis[activeIndex].Name);
+				_scanVm.CurrentDetail = rows[activeIndex].Detail ?? ScanMessage(vis[activeIndex].Key);
 			}
 			if (!keepRows)
 				_scanVm.Categories = rows;

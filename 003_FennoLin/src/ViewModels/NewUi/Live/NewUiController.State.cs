@@ -932,7 +932,7 @@ namespace FennoLin.ViewModels.NewUi.Live
         /// The PC's own health signals that are flagged (security updates, Windows Update, stability,
         /// drives), read as the My PC screen reads them.
         /// </summary>
-        static int ressql()
+        static int FlaggedHealthSignals()
         {
             var now = DateTime.Now;
             var results = new List<Services.PcHealth.HealthResult>();

@@ -16,12 +16,12 @@ namespace FennoLin.ViewModels.NewUi.Screens
     public class BloatwareViewModel : BindableBase
     {
         private List<BloatGroup> _groups = new List<BloatGroup>();
-        private string _space, _sww;
+        private string _space, _startWithWindows;
         private int _selected;
 
         public string NeverOpened { get; set; }
         public string Space { get { return _space; } set { SetProperty(ref _space, value); } }
-        public string StartWithWindows { get { return _sww; } set { SetProperty(ref _sww, value); } }
+        public string StartWithWindows { get { return _startWithWindows; } set { SetProperty(ref _startWithWindows, value); } }
 
         // The sections the Summary shows (Trials, Windows, then PC makers).
         public List<BloatGroup> Groups

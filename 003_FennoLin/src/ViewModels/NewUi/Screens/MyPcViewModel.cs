@@ -229,12 +229,12 @@ namespace FennoLin.ViewModels.NewUi.Screens
 
 		public string TrustLabel { get; set; }
 
-		public string Trust2 { get; set; }
+		public string AddonTrust { get; set; }
 		/// <summary>
-		/// Builds a temporary row holding only Trust2 so it can reuse the same mapping. That row's
+		/// Builds a temporary row holding only AddonTrust so it can reuse the same mapping. That row's
 		/// TrustLabel is null, so the result always comes from TrustWord.
 		/// </summary>
-		public string Trust2Text { get { return Trust2 == null ? null : new StartupRow { Trust = Trust2 }.TrustText; } }
+		public string AddonTrustText { get { return AddonTrust == null ? null : new StartupRow { Trust = AddonTrust }.TrustText; } }
 
 		public bool IsMissing { get; set; }
 

@@ -258,32 +258,32 @@ namespace FennoLin.ViewModels.NewUi.Screens
             {
                 // Grouped tabs keep each section together under its header, sorted within it.
                 var keyed = q.Where(r => !r.IsGroup).ToList();
-                var outq = new List<StartupRow>();
+                var grouped = new List<StartupRow>();
                 // Sections come out in GroupOrder, and items join a header by sharing its
                 // GroupOrder; an item whose GroupOrder has no listed header is not shown.
                 foreach (var header in _all.Where(r => r.IsGroup && !r.IsGroupEmpty).OrderBy(r => r.GroupOrder))
                 {
                     var items = keyed.Where(r => r.GroupOrder == header.GroupOrder);
-                    // Index 1 sorts by name, 2 enabled-first then by name, any other by the Trust2
+                    // Index 1 sorts by name, 2 enabled-first then by name, any other by the AddonTrust
                     // rank then name, matching a grouped tab's Trust, Name, Status options.
                     items = _sort == 1
                         ? items.OrderBy(r => r.Name, cmp)
                         : _sort == 2
                             ? items.OrderByDescending(r => r.Enabled).ThenBy(r => r.Name, cmp)
-                            : items.OrderBy(r => TrustOrder(r.Trust2)).ThenBy(r => r.Name, cmp);
+                            : items.OrderBy(r => TrustOrder(r.AddonTrust)).ThenBy(r => r.Name, cmp);
                     var block = items.ToList();
                     // Without a search, a section with no rows still shows its header and its empty row.
                     if (block.Count > 0 || string.IsNullOrWhiteSpace(_search))
                     {
-                        outq.Add(header);
+                        grouped.Add(header);
                         if (block.Count == 0)
-                            outq.AddRange(_all.Where(r => r.IsGroupEmpty && r.GroupOrder == header.GroupOrder));
-                        outq.AddRange(block);
+                            grouped.AddRange(_all.Where(r => r.IsGroupEmpty && r.GroupOrder == header.GroupOrder));
+                        grouped.AddRange(block);
                     }
                 }
                 // The grouped result goes straight to _shown and returns, skipping the flat
                 // per-key sorts below.
-                _shown = outq;
+                _shown = grouped;
                 RaisePropertyChanged(nameof(Rows));
                 RaisePropertyChanged(nameof(IsLoading));
                 RaisePropertyChanged(nameof(IsEmpty));
@@ -398,7 +398,7 @@ namespace FennoLin.ViewModels.NewUi.Screens
 
         /// <summary>
         /// Grouped = true sends this tab down Apply's sectioned path, where the default sort ranks
-        /// rows by Trust2 rather than Trust.
+        /// rows by AddonTrust rather than Trust.
         /// </summary>
         public static OptimizeTab OfficeTab() => new OptimizeTab
         {

@@ -18,10 +18,10 @@ namespace FennoLin.ViewModels.AppUpdate
                 ExecuteDownloadLatestVersion();
             });
 
-            HttpRequestUtils hruc = new HttpRequestUtils();
-            hruc.CheckForUpdates();
-            AvailableVersion = hruc.getUpdatePackageRemoteVersion();
-            AvailableVersionDate = hruc.getUpdatePackageRemoteVersionDate();
+            HttpRequestUtils http = new HttpRequestUtils();
+            http.CheckForUpdates();
+            AvailableVersion = http.getUpdatePackageRemoteVersion();
+            AvailableVersionDate = http.getUpdatePackageRemoteVersionDate();
 
 
             UrlSource = "exepopup";
