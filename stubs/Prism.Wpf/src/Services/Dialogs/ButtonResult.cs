@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Prism.Wpf package (Prism.Services.Dialogs), a namespace ScanRepairViewModel.2.cs
+ * Stand-in for the Prism.Wpf package (Prism.Services.Dialogs), a namespace ScanRepairViewModel.StartScan.cs
  * imports (as Prism.Services): the button a dialog was closed with.
  */
 namespace Prism.Services.Dialogs

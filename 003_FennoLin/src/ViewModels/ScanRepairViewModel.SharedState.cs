@@ -1,7 +1,6 @@
 /*
- * The part of the scan-and-repair view model that the other parts use and none declares: whether
- * the copy is licensed, the new-version popup after a scan, and the state the scan, fix and
- * completion stages share.
+ * The scan-and-repair view model's shared state: whether the copy is licensed, the new-version
+ * popup after a scan, and the state the scan, fix and completion stages share.
  */
 using System;
 using System.Collections.Concurrent;
