@@ -12,9 +12,9 @@ using static Services.Utils.ResultRows;
 
 namespace DraleRel.Tests
 {
-    public class UtilsPart2Tests
+    public class StatusAndScanRulesTests
     {
-        public UtilsPart2Tests() { TestData.Isolate(); }
+        public StatusAndScanRulesTests() { TestData.Isolate(); }
 
         // ---- settings in the registry
 
