@@ -33,14 +33,7 @@ namespace Services.FileShred
         {
             if (onFile == null) return null;
             lock (_subscribers) _subscribers.Add(onFile);
-            return new Unsubscriber(() => { lock (_subscribers) _subscribers.Remove(onFile); });
-        }
-
-        private class Unsubscriber : IDisposable
-        {
-            private Action _remove;
-            public Unsubscriber(Action remove) { _remove = remove; }
-            public void Dispose() { _remove?.Invoke(); _remove = null; }
+            return new Scanning.Unsubscriber(() => { lock (_subscribers) _subscribers.Remove(onFile); });
         }
 
         public Task ShredAsync(IEnumerable<string> filesOrFolders, ulong totalFileCount, ShredType shredType, CancellationToken token)

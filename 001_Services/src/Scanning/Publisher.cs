@@ -30,12 +30,13 @@ namespace Services.Scanning
             lock (_observers) { observers = _observers.ToArray(); _observers.Clear(); }
             foreach (var o in observers) o.OnCompleted();
         }
+    }
 
-        private class Unsubscriber : IDisposable
-        {
-            private Action _remove;
-            public Unsubscriber(Action remove) { _remove = remove; }
-            public void Dispose() { _remove?.Invoke(); _remove = null; }
-        }
+    /// <summary>Runs its remove action once, on the first Dispose.</summary>
+    internal class Unsubscriber : IDisposable
+    {
+        private Action _remove;
+        public Unsubscriber(Action remove) { _remove = remove; }
+        public void Dispose() { _remove?.Invoke(); _remove = null; }
     }
 }
