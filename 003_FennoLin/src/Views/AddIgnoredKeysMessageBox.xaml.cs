@@ -65,13 +65,8 @@ namespace FennoLin.Views
             if (!String.IsNullOrEmpty(this.keys.Text))
             {
                 // For " a; ;b; A " the split gives each entry, which is trimmed and dropped if blank,
-                // then Distinct ignoring case keeps a and b, and the loop then trims each entry.
+                // then Distinct ignoring case keeps a and b.
                 result = keys.Text.Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(k => k.Trim()).Where(k => k.Length > 0).Distinct(StringComparer.InvariantCultureIgnoreCase).ToList();
-
-                for (int i = 0; i < result.Count; i++)
-                {
-                    result[i] = result[i].Trim();
-                }
             }
 
             this.Close();

@@ -192,8 +192,6 @@ namespace FennoLin.ViewModels.SoftwareUpdater
 
                 app.IsUpdating = false;
 
-                IsUpdating = true;
-
                 if (result == SoftwareUpdateStatus.OK)
                 {
                     app.Version = app.AvailableVersion;
