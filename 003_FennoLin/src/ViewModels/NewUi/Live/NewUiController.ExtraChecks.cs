@@ -547,7 +547,7 @@ namespace FennoLin.ViewModels.NewUi.Live
                             if (!target.TryGetValue("drivers", out cur)) return;
                             if (found.Count == 0) return;
                             var later = NotOlder(found).Select(OptionalDriverItem).ToList();
-                            var had = cur.Count(e => e.Data is Services.DriversUpdater.OptionalDriver);
+                            var had = target.TryGetValue(OptionalDriversCat.Key, out var old) ? old.Count : 0;
                             // The exclusion list is cleared whenever either the new or the old
                             // Windows Update entries are present.
                             if (later.Count > 0 || had > 0) ExcludeOnNextScan.Clear();
