@@ -242,10 +242,13 @@ namespace DraleRel.Tests
                 Func<int> asked = () => { lock (server.Requests) return server.Requests.Count(r => r.Contains("version/latest")); };
                 Func<bool> settled = () => page.StateInfo.Status == FennoLin.ViewModels.AppUpdate.AppUpdateCheckStatus.AlreadyUptodate && !page.DatabaseCheckingInProgress;
                 Assert.True(SpinWait.SpinUntil(() => asked() == 1 && settled(), 10000));
+                int updateButtonChecks = 0;
+                page.UpdateCommand.CanExecuteChanged += (s, e) => Interlocked.Increment(ref updateButtonChecks);
 
                 page.UpdateNow();
 
                 Assert.True(SpinWait.SpinUntil(() => asked() == 2 && settled(), 10000));
+                Assert.True(updateButtonChecks > 0);
                 lock (server.Requests) Assert.DoesNotContain(server.Requests, r => r.Contains("setup"));
             }
         }

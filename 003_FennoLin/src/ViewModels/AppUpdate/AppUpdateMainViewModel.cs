@@ -126,13 +126,15 @@ namespace FennoLin.ViewModels.AppUpdate
         public AppUpdateStateInfo StateInfo
         {
             get { return _stateInfo; }
-            // Every new state re-evaluates CheckForUpdatesCommand; for example, moving to
-            // Downloading disables it. The command is dereferenced without a null check, so states
-            // must not arrive before the constructor creates it.
+            // Every new state re-evaluates CheckForUpdatesCommand and UpdateCommand; for example,
+            // moving to Downloading disables the first and UpdateAvailable enables the second. The
+            // commands are dereferenced without a null check, so states must not arrive before the
+            // constructor creates them.
             private set
             {
                 SetProperty(ref _stateInfo, value);
                 CheckForUpdatesCommand.RaiseCanExecuteChanged();
+                ((DelegateCommandBase)UpdateCommand).RaiseCanExecuteChanged();
             }
         }
 

@@ -88,6 +88,7 @@ namespace FennoLin.ViewModels.AppUpdate
             {
                 this.SetProperty(ref this._stateInfo, value);
                 this.CheckForUpdatesCommand.RaiseCanExecuteChanged();
+                ((DelegateCommandBase)this.UpdateCommand).RaiseCanExecuteChanged();
             }
         }
 
