@@ -3,6 +3,7 @@
  * windows that language's system font by default.
  */
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -31,8 +32,11 @@ namespace EvlaNex.Utils
             var style = new Style(typeof(Window));
             style.Setters.Add(new Setter(Control.FontFamilyProperty, new FontFamily(FontFallback.WindowsPart(lang))));
             // Keyed by the type, this is an implicit style, so windows without their own
-            // FontFamily take the language's system font.
+            // FontFamily take the language's system font. An implicit style reaches only its exact
+            // type, so each window class of this program gets one based on it.
             resources[typeof(Window)] = style;
+            foreach (var type in typeof(PopupFonts).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Window))))
+                resources[type] = new Style(type, style);
         }
     }
 }
