@@ -165,17 +165,23 @@ namespace DraleRel.Tests
         }
 
         [Fact]
-        public void HostsFileManagerDeletesOnlyTheSelectedLines()
+        public void HostsFileManagerTogglesAndDeletesOnlyTheSelectedLines()
         {
             var path = Path.Combine(_dir, "hosts");
             File.WriteAllLines(path, new[] { "# local names", "127.0.0.1 localhost", "", "0.0.0.0 ads.example" });
             var vm = new FennoLin.ViewModels.HostsFileManagerViewModel(new HostsFileToolsService(null, path));
 
             vm.SelectedLines.Add(vm.Lines[3]);
+            vm.SelectedLines.Add(vm.Lines[0]);
+            vm.ToggleLinesCommand.Execute();
+            Assert.Equal(new[] { "local names", "127.0.0.1 localhost", "", "# 0.0.0.0 ads.example" }, File.ReadAllLines(path));
+
+            vm.SelectedLines.Clear();
+            vm.SelectedLines.Add(vm.Lines[3]);
             vm.SelectedLines.Add(vm.Lines[1]);
             vm.DeleteLinesCommand.Execute();
 
-            Assert.Equal(new[] { "# local names", "" }, File.ReadAllLines(path));
+            Assert.Equal(new[] { "local names", "" }, File.ReadAllLines(path));
         }
 
         [Fact]
