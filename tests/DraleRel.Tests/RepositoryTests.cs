@@ -28,6 +28,7 @@ namespace DraleRel.Tests
 
             var scan = repo.GetScanHistoryItems().Single(s => s.ScanID == newest);
             Assert.Equal(42u, scan.ScannedObjectCount);
+            Assert.True(Math.Abs((scan.StartTime - DateTime.Now).TotalMinutes) < 5);
             Assert.False(scan.IsComplete);
 
             repo.ClearOldData();
